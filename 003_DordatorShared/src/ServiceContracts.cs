@@ -1,0 +1,143 @@
+using System.Text.Json;
+
+namespace Dordator.Shared;
+
+/// <summary>
+/// The numbers are implicit, so new actions belong at the end to keep existing values unchanged.
+/// </summary>
+public enum ServiceAction
+{
+    Status,
+    Connect,
+    Disconnect,
+    KeepAlive,
+    CoreGet,
+    CorePut,
+    CoreDelete,
+    StartProbe,
+    StopProbe,
+    ProbeGet,
+    ProbeKeepAlive,
+    ApplyConfiguration,
+    ReadCoreLogs,
+    ClearCoreLogs,
+    SetCoreLogLevel,
+    DisconnectAttempt,
+    ActivateTun,
+}
+
+public static class ListenerPortDefaults
+{
+    public const int Mixed = 17890;
+    public const int Controller = 19090;
+}
+
+public static class ConfigurationLimits
+{
+    public const int MaximumBytes = 16 * 1024 * 1024;
+    /// <summary>
+    /// Twice the limit plus two is 33,554,434 bytes.
+    /// </summary>
+    public const int MaximumRawFileBytes = 2 * MaximumBytes + 2;
+}
+
+/// <summary>
+/// The members take implicit numbers in declaration order, so inserting one renumbers every member
+/// after it.
+/// </summary>
+public enum DiagnosticFailureCode
+{
+    None,
+    Unknown,
+    ConfigurationRejected,
+    ComponentMissing,
+    ComponentIntegrity,
+    ResourceUnavailable,
+    RuntimeDirectory,
+    ProcessStart,
+    ControllerNotReady,
+    MixedListenerNotReady,
+    TunNotEnabled,
+    TunDeviceMismatch,
+    CoreExited,
+    CleanupPending,
+    ServiceUnavailable,
+    ServiceIdentity,
+    Timeout,
+    ConfigurationApplyUnknown,
+    MixedPortOccupied,
+    TunDriverMissing,
+    TunAccessDenied,
+    TunDeviceBusy,
+    TunDnsAddressInvalid,
+    ServiceUnresponsive,
+    ConfigurationCheckStart,
+    ConfigurationCheckExit,
+    ConfigurationCheckFiles,
+    ControllerPortOccupied,
+    LocalProxyPeerUnverified,
+    LocalProxyProtocolFailed,
+}
+
+public enum DiagnosticCategory
+{
+    None,
+    Network,
+    Storage,
+    System,
+    Client,
+}
+
+public enum DiagnosticEventKind
+{
+    Launch,
+    Idle,
+    Starting,
+    Running,
+    Stopping,
+    Failed,
+    OperationFailure,
+    CoreExit,
+    RewriteExit,
+    RecoveryScheduled,
+    RecoveryAttempt,
+    CleanShutdown,
+}
+
+public enum GeoResourceKind
+{
+    GeoIp,
+    GeoSite,
+    Asn,
+}
+
+public enum GeoResourceFormatKind
+{
+    Dat,
+    Mmdb,
+}
+
+public static class Product
+{
+    public const string Name = "dordator WPF 开发版";
+    public const string ServiceName = "DordatorWpfDev";
+    public const string TunServiceName = "DordatorTunService";
+    /// <summary>
+    /// The Global\ prefix puts the mutex in the machine-wide namespace, so it is shared across all
+    /// Windows sessions.
+    /// </summary>
+    public const string CoreSessionMutex = @"Global\DordatorWpfDev.CoreSession.v1";
+    public const string PipeName = "dordator-wpf-dev-v1";
+    public const string TunPipeName = "dordator-tun-v1";
+    public const int LatencyConcurrency = 10;
+    public const int ConcurrentServiceRequests = 24;
+    /// <summary>
+    /// Each pipe message is capped at 2 MiB, which is 2,097,152 bytes.
+    /// </summary>
+    public const int MaximumMessageBytes = 2 * 1024 * 1024;
+    /// <summary>
+    /// 2 MiB minus 4 KiB is 2,093,056 bytes, which leaves 4,096 bytes of each message for the
+    /// framing around a core response.
+    /// </summary>
+    public const int MaximumCoreResponseBytes = MaximumMessageBytes - 4 * 1024;
+}

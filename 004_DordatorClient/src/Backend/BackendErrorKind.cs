@@ -1,0 +1,16 @@
+namespace Dordator.Client.Backend;
+
+/// <summary>
+/// Explicit values keep each kind's number fixed, so reordering members changes nothing stored or
+/// compared.
+/// </summary>
+public enum BackendErrorKind
+{
+    Response = 0,
+    Transport = 1,
+    RateLimited = 2,
+    SessionExpired = 3,
+    Device = 4,
+    IdentityMismatch = 5,
+    DiscoveryUnavailable = 6,
+}

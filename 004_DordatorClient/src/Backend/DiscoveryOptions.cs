@@ -1,0 +1,6 @@
+namespace Dordator.Client.Backend;
+
+/// <summary>
+/// ManifestPath is relative to each source.
+/// </summary>
+public sealed record DiscoveryOptions(IReadOnlyList<Uri> Sources, ClientIdentity Identity, string ManifestPath = "/client/relaydesk/manifest");

@@ -1,0 +1,35 @@
+using System.Text.Json.Serialization;
+using Dordator.Client.Localization;
+
+namespace Dordator.Client.Backend;
+
+/// <summary>
+/// GatewayBinding is the hex digest built by Protocol.GatewayBinding.
+/// </summary>
+public sealed record PanelSession(string AccessToken, string RefreshToken, DateTimeOffset? ExpiresAt, DateTimeOffset? RefreshExpiresAt, string GatewayBinding) {
+    public string[]? TrustedGateways { get; init; }
+    public string? AccountScopeBinding { get; init; }
+    /// <summary>
+    /// Sessions without a scope binding fall back to the gateway binding.
+    /// </summary>
+    [JsonIgnore] public string AccountBinding => AccountScopeBinding ?? GatewayBinding;
+    [JsonIgnore] public string Authorization => Reserved.Bearer + AccessToken;
+    /// <summary>
+    /// Refresh is due within 60 seconds of expiry. When there is no expiry, no refresh is ever
+    /// needed.
+    /// </summary>
+    [JsonIgnore] public bool NeedsRefresh => ExpiresAt is { } t && t <= DateTimeOffset.UtcNow.AddSeconds(60);
+    /// <summary>
+    /// Keeps tokens out of logs and debugger output.
+    /// </summary>
+    public override string ToString() => Reserved.RedactedSession;
+}
+
+public sealed class BackendException(BackendErrorKind kind, string message, string? code = null, int? status = null) : Exception(message), ILocalizedError {
+    public string? LocalMessageKey { get; init; }
+    public bool ConfirmedRejection { get; init; }
+    internal DateTimeOffset? RetryAt { get; init; }
+    public BackendErrorKind Kind { get; } = kind;
+    public string? Code { get; } = code;
+    public int? Status { get; } = status;
+}

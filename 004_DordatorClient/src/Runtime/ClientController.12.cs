@@ -1,0 +1,102 @@
+using System.Buffers;
+using System.IO;
+using System.Net.Http;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Dordator.Client.UI;
+using Dordator.XCloud.Subscriptions;
+using Dordator.XXCloud;
+
+namespace Dordator.Client.Runtime;
+public sealed partial class ClientController : IClientController, IAsyncDisposable
+{
+    private sealed partial record FolderSyncScope;
+    private sealed record NodeDetectionScope(
+        StoredProfile Profile, ClientSettings Settings, string AccountIdentity,
+        long AuthenticationIntent, string InventoryRevision,
+        long ConnectionGeneration, long Intent, ConnectionPhase Phase,
+        string GeoRevision);
+    private sealed record GeoSchedule(
+        StoredProfile Profile, ClientSettings Settings, string Account, string AccountScope,
+        object Backend, object Session, long Authentication, long Generation, TimeSpan Interval,
+        DateTimeOffset NextAttempt, DateTimeOffset ObservedAt, bool Authenticated,
+        bool Guest, string? Email);
+    private sealed partial record NodeSelectionScope(
+        string? ProfileId, string? ProfileRevision, string? Identity,
+        long AuthenticationIntent, string? InventoryRevision,
+        ConnectionPhase Phase, string Mode, long ConnectionGeneration);
+    private sealed class NodeDetectionSession(
+        Guid id, NodeDetectionScope scope,
+        NodeInventoryTarget target, NodeDetectionOptions options,
+        CancellationTokenSource cancellation, INodeDetectionCore core,
+        string configuration)
+    {
+        internal Guid Id => id;
+        internal NodeDetectionScope Scope => scope;
+        internal NodeInventoryTarget Target => target;
+        internal NodeDetectionOptions Options => options;
+        internal CancellationTokenSource Cancellation => cancellation;
+        internal INodeDetectionCore Core => core;
+        internal string Configuration => configuration;
+        internal Task? Run { get; set; }
+        /// <summary>
+        /// Starts with one slot, so only one caller at a time can run cleanup; Cleaned records that
+        /// it has already happened.
+        /// </summary>
+        internal SemaphoreSlim Cleanup { get; } = new(1);
+        internal bool Cleaned { get; set; }
+        internal GeoRuntimePlan? GeoPlan { get; set; }
+    }
+    private sealed class LatencyState(string? fingerprint,
+        ClientController.LatencyPolicy policy, DateTimeOffset historyAfter)
+    {
+        public string? Fingerprint => fingerprint;
+        public ClientController.LatencyPolicy Policy => policy;
+        public DateTimeOffset HistoryAfter => historyAfter;
+        /// <summary>
+        /// Readings are keyed by endpoint and test URL together, so one endpoint measured against
+        /// two URLs keeps two readings.
+        /// </summary>
+        public Dictionary<(string Endpoint, string TestUrl), (int Value,
+            DateTimeOffset At, bool Synthetic)> Readings { get; } = [];
+        /// <summary>
+        /// Group names are matched case-sensitively.
+        /// </summary>
+        public Dictionary<string, string> GroupUrls { get; } =
+            new(StringComparer.Ordinal);
+        /// <summary>
+        /// A null group or one with no stored URL gets the policy test URL.
+        /// </summary>
+        public string TestUrl(string? group) =>
+            group is not null && GroupUrls.TryGetValue(group, out var value)
+                ? value : Policy.TestUrl;
+        public void ReadGroups(JsonObject proxies)
+        {
+            // Clearing first means a reread never keeps a group left over from the previous read,
+            // even when the policy turns group URLs off.
+            GroupUrls.Clear();
+            if (!Policy.UseGroupTestUrl) return;
+            foreach (var (group, node) in proxies)
+            {
+                // Only entries carrying both a proxy list and a string test URL count as groups;
+                // anything else, including a non-string URL value, is skipped.
+                if (node is not JsonObject definition ||
+                    definition[nameof(ProxyConfig.Proxies)] is not JsonArray ||
+                    definition[nameof(ProxyConfig.TestUrl)] is not JsonValue urlNode ||
+                    !urlNode.TryGetValue<string>(out var candidate)) continue;
+                try
+                {
+                    // A URL that fails validation throws InvalidDataException and is dropped, so
+                    // that group falls back to the policy URL.
+                    var url = LatencySettingsValidation.TestUrl(candidate);
+                    // A group URL equal to the policy URL is not stored, because lookups fall back
+                    // to it anyway.
+                    if (url != Policy.TestUrl) GroupUrls[group] = url;
+                }
+                catch (InvalidDataException) { }
+            }
+        }
+    }
+}

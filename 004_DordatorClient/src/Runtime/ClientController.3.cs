@@ -1,0 +1,813 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Numerics;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading;
+using System.Threading.Tasks;
+using Dordator.Client.Backend;
+using Dordator.Client.Localization;
+using Dordator.Client.UI;
+using T = Dordator.Client.Localization.L;
+
+namespace Dordator.Client.Runtime;
+
+public sealed partial class ClientController : IClientController, IAsyncDisposable
+{
+    /// <summary>
+    /// Loads one page of records; if the server rejects the requested page with a 4xx and it was
+    /// not page 1, reloads page 1 to learn the total and retries with the page number clamped into
+    /// range.
+    /// </summary>
+    static async Task<RecordPage> LoadClampedAsync(int current,int pageSize,Func<int,Task<RecordPage>> load)
+    {
+        try{return await load(current).ConfigureAwait(false);}
+        catch(BackendException error)when(error.StatusCode is>=400 and<500 && current!=1){}
+        var first=await load(1).ConfigureAwait(false);
+        // Last page is (Total-1)/pageSize+1, e.g. Total 41 with pageSize 20 gives 3, so a request
+        // for page 7 becomes page 3; an empty result (Total 0) returns page 1 as is without a
+        // second call.
+        return first.Total==0?first:await load(Math.Min(current,Math.Max(1,(int)((first.Total-1)/pageSize+1)))).ConfigureAwait(false);
+    }
+/// <summary>
+/// Formats a required Unix-seconds field in local time; a value outside the DateTimeOffset range is
+/// reported as an invalid server response instead of an argument error.
+/// </summary>
+static string RecordTime(JsonElement @record,string key,bool time){try{return DateTimeOffset.FromUnixTimeSeconds(Protocol.RequiredInt64(@record,key)).ToLocalTime().ToString(time?"HH:mm:ss":"yyyy-MM-dd HH:mm:ss",System.Globalization.CultureInfo.InvariantCulture);}catch(ArgumentOutOfRangeException){throw new BackendException(BackendErrorKind.Response,T.T("Server response is not valid."));}}
+    /// <summary>
+    /// When mail-to-login is enabled on the service, no registration check runs here at all.
+    /// </summary>
+    async Task ValidateRegistrationAsync(ManagedClient client,string email,string emailCode,string? invite,CancellationToken ct)
+    {
+        if(await client.MailToLoginIsEnabledAsync(ct).ConfigureAwait(false))return;
+        // This message doubles as a marker: the catch below rethrows it unchanged, so the error
+        // shown to the user is set only once.
+        const string message="Email verification required.";
+        try
+        {
+            await client.ValidateEmailVerificationAsync(email,emailCode,invite,ct).ConfigureAwait(false);
+            UpdateManaged(Snapshot with{Busy="",CaptchaSitekey=null});
+        }
+        catch(OperationCanceledException)when(!ct.IsCancellationRequested){throw new BackendException(BackendErrorKind.Response,T.T("Could not confirm registration details. Try again."));}
+        catch(BackendException error)
+        {
+            // A failure already carrying the marker message is passed on untouched rather than
+            // rewritten.
+            if(error.Message==message)throw;
+            UpdateManaged(Snapshot with
+            {
+                Busy="",
+                CaptchaSitekey=error.CaptchaSitekey,
+                Error=error.Kind==BackendErrorKind.Connection
+                    ?T.T("Cannot connect to the managed access service. Check your network and try again.")
+                    :error.Kind==BackendErrorKind.Response
+                        ?T.T("Could not confirm registration details. Try again.")
+                        :T.F("The service declined these details ({0}). Check the entries and try again.",error.Code??error.Message)
+            });
+            // The user-facing error is already placed in the snapshot above; the thrown marker
+            // only stops the caller's flow.
+            throw new BackendException(BackendErrorKind.Response,message,null,null);
+        }
+        catch(FormatException){throw new BackendException(BackendErrorKind.Response,T.T("Could not confirm registration details. Try again."));}
+    }
+    /// <summary>
+    /// Amounts arrive in cents and are shown with two decimals, e.g. 12345 becomes the symbol plus
+    /// "123.45"; the symbol comes from operator configuration and falls back to "¥".
+    /// </summary>
+    string Money(decimal cents)=>((operatorConfiguration is{} o?Protocol.OptionalString(o,"currency_symbol"):null)??"¥")+(cents/100).ToString("N2",System.Globalization.CultureInfo.InvariantCulture);
+    /// <summary>
+    /// A missing or JSON-null field adds no detail row, so absent amounts are not shown as zero.
+    /// </summary>
+    void AddMoneyDetail(List<DetailItem>list,JsonElement fields,string name,string title){if(fields.TryGetProperty(name,out var value)&&value.ValueKind!=JsonValueKind.Null)list.Add(new(title,Money(Protocol.Cents(value))));}
+    static string Required(string value,string field)=>string.IsNullOrWhiteSpace(value)?throw new InvalidOperationException(T.F("Enter {0}.",T.T(field))):value;
+    /// <summary>
+    /// Only strictly positive integers are accepted; zero, negatives and non-numeric text all raise
+    /// the same error.
+    /// </summary>
+    static long Number(string value)=>long.TryParse(value,System.Globalization.NumberStyles.Integer,System.Globalization.CultureInfo.InvariantCulture,out var number)&&number>0
+        ?number
+        :throw new InvalidOperationException(T.T("Could not confirm this value."));
+    static bool SupportAvailable(JsonElement config)=>SupportDestination.TryCreate(config,"support_url")!=null;
+    static string InvitationUrl(string? address,string? code)
+    {
+        // Returns an empty string unless there is a code and an absolute http or https address
+        // with a host and no user-info part; control characters also reject the address.
+        if(string.IsNullOrWhiteSpace(code)||address==null||address.Any(char.IsControl)||!Uri.TryCreate(address,UriKind.Absolute,out var uri)
+            ||uri.Scheme is not("https"or"http")||string.IsNullOrEmpty(uri.Host)||!string.IsNullOrEmpty(uri.UserInfo))return"";
+        var builder=new UriBuilder(uri);
+        // Any existing invite_code parameter is dropped (compared after unescaping its name) so
+        // the result carries exactly one, and other query parameters keep their order.
+        var values=uri.Query.TrimStart('?').Split('&',StringSplitOptions.RemoveEmptyEntries)
+            .Where(x=>Uri.UnescapeDataString(x.Split('=')[0])!="invite_code").ToList();
+        values.Add("invite_code="+Uri.EscapeDataString(code));
+        builder.Query=string.Join('&',values);
+        return builder.Uri.AbsoluteUri;
+    }
+    /// <summary>
+    /// Starts or joins a manual node refresh; callers with the same authentication intent share the
+    /// running task instead of starting a second one.
+    /// </summary>
+    Task RefreshAccountNodesOnceAsync(ClientRequest request,CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        CheckProfileRequestIdentity(request);
+        if(!Snapshot.IsAuthenticated||Snapshot.IsGuest)throw new InvalidOperationException(T.T("Sign in first."));
+        Task work;
+        lock(loginNodeSyncLock)
+        {
+            var intent=Volatile.Read(ref authenticationIntent);
+            // Joining waits with this caller's token, so cancelling one caller does not cancel the
+            // shared work.
+            if(!manualAccountNodeWork.IsCompleted&&manualAccountIntent==intent)return manualAccountNodeWork.WaitAsync(ct);
+            manualAccountIntent=intent;
+            var login=loginNodeCancellation;
+            // The manual refresh queues behind a live login sync so both do not write the node
+            // list at the same time; a cancelled or absent login sync is not waited for.
+            var previous=login is{IsCancellationRequested:false}?loginNodeWork:Task.CompletedTask;
+            // The committed-download count is read under the lock so the refresh sees the value at
+            // the moment it was scheduled.
+            manualAccountNodeWork=Run(previous,intent,Interlocked.Read(ref loginDownloadsCommitted),ct);
+            // The drain task accumulates every manual refresh that may still be running, so
+            // shutdown can wait for all of them.
+            manualAccountDrain=manualAccountDrain.IsCompleted
+                ?manualAccountNodeWork
+                :Task.WhenAll(manualAccountDrain,manualAccountNodeWork);
+            work=manualAccountNodeWork;
+        }
+        return work;
+        async Task Run(Task previous,long intent,long committed,CancellationToken ct)
+        {
+            await previous.ConfigureAwait(false);
+            await RefreshAccountNodesAsync(request,intent,committed,ct).ConfigureAwait(false);
+        }
+    }
+    /// <summary>
+    /// Starts a background node sync after sign-in; after a failed sync it runs again only when
+    /// retry is set.
+    /// </summary>
+    void ScheduleLoginNodes(PanelAccount account,bool retry=false)
+    {
+        if(backend==null||!Snapshot.IsAuthenticated||Snapshot.IsGuest||Snapshot.AccountNodeSyncFailed&&!retry)return;
+        lock(loginNodeSyncLock)
+        {
+            // At most one live login sync exists at a time; a second request while one is running
+            // is ignored.
+            if(loginNodeCancellation is{IsCancellationRequested:false})return;
+            // Linked to the stopping token so shutdown cancels the sync.
+            var cancellation=CancellationTokenSource.CreateLinkedTokenSource(stopping.Token);
+            loginNodeCancellation=cancellation;
+            // The failure flags are cleared only when a new attempt actually starts.
+            if(Snapshot.AccountNodeSyncFailed)
+                Set(Snapshot with{AccountNodeSyncFailed=false,AccountNodeSyncIssue=null,AccountNodeSyncDetail=null},false);
+            var work=SynchronizeLoginNodesAsync(backend,Volatile.Read(ref authenticationIntent),account,cancellation);
+            // Earlier login work is kept in the combined task so DrainLoginNodes still waits for
+            // it.
+            loginNodeWork=loginNodeWork.IsCompleted?work:Task.WhenAll(loginNodeWork,work);
+        }
+    }
+    void CancelLoginNodes(){lock(loginNodeSyncLock)loginNodeCancellation?.Cancel();}
+    /// <summary>
+    /// Returns a task covering both login syncs and manual refreshes.
+    /// </summary>
+    Task DrainLoginNodes(){lock(loginNodeSyncLock)return manualAccountDrain.IsCompleted?loginNodeWork:Task.WhenAll(loginNodeWork,manualAccountDrain);}
+    async Task SynchronizeLoginNodesAsync(ManagedClient client,long intent,PanelAccount account,CancellationTokenSource cancellation)
+    {
+        try
+        {
+            // Profile ids are captured before the refresh so profiles added by it can be detected
+            // afterwards.
+            var before=new HashSet<string>(Snapshot.Profiles.Select(x=>x.Id),StringComparer.Ordinal);
+            var scope=CurrentAccountScope;
+            await RefreshAccountNodesAsync(null,intent,before,account,cancellation.Token).ConfigureAwait(false);
+            // The result is dropped if the user signed out or in again, or the backend was
+            // replaced, while the refresh ran.
+            if(Volatile.Read(ref authenticationIntent)!=intent
+                ||!ReferenceEquals(backend,client)
+                ||!UpdateAccountIntegrity(client,scope,account,true))return;
+            var settings=Snapshot.Settings;
+            // New profiles are prepared and downloaded only when the user chooses configurations
+            // manually; with AutoUse the automatic path handles them.
+            if(settings.ShowConfigSelection&&!settings.AutoUse&&Snapshot.Profiles.Any(profile=>!before.Contains(profile.Id)))
+            {
+                List<ProfileBatch.Download> downloads;
+                try{downloads=await WithProfileLock(()=>Task.FromResult(ProfileBatch.PrepareWithoutCommit(this)),cancellation.Token).ConfigureAwait(false);}
+                catch(InvalidOperationException error){cancellation.Cancel();ProfileBatch.ReportPrepareFailure(this,error,intent);return;}
+                catch(InvalidDataException error){cancellation.Cancel();ProfileBatch.ReportPrepareFailure(this,error,intent);return;}
+                catch(IOException error){cancellation.Cancel();ProfileBatch.ReportPrepareFailure(this,error,intent);return;}
+                catch(System.Text.Json.JsonException error){cancellation.Cancel();ProfileBatch.ReportPrepareFailure(this,error,intent);return;}
+                // Checked again because preparing under the profile lock is asynchronous.
+                if(Volatile.Read(ref authenticationIntent)!=intent||!ReferenceEquals(backend,client)||CurrentAccountScope!=scope)return;
+                var configuration=new JsonObject{["download_list"]=ProfileBatch.ConfigurationArray(downloads)};
+                await RefreshAsync(configuration,false,!Snapshot.IsPrivateProxyScope,intent,cancellation.Token).ConfigureAwait(false);
+            }
+        }
+        catch(OperationCanceledException)when(cancellation.IsCancellationRequested){}
+        finally
+        {
+            lock(loginNodeSyncLock)
+            {
+                // The field is cleared only if it still holds this sync's source, so a newer sync
+                // started meanwhile is not lost.
+                if(ReferenceEquals(loginNodeCancellation,cancellation))loginNodeCancellation=null;
+                cancellation.Dispose();
+            }
+            // Automation restarts only while the same signed-in, non-guest session is still
+            // current.
+            if(Volatile.Read(ref authenticationIntent)==intent
+                &&ReferenceEquals(backend,client)
+                &&Snapshot.IsAuthenticated
+                &&!Snapshot.IsGuest
+                &&CurrentAccountScope!=null)
+                StartAutomation(false);
+        }
+    }
+    /// <summary>
+    /// With releaseForRead the read waits without a time limit but preempts queued exclusive
+    /// acquisitions and runs inside the local workspace exclusive section; otherwise the default
+    /// gate timeout applies.
+    /// </summary>
+    async Task<T> WorkspaceReadAsync<T>(bool releaseForRead,Func<Task<T>>fetch,AuthenticationScope?scope,CancellationToken ct,PanelSession? expectedSession=null)
+    {
+        var acquireTimeout=releaseForRead?Timeout.Infinite:WorkspaceGate.DefaultTimeout;
+        return await Share(typeof(T),V(),releaseForRead?async()=>
+        {
+            // The scope is validated before preempting, so a stale session fails with "Sign in
+            // first." without touching the gate.
+            var current=ValidateScope(scope,expectedSession)??throw new InvalidOperationException("Sign in first.");
+            var preemption=authenticatedAccountGate.BeginReadPreemption(ct);
+            try{authenticatedAccountGate.PreemptQueuedExclusiveAcquisitions();return await WithLocalWorkspaceExclusiveAsync(async()=>(T)await fetch().ConfigureAwait(false),ct).ConfigureAwait(false);}
+            finally{preemption.Dispose();}
+        }:async()=>(T)await fetch().ConfigureAwait(false),scope,ct,expectedSession,acquireTimeout).ConfigureAwait(false);
+    }
+    static string? AccountWorkspaceBlockReason(PanelAccount account,PanelSubscription subscription,DateTimeOffset now)
+    {
+        if(account.Banned)return"This account is disabled.";
+        // Summed as double so two large byte counts cannot overflow; negative counters count as
+        // zero.
+        var usage=(double)Math.Max(0,subscription.Uploaded)+Math.Max(0,subscription.Downloaded);
+        // A limit of zero or less means no transfer is available.
+        var hasTransfer=subscription.TransferLimit>0&&usage<subscription.TransferLimit;
+        // The subscription expiry takes precedence over the account's; the message differs when
+        // traffic is still left.
+        if((subscription.ExpiresAt??account.ExpiresAt)is{}expiry&&expiry<now)
+            return hasTransfer?"This special plan has expired. Purchase a plan to continue using the service.":"Your plan has expired. Purchase a plan to continue using the service.";
+        return hasTransfer?null:"No usable traffic remains. Purchase a plan to continue using the service.";
+    }
+    void RequireManagedWorkspaceAccess(StoredProfile profile)
+    {
+        // Unmanaged profiles skip the account checks entirely.
+        if(!profile.IsManaged)return;
+        var blocked=ManagedWorkspaceBlockReason();
+        if(blocked!=null)throw new InvalidOperationException(blocked);
+        // The block reason is checked first, so a blocked account reports why before "still
+        // loading".
+        if(!Snapshot.IsAccountReady)throw new InvalidOperationException("Account status is still loading.");
+    }
+    string? ManagedWorkspaceBlockReason()
+    {
+        // Without loaded account and subscription data nothing is blocked here; readiness is
+        // enforced separately.
+        if(purchaseAccount is not{} account||managedAccessSubscription is not{} subscription)return null;
+        var clock=managedAccess;
+        // Prefers the managed-access clock, then the server-confirmed date, and only then local
+        // UTC time, so changing the local clock does not bypass expiry.
+        var now=clock?.Now(accessClock(),backend?.ConfirmedServerDate)??backend?.ConfirmedServerDate??DateTimeOffset.UtcNow;
+        return AccountWorkspaceBlockReason(account,subscription,now);
+    }
+    async Task EnsureAccountWorkspaceReadyAsync(CancellationToken ct,bool backgroundLogin=false)
+    {
+        // Account switching is refused while a profile operation runs.
+        if(Snapshot.ProfileOperationActive)throw new InvalidOperationException(T.T("Wait for the profile operation to finish before switching accounts."));
+        if(backend==null)return;
+        CancellationTokenSource? deferredRevocation=null;
+        var revokeDeferredOnFailure=false;
+        lock(profileLock)
+        {
+            var login=Snapshot.Profiles.FirstOrDefault(x=>x.LoginTemporary);
+            // A temporary login profile is removed and the list persisted before the account
+            // workspace is loaded.
+            if(login!=null){Snapshot.Profiles.Remove(login);PersistProfiles();}
+        }
+        var scope=CurrentAccountScope;
+        var intent=Volatile.Read(ref authenticationIntent);
+        // A refresh runs when the account is not ready yet, or when a subscription URL exists and
+        // nothing currently blocks the subscription or transport.
+        var refreshed=!Snapshot.IsAccountReady||Snapshot.SubscriptionRefreshUrl!=null&&Snapshot.SubscriptionBlockReason==null&&Snapshot.TransportBlockReason==null;
+        if(refreshed)await SessionAuthenticationLifecycle.RunGuardedWaitAsync(
+            activeSessionOperations,
+            ct,
+            supportingConfigurationReload,
+            Snapshot.AccountOverviewApplied,
+            async waitedForSessionWork=>{
+                ct.ThrowIfCancellationRequested();
+                // The scope is compared after each await; a changed account ends this refresh
+                // silently.
+                if(backend==null||CurrentAccountScope!=scope)return;
+                var session=backend.SessionSnapshot;
+                await RefreshPurchaseAccountAsync(session,ct).ConfigureAwait(false);
+                if(CurrentAccountScope!=scope)return;
+                // Temporary nodes are kept only while no login download has been committed, so
+                // they can be restored if the session is rejected.
+                var temporaryNodes=Volatile.Read(ref loginDownloadsCommitted)==0
+                    ?ProfileNodeInventory.TemporarySnapshot(Snapshot.EditableNodes,backend.ConfirmedServerDate)
+                    :null;
+                AuthenticatedUserSnapshot user;
+                try
+                {
+                    user=await backend.GetUserAsync(ct).ConfigureAwait(false);
+                }
+                catch(BackendException error)when(temporaryNodes!=null&&PanelInventorySessionPolicy.RevokeOnFailure(error))
+                {
+                    const string reason="Inventory refresh rejected account session";
+                    var guardedRevocation=AuthenticationLifecycleOperation.Unavailable(reason);
+                    if(activeSessionOperations.TryBegin(session,AuthenticationLifecycleOperationKind.UnauthorizedSessionRevocation,out var guardedOperation))
+                        guardedRevocation=guardedOperation;
+                    else if(waitedForSessionWork)revokeDeferredOnFailure=true;
+                    else{deferredRevocation=CancellationTokenSource.CreateLinkedTokenSource(stopping.Token);revokeDeferredOnFailure=true;}
+                    await RevokeInvalidatedSessionAsync(backend,activeSessionOperations,authenticatedAccountGate,session,reason,()=>backend?.ClearSession(),guardedRevocation,deferredRevocation?.Token??ct,true,profileLock,cachedInvalidAccountKeys,invalidatedAccountKeys).ConfigureAwait(false);
+                    Set(Snapshot with{EditableNodes=temporaryNodes,Error=""},false);
+                    return;
+                }
+                CheckScope(scope!);
+                // Clears the in-memory session and waits for the persistence lock so pending
+                // writes finish before the new session is saved.
+                try{backend.ClearSession();await WithPersistenceLockAsync(()=>Task.CompletedTask,ct).ConfigureAwait(false);}
+                catch(OperationCanceledException)when(ct.IsCancellationRequested){throw;}
+                catch(IOException error){throw new InvalidOperationException("Your account was updated, but the new login session could not be saved. Sign in again.",error);}
+                catch(UnauthorizedAccessException error){throw new InvalidOperationException("Your account was updated, but the new login session could not be saved. Sign in again.",error);}
+                CheckScope(scope);
+                // The session must still be the current one for the same intent before the
+                // overview is applied.
+                if(!SessionAuthenticationLifecycle.IsCurrent(backend,session,intent))throw new InvalidOperationException("Session expired.");
+                ApplyAccountOverview(user.Account,user.Subscription);backend.PublicPanelDomains=PrivateNodeLinks.PublicNodeDomainDeclarations(user.Servers);
+                try{UpdateAvailableNodeInventory(ProfileNodeInventory.ReplaceNonPrivateServers(Snapshot.EditableNodes,user.Servers,Volatile.Read(ref loginDownloadsCommitted)==0,backend.ConfirmedServerDate,SubscriptionLinkPolicy.IsTrustworthy(user.Account.FetchUrl)?SubscriptionLinkPolicy.NormalizePanelDomain(user.Account.FetchUrl):null));}
+                catch(FormatException error){throw new BackendException(BackendErrorKind.Response,error.Message);}
+                CheckScope(scope);
+                await PersistAndVerifyAuthenticatedSessionAsync(backend,session,Snapshot.RequirePortalTwoFactor,ct).ConfigureAwait(false);
+                CheckScope(scope);
+                if(!SessionAuthenticationLifecycle.IsCurrent(backend,session,intent))throw new InvalidOperationException("Session expired.");
+            },
+            static ()=>{},
+            static ()=>new OperationCanceledException()).ConfigureAwait(false);
+        var blocked=ManagedWorkspaceBlockReason();
+        // Generation reservations are held only for an unblocked account and are cancelled if any
+        // following step throws.
+        AccountWorkspaceStrictGenerations=blocked==null?GenerationReservations():null;
+        try
+        {
+        if(Snapshot.EditingProfileId.Length>0&&CurrentProfile.IsManaged)CloseConfigurationEditor();
+        // An unblocked account is looked up as "guest" here; a blocked one is looked up under its
+        // own scope.
+        workspaceBlockedAccount=CurrentAccountScope is{}blockedScope&&
+            accountProfiles.TryGetValue(blocked==null?(blocked==WorkspaceStatus.unavailableStatus?"unavailable":"guest"):blockedScope,out var blockedAccount)?blockedAccount:null;
+        // The integrity update must succeed, otherwise the account is reported as still loading.
+        if(!UpdateAccountIntegrity(backend,scope,workspaceBlockedAccount,blocked==null))throw new InvalidOperationException("Account status is still loading.");
+        StartProfileRevisionValidationIfNeeded();
+        if(activeConfiguration==null)await SelectInitialProfileAsync(ct,backgroundLogin:backgroundLogin,strictAccountScope:true).ConfigureAwait(false);
+        if(Snapshot.NodeListMaintenanceRequired)
+        {
+            // Maintenance of the node list cancels any running login sync before the flag is
+            // cleared and persisted.
+            CancelLoginNodes();
+            var after=Set(Snapshot with{NodeListMaintenanceRequired=false},false);
+            PersistBackgroundSettings(after);
+        }
+        if(!string.IsNullOrWhiteSpace(blocked))ClearWorkspacePublicState(blocked);
+        }
+        catch
+        {
+            if(AccountWorkspaceStrictGenerations!=null)settingsStore.Cancel(new[]{AccountWorkspaceStrictGenerations.Settings,AccountWorkspaceStrictGenerations.Profiles});
+            throw;
+        }
+        finally{AccountWorkspaceStrictGenerations=null;}
+        // A deferred revocation changes session state, so public state is pushed again.
+        if(deferredRevocation!=null)PushPublicState();
+    }
+    async Task RefreshPurchaseAccountAsync(PanelSession session,CancellationToken ct)
+    {
+        var serverDate=backend!.ConfirmedServerDate;
+        var account=await backend.GetAccountAsync(ct).ConfigureAwait(false);
+        var subscription=await backend.GetSubscriptionAsync(ct).ConfigureAwait(false);
+        // Data fetched for an account that is no longer current is discarded.
+        if(CurrentAccountScope!=session.WorkspaceScope)return;
+        purchaseAccount=account;
+        managedAccessSubscription=subscription;
+        // Both server dates are passed so the snapshot can relate the local clock to the server
+        // clock.
+        managedAccess=ManagedAccessSnapshot.Create(account,subscription,accessClock(),serverDate,backend.ConfirmedServerDate);
+    }
+
+    async Task LoadPurchaseContextAsync(string? selectedId,CancellationToken ct)
+    {
+        if(backend==null||!Snapshot.IsAccountReady||Snapshot.UnavailableReason!=null)return;
+        var scope=CurrentAccountScope;
+        List<JsonElement> types;
+        try{types=await backend.GetPurchasableSubscriptionTypesAsync(ct).ConfigureAwait(false);}
+        catch(BackendException error)when(PanelSessionPolicy.Decide(error).EndsSession){await ValidateSessionAfterUnexpectedResponseAsync(backend,scope,error,ct).ConfigureAwait(false);return;}
+        if(CurrentAccountScope!=scope)return;
+        // Without an explicit selection the previously selected plan is reused.
+        var selected=selectedId==null?Snapshot.PurchaseSelectedPlanId:long.Parse(selectedId,System.Globalization.CultureInfo.InvariantCulture);
+        var action=PurchaseWorkspacePolicy.ChoosePlan(selected,selectedId==null,
+            types.Select(type=>type.TryGetProperty("id",out var id)&&id.ValueKind==JsonValueKind.Number&&id.TryGetInt64(out var value)?value:default(long?)));
+        // Only a chosen plan or a single automatic plan yields a selection; any other action
+        // leaves nothing selected and shows the plan list.
+        selected=action switch{PlanSelectionAction.Plan n=>n,PlanSelectionAction.SingleAutomatic n=>n,_=>null};
+        var orders=await backend.FetchOrdersAsync(1,5,null,ct).ConfigureAwait(false);
+        if(CurrentAccountScope!=scope)return;
+        // The first unpaid order (status 0) among the five most recent is treated as the order
+        // that blocks a new purchase.
+        blockingOrder=orders.Records.Where(x=>Protocol.OptionalInt64(x,"status")==0).Select(x=>(JsonElement?)x).FirstOrDefault();
+        purchasePreviousPlanId=selected is{} selectedPlanId
+            ?PurchaseWorkspacePolicy.PreviousPlan(selectedPlanId,
+                types.Select(type=>type.TryGetProperty("id",out var id)&&id.ValueKind==JsonValueKind.Number&&id.TryGetInt64(out var value)?value:(long?)null),
+                blockingOrder==null?null:PurchaseWorkspacePolicy.RequestedPlan(blockingOrder.Value))
+            :null;
+        if(selected==null)
+        {
+            purchasePreferentialBalance=purchaseResult=null;
+            Set(Snapshot with{
+                PurchasableTypes=types.Select(T=>new PurchasablePlanType(Protocol.RequiredString(T,"id"),Protocol.OptionalString(T,"name")??"",Protocol.OptionalBool(T,"can_renew"),Protocol.OptionalString(T,"general_intro")??"",Protocol.OptionalString(T,"member_intro")??"",null)).ToList(),
+                PurchaseSelectedPlanId=null,PurchasePlans=[],PurchasePeriod="",PurchaseCoupon="",PurchaseEmailCode="",PurchaseCouponVerified=false,
+                PurchasableEditorOpen=true,BlockingOrderSummary=blockingOrder==null?null:OrderSummary(blockingOrder.Value),PurchasePreviousPlanId=purchasePreviousPlanId,PurchasePaymentMethods=[],PurchaseSelectedPaymentMethodId=null,Error=""},false);
+            return;
+        }
+        var plan=await backend.GetPlanAsync(Protocol.RequiredInt64String(selected.Value),ct).ConfigureAwait(false);
+        var settings=await backend.GetPaymentSettingsAsync(ct).ConfigureAwait(false);
+        // Payment methods are optional: any failure that does not end the session leaves the list
+        // empty.
+        List<JsonElement> methods=[];try{methods=await backend.GetPaymentMethodsAsync(ct).ConfigureAwait(false);}catch(BackendException error)when(PanelSessionPolicy.Decide(error).EndsSession){await ValidateSessionAfterUnexpectedResponseAsync(backend,scope,error,ct).ConfigureAwait(false);return;}catch(BackendException){}
+        if(CurrentAccountScope!=scope)return;
+        // The CSRF token from the payment settings is used for the later order calls.
+        backend.CurrentCsrfToken=settings.Csrf;
+        var preservedPeriod=replacementPurchaseTraffic is {} traffic?PeriodForReplacementTraffic(plan,traffic):null;
+        // A traffic conversion keeps its period; otherwise a plan with a non-null reset method
+        // other than 2 and a one-time price uses "onetime_price", else the first period price.
+        var period=preservedPeriod??(plan.TryGetProperty("reset_traffic_method",out var reset)&&reset.ValueKind!=JsonValueKind.Null&&Protocol.OptionalInt64(plan,"reset_traffic_method")!=2&&Protocol.OptionalInt64(plan,"onetime_price")!=null?"onetime_price":Protocol.PeriodPrices(plan,settings.Periods).Select(T=>T.Key).FirstOrDefault()??"");
+        // A plan with no usable price cannot be shown for purchase.
+        if(period.Length==0)throw new InvalidOperationException(T.T("Could not confirm price information."));
+        preferentialPurchaseMonths=PreferentialRenewalMonths(period);
+        purchasePreferentialBalance=purchaseResult=null;
+        Set(Snapshot with
+        {
+            PurchasableTypes=types.Select(T=>new PurchasablePlanType(Protocol.RequiredString(T,"id"),Protocol.OptionalString(T,"name")??"",Protocol.OptionalBool(T,"can_renew"),Protocol.OptionalString(T,"general_intro")??"",Protocol.OptionalString(T,"member_intro")??"",null)).ToList(),
+            PurchaseSelectedPlanId=selected.Value,PurchasePlans=PresentPlan(plan,purchaseAccount!).ToList(),PurchasePeriod=period,PurchaseCoupon="",PurchaseEmailCode="",PurchaseCouponVerified=false,
+            BlockingOrderSummary=blockingOrder==null?null:OrderSummary(blockingOrder.Value),PurchasePreviousPlanId=purchasePreviousPlanId,
+            PurchasePaymentMethods=methods.Where(T=>Protocol.OptionalInt64(T,"id")!=null).Select(T=>new PurchasePaymentMethod(Protocol.OptionalInt64(T,"id")!.Value,Protocol.OptionalString(T,"name")??"",Protocol.OptionalString(T,"payment")??"",Protocol.OptionalString(T,"notify_domain"))).ToList(),
+            PurchaseSelectedPaymentMethodId=null,Error=""
+        },false);
+    }
+    async Task RefreshPlansAsync(CancellationToken ct,long? selectedId=default)
+    {
+        if(backend==null||Snapshot.SubscriptionRefreshUrl==null)return;
+        await RetryWorkspaceReadOnceAfterExpiredContextAsync(async()=>
+        {
+            await EnsureAccountWorkspaceReadyAsync(ct).ConfigureAwait(false);
+            await LoadPurchaseContextAsync(selectedId.HasValue?Protocol.RequiredInt64String(selectedId.Value):null,ct).ConfigureAwait(false);
+            if(SelectAvailableBlockedAccount())await ValidateWorkspaceAccessAsync(ct).ConfigureAwait(false);
+            if(SelectAvailablePlan()||Snapshot.PurchasePlans.Count>0)PushPurchaseState();
+        },ct).ConfigureAwait(false);
+    }
+    IEnumerable<PlanItem> PresentPlan(JsonElement plan,PanelAccount account)
+    {
+        var used=PurchaseTrafficEstimator.BaseUsedBytes(account);
+        var balance=Money(Protocol.Cents(plan,"capacity_limit",new decimal(100)))??T.T("Traffic");
+        yield return new(T.T("Package"),Protocol.OptionalString(plan,"name")??"",purchasePreviousPlanId==Protocol.RequiredInt64(plan,"id")?T.T("Current plan"):"");
+        yield return new(T.T("Balance"),replacementPurchaseTraffic==null?balance:T.T("After conversion: ")+balance);
+        yield return new(T.T("Current package traffic"),Bytes(used));
+        AddMoney(T.T("Past 7 days actual"),"recent_7d_actual_cents");
+        AddMoney(T.T("Past 30 days actual"),"recent_30d_actual_cents");
+        long remainingDays=1;
+        // At least one day is assumed, so an expired or unset expiry still gives a positive
+        // estimate.
+        if(account.ExpiresAt is {} expiry)remainingDays=Math.Max(1,(long)Math.Ceiling((expiry-DateTimeOffset.Now).TotalDays));
+        decimal[]?series=plan.TryGetProperty("recent_series",out var raw)&&raw.ValueKind==JsonValueKind.Array?raw.EnumerateArray().Select(Protocol.Cents).ToArray():null;
+        Bytes rate=PurchaseTrafficEstimator.ObservedDailyRate(series!,plan.TryGetProperty("recent_7d_actual_cents",out var d)?Protocol.Cents(d):null,plan.TryGetProperty("recent_30d_actual_cents",out d)?Protocol.Cents(d):null,plan.TryGetProperty("capacity_limit",out d)?Protocol.Cents(d):null)??default;
+        if(rate.Value>0)
+        {
+            yield return new(T.T("Observed usage rate"),Bytes(rate.Value)+"/"+T.T("day"),DisplayMode:DetailDisplayMode.Subtle);
+            yield return new(T.T("Observed usage to expiry"),Bytes(rate.Value*remainingDays),DisplayMode:DetailDisplayMode.Subtle);
+            var summary=PurchaseTrafficEstimator.Summarize(account,rate.Value,remainingDays);
+            // The estimate is capped at long.MaxValue before conversion, so the checked cast
+            // cannot overflow.
+            yield return new(T.T("Estimated remainder at expiry"),Bytes(checked((long)BigInteger.Min(long.MaxValue,summary.EstimatedRemainderAtExpiry))),summary.Sufficiency.ToString());
+        }
+        AddMoney(T.T("Plan price"),"capacity_limit");
+        if(plan.TryGetProperty("prices",out var prices))foreach(var item in Protocol.PeriodPrices(plan))yield return new(T.T(PeriodTitle(item.Key)),Money(item.Value)??"-");
+        // A hidden plan shows only the unavailable row and returns, so the sold-out row is never
+        // added for it.
+        if(!Protocol.OptionalBool(plan,"show")){yield return new(T.T("Sales status"),T.T("Unavailable"),T.T("This plan is not currently available for purchase."),Severity:DetailSeverity.Warning,DisplayMode:DetailDisplayMode.Caution);yield break;}
+        if(plan.TryGetProperty("sold_out",out var full)&&full.ValueKind==JsonValueKind.True)yield return new(T.T("Sales status"),T.T("Sold out"),T.T("Current availability for this plan has been exhausted."),Severity:DetailSeverity.Warning,DisplayMode:DetailDisplayMode.Caution);
+    }
+    async Task ValidatePurchaseAsync(long id,string period,PanelSession session,CancellationToken ct)
+    {
+        long? CouponId=null;decimal discount=0;string ticket;
+        if(Snapshot.PurchaseCoupon.Length>0)
+        {
+            var coupon=await backend!.CheckCouponAsync(Snapshot.PurchaseCoupon,id,Snapshot.PurchaseSelectedPlanId,period,session.WorkspaceScope,ct).ConfigureAwait(false);
+            // The coupon's own code is used as the ticket, replacing the stored purchase ticket.
+            CouponId=Protocol.RequiredInt64(coupon.Value,"id");discount=Protocol.Cents(coupon.Value,"value",new decimal(100));ticket=Protocol.RequiredString(coupon.Value,"code");
+        }
+        else ticket=Snapshot.PurchaseTicket;
+        var previous=Snapshot.PurchasePreviousPlanId;
+        // The previous plan is kept only when the chosen period matches the replacement-traffic
+        // conversion.
+        var replacementConversion=replacementPurchaseTraffic is {} traffic&&
+            PeriodForReplacementTraffic(Snapshot.PurchasePlans.FirstOrDefault(item=>Protocol.OptionalString(item.Value,"id")==Protocol.RequiredInt64String(id)),traffic)==period;
+        var preservedPreviousPlanId=replacementConversion?previous:null;
+        var order=await backend!.SavePlanOrderAsync(id,period,Snapshot.PurchaseSelectedPaymentMethodId,ticket,session.WorkspaceScope,ct,preservedPreviousPlanId).ConfigureAwait(false);
+        purchaseResult=new PurchaseResult(order.Verification,order.Csrf);
+        // Without a payment method the order is checked at once and finished here, then account
+        // and orders are reloaded.
+        if(Snapshot.PurchaseSelectedPaymentMethodId==null)
+        {
+            var completed=await backend.CheckOrderAsync(order.Verification,order.Csrf,session.WorkspaceScope,ct).ConfigureAwait(false);
+            await FinishPurchaseAsync(completed,id,CouponId,discount,preservedPreviousPlanId==null?null:PreferentialRenewalMonths(period)+preferentialPurchaseMonths,true,ct).ConfigureAwait(false);
+            purchasePreferentialBalance=purchaseResult=null;
+            await RefreshPurchaseAccountAsync(session,ct).ConfigureAwait(false);
+            RebuildAssuranceContext();await RefreshOrdersAsync(ct,deferSessionRevocation:true).ConfigureAwait(false);
+            // The saving message appears only when the discount plus any replacement credit is
+            // positive.
+            var total=discount+(preservedPreviousPlanId==null?0:CreditForLongestPriceWindow(session));if(total>0)Snapshot=Snapshot with{Error=T.F("Order completed. Saved {0} with the plan.",Money(total))};
+            return;
+        }
+        var method=await backend.CheckoutAsync(order.Verification,Snapshot.PurchaseSelectedPaymentMethodId!.Value,order.Csrf,session.WorkspaceScope,ct).ConfigureAwait(false);
+        if(method.PaymentType==1)Open(method.QrUrl??"",T.T("Finish payment"));
+        else if(method.PaymentType==2&&method.PayUrl is not null)
+        {
+            // The payment page is fetched by the client only when there is no notify URL and the
+            // pay URL is an accepted API base URL.
+            if(method.NotifyUrl is not{Length:>0}&&CommandLine.IsValidApiBaseUrl(method.PayUrl))
+            {
+                var payment=await backend.FetchPaymentPageAsync(method.PayUrl,ct).ConfigureAwait(false);
+                if(payment.RedirectUrl is null&&!string.IsNullOrWhiteSpace(payment.Html))
+                {
+                    var renderUrl=PaymentUrls.ConfirmationRenderUrl(payment.ConfirmationUrl,method.NotifyUrl);
+                    // Rendering needs a confirmation URL; without one the user is asked to finish
+                    // payment on the page.
+                    if(renderUrl is not null)await RenderPaymentHtmlAsync(payment.Html,renderUrl,session.WorkspaceScope,ct).ConfigureAwait(false);
+                    else throw new InvalidOperationException(T.T("Open the current payment page and finish the order."));
+                }
+                else if(payment.RedirectUrl is not null)method=method with{PayUrl=payment.RedirectUrl};
+            }
+            Open(method.PayUrl.Trim(),T.T("Finish payment"));
+        }
+        else if(method.PaymentType==3)
+        {
+            await CheckoutAndRenderHtmlResultAsync(order.Verification,Snapshot.PurchaseSelectedPaymentMethodId!.Value,order.Csrf,session.WorkspaceScope,ct).ConfigureAwait(false);
+        }
+        method=method with{Csrf=backend.CurrentCsrfToken??session.Csrf};
+        // Pending purchase details are kept so polling can finish the order after an external
+        // payment.
+        Set(Snapshot with{PendingPurchaseContext=session,PendingPurchaseCoupon=CouponId,PendingPurchaseDiscount=discount,PendingPurchaseMonths=preservedPreviousPlanId==null?null:PreferentialRenewalMonths(period)+preferentialPurchaseMonths,PendingPurchaseReferencesBalance=true},false);
+        PendingPurchaseIncludesReplacementTime=preservedPreviousPlanId!=null;StartPaymentPolling(order.Verification,method);
+    }
+    async Task RefreshBlockingOrderAsync(PanelSession session,CancellationToken ct)
+    {
+        var orders=await backend!.FetchOrdersAsync(1,5,null,ct).ConfigureAwait(false);
+        blockingOrder=orders.Records.Where(value=>Protocol.OptionalInt64(value,"status")==0).Select(value=>(JsonElement?)value).FirstOrDefault();
+    }
+
+    Task RefreshOrdersAsync(CancellationToken ct,bool deferSessionRevocation=false)=>LoadOrdersAsync(Snapshot.OrdersPage,Snapshot.OrdersPageSize,Snapshot.OrdersFilter,ct,deferSessionRevocation);
+    async Task LoadOrdersAsync(int current,int size,string filter,CancellationToken ct,bool deferSessionRevocation=false)
+    {
+        // Only "paid" and "canceled" go to the server as filters; other values request all orders.
+        string? commercialFilter=filter is "paid"or"canceled"?filter:null;
+        void Validate(RecordPage page){try{page.ValidateShape(current,size);}catch(FormatException error){throw new BackendException(BackendErrorKind.Response,error.Message);}}
+        // A change of page, size or filter starts a new loading generation, so results from older
+        // loads are ignored.
+        LoadingBeginning(Snapshot.OrdersPage!=current||Snapshot.OrdersPageSize!=size||Snapshot.OrdersFilter!=filter,current,size,filter,out var generation,out var apiCurrent,out var detailToken);
+        await RetryWorkspaceReadOnceAfterExpiredContextAsync(async()=>
+        {
+            await EnsureAccountWorkspaceReadyAsync(ct).ConfigureAwait(false);
+            if(SelectAvailableBlockedAccount())await ValidateWorkspaceAccessAsync(ct).ConfigureAwait(false);
+            RecordPage page;
+            try{page=await LoadClampedAsync(apiCurrent,size,async item=>{var result=await backend!.FetchOrdersAsync(item,size,commercialFilter,ct).ConfigureAwait(false);Validate(result);return result;}).ConfigureAwait(false);}
+            catch(BackendException error)
+            {
+                // With deferred revocation the session is not validated here, because the caller
+                // is still inside a purchase flow.
+                if(!deferSessionRevocation)await ValidateSessionAfterUnexpectedResponseAsync(backend!,CurrentAccountScope,error,ct).ConfigureAwait(false);
+                if(!ownsConnection)PushOrderLoadFailure();
+                return;
+            }
+            // The first record index of the page, e.g. page 3 of 20 starts at 41; an empty result
+            // keeps the requested page.
+            var resultCurrent=apiCurrent*size-size+1;if(page.Total==0)resultCurrent=current;
+            // Results are dropped when the load is stale, the user signed out, or the subscription
+            // is blocked.
+            if(!LoadingCurrent(generation,detailToken)||CurrentAccountScope==null||Snapshot.SubscriptionRefreshUrl!=null&&(Snapshot.SubscriptionBlockReason!=null||Snapshot.TransportBlockReason!=null))return;
+            PushLoading(PageState(resultCurrent,size,page.Total,filter,ifEmpty:WorkspaceStatus.emptyStatus),false);
+            foreach(var id in page.Records)try{activationsForSelection.Enqueue(Protocol.RequiredInt64(id,"id"));}catch(FormatException error){throw new BackendException(BackendErrorKind.Response,error.Message);}
+            var was=EditableIdentity();var before=Snapshot.Orders.Select(T=>T.TradeNo).ToHashSet(StringComparer.Ordinal);SetEditableIdentity(was);
+            PushLoading(PageState(resultCurrent,size,page.Total,filter,page.Records.Select(OrderSummary),
+                Snapshot.ActivationStartingOrderId is{} selected&&!before.Contains(selected.ToString(System.Globalization.CultureInfo.InvariantCulture))));
+        },
+            ct,reloadConfiguration:false).ConfigureAwait(false);
+    }
+    /// <summary>
+    /// Only status 0 is marked payable; unknown status codes fall back to a generic label.
+    /// </summary>
+    OrderItem OrderSummary(JsonElement x)=>new(Protocol.RequiredString(x,"trade_no"),Protocol.OptionalString(x,"plan_name")??"",PayableAmount(x)is{}amount?Money(amount):"Unavailable",Protocol.RequiredInt64(x,"status")switch{0=>"未支付",1=>"已开通，等待处理",2=>"已取消",3=>"已完成",4=>"已折抵",5=>"充值订单",_=>"未知"},Protocol.RequiredInt64(x,"status")==0);
+
+    async Task CompleteQuickStartAsync(CancellationToken ct)
+    {
+        // Whether a managed profile already has servers or downloads is read before the refresh,
+        // which may change it.
+        var activate=Snapshot.ShowConfigSelection&&Snapshot.Profiles.Any(x=>x.Id=="managed"&&(x.Content.TryGetPropertyValue("servers",out var servers)&&servers is JsonArray{Count:>0}
+            ||x.Content.TryGetPropertyValue("download_list",out var download)&&download is JsonArray{Count:>0}));
+        if(!await RefreshAutomaticConfigurationAsync(ct).ConfigureAwait(false))return;
+        // Access is validated only when the refresh succeeded, nothing is busy, and a
+        // configuration is selected whenever activation was expected.
+        if(backend!=null&&Snapshot.Busy.Length==0&&(!activate||Snapshot.CurrentConfigurationId is{Length:>0}))
+            await ValidateWorkspaceAccessAsync(ct).ConfigureAwait(false);
+    }
+
+    void RequireCommissionAccount()
+    {
+        if(!Snapshot.IsAuthenticated||Snapshot.IsGuest||CurrentAccountScope==null)throw new InvalidOperationException(T.T("Sign in with an account first."));
+    }
+
+    async Task LoadCommissionStateAsync(PanelSession session,CancellationToken ct)
+    {
+        if(!CommissionSearchPolicy.Applies)return;if(backend==null||Snapshot.SubscriptionRefreshUrl==null)return;
+        CommissionTransferLocked=false;decimal? balance=null;
+        // Invites and stats start in parallel under this token; it is cancelled if the balance
+        // fails and always cancelled at the end so no request outlives the load.
+        using var transferLock=CancellationTokenSource.CreateLinkedTokenSource(ct);
+        var invites=backend.GetInvitesAsync(transferLock.Token);
+        var stats=backend.GetInviteStatsAsync(transferLock.Token);
+        await WorkspaceReadAsync(true,async()=>
+        {
+            try{balance=await LoadCommissionBalanceAsync(session,transferLock.Token).ConfigureAwait(false);}
+            catch(BackendException error)when(PanelSessionPolicy.Decide(error).EndsSession){await ValidateSessionAfterUnexpectedResponseAsync(backend,CurrentAccountScope,error,transferLock.Token).ConfigureAwait(false);}
+            catch(BackendException){transferLock.Cancel();}
+            return balance;
+        },CurrentAccountScope,transferLock.Token,session).ConfigureAwait(false);
+        IReadOnlyList<string>? codes=null;int privateRewardRate,publicRewardRate;
+        bool canGenerate;DateTimeOffset? nextGenerationAt;List<JsonElement> records=[];
+        try{
+        canGenerate=Protocol.OptionalInt64(await invites.ConfigureAwait(false),"can_generate")==1;
+        (nextGenerationAt,publicRewardRate,privateRewardRate)=await stats.ConfigureAwait(false);
+        // The current codes are captured before fetching so the guard can tell whether they were
+        // replaced during the request.
+        codes=Snapshot.InvitationCodes.Select(x=>x.Code).ToArray();var page=await backend.FetchInvitationCodesAsync(ct).ConfigureAwait(false);records=page.Records.ToList();
+        }finally{await transferLock.CancelAsync().ConfigureAwait(false);}
+        var policy=InvitationRefreshGuard.Decide(codes,session.Csrf,records,backend.CurrentCsrfToken);
+        // A replaced session or code list aborts the update instead of showing mixed data.
+        if(policy.ContextReplaced)throw new CommissionContextReplacedException();
+        // A new code can be generated only when the service allows it and the guarded list is
+        // empty.
+        Set(Snapshot with{CommissionAvailable=true,PrivateRewardRate=privateRewardRate,PublicRewardRate=publicRewardRate,CanGenerateInvitationCode=policy.Codes is{}c?c.Count==0&&canGenerate:canGenerate,NextInviteGenerationAt=nextGenerationAt,CanTransferCommission=balance is>0,TransferableCommissionCents=balance??0,
+            InvitationCodes=policy.Codes??records.Select(x=>new CommissionCodeItem(Protocol.RequiredString(x,"code"),x)).ToList()},false);
+    }
+    async Task<long?> LoadCommissionBalanceAsync(PanelSession session,CancellationToken ct)
+    {
+        var config=await backend!.FetchCommissionTransferConfigurationAsync(ct).ConfigureAwait(false);
+        // A disabled transfer, or an empty list of withdrawal methods, yields no transferable
+        // balance.
+        if(Protocol.OptionalInt64(config,"transfer_enable")!=1||config.TryGetProperty("withdraw_methods",out var methods)&&methods.ValueKind==JsonValueKind.Array&&methods.GetArrayLength()==0)return null;
+        CheckScope(session.WorkspaceScope);return await backend.FetchTransferableCommissionAsync(ct).ConfigureAwait(false);
+    }
+    async Task<WithdrawalOptions> LoadWithdrawalOptionsAsync(PanelSession session,CancellationToken ct)
+    {
+        var options=await backend!.GetWithdrawalOptionsAsync(ct).ConfigureAwait(false);
+        CheckScope(session.WorkspaceScope);return options;
+    }
+    async Task TransferCommissionAsync(string input,PanelSession session,CancellationToken ct)
+    {
+        // The amount is parsed before the mutation, so bad input fails before anything is sent.
+        var amount=Protocol.Cents("transfer_balance",input);
+        await MutateCommissionAsync(CommissionMutationKind.TransferCommission,
+            async()=>new JsonElement(),
+            session,ct).ConfigureAwait(false);
+        // The session's CSRF token is restored after the transfer.
+        if(CurrentAccountScope!=session.WorkspaceScope)throw new InvalidOperationException(T.T("The account changed before the balance change completed. Refresh and try again."));backend!.CurrentCsrfToken=session.Csrf;
+        NoticeSensitiveDialog("Balance transferred",$"Transferred {Money(amount)} to your account balance after confirmation.",NoticeSeverity.Success);
+        await LoadCommissionStateAsync(session,ct).ConfigureAwait(false);
+    }
+    async Task RequestCommissionWithdrawalAsync(string method,string account,PanelSession session,CancellationToken ct)
+    {
+        // Control characters are rejected before anything reaches the service.
+        if(account.Any(char.IsControl))throw new InvalidOperationException(T.T("Remove unsupported control characters from the payment account."));
+        await MutateCommissionAsync(CommissionMutationKind.RequestCommissionWithdrawal,
+            async()=>await backend!.SubmitCommissionWithdrawalAsync(method,account,ct).ConfigureAwait(false),
+            session,ct).ConfigureAwait(false);
+        NoticeSensitiveDialog("Withdrawal submitted","The commission withdrawal request was submitted. Processing may take some time.",NoticeSeverity.Success);
+        await LoadCommissionStateAsync(session,ct).ConfigureAwait(false);
+    }
+    /// <summary>
+    /// Runs a commission write under the commission gate and the account mutation lock; a write
+    /// already completed elsewhere makes the loop acquire again.
+    /// </summary>
+    async Task MutateCommissionAsync(CommissionMutationKind kind,Func<Task<JsonElement>>write,PanelSession session,CancellationToken ct)
+    {
+        var connection=backend!;
+        while(true)
+        {
+            var operation=await commissionMutationGate.AcquireAsync(kind,session.WorkspaceScope,connection,session,ct).ConfigureAwait(false);var outcome=CommissionWriteOutcome.CompletedElsewhere;
+            try
+            {
+                // Acquired with no cancellation so an acquired write is not abandoned halfway.
+                using var authenticatedMutation=await authenticatedAccountGate.AcquireMutationAsync(CancellationToken.None).ConfigureAwait(false);authenticatedAccountGate.AssertHeld(connection);
+                commissionMutationGate.PrepareUntrackedSend(operation);await write().ConfigureAwait(false);outcome=CommissionWriteOutcome.SentOrCompleted;
+            }
+            catch(OperationCanceledException error)
+            {
+                // Whether a cancelled write may have been committed depends on whether the request
+                // was already sent.
+                outcome=CommissionMutationOutcome.CommitOutcomeForLocalCancellation(operation.HasSent);
+                commissionMutationGate.CompleteUntrackedOperationOutcomeUnknown(operation,connection,session.WorkspaceScope,outcome,error);
+                throw;
+            }
+            catch(BackendException error)when(error.StatusCode is>=400 and<500)
+            {
+                outcome=CommissionMutationOutcome.CommitOutcomeForRejectedWrite(operation.HasSent);
+                commissionMutationGate.CompleteUntrackedOperationOutcomeUnknown(operation,connection,session.WorkspaceScope,outcome,error);
+                throw;
+            }
+            catch(Exception error)
+            {
+                outcome=error is OperationCanceledException?CommissionMutationOutcome.CommitOutcomeForLocalCancellation(operation.HasSent):CommissionMutationOutcome.NotWritten;
+                commissionMutationGate.CompleteUntrackedOperationOutcomeUnknown(operation,connection,session.WorkspaceScope,outcome,error);
+                // The session is validated only when the outcome is known; CancellationToken.None
+                // lets this finish after the caller cancels.
+                if(outcome!=CommissionMutationOutcome.CommitOutcomeUnknown)await ValidateSessionAfterUnexpectedResponseAsync(connection,session.WorkspaceScope,error,CancellationToken.None).ConfigureAwait(false);
+                throw;
+            }
+            commissionMutationGate.CompleteUntracked(operation,connection,session.WorkspaceScope,outcome);
+            if(outcome==CommissionWriteOutcome.CompletedElsewhere)continue;
+            if(outcome==CommissionWriteOutcome.SentOrCompleted)
+            {
+                try
+                {
+                    // A successful write refreshes the session's authenticated state before the
+                    // operation is marked complete.
+                    await NoteCurrentSessionAuthenticatedAsync(connection,session,false,CancellationToken.None).ConfigureAwait(false);
+                }
+                catch(Exception error)
+                {
+                    commissionMutationGate.CompleteOperationOutcomeUnknown(operation,connection,session.WorkspaceScope,error);
+                    throw;
+                }
+                commissionMutationGate.CompleteOperation(operation);
+            }
+            return;
+        }
+    }
+    StoredProfile EditingProfile(ClientRequest request,bool nodes,bool writing)
+    {
+        var profile=CurrentProfile;
+        // The request must target the current profile and, when given, the same automation account
+        // identity.
+        if(request.Id!=profile.Id||request.ExpectedAccountIdentity is{} identity&&identity!=Snapshot.AutomationAccountIdentity)
+            throw new InvalidOperationException(T.T("The selected profile changed. Refresh and try again."));
+        if(nodes&&profile.IsManaged)throw new InvalidOperationException(T.T("Nodes of a managed profile cannot be edited."));
+        if(writing)
+        {
+            if(nodes&&ProfileNodeSource.Replacement(profile,Snapshot.Settings) is{} replacement)
+                throw new InvalidOperationException(T.F("These nodes come from {0} and cannot be edited here.",T.T(replacement)));
+            // Writes are refused while connected or during cleanup.
+            if(ownsConnection||cleanupPending)throw new InvalidOperationException(T.T("Disconnect before changing this profile."));
+            // The revision check rejects edits based on an older copy of the profile.
+            if(request.ExpectedProfileRevision!=ConfigurationEditing.Revision(profile))throw new InvalidOperationException(T.T("The profile was changed elsewhere. Reload it and try again."));
+        }
+        return profile;
+    }
+    JsonObject ChainEditorSource(StoredProfile profile)
+    {
+        var source=ProfilePreparation.PrepareSource(profile,Snapshot.Settings).Configuration;
+        // While this profile is running, https nodes that are not chain entries take their running
+        // values, so the editor shows what is active.
+        if(ownsConnection&&profile.Id==Snapshot.ProfileId&&activeConfiguration is{} active
+            &&JsonNode.Parse(active)?["nodes"] is JsonObject running&&source["nodes"] is JsonObject editing)
+            foreach(var pair in running)
+                if(editing[pair.Key]?["type"]?.ToString()=="https"&&!profile.Chains.Any(chain=>chain.Entry==pair.Key))
+                    editing[pair.Key]=pair.Value?.DeepClone();
+        return source;
+    }
+    IReadOnlyList<NodeInventoryTarget> ChainEditorInventory(StoredProfile profile,JsonObject source)
+    {
+        var metadata=nodeInventoryCache.GetValueOrDefault(InventoryCacheKey(profile,Snapshot.AutomationAccountIdentity));
+        // Cached inventory is used only when its provider revision matches the current source;
+        // otherwise the snapshot targets are used.
+        return metadata==null||metadata.ProviderRevision!=OfflineNodeInventory.ProviderRevision(profile,source)?Snapshot.NodeInventoryTargets:metadata.Targets;
+    }
+    void LoadConfigurationEditor(StoredProfile profile,bool nodes)
+    {
+        var imported=ProfilePreparation.ParseImport(profile.Content);
+        var source=ChainEditorSource(profile);
+        var inventory=ChainEditorInventory(profile,source);
+        var chains=ConfigurationEditing.ApplyChains(source,profile.Chains,false,inventory);
+        Set(Snapshot with
+        {
+            EditingProfileId=profile.Id,
+            ConfigurationRevision=ConfigurationEditing.Revision(profile),
+            EditableNodes=nodes&&!profile.IsManaged?ConfigurationEditing.EditableNodes(imported):Array.Empty<EditableNodeItem>(),
+            ProfileChains=chains.Rules,
+            ChainEntryNames=ConfigurationEditing.Objects(source["outbounds"]).Select(n=>ConfigurationEditing.Text(n,"tag")).ToArray(),
+            ChainExitChoices=ChainNodeReferences.Choices(source,inventory)
+        },false);
+    }
+}

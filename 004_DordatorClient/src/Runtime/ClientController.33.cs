@@ -1,0 +1,261 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.IO.Compression;
+using System.IO.Pipes;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Security.AccessControl;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Win32;
+using Dordator.Client.Backend;
+using Dordator.Client.UI;
+using Dordator.Client.Storage;
+using Dordator.Client.Localization;
+using Dordator.Shared;
+
+namespace Dordator.Client.Runtime;
+
+public sealed partial class ClientController : IClientController, IAsyncDisposable
+{
+    private async Task<ProfileRefreshOutcome> RefreshManagedAfterSaveAsync(bool selectForWorkspace, bool releaseForSources, Action checkAuditCommit, string content, PanelSubscription subscription, CancellationToken ct, bool reportNodeCount)
+    {
+        checkAuditCommit();
+        var profileId = ProfileIdentity.ManagedAccountScope(CurrentAccountScope);
+        var existing = profiles.FirstOrDefault(p => p.Id == profileId);
+        var candidate = new StoredProfile(profileId, subscription.Name, content, null, true, CurrentAccountScope, DateTimeOffset.UtcNow) { Chains = existing?.Chains ?? [] };
+        // The managed profile becomes the selection when asked to, when nothing is selected yet,
+        // or when it is already the selected profile.
+        var persistedSelection = selectForWorkspace || string.IsNullOrEmpty(Snapshot.ProfileId) || Snapshot.ProfileId == profileId;
+        var needsMetadata = ManagedCandidateNeedsNodeSources(candidate, Snapshot.Settings);
+        OfflineNodeInventory.Metadata? refreshedNodeMetadata = null;
+        // Node inventory is fetched only when the candidate needs node sources and either this
+        // client does not own the connection or the managed profile is not the active one.
+        if (needsMetadata && (!ownsConnection || existing?.Id != Snapshot.ProfileId))
+        {
+            var scope = CaptureAuthentication(backend);
+            try
+            {
+                refreshedNodeMetadata = await WorkspaceReadAsync(releaseForSources, () => backend!.GetNodeInventoryAsync(subscription.Id, ct), scope, ct);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException && AuthenticationIsCurrent(scope))
+            {
+                // The audit check runs again before deciding whether to rethrow, so a commit that
+                // changed during the await surfaces first.
+                checkAuditCommit();
+                // An InvalidDataException is swallowed only when there is no existing profile with
+                // usable managed nodes to fall back on; any other failure, or bad data while
+                // usable nodes exist, propagates.
+                if (ex is not InvalidDataException || existing is not null && HasUsableManagedNodes(existing)) throw;
+            }
+        }
+        var blockReason = ManagedWorkspaceBlockReason();
+        if (blockReason is not null) throw new InvalidOperationException(blockReason);
+        // On this path the profile list is saved and the candidate applied at once, and the method
+        // returns without the later save, publish and notice steps.
+        if (ShouldApplyManagedBeforeSaving(existing, candidate))
+        {
+            await repository.SaveAsync(profiles, ct, checkAuditCommit);
+            var outcome = await ApplySavedSubscriptionAsync(candidate, async profile =>
+            {
+                var applyScope = CaptureAuthentication(backend);
+                var applied = await WorkspaceReadAsync(releaseForSources,
+                    () => backend!.SetConfigurationAsync(content, persistedSelection, null, ct), applyScope, ct).ConfigureAwait(false);
+                // The retired-credential flag is cleared only when this profile is selected and
+                // the backend reports configuration safety status.
+                if (persistedSelection && backend?.ProtocolCapabilities.HasFlag(ProtocolProofCapabilities.ConfigurationSafetyStatus) == true)
+                    WorkspaceCredentialRetiredSinceHistory = false;
+                return applied;
+            }, ct, false, existing);
+            // A changed profile whose reload failed still gets its access proof saved.
+            if (outcome == ProfileRefreshOutcome.ChangedAndReloadFailed)
+                await SaveManagedAccessProofAsync(true, ct);
+            return outcome;
+        }
+        var saved = await SaveSubscriptionSourceAsync(existing, candidate, checkAuditCommit, ct);
+        PublishManagedInventory(saved, refreshedNodeMetadata);
+        Set(Snapshot with
+        {
+            ProfileId = persistedSelection ? profileId : Snapshot.ProfileId,
+            SubscriptionName = subscription.Name,
+            Notice = WithFieldWarnings(L.T(StringKey.ConfigurationSaved), SavedSubscriptionWarnings(candidate, Snapshot.Settings))
+        }, false);
+        UpdateProfiles();
+        await SavePreferencesAsync(ct);
+        await SaveManagedAccessProofAsync(true, ct);
+        if (saved.PendingSubscriptionContent is not null)
+        {
+            // When an earlier apply ended in an unknown state, the pending content is kept saved
+            // but not pushed again.
+            if (configurationApplyUnknown)
+            {
+                Set(Snapshot with { Notice = L.T(StringKey.ConfigurationApplyUnknown) }, false);
+                return ProfileRefreshOutcome.SavedNotApplied;
+            }
+            return await ApplySavedSubscriptionAsync(saved, async profile =>
+            {
+                var applyScope = CaptureAuthentication(backend);
+                var applied = await WorkspaceReadAsync(releaseForSources,
+                    () => backend!.SetConfigurationAsync(content, persistedSelection, null, ct), applyScope, ct).ConfigureAwait(false);
+                if (persistedSelection && backend?.ProtocolCapabilities.HasFlag(ProtocolProofCapabilities.ConfigurationSafetyStatus) == true)
+                    WorkspaceCredentialRetiredSinceHistory = false;
+                return applied;
+            }, ct, false, null);
+        }
+        if (persistedSelection && reportNodeCount)
+            Set(Snapshot with { Notice = AccountNodesUpdatedNotice() }, false);
+        // With nothing pending, the outcome compares the stored source with the new content: equal
+        // means Current, anything else ChangedAndReloadFailed.
+        return existing?.SavedSource().Content == candidate.Content
+            ? ProfileRefreshOutcome.Current
+            : ProfileRefreshOutcome.ChangedAndReloadFailed;
+    }
+
+    private async Task InitializeBackendAsync(CancellationToken ct)
+    {
+        // Initialization runs at most once; a backend already present means it has succeeded
+        // before.
+        if (backend is not null) return;
+        var configuration = Path.Combine(AppContext.BaseDirectory, ClientChannelPolicy.ClientConfigurationFileName);
+        if (!File.Exists(configuration))
+        {
+            Set(Snapshot with { Notice = L.T(StringKey.ConfigurationUnavailable), RegistrationEnabled = false, SupportEnabled = false }, false);
+            return;
+        }
+        try
+        {
+            // The configuration file is capped at 64 KiB (65,536 bytes) before reading, which
+            // bounds the text handed to the deserializer.
+            const long maximumConfigurationBytes = 64 * 1024;
+            if (new FileInfo(configuration).Length > maximumConfigurationBytes)
+                throw new InvalidDataException(L.T(StringKey.ConfigurationTooLarge));
+            var raw = await File.ReadAllTextAsync(configuration, ct);
+            var parsed = JsonSerializer.Deserialize<WindowsServiceConfiguration>(raw,
+                new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
+                ?? throw new InvalidDataException(L.T(StringKey.ConfigurationInvalid));
+            if (string.IsNullOrWhiteSpace(parsed.Scope) || parsed.Scope.Length > 256 ||
+                parsed.DiscoverySources is null)
+                throw new InvalidDataException(L.T(StringKey.ConfigurationInvalid));
+            var assembly = typeof(ClientController).Assembly;
+            // Build metadata after '+' is dropped, so "1.2.3+abc" becomes "1.2.3".
+            var version = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
+                .Split('+', StringSplitOptions.None)[0] ?? "0.0.0";
+            var build = (assembly.GetCustomAttribute<AssemblyFileVersionAttribute>()?.Version ?? "0.0.0.0")
+                .Split('.', StringSplitOptions.None).Last();
+            var identity = new ClientIdentity(parsed.Product, parsed.ApplicationId, version, build);
+            identity.Validate();
+            var urls = parsed.DiscoverySources
+                .Select(value => Protocol.HttpsUri(value)).ToArray();
+            backendDiscovery = new DiscoveryOptions(urls, identity, ClientChannelPolicy.Family.Main);
+            // The scope combines product, application id and configured scope with '/' as the
+            // separator.
+            backendScope = identity.Product + '/' + identity.ApplicationId + '/' + parsed.Scope;
+            backendCredentials = new RepairingCredentialStore(Path.Combine(directory, "member-accounts.json"));
+            var resolver = CreateSiteResolver();
+            try
+            {
+                var selected = await resolver.ResolveAsync(true, ct);
+                var remembered = await RememberedDestinationsAsync(selected, identity, ct);
+                backend = PublicManagedClient(remembered, identity, true);
+                managedResolution = selected;
+                // A guest has no remembered session to restore.
+                if (!Snapshot.IsGuest) await RestoreRememberedSessionAsync(backend, ct);
+                await LoadStartupConfigurationAsync(backend, selected, ct);
+                EnsureManagedRefreshScheduled();
+            }
+            finally { resolver.Dispose(); }
+        }
+        catch (OperationCanceledException)
+        {
+            // Cancellation is rethrown so it does not reset the backend or show the unreachable
+            // notice.
+            throw;
+        }
+        catch (Exception exception)
+        {
+            // The storage warning is read before the reset below and put back afterwards, so a
+            // failed start does not lose it.
+            var optionsBeforeFailure = Snapshot.AuthenticationStorageWarning;
+            CancelManagedRefresh();
+            // Any partial backend, session and site data is torn down, leaving the next attempt to
+            // start from a null backend.
+            backend?.Dispose();
+            backend = null;
+            accountSession = null;
+            CurrentAccountScope = null;
+            officialWebsite = null;
+            ClearAccountDisplay(Snapshot.IsGuest);
+            Set(Snapshot with
+            {
+                Notice = exception is BackendException ? exception.Message : L.T(StringKey.BackendUnreachable),
+                LocalNoticeKey = (exception as ILocalizedError)?.LocalMessageKey,
+                RegistrationEnabled = false,
+                SupportEnabled = false,
+                OfficialWebsiteUrl = null,
+                CommunityUrl = null,
+                AuthenticationOptions = null,
+                AuthenticationStorageWarning = optionsBeforeFailure
+            }, false);
+        }
+    }
+
+    private async Task WarmFolderSyncStateAsync(CancellationToken ct)
+    {
+        // No sync work is needed when no folder is configured and no publication file exists; the
+        // state is then marked as initialized straight away.
+        if (folderSyncInitialized || Snapshot.Settings.FolderSyncPath.Length == 0 && !File.Exists(FolderPublicationPath))
+        {
+            folderSyncInitialized = true;
+            return;
+        }
+        try
+        {
+            // The device id is loaded once and reused for later calls.
+            folderSyncDeviceId ??= await FolderSyncStore.DeviceIdAsync(directory, ct);
+            var pending = await FolderSyncStore.ReadPendingAsync(FolderPublicationPath, ct);
+            Set(Snapshot with { FolderSyncStatus = pending is null ? StringKey.FolderSyncReady : StringKey.FolderSyncPending }, false);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            // A read failure marks sync as suppressed rather than failing startup; initialization
+            // still counts as done.
+            Set(Snapshot with { FolderSyncStatus = StringKey.FolderSyncSuppressed }, false);
+        }
+        folderSyncInitialized = true;
+    }
+
+    private async Task RunManagedRefreshLoopAsync(CancellationToken ct)
+    {
+        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(2));
+        try
+        {
+            while (await timer.WaitForNextTickAsync(ct))
+            {
+                // The helper service is polled only while this client owns the connection; other
+                // ticks are skipped.
+                if (!Volatile.Read(ref ownsConnection)) continue;
+                try
+                {
+                    await service.SendAsync(new ServiceRequest(ServiceAction.Status), ct);
+                }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
+                {
+                    break;
+                }
+                catch (Exception exception)
+                {
+                    // A failed poll is recorded and polling continues on the next 2-second tick.
+                    RecordOperationFailure(exception);
+                }
+            }
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+        }
+    }
+}

@@ -1,0 +1,1427 @@
+using System.Buffers.Binary;
+using System.Buffers;
+using System.IO;
+using System.IO.Packaging;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using System.Text.Unicode;
+using System.Threading.Channels;
+using Dordator.Client.Handoff;
+using Dordator.Client.Core;
+using Dordator.Client.Core.Abstractions;
+using Dordator.Client.Storage;
+using Dordator.Client.UI;
+using IOPath = System.IO.Path;
+using IONetworkInformation = System.Net.NetworkInformation;
+using StorageConstants = Dordator.Shared.Storage.StorageConstants;
+
+namespace Dordator.Client.Runtime;
+
+public sealed partial class ClientController : IClientController, IAsyncDisposable
+{
+    async Task RefreshReleaseHintAsync(CancellationToken ct)
+    {
+        string expectedIdentity = Snapshot.AutomationAccountIdentity;
+        // Captured before any await, so results can be dropped if the account or authentication
+        // changed meanwhile.
+        long expectedIntent = Volatile.Read(ref authenticationIntent);
+        string feed = (Environment.GetEnvironmentVariable("DORDATOR_UPDATE_FEED") ?? "").Trim().TrimEnd('/');
+        string owner = MetadataValue("Dordator.Release.Owner");
+        string repository = MetadataValue("Dordator.Release.Repository");
+        string tag = MetadataValue("Dordator.Release.Tag");
+        // An http feed is only honoured when its host is a literal loopback address; otherwise the
+        // feed is cleared below. The host is taken after "://", any user info before '@', and any
+        // port, with brackets stripped so that "[::1]" parses.
+        if (feed.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
+            && System.Net.IPAddress.TryParse(feed.Split(["://"], StringSplitOptions.None)[1].Split('/')[0].Split('@').Last().Split(':')[0].Trim(['[', ']']), out System.Net.IPAddress? address)
+            && System.Net.IPAddress.IsLoopback(address))
+        {
+            // Clearing the feed makes the public release checker be used instead.
+            feed = "";
+        }
+        if (Sanitize(owner) is not { } safeOwner || Sanitize(repository) is not { } safeRepository
+            || Sanitize(tag) is not { } safeTag)
+        {
+            return;
+        }
+        // Identity, authentication intent and disposal are checked again just before publishing,
+        // so a sign-out or account switch stops a stale check from showing loading state.
+        if (!string.Equals(Snapshot.AutomationAccountIdentity, expectedIdentity, StringComparison.Ordinal)
+            || Volatile.Read(ref authenticationIntent) != expectedIntent || disposing)
+        {
+            return;
+        }
+        Publish(Snapshot with { ReleaseCheckLoading = true });
+        // The loading flag is only cleared here when no tag matched. When a hint is found, the
+        // flag is left as published.
+        if (string.IsNullOrWhiteSpace((feed.Length > 0 ? await HandoffRoutes.FetchUpdateJsonAsync(feed, partnerUserAgent: Snapshot.Settings.PartnerUserAgent, ct: ct) : await UpdateChecker.TryFetchAsync(safeOwner, safeRepository, Snapshot.Settings.PartnerUserAgent, ct: ct))?.
+            SelectTag(tag)))
+        {
+            Publish(Snapshot with { ReleaseCheckLoading = false });
+        }
+    }
+
+    async Task RefreshManagedConfigurationAsync(CancellationToken ct)
+    {
+        string expectedIdentity = Snapshot.AutomationAccountIdentity;
+        long expectedIntent = Volatile.Read(ref authenticationIntent);
+        // The previous error is cleared together with setting loading, so the UI never shows an
+        // old error beside a fresh spinner.
+        Publish(Snapshot with { ManagedConfigurationLoading = true, ManagedConfigurationError = null });
+        try
+        {
+            ManagedConfigurationDefinition? definition = null;
+            try
+            {
+                Task<ManagedConfigurationDefinition?> fetch = HandoffRoutes.FetchManagedConfigurationAsync(GeoNormalizer.Acknowledged(Snapshot.Settings), Snapshot.Settings.PartnerUserAgent, null, ct);
+                definition = await fetch.ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                // A fetch failure is published at once and leaves definition null, so the null
+                // branch below ends the refresh without a second error.
+                Publish(Snapshot with { ManagedConfigurationLoading = false, ManagedConfigurationError = ex.Message });
+            }
+            if (!string.Equals(Snapshot.AutomationAccountIdentity, expectedIdentity, StringComparison.Ordinal)
+                || Volatile.Read(ref authenticationIntent) != expectedIntent || disposing)
+            {
+                return;
+            }
+            if (definition is null)
+            {
+                // Only clear loading if the catch above has not already done so, to avoid a
+                // redundant publish.
+                if (Snapshot.ManagedConfigurationLoading)
+                {
+                    Publish(Snapshot with { ManagedConfigurationLoading = false });
+                }
+                return;
+            }
+            ConnectionPhase phase = Snapshot.Phase;
+            // Managed settings are applied only while idle and fully loaded. Otherwise loading is
+            // cleared and the current snapshot is persisted, and nothing is applied.
+            if (!loaded || phase is not (ConnectionPhase.Disconnected or ConnectionPhase.Faulted) || cleanupPending || nodeDetectionSession is not null)
+            {
+                Publish(Snapshot with { ManagedConfigurationLoading = false });
+                _ = SaveSnapshotAsync(CancellationToken.None);
+                return;
+            }
+            string update = System.Text.Json.JsonSerializer.Serialize(definition.Settings, ClientJsonContext.Default.ClientSettings);
+            // Goes through the normal UpdateSettings request, so managed values get the same
+            // validation as user edits.
+            await HandleAsync(new ClientRequest(ClientAction.UpdateSettings.ToString(), update, null, Snapshot.AutomationAccountIdentity), ct).ConfigureAwait(false);
+            // HandleAsync can await for a while, so the scope is checked again before anything is
+            // persisted.
+            if (!string.Equals(Snapshot.AutomationAccountIdentity, expectedIdentity, StringComparison.Ordinal)
+                || Volatile.Read(ref authenticationIntent) != expectedIntent || disposing)
+            {
+                return;
+            }
+            string settingsRevision = SettingsChangePolicy.CoreRevision(CurrentProfile, Snapshot.Settings);
+            ClientAutomationContext context = new(
+                Snapshot.AutomationAccountId ?? throw new InvalidOperationException(Strings.AccountDataUnavailable), Snapshot.AutomationAccountIdentity, Guid.Empty.ToString("D"),
+                settingsRevision, ++connectionGeneration, phase);
+            ConfigurationLocks.Lock? configurationLock = await locks.TryAcquireAsync(context.Scope, settingsRevision, LockKind.Shared, ct).ConfigureAwait(false);
+            // A lock acquired for a scope that has since gone stale is released at once, without
+            // committing.
+            if (configurationLock is not null && (!string.Equals(Snapshot.AutomationAccountIdentity, expectedIdentity, StringComparison.Ordinal)
+                || Volatile.Read(ref authenticationIntent) != expectedIntent || disposing))
+            {
+                await configurationLock.DisposeAsync().ConfigureAwait(false);
+                return;
+            }
+            try
+            {
+                string settingsRecordRevision = RevisionText(AccountConfigurationRevisions.Settings(Snapshot.AutomationAccountId ?? throw new InvalidOperationException(Strings.AccountDataUnavailable), ConfigurationDirectory)).Text;
+                // Only Committed and Unchanged count as success. Any other outcome, such as a
+                // concurrent writer, is raised as a settings conflict and reported through the
+                // catch below.
+                if (await ConfigurationSelectionStore.CommitAsync(context, ConfigurationDirectory, settingsRecordRevision, configurationLock, _ => Task.CompletedTask,
+                    static (account, directory, revision, ct) => AccountConfigurationStore.SaveSettingsAsync(account, directory, revision, ct), ClientJsonContext.Default.ClientSettings, ct).ConfigureAwait(false) is not
+                    ConfigurationSelectionStore.Outcome.Committed and not ConfigurationSelectionStore.Outcome.Unchanged)
+                {
+                    throw new InvalidOperationException(Strings.SettingsConflict);
+                }
+            }
+            finally
+            {
+                if (configurationLock is not null)
+                {
+                    await configurationLock.DisposeAsync().ConfigureAwait(false);
+                }
+            }
+            await CompleteManagedConfigurationAsync(context.Identity, null, ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            // Cancellation is reported as a refresh failure only when this refresh is still
+            // current. After a sign-out, disposal or cleanup, it stays silent.
+            if (!disposing && !cleanupPending
+                && string.Equals(Snapshot.AutomationAccountIdentity, expectedIdentity, StringComparison.Ordinal)
+                && Volatile.Read(ref authenticationIntent) == expectedIntent)
+            {
+                // Fire-and-forget with CancellationToken.None, because ct is already cancelled
+                // here.
+                _ = CompleteManagedConfigurationAsync(expectedIdentity, Strings.ManagedConfigurationRefreshFailed, CancellationToken.None);
+            }
+        }
+        catch when (!disposing && !cleanupPending
+            && string.Equals(Snapshot.AutomationAccountIdentity, expectedIdentity, StringComparison.Ordinal)
+            && Volatile.Read(ref authenticationIntent) == expectedIntent)
+        {
+            _ = CompleteManagedConfigurationAsync(expectedIdentity, Strings.ManagedConfigurationRefreshFailed, CancellationToken.None);
+        }
+    }
+
+    async Task LoadAccountSectionAsync(ClientRequest request, CancellationToken ct)
+    {
+        Execution.AccountStatus? status = MemoryDecoder.ExecutionStatus(request.Body);
+        // An execution status is applied only when it matches both the current account and the
+        // current run. Status from an earlier run is ignored.
+        if (string.Equals(Snapshot.AutomationAccountIdentity, status?.AccountIdentity, StringComparison.Ordinal)
+            && Snapshot.ExecutionRunId == status?.RunId)
+        {
+            Publish(ClientSnapshot.ApplyExecutionStatus(Snapshot, status));
+        }
+        string action = request.Action;
+        // Everything after this runs only for read-only actions aimed at the current account.
+        if (!readOnlyAction.Contains(action)
+            || !string.Equals(request.ExpectedAccountIdentity, Snapshot.AutomationAccountIdentity, StringComparison.Ordinal))
+        {
+            return;
+        }
+        // Loading an inventory or testing the quick panel first cancels the quick-panel run named
+        // by the request's automation context, given as a "D" format GUID.
+        if ((string.Equals(action, ClientAction.LoadNodeInventory.ToString(), StringComparison.Ordinal)
+                || string.Equals(action, ClientAction.TestQuickPanel.ToString(), StringComparison.Ordinal))
+            && nodeDetectionRunner is IQuickPanelCancellationTarget quickTarget
+            && request.ExpectedAutomationContext is string runId
+            && Guid.TryParseExact(runId, "D", out Guid activeRunId))
+        {
+            try
+            {
+                quickTarget.CancelRun(activeRunId);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                Publish(Snapshot with { QuickPanel = new QuickPanelPresentation(QuickPanelStatus.Error, 0, Strings.QuickPanelHelperFailure) });
+            }
+        }
+        if (string.Equals(action, ClientAction.ProbeProvider.ToString(), StringComparison.Ordinal))
+        {
+            // The probe is skipped when the provider is unknown, belongs to another account, or
+            // gives no result.
+            if (Snapshot.Providers.FirstOrDefault(provider => string.Equals(provider.Id, request.Body ?? "", StringComparison.Ordinal)) is not { } provider || provider.AccountIdentity != request.ExpectedAccountIdentity || await ProviderProbeService.ProbeAsync(provider, Snapshot.Settings, ct).ConfigureAwait(false) is not { } probe)
+            {
+                return;
+            }
+            // The result is thrown away if the account switched or the provider's revision changed
+            // during the probe, so newer provider data is never overwritten.
+            if (!string.Equals(Snapshot.AutomationAccountIdentity, request.ExpectedAccountIdentity, StringComparison.Ordinal)
+                || Snapshot.Providers.Any(item => string.Equals(item.Id, provider.Id, StringComparison.Ordinal) && item.Revision != provider.Revision))
+            {
+                return;
+            }
+            Publish(Snapshot with
+            {
+                Providers = Snapshot.Providers.Select(item => string.Equals(item.Id, provider.Id, StringComparison.Ordinal)
+                    ? item with
+                    {
+                        State = probe.Reachable ? ProviderState.Fresh : ProviderState.Error,
+                        Users = probe.Users ?? item.Users,
+                        Expires = probe.Expires ?? item.Expires,
+                        Subnodes = probe.Subnodes ?? item.Subnodes,
+                        LastSynchronized = probe.Usage is null ? item.LastSynchronized : DateTimeOffset.Now
+                    }
+                    : item).ToArray()
+            });
+            return;
+        }
+        string identity = Snapshot.AutomationAccountIdentity;
+        Uri? apiBase = Snapshot.Settings.AirportApiBase;
+        string? accountId = Snapshot.AutomationAccountId;
+        if (apiBase is null || accountId is null)
+        {
+            return;
+        }
+        long intent = Volatile.Read(ref authenticationIntent);
+        IReadOnlyDictionary<string, string[]> geoResources = Snapshot.GeoResources?.Resources
+            ?? new Dictionary<string, string[]>(StringComparer.Ordinal);
+        string geoRevision = Snapshot.GeoResources?.Revision ?? "";
+        // The origin fingerprint is recorded only when geo resources exist, so the reload check
+        // below is skipped without them.
+        string originGeoRevision = geoRevision.Length == 0 ? "" : originConfigurationFingerprint;
+        async Task<AirportService.LoadResult> LoadDataAsync()
+        {
+            await using AirportService airport = new(Snapshot.Settings, Snapshot.AutomationAccount, ConfigurationDirectory, accountSession);
+            return await airport.LoadAsync(Program.CurrentExecutable, geoResources, geoRevision, origin, false, ct).ConfigureAwait(false);
+        }
+        AirportService.LoadResult result = await LoadDataAsync().ConfigureAwait(false);
+        // Once this run has reached a terminal or saving state, the loaded data is no longer
+        // wanted.
+        if (status?.State is ExecutionState.Saving or ExecutionState.Completed or ExecutionState.Failed or ExecutionState.AuthenticationExpired
+            && Snapshot.ExecutionRunId == status.RunId)
+        {
+            return;
+        }
+        // If the origin configuration changed while loading, the load is repeated once with fresh
+        // data. A second change is not retried.
+        if (originGeoRevision.Length > 0 && !string.Equals(originConfigurationFingerprint, originGeoRevision, StringComparison.Ordinal))
+        {
+            result = await LoadDataAsync().ConfigureAwait(false);
+        }
+        if (result.Subscription is not null && accountSession is not null)
+        {
+            AccountSessionResult<AccountAccessStatus> submitted = await accountSession
+                .SubmitAccessStatusAsync(Snapshot.AutomationAccount, result.Subscription, identity, intent, ct)
+                .ConfigureAwait(false);
+            // Account data is published only after the access status is committed or a no-op.
+            // Otherwise the snapshot keeps its previous section.
+            if (submitted.Disposition is not (AccountSessionDisposition.Committed or AccountSessionDisposition.Noop))
+            {
+                return;
+            }
+        }
+        lock (rewriteCacheStateLock)
+        {
+            if (string.Equals(Snapshot.AutomationAccountIdentity, identity, StringComparison.Ordinal)
+                && Volatile.Read(ref authenticationIntent) == intent
+                && (!string.Equals(action, ClientAction.RefreshProviders.ToString(), StringComparison.Ordinal) || string.Equals(Snapshot.ProfileId, Snapshot.AutomationAccountId, StringComparison.Ordinal)))
+            {
+                Publish(ClientSnapshot.ApplyAccountSection(Snapshot, result.Section) with { Status = $"Account data refreshed · {DateTime.Now:t}" });
+            }
+        }
+    }
+
+    void CancelMrsPreparations()
+    {
+        CancellationTokenSource[] active;
+        lock (mrsPreparationLock)
+        {
+            // Bumping the intent first lets work that captured the old intent see that it was
+            // cancelled, even if it starts after this snapshot of sources.
+            ++mrsPreparationIntent;
+            // Copied under the lock so sources can be cancelled outside it. A source may already
+            // be disposed by the time Cancel runs, which is why ObjectDisposedException is
+            // swallowed below.
+            active = [.. mrsPreparations.Keys];
+        }
+        foreach (CancellationTokenSource source in active)
+        {
+            try { source.Cancel(); }
+            catch (ObjectDisposedException) { }
+        }
+    }
+
+    async Task DrainMrsPreparationsAsync()
+    {
+        while (true)
+        {
+            Task completion;
+            lock (mrsPreparationLock)
+            {
+                if (mrsPreparations.Count == 0)
+                {
+                    return;
+                }
+                // The dictionary is never empty here, so MinBy returns a value and the
+                // null-forgiving operator holds.
+                completion = mrsPreparations.Values.MinBy(pending => pending.Task.Id)!.Task;
+            }
+            // Waits for the pending entry with the lowest task id, then rescans, so entries added
+            // while waiting are also drained. Each wait is capped at 15 seconds, and a timeout
+            // throws.
+            await completion.WaitAsync(TimeSpan.FromSeconds(15)).ConfigureAwait(false);
+        }
+    }
+
+    async Task StopMrsPreparationsAsync(CancellationToken ct)
+    {
+        // Cancel before taking the fence, so preparations holding or waiting on the fence can
+        // finish and release it.
+        CancelMrsPreparations();
+        await profileMutationFence.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            using CancellationTokenSource bounded = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            // The whole drain is bounded to 15 seconds in total, on top of each per-task cap, and
+            // it also stops when the caller cancels.
+            bounded.CancelAfter(TimeSpan.FromSeconds(15));
+            await DrainMrsPreparationsAsync().WaitAsync(bounded.Token).ConfigureAwait(false);
+        }
+        finally
+        {
+            // Released in finally so a drain timeout cannot leave profile mutations blocked.
+            profileMutationFence.Release();
+        }
+        PublishMrsCleanupPending();
+    }
+
+    void PublishMrsCleanupPending()
+    {
+        lock (rewriteCacheStateLock)
+        {
+            Set(Snapshot, false);
+        }
+    }
+
+    static InvalidOperationException MrsCleanupPending() =>
+        new(Strings.MihomoCleanupPending);
+
+    /// <summary>
+    /// Preparation runs through WithMrsPreparationAsync so that stop and cleanup can cancel and
+    /// drain it. Injected fetchers switch it to the byte-based path.
+    /// </summary>
+    Task<string> PrepareRuntimeAsync(StoredProfile profile, ClientSettings settings, CancellationToken ct, ProviderMaterialCache.Batch? cache = null)
+        => WithMrsPreparationAsync(ct => providerBytesFetcher is null && providerFetcher is null
+            ? ProfilePreparation.PrepareAsync(profile, settings, ConfigurationDirectory, mrsRuleConverter, ct, cache, ProviderTransport)
+            : PrepareProviderBytesAsync(profile, settings, ct, cache, false), ct);
+
+    Task<string> PrepareProviderBytesAsync(StoredProfile profile, ClientSettings settings, CancellationToken ct, ProviderMaterialCache.Batch? cache, bool nodeSourcesOnly)
+    {
+        // providerBytesFetcher comes first. A string fetcher is wrapped so its text is encoded as
+        // UTF-8 bytes.
+        Func<Uri, IReadOnlyDictionary<string, string[]>, CancellationToken, Task<byte[]>> fetch = providerBytesFetcher
+            ?? (providerFetcher is null
+                ? ProfilePreparation.DownloadProviderBytesAsync
+                : async (uri, headers, caller) => System.Text.Encoding.UTF8.GetBytes(await providerFetcher(uri, headers, caller).ConfigureAwait(false)));
+        return ProfilePreparation.PrepareBytesAsync(
+            profile,
+            settings,
+            fetch,
+            nodeSourcesOnly ? null : mrsRuleConverter,
+            ct,
+            cache,
+            ProviderTransport,
+            nodeSourcesOnly);
+    }
+
+    Task<string> ReadProfileFileAsync(string file, CancellationToken ct)
+        => WithMrsPreparationAsync(ct => ProfilePreparation.ReadFileAsync(file, mrsRuleConverter, ct), ct);
+
+    async Task<ManualImportDraft> ReadManualProfileFileAsync(string file, CancellationToken ct, bool manual = true)
+    {
+        string accountIdentity = Snapshot.AutomationAccountIdentity;
+        string geoRevision = Snapshot.GeoResources?.Revision ?? "";
+        long intent = Volatile.Read(ref authenticationIntent);
+        ManualImportService service = new(mrsRuleConverter);
+        ManualImportDraft draft = await (manual
+            ? service.ReadAsync(file, ct)
+            : service.ReadAsync(file, BackgroundOrder(), geoRevision, ct)).ConfigureAwait(false);
+        // Any change to the account, the geo revision or authentication while reading turns the
+        // result into a cancellation, so a stale draft is never returned.
+        if (!string.Equals(Snapshot.AutomationAccountIdentity, accountIdentity, StringComparison.Ordinal)
+            || !string.Equals(Snapshot.GeoResources?.Revision ?? "", geoRevision, StringComparison.Ordinal)
+            || Volatile.Read(ref authenticationIntent) != intent || disposing)
+        {
+            throw new OperationCanceledException(ct);
+        }
+        return draft;
+    }
+
+    async Task<string> WithMrsPreparationAsync(Func<CancellationToken, Task<string>> prepare, CancellationToken ct)
+    {
+        TaskCompletionSource<string>? announce;
+        CancellationTokenSource source;
+        lock (mrsPreparationLock)
+        {
+            // While the connection is stopping, disconnecting or faulted, no announcement is made,
+            // so a preparation started then does not reuse the announced profile.
+            announce = Snapshot.Phase is ConnectionPhase.Stopping or ConnectionPhase.Disconnecting or ConnectionPhase.Faulted ? null : mrsPreparationLease.Announce;
+            source = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            // Registering under the same lock as CancelMrsPreparations means any source added
+            // after a cancel sweep is not missed by a later drain, because the drain reads this
+            // dictionary.
+            mrsPreparations[source] = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        }
+        try
+        {
+            if (announce is not null) { TryPublishCommitted(announce, ReuseAnnouncedProfile); }
+            return await prepare(source.Token).ConfigureAwait(false);
+        }
+        finally
+        {
+            TaskCompletionSource? idle;
+            lock (mrsPreparationLock)
+            {
+                // Removed before the completion is signalled, so a drainer that wakes always sees
+                // the entry gone and does not wait on it again.
+                mrsPreparations.Remove(source, out idle);
+            }
+            // TrySetResult runs outside the lock. Continuations run asynchronously, because the
+            // source was created with RunContinuationsAsynchronously, so drainers never run inline
+            // while holding state.
+            idle?.TrySetResult();
+            source.Dispose();
+        }
+    }
+
+    internal static NodeDetectionOptions ValidateNodeDetectionOptions(NodeDetectionOptions options)
+    {
+        // Limits are 4 MiB for the script and 1 MiB for the argument, counted in UTF-8 bytes, and
+        // a finite timeout from 5 to 120 seconds. For example, 4.5 seconds or NaN is rejected.
+        if (options.Script is null || options.Argument is null
+            || System.Text.Encoding.UTF8.GetByteCount(options.Script) > 4 * 1024 * 1024
+            || System.Text.Encoding.UTF8.GetByteCount(options.Argument) > 1024 * 1024
+            || !double.IsFinite(options.TimeoutSeconds) || options.TimeoutSeconds is < 5 or > 120)
+        {
+            throw new InvalidDataException(Strings.DetectionOptionsInvalid);
+        }
+        return options;
+    }
+
+    static bool InvalidatesNodeDetection(ClientAction action) =>
+        action switch
+        {
+            ClientAction.SelectNode => false,
+            _ when InvalidatesNodeSourceRefresh(action) => true,
+            ClientAction.ImportProfileUrl or ClientAction.ImportProfileFile or ClientAction.ImportProfileText
+                or ClientAction.TestLatency or ClientAction.RefreshNodeProviders or ClientAction.ApplyPortableImport or ClientAction.RetryPortableRecovery
+                or ClientAction.SynchronizeFolder or ClientAction.LoadNodeInventory or ClientAction.TestQuickPanel => true,
+            _ => false
+        };
+
+    bool MatchesNodeDetectionScope(NodeDetectionSession session, ClientSnapshot value)
+        => ReferenceEquals(nodeDetectionSession, session)
+            && MatchesNodeDetectionScope(session.Scope, session.Target.Id, value);
+
+    /// <summary>
+    /// A detection result is valid only while every captured input still matches: account, both
+    /// intents, the same profile instance, core settings, inventory, connection generation, phase,
+    /// geo revision, and a target that still exists.
+    /// </summary>
+    bool MatchesNodeDetectionScope(NodeDetectionScope scope, string? target, ClientSnapshot value)
+        => string.Equals(scope.AccountIdentity, value.AutomationAccountIdentity, StringComparison.Ordinal)
+            && scope.AuthenticationIntent == Volatile.Read(ref authenticationIntent)
+            && scope.Intent == Interlocked.Read(ref nodeDetectionIntent)
+            && string.Equals(scope.Profile.Id, value.ProfileId, StringComparison.Ordinal)
+            && profiles.Any(profile => ReferenceEquals(profile, scope.Profile))
+            && SettingsChangePolicy.SameCoreInputs(scope.Settings, value.Settings)
+            && string.Equals(scope.InventoryRevision, value.NodeInventoryRevision, StringComparison.Ordinal)
+            && scope.ConnectionGeneration == Interlocked.Read(ref connectionGeneration)
+            && scope.Phase == value.Phase
+            && string.Equals(scope.GeoRevision, value.GeoResources?.Revision ?? "", StringComparison.Ordinal)
+            && value.NodeInventoryTargets.Any(candidate => string.Equals(candidate.Id, target, StringComparison.Ordinal));
+
+    ClientSnapshot WithNodeDetection(ClientSnapshot value)
+    {
+        // A completed result is dropped once its scope stops matching, so an old result is not
+        // shown against changed inputs.
+        if (nodeDetectionSession is null && completedNodeDetectionScope is { } completedScope
+            && !MatchesNodeDetectionScope(completedScope, completedNodeDetectionTarget, value))
+        {
+            completedNodeDetectionScope = null;
+            completedNodeDetectionTarget = null;
+            value = value with { NodeDetection = new NodeDetectionState() };
+        }
+        NodeDetectionSession? session = nodeDetectionSession;
+        // An out-of-scope running session is cancelled, but its run id, running flag and cleanup
+        // flag are kept until the run itself finishes and clears them.
+        if (session is not null && !MatchesNodeDetectionScope(session, value))
+        {
+            try { session.Cancellation.Cancel(); }
+            catch (ObjectDisposedException) { }
+            value = value with
+            {
+                NodeDetection = new NodeDetectionState
+                {
+                    RunId = session.Id,
+                    IsRunning = value.NodeDetection.IsRunning,
+                    CleanupRequired = value.NodeDetection.CleanupRequired,
+                    Stage = value.NodeDetection.IsRunning ? Strings.WaitingForAuthenticationExpiryToStop : value.NodeDetection.Stage,
+                    Error = value.NodeDetection.CleanupRequired ? value.NodeDetection.Error : null
+                }
+            };
+        }
+        // Detection can start during cleanup only if this process owns a connected session. Any
+        // busy refresh, recovery or sync blocks it.
+        bool ready = loaded && nodeDetectionSession is null && !nodeDetectionRunner.NeedsCleanup && !disposing
+            && !value.IsManaged && value.ProfileId.Length > 0 && value.NodeInventoryTargets.Count > 0
+            && value.NodeInventoryError is null && !value.NeedsStopRetry && (!cleanupPending || (ownsConnection && value.Phase == ConnectionPhase.Connected))
+            && !value.RecoveryWaiting && !value.FolderSyncBusy && !value.PortableRecoveryRequired&& !value.IsRefreshingNodeSources && value.RefreshingProfileIds.Count == 0
+            && value.Phase is ConnectionPhase.Disconnected or ConnectionPhase.Connected or ConnectionPhase.Faulted;
+        return value with
+        {
+            CanStartNodeDetection = ready,
+            CanTestLatency = value.CanTestLatency && nodeDetectionSession is null
+        };
+    }
+
+    void CheckNodeDetectionRequest(ClientRequest request, bool requireTarget)
+    {
+        StoredProfile profile = CurrentProfile;
+        // The request must target the current, unmanaged profile at its current revision. With
+        // requireTarget, the inventory revision must match and the target must exist.
+        if (profile.IsManaged || request.Id != profile.Id
+            || request.ExpectedAccountIdentity != Snapshot.AutomationAccountIdentity
+            || request.ExpectedProfileRevision != ConfigurationEditing.Revision(profile)
+            || requireTarget && (request.ExpectedInventoryRevision != Snapshot.NodeInventoryRevision
+                || !Snapshot.NodeInventoryTargets.Any(target => string.Equals(target.Id, request.Body, StringComparison.Ordinal))))
+        {
+            throw new InvalidOperationException(Strings.NoNodeInventory);
+        }
+    }
+
+    async Task SaveNodeDetectionOptionsAsync(ClientRequest request, CancellationToken ct)
+    {
+        long gate = await locks.WaitTurnAsync(ct).ConfigureAwait(false);
+        try
+        {
+        CheckNodeDetectionRequest(request, false);
+        if (nodeDetectionSession is not null)
+        {
+            throw new InvalidOperationException(Strings.NodeDetectionBusy);
+        }
+        DetectionOptionsDocument options = DetectionOptionsDocument.Load(ConfigurationDirectory);
+        // The raw bytes on disk are passed to the session as the expected base, so a concurrent
+        // change is not silently overwritten.
+        byte[] expected = options.Raw;
+        NodeDetectionOptions value = ValidateNodeDetectionOptions(DetectionOptionsDocument.Decode(request.Body));
+        AuthenticatedAccountRecord account = Snapshot.AutomationAccount;
+        AccountPartnerConfiguration? partner = ConfigurationAccountService.LoadPartner(account.Id, ConfigurationDirectory);
+        ConfigurationProjectionContext context = new(account, partner, null);
+        if (await accountSession.SubmitDetectionOptionsAsync(account, expected, DetectionOptionsDocument.Encode(value, Snapshot.Settings.PartnerUserAgent), context.Identity, Volatile.Read(ref authenticationIntent), ct).ConfigureAwait(false)
+            is { Disposition: AccountSessionDisposition.Committed, Value: { } committed })
+        {
+            options = committed;
+        }
+        else
+        {
+            // On any outcome other than a commit, the document is reloaded so the settings reflect
+            // what is actually stored.
+            options = DetectionOptionsDocument.Load(ConfigurationDirectory);
+        }
+        // The context is checked both before and after the save, so a switch during the await
+        // aborts before the snapshot is published.
+        CheckConfigurationContext(context, ct);
+        ClientSettings reloaded = SettingsReferenceNormalizer.Normalize(Snapshot.Settings, ConfigurationDirectory) with { OptionsRevision = options.Revision, NodeDetection = options.Value };
+        await SaveUserPreferencesAsync(reloaded, context, ct).ConfigureAwait(false);
+        CheckConfigurationContext(context, ct);
+        Publish(Snapshot with { Settings = reloaded with { NodeDetection = options.Value, OptionsRevision = options.Revision }, DetectionOptions = request.Body, NodeDetection = new NodeDetectionState() });
+        }
+        finally { locks.Release(gate); }
+    }
+
+    async Task StartNodeDetectionAsync(ClientRequest request, CancellationToken ct)
+    {
+        // Captured before waiting for the gate. If the session changed while waiting, the request
+        // was made against stale state and is rejected.
+        NodeDetectionSession? startedFrom = nodeDetectionSession;
+        long gate = await locks.WaitTurnAsync(ct).ConfigureAwait(false);
+        ConfigurationProjectionContext? context = null;
+        NodeDetectionSession? session = null;
+        Task? previousRun = null;
+        bool transactionPublished = false;
+        try
+        {
+            if (!ReferenceEquals(nodeDetectionSession, startedFrom))
+            {
+                throw new InvalidOperationException(Strings.NodeDetectionBusy);
+            }
+            CheckNodeDetectionRequest(request, true);
+            if (nodeDetectionSession is not null)
+            {
+                throw new InvalidOperationException(Strings.NodeDetectionBusy);
+            }
+            session = new NodeDetectionSession(CurrentProfile, request.Body ?? "", Snapshot, new CancellationTokenSource(), Interlocked.Read(ref connectionGeneration), ++nodeDetectionIntent);
+            // Set before any await, so a second start sees the slot taken. From this point on,
+            // failures go through cleanup.
+            nodeDetectionSession = session;
+            transactionPublished = true;
+            AuthenticatedAccountRecord detectionAccount = Snapshot.AutomationAccount;
+            AccountPartnerConfiguration? detectionPartner = ConfigurationAccountService.LoadPartner(detectionAccount.Id, ConfigurationDirectory);
+            NodeDetectionOptions detectionOptions = ValidateNodeDetectionOptions(DetectionOptionsDocument.Load(ConfigurationDirectory).Value);
+            // Fingerprint is the lowercase hex SHA-256 of the UTF-8 text "id\nuserKey\npartner
+            // JSON". It ties the cleanup record to these credentials.
+            string authenticationFingerprint = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(detectionAccount.Id + "\n" + detectionAccount.UserKey + "\n" + System.Text.Json.JsonSerializer.Serialize(detectionPartner, Dordator.Client.Storage.StorageJsonContext.Default.AccountPartnerConfiguration)))).ToLowerInvariant();
+            await accountSession.SubmitDetectionOptionsAsync(
+                detectionAccount,
+                null,
+                DetectionOptionsDocument.Encode(detectionOptions, Snapshot.Settings.PartnerUserAgent),
+                new ConfigurationProjectionContext(detectionAccount, detectionPartner, null).Identity,
+                Volatile.Read(ref authenticationIntent),
+                CancellationToken.None).ConfigureAwait(false);
+            Guid ownerId = Guid.NewGuid();
+            NodeDetectionCleanupRecord cleanupRecord = new(session.Id, ownerId, detectionAccount.Id, detectionAccount.UserKey, authenticationFingerprint);
+            NodeDetectionContext detectionContext = new(
+                session.Target.Id,
+                request.ExpectedAccountIdentity!,
+                request.ExpectedProfileRevision!,
+                request.ExpectedInventoryRevision!,
+                Snapshot.NodeInventoryRevision,
+                Dordator.Client.Detection.NodeDetectionApi.FriendlyName(session.Target),
+                session.Target.UrlTestGroup ?? session.Target.Name,
+                detectionOptions);
+            // Leftovers from an earlier run are cleaned first, with 35 seconds allowed. A timeout
+            // throws and falls into the catch with previousRun still set.
+            if (nodeDetectionRunner.NeedsCleanup)
+            {
+                previousRun = nodeDetectionRunner.CleanupDetectionAsync(CancellationToken.None);
+                await previousRun.WaitAsync(TimeSpan.FromSeconds(35), CancellationToken.None).ConfigureAwait(false);
+                previousRun = null;
+            }
+            // The run is recorded only when no cleanup is still outstanding.
+            if (!nodeDetectionRunner.NeedsCleanup)
+            {
+                await new RuntimeEconomyService(Snapshot.Settings, null, ConfigurationDirectory).RecordOperationAsync(Dordator.Client.UI.EconomyAction.NodeTestRun, 1, CancellationToken.None).ConfigureAwait(false);
+            }
+            // The cleanup record is handed to the runner before preparation, so a crash during
+            // preparation can still be cleaned up.
+            nodeDetectionRunner.DetectionCleanupRecord = cleanupRecord.ToMemory();
+            nodeDetectionRunner.DetectionTarget = session.Target;
+            nodeDetectionRunner.DetectionHelperIdentity = session.HelperIdentity;
+            nodeDetectionRunner.DetectionCertificate = session.Certificate;
+            await nodeDetectionRunner.PrepareDetectionAsync(detectionContext, cleanupRecord.ToMemory(), ct).ConfigureAwait(false);
+            context = new(CurrentProfile, request.ExpectedInventoryRevision, request.ExpectedProfileRevision, request.ExpectedAccountIdentity);
+            await SetNodeDetectionStageAsync(session, Strings.NodeDetectionStarting).ConfigureAwait(false);
+            session.PublishStarted();
+            // Not awaited. The run finishes on its own and clears the session.
+            Task run = RunNodeDetectionAsync(session);
+            session.Run = run;
+            Publish(Snapshot with { StatusChanged = false, NodeDetection = new NodeDetectionState { RunId = session.Id, IsRunning = true, CleanupRequired = true, Stage = Strings.LinuxTestSafeguardActive }, Status = Strings.LinuxTestStarted });
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException || previousRun is not null || !transactionPublished)
+        {
+            if (session is not null)
+            {
+                _ = CleanNodeDetectionAsync(session);
+                throw new InvalidOperationException(Strings.NodeDetectionCleanupRequired, ex);
+            }
+            throw;
+        }
+        finally { locks.Release(gate); }
+    }
+
+    void CheckNodeDetectionScope(NodeDetectionSession session)
+    {
+        session.Cancellation.Token.ThrowIfCancellationRequested();
+        if (!MatchesNodeDetectionScope(session, Snapshot))
+        {
+            throw new OperationCanceledException(Strings.NodeDetectionStopped, session.Cancellation.Token);
+        }
+    }
+
+    async Task RunNodeDetectionAsync(NodeDetectionSession session)
+    {
+        Exception? failure = null;
+        bool safeExit = false;
+        long gate = -1;
+        try
+        {
+            CheckNodeDetectionScope(session);
+            await SetNodeDetectionStageAsync(session, Strings.ListeningForNodeDetection).ConfigureAwait(false);
+            // 31 slots with DropOldest: a slow pump loses older progress events rather than
+            // blocking the runner. There is one reader and many writers.
+            Channel<NodeDetectionEvent> events = Channel.CreateBounded<NodeDetectionEvent>(
+                new BoundedChannelOptions(31) { FullMode = BoundedChannelFullMode.DropOldest, SingleReader = true, SingleWriter = false });
+            CancellationTokenSource? pumpSource = null;
+            Task? pump = null;
+            if (await nodeDetectionRunner.GetDetectionEventsAsync(session.Cancellation.Token).ConfigureAwait(false) is { } stream)
+            {
+                pumpSource = CancellationTokenSource.CreateLinkedTokenSource(session.Cancellation.Token);
+                Task pumpTask = PumpNodeDetectionEventsAsync(session, events.Reader);
+                pump = pumpTask;
+            }
+            try
+            {
+                NodeDetectionRunResult result = await (session.Task is { } task
+                    ? task(AsyncProducerConsumerCollectionInterop.AsAsyncEnumerable<NodeDetectionEvent>(events.Writer), session.Cancellation.Token)
+                    : nodeDetectionRunner.RunDetectionAsync(AsyncProducerConsumerCollectionInterop.AsAsyncEnumerable<NodeDetectionEvent>(events.Writer), session.Cancellation.Token)).ConfigureAwait(false);
+                session.Cancellation.Token.ThrowIfCancellationRequested();
+                if (!string.Equals(session.Target.Id, result.TargetId, StringComparison.Ordinal)
+                    || !string.Equals(session.Target.Name, result.TargetGroup, StringComparison.Ordinal))
+                {
+                    throw new InvalidOperationException(Strings.TestedNodeChanged);
+                }
+                // The gate is taken with CancellationToken.None, so it is always acquired and the
+                // release at the end is balanced.
+                gate = await locks.WaitTurnAsync(CancellationToken.None).ConfigureAwait(false);
+                if (session.Cancellation.IsCancellationRequested)
+                {
+                    throw new OperationCanceledException(Strings.NodeDetectionStopped, session.Cancellation.Token);
+                }
+                session.ForwardResult();
+                CheckNodeDetectionScope(session);
+                if (pumpSource is not null)
+                {
+                    // The pump is stopped and drained, each step capped at 5 seconds, before the
+                    // result is processed, so no late progress overwrites it.
+                    await pumpSource.CancelAsync().WaitAsync(TimeSpan.FromSeconds(5), CancellationToken.None).ConfigureAwait(false);
+                }
+                events.Writer.TryComplete();
+                if (pump is not null)
+                {
+                    await pump.WaitAsync(TimeSpan.FromSeconds(5), CancellationToken.None).ConfigureAwait(false);
+                }
+                var coreResult = ProcessDetectionResult(result);
+                CheckNodeDetectionScope(session);
+                Publish(Snapshot with { NodeDetection = new NodeDetectionState(), LastSelection = $"{Strings.LastDetectedFile}{IOPath.GetFileName(result.HelperPath)}", LastSelectionLogPath = result.LogPath, EventResult = coreResult });
+                // Kept so the finished result stays visible until its scope no longer matches.
+                completedNodeDetectionScope = session.Scope;
+                completedNodeDetectionTarget = session.Target.Id;
+                safeExit = true;
+            }
+            finally
+            {
+                if (pumpSource is not null) { pumpSource.Dispose(); }
+                events.Writer.TryComplete();
+                if (pump is not null && !pump.IsCompleted) { await pump.WaitAsync(TimeSpan.FromSeconds(5), CancellationToken.None).ConfigureAwait(false); }
+            }
+        }
+        catch (OperationCanceledException ex)
+        {
+            failure = ex;
+        }
+        catch (Exception ex)
+        {
+            failure = ex;
+        }
+        finally
+        {
+            // Paths that failed before taking the gate take it here, so cleanup and the session
+            // reset always run under it.
+            if (gate < 0)
+            {
+                gate = await locks.WaitTurnAsync(CancellationToken.None).ConfigureAwait(false);
+            }
+        }
+        try
+        {
+        // A clean finish counts as cleaned, but cleanup still runs and can turn success into a
+        // failure.
+        bool cleanupSucceeded = safeExit;
+        try
+        {
+            await CleanNodeDetectionAsync(session).ConfigureAwait(false);
+            cleanupSucceeded = true;
+        }
+        catch (Exception cleanupFailure)
+        {
+            failure = failure is null ? cleanupFailure : new InvalidOperationException(Strings.NodeDetectionCleanupRequired, new AggregateException(failure, cleanupFailure));
+        }
+        // Only the session that is still current is cleared, so a replacement session is never
+        // reset.
+        if (ReferenceEquals(nodeDetectionSession, session))
+        {
+            nodeDetectionSession = null;
+            nodeDetectionRunner.DisposeDetectionCertificate();
+            if (!cleanupSucceeded)
+            {
+                string message = Strings.NodeDetectionCleanupRequired;
+                Publish(Snapshot with { NodeDetection = new NodeDetectionState { RunId = session.Id, CleanupRequired = true, Error = message } });
+            }
+            else if (failure is null || failure is OperationCanceledException)
+            {
+                Publish(Snapshot with { NodeDetection = new NodeDetectionState(), Status = failure is OperationCanceledException ? Strings.NodeDetectionStopped : Strings.DetectionComplete });
+            }
+            else
+            {
+                completedNodeDetectionScope = null;
+                completedNodeDetectionTarget = null;
+                string message = Strings.NodeDetectionFailed + failure.Message;
+                Publish(Snapshot with { NodeDetection = new NodeDetectionState { RunId = session.Id, Error = message }, Status = message });
+            }
+        }
+        // The inventory cache is invalidated and the selection sequence is bumped after every run,
+        // since detection can change live state.
+        lock (rewriteCacheStateLock)
+        {
+            _ = Interlocked.Increment(ref nodeSelectionSequence);
+            nodeInventoryCache.Clear();
+        }
+        }
+        finally { locks.Release(gate); }
+    }
+
+    async Task SetNodeDetectionStageAsync(NodeDetectionSession session, string stage, IReadOnlyList<string>? logs = null)
+    {
+        // Stage writes are serialized, so the pump and the run loop never interleave publishes.
+        await nodeDetectionWrite.WaitAsync(CancellationToken.None).ConfigureAwait(false);
+        try
+        {
+            CheckNodeDetectionScope(session);
+            Publish(Snapshot with { NodeDetection = new NodeDetectionState { RunId = session.Id, Stage = stage, Logs = logs ?? Snapshot.NodeDetection.Logs } });
+        }
+        finally { _ = nodeDetectionWrite.Release(); }
+    }
+
+    async Task PumpNodeDetectionEventsAsync(NodeDetectionSession session, ChannelReader<NodeDetectionEvent> events)
+    {
+        bool publishing = false;
+        try
+        {
+            int observed = 0;
+            int recorded = 0;
+            int browserOrigins = 0;
+            string? latestObservation = null;
+            Uri? originCandidate = null;
+            DateTimeOffset lastPublished = DateTimeOffset.UtcNow;
+            List<string> logs = [];
+            while (await events.WaitToReadAsync(session.Cancellation.Token).ConfigureAwait(false))
+            {
+                bool flushImmediately = false;
+                while (events.TryRead(out NodeDetectionEvent evt))
+                {
+                    if (session.GateForwarding())
+                    {
+                        switch (evt.Name)
+                        {
+                            case NodeDetectionEvents.Observed:
+                                observed++;
+                                // Non-string values keep the previous observation.
+                                latestObservation = evt.Value.ValueKind == JsonValueKind.String ? evt.Value.GetString() : latestObservation;
+                                break;
+                            case NodeDetectionEvents.Recorded:
+                                recorded++;
+                                break;
+                            case NodeDetectionEvents.BrowserOrigin when browserOrigins < NodeDetectionModels.BrowserOriginLimit
+                                    && LocalApiOriginPolicy.LocalBrowserOrigin(evt.Value.ValueKind == JsonValueKind.String ? evt.Value.GetString() : null) is { } origin:
+                                browserOrigins++;
+                                originCandidate ??= origin;
+                                break;
+                        }
+                    }
+                    // Browser origins and finish events are published at once. Other events are
+                    // throttled to about one publish per second.
+                    flushImmediately = evt.Name is NodeDetectionEvents.BrowserOrigin or NodeDetectionEvents.Finished;
+                    if ((evt.Name is NodeDetectionEvents.Completed or NodeDetectionEvents.Error or NodeDetectionEvents.NetworkRestore or NodeDetectionEvents.NetworkRestoreFinished or NodeDetectionEvents.CoreStopped or NodeDetectionEvents.CleanupFinished or NodeDetectionEvents.HelperTimeout or NodeDetectionEvents.HelperTimedOut) && evt.Value.ValueKind is JsonValueKind.Object or JsonValueKind.Array)
+                    {
+                        logs.Add($"[{evt.Name}] {DisplayDetectionValue(evt.Value)}");
+                    }
+                }
+                DateTimeOffset now = DateTimeOffset.UtcNow;
+                if (!flushImmediately && now - lastPublished < TimeSpan.FromSeconds(1))
+                {
+                    continue;
+                }
+                lastPublished = now;
+                publishing = true;
+                try
+                {
+                    // The last 12 log lines are shown. The stage goes from waiting to converting
+                    // to testing as the counts rise.
+                    await SetNodeDetectionStageAsync(session, observed == 0 ? Strings.WaitingForMrsProbe : recorded == 0 ? Strings.ConvertingProbeEpisodes : Strings.TestingRealUrl, logs.TakeLast(12).ToArray()).ConfigureAwait(false);
+                    if (originCandidate is { } candidate && await nodeDetectionRunner.SubmitDetectionBrowserOriginAsync(session.Cancellation.Token).ConfigureAwait(false))
+                    {
+                        link.Add(candidate);
+                        lock (rewriteCacheStateLock) { InvalidatePatchedProfiles(); InvalidateStagingInventory(); nodeInventoryCache.Clear(); }
+                        Publish(Snapshot with { LocalApiOrigins = LocalApiOriginPolicy.AddOrigin(Snapshot.LocalApiOrigins, candidate) });
+                        _ = SaveSnapshotAsync(CancellationToken.None);
+                        await SetNodeDetectionStageAsync(session, Strings.FetchingRealUrl, logs.TakeLast(12).ToArray()).ConfigureAwait(false);
+                    }
+                }
+                finally
+                {
+                    publishing = false;
+                }
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            // An unrelated cancellation falls through and ends the pump.
+            if (session.Cancellation.IsCancellationRequested)
+            {
+                return;
+            }
+        }
+        catch when (publishing)
+        {
+            return;
+        }
+    }
+
+    static string DisplayDetectionValue(JsonElement value) =>
+        value.ValueKind != JsonValueKind.String
+            ? System.Text.Json.JsonSerializer.Serialize(value, new JsonSerializerOptions { WriteIndented = true })
+            : value.GetString() ?? "";
+
+    async Task CleanNodeDetectionAsync(NodeDetectionSession session)
+    {
+        await nodeDetectionRunner.CleanupDetectionAsync(CancellationToken.None).ConfigureAwait(false);
+    }
+
+    async Task CancelNodeDetectionAsync(Guid? runId)
+    {
+        if (nodeDetectionSession is not { } session
+            || runId is not null && session.Id != runId)
+        {
+            return;
+        }
+        // A second cancel, or one after a fault was already reported, does nothing.
+        if (session.Cancellation.IsCancellationRequested || session.IsFaultPublished)
+        {
+            return;
+        }
+        try { session.Cancellation.Cancel(); }
+        catch (ObjectDisposedException) { return; }
+        Task? run = session.Run;
+        // If the run ends within 12 seconds, it has done its own cleanup. Otherwise cleanup is
+        // forced here.
+        if (run is not null && await Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(12))).ConfigureAwait(false) == run)
+        {
+            return;
+        }
+        try { await CleanNodeDetectionAsync(session).ConfigureAwait(false); }
+        catch (Exception ex)
+        {
+            ClientSnapshot latest = Snapshot;
+            if (latest.NodeDetection.RunId == session.Id && latest.NodeDetection.IsRunning
+                && session.TakeFaultPublication())
+            {
+                string message = Strings.NodeDetectionCleanupRequired + ": " + ex.Message;
+                Publish(latest with { NodeDetection = new NodeDetectionState { RunId = session.Id, CleanupRequired = true, Error = message } });
+            }
+        }
+    }
+
+    /// <summary>
+    /// Keys are JSON arrays, so a value containing a separator cannot collide with another key.
+    /// </summary>
+    static string SelectionKey(StoredProfile profile, string group) => System.Text.Json.JsonSerializer.Serialize(new[] { profile.Id, profile.AccountScope, group });
+    static string GlobalPinKey(StoredProfile profile) => System.Text.Json.JsonSerializer.Serialize(new[] { profile.Id, profile.AccountScope, "GLOBAL", "GLOBAL" });
+
+    static Func<string, string, string> TargetLookup(OfflineNodeInventory.Metadata? metadata)
+    {
+        IReadOnlyDictionary<string, OfflineNodeInventory.Group>? groups = metadata?.Groups.ToDictionary(g => g.Item.Name, StringComparer.Ordinal);
+        return (member, selectable) => OfflineNodeInventory.ConnectionTarget(groups, member, selectable);
+    }
+
+    static string InventoryCacheKey(StoredProfile profile, string identity) => System.Text.Json.JsonSerializer.Serialize(new[] { identity, profile.Id, profile.AccountScope });
+
+    Dictionary<string, string> CurrentNodeSelections(StoredProfile profile, IReadOnlyList<NodeGroupItem> groups) =>
+        groups.Select(g => g.Name).Where(selectedNodeGroups.ContainsKey).ToDictionary(g => g, g => SelectionKey(profile, g), StringComparer.Ordinal);
+
+    Dictionary<string, string> ChoicesForMetadata(StoredProfile profile, OfflineNodeInventory.Metadata metadata) =>
+        metadata.Groups.Select(g => g.Item.Name).Where(selectedNodeGroups.ContainsKey)
+            .ToDictionary(g => g, g => selectedNodeGroups.TryGetValue(g, out string? key) && key == SelectionKey(profile, g) ? Dordator.Client.Core.DomainText.CanonicalCor.Connection(profile.ManualNodeOrder, g) : Dordator.Client.Core.DomainText.CanonicalCor.Connection(profile.ManualNodeOrder, g, metadata.Groups.First(group => string.Equals(group.Item.Name, g, StringComparison.Ordinal)).Primary), StringComparer.Ordinal);
+
+    Task<Preferences> ReadStartupPreferencesAsync(CancellationToken ct)
+        => UserDataRepair.ReadAsync(ConfigurationDirectory, AccountConfigurationStore.LegacyPreferencesFile, async path =>
+        {
+            return await accountSession.ReviewPreferencesAsync(path, async delegated =>
+            {
+                return await ReadPreferencesAsync(delegated, ct).ConfigureAwait(false);
+            }, ct).ConfigureAwait(false);
+        }, ct, error =>
+        {
+            _ = error;
+        });
+
+    static async Task<Preferences> ReadPreferencesAsync(string path, CancellationToken ct)
+    {
+        try
+        {
+            byte[] payload = await Dordator.Client.Storage.IoRetry.ReadAllBytesAsync(path, 10 * 1024 * 1024, ct).ConfigureAwait(false);
+            // Checked again in case the read cap lets a longer payload through.
+            if (payload.Length > 10 * 1024 * 1024)
+            {
+                throw new InvalidDataException(Strings.PreferencesTooLarge);
+            }
+            Preferences value = JsonSerializer.Deserialize(payload, ClientJsonContext.Default.Preferences) is { } decoded
+                ? UserDataRepair.Normalize(decoded)
+                : throw new InvalidDataException(Strings.PreferencesInvalidJson);
+            if (value.SchemaVersion != ConfigurationSchemaVersions.Preferences)
+            {
+                throw new InvalidDataException(Strings.PreferencesSchemaMismatch);
+            }
+            return value;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException && ex is not FileNotFoundException and not DirectoryNotFoundException)
+        {
+            try
+            {
+                string unreadable = UserDataRepair.MoveUnreadable(path);
+                string legacy = unreadable + ".legacy";
+                Dordator.Client.Storage.StorageIntegrity.AtomicWrite(Dordator.Client.Storage.StorageIntegrity.ProtectedKind.Preferences, legacy,
+                    JsonSerializer.SerializeToUtf8Bytes(StoredAccountSessionService.LegacyPreferences(), ClientJsonContext.Default.Preferences));
+                ExternalAuthConsent.UpgradePrivate(legacy);
+                Validate(legacy);
+            }
+            catch { }
+            throw new UserDataCorruptException(Strings.PreferencesRecoveryWarning, ex);
+        }
+    }
+
+    async Task EnsureNodeSelectionsLoadedAsync(CancellationToken ct, bool repairAtStartup = false)
+    {
+        await nodeSelectionWrite.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            if (nodeSelectionsLoaded)
+            {
+                return;
+            }
+            // After an unavailable target, the stored choices are dropped and automatic selection
+            // runs instead.
+            if (autoSelectionAfterUnavailableTarget)
+            {
+                StoredProfile currentProfile = CurrentProfile;
+                selectedNodeGroups.Clear();
+                nodeSelectionsLoaded = true;
+                INodeSelectionService selection = new NodeSelectionService(currentProfile, Snapshot.AccountScope, Snapshot.AutomationAccountIdentity,
+                    () => accountSession?.SubmitNodeSelectionAsync(currentProfile.Id, currentProfile.AccountScope, Snapshot.AutomationAccountIdentity, null, Volatile.Read(ref authenticationIntent), CancellationToken.None),
+                    activeConfiguration ?? ConfigurationEditing.EffectivePath(currentProfile, ConfigurationDirectory));
+                await ApplyAutomaticNodeSelectionAsync(currentProfile, selection, ct).ConfigureAwait(false);
+                return;
+            }
+            StoredProfile selectedProfile = CurrentProfile;
+            string expectedIdentity = Snapshot.AutomationAccountIdentity;
+            long expectedIntent = Volatile.Read(ref authenticationIntent);
+            INodeSelectionService service = new NodeSelectionService(
+                selectedProfile,
+                Snapshot.AccountScope,
+                expectedIdentity,
+                () => accountSession?.SubmitNodeSelectionAsync(selectedProfile.Id, selectedProfile.AccountScope, expectedIdentity, null, expectedIntent, CancellationToken.None),
+                fallbackDirectory: ConfigurationDirectory);
+            NodeSelectionService.LoadResult? responsibleLoad = repairAtStartup
+                ? await service.LoadAsync(ct).ConfigureAwait(false)
+                : null;
+            Dictionary<string, string> loadedSelections = responsibleLoad is not null
+                ? service.SelectionsForLoad(CurrentProfile, responsibleLoad, new Dictionary<string, long>(nodeSelectionTickets, StringComparer.Ordinal), ref nodeSelectionSequence,
+                    claim => authenticationIntent == expectedIntent
+                    && string.Equals(selectedProfile.Id, CurrentProfile.Id, StringComparison.Ordinal)
+                    && string.Equals(expectedIdentity, Snapshot.AutomationAccountIdentity, StringComparison.Ordinal)
+                    && string.Equals(selectedProfile.AccountScope, CurrentProfile.AccountScope, StringComparison.Ordinal))
+                : await service.LoadSelectionsAsync(CurrentProfile,
+                    new Dictionary<string, long>(nodeSelectionTickets, StringComparer.Ordinal), ref nodeSelectionSequence, ct).ConfigureAwait(false);
+            // A load with a warning, or an empty load, resets the selections to empty but still
+            // marks them loaded, so the load is not retried.
+            if (responsibleLoad?.Warning is not null || !loadedSelections.Any())
+            {
+                selectedNodeGroups.Clear();
+                nodeSelectionsLoaded = true;
+                return;
+            }
+            selectedNodeGroups.Clear();
+            nodeSelectionsLoaded = true;
+            StoredProfile profile = CurrentProfile;
+            Dictionary<string, string> scopedSelections = service.ForCurrentProfile(profile, loadedSelections);
+            foreach (KeyValuePair<string, string> choice in scopedSelections)
+            {
+                selectedNodeGroups[choice.Key] = SelectionKey(profile, choice.Key);
+            }
+            // Only in TUN mode are the loaded choices written back at once.
+            if (Snapshot.Settings.Mode == ProxyMode.Tun && scopedSelections.Count > 0)
+            {
+            await SaveNodeSelectionsAsync(profile, scopedSelections, ct).ConfigureAwait(false);
+            }
+        }
+        finally
+        {
+            nodeSelectionWrite.Release();
+        }
+    }
+
+    internal static (string Group, string Name)? ProjectManagedAutomaticSelection(Dictionary<string, string> choices, NodeGroupState grouping, bool managed, string mode)
+    {
+        // Returns null unless the profile is managed and in TUN mode, the primary group is manual,
+        // and any terminal pin names that group.
+        if (!managed || mode != ProxyMode.Tun)
+        {
+            return null;
+        }
+        NodeGroupItem? primary = NodeGroupPresentation.Create(grouping, mode, default).Primary;
+        if (primary is null || !NodeGroupPresentation.IsManual(primary.Kind)
+            || grouping.TerminalTarget is { } pin && pin != primary.Name)
+        {
+            return null;
+        }
+        // A valid current choice is kept. Otherwise the first member that is not a known special
+        // entry is written into choices.
+        if (choices.TryGetValue(primary.Name, out string? current) && primary.Members.Contains(current, StringComparer.Ordinal))
+        {
+            return null;
+        }
+        string? candidate = primary.Members.FirstOrDefault(item => !NodeGroupPresentation.IsKnown(item));
+        if (candidate is null)
+        {
+            return null;
+        }
+        choices[primary.Name] = candidate;
+        return (primary.Name, candidate);
+    }
+
+    void CaptureNodeInventory(NodeGroupState actual, JsonObject? providers = null)
+    {
+        // Only the live configuration owned by this process is captured.
+        if (activeConfiguration is null || !ownsConnection)
+        {
+            return;
+        }
+        StoredProfile profile = CurrentProfile;
+        OfflineNodeInventory.Metadata metadata = OfflineNodeInventory.Capture(ProfileForLiveInventory(profile), Snapshot.Settings, activeConfiguration, actual, configurationHelpers,
+            chainedEntries, providers);
+        // A new dictionary replaces the old one, so readers holding the previous reference never
+        // see it change.
+        nodeInventoryCache = new Dictionary<string, OfflineNodeInventory.Metadata>(nodeInventoryCache, StringComparer.Ordinal)
+        {
+            [InventoryCacheKey(profile, Snapshot.AutomationAccountIdentity)] = metadata
+        };
+    }
+
+    NodeSelectionScope CaptureNodeSelectionScope(ClientRequest request)
+    {
+        StoredProfile profile = CurrentProfile;
+        NodeSelectionScope scope = new(
+            profile.Id,
+            ConfigurationEditing.Revision(profile),
+            Snapshot.AutomationAccountIdentity,
+            Volatile.Read(ref authenticationIntent),
+            Snapshot.NodeInventoryRevision,
+            Snapshot.Phase,
+            Snapshot.Settings.Mode,
+            Interlocked.Read(ref connectionGeneration));
+        CheckNodeSelectionScope(scope, request, CancellationToken.None);
+        return scope;
+    }
+
+    void CheckNodeSelectionScope(NodeSelectionScope scope, ClientRequest request, CancellationToken ct)
+    {
+        CheckProfileIdentity(scope.Identity, scope.AuthenticationIntent, ct);
+        StoredProfile profile = CurrentProfile;
+        if (!string.Equals(scope.ProfileId, profile.Id, StringComparison.Ordinal)
+            || scope.ProfileRevision != ConfigurationEditing.Revision(profile)
+            || scope.InventoryRevision.Length == 0
+            || scope.InventoryRevision != Snapshot.NodeInventoryRevision
+            || scope.Phase != Snapshot.Phase
+            || scope.Mode != Snapshot.Settings.Mode
+            || scope.ConnectionGeneration != Interlocked.Read(ref connectionGeneration)
+            || request.ExpectedAccountIdentity is not null && request.ExpectedAccountIdentity != scope.Identity
+            || request.ExpectedProfileRevision is not null && request.ExpectedProfileRevision != scope.ProfileRevision
+            || request.ExpectedInventoryRevision is not null && request.ExpectedInventoryRevision != scope.InventoryRevision)
+        {
+            throw new InvalidOperationException(Strings.NodeInventoryChanged);
+        }
+        if (cleanupPending && !ownsConnection || Snapshot.NeedsStopRetry || Snapshot.Phase is ConnectionPhase.Connecting or ConnectionPhase.Disconnecting)
+        {
+            throw new InvalidOperationException(Strings.LinuxCleanupPending);
+        }
+        // An automation-context request requires a live connection owned by this process.
+        if (request.ExpectedAutomationContext is not null && (!ownsConnection || Snapshot.Phase != ConnectionPhase.Connected))
+        {
+            throw new InvalidOperationException(Strings.SelectionSessionChanged);
+        }
+    }
+
+    async Task SelectInventoryNodeAsync(ClientRequest request, NodeSelectionScope scope, CancellationToken ct)
+    {
+        ClientSnapshot? committed = null;
+        ConfigurationProjectionContext? context = null;
+        bool published = false;
+        long gate = await locks.WaitTurnAsync(ct).ConfigureAwait(false);
+        try
+        {
+        CheckNodeSelectionScope(scope, request, ct);
+        OfflineNodeInventory.Metadata metadata = nodeInventoryCache.GetValueOrDefault(InventoryCacheKey(CurrentProfile, scope.Identity))
+            ?? throw new InvalidOperationException(Strings.RuntimeInventoryUnavailable);
+        // A health request skips the inventory lookup and only refreshes the health state.
+        GlobalNodePicker.Route request_ = IsHealth(request.Body)
+            ? new GlobalNodePicker.Route(Snapshot.Health, "", "", Strings.HealthRefreshing)
+            : GlobalNodePicker.Resolve(request.Body, metadata, Strings.NoNodeInventory);
+        // Routes with a group go through the elevated manual path and end there.
+        if (request_.Group is not null)
+        {
+            await ApplyManualRouteAsync(request_, ct => CheckNodeSelectionScope(scope, request, ct), ct).ConfigureAwait(false);
+            return;
+        }
+        StoredProfile selectedProfile = CurrentProfile;
+        bool connectedRuntime = Snapshot.Phase == ConnectionPhase.Connected;
+        string refreshIdentity = Snapshot.AutomationAccountIdentity;
+        long refreshIntent = Volatile.Read(ref authenticationIntent);
+        INodeSelectionService service = new NodeSelectionService(
+            selectedProfile, Snapshot.AccountScope, refreshIdentity,
+            () => accountSession?.SubmitNodeSelectionAsync(selectedProfile.Id, selectedProfile.AccountScope, refreshIdentity, connectedRuntime ? activeConfiguration : null, refreshIntent, CancellationToken.None),
+            activeConfiguration ?? ConfigurationEditing.EffectivePath(selectedProfile, ConfigurationDirectory));
+        (Dictionary<string, string> durableNodeSelections, string? missingGroup) = service.Remember(selectedProfile, CurrentNodeSelections(selectedProfile, Snapshot.NodeGroups), metadata, null, null) is { } durable
+            ? (durable.Selections, durable.Name)
+            : (new Dictionary<string, string>(StringComparer.Ordinal), null);
+        ct.ThrowIfCancellationRequested();
+        CheckNodeSelectionScope(scope, request, ct);
+        if (connectedRuntime)
+        {
+            NodeSelectionService.SelectionPlan selectionPlan = service.Prepare(selectedProfile, durableNodeSelections, metadata, request_.Node, request_.Node);
+            // Recorded before the live switch, so a concurrent load sees this choice as the
+            // newest.
+            AcceptNodeSelection(SelectionKey(selectedProfile, request_.Group));
+            ConnectedTransaction? transaction = transactions.Current;
+            if (transaction is null)
+            {
+                throw new InvalidOperationException(Strings.NodeInventoryChanged);
+            }
+            // When the transaction is not ready, an offline reservation built from the current
+            // state is used instead.
+            bool accepted = await transaction.WaitUntilConfigurationReadyAsync(ct).ConfigureAwait(false);
+            try
+            {
+                OperationResult reservation = new Action<CancellationToken>(ct => CheckNodeSelectionScope(scope, new ClientRequest("", ""), ct)).ThrowOnFailure();
+                    ElevatedLifecycleRequest reservationRequest = new ElevatedLifecycleRequest(
+                        Snapshot.AutomationAccount, CurrentProfile,
+                        Snapshot.Settings with { Mode = ProxyMode.ConfigOnly }, reservation, scope.Phase);
+                    LifecycleReservation selectionReservation = accepted
+                        ? await new NodeClient(helper.Value, transactions.Worker, transactions.Recovery, context: null, owner).Runtime.GetConfigurationReservationAsync(reservationRequest, ct).ConfigureAwait(false)
+                        : new LifecycleReservation(selectedProfile, ProxyMode.ConfigOnly, transaction.Context, transaction.Context.GetSelectionContext(), ConfigurationEditing.EffectivePath(selectedProfile, ConfigurationDirectory), CurrentNodeSelections);
+                await new Action<CancellationToken>(ct => CheckNodeSelectionScope(scope, new ClientRequest("", ""), ct)).ThrowOnFailure(ct);
+                    await selectionReservation.Context.Scope.AcquireSelectionScopeAsync(
+                        selectedProfile, selectionReservation.Mode, selectionReservation.Context, ownsConnection, ct).ConfigureAwait(false);
+                Dictionary<string, string> requestedSelection = new(StringComparer.Ordinal) { [request_.Group] = request_.Node };
+                await selectionReservation.SelectAsync(requestedSelection, ct).ConfigureAwait(false);
+                await service.CommitWithSelectedKeysAsync(selectedProfile, durableNodeSelections, metadata, request_.Node, request_.Node, ct).ConfigureAwait(false);
+                committed = Snapshot with { NodeGroups = service.With(Snapshot.NodeGroups, selectionPlan.Values), StatusChanged = false, LastSelection = request.Title, LastSelectionLogPath = null, Status = SelectionStatus(missingGroup) };
+                published = true;
+                    await new Action<CancellationToken>(ct =>
+                    {
+                        CheckNodeSelectionScope(scope, new ClientRequest("", ""), ct);
+                        lock (rewriteCacheStateLock)
+                        {
+                            link.ValidateRevision(selectedProfile.Id, Snapshot.ProviderSnapshot?.Revision ?? 0);
+                            link.PinRewriteDependencies(ManagedRewrite.OptionRules(Snapshot.Settings, true));
+                            link.ApplyCached(selectedProfile.Id, metadata.Names, selectionPlan.Names, missingGroup is not null);
+                            _ = Interlocked.Increment(ref nodeSelectionSequence);
+                            nodeInventoryCache = new Dictionary<string, OfflineNodeInventory.Metadata>(nodeInventoryCache, StringComparer.Ordinal)
+                            {
+                                [InventoryCacheKey(selectedProfile, Snapshot.AutomationAccountIdentity)] = ManagedRewrite.Apply(metadata, ManagedRewrite.OptionRules(Snapshot.Settings, true),
+                                    new Dictionary<string, string>(StringComparer.Ordinal), link.SuppressedNames, [], link.KnownNames, link.AuthoritativeNames)
+                            };
+                        }
+                    ct.ThrowIfCancellationRequested();
+                    }).ThrowOnFailure(ct);
+                // Marked only after the remote switch, the durable commit and the cache update
+                // have all succeeded.
+                selectionReservation.MarkSelectionCommitted();
+            }
+            finally
+            {
+                // The context is kept only when the live reservation was used, so the finally
+                // below completes only that transaction.
+                context = accepted ? transaction.Context : null;
+            }
+        }
+        else
+        {
+            // Offline selection is refused while this process still owns a connection that is not
+            // connected.
+            if (ownsConnection)
+            {
+                throw new InvalidOperationException(Strings.LinuxCleanupPending);
+            }
+            await service.CommitAsync(selectedProfile, durableNodeSelections, metadata, request_.Node, request_.Node, ct).ConfigureAwait(false);
+            NodeGroupState next = new NodeSelectionService(selectedProfile, Snapshot.AccountScope).With(Snapshot.NodeGroups, service.PreviewOffline(selectedProfile, request_.Group, request_.Node, CurrentNodeSelections(selectedProfile, Snapshot.NodeGroups), metadata));
+            committed = Snapshot with { NodeGroups = next, StatusChanged = false, LastSelection = request.Title, LastSelectionLogPath = null, Status = SelectionStatus(missingGroup) };
+            published = true;
+                await new Action<CancellationToken>(ct =>
+                {
+                    CheckNodeSelectionScope(scope, new ClientRequest("", ""), ct);
+                    lock (rewriteCacheStateLock)
+                    {
+                        _ = Interlocked.Increment(ref nodeSelectionSequence);
+                        nodeInventoryCache = new Dictionary<string, OfflineNodeInventory.Metadata>(nodeInventoryCache, StringComparer.Ordinal)
+                        {
+                            [InventoryCacheKey(selectedProfile, Snapshot.AutomationAccountIdentity)] = ManagedRewrite.Apply(metadata, ManagedRewrite.OptionRules(Snapshot.Settings, false),
+                                new Dictionary<string, string>(StringComparer.Ordinal), [], [], [], [])
+                        };
+                    }
+                    ct.ThrowIfCancellationRequested();
+                }).ThrowOnFailure(ct);
+        }
+        AcceptNodeSelection(SelectionKey(selectedProfile, request_.Group));
+        }
+        finally
+        {
+            try
+            {
+                await profileMutationFence.WaitAsync(CancellationToken.None).ConfigureAwait(false);
+                try
+                {
+                    // Completes only if the same transaction is still current, under the fence, so
+                    // profile changes cannot race with it.
+                    if (context?.Equals(transactions.Current?.Context) == true)
+                    {
+                        transactions.CompleteConfigurationSelection();
+                    }
+                }
+                finally { profileMutationFence.Release(); }
+            }
+            finally { locks.Release(gate); }
+        }
+        // Published after the gate is released, so listeners can issue new requests without
+        // deadlocking.
+        if (committed is not null)
+        {
+            Publish(committed);
+        }
+    }
+
+    async Task ApplyManualRouteAsync(GlobalNodePicker.Route route, Action<CancellationToken> check, CancellationToken ct)
+    {
+        check(ct);
+        await new ElevatedLifecycleCoordinator(locks, transactions, link, ownsConnection).ApplyManualRouteAsync(route,
+            request => new ElevatedLifecycleRequest(request.Account, request.Profile, request.Settings, request.CheckIdentity.ThrowOnFailure(), request.Phase),
+            async context =>
+            {
+                NodeClient client = new(helper.Value, transactions?.Worker, transactions?.Recovery, context, owner);
+                EffectiveConfiguration effective = (activeConfiguration is not null, context as ConnectedTransaction) switch
+                {
+                    (true, ConnectedTransaction transaction) => transaction.Configuration,
+                    (true, _) => throw new InvalidOperationException(Strings.LinuxCleanupPending),
+                    _ => await new RuntimeProfileBuilder(configurationTransactions, ConfigurationDirectory)
+                        .BuildAsync(context.LifecycleRequest(), ct).ConfigureAwait(false)
+                };
+                OperationResult targetIdentity = check.ThrowOnFailure();
+                // The active configuration is replaced before capture, because capture reads it.
+                activeConfiguration = effective.Content;
+                lock (rewriteCacheStateLock)
+                {
+                    _ = Interlocked.Increment(ref nodeSelectionSequence);
+                    configurationHelpers = effective.Helpers.ToHashSet(StringComparer.Ordinal);
+                    chainedEntries = effective.ChainedEntries.ToHashSet(StringComparer.Ordinal);
+                    nodeInventoryCache.Clear();
+                }
+                try
+                {
+                    CaptureNodeInventory(await client.GetNodeInventoryAsync(Snapshot.Controller, Snapshot.Secret, BackgroundOrder(), ct).ConfigureAwait(false),
+                        link.LastProviderSnapshot.CurrentValue is { } provider ? await client.Runtime.GetProvidersJsonAsync(ct).ConfigureAwait(false) : null);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    // If the live inventory fetch fails, the cached inventory is reapplied. A
+                    // missing cache entry throws here.
+                    OfflineNodeInventory.Metadata metadata = nodeInventoryCache[InventoryCacheKey(CurrentProfile, Snapshot.AutomationAccountIdentity)];
+                    lock (rewriteCacheStateLock)
+                    {
+                        link.ApplyCached(Snapshot.ProfileId, metadata.Names, isoSelections.CurrentValue ?? new Dictionary<string, string>(StringComparer.Ordinal), false);
+                    }
+                }
+                targetIdentity = check.ThrowOnFailure();
+                await client.SelectOnlyAsync(route.Group, route.Node, ct).ConfigureAwait(false);
+                await Passthrough(route.Node);
+                OfflineNodeInventory.Metadata metadataCached = nodeInventoryCache[InventoryCacheKey(CurrentProfile, Snapshot.AutomationAccountIdentity)];
+                NodeGroupState selected = new NodeSelectionService(CurrentProfile, Snapshot.AccountScope).OfflineGraph(Snapshot.NodeGroups, route.Group, route.Node);
+                ClientSnapshot details = await client.CaptureNodeDetailsAsync(Snapshot with
+                {
+                    NodeGroups = selected,
+                    LastLatency = [.. Snapshot.LastLatency.Where(item => metadataCached.Items.ContainsKey(item.Name))]
+                }, metadataCached.Groups, ct).ConfigureAwait(false);
+                targetIdentity = check.ThrowOnFailure();
+                Publish(details with
+                {
+                    NodeGroups = selected,
+                    LastSelection = route.Title,
+                    LastSelectionLogPath = null,
+                    Status = route.Message
+                });
+            }, ct, check).ConfigureAwait(false);
+    }
+
+    void AcceptNodeSelection(string key)
+    {
+        Dictionary<string, long> tickets = new(nodeSelectionTickets, StringComparer.Ordinal);
+        // Each accepted key gets the next sequence number, and a copy is swapped in so readers see
+        // a consistent map.
+        tickets[key] = ++nodeSelectionSequence;
+        nodeSelectionTickets = tickets;
+    }
+}

@@ -1,0 +1,292 @@
+using System.Text.Json.Nodes;
+using Dordator.Client.Backend;
+using Dordator.Client.Infrastructure;
+using Dordator.Client.Localization;
+using Dordator.Client.UI;
+using Dordator.Shared;
+
+namespace Dordator.Client.Runtime;
+
+public sealed partial class ClientController
+{
+    /// <summary>
+    /// Skips the checks when routing settings are unchanged. Otherwise the account must still
+    /// match, and with no profile, template and override fields must stay unchanged.
+    /// </summary>
+    private void ValidateRoutingSettingsChange(ClientRequest request)
+    {
+        var settings = request.Settings ??
+            throw new InvalidOperationException(L.T(L.SubmittedDataBroken));
+        if (CustomRoutingRules.SameSettings(Snapshot.Settings, settings))
+        {
+            return;
+        }
+        if (request.ExpectedAccountIdentity is {} expectedAccount &&
+            expectedAccount != Snapshot.AutomationAccountIdentity)
+            throw new InvalidOperationException(L.T(L.AccountSnapshotStale));
+        if (Snapshot.ProfileId.Length == 0)
+        {
+            if (!string.IsNullOrEmpty(request.Id) ||
+                !string.IsNullOrEmpty(request.ExpectedProfileRevision))
+            {
+                throw new InvalidOperationException(L.T(L.AccountSnapshotStale));
+            }
+            if (settings.TemplateContent !=
+                    Snapshot.Settings.TemplateContent ||
+                settings.TemplateIncludeDirect !=
+                    Snapshot.Settings.TemplateIncludeDirect ||
+                settings.ConfigOverride !=
+                    Snapshot.Settings.ConfigOverride)
+            {
+                throw new InvalidOperationException(
+                    L.T(L.ValidationRejected));
+            }
+            CustomRoutingRules.ValidateWithoutProfile(
+                settings,
+                ProfileRepository.Parse);
+            return;
+        }
+        var profile = CurrentProfile;
+        // Managed profiles cannot change template or override fields.
+        if (profile.IsManaged &&
+            (settings.TemplateContent !=
+                    Snapshot.Settings.TemplateContent ||
+                settings.TemplateIncludeDirect !=
+                    Snapshot.Settings.TemplateIncludeDirect ||
+                settings.ConfigOverride !=
+                    Snapshot.Settings.ConfigOverride))
+        {
+            throw new InvalidOperationException(
+                L.T(L.ValidationRejected));
+        }
+        // The request must target the current profile revision, so edits based on an older
+        // revision are rejected.
+        if (request.Id != profile.Id ||
+            request.ExpectedProfileRevision !=
+                ConfigurationEditing.Revision(profile))
+        {
+            throw new InvalidOperationException(L.T(L.AccountSnapshotStale));
+        }
+        // Non-rule modes also get profile-independent rule validation before profile validation.
+        if (settings.Mode != ConfigurationText.ModeRule)
+        {
+            CustomRoutingRules.ValidateWithoutProfile(
+                settings,
+                ProfileRepository.Parse);
+        }
+        ProfilePreparation.ValidateForSave(
+            profile,
+            settings);
+    }
+
+    /// <summary>
+    /// Bumps the intent first so validations that finish after cancellation are seen as superseded.
+    /// </summary>
+    private void CancelSemanticValidation()
+    {
+        Interlocked.Increment(ref semanticValidationIntent);
+        foreach (var cancellation in semanticValidations.Keys)
+        {
+            try { cancellation.Cancel(); }
+            catch (ObjectDisposedException) { }
+        }
+    }
+
+    private Task<SaveConfigurationValidation> ValidateProfileForSaveAsync(
+        StoredProfile profile,
+        ClientSettings settings,
+        CancellationToken ct,
+        string? preparedConfiguration = null,
+        string[]? auditedWarnings = null,
+        string? coreVersion=null)
+        => ValidateProfileForSaveCoreAsync(
+            profile,
+            settings,
+            ct,
+            preparedConfiguration,
+            auditedWarnings,
+            prepareDefaultGeo: true,
+            importGroupDefinitions: null,
+            coreVersion: coreVersion);
+
+    /// <summary>
+    /// After the initial validation, a revision with content whose result is not confirmed by
+    /// reference redownload is validated again with fresh geo assets and fresh effects,
+    /// fingerprinted against the saved revision and installed inputs. Accepted results always carry
+    /// the current geo warnings.
+    /// </summary>
+    private async Task<SaveConfigurationValidation> ValidateProfileForSaveCoreAsync(
+        StoredProfile profile,
+        ClientSettings settings,
+        CancellationToken ct,
+        string? preparedConfiguration,
+        string[]? auditedWarnings,
+        bool prepareDefaultGeo,
+        string? importGroupDefinitions = null,
+        string? coreVersion=null)
+    {
+        if (prepareDefaultGeo)
+        {
+            await Runtime.PreparePortableDefaultGeoAsync(profile,settings,CheckDefaultGeoPreparationScope,ct);
+        }
+        else
+        {
+            await Runtime.PortableDefaultGeoIdsAsync(profile,settings,CheckDefaultGeoPreparationScope,ct);
+        }
+        var validation = await runtimeValidation!.ForProfileSaveAsync(
+            profile,
+            ProfileRoot,
+            settings,
+            effects => RuntimeValidationFactory.SaveCurrentState(
+                audit!,
+                updaterProfilePath,
+                rewrite,
+                new RewriteState(new RewriteUserPreference(settings.RewriteEnabled,settings.RewriteTunInterface,settings.RewriteExternalController,settings.RewriteAllowUdp,settings.RewriteDisableQuic,settings.RewriteResourceMirror,settings.RewriteCustomGeoSite,settings.RewriteCustomGeoIp,settings.RewriteCustomMmdb),settings.Controller,savedControllerRewriteSnapshot,savedMixedRewriteSnapshot,rewrite.StoredPreferenceWasSemanticallyRepaired),
+                RuntimeProcess.ReadinessProjector(backend!, clashApi!),
+                RuntimeProcess.CurrentMaintainedToolsState(backend!, clashApi!),
+                preparedConfiguration == null
+                    ? null
+                    : new RuntimeValidationRenderState(
+                        profile,
+                        preparedConfiguration,
+                        importGroupDefinitions,
+                        auditedWarnings ?? []),
+                effects),
+            ct,
+            async (session, token) =>
+            {
+                var effective = await RewriteCandidateSupportAsync(
+                    profile,
+                    RewriteOperation.Guard(geoData!),
+                    publishFailure: false,
+                    validationSession: session,
+                    ct: token);
+                return (effective, effective);
+            },
+            checkScope:CheckDefaultGeoPreparationScope,
+            coreVersion:coreVersion);
+        if (validation is { Revision: not null } value &&
+            !SemanticValidationConfirmsResultWithReferenceRedownload(value.Validation) &&
+            !string.IsNullOrWhiteSpace(value.Definition.Content))
+        {
+            var definition = Runtime.StoredProviderDefinitionId(profile);
+            var environments = await runtimeValidation.EnvironmentScopesAsync(
+                definition,
+                ct);
+            var configurations = await runtimeValidation.ComputationsAcrossEnvironmentsAsync(
+                definition,
+                ct);
+            geoData!.ClearRejectedPrepares();
+            var candidateSupport = await RewriteCandidateSupportAsync(
+                profile,
+                validationSession:runtimeValidation.Session,
+                ct: ct);
+            await Runtime.PreparePortableDefaultGeoAsync(
+                profile,
+                settings,
+                scopes => geoData.PrepareAsync(
+                    GeoCacheScopesFor(value.Definition, settings, environments, configuration =>
+                        configuration != null && RuntimeValidationContent.Equivalent
+                            (value.Definition.Content,
+                                ConfigurationTransformer.Generate(configuration, settings, support: null))),
+                    scopes,
+                    ct),
+                ct);
+            var warnings=Runtime.GeoAssetWarnings(ct);
+            warnings.AddRange(candidateSupport);
+            var replayStates = await RuntimeValidationInputs.ValidationInputStatesAsync(
+                profile,
+                ProfileRoot,
+                ct);
+            validation = await runtimeValidation.WithFreshEffectsAsync(
+                definition,
+                configurations,
+                () => RuntimeValidationFactory.SaveCurrentState
+                    (audit!,updaterProfilePath,rewrite,
+                        new RewriteState(new RewriteUserPreference(settings.RewriteEnabled,settings.RewriteTunInterface,settings.RewriteExternalController,settings.RewriteAllowUdp,settings.RewriteDisableQuic,settings.RewriteResourceMirror,settings.RewriteCustomGeoSite,settings.RewriteCustomGeoIp,settings.RewriteCustomMmdb),settings.Controller,savedControllerRewriteSnapshot,savedMixedRewriteSnapshot,rewrite.StoredPreferenceWasSemanticallyRepaired),
+                        RuntimeProcess.ReadinessProjector(backend!, clashApi!),
+                        RuntimeProcess.CurrentMaintainedToolsState(backend!, clashApi!),
+                        new RuntimeValidationRenderState(
+                            value.Definition,
+                            value.Revision.Content,
+                            importGroupDefinitions,
+                            warnings.ToArray()),
+                        effects2=>effects2 with{ProfileRevision=value.Revision.ProfileRevision,ProviderInputFingerprint=value.Revision.ProviderInputFingerprint,Identity=replayStates.Profiles[profile.Id],LauncherExecutableFingerprint=replayStates.LauncherExecutable,MaintainedToolsFingerprint=replayStates.MaintainedTools,UpdaterFingerprint=replayStates.Updater,HostPackageFingerprint=replayStates.HostPackage}),
+                useCachedDependenciesBefore:value.Revision.Persisted,
+                useEarlierCacheEntry:true,
+                propagateFailure:false,
+                cancellationToken:ct);
+        }
+        return validation switch
+        {
+            SaveConfigurationValidationAccepted accepted =>
+                accepted with
+                {
+                    Warnings = Runtime.GeoAssetWarnings(ct)
+                },
+            _ => validation
+        };
+    }
+
+    /// <summary>
+    /// Prepares defaults for the first candidate; a second candidate is prepared with the same ids
+    /// only when ids exist, after clearing asset state so stale rejections do not carry over.
+    /// </summary>
+    private async Task<string[][]> PreparePortableDefaultGeoAsync(
+        StoredProfile[] candidates,
+        ClientSettings settings,
+        Action checkScope,
+        CancellationToken ct)
+    {
+        checkScope();
+        var ids = await Runtime.PortableDefaultGeoIdsAsync(
+            candidates[0],
+            settings,
+            checkScope,
+            ct);
+        await Runtime.PreparePortableDefaultGeoAsync(
+            candidates[0],
+            settings,
+            geoData!.PrepareAsync,
+            ct);
+        if (candidates.Length > 1 && ids.Length > 0)
+        {
+            ClearClashAssetState();
+            ResourcesChanged();
+            geoData.ClearRejectedPrepares();
+            await Runtime.PreparePortableDefaultGeoAsync(
+                candidates[1],
+                settings,
+                scopes => geoData.PrepareAsync(scopes, ids, ct),
+                ct);
+        }
+        return ids;
+    }
+
+    /// <summary>
+    /// Only replaceable geo variables need a scope. Default ids are added only with geo rewrite,
+    /// when the default cache is observed and they differ from the current resources.
+    /// </summary>
+    private async Task<GeoSaveScope> CaptureGeoSaveScopeAsync(
+        JsonObject effective,
+        CancellationToken ct)
+    {
+        if (!Runtime.UsesReplaceableGeoVariable(Runtime.GeoAssetVariable(effective)))
+        {
+            return new GeoSaveScope();
+        }
+        var scopes = new List<(string[] Ids,GeoCacheScope Scope)>([
+            (Snapshot.GeoResources, geoData!.Scope(Snapshot.GeoResources))]);
+        var cleared = cachesClearedOnStartup.Contains(Snapshot.ProfileId);
+        string[] defaults = rewrite.HasGeoRewrite
+                    ? DefaultGeoResourceIds.ToArray()
+                    : [];
+        if (Runtime.ObservesDefaultGeoCache(defaults, cleared) &&
+            !Snapshot.GeoResources.SequenceEqual(defaults, StringComparer.Ordinal))
+        {
+            scopes.Add((defaults, geoData.Scope(defaults)));
+        }
+        var keep = await geoData.CheckAsync(scopes.Select(value => value.Scope));
+        return new GeoSaveScope(keep, scopes.ToArray(), true);
+    }
+}

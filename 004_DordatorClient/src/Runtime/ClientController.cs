@@ -1,0 +1,1924 @@
+using System.Buffers.Binary;
+using System.Collections.Concurrent;
+using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
+using System.IO;
+using System.Net.Sockets;
+using System.Runtime.ExceptionServices;
+using System.Security.Principal;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading.Channels;
+using System.Windows;
+using System.Windows.Automation.Peers;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using Dordator.Client.Backend;
+using Dordator.Client.Configuration;
+using Dordator.Client.Panel;
+using Dordator.Client.Service;
+using Dordator.Client.UI;
+using Dordator.Client.Win32;
+using Dordator.Shared;
+using ServerControl = Dordator.Shared.Server;
+
+namespace Dordator.Client.Runtime;
+
+public sealed partial class ClientController : IClientController, IAsyncDisposable
+{
+    private long authenticationIntent;
+    private bool rememberCurrentSession;
+    private readonly SemaphoreSlim credentialMutation = new(1, 1);
+    private const string UncertainRememberingWarning = """
+当前登录可以继续使用，但保存登录偏好和清理旧记录未完成；下次启动仍可能恢复旧登录。请重试退出登录或修复本机存储权限。
+""";
+    private Uri officialWebsite = new("https://example.invalid/");
+    private VerificationCooldown emailCodeCooldown = new();
+    private ManagedClient? backend;
+    private PanelSession? accountSession;
+    private JsonElement? operatorConfiguration;
+    private string? backendScope;
+    private const string BackendNotConfigured = """
+Windows 账户服务尚未配置，可先使用游客模式导入配置。
+""";
+    private readonly object loginNodeSyncLock = new();
+    private CancellationTokenSource? loginNodeCancellation;
+    private Task? loginNodeWork;
+    private Task? manualAccountNodeWork;
+    private Task? manualAccountDrain;
+    private long manualAccountIntent;
+    private long loginDownloadsCommitted;
+    private PanelSubscription? workspaceSubscription;
+    private PanelSubscription? managedAccessSubscription;
+    private PanelAccount? purchaseAccount;
+    private HashSet<string> configurationHelpers = new(StringComparer.Ordinal);
+    private HashSet<string> chainedEntries = new(StringComparer.Ordinal);
+    internal const string UnconfirmedSourceNotice = "本地代理仍可用，来源更新结果未确认。重新连接后可再次更新。";
+    private string? runtimeRevision;
+    private volatile bool configurationApplyUnknown;
+    private int controllerReadinessFailures;
+    private int systemProxyFailures;
+    private CancellationTokenSource? systemProxyRetryCancellation;
+    private const string CoreStatisticsUnavailableNotice = "状态暂时无法刷新，内核仍有响应；流量合计为上次记录。";
+    private readonly string directory;
+    private ProfileRepository repository;
+    private readonly SystemProxyManager proxy;
+    private readonly IConnectionService service;
+    private readonly SemaphoreSlim operation = new(1, 1);
+    private readonly CancellationTokenSource stopping = new();
+    private readonly Task monitor;
+    private List<StoredProfile> profiles = [];
+    private bool loaded;
+    private bool repairStartupPreferenceLock;
+    private volatile bool startupStorageBusy;
+    private const string StorageBusyNotice = "本机数据文件正被占用，解除占用后客户端会自动重试。";
+    private volatile bool connectionLifecycleStarted;
+    private readonly bool suppressLaunchResume;
+    private bool ownsConnection;
+    private string? runningCoreVersion;
+    private int? pendingProxyRecoveryPort;
+    private bool cleanupPending;
+    private readonly object disposalLock = new();
+    private bool disposing;
+    private Task? disposal;
+    private bool retainingProxyListener;
+    private CancellationTokenSource? exitLeaseStop;
+    private Task? exitLease;
+    private long connectionGeneration;
+    private bool testing;
+    private CancellationTokenSource? testCancellation;
+    private Task? latencyRun;
+    private DateTimeOffset lastConnectionSample = DateTimeOffset.UtcNow;
+    private long lastUpload;
+    private long lastDownload;
+    private ClientSnapshot? snapshot;
+    private EventHandler? snapshotChanged;
+    private string CurrentAccountScope = "";
+    private const string DepositUnknown = """
+充值提交结果尚未确认。请核对订单，必要时联系客服；不会自动重复提交。
+""";
+    private readonly DiagnosticsJournal diagnostics;
+    private bool? directTrayAdded;
+    private bool? desktopTrayRegistered;
+    private readonly IConfigurationFieldAuditRunner fieldAuditRunner = new ProcessConfigurationFieldAuditRunner(AppContext.BaseDirectory);
+    private string[] configurationWarnings = [];
+    private FileSystemWatcher? fileProviderWatcher;
+    private readonly Dictionary<string, ProviderSourceId> fileProviderNames = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<ProviderSourceId, DateTimeOffset> fileProviderDue = [];
+    private readonly object folderSyncLock = new();
+    private CancellationTokenSource? folderSyncCancellation;
+    private Task? folderSyncRun;
+    private Task? folderSyncMonitor;
+    private string? folderSyncDeviceId;
+    private bool folderSyncInitialized;
+    [SuppressMessage("Reliability", "CA2213:Disposable fields should be disposed", Justification = "Disposal coordinates cancellation, observation, exit lease, and shared pending-script draining.")]
+    private GeoSchedule geoSchedule = new();
+    private Task? automaticGeoRun;
+    private GeoResourceStore? geoStore;
+    private readonly GeoResourceDownload geoResourceDownload = new();
+    private readonly object geoStoreLock = new();
+    private GeoRuntimePlan? activeGeoPlan;
+    private CancellationTokenSource? geoChangeCancellation;
+    private readonly HashSet<Task> geoOperations = [];
+    private long geoIntent;
+    private string geoRuntimeFingerprint = "";
+    [SuppressMessage("Reliability", "CA2213:Disposable fields should be disposed", Justification = "Continuous latency work stops during controller disposal and is owned by the controller lifecycle.")]
+    private readonly AutomaticLatencySchedule automaticLatency = new();
+    private long manualLatencyIntent;
+    private ConcurrentBag<Task<ServiceReply>> latencyRequests = [];
+    private readonly Dictionary<string, LatencyState> latencyStates = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, string> latencyPreparedSources = new(StringComparer.Ordinal);
+    private DateTimeOffset latencyHistoryAfter = DateTimeOffset.UtcNow;
+    private (string Url, int TimeoutMilliseconds) savedLatencySettings = (ClientSettings.DefaultLatencyUrl, ClientSettings.DefaultLatencyTimeoutMilliseconds);
+    private string? testingUrl;
+    private readonly HashSet<string> testingNodes = new(StringComparer.Ordinal);
+    private string[] latencySourceNames = [];
+    private JsonObject latencyInventory = new();
+    private JsonObject latencyProviders = new();
+    private ManagedAccessSnapshot managedAccess = new();
+    private ManagedAccessProof managedAccessProof = new();
+    private Func<AccessClock> accessClock = static () => AccessClock.Capture(new SystemAccessTimeSource());
+    private DiscoveryOptions backendDiscovery = new();
+    private Dordator.Client.Storage.ICredentialStore backendCredentials = Dordator.Client.Storage.LocalCredentialStore.Default;
+    private SiteResolution? managedResolution;
+    private HttpClient? managedPublicHttp;
+    private TimeProvider managedRefreshClock = TimeProvider.System;
+    private readonly object managedRefreshSync = new();
+    private CancellationTokenSource? managedRefreshCancellation;
+    private Task? managedRefreshRun;
+    private readonly HashSet<string> loadedAccountSections = new(StringComparer.Ordinal);
+    private readonly IMrsRuleConverter mrsRuleConverter;
+    private readonly Func<Uri, IReadOnlyDictionary<string, string[]>, CancellationToken, Task<byte[]>> providerBytesFetcher;
+    private readonly object mrsPreparationLock = new();
+    private readonly Dictionary<CancellationTokenSource, TaskCompletionSource> mrsPreparations = [];
+    private readonly HashSet<CancellationTokenSource> mrsCompletedPreparations = [];
+    private long mrsPreparationIntent;
+    private volatile bool mrsCleanupPending;
+    private readonly INodeDetectionCoreFactory nodeDetectionCoreFactory;
+    private readonly INodeDetectionRunner nodeDetectionRunner;
+    private NodeDetectionSession? nodeDetectionSession;
+    private NodeDetectionScope? completedNodeDetectionScope;
+    private string? completedNodeDetectionTarget;
+    private long nodeDetectionIntent;
+    private Dictionary<string, string>? nodeSelections;
+    private bool nodeSelectionsLoaded;
+    private Dictionary<string, long>? nodeSelectionTickets;
+    private long nodeSelectionSequence;
+    private Dictionary<string, OfflineNodeInventory.Metadata> nodeInventoryCache = [];
+    private StoredProfile? inventoryProfile;
+    private ClientSettings? inventorySettings;
+    private OfflineNodeInventory.Metadata? inventoryMetadata;
+    private OfflineNodeInventory.Metadata? inventoryLive;
+    private string? inventoryIdentity;
+    private bool inventoryHasHttpSources;
+    private ScriptNotificationCenter? scriptNotifications;
+    private readonly Channel<QueuedNotification> notificationQueue = Channel.CreateBounded<QueuedNotification>(new BoundedChannelOptions(64)
+    {
+        SingleReader = true,
+        FullMode = BoundedChannelFullMode.Wait
+    });
+    private Task? notificationPump;
+    private long rewriteNotificationGeneration;
+    private long droppedNotifications;
+    private Func<ScriptNotificationActivation, CancellationToken, Task>? notificationRewriteRefresh;
+    private Func<CancellationToken, Task>? notificationSubscriptionRefresh;
+    private Func<Guid?, CancellationToken, Task>? notificationCommandRefresh;
+    private OfflineLatencySession? offlineLatency;
+    private long utilityIntent;
+    private LatencyScope? inventoryFailureScope;
+    private string? inventoryLoadError;
+    private PortableCandidate? portableCandidate;
+    private readonly Func<Uri, SubscriptionDownloadOptions, int?, CancellationToken, Task<string>> subscriptionFetcher;
+    private readonly SemaphoreSlim profileSelections = new(1, 1);
+    private RequestRouteMemory routeMemory = new();
+    private readonly object profileRefreshSync = new();
+    private readonly Dictionary<string, CancellationTokenSource> profileRefreshCancellations = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, CancellationTokenSource> manualProfileRefreshCancellations = new(StringComparer.Ordinal);
+    private readonly HashSet<string> cancelledQueuedProfiles = [];
+    private CancellationTokenSource? profileRefreshBatchCancellation;
+    private Task? manualProfileRefreshRun;
+    private readonly ProviderMaterialCache providerMaterialCache;
+    private readonly object providerCacheCommitLock = new();
+    private long providerCacheIntent;
+    private readonly SemaphoreSlim providerIntervalWake = new(0);
+    private readonly Dictionary<ProviderSourceId, ProviderIntervalEntry> providerIntervals = [];
+    private StoredProfile? providerIntervalProfile;
+    private ClientSettings? providerIntervalSettings;
+    private string providerIntervalAccountIdentity = "";
+    private string? providerIntervalAccountScope;
+    private object? providerIntervalBackend;
+    private object? providerIntervalSession;
+    private (bool Resolved, bool Authorized, string? Scope) providerIntervalAccountState = (false, false, null);
+    private long providerIntervalGeneration;
+    private long providerIntervalAuthentication;
+    private DateTimeOffset providerIntervalObservedAt;
+    private int manualNodeSourceRefreshWaiters;
+    private bool nodeSourceRefreshAutomatic;
+    private readonly Func<Uri, IReadOnlyDictionary<string, string[]>, CancellationToken, Task<string>> providerFetcher;
+    private readonly object nodeSourceRefreshLock = new();
+    private CancellationTokenSource? nodeSourceRefreshCancellation;
+    private Task? nodeSourceRefreshRun;
+    private long nodeSourceRefreshIntent;
+    private readonly SemaphoreSlim proxyRecoveryGate = new(1, 1);
+    private CancellationTokenSource? proxyRecoveryCancellation;
+    private CancellationTokenSource? proxyRecoveryCommands;
+    private volatile bool proxyRecoveryMutation;
+    private long proxyRecoveryIntent;
+    private Action? connectionChanged;
+    private readonly object recoveryGate = new();
+    private readonly ConnectionRecoveryPolicy recovery = new();
+    private readonly HashSet<Task> recoveryTasks = [];
+    private IConnectionEnvironment environment;
+    private CancellationTokenSource recoveryCancellation = new();
+    private long recoveryWork;
+    private ConnectionResumeRecord? launchResume;
+    private ConnectionResumeRecord? recoveryScope;
+    private string? resumeClearFailure;
+    private Func<TimeSpan, CancellationToken, Task>? delay;
+    private readonly RewriteManager rewrite;
+    private readonly object rewriteCacheStateLock = new();
+    private bool rewriteCachePending;
+    private bool rewriteCacheClearing;
+    private string? rewriteCacheMessage;
+    private long rewriteCacheIntent;
+    private string rewriteCacheAccount = "";
+    private readonly IConfigurationSemanticValidationRunner semanticValidationRunner;
+    private readonly ConcurrentDictionary<CancellationTokenSource, byte> semanticValidations = [];
+    private long semanticValidationIntent;
+    private (bool IPv6, bool Core)? ordinaryPreference;
+    private long connectionChangeIntent;
+    private CancellationTokenSource? subscriptionRestore;
+    private readonly Task subscriptionMonitor;
+    private readonly SemaphoreSlim automaticSubscriptionGate = new(1, 1);
+    private Task? subscriptionRefreshRun;
+    private string activeConfiguration = "";
+    private const string AutomaticRefreshFailed = "账户订阅自动刷新未完成，已保留原配置；稍后会重试。";
+    private WindowsUpdateManager updates;
+    private int updateOperation;
+    private readonly object updateCancellationSync = new();
+    private CancellationTokenSource? updateCancellation;
+    private static readonly (string Value, string Label, string Description)[] BillingPeriods =
+    [
+        ("month", Dordator.Client.Localization.L.T(baa.dli.avH()), Dordator.Client.Localization.L.T(baa.dli.avA())),
+        ("quarter", Dordator.Client.Localization.L.T(baa.dli.avp()), Dordator.Client.Localization.L.T(baa.dli.awu())),
+        ("half", Dordator.Client.Localization.L.T(baa.dli.awv()), Dordator.Client.Localization.L.T(baa.dli.awU())),
+        ("year", Dordator.Client.Localization.L.T(baa.dli.awV()), Dordator.Client.Localization.L.T(baa.dli.axe()))
+    ];
+
+    public async Task<IReadOnlyList<AnnouncementItem>> FetchAnnouncementsAsync(CancellationToken cancellationToken = default)
+    {
+        var client = await RequireBackendAsync(cancellationToken).ConfigureAwait(false);
+        var resolution = await client.ResolveAsync(null, cancellationToken).ConfigureAwait(false);
+        var node = new Client.Backend.Access.DefaultAccessNode(
+            resolution.Service,
+            new Client.Backend.Access.GatewayClient(resolution.Service),
+            maximumAttempts: backendDiscovery.MaximumAttempts,
+            memberCooldown: backendDiscovery.CooldownPeriod);
+        var announcements = await node.Announcements(cancellationToken).ConfigureAwait(false);
+        return announcements.Select(static value => new AnnouncementItem(
+                value.Identifier,
+                value.Blocks,
+                value.Title,
+                value.Text,
+                value.Scope == AccessAnnouncementScope.PreLogin,
+                value.BeforeLogin,
+                value.Popup,
+                value.Published,
+                value.Current
+            )).ToArray();
+    }
+
+    /// <summary>
+    /// Login, deposit and logout move the authentication intent forward, which makes every captured
+    /// ticket stale. A subscription refresh only cancels login node downloads and keeps the current
+    /// ticket, so refreshes never invalidate each other.
+    /// </summary>
+    private long InvalidateAuthenticationIntent(ClientAction action)
+    {
+        if (action is ClientAction.Login or ClientAction.Deposit or ClientAction.Logout or ClientAction.RefreshSubscription)
+        {
+            CancelLoginNodes();
+        }
+
+        if (action is ClientAction.Login or ClientAction.Deposit or ClientAction.Logout)
+        {
+            CancelManagedRefresh();
+            CancelUpdateForAuthenticationChange();
+            return Interlocked.Increment(ref authenticationIntent);
+        }
+
+        return Volatile.Read(ref authenticationIntent);
+    }
+
+    private void CheckAuthenticationIntent(ClientAction action, long ticket, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        if (action is ClientAction.Login or ClientAction.Deposit or ClientAction.Logout or ClientAction.RefreshSubscription &&
+            ticket != Volatile.Read(ref authenticationIntent))
+        {
+            throw new OperationCanceledException(baa.dli.avH(), ct);
+        }
+    }
+
+    private void InvalidateAuthenticationIntent() => Interlocked.Increment(ref authenticationIntent);
+
+    private AuthenticationScope CaptureAuthentication(ManagedClient client) => new(
+        client,
+        Volatile.Read(ref authenticationIntent),
+        Snapshot.AutomationAccountIdentity,
+        new RememberedSessionPolicy(directory, backendScope ?? client.GatewayBinding));
+
+    /// <summary>
+    /// A scope stays current only when four things hold: the controller is not disposing, the same
+    /// backend instance is in place, no authentication change has rotated the intent, and the
+    /// visible account identity has not changed. Any one mismatch makes the caller drop its result.
+    /// </summary>
+    private bool AuthenticationIsCurrent(AuthenticationScope scope) =>
+        !disposing && ReferenceEquals(backend, scope.Client) &&
+        scope.Intent == Volatile.Read(ref authenticationIntent) &&
+        scope.AccountIdentity == Snapshot.AutomationAccountIdentity;
+
+    private void CheckAuthentication(AuthenticationScope scope, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        if (!AuthenticationIsCurrent(scope))
+        {
+            throw new OperationCanceledException(baa.dli.avH(), ct);
+        }
+    }
+
+    private static bool CredentialStorageFailure(Exception error) =>
+        error is IOException or InvalidDataException or UnauthorizedAccessException or
+            System.Security.Cryptography.CryptographicException or System.ComponentModel.Win32Exception or JsonException;
+
+    private async Task<long> LoginAccountAsync(ManagedClient client, ClientRequest request, CancellationToken ct)
+    {
+        var publicAddress = request.Find(baa.dli.avX()) ?? request.Find(baa.dli.avY()) ?? throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.avZ()));
+        LoginIdentifierKind identifierKind = LoginIdentity.Classify(publicAddress);
+        if (identifierKind == LoginIdentifierKind.Unknown)
+        {
+            throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.awa()));
+        }
+
+        string? indexCode = request.Find(baa.dli.awb());
+        string? imageCode = request.Find(baa.dli.awc());
+        if (string.IsNullOrWhiteSpace(request.VisibleImageCaptcha))
+        {
+            imageCode = null;
+        }
+
+        var options = Snapshot.AccountOptions;
+        if (indexCode is not null && options.ImageCaptchaRequired != true && options.EmailCodeRequired != true)
+        {
+            throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.awd()));
+        }
+
+        if (options.ImageCaptchaRequired == true && indexCode is null)
+        {
+            if (string.IsNullOrWhiteSpace(indexCode) ||
+                imageCode is not { Length: >=4 and <=6 } || !char.IsAsciiDigit(imageCode[0]))
+            {
+                throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.awe()));
+            }
+        }
+        if (options.EmailCodeRequired == true && request.Find(baa.dli.awf()) is { } emailCode &&
+            string.IsNullOrWhiteSpace(emailCode))
+        {
+            throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.awg()));
+        }
+        long visibleIntent = request.VisibleIntent;
+        // The intent is rotated before the scope is captured. The scope therefore carries the new
+        // ticket, and any login or refresh already in flight sees a mismatch and abandons its
+        // writes.
+        long ticket = InvalidateAuthenticationIntent(ClientAction.Login);
+        var scope = CaptureAuthentication(client);
+        PanelSession result;
+        try {
+            // The caller token is linked with controller shutdown. A cancellation caused by
+            // shutdown is rethrown against the caller token so that callers see their own token on
+            // the exception.
+            using var operationCancellation = CancellationTokenSource.CreateLinkedTokenSource(ct, stopping.Token); var operationToken = operationCancellation.Token;
+            CheckAuthentication(scope, operationToken);
+            result = await client.Accounts.LoginAsync(request, operationToken).ConfigureAwait(false);
+            CheckAuthentication(scope, operationToken);
+        } catch (OperationCanceledException cancelled) when (cancelled.CancellationToken == stopping.Token) {
+            throw new OperationCanceledException(cancelled.Message, cancelled, ct);
+        }
+        // Remembering is only attempted when the request came from a visible sign-in (intent
+        // greater than zero). A background or automated login counts as remembered without
+        // touching credential storage.
+        bool remember = visibleIntent <= 0 || await PersistSessionChoiceCoreAsync(scope, result, true, ct, client).ConfigureAwait(false) is RememberResult.Saved or RememberResult.Cleared;
+        // A newer authentication change has won the race. When only the account identity moved,
+        // the server session just created is logged out so it does not linger. A failed logout is
+        // ignored because the result is discarded anyway.
+        if (!AuthenticationIsCurrent(scope))
+        {
+            if (AuthenticationIsCurrent(scope with { AccountIdentity = Snapshot.AutomationAccountIdentity }))
+            {
+                try { await client.Accounts.LogoutAsync(result).ConfigureAwait(false); }
+                catch (OperationCanceledException) { }
+            }
+            throw new OperationCanceledException(baa.dli.avW(), ct);
+        }
+        accountSession = result;
+        backendScope ??= client.GatewayBinding;
+        // Remembering could not be saved, so stale remembered material is cleared. A later launch
+        // must not restore a session that this sign-in chose not to keep.
+        if (!remember)
+        {
+            await DisableRememberingAsync(scope, client).ConfigureAwait(false);
+        }
+        // Clearing remembered material awaits storage, so the scope is checked again before the
+        // remember flag is published.
+        if (!AuthenticationIsCurrent(scope))
+        {
+            throw new OperationCanceledException(baa.dli.avW(), ct);
+        }
+        rememberCurrentSession = remember;
+        return ticket;
+    }
+
+    private async Task RestoreRememberedSessionAsync(ManagedClient client, CancellationToken ct) =>
+        await RestoreRememberedSessionCoreAsync(CaptureAuthentication(client), ct).ConfigureAwait(false);
+
+    private async Task RestoreRememberedSessionCoreAsync(AuthenticationScope scope, CancellationToken ct)
+    {
+        var client = scope.Client;
+        // Having no stored session is a normal first-launch state, and nothing is restored.
+        if (client.Accounts.StoredSession() is not { } session)
+        {
+            return;
+        }
+
+        PanelSession current;
+        try
+        {
+            current = await RefreshAccountSessionAsync(client, session, ct).ConfigureAwait(false);
+        }
+        catch (PanelRequestException error) when (error.Kind == PanelFailureKind.Authentication)
+        {
+            if (!AuthenticationIsCurrent(scope))
+            {
+                return;
+            }
+            await client.Accounts.ClearStoredSessionAsync().ConfigureAwait(false);
+            CheckAuthentication(scope, ct);
+            return;
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch
+        {
+            if (!AuthenticationIsCurrent(scope))
+            {
+                return;
+            }
+            accountSession = session;
+            backendScope = scope.BackendScope;
+            CheckAuthentication(scope, ct);
+            return;
+        }
+
+        if (!AuthenticationIsCurrent(scope))
+        {
+            return;
+        }
+        accountSession = current;
+        backendScope = scope.BackendScope;
+        // The intent is recorded before the account refresh. If the refresh fails, the fallback
+        // node download below only runs when no authentication change happened during the refresh.
+        long authenticationStarted = Volatile.Read(ref authenticationIntent);
+        try
+        {
+            await RefreshAccountCoreAsync(ct, null, backgroundLogin: true).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch
+        {
+            if (!AuthenticationIsCurrent(scope) || authenticationStarted != Volatile.Read(ref authenticationIntent))
+            {
+                return;
+            }
+
+            if (Snapshot.AutomationReady)
+            {
+                _ = DownloadLoginNodesAsync(CaptureAccountAutomation());
+            }
+            CheckAuthentication(scope, ct);
+            return;
+        }
+
+        // The session was restored from storage and refreshed successfully, so it is remembered by
+        // definition. The save below only renews the stored material.
+        rememberCurrentSession = true;
+        if (accountSession is not null && AuthenticationIsCurrent(scope))
+        {
+            try { await PersistSessionChoiceCoreAsync(scope, accountSession, true, ct, client).ConfigureAwait(false); }
+            catch (OperationCanceledException) { throw; }
+            catch
+            {
+                // The account is already usable; a storage write failure must not discard it
+                // or erase the remembered session that still matches the running configuration.
+            }
+        }
+    }
+
+    private async Task<PanelSession> RefreshAccountSessionAsync(ManagedClient client, PanelSession session, CancellationToken ct)
+    {
+        try
+        {
+            var refreshed = await client.Accounts.RefreshAsync(session, ct).ConfigureAwait(false);
+            PanelSubscription? info = await client.Accounts.SubscriptionAsync(refreshed, ct).ConfigureAwait(false);
+            OperatorConfiguration operatorConfig = await client.Operator.Configuration(refreshed, ct).ConfigureAwait(false);
+            var usable = new[]
+            {
+                operatorConfig.Page.Score,
+                operatorConfig.Page.SubscriptionSize,
+                operatorConfig.Page.ConfigurationNotice,
+                operatorConfig.Page.ReachableHelpers,
+                operatorConfig.Defaults.Text,
+                operatorConfig.Filter.Text
+            };
+            // A null subscription together with missing operator fields is the same provisioning
+            // window handled in RefreshAccountCoreAsync. One delayed reread is made before the
+            // service is reported as unusable.
+            if (info is null && !usable.All(static value => value is not null))
+            {
+                // This removes a transient provisioning window without retaining an unreadable service.
+                await Task.Delay(TimeSpan.FromSeconds(1.5), ct).ConfigureAwait(false);
+                info = await client.Accounts.SubscriptionAsync(refreshed, ct).ConfigureAwait(false);
+                operatorConfig = await client.Operator.Configuration(refreshed, ct).ConfigureAwait(false);
+            }
+            if (info is null && !usable.All(static value => value is not null))
+            {
+                throw new PanelRequestException(PanelFailureKind.Service, baa.dli.axf(), null, retryable: true);
+            }
+            return refreshed;
+        }
+        catch (Exception error) when (client.Accounts.ClassifyFailure(error) is { } failure)
+        {
+            if (failure.Kind == PanelFailureKind.Authentication)
+            {
+                throw new PanelRequestException(failure.Kind, baa.dli.axg(), retryable: false);
+            }
+            // A Forbidden reply for a session whose own expiry has passed is reported as an
+            // authentication failure. Callers then clear the session instead of retrying it.
+            if (failure.Kind == PanelFailureKind.Forbidden && ExpiryTimeText.LocalTryParse(session.Expiry, out var expiry) &&
+                DateTimeOffset.UtcNow >= expiry)
+            {
+                throw new PanelRequestException(PanelFailureKind.Authentication, baa.dli.axg(), retryable: false);
+            }
+            throw new PanelRequestException(failure.Kind, baa.dli.axf(), null, retryable: failure.Retryable);
+        }
+    }
+
+    private async Task<RememberResult> PersistSessionChoiceAsync(AuthenticationScope scope, PanelSession session,
+        bool remember, CancellationToken ct, ManagedClient? credentialClient = null)
+    {
+        return await PersistSessionChoiceCoreAsync(scope with { AccountIdentity = session.Label }, session, remember, ct, credentialClient).ConfigureAwait(false);
+    }
+
+    private async Task<RememberResult> PersistSessionChoiceCoreAsync(AuthenticationScope scope, PanelSession session,
+        bool remember, CancellationToken ct, ManagedClient? credentialClient)
+    {
+        var client = credentialClient;
+        RememberedSessionPolicy? policy = null;
+        // The connection-change intent is sampled before waiting on the credential lock. A clear
+        // accepted while this save is in progress can then be detected afterwards.
+        long policyIntent = client is null ? 0 : Volatile.Read(ref connectionChangeIntent);
+        if (client is not null)
+        {
+            policy = new RememberedSessionPolicy(directory, scope.BackendScope);
+            // Credential writes are serialised. A save and a clear for the same store never
+            // interleave. The lock is taken only when a credential client is given, and the
+            // finally block releases it under the same condition.
+            await credentialMutation.WaitAsync(ct).ConfigureAwait(false);
+        }
+
+        try
+        {
+            // The remembered account must match the session label. The comparison ignores case
+            // only when the client requires verified account comparison. A mismatch means another
+            // account owns the store, so nothing is written.
+            if (client is not null && (policy!.CurrentAccount() is not { } existing2 || !string.Equals(existing2.Account,
+                session.Label, client.RequiresVerifiedAccountComparison
+                    ? StringComparison.OrdinalIgnoreCase
+                    : StringComparison.Ordinal)))
+            {
+                return RememberResult.Unavailable;
+            }
+            // Without a credential client, the choice applies only while the scope is current and
+            // the shown remember state already equals the request. With a client, the backend must
+            // still be bound to the scope's gateway.
+            bool current = client is null ? AuthenticationIsCurrent(scope) && Snapshot.SessionRemembered == remember : backend?.GatewayBinding == scope.BackendScope;
+            if (!current)
+            {
+                return RememberResult.Ignored;
+            }
+
+            if (!remember)
+            {
+                // A voluntary logout must still be cancellable after its UI/progress ticket was rotated.
+                var clearing = await client!.Accounts.ClearRememberedMaterialAsync(session, ct).ConfigureAwait(false);
+                if (clearing.Accepted)
+                {
+                    rememberCurrentSession = false;
+                }
+                // Cleared is reported only when the clear intent itself was accepted. An accepted
+                // clear whose intent was rejected leaves the result Unavailable.
+                return clearing.Intent.Accepted ? RememberResult.Cleared : RememberResult.Unavailable;
+            }
+
+            if (client is not null && policy is not null)
+            {
+                var saving = await client.Accounts.SaveRememberedMaterialAsync(
+                    new RememberedAccountMaterial(session.Token, session.SessionId, scope.AccountIdentity,
+                        session.IssuedAt, session.Expiry), ct).ConfigureAwait(false);
+                if (!saving.Accepted)
+                {
+                    return RememberResult.Unavailable;
+                }
+                rememberCurrentSession = true;
+                // The connection-change intent moved during the save and the store now reads
+                // Absent for this account. This means a logout's clear landed after the save, and
+                // the clear is honoured instead of reporting Saved.
+                if (Volatile.Read(ref connectionChangeIntent) != policyIntent && policy.ClearCompleted(scope.AccountIdentity)?.State == RememberedSessionState.Absent)
+                {
+                    // MCC accepted a clear after this save request; a later logout must win cross-process.
+                    rememberCurrentSession = false;
+                    return RememberResult.Cleared;
+                }
+                return RememberResult.Saved;
+            }
+            return AuthenticationIsCurrent(scope) ? RememberResult.Unavailable : RememberResult.Ignored;
+        }
+        catch (InvalidOperationException)
+        {
+            return RememberResult.Unavailable;
+        }
+        catch (Exception error) when (CredentialStorageFailure(error))
+        {
+            // A storage fault leaves it unclear whether the save landed. The store is re-read, and
+            // Saved is reported only when the readable material represents this exact session and
+            // the client accepts importing it.
+            if (policy is not null)
+            {
+                try { return await policy.RecoverUncertainSaveAsync(session, ct).ConfigureAwait(false) is { State: RememberedSessionState.Readable } recovered && recovered.Material is { } material && RememberedSessionRecovery.RepresentsSession(material, session) && await client!.Accounts.ImportRememberedMaterialAsync(material, ct).ConfigureAwait(false) ? RememberResult.Saved : RememberResult.Unavailable; }
+                catch (OperationCanceledException) { throw; }
+                catch { return RememberResult.Unavailable; }
+            }
+            return RememberResult.Unavailable;
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch
+        {
+            return RememberResult.Unavailable;
+        }
+        finally
+        {
+            if (client is not null)
+            {
+                credentialMutation.Release();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Waiting on the credential lock and releasing it at once lets callers wait for any in-flight
+    /// save or clear to finish without doing a write of their own.
+    /// </summary>
+    private async Task DrainAuthenticationStorageAsync()
+    {
+        await credentialMutation.WaitAsync().ConfigureAwait(false);
+        credentialMutation.Release();
+    }
+
+    private static async Task<bool> DisableRememberingAsync(AuthenticationScope scope, ManagedClient credentialClient)
+    {
+        var policy = new RememberedSessionPolicy(credentialClient.GatewayBinding, scope.BackendScope);
+        try
+        {
+            return await policy.ClearAsync(CancellationToken.None).ConfigureAwait(false);
+        }
+        catch (InvalidOperationException)
+        {
+            return false;
+        }
+        catch (Exception error) when (CredentialStorageFailure(error))
+        {
+            return false;
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    private async Task<AuthenticationOptions> LoadAuthenticationOptionsAsync(ManagedClient client, CancellationToken ct)
+    {
+        DiscoveredGateway site = await client.ResolveAsync(null, ct).ConfigureAwait(false);
+        var account = new AccountApi(site.Service);
+        JsonElement page = await account.PageConfiguration(ct).ConfigureAwait(false);
+        if (page.ValueKind != JsonValueKind.Object || !page.TryGetProperty(baa.dli.awh(), out JsonElement register) ||
+            register.ValueKind != JsonValueKind.Object)
+        {
+            throw new InvalidDataException(Dordator.Client.Localization.L.T(baa.dli.awi()));
+        }
+
+        // Reads a string field from the page configuration. Values longer than the maximum,
+        // missing values and non-strings fall back. Control characters are removed and the result
+        // is trimmed. For example, a value of "\t  Code \n" becomes "Code", and "   " returns the
+        // fallback.
+        string text(JsonElement container, string name, int maximum, string fallback)
+        {
+            if (!container.TryGetProperty(name, out JsonElement value) || value.ValueKind != JsonValueKind.String ||
+                value.GetString() is not { } content || content.Length > maximum)
+            {
+                return fallback;
+            }
+            string clean = string.Concat(content.Where(character => !char.IsControl(character))).Trim();
+            return clean.Length == 0 ? fallback : clean;
+        }
+        // A display code of 2 turns off both the email code and the image captcha derived from the
+        // field list.
+        bool handProcessing = register.TryGetProperty(baa.dli.awj(), out JsonElement codeDisplay) &&
+                              codeDisplay.TryGetInt64(out long code) && code == 2;
+        JsonElement fields = register.TryGetProperty(baa.dli.awk(), out JsonElement items) && items.ValueKind == JsonValueKind.Array
+            ? items
+            : default;
+
+        bool emailCode = false;
+        bool imageCode = false;
+        int inviteField = 0;
+        // The field array form takes priority. Only when the array is absent are the older flat
+        // properties on the register object read.
+        if (fields.ValueKind == JsonValueKind.Array)
+        {
+            foreach (JsonElement item in fields.EnumerateArray())
+            {
+                if (item.ValueKind != JsonValueKind.Object)
+                {
+                    continue;
+                }
+                string kind = text(item, baa.dli.awl(), 40, "");
+                emailCode |= kind == baa.dli.awf() && !handProcessing;
+                imageCode |= kind == baa.dli.awc() && !handProcessing && !string.Equals(text(item, baa.dli.awm(), 80, ""), baa.dli.axh(), StringComparison.Ordinal);
+                // Only the first invite field that matches decides the invite mode. 1 means a
+                // sealed, required invite field. 2 means an invite code is accepted. 0 means there
+                // is no invite field.
+                if (kind == baa.dli.awn() && item.TryGetProperty(baa.dli.awo(), out JsonElement seal) && seal.ValueKind == JsonValueKind.True && inviteField == 0)
+                {
+                    inviteField = 1;
+                }
+                else if ((kind == baa.dli.awp() || string.Equals(text(item, baa.dli.awg(), 80, ""), baa.dli.awp(), StringComparison.Ordinal) || (string.Equals(text(item, baa.dli.awm(), 80, ""), baa.dli.awH(), StringComparison.Ordinal) && text(item, baa.dli.awq(), 40, "") == baa.dli.awr())) && inviteField == 0)
+                {
+                    inviteField = 2;
+                }
+            }
+        }
+        else
+        {
+            emailCode = register.TryGetProperty(baa.dli.aws(), out JsonElement email) && email.TryGetInt32(out int emailValue) && emailValue == 1;
+            // In the flat form, the image captcha is on unless the manual-code property is present
+            // and is anything other than false.
+            imageCode = !register.TryGetProperty(baa.dli.awj(), out JsonElement manualCode) || manualCode.ValueKind == JsonValueKind.False;
+            inviteField = register.TryGetProperty(baa.dli.awt(), out JsonElement seal) && seal.ValueKind == JsonValueKind.True
+                    ? 1
+                    : register.TryGetProperty(baa.dli.awu(), out JsonElement inviteDisplay) && inviteDisplay.TryGetInt32(out int displayed) && displayed > 0
+                    ? 2
+                    : 0;
+        }
+
+        // InviteCodeRequired holds only for mode 1. InviteCodeAccepted holds for modes 1 and 2.
+        return new AuthenticationOptions
+        {
+            EmailCodeRequired = emailCode,
+            ImageCaptchaRequired = imageCode,
+            InviteCodeRequired = inviteField == 1,
+            InviteCodeAccepted = inviteField > 0,
+            PendingReviewAllowed = register.TryGetProperty(baa.dli.awv(), out JsonElement pending) && pending.TryGetInt64(out long status) && status == 1
+        };
+    }
+
+    private async Task SendEmailCodeAsync(ManagedClient client, ClientRequest request, CancellationToken ct)
+    {
+        string address = request.RequireText(baa.dli.axi());
+        try
+        {
+            var site = await client.ResolveAsync(null, ct).ConfigureAwait(false);
+            await site.Service.Email(ct).Send(address, ct).ConfigureAwait(false);
+        }
+        catch (PanelRequestException)
+        {
+            throw;
+        }
+        catch (HttpRequestException error)
+        {
+            throw new PanelRequestException(PanelFailureKind.Network, baa.dli.axj(), error, retryable: true);
+        }
+        catch (TimeoutException error)
+        {
+            throw new PanelRequestException(PanelFailureKind.Network, baa.dli.axk(), error, retryable: true);
+        }
+        catch (InvalidDataException error)
+        {
+            throw new PanelRequestException(PanelFailureKind.Service, baa.dli.axl(), error);
+        }
+        catch (JsonException error)
+        {
+            throw new PanelRequestException(PanelFailureKind.Service, baa.dli.axl(), error);
+        }
+        catch (AccessDataException error)
+        {
+            throw new PanelRequestException(PanelFailureKind.Service, baa.dli.axl(), error);
+        }
+        catch (ServiceFailureException error)
+        {
+            throw new PanelRequestException(PanelFailureKind.Service, baa.dli.axm(error.Message), error, retryable: error.Retryable);
+        }
+    }
+
+    /// <summary>
+    /// Only the four listed billing period values are accepted. Any other value throws instead of
+    /// being sent to the service.
+    /// </summary>
+    private static (string Value, string Label, string Description) PurchasePeriod(string value) =>
+        BillingPeriods.FirstOrDefault(period => period.Value == value) is { Value: not null } match
+            ? match
+            : throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.avh()));
+
+    private async Task VerifyPurchaseCouponAsync(ClientRequest request, PanelSession session, CancellationToken ct)
+    {
+        string period = PurchasePeriod(request.RequireText(baa.dli.axo())).Value;
+        string code = request.RequireText(baa.dli.axp());
+        try
+        {
+            // When no managed backend is configured, the coupon is verified through the panel API
+            // directly. Both paths must produce the same CouponQuote shape.
+            CouponQuote quote = backend is not null
+                ? await backend.Accounts.VerifyCouponAsync(session, new PlanId(request.RequireText(baa.dli.axq())), period, code, ct).ConfigureAwait(false)
+                : await new AccountApi(op => panel.SendAsync(op, ct)).VerifyCoupon(request.RequireText(baa.dli.axq()), period, code, ct).ConfigureAwait(false);
+            if (!quote.Valid)
+            {
+                throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.axr()));
+            }
+            // The verified quote is stored with the period and code it was checked for. Checkout
+            // then reuses exactly that combination instead of values re-read from the request.
+            Snapshot = Snapshot with
+            {
+                PurchaseIntent = new PanelPurchaseIntent(Snapshot.PurchaseIntent.Products, Snapshot.PurchaseIntent.Plan, period, code, quote)
+            };
+        }
+        catch (PanelRequestException error) when (error.Kind == PanelFailureKind.Authentication)
+        {
+            await HandleServiceAuthenticationAsync(error.Kind, backend?.GatewayBinding == backendScope).ConfigureAwait(false);
+            throw;
+        }
+        catch (PanelRequestException)
+        {
+            throw;
+        }
+        catch (InvalidOperationException)
+        {
+            throw;
+        }
+        catch (AccessDownstreamException error) when (error.Status == 422)
+        {
+            throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.axr()), error);
+        }
+        catch (HttpRequestException error)
+        {
+            throw new PanelRequestException(PanelFailureKind.Network, baa.dli.axs(), error, retryable: true);
+        }
+        catch (ServiceUnavailableException error)
+        {
+            backend?.DemandDiscovery();
+            throw new PanelRequestException(PanelFailureKind.Network, baa.dli.axf(), error, retryable: true);
+        }
+        catch (Exception error) when (backend?.Accounts.ClassifyFailure(error) is { } failure)
+        {
+            if (failure.Kind == PanelFailureKind.Authentication)
+            {
+                await HandleServiceAuthenticationAsync(failure.Kind, backend?.GatewayBinding == backendScope).ConfigureAwait(false);
+            }
+            throw new PanelRequestException(failure.Kind, failure.Message, error, retryable: failure.Retryable);
+        }
+    }
+
+    private async Task CreatePurchaseOrderAsync(ClientRequest request, PanelSession session, CancellationToken ct)
+    {
+        PanelPurchaseIntent intent = Snapshot.PurchaseIntent;
+        string period = PurchasePeriod(intent.BillingMode ?? request.RequireText(baa.dli.axo())).Value;
+        string coupon = intent.CouponCode ?? request.RequireText(baa.dli.axp());
+        // Checkout requires a previously verified, valid quote. An order is never created for an
+        // unchecked coupon.
+        if (intent.Quote is not { Valid: true })
+        {
+            throw new PanelRequestException(PanelFailureKind.Validation, baa.dli.axt());
+        }
+        // The session label is used in the panel purchase call. An empty label, or one containing
+        // a path separator or a colon, is rejected before any order is created.
+        if (session.Label.Length == 0 || session.Label.IndexOfAny(['\\', '/', ':']) >= 0)
+        {
+            throw new PanelRequestException(PanelFailureKind.Validation, baa.dli.axu());
+        }
+
+        CheckoutReceipt confirmation;
+        try
+        {
+            CheckoutReceipt result = backend is not null
+                ? await backend.Accounts.CheckoutAsync(session, new PlanId(request.RequireText(baa.dli.axq())), period, coupon, new PaymentMethodId(request.RequireText(baa.dli.axv())), ct).ConfigureAwait(false)
+                : await new AccountApi(operation => panel.SendAsync(operation, ct)).PurchaseAsync(request.RequireText(baa.dli.axq()), period, coupon, request.RequireText(baa.dli.axv()), session.Label, ct).ConfigureAwait(false);
+            string payUrl = result.PayUrl?.Trim() ?? "";
+            string order = result.OrderNo?.Trim() ?? "";
+            // The payment URL must be absolute HTTPS, and the order number must be between 1 and
+            // 80 characters after trimming. Anything else is treated as a service failure.
+            if (!Uri.TryCreate(payUrl, UriKind.Absolute, out Uri? target) || target.Scheme != Uri.UriSchemeHttps || order.Length is < 1 or > 80)
+            {
+                throw new PanelRequestException(PanelFailureKind.Service, Dordator.Client.Localization.L.T(baa.dli.axw()));
+            }
+            Uri.TryCreate(result.ConfirmationUrl, UriKind.Absolute, out Uri? confirmLink); confirmation = new CheckoutReceipt(target, confirmLink, order); await QrCodeImage.WaitForCheckoutAsync(confirmLink, ct).ConfigureAwait(false);
+        }
+        catch (AccessDownstreamException error) when (QrCodeImage.UnsafeCredentialTarget(error.Location))
+        {
+            throw new PanelRequestException(PanelFailureKind.Service, DepositUnknown, error);
+        }
+        catch (PanelRequestException error) when (error.Kind is PanelFailureKind.Authentication or PanelFailureKind.Service)
+        {
+            await HandleServiceAuthenticationAsync(error.Kind, backend is null || ReferenceEquals(backend, purchaseAccount?.Owner) && backend.GatewayBinding == backendScope).ConfigureAwait(false);
+            throw;
+        }
+        catch (PanelRequestException)
+        {
+            throw;
+        }
+        catch (HttpRequestException error)
+        {
+            throw new PanelRequestException(PanelFailureKind.Network, DepositUnknown, error, retryable: true);
+        }
+        catch (ServiceUnavailableException error)
+        {
+            backend?.DemandDiscovery();
+            throw new PanelRequestException(PanelFailureKind.Network, DepositUnknown, error, retryable: false);
+        }
+        catch (TimeoutException error)
+        {
+            throw new PanelRequestException(PanelFailureKind.Network, DepositUnknown, error);
+        }
+        catch (InvalidDataException error)
+        {
+            throw new PanelRequestException(PanelFailureKind.Service, DepositUnknown, error);
+        }
+        catch (JsonException error)
+        {
+            throw new PanelRequestException(PanelFailureKind.Service, DepositUnknown, error);
+        }
+        catch (AccessDataException error)
+        {
+            throw new PanelRequestException(PanelFailureKind.Service, DepositUnknown, error);
+        }
+        catch (ServiceFailureException error)
+        {
+            throw new PanelRequestException(PanelFailureKind.Service, DepositUnknown, error);
+        }
+        // The order was created under an authentication that may have changed while it was
+        // awaited. The payment code is not shown for an account that is no longer current.
+        if (!AuthenticationIsCurrent(CaptureAuthentication(backend!)))
+        {
+            throw new OperationCanceledException(baa.dli.avW(), ct);
+        }
+        QrCodeImage? databaseCode = null;
+        try
+        {
+            databaseCode = new QrCodeImage(QrCodeImage.BuildLegacyPaymentQrCode(confirmation.PaymentPage), 176);
+        }
+        catch (ArgumentException error)
+        {
+            diagnostics.RecordException("payment.qr.database", error);
+            database.Message = Dordator.Client.Localization.L.T(baa.dli.axx());
+        }
+        catch (Exception error)
+        {
+            diagnostics.RecordException("payment.qr.database", error);
+            database.Message = Dordator.Client.Localization.L.T(baa.dli.axy());
+        }
+
+        try
+        {
+            // The shown reference is derived from the order number's string hash. String hashes in
+            // .NET are randomised per process, so the same order can show a different reference
+            // after a restart.
+            string payment = "DEP-" + Math.Abs(confirmation.OrderNo.GetHashCode()).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            using var confirmationCode = new QrCodeImage(confirmation.PaymentPage, 176, Encoding.UTF8);
+            PaymentPresentation.Show(Dordator.Client.Localization.L.T(baa.dli.axz()) + "：" + payment,
+                Dordator.Client.Localization.L.T(baa.dli.ayg()) + "\n" + Dordator.Client.Localization.L.T(baa.dli.ayh()) +
+                (database.Message is null ? "" : "\n" + database.Message + "\n" + confirmation.PaymentPage.AbsoluteUri),
+                confirmationCode, database.Message is null ? null : database, "充值付款码");
+        }
+        finally
+        {
+            databaseCode?.Dispose();
+        }
+    }
+
+    private async Task InitializeBackendAsync(CancellationToken ct)
+    {
+        if (!OperatingSystem.IsWindows())
+        {
+            if (backend is not null)
+            {
+                await backend.DisposeAsync().ConfigureAwait(false);
+                backend = null;
+                backendScope = null;
+            }
+            accountSession = null;
+            operatorConfiguration = null;
+            officialWebsite = new Uri("https://example.invalid/");
+            return;
+        }
+
+        // In-flight authentication work is drained before the cancellation source is replaced.
+        // This keeps older work from observing the new source.
+        await backendAuthenticationGate.DrainAsync().ConfigureAwait(false);
+        AuthenticationCancellation?.Dispose();
+        AuthenticationCancellation = new CancellationTokenSource();
+        AuthenticationChanged += (_, _) => AuthenticationCancellation?.Cancel();
+        if (backend is null)
+        {
+            backend = new ManagedClient(directory, BackendDiscovery.Create(directory), BackendCredentials, now: () => AccessClock.Capture(new SystemAccessTimeSource()));
+        }
+        try {
+            (DiscoveredGateway resolution, JsonElement? operatorConfiguration) = await ResolveStartupSiteAsync(backend, AuthenticationCancellation.Token).ConfigureAwait(false);
+            await ApplyDiscoveredSiteAsync(backend, resolution, operatorConfiguration, ct).ConfigureAwait(false);
+        } catch (Exception error) when (CredentialStorageFailure(error)) {
+            try { await new LocalRecordCleanup(Path.GetDirectoryName(AppState.StatePath("client-state.json")) ?? ".").RevokeGatewayAsync(null, ct).ConfigureAwait(false); }
+            catch (OperationCanceledException) { throw; }
+            backend = null;
+            backendScope = null;
+            accountSession = null;
+            operatorConfiguration = null;
+            officialWebsite = new Uri("https://example.invalid/");
+            await LoadStartupConfigurationAsync(null, null, ct).ConfigureAwait(false);
+        }
+    }
+
+    private async Task LoadStartupConfigurationAsync(ManagedClient? client, SiteResolution? resolution, CancellationToken ct)
+    {
+        operatorConfiguration = null;
+        if (client is not null)
+        {
+            try
+            {
+                operatorConfiguration = await client.Operator.Configuration(accountSession, resolution, ct).ConfigureAwait(false);
+            }
+            catch (Client.Backend.Access.AccessSignatureUnavailableException error) when (error.InnerException is Client.Backend.Access.AccessSignatureVerifierUnavailableException)
+            {
+                throw new InvalidDataException(Dordator.Client.Localization.L.T(baa.dli.ayi()));
+            }
+            catch (UnsafeSiteUrlException)
+            {
+                throw;
+            }
+            catch (Exception error) when (CredentialStorageFailure(error))
+            {
+                throw;
+            }
+        }
+        bool restored = false;
+        try
+        {
+            // The startup disposition load is tried first. If it hits a storage fault, the
+            // repository is opened plainly below, and resume state is discarded so that a
+            // half-read store cannot trigger a reconnect.
+            repository = ProfileRepository.LoadStartupDisposition(UpdateHelperName, currentHelpers: configurationHelpers, currentChained: chainedEntries, configurationTrusted: true, cancellationToken: ct);
+            // A rollback from a newer client must resume an update already staged by this build.
+            await CompleteRepositoryUpdateAsync(ct).ConfigureAwait(false);
+            _ = RepairNetEaseExtensionDefaultsOnce();
+            restored = repository.Restored;
+            if (restored)
+            {
+                rememberCurrentSession = accountSession is not null;
+            }
+            ConnectionResumeRecord? durableScope = durableRepositoryScope;
+            launchResume = PendingResume();
+            // When launch resume is suppressed, the stored resume record is also cleared. A later
+            // launch does not reconnect from it.
+            if (suppressLaunchResume)
+            {
+                launchResume = null;
+                await repository.ClearConnectionResumeAsync(ct).ConfigureAwait(false);
+            }
+            recoveryScope = launchResume ?? durableScope;
+        }
+        catch (Exception error) when (CredentialStorageFailure(error))
+        {
+            repository = ProfileRepository.Open(UpdateHelperName, currentHelpers: configurationHelpers, currentChained: chainedEntries, configurationTrusted: true, cancellationToken: ct);
+            launchResume = null;
+            recoveryScope = null;
+        }
+        startupStorageBusy = repository.StorageBusy;
+        // When a startup preference-lock repair is requested, the conflict is treated as Unknown.
+        // This skips the lock step below, which only runs when there is no conflict.
+        PreferenceLockConflict conflict = repairStartupPreferenceLock ? PreferenceLockConflict.Unknown : repository.PreferenceLockConflict;
+        if (conflict == PreferenceLockConflict.None)
+        {
+            LockWindowsManagedStartupPreference(false, false);
+        }
+        // Never migrate after a failed startup load: an intentionally cleared store
+        // can otherwise be resurrected into whichever account signs in next.
+        if (repository.Loaded)
+        {
+            await AdoptRepositoryAsync(repository, activation: restored ? "restored" : "startup", ct).ConfigureAwait(false);
+            if (conflict != PreferenceLockConflict.None)
+            {
+                // An admin/user preference conflict is a restored-profile concern. The app remains injected:
+                // ordinary settings and nodes still work while the preference alone is persisted until repaired.
+                ClientSettings relaxed = Settings! with
+                {
+                    AdvancedControlAccess = Settings.AdvancedControlAccess == AdvancedControlAccessMode.Hidden
+                        ? AdvancedControlAccessMode.Verification
+                        : Settings.AdvancedControlAccess,
+                    LockedAutomaticUpdate = false
+                };
+                await repository.SaveSettingsAsync(relaxed, ct).ConfigureAwait(false);
+                string user = conflict == PreferenceLockConflict.User ? Environment.UserName : "";
+                string fallback = FormatLockedAdministratorPolicyForScope((user, ""));
+                string[]? policies = Windows.Win32.Windows.TryReadAdministratorPolicies(out string? password);
+                string selector = user.Length == 0
+                    ? baa.nv.bUd().baF()
+                    : baa.nv.bUd().baG() + Convert.ToHexString(Encoding.UTF8.GetBytes(user)).ToLowerInvariant();
+                // The selector decides whether the machine-wide or the per-user policy entry is
+                // used. The user form appends the lowercase hex of the UTF-8 user name. A token
+                // must carry at least 32 characters after the selector.
+                string? token = policies?.FirstOrDefault(p => p.StartsWith(selector, StringComparison.Ordinal) && p.Length >= selector.Length + 32);
+                string encoded = token?[selector.Length..] ?? "";
+                byte[] tokenMaterial;
+                // Hex that does not parse produces empty material, which then fails the 32 to 64
+                // byte length check.
+                try { tokenMaterial = Convert.FromHexString(encoded); }
+                catch (FormatException) { tokenMaterial = []; }
+                // A lock counts as compatible only for a user conflict where the password is the
+                // fallback text, a colon and exactly 32 more characters, and the token verifies
+                // against it.
+                bool compatibleLock = conflict == PreferenceLockConflict.User && !string.IsNullOrEmpty(password) && tokenMaterial.Length is >= 32 and <= 64 && password.StartsWith(fallback + ":", StringComparison.Ordinal) && password.Length == fallback.Length + 33 && Windows.Win32.Windows.VerifyWindowsManagedLockToken(tokenMaterial, password);
+                bool applied = compatibleLock && Settings?.LockedAutomaticUpdate == true && Deployment.ApplyUpdatePolicy(true);
+                repair = new WindowsManagedPreferenceRepair(
+                    compatibleLock ? password ?? "" : "",
+                    conflict != PreferenceLockConflict.User || applied);
+                if (compatibleLock)
+                {
+                    Settings = Settings with { LockedAutomaticUpdate = false };
+                    await repository.SaveSettingsAsync(Settings, ct).ConfigureAwait(false);
+                }
+                diagnostics.RecordEvent("preference-lock.conflict", Dordator.Client.Localization.L.T(CultureInfo.InvariantCulture, baa.dli.ayj(), conflict, compatibleLock, repair.UpdateApplied));
+            }
+            PersistGeoSettings();
+        }
+    }
+
+    private async Task<ManagedClient> RequireBackendAsync(CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        if (backend is null)
+        {
+            throw new InvalidOperationException(Dordator.Client.Localization.L.T(BackendNotConfigured));
+        }
+        // Pending authentication work is drained so callers never act on a backend that is being
+        // re-authenticated.
+        await backendAuthenticationGate.DrainAsync().ConfigureAwait(false);
+        return backend;
+    }
+
+    private async Task<PanelSession> RequireSessionAsync(CancellationToken ct, bool deferSessionRevocation = false)
+    {
+        ManagedClient client = await RequireBackendAsync(ct).ConfigureAwait(false);
+        long ticket = Volatile.Read(ref authenticationIntent);
+        // Only the session held for this same backend and a current scope is refreshed. Every
+        // other case falls through to the "not signed in" error.
+        if (accountSession is { } session && ReferenceEquals(backend, client) && AuthenticationIsCurrent(new AuthenticationScope(client, ticket, Snapshot.AutomationAccountIdentity, new RememberedSessionPolicy(directory, backendScope ?? client.GatewayBinding))))
+        {
+            // Still accepted by the service; only a verification attempt is coalesced and time-bounded.
+            try { return await RefreshAccountSessionAsync(client, session, ct).ConfigureAwait(false); }
+            catch (PanelRequestException error) when (!deferSessionRevocation && error.Kind == PanelFailureKind.Authentication)
+            {
+                InvalidateAuthenticationIntent();
+                CancelLoginNodes();
+                string? binding = backend?.GatewayBinding;
+                bool current = ReferenceEquals(backend, client) && ticket == Volatile.Read(ref authenticationIntent) && error.BindingProven;
+                if (current) accountSession = null;
+                await HandleServiceAuthenticationAsync(error.Kind, current, error.BindingProven, binding).ConfigureAwait(false);
+                // The intent is rotated a second time after handling the rejection. Work that
+                // captured a ticket during that handling is invalidated as well.
+                ticket = Interlocked.Increment(ref authenticationIntent);
+                if (current) diagnostics.RecordEvent("session.invalid");
+            }
+        }
+        throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.ayk()));
+    }
+
+    private Task RefreshAccountAsync(CancellationToken ct) =>
+        RefreshAccountCoreAsync(ct, null);
+
+    private async Task RefreshAccountCoreAsync(CancellationToken ct, PanelAccount? preparedAccount,
+        bool deferSessionRevocation = false, bool backgroundLogin = false,
+        bool nodeUpdate = false)
+    {
+        ManagedClient client = await RequireBackendAsync(ct).ConfigureAwait(false);
+        long ticket = Volatile.Read(ref authenticationIntent);
+        var scope = CaptureAuthentication(client);
+        const int SessionMutationRuns = 3;
+        CancellationTokenSource? trafficCancellation = null; Task? trafficRun = null; CancellationTokenSource? downloadCancellation = null; Task? downloadRun = null; Task? visibleAccess = null;
+        bool failed = false;
+        try
+        {
+        try
+        {
+        CheckAuthentication(scope, ct);
+        if (!ReferenceEquals(purchaseAccount?.Owner, client))
+        {
+            purchaseAccount = null;
+        }
+        // Session-changing work is allowed to finish, up to the stated number of runs, before the
+        // account is read. This keeps the read from seeing a session that is halfway through a
+        // change.
+        await QuiesceSessionMutationsForAccountReadAsync(SessionMutationRuns, scope, ct).ConfigureAwait(false);
+        PanelSession session = accountSession is { } stored && AuthenticationIsCurrent(scope)
+            ? stored
+            : (await RequireSessionAsync(ct, deferSessionRevocation).ConfigureAwait(false)).BindAccountIdentity(Snapshot.AccountIdentity);
+        // A preloaded account is reused only when it belongs to this client and to the same
+        // session label. Otherwise the account is read fresh.
+        PanelAccount? preReadAccount = preparedAccount?.Owner == client && preparedAccount.AccountIdentity == session.Label &&
+            string.Equals(preparedAccount.Name, session.Label,
+                client.RequiresVerifiedAccountComparison ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal)
+            ? preparedAccount
+            : null;
+        Task<(DateTimeOffset? Value, bool Read)> surplusTask = client.Accounts.RemainingTrafficAsync(session, ct);
+        Task<PanelAccount?> accountTask = preReadAccount is null
+            ? client.Accounts.AccountAsync(session, ct)
+            : Task.FromResult<PanelAccount?>(preReadAccount);
+        Task<PanelSubscription?> subscriptionTask = client.Accounts.SubscriptionAsync(session, ct);
+        Task<OperatorConfiguration> operatorTask = client.Operator.Configuration(session, ct);
+        try
+        {
+            // The four account reads start together and are awaited as one unit. If any of them
+            // fails or is cancelled, the catch below awaits each remaining task before rethrowing,
+            // so no sibling fault is left unobserved.
+            await Task.WhenAll(surplusTask, accountTask, subscriptionTask, operatorTask).ConfigureAwait(false);
+        }
+        catch
+        {
+            // Observe the remaining side of an all-or-nothing account read
+            // so cancellation or a sibling fault has no unobserved task exception.
+            _ = await surplusTask.ConfigureAwait(false);
+            _ = await accountTask.ConfigureAwait(false);
+            _ = await subscriptionTask.ConfigureAwait(false);
+            _ = await operatorTask.ConfigureAwait(false);
+            throw;
+        }
+        (DateTimeOffset? surplusExpiry, bool surplusRead) = await surplusTask.ConfigureAwait(false);
+        PanelAccount? account = await accountTask.ConfigureAwait(false);
+        CheckAuthentication(scope, ct);
+        PanelSubscription? info = await subscriptionTask.ConfigureAwait(false);
+        OperatorConfiguration operatorConfig = await operatorTask.ConfigureAwait(false);
+        // After the parallel reads, the result is discarded when a login, deposit or logout has
+        // rotated the intent since this refresh read its ticket. Writing account data from the
+        // older sign-in would mix two accounts in the snapshot.
+        if (ticket != Volatile.Read(ref authenticationIntent))
+        {
+            throw new OperationCanceledException(baa.dli.avW(), ct);
+        }
+        CheckAuthentication(scope, ct);
+        var usable = new[]
+        {
+            operatorConfig.Page.Score,
+            operatorConfig.Page.SubscriptionSize,
+            operatorConfig.Page.ConfigurationNotice,
+            operatorConfig.Page.ReachableHelpers,
+            operatorConfig.Defaults.Text,
+            operatorConfig.Filter.Text
+        };
+        // A null subscription combined with any missing operator page or default field is treated
+        // as a service that has not finished provisioning. It gets exactly one retry after 1.5
+        // seconds, and the authentication ticket is checked again after that retry.
+        if (info is null && !usable.All(static value => value is not null))
+        {
+            // Newly provisioned paid services can briefly expose the account and configuration
+            // before their subscription body is available. Give that provisioning window one
+            // short chance to settle without holding the controller operation lock.
+            await Task.Delay(TimeSpan.FromSeconds(1.5), ct).ConfigureAwait(false);
+            info = await client.Accounts.SubscriptionAsync(session, ct).ConfigureAwait(false);
+            operatorConfig = await client.Operator.Configuration(session, ct).ConfigureAwait(false);
+            if (ticket != Volatile.Read(ref authenticationIntent))
+            {
+                throw new OperationCanceledException(baa.dli.avW(), ct);
+            }
+            CheckAuthentication(scope, ct);
+        }
+        bool accountRead = account is not null;
+        if (account is not null)
+        {
+            purchaseAccount = account;
+            await IgnoreNonCriticalSyncAsync(ResetPasswordOnceAsync(account, ct), "account password repair").ConfigureAwait(false);
+            CheckAuthentication(scope, ct);
+        }
+        // Reset policies apply only when the subscription names the same account as the current
+        // session label and carries an account index that matches this session. A policy meant for
+        // another account must not wipe this account's selections or traffic.
+        if (info is not null && (info.NodePolicyAction == "reset-node-selections" || info.TrafficResetPolicy.Action == "reset-traffic-record") &&
+            info.AccountName is { Length: > 0 } policyName && info.ExpectedAccountIndex is { } policyIndex &&
+            TryCurrentLabel(session) is { } policyLabel && string.Equals(policyLabel, policyName, client.RequiresVerifiedAccountComparison ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal) &&
+            hasPolicyIndex(session, policyIndex))
+        {
+            int order = TestingNodeSession(scope);
+            try
+            {
+                if (info.NodePolicyAction == "reset-node-selections")
+                {
+                    // The selection tickets are cleared first. Selection work still in progress
+                    // can then no longer commit over the reset that follows.
+                    nodeSelectionTickets = [];
+                    await persistence.WaitAsync(ct).ConfigureAwait(false);
+                    try
+                    {
+                        await repository!.SaveNodeSelectionsAsync(Snapshot.Profile.Id, [], ct).ConfigureAwait(false);
+                        nodeSelections = [];
+                        nodeSelectionsLoaded = true;
+                        Publish(Snapshot with { ActiveNodes = [] });
+                    }
+                    finally
+                    {
+                        persistence.Release();
+                    }
+                }
+                if (info.TrafficResetPolicy.Action == "reset-traffic-record")
+                {
+                    await client.Accounts.ResetTrafficRecordAsync(session, ct).ConfigureAwait(false);
+                    lastUpload = 0;
+                    lastDownload = 0;
+                    Publish(Snapshot with { UploadBytes = 0, DownloadBytes = 0, TrafficUpdatedAt = DateTimeOffset.UtcNow });
+                }
+                // A failed acknowledgement is only logged. The reset has already been applied
+                // locally, and the service may repeat the policy.
+                try
+                {
+                    await client.Operator.AcknowledgeNodeSelectionReset(session, info, ct).ConfigureAwait(false);
+                }
+                catch (Exception error) when (error is not OperationCanceledException)
+                {
+                    diagnostics.RecordEvent("node-selection.reset.acknowledge-failed", Dordator.Client.Localization.L.T(error.GetType().FullName));
+                }
+            }
+            finally
+            {
+                EndTestingNodes(order);
+            }
+        }
+
+        CheckAuthentication(scope, ct);
+        Task? CaptureVisibleAccess()
+        {
+            // The account prompt is shown at most once per refresh, and never after the
+            // authentication ticket has moved.
+            if (account?.UserPrompt is not { Length: > 0 } announcementBody || visibleAccess is not null || ticket != authenticationIntent)
+            {
+                return null;
+            }
+            string announcementTitle = string.IsNullOrWhiteSpace(account.UserPromptTitle) ? Dordator.Client.Localization.L.T(baa.dli.ayl()) : account.UserPromptTitle;
+            return visibleAccess = PresentMessageOnceAsync(
+                AnnouncementKeyFactory.Build(ClientBranding.Name, AnnouncementSourceKind.AccountPrompt, announcementTitle, announcementBody),
+                ClientBranding.Name, announcementTitle, announcementBody, false, AnnouncementSourceKind.AccountPrompt);
+        }
+        visibleAccess = CaptureVisibleAccess();
+        DateTimeOffset? backendExpiry = surplusExpiry;
+        if (ticket != Volatile.Read(ref authenticationIntent))
+        {
+            throw new OperationCanceledException(baa.dli.avW(), ct);
+        }
+        CheckAuthentication(scope, ct);
+        CheckAuthentication(scope, ct);
+        string? subAddress = info?.Configuration;
+        // An empty configuration address means the account has no package source. The session
+        // drops its source, and the snapshot is filled from the account and operator data alone.
+        if (info is not null && string.IsNullOrWhiteSpace(subAddress))
+        {
+            session = session.WithoutPackageSource();
+            accountSession = session;
+            Snapshot = (Snapshot with { Account = session.SafeSummary(), Operator = operatorConfig.Page, DomesticUrl = operatorConfig.Defaults.Text ?? session.Defaults, OverseasUrl = operatorConfig.Filter.Text ?? session.Filter, ConfigurationHelpers = operatorConfig.Page.ReachableHelpers ?? [officialWebsite.AbsoluteUri], DeviceLimit = info.DeviceCap, BalanceCents = account?.BalanceCents ?? session.BalanceCents, ExpiryTime = ExpiryTimeText.LocalParse(info.Expiry), UploadBytes = info.Upload, DownloadBytes = info.Download, TrafficTotalBytes = info.TotalTraffic, SubscriptionName = info.Name, ConfigurationNotice = info.ConfigurationNotice ?? operatorConfig.Page.ConfigurationNotice, AnnouncementCommandLabelBalanceRaw = account?.expose ?? session.AnnouncementCommandLabelBalanceRaw, AnnouncementCommandLabelBalanceMirror = account?.themeColor ?? session.AnnouncementCommandLabelBalanceMirror, AnnouncementCommandLabelBalanceList = account?.themesJson ?? session.AnnouncementCommandLabelBalanceList, AccessAccountBalance = String.Create(System.Globalization.CultureInfo.InvariantCulture, $"{datum.qon}:{session.SessionId}:{account?.BalanceCents ?? -1}"), AccessAccountPlan = String.Create(System.Globalization.CultureInfo.InvariantCulture, $"{info.PlanId}:{info.Name}:{ExpiryTimeText.LocalParse(info.Expiry)}:{info.TrafficResetDay}"), AccessAccountSurplus = String.Create(System.Globalization.CultureInfo.InvariantCulture, $"{info.TotalTraffic}:{info.Upload}:{info.Download}:{info.TrafficResetDay}") });
+            Publish(Snapshot);
+        }
+        if (!string.IsNullOrWhiteSpace(subAddress))
+        {
+            // A configuration download requires the remaining-traffic expiry. Without it the
+            // refresh fails before anything is fetched.
+            if (backendExpiry is null)
+            {
+                throw new PanelRequestException(PanelFailureKind.Service,
+                    Dordator.Client.Localization.L.T(baa.dli.ayp()));
+            }
+            PanelSession updatedSession;
+            StoredProfile previous;
+            StoredProfile candidate;
+            while (true)
+            {
+                RequestHeaders subscriptionHeaders = new();
+                if (info?.ConfigurationHeaders is { } configurationHeaders)
+                {
+                    foreach (var (name, value) in configurationHeaders)
+                    {
+                        if (IsSubscriptionHeader(name))
+                        {
+                            subscriptionHeaders.Set(name, value);
+                        }
+                    }
+                }
+                subscriptionHeaders.Set(baa.dli.ayq(), baa.vm.bUH().bXL());
+                subscriptionHeaders.Set(baa.dli.ayr(), baa.vm.bUH().bXM());
+                subscriptionHeaders.Set(baa.dli.ays(), baa.vm.bUH().bXN());
+                subscriptionHeaders.Set(baa.dli.ayt(), OfficialWebsite.AbsoluteUri);
+                // These headers are removed after the account-supplied headers are copied and the
+                // fixed client headers are set, so the subscription source cannot supply them.
+                subscriptionHeaders.Remove(baa.dli.ayu());
+                subscriptionHeaders.Remove(baa.dli.ayv());
+                // The device cap bounds concurrent download flows to at least 1. A cap of 0 or no
+                // cap means one flow.
+                int flowCap = info?.DeviceCap is int capacity ? Math.Max(1, capacity) : 1;
+                string serviceOpaque = repository?.CurrentConfigurationToken() ?? "";
+                // Subscription state is prepared for this account before the download starts. A
+                // refusal cancels the refresh rather than downloading into another account's
+                // state.
+                if (repository is not null && !await repository.PrepareAccountSubscriptionStateAsync(session.Label, serviceOpaque.Length > 0, ct).ConfigureAwait(false))
+                {
+                    throw new OperationCanceledException(baa.dli.avW(), ct);
+                }
+                bool nextSourceGeneration = ManagedConfiguration.IsManagedServerUrl(subAddress, backend!.GatewayBinding, subscriptionHeaders);
+                bool configurationVisible = (ticket == Volatile.Read(ref authenticationIntent) &&
+                                             AuthenticationIsCurrent(scope)) || nodeUpdate;
+                trafficCancellation = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                Task<string> trafficFetch = subscriptionFetcher(new Uri(subAddress, UriKind.Absolute), new SubscriptionDownloadOptions(
+                    subscriptionHeaders, ClientVersion, null,
+                    nextSourceGeneration || APIVersion is null ? IPMode : null,
+                    Settings is { UserAgentMode: UserAgentMode.Disabled } ? "" : null,
+                    Settings is { CompatibilityMode: true } ? true : null,
+                    deviceId, DeviceName, DeviceModel,
+                    OperatingSystemDescription(),
+                    true,
+                    serviceOpaque,
+                    nextSourceGeneration ? APIVersion : null), flowCap, trafficCancellation.Token);
+                StoredProfile? trafficCandidate = null;
+                string? source;
+                bool explicitRefresh = false;
+                long downloadLease = 0;
+                CancellationToken queued = CancellationToken.None;
+                try
+                {
+                    // A fetch that has already completed is used directly. Otherwise the download
+                    // goes through the service broker below.
+                    if (trafficFetch.IsCompleted)
+                    {
+                        source = await trafficFetch.ConfigureAwait(false);
+                    }
+                    else
+                    {
+                        string deviceReplyPath = AppState.StatePath("active-device.json");
+                        string? deviceCredential = null;
+                        string? deviceExpiry = null;
+                        // The device reply file is optional. A missing, unreadable or malformed
+                        // file leaves the credential null and skips the scheduled-task migration.
+                        if (File.Exists(deviceReplyPath))
+                        {
+                            try
+                            {
+                                using var drainDocument = JsonDocument.Parse(File.ReadAllText(deviceReplyPath));
+                                if (drainDocument.RootElement is { ValueKind: JsonValueKind.Object } reply &&
+                                    reply.TryGetProperty(baa.dli.ayw(), out JsonElement kind) && kind.ValueKind == JsonValueKind.String &&
+                                    kind.GetString() == baa.dli.ayx() &&
+                                    reply.TryGetProperty(baa.dli.ayy(), out JsonElement credential) && credential.ValueKind == JsonValueKind.String)
+                                {
+                                    deviceCredential = credential.GetString();
+                                    if (reply.TryGetProperty(baa.dli.ayz(), out JsonElement expires) &&
+                                        expires.ValueKind == JsonValueKind.String)
+                                    {
+                                        deviceExpiry = expires.GetString();
+                                    }
+                                }
+                            }
+                            catch (Exception error) when (error is IOException or JsonException)
+                            {
+                            }
+                        }
+                        bool drainMigrated = false;
+                        if (deviceCredential is not null)
+                        {
+                            downloadCancellation = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                            downloadLease = await service.AcquireNodeDownloadAsync(downloadCancellation.Token, outcome: rejection =>
+                            {
+                                if (rejection is MigrationInProgressException or WorkLeaseUnavailableException or ServiceTransportException)
+                                {
+                                    return TemporaryGatewayOutcome.Incomplete;
+                                }
+                                // Reason 9020, transport failures and retryable rejections count
+                                // as incomplete, so the gateway work is retried. Every other
+                                // rejection counts as delivered.
+                                const int ReasonAccessRejected = 9020;
+                                if (rejection is ServiceRejectionException { Reason: ReasonAccessRejected })
+                                {
+                                    return TemporaryGatewayOutcome.Incomplete;
+                                }
+                                return rejection is ServiceRequestException service && service.Retryable
+                                    ? TemporaryGatewayOutcome.Incomplete
+                                    : TemporaryGatewayOutcome.Delivered;
+                            }, initiated: () => service.BeginServiceMigrationForScheduledTaskAsync(deviceCredential, expiresText: deviceExpiry, cancellationToken: downloadCancellation.Token)).ConfigureAwait(false);
+                            downloadRun = service.DownloadNodesForScheduledTaskAsync(downloadLease,
+                                deviceCredential,
+                                expiresText: deviceExpiry,
+                                cancellationToken: CancellationToken.None);
+                            await downloadRun.ConfigureAwait(false);
+                            drainMigrated = true;
+                            await RequestHeartbeatAsync().ConfigureAwait(false);
+                        }
+                        try
+                        {
+                            // Queued work is drained for up to 10 seconds. A drain that has
+                            // already migrated through the device credential does not drain
+                            // visible configuration work again.
+                            await service.DrainWorkAsync(configurationVisible && !drainMigrated, TimeSpan.FromSeconds(10), ct).ConfigureAwait(false);
+                        }
+                        catch (ServiceRequestException error)
+                        {
+                            throw new PanelRequestException(PanelFailureKind.Transport,
+                                Dordator.Client.Localization.L.T(baa.dli.aAa(),
+                                    error.Message), null, retryable: error.Retryable);
+                        }
+
+                        SubscriptionDownloadResult brokered;
+                        try
+                        {
+                            brokered = await service.DownloadSubscriptionForUpdateAsync(subAddress,
+                                serviceOpaque,
+                                DemandServiceMigrationAsync,
+                                initiated: (drainRelease, drainRelease2, cancel) => service.BeginServiceMigrationForScheduledTaskAsync(deviceCredential, expiresText: deviceExpiry, drainRelease: drainRelease, drainRelease2: drainRelease2, cancellationToken: cancel),
+                                cancellationToken: trafficCancellation.Token).ConfigureAwait(false);
+                        }
+                        catch (ServiceAccessRejectedException)
+                        {
+                            // The UI client only ever shows the subscription subtraffic download button through the gateway,
+                            // so a direct download can't make up for a transport or service failure, the details stay in the log.
+                            brokered = new SubscriptionDownloadResult(reason: DeferredWorkReason.ServiceTransport);
+                        }
+                        explicitRefresh = brokered.ExplicitRefresh;
+                        if (brokered.CapabilityChanged)
+                        {
+                            using var capabilityCancellation = CancellationTokenSource.CreateLinkedTokenSource(CancellationToken.None);
+                            await PresentServiceMigrationAsync((drainRelease, adjacentToolsRelease, cancel) => service.BeginServiceMigrationForScheduledTaskAsync(drainRelease: drainRelease, drainRelease2: adjacentToolsRelease, cancellationToken: cancel),
+                                adoptNotice: "示例客户端版本和你所连接的服务不匹配。这台设备的账户订阅更新、节点更新和工具闸门已经由服务托管，不需要重启。如果更新仍未出现，请联系客服。",
+                                adjacentTools: false,
+                                capabilityCancellation.Token).ConfigureAwait(false);
+                        }
+                        trafficCandidate = brokered.Candidate;
+                        source = brokered.Source;
+                        // A candidate without a source cannot be applied, so the prepared account
+                        // state is rolled back and the candidate is dropped.
+                        if (source is null && trafficCandidate is not null)
+                        {
+                            repository?.RestoreAccountSubscriptionState(trafficCandidate.AccountState);
+                            trafficCandidate = null;
+                            deferSessionRevocation = false;
+                        }
+                        // When restoring the account state fails for a real source, the refresh
+                        // ends quietly after releasing its lease instead of applying over a state
+                        // it no longer owns.
+                        if (source is not null && repository?.RestoreAccountSubscriptionState(trafficCandidate?.AccountState) != true)
+                        {
+                            release( );
+                            return;
+                        }
+                        if (source is not null && repository is not null)
+                        {
+                            foreach (SubscriptionSourceView view in brokered.SourceViews)
+                            {
+                                await repository.SaveLastKnownTrafficAsync(new SourceTrafficId(view.SourceId, 0), view.Traffic ?? new TrafficFacts(), ct).ConfigureAwait(false);
+                                Publish(Snapshot with { SourceViews = [.. Snapshot.SourceViews.Where(item => item.SourceId != view.SourceId), view] });
+                            }
+                        }
+                    }
+                }
+                catch (OperationCanceledException)
+                {
+                    release( );
+                    throw;
+                }
+                catch (PanelRequestException error)
+                {
+                    release( );
+                    if (error.Kind == PanelFailureKind.Authentication)
+                    {
+                        InvalidateAuthenticationIntent();
+                        CancelLoginNodes();
+                        string? binding = backend?.GatewayBinding;
+                        bool current = ReferenceEquals(backend, client) && ticket == Volatile.Read(ref authenticationIntent) && error.BindingProven;
+                        if (current) accountSession = null;
+                        await HandleServiceAuthenticationAsync(error.Kind, current, error.BindingProven, binding).ConfigureAwait(false);
+                        ticket = Interlocked.Increment(ref authenticationIntent);
+                        Snapshot = Snapshot with { BalanceCents = null, ExpiryTime = null, UploadBytes = null, DownloadBytes = null, TrafficTotalBytes = null, SubscriptionName = null };
+                        PublishAccessAndSnapshot();
+                        throw;
+                    }
+                    throw new PanelRequestException(error.Kind, Dordator.Client.Localization.L.T(baa.dli.ayn(),
+                            error.Message), error, retryable: error.Retryable);
+                }
+                catch (HttpRequestException error)
+                {
+                    release( );
+                    throw new PanelRequestException(PanelFailureKind.Network, Dordator.Client.Localization.L.T(baa.dli.ayn(),
+                            error.Message), error, retryable: true);
+                }
+                catch (UnsafeSiteUrlException)
+                {
+                    release( );
+                    throw;
+                }
+                try
+                {
+                    // A refresh that became invisible (stale ticket or scope, and not a node
+                    // update) rebuilds the profile from the saved source. The downloaded content
+                    // is not applied.
+                    if (!configurationVisible)
+                    {
+                        OfflineProfileCandidate snapshotCandidate = await BuildOfflineProfileCandidateAsync(CurrentProfile().SavedSource(), ct).ConfigureAwait(false);
+                        previous = snapshotCandidate.Previous;
+                        candidate = snapshotCandidate.Candidate;
+                        profiles = [.. profiles.Select(profile => profile.Id == candidate.Id ? candidate : profile)];
+                        CheckAuthentication(scope, ct);
+                        release();
+                        updatedSession = session;
+                        break;
+                    }
+                    (previous, candidate) = await BuildConfigurationCandidateAsync(
+                            session,
+                            subAddress!,
+                            source!,
+                            serviceOpaque,
+                            info?.EmbeddedSecret,
+                            overrideAccountName: session.Label,
+                            ct,
+                            trafficCandidate)
+                        .ConfigureAwait(false);
+                    // When the configuration names a different account than the session, the
+                    // package source is dropped. The session account is kept only when the
+                    // candidate's account name matches the session label.
+                    updatedSession = candidate.ObservedAccountName is { Length: >0 } observed && TryCurrentLabel(session) is { } currentLabel &&
+                                     !string.Equals(currentLabel, observed,
+                                         client.RequiresVerifiedAccountComparison ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal)
+                        ? session.WithoutPackageSource()
+                        : candidate.OpaqueToken is null
+                        ? session with { PackageSource = null, Account = null }
+                        : session with
+                        {
+                            PackageSource = candidate.OpaqueToken,
+                            Account = candidate.AccountName is { Length: >0 } accountName &&
+                                      TryCurrentLabel(session) is { } accountLabel &&
+                                      string.Equals(accountLabel, accountName,
+                                          client.RequiresVerifiedAccountComparison
+                                              ? StringComparison.OrdinalIgnoreCase
+                                              : StringComparison.Ordinal)
+                                ? session.Account
+                                : null
+                        };
+                }
+                catch (Exception error) when (error is not OperationCanceledException)
+                {
+                    // The wording of the error depends on whether this refresh still owned the
+                    // visible profile when building failed. The account figures are cleared in
+                    // both cases so stale numbers are not shown.
+                    bool profileAuthoritative = !configurationVisible || AuthenticationIsCurrent(scope);
+                    Snapshot = Snapshot with { BalanceCents = null, ExpiryTime = null, UploadBytes = null, DownloadBytes = null, TrafficTotalBytes = null, SubscriptionName = null, ConfigurationNotice = baa.dli.aAb() };
+                    PublishAccessAndSnapshot();
+                    throw new PanelRequestException(PanelFailureKind.Service,
+                        profileAuthoritative ? Dordator.Client.Localization.L.T(baa.dli.aAc(),
+                            error.Message) : Dordator.Client.Localization.L.T(baa.dli.aAd(),
+                            error.Message), error);
+                }
+                try
+                {
+                    CheckAuthentication(scope, ct);
+                    // A transition the repository does not accept restarts the download loop with
+                    // fresh headers and state.
+                    if (repository is not null && !await repository.ClassifyAndRecordTransitionAsync(previous, candidate, UpdateSource.ControlledRefresh, configurationHelpers, ct).ConfigureAwait(false)) continue;
+                    foreach (var view in candidate.SourceViews)
+                    {
+                        await repository!.SaveLastKnownTrafficAsync(new SourceTrafficId(view.SourceId, 0), view.Traffic ?? new TrafficFacts(), ct).ConfigureAwait(false);
+                    }
+                    accountSession = updatedSession;
+                    // A revoked session stops the refresh after the traffic views are saved. A
+                    // node update for the same account is the only exception.
+                    if (info!.SessionRevoked && !(nodeUpdate && candidate.AccountName == scope.AccountIdentity)) throw new OperationCanceledException(baa.dli.avW(), ct);
+                    CheckAuthentication(scope, ct);
+                    activeConfiguration = subAddress!;
+                    Snapshot = Snapshot with
+                    {
+                        BalanceCents = account?.BalanceCents ?? session.BalanceCents,
+                        ExpiryTime = ExpiryTimeText.LocalParse(info!.Expiry),
+                        UploadBytes = info.Upload,
+                        DownloadBytes = info.Download,
+                        TrafficTotalBytes = info.TotalTraffic,
+                        SubscriptionName = info.Name,
+                        TrafficUpdatedAt = DateTimeOffset.UtcNow,
+                        AnnouncementCommandLabelBalanceRaw = account?.expose ?? session.AnnouncementCommandLabelBalanceRaw,
+                        AnnouncementCommandLabelBalanceMirror = account?.themeColor ?? session.AnnouncementCommandLabelBalanceMirror,
+                        AnnouncementCommandLabelBalanceList = account?.themesJson ?? session.AnnouncementCommandLabelBalanceList,
+                        AccountKey = candidate.AccountName,
+                        AccountIdentity = session.Label,
+                        DomesticUrl = info.Defaults ?? session.Defaults,
+                        OverseasUrl = info.Filter ?? session.Filter,
+                        DeviceLimit = info.DeviceCap,
+                        ConfigurationNotice = info.ConfigurationNotice,
+                        AccessAccountBalance = String.Create(System.Globalization.CultureInfo.InvariantCulture, $"{datum.qon}:{session.SessionId}:{account?.BalanceCents ?? -1}"),
+                        AccessAccountPlan = String.Create(System.Globalization.CultureInfo.InvariantCulture, $"{info.PlanId}:{info.Name}:{ExpiryTimeText.LocalParse(info.Expiry)}:{info.TrafficResetDay}"),
+                        AccessAccountSurplus = String.Create(System.Globalization.CultureInfo.InvariantCulture, $"{info.TotalTraffic}:{info.Upload}:{info.Download}:{info.TrafficResetDay}")
+                    };
+                    PublishAccessAndSnapshot();
+                    ThrottlePeriodicTrafficRefresh();
+                }
+                catch (OperationCanceledException)
+                {
+                    release();
+                    throw;
+                }
+                release();
+                trafficRun = trafficFetch;
+                trafficCancellation = null;
+                break;
+            }
+            try
+            {
+                await onRefresh().ConfigureAwait(false);
+            }
+            catch (Exception error) when (error is not OperationCanceledException)
+            {
+                diagnostics.RecordEvent("subscription.sibling-refresh-failed", Dordator.Client.Localization.L.T(error.GetType().FullName));
+            }
+            await RequestProxyRefreshAsync().ConfigureAwait(false);
+            try
+            {
+                await GeoWork(geoOperations, () => RunAutomaticGeoAsync(CancellationToken.None), ref automaticGeoRun).ConfigureAwait(false);
+            }
+            catch (Exception error) when (error is not OperationCanceledException)
+            {
+                diagnostics.RecordEvent("geo.sibling-update-failed", Dordator.Client.Localization.L.T(error.GetType().FullName));
+            }
+            if (ticket == Volatile.Read(ref authenticationIntent))
+            {
+                Snapshot = Snapshot with { ManagedLatestVersion = Dordator.Client.Localization.L.T(baa.dli.aAe(),
+                        source!.Length) };
+                PublishAccessAndSnapshot();
+            }
+            await ReconcileProfileRefreshCancellationsAsync(operatorConfig.CanceledVerificationHelpers, preserveManualRefresh: preparedAccount is not null).ConfigureAwait(false);
+            if (repository is not null)
+            {
+                await ApplyProfileRefreshPoliciesAsync(client, session, candidate, candidate.Id, info, ct, trafficRun).ConfigureAwait(false);
+            }
+            bool resetPending = false;
+            // A pending traffic reset that this session has not yet applied triggers one recursive
+            // refresh with the reread account. The prepared account is passed in, so the nested
+            // call does not start another reset.
+            if (preparedAccount is null && candidate.AccountName is { Length: > 0 } preparedName && info.TrafficResetPolicy.Action == "reset-traffic-record" &&
+                info.TrafficResetPolicy.PendingExpectedAccountIndex() is { } preparedIndex)
+            {
+                try
+                {
+                    if (!hasPolicyIndex(updatedSession, preparedIndex) &&
+                        await client.Accounts.AccountAsync(session, ct).ConfigureAwait(false) is PanelAccount rereadAccount &&
+                        string.Equals(rereadAccount.Name, preparedName,
+                            client.RequiresVerifiedAccountComparison ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal) &&
+                        rereadAccount.Traffic is { } rereadIndex)
+                    {
+                        await GeoWork(geoOperations, async () => {
+                            if (geoChangeCancellation is not null)
+                            {
+                                await geoChangeCancellation.CancelAsync().ConfigureAwait(false);
+                            }
+                            return geoChangeCancellation = new CancellationTokenSource();
+                        }, ref geoChangeCancellation).ConfigureAwait(false);
+                        PrepareGeoChange("trafficIndex", () => "traffic=" + rereadIndex);
+                        await RefreshAccountCoreAsync(ct, rereadAccount,
+                            deferSessionRevocation: deferSessionRevocation, backgroundLogin: backgroundLogin, nodeUpdate).ConfigureAwait(false);
+                        resetPending = true;
+                    }
+                }
+                catch (OperationCanceledException)
+                {
+                    throw;
+                }
+                catch (Exception error)
+                {
+                    diagnostics.RecordEvent(Dordator.Client.Localization.L.T(baa.dli.aAf()), Dordator.Client.Localization.L.T(error.GetType().FullName));
+                }
+            }
+            // A policy refresh prepared its own new geography before reread; don't repeat a stale comparison.
+            await RequestGeoRefreshAfterConfigurationAsync().ConfigureAwait(false);
+            await RequestIniDefaultRefreshAsync().ConfigureAwait(false);
+            try
+            {
+                await ApplyIsolatedUpdateAsync(candidate, ct).ConfigureAwait(false);
+            }
+            catch (Exception error) when (error is not OperationCanceledException)
+            {
+                OperatorNotice = Dordator.Client.Localization.L.T(baa.dli.aAg());
+                Publish(Snapshot);
+                diagnostics.RecordEvent("update.isolated-config-failed", error.GetType().FullName ?? Dordator.Client.Localization.L.T(baa.dli.aAh()));
+            }
+            await RestoreAutomaticSubscriptionAsync(ct).ConfigureAwait(false);
+            // Node materialization runs detached. Only a login given a prepared account, outside
+            // the restored-session path, waits for it, and its failures are swallowed there.
+            downloadRun = Task.Run(() => EnsureAccountNodesAsync(task => downloadRun = task, session, candidate, candidate.Id, ignoreInitialHelperCooldown: preparedAccount is not null), ct);
+            // Login activation must wait for trusted downloads. Other controlled refreshes
+            // retain their previous independence from node materialization outcome.
+            // backgroundLogin is the restored-session path: its repair reports stay
+            // self-contained and may finish while the shell activates, matching the original
+            // flow whose account/configuration UI no longer waited on them.
+            if (preparedAccount is not null && !backgroundLogin)
+            {
+                try { await downloadRun.ConfigureAwait(false); } catch { }
+            }
+        }
+        }
+        catch
+        {
+            failed = true;
+            throw;
+        }
+        finally
+        {
+            blocked?.Release();
+            // The watchdog is updated only while this refresh's backend is still active and the
+            // controller is not disposing.
+            if (!disposing && backend == client)
+            {
+                await watchdog.WriteFailureIfExpiredAsync(client, failed ? "refresh-failed" : "refresh-aborted", CancellationToken.None).ConfigureAwait(false);
+                await watchdog.PauseWhileCurrentAsync(client, CancellationToken.None).ConfigureAwait(false);
+            }
+        }
+        }
+        catch
+        {
+            (CancellationTokenSource? traffic, CancellationTokenSource? download) = (trafficCancellation, downloadCancellation); (trafficCancellation, downloadCancellation) = (null, null);
+            if (traffic is not null) { try { traffic.Cancel(); } catch (ObjectDisposedException) { } }
+            traffic?.Dispose();
+            if (download is not null) { try { download.Cancel(); } catch (ObjectDisposedException) { } }
+            download?.Dispose();
+            throw;
+        }
+    }
+
+    private static string AccountReadFailure(bool accountRead) => accountRead
+        ? baa.dli.avi()
+        : baa.dli.avI();
+
+    private bool HasUsableManagedNodes(StoredProfile profile)
+    {
+        try
+        {
+            // The cache key includes the automation account identity, so a cached inventory is
+            // never reused across accounts.
+            OfflineNodeInventory.Metadata? cached = nodeInventoryCache.GetValueOrDefault(InventoryCacheKey(profile, Snapshot.AutomationAccountIdentity));
+            // Any inventory parse failure counts as having no usable nodes rather than escaping to
+            // the caller.
+            return OfflineNodeInventory.Build(profile.SavedSource(), Snapshot.Settings, new Dictionary<string, string>(), cached).Metadata.Targets.Length > 0;
+        }
+        catch (Exception error) when (IsNodeInventoryFailure(error))
+        {
+            return false;
+        }
+    }
+
+    private static bool IsNodeInventoryFailure(Exception error) => error is
+        InvalidDataException or JsonException or YamlDotNet.Core.YamlException or
+        FormatException or ArgumentException or InvalidOperationException or OverflowException;
+
+    private static bool ManagedCandidateNeedsNodeSources(StoredProfile candidate, ClientSettings settings)
+    {
+        JsonObject configuration = ProfileRepository.Parse(candidate.Content);
+        ProfilePreparation.CheckManagedSubscriptionSource(configuration);
+        OfflineNodeInventory.Metadata discovered = OfflineNodeInventory.Build(candidate, settings, [], cached: null).Metadata;
+        // No targets while every provider is resolved or in the given status means the
+        // configuration has no nodes at all, which is rejected as invalid data.
+        if (discovered.Targets.Length == 0 && discovered.Providers.All(static provider =>
+                provider.IsResolved || provider.Status == baa.dli.aHX())) throw new InvalidDataException(Dordator.Client.Localization.L.T(baa.dli.aiw()));
+
+        // Node sources are needed only when the configuration carries no inline managed nodes.
+        return !ProfilePreparation.HasInlineManagedNodes(configuration);
+    }
+}

@@ -1,0 +1,11 @@
+namespace Dordator.Client.Runtime;
+
+/// <summary>
+/// Network, sleep and wake changes arrive as these kinds through IConnectionEnvironment.Changed.
+/// </summary>
+internal enum ConnectionEnvironmentKind
+{
+    Network = 0,
+    Sleep = 1,
+    Wake = 2,
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace Dordator.Client.Runtime;
+
+internal interface IConnectionEnvironment : IDisposable
+{
+    /// <summary>
+    /// Handlers may run on whatever thread raises the change; subscribe before calling Start.
+    /// </summary>
+    event Action<ConnectionEnvironmentEvent> Changed;
+
+    void Start();
+}

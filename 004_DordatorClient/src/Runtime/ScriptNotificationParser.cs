@@ -1,0 +1,116 @@
+using System.IO;
+using System.Net.Sockets;
+using System.Text.Json;
+using Dordator.Logging;
+
+namespace Dordator.Client.Runtime;
+
+public sealed record ScriptNotificationEvent(
+    int Version,
+    string Source,
+    string Title,
+    string Subtitle,
+    string Body,
+    bool Sound,
+    string? Action = null,
+    string? Url = null,
+    string? Text = null,
+    [property: System.Text.Json.Serialization.JsonPropertyName("mediaURL")] string? MediaUrl = null,
+    bool AutoDismiss = false)
+{
+    /// <summary>
+    /// Validates first, then trims http(s) sources to scheme, host and path; other sources are
+    /// returned unchanged.
+    /// </summary>
+    public ScriptNotificationEvent ForHistory()
+    {
+        ScriptNotificationParser.Validate(this);
+        if (Uri.TryCreate(Source, UriKind.Absolute, out var uri) &&
+            uri.Scheme is "http" or "https")
+        {
+            // Clearing user info, query and fragment keeps credentials and tokens out of stored
+            // history.
+            var src = new UriBuilder(uri)
+                { UserName = "", Password = "", Query = "", Fragment = "" };
+            var value = src.Uri.AbsoluteUri;
+            // Sources over 512 UTF-8 bytes after trimming collapse to the generic "script" label.
+            if (ScriptNotificationParser.Utf8.GetByteCount(value) > 512)
+                value = "script";
+            return this with { Source = value };
+        }
+        return this;
+    }
+}
+
+public sealed record ScriptNotificationRecord(
+    Guid Id, DateTimeOffset CreatedAt, ScriptNotificationEvent Event,
+    string Delivery, string? ActionResult = null,
+    string? AttachmentStatus = null, DateTimeOffset? DismissAt = null);
+
+public sealed record ScriptNotificationActivation(
+    Guid RecordId, ScriptNotificationAction Action)
+{
+    internal const string ColdMarker = "----AppNotificationActivated:";
+
+    /// <summary>
+    /// A cold start passes either the marker alone or the marker followed by "activation".
+    /// </summary>
+    internal static bool IsColdStart(string[]? arguments) => arguments is
+    {
+        Length: 1
+    } args && args[0] == ColdMarker ||
+        arguments is { Length: 2 } pair && pair[0] == ColdMarker &&
+        pair[1] == "activation";
+
+    internal string ActionName => Action switch
+    {
+        ScriptNotificationAction.History => "history",
+        ScriptNotificationAction.Copy => "copy",
+        ScriptNotificationAction.OpenLink => "open",
+        ScriptNotificationAction.ViewMedia => "media",
+        ScriptNotificationAction.LoadImage => "load-image",
+        _ => throw Invalid()
+    };
+
+    internal string ToArguments()
+    {
+        // An empty id could never match a stored record, so it is refused here as in Parse.
+        if (RecordId == Guid.Empty) throw Invalid();
+        return "activation;id=" + RecordId.ToString("D") + ";action=" + ActionName;
+    }
+
+    internal ImportActivation ToPipeRequest() => new(
+        ImportActivationKind.ScriptNotification, ToArguments(), null);
+
+    internal static ScriptNotificationActivation Parse(string arguments)
+    {
+        // The length cap rejects oversized input before any splitting is done.
+        if (arguments is null || arguments.Length > 96) throw Invalid();
+        string? id = null, action = null;
+        var parts = arguments.Split(';');
+        // Exactly one id and one action, in either order; a repeated or unknown key fails.
+        if (parts.Length != 2) throw Invalid();
+        foreach (var part in parts)
+        {
+            var pair = part.Split('=');
+            if (pair.Length != 2) throw Invalid();
+            if (pair[0] == "id" && id is null) id = pair[1];
+            else if (pair[0] == "action" && action is null) action = pair[1];
+            else throw Invalid();
+        }
+        // Only the hyphenated "D" form is accepted, matching what ToArguments writes.
+        if (!Guid.TryParseExact(id, "D", out var guid) || guid == Guid.Empty) throw Invalid();
+        var name = action switch
+        {
+            "history" => ScriptNotificationAction.History,
+            "copy" => ScriptNotificationAction.Copy,
+            "open" => ScriptNotificationAction.OpenLink,
+            "media" => ScriptNotificationAction.ViewMedia,
+            "load-image" => ScriptNotificationAction.LoadImage,
+            _ => throw Invalid()
+        };
+        return new(guid, name);
+    }
+
+    private static InvalidDataException Invalid() => new("Invalid script notification activation.");
+}

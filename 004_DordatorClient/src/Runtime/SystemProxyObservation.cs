@@ -1,0 +1,13 @@
+namespace Dordator.Client.Runtime;
+
+/// <summary>
+/// Retryable is distinct from Changed, so a failed read can be tried again rather than treated as a
+/// change.
+/// </summary>
+internal enum SystemProxyObservation
+{
+    Unknown = 0,
+    Active = 1,
+    Changed = 2,
+    Retryable = 3,
+}

@@ -1,0 +1,250 @@
+namespace Dordator.Client.UI;
+
+/// <summary>
+/// Each member names one user-initiated or automatic operation the controller can run. No numeric
+/// values are assigned, so members take their declaration order; inserting or reordering shifts the
+/// values of everything after.
+/// </summary>
+public enum ClientAction
+{
+    Refresh,
+    EnterGuest,
+    Login,
+    Logout,
+    Register,
+    SendEmailCode,
+    ResetPassword,
+    ImportProfileUrl,
+    ImportProfileFile,
+    ImportProfileText,
+    SelectProfile,
+    DeleteProfile,
+    UpdateProfile,
+    EditProfile,
+    Connect,
+    Disconnect,
+    SelectNode,
+    TestLatency,
+    ApplySettings,
+    CloseConnection,
+    CloseAllConnections,
+    CreateInvite,
+    CopyInvite,
+    CreateOrder,
+    CancelOrder,
+    RefreshOrder,
+    CheckIn,
+    RenewPeriod,
+    CreateTicket,
+    LoadTicket,
+    ReplyTicket,
+    CloseTicket,
+    UploadTicketImage,
+    ChangePassword,
+    RefreshSubscription,
+    OpenSupport,
+    CheckForUpdates,
+    ExportDiagnostics,
+    LoadTrafficRecords,
+    LoadInvitationRecords,
+    LoadRewriteSettings,
+    ValidateRewriteSettings,
+    ApplyRewriteSettings,
+    InstallRewriteCertificate,
+    RemoveRewriteCertificate,
+    LoadOrderDetail,
+    LoadPaymentMethods,
+    CheckoutOrder,
+    DownloadUpdate,
+    InstallUpdate,
+    AutomaticTestLatency,
+    LoadAuthenticationOptions,
+    VerifyCoupon,
+    LoadCommissionState,
+    TransferCommission,
+    RequestWithdrawal,
+    CompleteQuickStart,
+    LoadEditableNodes,
+    SaveNode,
+    DeleteNode,
+    LoadProfileChains,
+    SaveProfileChains,
+    LoadPurchaseContext,
+    LoadOrders,
+    LoadDiagnostics,
+    ClearDiagnostics,
+    RefreshNodeProviders,
+    UpdateAllProfiles,
+    CancelProfileRefresh,
+    ExportProfile,
+    ExportBackup,
+    ExportPortable,
+    PreviewBackup,
+    PreviewPortable,
+    ApplyPortableImport,
+    CancelPortableImport,
+    RetryPortableRecovery,
+    SetFolderSyncDirectory,
+    SetFolderSyncOptions,
+    SynchronizeFolder,
+    CancelFolderSync,
+    LoadDepositContext,
+    CreateDeposit,
+    ExportRewriteCertificate,
+    CancelLatency,
+    LoadNodeInventory,
+    TestQuickPanel,
+    StartNodeDetection,
+    CancelNodeDetection,
+    SaveNodeDetectionOptions,
+    LoadGeoResources,
+    ImportGeoResource,
+    UseDefaultGeoResource,
+    ResetGeoResources,
+    ClearRewriteScriptCache,
+    CancelRewriteScriptCacheClear,
+    LoadScriptNotifications,
+    TestScriptNotification,
+    DeleteScriptNotification,
+    ClearScriptNotifications,
+    PerformScriptNotificationAction,
+    CancelScriptNotificationMedia,
+    OpenScriptNotificationSettings,
+    InspectProxyRecovery,
+    EndProxyRecovery,
+    UpdateGeoResources,
+    LoadTickets,
+    RetrySystemProxy,
+    SetSystemProxyEnabled,
+    SetTunEnabled,
+    LoadAccountSection,
+    RefreshBusinessState,
+    RedeemGiftCard,
+    CheckTunService,
+    InstallTunService,
+    PreferOrdinaryProxy,
+}
+
+/// <summary>
+/// Disconnecting is kept apart from Disconnected so a teardown still in progress is not read as
+/// finished.
+/// </summary>
+public enum ConnectionPhase
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Disconnecting,
+    Faulted,
+}
+
+/// <summary>
+/// None is the default value of this enum, so an unset field reads as no recovery state.
+/// </summary>
+public enum ProxyRecoveryKind
+{
+    None,
+    Restorable,
+    Blocked,
+    Ready,
+    Archived,
+    PartialFailure,
+}
+
+/// <summary>
+/// Unknown is the default value of this enum, so a service that was never checked is not reported
+/// as Missing or Stopped.
+/// </summary>
+public enum TunServiceState
+{
+    Unknown,
+    Missing,
+    Stopped,
+    Running,
+    Transitioning,
+}
+
+/// <summary>
+/// SavedNotApplied is the one outcome not shared with NodeSourceRefreshOutcome: the refreshed
+/// profile was stored but not put into use.
+/// </summary>
+public enum ProfileRefreshOutcome
+{
+    Updated,
+    Unchanged,
+    Failed,
+    Restored,
+    RecoveryFailed,
+    Cancelled,
+    SavedNotApplied,
+}
+
+public enum NodeSourceRefreshOutcome
+{
+    Updated,
+    Unchanged,
+    Failed,
+    Restored,
+    RecoveryFailed,
+    Cancelled,
+}
+
+/// <summary>
+/// Unknown means the request may or may not have taken effect on the server, not that it was
+/// rejected.
+/// </summary>
+public enum DepositMutationOutcome
+{
+    Accepted,
+    Unknown,
+}
+
+public enum CommissionMutationKind
+{
+    Transfer,
+    Withdrawal,
+}
+
+public enum CommissionMutationOutcome
+{
+    Accepted,
+    Unknown,
+}
+
+public enum TicketMutationKind
+{
+    Reply,
+    Close,
+}
+
+public enum TicketMutationOutcome
+{
+    Accepted,
+    Unknown,
+}
+
+public enum PurchaseIntent
+{
+    Purchase,
+    Renewal,
+    Change,
+    Reset,
+}
+
+/// <summary>
+/// This enum has no access modifier, so it is internal to this assembly, unlike the public enums
+/// above.
+/// </summary>
+enum PlanChangeChoice
+{
+    Cancel,
+    Continue,
+    Renew,
+}
+
+enum RoutingEditorSection
+{
+    All,
+    Rules,
+    Transforms,
+}

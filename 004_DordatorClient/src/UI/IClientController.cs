@@ -1,0 +1,16 @@
+namespace Dordator.Client.UI;
+
+public interface IClientController : IAsyncDisposable
+{
+    ClientSnapshot Snapshot { get; }
+    event EventHandler? Changed;
+    Task RefreshAsync(CancellationToken cancellationToken = default);
+    Task ExecuteAsync(ClientRequest request, CancellationToken cancellationToken = default);
+    /// <summary>
+    /// Default members let implementations skip TUN status refresh and announcement fetching;
+    /// announcements then come from the current snapshot.
+    /// </summary>
+    Task RefreshTunServiceStatusAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+    Task<IReadOnlyList<AnnouncementItem>> FetchAnnouncementsAsync(CancellationToken cancellationToken = default)
+        => Task.FromResult(Snapshot.Announcements);
+}

@@ -1,0 +1,499 @@
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using Microsoft.Win32;
+using Dordator.Client.Configuration;
+using Dordator.Client.Connection;
+using Dordator.Client.Diagnostics;
+using Dordator.Client.Updates;
+using Dordator.Client.Profiles;
+using Dordator.Client.Localization;
+using Dordator.Client.Runtime;
+using Dordator.Client.Services;
+using Dordator.Client.UI;
+using Dordator.Client.Updates.Desktop;
+using Dordator.Client.Wpf.Services;
+using Dordator.Client.Wpf.UI;
+using Dordator.Client.Wpf.Views;
+
+namespace Dordator.Client.ViewModels;
+
+public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
+{
+    public async Task<ProxyRecoveryInfo> PrepareProxyRecoveryAsync(
+        ClientRequest request,
+        CancellationToken ct = default)
+    {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(
+            lifetime.Token,
+            ct);
+        var token = cts.Token;
+        token.ThrowIfCancellationRequested();
+        // Recovery is refused, not thrown, when the current screen does not allow it. The caller
+        // always gets an info object except on cancellation.
+        if (!CanOpenProxyRecovery) return new ProxyRecoveryInfo(
+            ProxyRecoveryKind.Blocked,
+            L.T("请先返回首页确认当前状态"),
+            null,
+            null);
+        IsBusy = true;
+        try
+        {
+            await controller.ExecuteAsync(request, token)
+                .ConfigureAwait(true);
+            token.ThrowIfCancellationRequested();
+            // A missing recovery state after execution is treated as blocked rather than returned
+            // as null.
+            return State.ProxyRecovery ?? new ProxyRecoveryInfo(
+                ProxyRecoveryKind.Blocked,
+                L.T("无法读取本机代理状态"),
+                null,
+                null);
+        }
+        catch (OperationCanceledException)
+        {
+            // Cancellation propagates to the caller, while every other failure is folded into a
+            // Blocked result.
+            throw;
+        }
+        catch (Exception)
+        {
+            return new ProxyRecoveryInfo(
+                ProxyRecoveryKind.Blocked,
+                L.T("代理恢复准备失败"),
+                null,
+                null);
+        }
+        finally
+        {
+            // Busy state and bindings are left alone after disposal.
+            if (!disposed)
+            {
+                IsBusy = false;
+                RefreshBindings();
+            }
+        }
+    }
+
+    public Task<bool> CancelLatencyAsync()
+    {
+        // Returns false without issuing a second request while a cancel is already in flight, or
+        // after disposal or lifetime cancellation.
+        if (disposed || lifetime.IsCancellationRequested || latencyCancelling)
+        {
+            return Task.FromResult(false);
+        }
+        // Account and profile are captured now so a failure can be checked later against the state
+        // that was current when the cancel began.
+        var account = State.AutomationAccountIdentity;
+        var profile = State.ProfileId;
+        latencyCancelling = true;
+        RefreshBindings();
+        return CancelLatencyCoreAsync(account, profile);
+    }
+
+    private async Task<bool> CancelLatencyCoreAsync(string account, string profile)
+    {
+        // Yield so the caller gets the Task back, and can observe latencyCancelling already set,
+        // before the request starts.
+        await Task.Yield();
+        try
+        {
+            await controller.ExecuteAsync(
+                new ClientRequest(ClientAction.CancelLatency),
+                lifetime.Token).ConfigureAwait(true);
+            // Lifetime cancellation that ends without throwing is still reported as unsuccessful.
+            return !lifetime.IsCancellationRequested;
+        }
+        catch (OperationCanceledException)
+        {
+            return false;
+        }
+        catch (Exception ex)
+        {
+            // The error is shown only if the view model is still alive and the same account and
+            // profile are active. Otherwise the message would belong to a state the user has left.
+            if (!disposed
+                && State.AutomationAccountIdentity == account
+                && State.ProfileId == profile)
+            {
+                Error = ex.Message;
+            }
+            return false;
+        }
+        finally
+        {
+            latencyCancelling = false;
+            RefreshBindings();
+        }
+    }
+
+    public async Task<bool> CancelFolderSyncAsync()
+    {
+        if (disposed || lifetime.IsCancellationRequested)
+        {
+            return false;
+        }
+        try
+        {
+            await controller.ExecuteAsync(
+                new ClientRequest(ClientAction.CancelFolderSync),
+                lifetime.Token).ConfigureAwait(true);
+            return !lifetime.IsCancellationRequested;
+        }
+        catch (OperationCanceledException)
+        {
+            return false;
+        }
+        catch (Exception)
+        {
+            // No error is surfaced once the view model is shutting down.
+            if (!disposed && !lifetime.IsCancellationRequested)
+            {
+                Error = L.T("在线文件夹同步取消失败");
+            }
+            return false;
+        }
+        finally
+        {
+            RefreshBindings();
+        }
+    }
+
+    public async Task SaveGeoSourcesAsync(bool download)
+    {
+        if (disposed || (download ? !CanUpdateGeoSources : !CanSaveGeoSources))
+        {
+            return;
+        }
+        var scope = State;
+        var urls = GeoUrlsDraft;
+        int? interval = null;
+        if (!download)
+        {
+            var intervalText = GeoUpdateIntervalDraft.Trim();
+            if (intervalText.Length > 0)
+            {
+                // Only plain digits are accepted: no sign, whitespace or separators, in invariant
+                // culture. "15" gives 15, while "0", "-5" and "1,000" are rejected. Blank text
+                // leaves the interval null.
+                if (!int.TryParse(
+                        intervalText,
+                        System.Globalization.NumberStyles.None,
+                        System.Globalization.CultureInfo.InvariantCulture,
+                        out var parsed) || parsed <= 0)
+                {
+                    Error = L.T("规则源检查间隔必须是正整数分钟。");
+                    return;
+                }
+                interval = parsed;
+            }
+        }
+        using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(
+            lifetime.Token);
+        geoSourceCancellation = cancellation;
+        geoRequestScope = scope;
+        ClientSettings? settings;
+        if (!download)
+        {
+            settings = scope.Settings with
+            {
+                GeoUrls = urls,
+                GeoAutoUpdate = GeoAutoUpdateChoice != 0
+                    ? GeoAutoUpdateChoice == 1
+                    : null
+            };
+            settings.GeoUpdateInterval = interval;
+        }
+        else
+        {
+            settings = null;
+        }
+        // The pending settings and scope are published before RefreshBindings, so bindings can
+        // reflect the in-flight save while it runs.
+        geoSavedSettings = settings;
+        RefreshBindings();
+        try
+        {
+            if (!download)
+            {
+                if (await RunAsync(
+                        new ClientRequest(ClientAction.ApplySettings)
+                        {
+                            Settings = geoSavedSettings,
+                            ExpectedAutomationContext =
+                                AutomationContext.CaptureLocalSettings(scope)
+                        },
+                        cancellation.Token).ConfigureAwait(true))
+                {
+                    // Drafts are dropped only after a successful apply. On failure or cancellation
+                    // they stay, so the user's edits are not lost.
+                    geoUrlsDraft = null;
+                    geoAutoDraft = null;
+                    geoIntervalDraft = null;
+                    geoDraftScope = null;
+                }
+                return;
+            }
+            // Update needs resource metadata, so it is loaded first when missing, and the method
+            // stops if that load fails.
+            if (State.GeoResources is null
+                && !await RunAsync(LoadGeoDescriptor(ClientAction.LoadGeoResources), cancellation.Token)
+                    .ConfigureAwait(true))
+            {
+                return;
+            }
+            // The update is skipped if the request was cancelled, the state has moved to another
+            // scope, or the loaded metadata is marked invalid.
+            if (!cancellation.IsCancellationRequested
+                && GeoSourceScopeCurrent(scope, null)
+                && State.GeoResources is { MetadataInvalid: false })
+            {
+                await RunAsync(
+                    LoadGeoDescriptor(ClientAction.UpdateGeoResources),
+                    cancellation.Token).ConfigureAwait(true);
+            }
+        }
+        finally
+        {
+            // Only the call that still owns the shared geo fields clears them. If a later call has
+            // replaced geoSourceCancellation, this older call leaves that call's scope and
+            // settings untouched.
+            if (ReferenceEquals(geoSourceCancellation, cancellation))
+            {
+                geoSourceCancellation = null;
+                geoRequestScope = null;
+                geoSavedSettings = null;
+            }
+            RefreshBindings();
+        }
+    }
+
+    public async Task RequestRuleFileEditAsync(
+        ClientRequest request,
+        CancellationToken ownerToken)
+    {
+        // Only rule-file editing actions and geo resource updates are forwarded. Anything else is
+        // rejected before any work starts.
+        if (request.Action is not (ClientAction.OpenRuleFileEditor
+            or ClientAction.LoadRuleFileEdit
+            or ClientAction.SaveRuleFileEdit
+            or ClientAction.PreviewRuleFileEdit
+            or ClientAction.UpdateGeoResources))
+        {
+            throw new ArgumentException(
+                "规则编辑请求无效",
+                nameof(request));
+        }
+        using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(
+            lifetime.Token,
+            ownerToken);
+        var token = cancellation.Token;
+        token.ThrowIfCancellationRequested();
+        try
+        {
+            await controller.ExecuteAsync(request, token).ConfigureAwait(true);
+        }
+        finally
+        {
+            RefreshBindings();
+        }
+    }
+
+    public async Task RequestRuleOperationAsync(
+        ClientRequest request,
+        CancellationToken ownerToken)
+    {
+        var action = request.Action;
+        // The action allowlist is checked before the linked token is created, so an invalid
+        // request never touches the controller.
+        if (action is not (ClientAction.LoadDirectHostOperation
+            or ClientAction.SaveDirectHostOperation
+            or ClientAction.PreviewDirectHostOperation))
+        {
+            throw new ArgumentException(
+                "规则操作请求无效",
+                nameof(request));
+        }
+        using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(
+            lifetime.Token,
+            ownerToken);
+        var token = cancellation.Token;
+        token.ThrowIfCancellationRequested();
+        try
+        {
+            await controller.ExecuteAsync(request, token).ConfigureAwait(true);
+        }
+        finally
+        {
+            RefreshBindings();
+        }
+    }
+
+    public async Task RequestEditorOperationAsync(ClientRequest request)
+    {
+        if (request.Action is not (ClientAction.OpenEditorDocument
+            or ClientAction.SaveEditorDocument))
+        {
+            throw new ArgumentException(
+                "请求无效",
+                nameof(request));
+        }
+        // The action is validated first, so an invalid request reports ArgumentException even
+        // after disposal.
+        ObjectDisposedException.ThrowIf(disposed, this);
+        lifetime.Token.ThrowIfCancellationRequested();
+        try
+        {
+            await controller.ExecuteAsync(request, lifetime.Token).ConfigureAwait(true);
+        }
+        finally
+        {
+            // Bindings are not refreshed once the view model is disposed or its lifetime is
+            // cancelled.
+            if (!disposed && !lifetime.IsCancellationRequested)
+            {
+                RefreshBindings();
+            }
+        }
+    }
+
+    public void RebuildNodeRows()
+    {
+        var state = State;
+        nodeRowTargets.Clear();
+        IReadOnlyList<NodeItem> normal;
+        NodeGroupItem? primary = null;
+        if (state.IsOfflineReview && state.OfflineReview is { } offline)
+        {
+            primary = offline.Primary;
+            normal =
+            [
+                ..offline.Members.Select(member => member.Node)
+            ];
+        }
+        else if (state.NodeGrouping is { Primary: { } activePrimary } grouping
+            && activePrimary.Visible)
+        {
+            primary = activePrimary;
+            // Only members of the visible primary group are shown, matched by group name.
+            normal = [
+                .. grouping.Members.Where(row => row.Group == primary?.Name)
+            ];
+        }
+        else
+        {
+            normal = state.Nodes;
+        }
+        var primaryMembers = normal.ToLookup(
+            node => (node.Name, node.TargetId));
+        var targets = state.NodeInventory.Targets.ToDictionary(
+            target => target.Id);
+        var oldMembers = NodeRows.ToDictionary(RowIdentity);
+        nodeRows.ResetCollection(normal.Select(source =>
+        {
+            NodeInventoryTarget? target = null;
+            if (source.TargetId is { } sourceTargetId)
+            {
+                targets.TryGetValue(sourceTargetId, out target);
+            }
+            if (target is not null)
+            {
+                // The inventory target is swapped for the one that matches this row's latency
+                // group, so delay and testing state come from that group rather than from the
+                // shared target.
+                target = state.TargetForLatencyGroup(target, source.Group);
+            }
+            var nestedGroup = source.IsNestedGroup
+                ? state.NodeGrouping?.Groups.FirstOrDefault(
+                    group => group.Name == source.Name)
+                : null;
+            // Target latency fields take priority over the source row, and the source values are
+            // used only when no inventory target is found. Nothing can be selected while the mode
+            // is Direct.
+            var row = source with
+            {
+                CanSelect = source.CanSelect
+                    && state.Settings.Mode != ProxyMode.Direct,
+                VisibleName = nestedGroup is not null
+                    ? NodeGroupPresentation.DisplayName(nestedGroup)
+                    : target is null
+                        ? source.VisibleName
+                        : TargetLabel(target),
+                Detail = nestedGroup is not null
+                    ? NestedGroupDetail(nestedGroup, state)
+                    : NodeGroupPresentation.ProtocolLabel(
+                        target?.Protocol,
+                        source.Name,
+                        source.Detail),
+                DelayMs = target?.DelayMs ?? source.DelayMs,
+                RawDelayMs = target?.RawDelayMs ?? source.RawDelayMs,
+                IsLatencyStale = target?.IsLatencyStale ?? source.IsLatencyStale,
+                DelayDivisor = target?.DelayDivisor ?? source.DelayDivisor,
+                IsTesting = target?.IsTesting ?? source.IsTesting
+            };
+            // Reuse the previous row instance when the rebuilt record is equal to it, so unchanged
+            // rows keep their object identity across ResetCollection.
+            if (oldMembers.TryGetValue(RowIdentity(row), out var existing)
+                && existing == row)
+            {
+                row = existing;
+            }
+            // nodeRowTargets was cleared at the start and is refilled here, so it holds only rows
+            // from this rebuild. Rows reused from the old collection are keyed again under their
+            // existing instance.
+            nodeRowTargets.Add(row, target);
+            return row;
+        }).ToArray());
+        var oldInventory = NodeInventoryRows.ToDictionary(RowIdentity);
+        nodeInventoryRows.ResetCollection(state.NodeInventory.Targets
+            .Where(target => targets.ContainsKey(target.Id))
+            .Select(target =>
+            {
+                // Member details are copied only when exactly one normal row has this name and
+                // target id. With none or several matches, the row falls back to empty group and
+                // kind, cannot be selected, and is labelled as a test node.
+                var matches = primaryMembers[(target.Name, target.Id)];
+                var current = matches.Count() == 1
+                    ? matches.First()
+                    : null;
+                var row = new NodeItem(
+                    target.Name,
+                    current?.Group ?? string.Empty,
+                    current?.Kind ?? string.Empty,
+                    target.DelayMs,
+                    current?.IsSelected == true,
+                    target.IsTesting)
+                {
+                    TargetId = target.Id,
+                    VisibleName = TargetLabel(target),
+                    IsChained = target.IsChained,
+                    CanSelect = current?.CanSelect == true,
+                    CanPinCurrentExit = current?.CanPinCurrentExit == true,
+                    IsOfflineSelection = current?.IsOfflineSelection == true,
+                    RawDelayMs = target.RawDelayMs,
+                    DelayDivisor = target.DelayDivisor,
+                    IsLatencyStale = target.IsLatencyStale,
+                    Detail = string.Join(
+                        "  ·  ",
+                        new[]
+                        {
+                            NodeGroupPresentation.ProtocolLabel(
+                                target.Protocol,
+                                target.Name,
+                                string.Empty),
+                            current is null
+                                ? L.T("测试节点")
+                                : string.Empty
+                        }.Where(text => text.Length > 0))
+                };
+                if (oldInventory.TryGetValue(RowIdentity(row), out var existing)
+                    && existing == row)
+                {
+                    row = existing;
+                }
+                nodeRowTargets.Add(row, target);
+                return row;
+            }).ToArray());
+    }
+}
