@@ -56,7 +56,7 @@ public static class DesktopTrayIcon
  }
  public static bool Notify(uint operation, nint window, nint icon, string tooltip)
  {
-  var data = new IconData { Size = (uint)Marshal.SizeOf<IconData>(), Window = window, Id = Id, Flags = operation == Delete ? 0 : 7, Callback = Callback, Icon = icon, Tip = tooltip };
+  var data = new IconData { Size = (uint)Marshal.SizeOf<IconData>(), Window = window, Id = Id, Flags = operation == Delete ? 0u : 7, Callback = Callback, Icon = icon, Tip = tooltip };
   return Shell_NotifyIconW(operation, data);
  }
  public static void RegisterForClient(string expectedExecutable)

@@ -2,16 +2,6 @@ using System.Text;
 
 namespace Dordator.Shared;
 
-public enum GeoResourceKind { GeoIp, GeoSite, Asn }
-public enum GeoResourceFormatKind { Dat, Mmdb }
-
-public sealed record GeoResourceInspection(
-    GeoResourceKind Kind,
-    GeoResourceFormatKind Format,
-    long ByteCount,
-    string Sha256,
-    IReadOnlyList<string> Categories);
-
 /// <summary>Validates a geo resource in DAT or MaxMind database format.</summary>
 public static class GeoResourceFormat
 {

@@ -14,6 +14,12 @@ public sealed record MihomoDistribution(string Version, string Executable, strin
 {
     public const string DefaultVersion = "v1.19.34";
     public const string PreviousVersion = "v1.19.33";
+    // The service names the two pinned releases by these names.
+    public const string RequiredVersion = DefaultVersion;
+    public const string EmbeddedVersion = DefaultVersion;
+    public const string MinimumVersion = PreviousVersion;
+    /// <summary>The folder beside the program that holds the bundled core.</summary>
+    public const string NativeDirectory = "third_party";
     /// <summary>
     /// The length cap plus anchored pattern restrict a version to a plain vMAJOR.MINOR.PATCH name,
     /// so it is safe to use as a directory name under the installations folder.

@@ -59,9 +59,3 @@ public sealed record DnsListenerIssue(string Endpoint, bool MissingTcp, bool Mis
 /// reports them.
 /// </summary>
 public sealed record GeoResourceInspection(GeoResourceKind Kind, GeoResourceFormatKind Format, long Size, string Sha256, IReadOnlyList<string> Categories);
-public enum GeoResourceKind { Geoip, Geosite }
-/// <summary>
-/// InvalidVersion is kept apart from Invalid so a readable file with an unexpected version can be
-/// reported differently from unparsable data.
-/// </summary>
-public enum GeoResourceFormatKind { V1, InvalidVersion, Invalid }

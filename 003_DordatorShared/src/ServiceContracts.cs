@@ -24,6 +24,26 @@ public enum ServiceAction
     SetCoreLogLevel,
     DisconnectAttempt,
     ActivateTun,
+
+    // The service names the same wire values by these names.
+    Start = Connect,
+    Stop = DisconnectAttempt,
+    Heartbeat = KeepAlive,
+    Stream = CoreGet,
+    GetResource = CoreGet,
+    Write = CorePut,
+    Patch = CorePut,
+    Rewrite = CoreDelete,
+    Delete = CoreDelete,
+    ProbeStart = StartProbe,
+    ProbeStop = StopProbe,
+    ProbeStream = ProbeGet,
+    ProbeHeartbeat = ProbeKeepAlive,
+    ConfigurationTransfer = ApplyConfiguration,
+    ReadLogs = ReadCoreLogs,
+    ClearLogs = ClearCoreLogs,
+    SetLogLevel = SetCoreLogLevel,
+    ClearTunFallback = ActivateTun,
 }
 
 public static class ListenerPortDefaults
