@@ -1,7 +1,7 @@
 using System.Buffers.Binary;
 using Dordator.Shared;
 
-namespace Dordator.Tests;
+namespace Dordator.Tests.SharedLibrary;
 
 public class ServiceProtocolTests
 {
