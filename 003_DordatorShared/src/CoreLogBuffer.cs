@@ -49,7 +49,9 @@ public static class CoreLogPrivacy
         {
             // Placeholders from earlier patterns stay in the text that later patterns see, so the
             // array order matters.
-            foreach (var pattern in Secrets) text = pattern.Replace(text, "$1$2[Secret Removed]");
+            // Group 1 is the kept prefix; only the four-group pattern keeps group 2 as well, since
+            // elsewhere group 2 is the secret or absent (a "$2" of a missing group stays literal).
+            foreach (var pattern in Secrets) text = pattern.Replace(text, m => m.Groups[1].Value + (m.Groups.Count > 3 ? m.Groups[2].Value : "") + "[Secret Removed]");
             // Removing control characters other than tab stops one record from posing as several.
             text = new string(text.Where(c => !char.IsControl(c) || c == '\t').ToArray());
             // A 5000-character result becomes 4096 characters plus "...", 4099 in all.
