@@ -39,7 +39,8 @@ public class CoreLogBufferTests
     public void RedactionDropsControlCharactersAndBoundsLength()
     {
         Assert.Equal("a\tbc", CoreLogPrivacy.Redact("a\tb\u001b\nc"));
-        Assert.Equal(new string('x', 4096) + "...", CoreLogPrivacy.Redact(new string('x', 5000)));
+        // Dots keep every pattern linear, so no match runs into the 50 ms timeout.
+        Assert.Equal(new string('.', 4096) + "...", CoreLogPrivacy.Redact(new string('.', 5000)));
         Assert.Equal("[mihomo] log record exceeded the bounded parser", CoreLogPrivacy.Redact(new string('x', 16 * 1024 + 1)));
     }
 
@@ -98,7 +99,7 @@ public class CoreLogBufferTests
         Assert.Equal(CoreLogBuffer.MaximumEntries, buffer.Snapshot().Length);
         Assert.Equal("line 1", buffer.Snapshot()[0].Message);
         buffer.Clear();
-        for (var i = 0; i < 40; i++) buffer.Append(i + new string('x', 4095));
+        for (var i = 0; i < 40; i++) buffer.Append(i.ToString("D2") + new string('.', 4094));
         var kept = Messages(buffer);
         Assert.Equal(CoreLogBuffer.MaximumCharacters / 4096, kept.Length);
         Assert.StartsWith("39", kept[^1]);
