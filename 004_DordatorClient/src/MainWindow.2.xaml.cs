@@ -444,12 +444,6 @@ public partial class MainWindow : Window
         password = string.Empty;
         ClearPasswordFields();
     }
-    private async void Logout_Click(object sender, RoutedEventArgs e)
-    {
-        await model.LogoutAsync().ConfigureAwait(true);
-        CloseAuthenticationPage();
-        ClearPasswordFields();
-    }
     private async void Register_Click(object sender, RoutedEventArgs e)
     {
         model.ShowAccountRegistration();
@@ -690,16 +684,6 @@ public partial class MainWindow : Window
         PlanCategoryEmpty.Visibility = cards.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
     }
     private async void RefreshPlans_Click(object sender, RoutedEventArgs e) => await model.RefreshCommerceAsync().ConfigureAwait(true);
-    private async Task LoadOrdersAsync(int page)
-    {
-        int requested = OrdersPageSize.SelectedItem is int value
-            ? value
-            : model.State.OrdersPageSize;
-        await model.LoadOrdersAsync(
-            OrdersFilterCodes.Normalize(OrdersFilter.SelectedValue as string),
-            requested,
-            page).ConfigureAwait(true);
-    }
     private async void OrdersFilter_Changed(object sender, SelectionChangedEventArgs e)
     {
         if (updatingCommerce || !IsLoaded)

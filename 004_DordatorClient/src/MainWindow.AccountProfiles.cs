@@ -44,26 +44,9 @@ public partial class MainWindow
         UpdateLoginFields();
     }
 
-    private async Task LoginAsync()
-    {
-        await model.LoginAsync();
-    }
-
     private async Task ToggleConnectionAsync()
     {
         await model.ToggleConnectionAsync();
-    }
-
-    private async void CloseConnectionRow_Click(object sender, RoutedEventArgs e)
-    {
-        if (!model.CanDisconnect)
-            return;
-        // Closes the tray menu before the confirmation dialog when the click came from that menu.
-        if (sender is Forms.ToolStripMenuItem item) ConnectionTray.CloseMenu();
-        if (!await model.ConfirmCloseAsync(new ConnectionCloseDecision(ConnectionCloseScope.OnlyRow), this))
-            return;
-        ConnectionTray.CloseAll();
-        RefreshConnectionRows();
     }
 
     private async void SaveGeoSources_Click(object sender, RoutedEventArgs e) =>

@@ -48,46 +48,6 @@ namespace Dordator.Client;
 
 public partial class MainWindow
 {
-    private async Task<bool> FlushPendingSettingsAsync(CancellationToken cancellationToken)
-    {
-        // Cancellation is checked between each editor flush so no further editor starts saving
-        // after the token fires.
-        cancellationToken.ThrowIfCancellationRequested();
-        bool saved = await FlushTextSettingsAsync().WaitAsync(cancellationToken);
-        cancellationToken.ThrowIfCancellationRequested();
-        // Inline and DNS settings are flushed only after text settings saved, since they build on
-        // that saved state.
-        if (saved)
-        {
-            await FlushInlineSettingsAsync();
-        }
-        cancellationToken.ThrowIfCancellationRequested();
-        if (saved && DnsSettingsHost.Content is DnsSettingsEditor dnsSettingsEditor)
-        {
-            saved &= await dnsSettingsEditor.FlushAsync();
-        }
-        cancellationToken.ThrowIfCancellationRequested();
-        // Routing, transform and rewrite editors flush regardless of earlier failures; the &=
-        // keeps any failure in the final result.
-        if (routingRulesEditor?.HasPendingChanges == true)
-        {
-            saved &= await routingRulesEditor.FlushAsync();
-        }
-        cancellationToken.ThrowIfCancellationRequested();
-        if (configurationTransformsEditor?.HasPendingChanges == true)
-        {
-            saved &= await configurationTransformsEditor.FlushAsync();
-        }
-        cancellationToken.ThrowIfCancellationRequested();
-        if (rewriteSettingsEditor?.HasPendingChanges == true)
-        {
-            saved &= await rewriteSettingsEditor.FlushAsync();
-        }
-        // Flush results alone are not trusted: any pending flag or unsaved model change left after
-        // the awaits makes the save count as failed.
-        return saved && !TextSettingsHaveChanges && !savingInlineSettings && !inboundSavePending && !geoSavePending && !model.InboundSettingsHaveChanges && !model.GeoUrlsHaveChanges;
-    }
-
     private async void HomeProfileSelector_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // As with the mode selector, keyboard focus filters out selection changes caused by

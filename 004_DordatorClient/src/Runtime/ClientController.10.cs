@@ -41,6 +41,13 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
     private async Task RefreshTunServiceAsync(CancellationToken ct)
     {
+        if (service is AdaptiveConnectionService adaptive)
+        {
+            // ReadTunService runs on the thread pool so the caller is not blocked; the token only
+            // stops it before it starts.
+            var info = await Task.Run(adaptive.ReadTunService, ct);
+            Set(Snapshot with { TunService = info });
+        }
         var installer = await Task.Run(AdaptiveConnectionService.Open, ct).ConfigureAwait(true);
         try
         {

@@ -17,11 +17,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 {
     private sealed partial record NodeSelectionScope
     {
-        public string InventoryRevision { get; init; }
-        public ConnectionPhase Phase { get; init; }
-        public string Mode { get; init; }
-        public long ConnectionGeneration { get; init; }
-
         /// <summary>
         /// Deconstruct yields eight values in a fixed order, so positional patterns and tuple
         /// deconstruction of a scope depend on this order; inserting or reordering an out parameter

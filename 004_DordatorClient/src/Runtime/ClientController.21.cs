@@ -223,17 +223,6 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
             .Distinct(StringComparer.Ordinal).ToArray();
     }
 
-    public async ValueTask DisposeAsync()
-    {
-        CancelProfileRefresh(null);
-        var profileRun = manualProfileRefreshRun;
-        if (profileRun is not null)
-        {
-            // Errors from the refresh run are swallowed so that disposal always finishes.
-            try { await profileRun; }
-            catch (Exception) { }
-        }
-    }
     private async Task<ProviderCacheOperation?> BeginProviderCacheOperationAsync(
         StoredProfile profile, Dordator.Client.UI.ClientSettings settings,
         bool fallback, CancellationToken ct)

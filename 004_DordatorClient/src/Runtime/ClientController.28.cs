@@ -8,40 +8,6 @@ namespace Dordator.Client.Runtime;
 
 public sealed partial class ClientController : IClientController, IAsyncDisposable
 {
-    private async Task ExecuteAsync(
-        ClientRequest request,
-        CancellationToken cancellationToken)
-    {
-        try
-        {
-            switch (request.Action)
-            {
-                case ClientAction.SelectProfile:
-                    await RunProfileSelectionAsync(request, cancellationToken);
-                    break;
-                case ClientAction.RefreshSubscription:
-                    await RefreshAccountNodesOnceAsync(request, cancellationToken);
-                    break;
-                default:
-                    await ExecuteCoreAsync(request, cancellationToken);
-                    break;
-            }
-        }
-        catch (Exception error)
-        {
-            // Refresh, subscription refresh and diagnostics requests are not recorded as operation
-            // failures; every other action is, and the exception is rethrown either way.
-            if (request.Action
-                is not (ClientAction.Refresh
-                    or ClientAction.RefreshSubscription
-                    or ClientAction.ExportDiagnostics
-                    or ClientAction.LoadDiagnostics
-                    or ClientAction.ClearDiagnostics))
-                RecordOperationFailure(error);
-            throw;
-        }
-    }
-
     private async Task EnsureRequiredDefaultGeoAsync(
         JsonObject configuration,
         ClientSettings settings,

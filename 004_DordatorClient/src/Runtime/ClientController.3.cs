@@ -385,19 +385,6 @@ static string RecordTime(JsonElement @record,string key,bool time){try{return Da
         // A deferred revocation changes session state, so public state is pushed again.
         if(deferredRevocation!=null)PushPublicState();
     }
-    async Task RefreshPurchaseAccountAsync(PanelSession session,CancellationToken ct)
-    {
-        var serverDate=backend!.ConfirmedServerDate;
-        var account=await backend.GetAccountAsync(ct).ConfigureAwait(false);
-        var subscription=await backend.GetSubscriptionAsync(ct).ConfigureAwait(false);
-        // Data fetched for an account that is no longer current is discarded.
-        if(CurrentAccountScope!=session.WorkspaceScope)return;
-        purchaseAccount=account;
-        managedAccessSubscription=subscription;
-        // Both server dates are passed so the snapshot can relate the local clock to the server
-        // clock.
-        managedAccess=ManagedAccessSnapshot.Create(account,subscription,accessClock(),serverDate,backend.ConfirmedServerDate);
-    }
 
     async Task LoadPurchaseContextAsync(string? selectedId,CancellationToken ct)
     {
@@ -611,19 +598,6 @@ static string RecordTime(JsonElement @record,string key,bool time){try{return Da
     /// </summary>
     OrderItem OrderSummary(JsonElement x)=>new(Protocol.RequiredString(x,"trade_no"),Protocol.OptionalString(x,"plan_name")??"",PayableAmount(x)is{}amount?Money(amount):"Unavailable",Protocol.RequiredInt64(x,"status")switch{0=>"未支付",1=>"已开通，等待处理",2=>"已取消",3=>"已完成",4=>"已折抵",5=>"充值订单",_=>"未知"},Protocol.RequiredInt64(x,"status")==0);
 
-    async Task CompleteQuickStartAsync(CancellationToken ct)
-    {
-        // Whether a managed profile already has servers or downloads is read before the refresh,
-        // which may change it.
-        var activate=Snapshot.ShowConfigSelection&&Snapshot.Profiles.Any(x=>x.Id=="managed"&&(x.Content.TryGetPropertyValue("servers",out var servers)&&servers is JsonArray{Count:>0}
-            ||x.Content.TryGetPropertyValue("download_list",out var download)&&download is JsonArray{Count:>0}));
-        if(!await RefreshAutomaticConfigurationAsync(ct).ConfigureAwait(false))return;
-        // Access is validated only when the refresh succeeded, nothing is busy, and a
-        // configuration is selected whenever activation was expected.
-        if(backend!=null&&Snapshot.Busy.Length==0&&(!activate||Snapshot.CurrentConfigurationId is{Length:>0}))
-            await ValidateWorkspaceAccessAsync(ct).ConfigureAwait(false);
-    }
-
     void RequireCommissionAccount()
     {
         if(!Snapshot.IsAuthenticated||Snapshot.IsGuest||CurrentAccountScope==null)throw new InvalidOperationException(T.T("Sign in with an account first."));
@@ -696,65 +670,6 @@ static string RecordTime(JsonElement @record,string key,bool time){try{return Da
             session,ct).ConfigureAwait(false);
         NoticeSensitiveDialog("Withdrawal submitted","The commission withdrawal request was submitted. Processing may take some time.",NoticeSeverity.Success);
         await LoadCommissionStateAsync(session,ct).ConfigureAwait(false);
-    }
-    /// <summary>
-    /// Runs a commission write under the commission gate and the account mutation lock; a write
-    /// already completed elsewhere makes the loop acquire again.
-    /// </summary>
-    async Task MutateCommissionAsync(CommissionMutationKind kind,Func<Task<JsonElement>>write,PanelSession session,CancellationToken ct)
-    {
-        var connection=backend!;
-        while(true)
-        {
-            var operation=await commissionMutationGate.AcquireAsync(kind,session.WorkspaceScope,connection,session,ct).ConfigureAwait(false);var outcome=CommissionWriteOutcome.CompletedElsewhere;
-            try
-            {
-                // Acquired with no cancellation so an acquired write is not abandoned halfway.
-                using var authenticatedMutation=await authenticatedAccountGate.AcquireMutationAsync(CancellationToken.None).ConfigureAwait(false);authenticatedAccountGate.AssertHeld(connection);
-                commissionMutationGate.PrepareUntrackedSend(operation);await write().ConfigureAwait(false);outcome=CommissionWriteOutcome.SentOrCompleted;
-            }
-            catch(OperationCanceledException error)
-            {
-                // Whether a cancelled write may have been committed depends on whether the request
-                // was already sent.
-                outcome=CommissionMutationOutcome.CommitOutcomeForLocalCancellation(operation.HasSent);
-                commissionMutationGate.CompleteUntrackedOperationOutcomeUnknown(operation,connection,session.WorkspaceScope,outcome,error);
-                throw;
-            }
-            catch(BackendException error)when(error.StatusCode is>=400 and<500)
-            {
-                outcome=CommissionMutationOutcome.CommitOutcomeForRejectedWrite(operation.HasSent);
-                commissionMutationGate.CompleteUntrackedOperationOutcomeUnknown(operation,connection,session.WorkspaceScope,outcome,error);
-                throw;
-            }
-            catch(Exception error)
-            {
-                outcome=error is OperationCanceledException?CommissionMutationOutcome.CommitOutcomeForLocalCancellation(operation.HasSent):CommissionMutationOutcome.NotWritten;
-                commissionMutationGate.CompleteUntrackedOperationOutcomeUnknown(operation,connection,session.WorkspaceScope,outcome,error);
-                // The session is validated only when the outcome is known; CancellationToken.None
-                // lets this finish after the caller cancels.
-                if(outcome!=CommissionMutationOutcome.CommitOutcomeUnknown)await ValidateSessionAfterUnexpectedResponseAsync(connection,session.WorkspaceScope,error,CancellationToken.None).ConfigureAwait(false);
-                throw;
-            }
-            commissionMutationGate.CompleteUntracked(operation,connection,session.WorkspaceScope,outcome);
-            if(outcome==CommissionWriteOutcome.CompletedElsewhere)continue;
-            if(outcome==CommissionWriteOutcome.SentOrCompleted)
-            {
-                try
-                {
-                    // A successful write refreshes the session's authenticated state before the
-                    // operation is marked complete.
-                    await NoteCurrentSessionAuthenticatedAsync(connection,session,false,CancellationToken.None).ConfigureAwait(false);
-                }
-                catch(Exception error)
-                {
-                    commissionMutationGate.CompleteOperationOutcomeUnknown(operation,connection,session.WorkspaceScope,error);
-                    throw;
-                }
-                commissionMutationGate.CompleteOperation(operation);
-            }
-            return;
-        }
     }
     StoredProfile EditingProfile(ClientRequest request,bool nodes,bool writing)
     {

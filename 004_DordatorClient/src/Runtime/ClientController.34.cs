@@ -100,24 +100,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         loadedAccountSections.Add(id);
     }
 
-    private async Task<AuthenticationOptions> LoadAuthenticationOptionsAsync(ManagedClient client, CancellationToken ct)
-    {
-        // Options are cleared before the request so the screen never shows options from an earlier
-        // load.
-        Set(Snapshot with
-        {
-            AuthenticationOptions = null,
-            EmailCodeDeadlines = emailCodeCooldown.Deadlines()
-        }, false);
-        var options = AuthenticationRequirements.Parse(await client.RegistrationConfigurationAsync(ct), officialWebsite);
-        Set(Snapshot with
-        {
-            AuthenticationOptions = options,
-            EmailCodeDeadlines = emailCodeCooldown.Deadlines()
-        }, false);
-        return options;
-    }
-
     private static async Task<RecordPage> LoadAllRecordPagesAsync(Func<int, Task<RecordPage>> load, int startPage, int pageSize)
     {
         var current = startPage;

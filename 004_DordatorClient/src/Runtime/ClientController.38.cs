@@ -170,30 +170,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         return draft;
     }
 
-    /// <summary>Strictly validate imported preferences.</summary>
-    private static async Task<Preferences?> ReadPreferencesAsync(string path, CancellationToken ct)
-    {
-        Preferences? loaded = await PreferencesStore.LoadAsync<Preferences>(path, ct);
-        // A null result is passed through as null, but a file that loads with missing settings or
-        // null node selections is rejected.
-        if (loaded is not null &&
-            (loaded.Settings is null || loaded.NodeSelections?.Any(pair => pair.Value is null) == true))
-            throw new InvalidDataException("Imported preferences are incomplete.");
-        if (loaded is not null)
-        {
-            ValidateNodeDetectionOptions(loaded.NodeDetectionOptions ?? new NodeDetectionOptions());
-            // Older files get their latency settings migrated once, and the flag is set so that a
-            // later load skips the migration.
-            if (!loaded.UnifiedLatencyDefaults)
-                loaded = loaded with
-                {
-                    Settings = LatencyPolicy.MigrateLegacyDefaults(loaded.Settings!),
-                    UnifiedLatencyDefaults = true
-                };
-        }
-        return loaded;
-    }
-
     private async Task<JsonElement> LoadBackendErrorsAsync(ClientIdentity identity, bool loadErrorMessages, CancellationToken ct)
     {
         using SiteResolver resolver = CreateSiteResolver();

@@ -174,13 +174,4 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         CheckAuthentication(authentication, ct);
         return value;
     }
-
-    private async Task RefreshTunServiceAsync(CancellationToken ct)
-    {
-        if (service is not AdaptiveConnectionService adaptive) return;
-        // ReadTunService runs on the thread pool so the caller is not blocked; the token only
-        // stops it before it starts.
-        var info = await Task.Run(adaptive.ReadTunService, ct);
-        Set(Snapshot with { TunService = info });
-    }
 }

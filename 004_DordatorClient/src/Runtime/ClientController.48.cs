@@ -214,20 +214,4 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             if (acquiredAutomaticGate) automaticSubscriptionGate.Release();
         }
     }
-
-    public async Task ExecuteAsync(ClientRequest request, CancellationToken ct)
-    {
-        // Identity and intent are captured before waiting for the gate so CheckProfileIdentity can
-        // reject a request whose account or profile changed while it was queued.
-        var identity = Snapshot.AutomationAccountIdentity;
-        var intent = Volatile.Read(in authenticationIntent);
-        using var lifetime = OperationLifetime(ct, true);
-        await profileSelections.WaitAsync(lifetime.Token);
-        try
-        {
-            CheckProfileIdentity(identity, intent, lifetime.Token);
-            await ExecuteCoreAsync(request, lifetime.Token);
-        }
-        finally { profileSelections.Release(); }
-    }
 }

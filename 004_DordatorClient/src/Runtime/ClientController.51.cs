@@ -21,6 +21,50 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 {
     public async Task ExecuteAsync(ClientRequest request, CancellationToken ct)
     {
+        // Latency requests run below, outside the profile-selection gate, so a later manual request
+        // can still displace a run in progress; every other action goes through the gate.
+        if (request.Action is not (ClientAction.TestLatency
+            or ClientAction.AutomaticTestLatency
+            or ClientAction.TestQuickPanel))
+        {
+            // Identity and intent are captured before waiting for the gate so CheckProfileIdentity can
+            // reject a request whose account or profile changed while it was queued.
+            var identity = Snapshot.AutomationAccountIdentity;
+            var authentication = Volatile.Read(in authenticationIntent);
+            using var lifetime = OperationLifetime(ct, true);
+            await profileSelections.WaitAsync(lifetime.Token);
+            try
+            {
+                CheckProfileIdentity(identity, authentication, lifetime.Token);
+                switch (request.Action)
+                {
+                    case ClientAction.SelectProfile:
+                        await RunProfileSelectionAsync(request, lifetime.Token);
+                        break;
+                    case ClientAction.RefreshSubscription:
+                        await RefreshAccountNodesOnceAsync(request, lifetime.Token);
+                        break;
+                    default:
+                        await ExecuteCoreAsync(request, lifetime.Token);
+                        break;
+                }
+            }
+            catch (Exception error)
+            {
+                // Refresh, subscription refresh and diagnostics requests are not recorded as operation
+                // failures; every other action is, and the exception is rethrown either way.
+                if (request.Action
+                    is not (ClientAction.Refresh
+                        or ClientAction.RefreshSubscription
+                        or ClientAction.ExportDiagnostics
+                        or ClientAction.LoadDiagnostics
+                        or ClientAction.ClearDiagnostics))
+                    RecordOperationFailure(error);
+                throw;
+            }
+            finally { profileSelections.Release(); }
+            return;
+        }
         if (request.Action == ClientAction.TestQuickPanel)
             request = request with { NodeTargetIds = request.NodeTargetIds?.ToArray() };
         var automatic = request.Action == ClientAction.AutomaticTestLatency;

@@ -23,48 +23,6 @@ namespace Dordator.Client.Runtime;
 
 public sealed partial class ClientController : IClientController, IAsyncDisposable
 {
-    async Task RefreshReleaseHintAsync(CancellationToken ct)
-    {
-        string expectedIdentity = Snapshot.AutomationAccountIdentity;
-        // Captured before any await, so results can be dropped if the account or authentication
-        // changed meanwhile.
-        long expectedIntent = Volatile.Read(ref authenticationIntent);
-        string feed = (Environment.GetEnvironmentVariable("DORDATOR_UPDATE_FEED") ?? "").Trim().TrimEnd('/');
-        string owner = MetadataValue("Dordator.Release.Owner");
-        string repository = MetadataValue("Dordator.Release.Repository");
-        string tag = MetadataValue("Dordator.Release.Tag");
-        // An http feed is only honoured when its host is a literal loopback address; otherwise the
-        // feed is cleared below. The host is taken after "://", any user info before '@', and any
-        // port, with brackets stripped so that "[::1]" parses.
-        if (feed.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
-            && System.Net.IPAddress.TryParse(feed.Split(["://"], StringSplitOptions.None)[1].Split('/')[0].Split('@').Last().Split(':')[0].Trim(['[', ']']), out System.Net.IPAddress? address)
-            && System.Net.IPAddress.IsLoopback(address))
-        {
-            // Clearing the feed makes the public release checker be used instead.
-            feed = "";
-        }
-        if (Sanitize(owner) is not { } safeOwner || Sanitize(repository) is not { } safeRepository
-            || Sanitize(tag) is not { } safeTag)
-        {
-            return;
-        }
-        // Identity, authentication intent and disposal are checked again just before publishing,
-        // so a sign-out or account switch stops a stale check from showing loading state.
-        if (!string.Equals(Snapshot.AutomationAccountIdentity, expectedIdentity, StringComparison.Ordinal)
-            || Volatile.Read(ref authenticationIntent) != expectedIntent || disposing)
-        {
-            return;
-        }
-        Publish(Snapshot with { ReleaseCheckLoading = true });
-        // The loading flag is only cleared here when no tag matched. When a hint is found, the
-        // flag is left as published.
-        if (string.IsNullOrWhiteSpace((feed.Length > 0 ? await HandoffRoutes.FetchUpdateJsonAsync(feed, partnerUserAgent: Snapshot.Settings.PartnerUserAgent, ct: ct) : await UpdateChecker.TryFetchAsync(safeOwner, safeRepository, Snapshot.Settings.PartnerUserAgent, ct: ct))?.
-            SelectTag(tag)))
-        {
-            Publish(Snapshot with { ReleaseCheckLoading = false });
-        }
-    }
-
     async Task RefreshManagedConfigurationAsync(CancellationToken ct)
     {
         string expectedIdentity = Snapshot.AutomationAccountIdentity;
@@ -566,46 +524,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         }
     }
 
-    async Task SaveNodeDetectionOptionsAsync(ClientRequest request, CancellationToken ct)
-    {
-        long gate = await locks.WaitTurnAsync(ct).ConfigureAwait(false);
-        try
-        {
-        CheckNodeDetectionRequest(request, false);
-        if (nodeDetectionSession is not null)
-        {
-            throw new InvalidOperationException(Strings.NodeDetectionBusy);
-        }
-        DetectionOptionsDocument options = DetectionOptionsDocument.Load(ConfigurationDirectory);
-        // The raw bytes on disk are passed to the session as the expected base, so a concurrent
-        // change is not silently overwritten.
-        byte[] expected = options.Raw;
-        NodeDetectionOptions value = ValidateNodeDetectionOptions(DetectionOptionsDocument.Decode(request.Body));
-        AuthenticatedAccountRecord account = Snapshot.AutomationAccount;
-        AccountPartnerConfiguration? partner = ConfigurationAccountService.LoadPartner(account.Id, ConfigurationDirectory);
-        ConfigurationProjectionContext context = new(account, partner, null);
-        if (await accountSession.SubmitDetectionOptionsAsync(account, expected, DetectionOptionsDocument.Encode(value, Snapshot.Settings.PartnerUserAgent), context.Identity, Volatile.Read(ref authenticationIntent), ct).ConfigureAwait(false)
-            is { Disposition: AccountSessionDisposition.Committed, Value: { } committed })
-        {
-            options = committed;
-        }
-        else
-        {
-            // On any outcome other than a commit, the document is reloaded so the settings reflect
-            // what is actually stored.
-            options = DetectionOptionsDocument.Load(ConfigurationDirectory);
-        }
-        // The context is checked both before and after the save, so a switch during the await
-        // aborts before the snapshot is published.
-        CheckConfigurationContext(context, ct);
-        ClientSettings reloaded = SettingsReferenceNormalizer.Normalize(Snapshot.Settings, ConfigurationDirectory) with { OptionsRevision = options.Revision, NodeDetection = options.Value };
-        await SaveUserPreferencesAsync(reloaded, context, ct).ConfigureAwait(false);
-        CheckConfigurationContext(context, ct);
-        Publish(Snapshot with { Settings = reloaded with { NodeDetection = options.Value, OptionsRevision = options.Revision }, DetectionOptions = request.Body, NodeDetection = new NodeDetectionState() });
-        }
-        finally { locks.Release(gate); }
-    }
-
     async Task StartNodeDetectionAsync(ClientRequest request, CancellationToken ct)
     {
         // Captured before waiting for the gate. If the session changed while waiting, the request
@@ -703,138 +621,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         {
             throw new OperationCanceledException(Strings.NodeDetectionStopped, session.Cancellation.Token);
         }
-    }
-
-    async Task RunNodeDetectionAsync(NodeDetectionSession session)
-    {
-        Exception? failure = null;
-        bool safeExit = false;
-        long gate = -1;
-        try
-        {
-            CheckNodeDetectionScope(session);
-            await SetNodeDetectionStageAsync(session, Strings.ListeningForNodeDetection).ConfigureAwait(false);
-            // 31 slots with DropOldest: a slow pump loses older progress events rather than
-            // blocking the runner. There is one reader and many writers.
-            Channel<NodeDetectionEvent> events = Channel.CreateBounded<NodeDetectionEvent>(
-                new BoundedChannelOptions(31) { FullMode = BoundedChannelFullMode.DropOldest, SingleReader = true, SingleWriter = false });
-            CancellationTokenSource? pumpSource = null;
-            Task? pump = null;
-            if (await nodeDetectionRunner.GetDetectionEventsAsync(session.Cancellation.Token).ConfigureAwait(false) is { } stream)
-            {
-                pumpSource = CancellationTokenSource.CreateLinkedTokenSource(session.Cancellation.Token);
-                Task pumpTask = PumpNodeDetectionEventsAsync(session, events.Reader);
-                pump = pumpTask;
-            }
-            try
-            {
-                NodeDetectionRunResult result = await (session.Task is { } task
-                    ? task(AsyncProducerConsumerCollectionInterop.AsAsyncEnumerable<NodeDetectionEvent>(events.Writer), session.Cancellation.Token)
-                    : nodeDetectionRunner.RunDetectionAsync(AsyncProducerConsumerCollectionInterop.AsAsyncEnumerable<NodeDetectionEvent>(events.Writer), session.Cancellation.Token)).ConfigureAwait(false);
-                session.Cancellation.Token.ThrowIfCancellationRequested();
-                if (!string.Equals(session.Target.Id, result.TargetId, StringComparison.Ordinal)
-                    || !string.Equals(session.Target.Name, result.TargetGroup, StringComparison.Ordinal))
-                {
-                    throw new InvalidOperationException(Strings.TestedNodeChanged);
-                }
-                // The gate is taken with CancellationToken.None, so it is always acquired and the
-                // release at the end is balanced.
-                gate = await locks.WaitTurnAsync(CancellationToken.None).ConfigureAwait(false);
-                if (session.Cancellation.IsCancellationRequested)
-                {
-                    throw new OperationCanceledException(Strings.NodeDetectionStopped, session.Cancellation.Token);
-                }
-                session.ForwardResult();
-                CheckNodeDetectionScope(session);
-                if (pumpSource is not null)
-                {
-                    // The pump is stopped and drained, each step capped at 5 seconds, before the
-                    // result is processed, so no late progress overwrites it.
-                    await pumpSource.CancelAsync().WaitAsync(TimeSpan.FromSeconds(5), CancellationToken.None).ConfigureAwait(false);
-                }
-                events.Writer.TryComplete();
-                if (pump is not null)
-                {
-                    await pump.WaitAsync(TimeSpan.FromSeconds(5), CancellationToken.None).ConfigureAwait(false);
-                }
-                var coreResult = ProcessDetectionResult(result);
-                CheckNodeDetectionScope(session);
-                Publish(Snapshot with { NodeDetection = new NodeDetectionState(), LastSelection = $"{Strings.LastDetectedFile}{IOPath.GetFileName(result.HelperPath)}", LastSelectionLogPath = result.LogPath, EventResult = coreResult });
-                // Kept so the finished result stays visible until its scope no longer matches.
-                completedNodeDetectionScope = session.Scope;
-                completedNodeDetectionTarget = session.Target.Id;
-                safeExit = true;
-            }
-            finally
-            {
-                if (pumpSource is not null) { pumpSource.Dispose(); }
-                events.Writer.TryComplete();
-                if (pump is not null && !pump.IsCompleted) { await pump.WaitAsync(TimeSpan.FromSeconds(5), CancellationToken.None).ConfigureAwait(false); }
-            }
-        }
-        catch (OperationCanceledException ex)
-        {
-            failure = ex;
-        }
-        catch (Exception ex)
-        {
-            failure = ex;
-        }
-        finally
-        {
-            // Paths that failed before taking the gate take it here, so cleanup and the session
-            // reset always run under it.
-            if (gate < 0)
-            {
-                gate = await locks.WaitTurnAsync(CancellationToken.None).ConfigureAwait(false);
-            }
-        }
-        try
-        {
-        // A clean finish counts as cleaned, but cleanup still runs and can turn success into a
-        // failure.
-        bool cleanupSucceeded = safeExit;
-        try
-        {
-            await CleanNodeDetectionAsync(session).ConfigureAwait(false);
-            cleanupSucceeded = true;
-        }
-        catch (Exception cleanupFailure)
-        {
-            failure = failure is null ? cleanupFailure : new InvalidOperationException(Strings.NodeDetectionCleanupRequired, new AggregateException(failure, cleanupFailure));
-        }
-        // Only the session that is still current is cleared, so a replacement session is never
-        // reset.
-        if (ReferenceEquals(nodeDetectionSession, session))
-        {
-            nodeDetectionSession = null;
-            nodeDetectionRunner.DisposeDetectionCertificate();
-            if (!cleanupSucceeded)
-            {
-                string message = Strings.NodeDetectionCleanupRequired;
-                Publish(Snapshot with { NodeDetection = new NodeDetectionState { RunId = session.Id, CleanupRequired = true, Error = message } });
-            }
-            else if (failure is null || failure is OperationCanceledException)
-            {
-                Publish(Snapshot with { NodeDetection = new NodeDetectionState(), Status = failure is OperationCanceledException ? Strings.NodeDetectionStopped : Strings.DetectionComplete });
-            }
-            else
-            {
-                completedNodeDetectionScope = null;
-                completedNodeDetectionTarget = null;
-                string message = Strings.NodeDetectionFailed + failure.Message;
-                Publish(Snapshot with { NodeDetection = new NodeDetectionState { RunId = session.Id, Error = message }, Status = message });
-            }
-        }
-        // The inventory cache is invalidated and the selection sequence is bumped after every run,
-        // since detection can change live state.
-        lock (rewriteCacheStateLock)
-        {
-            _ = Interlocked.Increment(ref nodeSelectionSequence);
-            nodeInventoryCache.Clear();
-        }
-        }
-        finally { locks.Release(gate); }
     }
 
     async Task SetNodeDetectionStageAsync(NodeDetectionSession session, string stage, IReadOnlyList<string>? logs = null)
@@ -939,11 +725,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             ? System.Text.Json.JsonSerializer.Serialize(value, new JsonSerializerOptions { WriteIndented = true })
             : value.GetString() ?? "";
 
-    async Task CleanNodeDetectionAsync(NodeDetectionSession session)
-    {
-        await nodeDetectionRunner.CleanupDetectionAsync(CancellationToken.None).ConfigureAwait(false);
-    }
-
     async Task CancelNodeDetectionAsync(Guid? runId)
     {
         if (nodeDetectionSession is not { } session
@@ -1028,6 +809,18 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             {
                 throw new InvalidDataException(Strings.PreferencesSchemaMismatch);
             }
+            // A file that loads with missing settings or null node selections is rejected.
+            if (value.Settings is null || value.NodeSelections?.Any(pair => pair.Value is null) == true)
+                throw new InvalidDataException("Imported preferences are incomplete.");
+            ValidateNodeDetectionOptions(value.NodeDetectionOptions ?? new NodeDetectionOptions());
+            // Older files get their latency settings migrated once, and the flag is set so that a
+            // later load skips the migration.
+            if (!value.UnifiedLatencyDefaults)
+                value = value with
+                {
+                    Settings = LatencyPolicy.MigrateLegacyDefaults(value.Settings!),
+                    UnifiedLatencyDefaults = true
+                };
             return value;
         }
         catch (Exception ex) when (ex is not OperationCanceledException && ex is not FileNotFoundException and not DirectoryNotFoundException)

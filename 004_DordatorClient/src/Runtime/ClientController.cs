@@ -258,13 +258,6 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
     private int updateOperation;
     private readonly object updateCancellationSync = new();
     private CancellationTokenSource? updateCancellation;
-    private static readonly (string Value, string Label, string Description)[] BillingPeriods =
-    [
-        ("month", Dordator.Client.Localization.L.T(baa.dli.avH()), Dordator.Client.Localization.L.T(baa.dli.avA())),
-        ("quarter", Dordator.Client.Localization.L.T(baa.dli.avp()), Dordator.Client.Localization.L.T(baa.dli.awu())),
-        ("half", Dordator.Client.Localization.L.T(baa.dli.awv()), Dordator.Client.Localization.L.T(baa.dli.awU())),
-        ("year", Dordator.Client.Localization.L.T(baa.dli.awV()), Dordator.Client.Localization.L.T(baa.dli.axe()))
-    ];
 
     public async Task<IReadOnlyList<AnnouncementItem>> FetchAnnouncementsAsync(CancellationToken cancellationToken = default)
     {
@@ -439,9 +432,6 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
         return ticket;
     }
 
-    private async Task RestoreRememberedSessionAsync(ManagedClient client, CancellationToken ct) =>
-        await RestoreRememberedSessionCoreAsync(CaptureAuthentication(client), ct).ConfigureAwait(false);
-
     private async Task RestoreRememberedSessionCoreAsync(AuthenticationScope scope, CancellationToken ct)
     {
         var client = scope.Client;
@@ -576,12 +566,6 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
             }
             throw new PanelRequestException(failure.Kind, baa.dli.axf(), null, retryable: failure.Retryable);
         }
-    }
-
-    private async Task<RememberResult> PersistSessionChoiceAsync(AuthenticationScope scope, PanelSession session,
-        bool remember, CancellationToken ct, ManagedClient? credentialClient = null)
-    {
-        return await PersistSessionChoiceCoreAsync(scope with { AccountIdentity = session.Label }, session, remember, ct, credentialClient).ConfigureAwait(false);
     }
 
     private async Task<RememberResult> PersistSessionChoiceCoreAsync(AuthenticationScope scope, PanelSession session,
@@ -729,6 +713,13 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
 
     private async Task<AuthenticationOptions> LoadAuthenticationOptionsAsync(ManagedClient client, CancellationToken ct)
     {
+        // Options are cleared before the request so the screen never shows options from an earlier
+        // load.
+        Set(Snapshot with
+        {
+            AuthenticationOptions = null,
+            EmailCodeDeadlines = emailCodeCooldown.Deadlines()
+        }, false);
         DiscoveredGateway site = await client.ResolveAsync(null, ct).ConfigureAwait(false);
         var account = new AccountApi(site.Service);
         JsonElement page = await account.PageConfiguration(ct).ConfigureAwait(false);
@@ -803,7 +794,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
         }
 
         // InviteCodeRequired holds only for mode 1. InviteCodeAccepted holds for modes 1 and 2.
-        return new AuthenticationOptions
+        var options = new AuthenticationOptions
         {
             EmailCodeRequired = emailCode,
             ImageCaptchaRequired = imageCode,
@@ -811,6 +802,12 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
             InviteCodeAccepted = inviteField > 0,
             PendingReviewAllowed = register.TryGetProperty(baa.dli.awv(), out JsonElement pending) && pending.TryGetInt64(out long status) && status == 1
         };
+        Set(Snapshot with
+        {
+            AuthenticationOptions = options,
+            EmailCodeDeadlines = emailCodeCooldown.Deadlines()
+        }, false);
+        return options;
     }
 
     private async Task SendEmailCodeAsync(ManagedClient client, ClientRequest request, CancellationToken ct)
@@ -1031,47 +1028,6 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
         finally
         {
             databaseCode?.Dispose();
-        }
-    }
-
-    private async Task InitializeBackendAsync(CancellationToken ct)
-    {
-        if (!OperatingSystem.IsWindows())
-        {
-            if (backend is not null)
-            {
-                await backend.DisposeAsync().ConfigureAwait(false);
-                backend = null;
-                backendScope = null;
-            }
-            accountSession = null;
-            operatorConfiguration = null;
-            officialWebsite = new Uri("https://example.invalid/");
-            return;
-        }
-
-        // In-flight authentication work is drained before the cancellation source is replaced.
-        // This keeps older work from observing the new source.
-        await backendAuthenticationGate.DrainAsync().ConfigureAwait(false);
-        AuthenticationCancellation?.Dispose();
-        AuthenticationCancellation = new CancellationTokenSource();
-        AuthenticationChanged += (_, _) => AuthenticationCancellation?.Cancel();
-        if (backend is null)
-        {
-            backend = new ManagedClient(directory, BackendDiscovery.Create(directory), BackendCredentials, now: () => AccessClock.Capture(new SystemAccessTimeSource()));
-        }
-        try {
-            (DiscoveredGateway resolution, JsonElement? operatorConfiguration) = await ResolveStartupSiteAsync(backend, AuthenticationCancellation.Token).ConfigureAwait(false);
-            await ApplyDiscoveredSiteAsync(backend, resolution, operatorConfiguration, ct).ConfigureAwait(false);
-        } catch (Exception error) when (CredentialStorageFailure(error)) {
-            try { await new LocalRecordCleanup(Path.GetDirectoryName(AppState.StatePath("client-state.json")) ?? ".").RevokeGatewayAsync(null, ct).ConfigureAwait(false); }
-            catch (OperationCanceledException) { throw; }
-            backend = null;
-            backendScope = null;
-            accountSession = null;
-            operatorConfiguration = null;
-            officialWebsite = new Uri("https://example.invalid/");
-            await LoadStartupConfigurationAsync(null, null, ct).ConfigureAwait(false);
         }
     }
 

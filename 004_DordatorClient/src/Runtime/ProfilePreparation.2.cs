@@ -105,14 +105,6 @@ public static partial class ProfilePreparation
     static InvalidDataException MissingMrsConverter() =>
         new(Mrs.ConverterMissing);
 
-    /// <summary>Turn a classified import/provider response into the stored
-    /// provider shape.</summary>
-    internal static Task<JsonObject> MaterializeProviderBytesAsync(
-        string section, JsonObject provider, ReadOnlyMemory<byte> bytes,
-        IMrsRuleConverter? converter, CancellationToken ct, bool localText = false) =>
-        Task.Run(() => MaterializeProviderBytes(
-            section, provider, bytes, converter, ct, localText), ct);
-
     // Text payloads only: the import section takes the imported payload,
     // other sections accept the default or the raw-list format.
     internal static JsonObject MaterializeProvider(
@@ -232,16 +224,6 @@ public static partial class ProfilePreparation
         }
         return result;
     }
-
-    /// <summary>Fetch a subscription and return its raw text (no normalization yet).</summary>
-    static async Task<string> DownloadProviderAsync(
-        Uri url, IReadOnlyDictionary<string, string[]> headers, CancellationToken ct)
-        => Encoding.UTF8.GetString(await DownloadProviderBytesAsync(url, headers, ct));
-
-    /// <summary>Download the exact wire bytes.</summary>
-    internal static Task<byte[]> DownloadProviderBytesAsync(
-        Uri url, IReadOnlyDictionary<string, string[]> headers, CancellationToken ct) =>
-        DownloadProviderBytesAsync(url, headers, null, ct);
 
     internal static async Task<byte[]> DownloadProviderBytesAsync(
         Uri url, IReadOnlyDictionary<string, string[]> headers,

@@ -43,28 +43,4 @@ public static partial class ProfilePreparation
             throw ConnectionRecoveryPolicy.SourceFailure(L.T("error.network.rule_provider_failed"), ex, false);
         }
     }
-
-    /// <summary>
-    /// A provider timeout counts as a download failure even when the exception itself is only an
-    /// OperationCanceledException.
-    /// </summary>
-    private static bool ProviderCacheDownloadFailure(Exception exception, bool providerTimedOut)
-        => providerTimedOut || exception is IOException || ConnectionRecoveryPolicy.ShouldAttemptSwitch(exception);
-
-    private static void ValidateProviderFormat(string section, JsonObject provider)
-    {
-        var format = Text(provider, P.Format, string.Empty);
-        // Proxy-providers accept only an empty format or YAML, while the other sections also allow
-        // MRS.
-        if (section == ConfigurationSections.ProxyProviders
-            ? format is not "" and not P.Yaml
-            : format is not "" and not P.Yaml and not P.Mrs)
-            throw new InvalidDataException(L.T("profile_error.provider_type_invalid"));
-    }
-
-    /// <summary>
-    /// WaitAsync stops waiting at cancellation, but it does not stop the underlying fetch.
-    /// </summary>
-    private static Task<byte[]> AwaitProviderBytesAsync(Task<byte[]> operation, CancellationToken ct)
-        => operation.WaitAsync(ct);
 }

@@ -8,7 +8,7 @@ namespace Dordator.Client.Runtime;
 
 public static partial class ProfilePreparation
 {
-    private static async Task<string> RefreshProviderSourcesAsync(StoredProfile profile, ClientSettings settings,
+    internal static async Task<string> RefreshProviderSourcesAsync(StoredProfile profile, ClientSettings settings,
         string runningConfiguration, Func<Uri, IReadOnlyDictionary<string, string[]>?, CancellationToken, Task<byte[]>> fetch,
         IMrsRuleConverter? converter, CancellationToken ct, ProviderMaterialCache.Batch? cache,
         IReadOnlySet<ProviderSourceId>? targets, ProviderRouteFetch? routedFetch)

@@ -130,7 +130,6 @@ public static partial class ProfilePreparation
         ProfileRepository.Render(profile with { Content = runtime.ToJsonString() }, settings);
         return source;
     }
-    private static readonly UTF8Encoding StrictUtf8 = new(false, true);
     internal static bool IsHttpProviderDefinition(JsonObject definition)
     {
         if (Text(definition, "meta", "") != "http") return false;

@@ -86,31 +86,4 @@ public static partial class ProfilePreparation
         CancellationToken ct, ProviderMaterialCache.Batch? cache,
         IReadOnlySet<ProviderSourceId>? nodeRefreshTargets = null, ProviderRouteFetch? routedFetch = null)
         => RefreshProviderSourcesAsync(profile, settings, runningConfiguration, fetch, null, ct, cache, nodeRefreshTargets, routedFetch);
-
-    /// <summary>
-    /// Uses default ClientSettings, so host patches come only from the profile itself.
-    /// </summary>
-    public static async Task<string> RefreshNodeSourcesAsync(StoredProfile profile, string runningConfiguration,
-        Func<Uri, IReadOnlyDictionary<string, string[]>?, CancellationToken, Task<string>> fetch, CancellationToken ct)
-        => await RefreshNodeSourcesAsync(profile, new ClientSettings(), runningConfiguration, fetch, ct, null, null, null);
-
-    /// <summary>
-    /// Here targets are given as plain names and are always taken from the proxies section.
-    /// </summary>
-    public static async Task<string> RefreshNodeSourcesAsync(StoredProfile profile, ClientSettings settings,
-        string runningConfiguration, Func<Uri, IReadOnlyDictionary<string, string[]>?, CancellationToken, Task<string>> fetch,
-        CancellationToken ct, ProviderMaterialCache.Batch? cache, IReadOnlySet<string>? names, ProviderRouteFetch? routedFetch)
-    {
-        // A null set of names means the default node targets for the profile, not every provider.
-        var targets = names?.Select(name => new ProviderSourceId(ConfigurationSections.Proxies, name)).ToHashSet()
-            ?? NodeRefreshTargets(profile, settings);
-        // A faulted fetch rethrows its first inner exception, so HttpRequestException and similar
-        // keep their type for the cache fallback filters.
-        return await RefreshProviderSourcesAsync(profile, settings, runningConfiguration,
-            (url, headers, token) => fetch(url, headers, token).ContinueWith(t => t.IsCompletedSuccessfully
-                ? new MemoryStream(MaterializedConfiguration.FreezeStringBuffer(t.Result)).ToArray()
-                : throw t.Exception!.InnerException!,
-                token, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default),
-            null, ct, cache, targets, routedFetch);
-    }
 }

@@ -204,68 +204,6 @@ public static partial class ProfilePreparation
             if (item[mark.SsLocalPort] is { } portValue) item[mark.SsLocalPort] = Integer(portValue.ToString(), mark.SsLocalPort, 1, 65535);
         }
     }
-    /// <summary>
-    /// Applies every stored chain transformation (including the normalized
-    /// fallback) and returns the fully effective configuration that must run.
-    /// </summary>
-    /// <param name="profile">Profile that supplies the source configuration and transformation chain.</param>
-    /// <param name="settings">Client settings that provide installed domain sets and rule providers.</param>
-    public static Task<string> PrepareAsync(StoredProfile profile, ClientSettings settings, CancellationToken ct) => PrepareAsync(profile, settings, (url, headers, timeout) => HttpClientSubscriptionSource.FetchTextAsync(url, headers, timeout, false, false, profile.UpdateUserAgent), ct);
-
-    /// <summary>
-    /// This overload never uses fetch or ct. It only reshapes the stored content and attaches
-    /// status, without any network access.
-    /// </summary>
-    internal static Task<string> PrepareAsync(StoredProfile profile, ClientSettings settings, Func<Uri, IReadOnlyDictionary<string, string[]>, CancellationToken, Task<string>> fetch, CancellationToken ct)
-    {
-        var root = ParseImport(profile.Content);
-        var provider = ManagedConfigurationPolicy.ExtractSubscription(root);
-        // When subscription parameters are not injected, the stored content is rendered with only
-        // its chains applied.
-        if (!profile.AutoInjectSubscriptionParameters)
-            return Task.FromResult(RenderMaterialized(
-                profile,
-                settings,
-                ConfigurationEditing.ApplyChains(root, profile.Chains, false, null).Configuration));
-        if (root[mark.ProxyProviders] is not JsonObject)
-            root[mark.ProxyProviders] = new JsonObject();
-        // A local managed update reuses the status already stored with the configuration. Other
-        // handling modes rebuild the status from the profile's stored update fields.
-        var status = provider == null
-            ? null
-            : profile.UpdateAction == ManagedUpdateAction.Local
-                ? ManagedConfigurationIntegrity.AttachCurrentStatus(root, profile.ManagedUpdateStatus, profile.DownloadUrl)
-                : new()
-                {
-                    LastAttemptUtc = profile.LastUpdateUtc is { } attemptedUtc ? ManagedConfigurationIntegrity.FormatUtc(attemptedUtc) : null,
-                    LastSuccessUtc = profile.LastSuccessfulUpdateUtc is { } successfulUtc ? ManagedConfigurationIntegrity.FormatUtc(successfulUtc) : null,
-                    Result = profile.LastUpdateFailed == true ? "failed" : string.IsNullOrWhiteSpace(profile.ManagedUpdateStatus) && profile.LastSuccessfulUpdateUtc == null ? "pending" : profile.ManagedUpdateStatus,
-                    Handling = profile.UpdateAction.ToString().ToLowerInvariant(),
-                    OriginalSource = provider.Url.Redact(),
-                    HasHeaders = false,
-                    Usage = profile.SubscriptionUsage,
-                    ProfileWebPageUrl = profile.ProfileWebPageUrl,
-                    AnnouncementUrl = profile.AnnouncementUrl,
-                    SupportUrl = profile.SupportUrl,
-                    UserAgent = string.IsNullOrWhiteSpace(provider.Url.UserInfo) ? null : "Server default",
-                    SuccessfulConfigurationSha256 = profile.LastSuccessfulContent == null ? null : ConfigurationDigest.Sha256Nullable(profile.LastSuccessfulContent)
-                };
-        // Status and URL-test settings are attached before chains are applied, so the chain
-        // transformations see them.
-        AttachInlineResultStatuses(root, settings.ProxyRateUnit);
-        AttachUrlTestSettings(root, settings);
-        // Refresh intervals and status are written only when there is no managed subscription. A
-        // managed subscription carries its own.
-        if (provider == null)
-        {
-            AttachRefreshIntervals(root, 0, 0);
-            ManagedConfigurationPolicy.AttachStatus(root, status);
-        }
-        return Task.FromResult(RenderMaterialized(
-            profile,
-            settings,
-            ConfigurationEditing.ApplyChains(root, profile.Chains, false, null).Configuration));
-    }
 
     internal static async Task<string> PrepareBytesAsync(StoredProfile profile, ClientSettings settings, Func<Uri, IReadOnlyDictionary<string, string[]>, CancellationToken, Task<byte[]>> fetch, IMrsRuleConverter converter, CancellationToken ct, ProviderMaterialCache.Batch? cache = null, ProviderRouteFetch? routedFetch = null, bool nodeSourcesOnly = false)
     {
@@ -701,19 +639,6 @@ public static partial class ProfilePreparation
             .Any(rule => !JsonNode.DeepEquals(JsonNode.Parse(runningConfiguration)![mark.ProxyProviders]![rule.EntryProvider!.Split(':')[1]],
                 ProfileRepository.Render(profile.Content) is var source && source.Length > 0 ? ParseImport(source)[mark.ProxyProviders]![rule.EntryProvider.Split(':')[1]] : null));
     }
-    /// <summary>Downloads entry-bearing resources without refreshing unrelated providers.</summary>
-    internal static Task<string> RefreshProviderSourcesAsync(
-        StoredProfile profile,
-        ClientSettings settings,
-        string runningConfiguration,
-        Func<Uri, IReadOnlyDictionary<string, string[]>, CancellationToken, Task<byte[]>> fetch,
-        IMrsRuleConverter converter,
-        CancellationToken ct,
-        ProviderMaterialCache.Batch cache,
-        IReadOnlySet<ProviderSourceId> targets,
-        ProviderRouteFetch? routedFetch = null)
-        => RefreshResourceSourcesAsync(profile, settings, runningConfiguration, fetch, converter, ct, cache,
-            id => targets.Contains(id), true, routedFetch);
 
     static async Task<JsonObject> FetchProviderBytesAsync(string section, JsonObject provider, bool managed,
         Func<Uri, IReadOnlyDictionary<string, string[]>, CancellationToken, Task<byte[]>> fetch,

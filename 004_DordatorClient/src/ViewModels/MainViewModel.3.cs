@@ -470,62 +470,12 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         return run;
     }
 
-    private async Task<bool> CancelLatencyCoreAsync(string account, string profile)
-    {
-        var session = ((IClientRunController)controller).Session;
-        var operation = session.CurrentTestOperation;
-        // Both waits are bounded by twice the probe timeout plus a margin. Example: a
-        // DefaultTimeout of 5 waits up to 13 s for idle and 11 s for the runner.
-        var ready = await session.WaitForTestIdle(
-            TimeSpan.FromSeconds(DetailProbe.DefaultTimeout * 2 + 3));
-        var probe = await Task.Run(() => session.WaitForTestRunner(
-            TimeSpan.FromSeconds(DetailProbe.DefaultTimeout * 2 + 1)));
-        // If the same test operation is still current and no stop was requested, the session is
-        // treated as not idle even when the wait succeeded.
-        if (operation != null &&
-            session.CurrentTestOperation == operation &&
-            !operation.StopRequested)
-            ready = false;
-        // When the session does not settle, all latency and inventory scopes are dropped anyway so
-        // the UI leaves the testing state, and false tells the caller cancellation failed.
-        if (!ready || probe != SingleConnectionSession.RunnerProbeResult.Stopped)
-        {
-            await dispatcher.InvokeAsync(() =>
-            {
-                latencyCancelling = false;
-                latencyCancellation = inventoryCancellation = null;
-                latencyScope = inventoryScope = null;
-                RefreshBindings();
-            });
-            return false;
-        }
-        var run = latencyCancellation;
-        var inventory = inventoryCancellation;
-        var scope = latencyScope;
-        var inventoryScopeValue = inventoryScope;
-        await dispatcher.InvokeAsync(() =>
-        {
-            // The cancel notice is shown only if the user is still on the account and profile that
-            // were active when cancellation began.
-            if ((scope.HasValue || inventoryScopeValue.HasValue)
-                && State.AutomationAccountIdentity == account
-                && State.ProfileId == profile)
-                ShowLocalizedMessage(InboundActivation.CancelTestKey);
-        });
-        run?.Cancel();
-        inventory?.Cancel();
-        return true;
-    }
-
     public Task<bool> RefreshAccountNodesAsync() =>
         RunProfileRefreshAsync(new(ClientAction.RefreshAccount, string.Empty,
             controller.Snapshot.Mode), CancellationToken.None);
     public Task<bool> RefreshSelectedNodesAsync() =>
         RunProfileRefreshAsync(new(ClientAction.RefreshProfile, string.Empty,
             controller.Snapshot.Mode), CancellationToken.None);
-    private async Task<bool> RunProfileRefreshAsync(ClientRequest request,
-        CancellationToken caller)
-        => await controller.RunProfileRefreshAsync(request, caller);
 
     private async Task<bool> RunNodeSourceRefreshAsync(ClientRequest request,
         CancellationToken caller)
@@ -540,10 +490,6 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     }
 
     public void ShowError(string text) { Error = text; Message = null; }
-    public Task<bool> CancelFolderSyncAsync()
-        => controller.RunAsync(new(ClientAction.CancelFolderSync, string.Empty,
-            controller.Snapshot.Mode)).ContinueWith(_ => false,
-            TaskScheduler.Default);
     public void ShowMessage(string text) { Message = text; Error = null; }
     internal void ShowLocalizedMessage(string source, string? suffix = null)
     {

@@ -75,23 +75,6 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         }
     }
 
-    public Task<bool> CancelLatencyAsync()
-    {
-        // Returns false without issuing a second request while a cancel is already in flight, or
-        // after disposal or lifetime cancellation.
-        if (disposed || lifetime.IsCancellationRequested || latencyCancelling)
-        {
-            return Task.FromResult(false);
-        }
-        // Account and profile are captured now so a failure can be checked later against the state
-        // that was current when the cancel began.
-        var account = State.AutomationAccountIdentity;
-        var profile = State.ProfileId;
-        latencyCancelling = true;
-        RefreshBindings();
-        return CancelLatencyCoreAsync(account, profile);
-    }
-
     private async Task<bool> CancelLatencyCoreAsync(string account, string profile)
     {
         // Yield so the caller gets the Task back, and can observe latencyCancelling already set,
