@@ -183,6 +183,45 @@ internal sealed class CoreSupervisor : IServiceCore, IDisposable
     private static ConnectionFailureException ApplyFailure(Exception? inner = null) =>
         new(DiagnosticFailureCode.ConfigurationApply, Messages.CD(), innerException: inner);
 
+    /// <summary>
+    /// Switches the running core to a configuration that differs from the accepted one only in its
+    /// routing, keeping every owned runtime value. Any other change is refused as a rewrite and the
+    /// core keeps its configuration; a switch that fails later leaves the outcome unknown.
+    /// </summary>
+    public async Task ApplyConfigurationAsync(string configuration, CancellationToken ct)
+    {
+        if (http is not { } controller || process is not { } owner ||
+            acceptedLogicalConfiguration is not { } logical || acceptedRuntimeConfiguration is not { } accepted)
+            throw new InvalidOperationException("No accepted Mihomo core is active.");
+        var runtime = accepted.DeepClone().AsObject();
+        JsonObject candidate;
+        try
+        {
+            candidate = CoreConfigurationPolicy.Validate(configuration);
+            if (!CoreConfigurationPolicy.TryCopyRoutingUpdate(logical, candidate, runtime))
+                throw new InvalidDataException("Only a routing change can be applied to the running core.");
+        }
+        catch (InvalidDataException e)
+        { throw new ConnectionFailureException(DiagnosticFailureCode.ConfigurationRewrite, "The administrative configuration cannot replace the running one.", innerException: e); }
+        var tunEnabled = runtime["tun"]?["enable"]?.GetValue<bool>() == true;
+        try
+        {
+            await ApplyRuntimeAsync(controller, runtime, () => ReferenceEquals(process, owner) && !owner.HasExited,
+                token => WaitForInboundReadinessAsync(controller, runtime, tunEnabled ? WindowsTunPolicy.RequiredDevice : null,
+                    owner.Id, () => owner.HasExited, ServiceTimeouts.CoreReadiness(tunEnabled), token, ordinary && !tunEnabled), ct);
+        }
+        catch (ConnectionFailureException e) when (e.FailureCode != DiagnosticFailureCode.ConfigurationRewrite)
+        {
+            // The core may now run either configuration; heartbeats keep the session only while it
+            // still forwards.
+            configurationApplyUnknown = true;
+            ForwardingAfterUnconfirmedApply = await VerifyForwardingAsync(CancellationToken.None);
+            throw;
+        }
+        acceptedLogicalConfiguration = candidate;
+        acceptedRuntimeConfiguration = runtime;
+    }
+
     private async Task StartAsync(string configuration, CancellationToken ct,
         RewriteRoute? rewrite, bool probe, ServiceGeoInput? geo,
         int? requestedControllerPort = null,
@@ -1013,7 +1052,7 @@ internal sealed class CoreSupervisor : IServiceCore, IDisposable
         timeout.CancelAfter(TimeSpan.FromMilliseconds(
             action == ServiceAction.GetResource &&
             CoreConfigurationPolicy.TryGetDelayTimeoutMilliseconds(
-                path, ref delayTimeoutMilliseconds)
+                path, out delayTimeoutMilliseconds)
                 ? delayTimeoutMilliseconds + 2000 : 5000));
         try
         {

@@ -522,7 +522,7 @@ internal sealed class ServiceHost : IDisposable
             ct.ThrowIfCancellationRequested();
             if (owner != sid) return new(false, CoreState.Stopped, null, "the transfer owner changed", default, null, null, null, null, null, null, null, null, null, null, null, null);
             if (probeId is not null || geo is not null || request.GeoResources is not null || request.ProbeId is not null || request.Path is not null || request.Body is not null || request.Rewrite is not null || string.IsNullOrEmpty(request.Configuration) ||
-                request.ExpectedRuntimeRevision?.Length != 32)
+                request.ExpectedRuntimeRevision?.Length != 36)
                 throw new InvalidDataException("The configuration transfer request is malformed.");
             if (configurationApplyUnknown) return ApplyUnknownReply();
             // The expected revision must match the revision issued by the last successful Start or

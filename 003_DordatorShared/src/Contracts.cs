@@ -66,4 +66,8 @@ public sealed record CoreStartRequest(
     bool DeferTun = false);
 
 /// <summary>The non-secret identity of the Service-owned core process.</summary>
-public sealed record CoreProcessIdentity(int ProcessId, long StartedUtcTicks);
+public sealed record CoreProcessIdentity(int ProcessId, long StartedUtcTicks)
+{
+    /// <summary>The machine-wide mutex held while one core process lives.</summary>
+    public const string MutexName = Product.CoreSessionMutex;
+}

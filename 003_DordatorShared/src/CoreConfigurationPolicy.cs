@@ -10,6 +10,10 @@ namespace Dordator.Shared;
 
 public static class CoreConfigurationPolicy
 {
+    /// <summary>Fingerprint seed of a plan that runs on the bundled geo data alone.</summary>
+    public const string DefaultGeoFingerprintSeed = "default-geo:" + MihomoDistribution.DeclaredPackageId;
+    /// <summary>The client's manifest resource that maps each bundled geo file to its SHA-256.</summary>
+    public const string DefaultGeoHashesResource = "Dordator.Client.Resources.DefaultGeoHashes.json";
     private static readonly HashSet<string> TopKeys = Keys(ej.gb.bM());
     private static readonly HashSet<string> ProxyTypes = Keys(ej.gb.bm());
     private static readonly HashSet<string> Plugins = Keys(ej.gb.bN());
@@ -17,6 +21,8 @@ public static class CoreConfigurationPolicy
     private static readonly HashSet<string> UrlPathParents = Keys(ej.gb.bO());
     private static readonly HashSet<string> DataMaps = Keys(ej.gb.bo());
     private static readonly HashSet<string> ListenerTypes = Keys(ej.gb.bP());
+    /// <summary>The key that opens the core's listeners beyond loopback.</summary>
+    public const string AllowLan = "allow-lan";
 
     public static JsonObject Validate(string json)
     {

@@ -4,7 +4,7 @@ public sealed record DiagnosticSnapshot(bool JournalAvailable, bool PreviousSess
 public sealed class ConnectionFailureException : InvalidOperationException {
     public DiagnosticFailureCode FailureCode { get; }
     public int? NativeCode { get; }
-    public ConnectionFailureException(DiagnosticFailureCode failureCode, string message, int? nativeCode = null, Exception? inner = null) : base(message, inner) {
+    public ConnectionFailureException(DiagnosticFailureCode failureCode, string message, int? nativeCode = null, Exception? innerException = null) : base(message, innerException) {
         // Undefined enum values and None both collapse to Unknown, so a thrown failure always
         // carries a concrete code; NativeCode passes through unchanged.
         FailureCode = Enum.IsDefined(failureCode) && failureCode != DiagnosticFailureCode.None ? failureCode : DiagnosticFailureCode.Unknown;

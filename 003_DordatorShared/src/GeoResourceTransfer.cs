@@ -10,6 +10,12 @@ public static class GeoResourceTransfer
     public const long MaximumTotalBytes = 144L << 20;
     public const string ReadyState = "PreparingGeo";
 
+    /// <summary>The IP database file that the core reads in its geodata mode.</summary>
+    public static class Database
+    {
+        public static string FileName => ej.gb.Bm();
+    }
+
     public static GeoResourceDescriptor[] Validate(IReadOnlyList<GeoResourceDescriptor> resources)
     {
         if (resources.Count is < 1 or > 3) throw new InvalidDataException($"{nameof(resources)} must carry one to three resources.");
@@ -47,7 +53,7 @@ public static class GeoResourceTransfer
         _ => throw new InvalidDataException("A geo resource has an invalid kind or format.")
     };
 
-    public static async Task CopyExactlyAsync(Stream input, Stream output, long length, CancellationToken ct)
+    public static async Task CopyExactlyAsync(this Stream input, Stream output, long length, CancellationToken ct)
     {
         // The cap is fixed at 64 MiB here and is not taken from GeoResourceFormat.MaximumBytes, so
         // a kind allowed above 64 MiB would pass Validate but be refused here.

@@ -130,9 +130,12 @@ public static class TrustedRuntimeDirectory
         return root;
     }
 
+    /// <summary>Deletes one session folder; a folder that cannot be removed is reported as invalid data.</summary>
     public static Task CleanupOwnedSessionAsync(string sessionDirectory)
     {
-        if (Directory.Exists(sessionDirectory)) Directory.Delete(sessionDirectory, true);
+        try { if (Directory.Exists(sessionDirectory)) Directory.Delete(sessionDirectory, true); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        { throw new InvalidDataException("The core session directory could not be removed.", ex); }
         return Task.CompletedTask;
     }
 

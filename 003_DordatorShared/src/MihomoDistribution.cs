@@ -18,6 +18,8 @@ public sealed record MihomoDistribution(string Version, string Executable, strin
     public const string RequiredVersion = DefaultVersion;
     public const string EmbeddedVersion = DefaultVersion;
     public const string MinimumVersion = PreviousVersion;
+    /// <summary>The bundled release, which names the service's embedded Geo manifest.</summary>
+    public const string DeclaredPackageId = DefaultVersion;
     /// <summary>The folder beside the program that holds the bundled core.</summary>
     public const string NativeDirectory = "third_party";
     /// <summary>

@@ -97,6 +97,34 @@ public enum DiagnosticFailureCode
     ControllerPortOccupied,
     LocalProxyPeerUnverified,
     LocalProxyProtocolFailed,
+    ConfigurationInvalid,
+    LocalPortAllocationFailed,
+    WindowsFirewallScope,
+    TunPreparation,
+    JobOwnership,
+
+    // The service names the same values by these names. New members go above this block, which
+    // would otherwise number them after its last alias.
+    Backend = ControllerNotReady,
+    ProcessExit = CoreExited,
+    ProxyPortConflict = MixedListenerNotReady,
+    InvalidRequest = ConfigurationRejected,
+    ConfigurationRewrite = ConfigurationRejected,
+    TransferOutcomeUnknown = ConfigurationApplyUnknown,
+    ConfigurationApply = ConfigurationApplyUnknown,
+    RuntimePermissions = RuntimeDirectory,
+    RuntimeAssetInstall = ResourceUnavailable,
+    NativePreparation = ComponentIntegrity,
+    LocalPortOccupied = MixedPortOccupied,
+    ProxyOwnerMismatch = MixedPortOccupied,
+    ProxyOwnerUnknown = LocalProxyPeerUnverified,
+    ChildControllerMismatch = ControllerPortOccupied,
+    TunUnavailable = TunNotEnabled,
+    TunConflict = TunDeviceMismatch,
+    TunPermissions = TunAccessDenied,
+    TunDriver = TunDriverMissing,
+    CoreFailed = Unknown,
+    CleanupUnresolved = CleanupPending,
 }
 
 public enum DiagnosticCategory
@@ -129,12 +157,30 @@ public enum GeoResourceKind
     GeoIp,
     GeoSite,
     Asn,
+
+    // The service names the kind whose format selects the core's geodata mode by this name.
+    Policy = GeoIp,
+
+    // The client names the kinds by these names: the IP database (whichever format), and the
+    // site list.
+    Geoip = GeoIp,
+    Mmdb = GeoIp,
+    Dat = GeoIp,
+    Country = GeoSite,
 }
 
 public enum GeoResourceFormatKind
 {
     Dat,
     Mmdb,
+
+    // The service names the DAT format by this name.
+    Directory = Dat,
+
+    // The client names the formats by these names.
+    Database = Mmdb,
+    GeoIp2Mmdb = Mmdb,
+    V2Ray = Dat,
 }
 
 public static class Product
