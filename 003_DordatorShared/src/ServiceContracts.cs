@@ -125,6 +125,11 @@ public enum DiagnosticFailureCode
     TunDriver = TunDriverMissing,
     CoreFailed = Unknown,
     CleanupUnresolved = CleanupPending,
+
+    // The client's configuration check names its three stages by these names.
+    DriverNotInstalled = ConfigurationCheckStart,
+    ServiceNotInstalled = ConfigurationCheckExit,
+    CertificateMissing = ConfigurationCheckFiles,
 }
 
 public enum DiagnosticCategory

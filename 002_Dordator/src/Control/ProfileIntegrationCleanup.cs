@@ -638,6 +638,24 @@ internal static partial class ProfileIntegrationCleanup
             // restore itself already wrote, so a partly finished restore can resume.
             return object.Equals(current, appliedValue) || written.TryGetValue(name, out var value) && object.Equals(current, value);
         }
+        /// <summary>
+        /// Puts the values recorded before the app applied its proxy back, the connection blob
+        /// first; a blob that no longer shows the applied state is left as the user has it.
+        /// </summary>
+        internal void RestoreValues(RegistryKey write)
+        {
+            var target = new WriteTarget { write = write };
+            using (var connections = write.OpenSubKey("Connections", true))
+            {
+                if (connections?.GetValue("DefaultConnectionSettings") is byte[] old
+                    && RestoreConnection(old, applied!, before!) is { } restored && !ReferenceEquals(restored, old))
+                    connections.SetValue("DefaultConnectionSettings", restored, RegistryValueKind.Binary);
+            }
+            WriteValue(StringTable.GetString449(), before!.Server, ref target);
+            WriteValue("ProxyOverride", before.Override, ref target);
+            WriteValue(StringTable.GetString450(), before.AutoConfigUrl, ref target);
+            WriteValue(StringTable.GetString448(), before.Enabled, ref target);
+        }
         internal void WriteValue(string name, object? value, ref WriteTarget target)
         {
             if (!IsStateApplied(target.write)) return;

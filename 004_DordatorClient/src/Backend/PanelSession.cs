@@ -32,4 +32,6 @@ public sealed class BackendException(BackendErrorKind kind, string message, stri
     public BackendErrorKind Kind { get; } = kind;
     public string? Code { get; } = code;
     public int? Status { get; } = status;
+    /// <summary>A reply that does not have the shape the client expects.</summary>
+    public static BackendException Response(string message) => new(BackendErrorKind.Response, message);
 }

@@ -11,6 +11,10 @@ using Org.BouncyCastle.Crypto.Signers;
 namespace Dordator.Client.Backend;
 
 public static class Protocol {
+    /// <summary>The version of the encrypted managed-configuration exchange that this client speaks.</summary>
+    public const int RequestVersion = 1;
+    /// <summary>A retired bootstrap gateway; its address never resolves, so nothing can answer from it.</summary>
+    public const string OfficialBootstrapGateway = "https://bootstrap.invalid";
     private static readonly JsonSerializerOptions JsonOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     public static string Base64Url(ReadOnlySpan<byte> value) => Convert.ToBase64String(value.ToArray()).TrimEnd('=').Replace('+', '-').Replace('/', '_');
     /// <summary>
@@ -58,13 +62,13 @@ public static class Protocol {
     /// must also have no query. Any failure surfaces as a response error.
     /// </summary>
     public static Uri HttpsUri(string text, bool gateway = false) { if (text.Length > 2048 || text.Any(char.IsControl) || !Uri.TryCreate(text.Trim(), UriKind.Absolute, out var uri) || uri.Scheme != Reserved.HttpsScheme || string.IsNullOrEmpty(uri.Host) || !string.IsNullOrEmpty(uri.UserInfo) || !string.IsNullOrEmpty(uri.Fragment) || gateway && !string.IsNullOrEmpty(uri.Query)) throw new BackendException(BackendErrorKind.Response, Reserved.InvalidHttpsUri); return uri; }
-    public static string RequiredString(this JsonElement value, string name) => value.TryGetProperty(name, out var property) && property.ValueKind == JsonValueKind.String && !string.IsNullOrEmpty(property.GetString()) ? property.GetString()! : throw new BackendException(BackendErrorKind.Response, Reserved.MissingString + name);
-    public static string? OptionalString(this JsonElement value, string name) => value.ValueKind == JsonValueKind.Object && value.TryGetProperty(name, out var property) && property.ValueKind == JsonValueKind.String ? property.GetString() : null;
+    public static string RequiredString(JsonElement value, string name) => value.TryGetProperty(name, out var property) && property.ValueKind == JsonValueKind.String && !string.IsNullOrEmpty(property.GetString()) ? property.GetString()! : throw new BackendException(BackendErrorKind.Response, Reserved.MissingString + name);
+    public static string? OptionalString(JsonElement value, string name) => value.ValueKind == JsonValueKind.Object && value.TryGetProperty(name, out var property) && property.ValueKind == JsonValueKind.String ? property.GetString() : null;
     /// <summary>
     /// Accepts a JSON integer or a string holding one in invariant culture. Fractions and values
     /// outside the long range are rejected.
     /// </summary>
-    public static long RequiredInt64(this JsonElement value, string name) { if (!value.TryGetProperty(name, out var property) || !(property.ValueKind == JsonValueKind.Number && property.TryGetInt64(out var dollars) || property.ValueKind == JsonValueKind.String && long.TryParse(property.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out dollars))) throw new BackendException(BackendErrorKind.Response, Reserved.MissingInteger + name); return dollars; }
+    public static long RequiredInt64(JsonElement value, string name) { if (!value.TryGetProperty(name, out var property) || !(property.ValueKind == JsonValueKind.Number && property.TryGetInt64(out var dollars) || property.ValueKind == JsonValueKind.String && long.TryParse(property.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out dollars))) throw new BackendException(BackendErrorKind.Response, Reserved.MissingInteger + name); return dollars; }
     /// <summary>
     /// Converts an amount to hundredths and rejects finer precision. For example, "12.34" gives
     /// 1234, while "12.345" throws.

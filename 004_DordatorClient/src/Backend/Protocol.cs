@@ -10,7 +10,7 @@ using Org.BouncyCastle.Crypto.Parameters;
 namespace Dordator.Client.Backend;
 
 public sealed record ClientIdentity(string Product, string ApplicationId, string Version, string Build) {
-    public string Platform => "desktop";
+    public static string Platform => "desktop";
     public void Validate() {
         // Empty, whitespace-only or control-character values are rejected, since these fields may
         // travel in headers or newline-joined strings.

@@ -16,7 +16,7 @@ namespace Dordator.Client.Localization;
 /// Process-wide language state: the chosen language, its saved preference, resource lookup and
 /// bindings that refresh on change.
 /// </summary>
-public static class L
+public static partial class L
 {
     private static string preferencesPath = null!;
 

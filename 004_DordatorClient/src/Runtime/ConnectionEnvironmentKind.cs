@@ -8,4 +8,9 @@ internal enum ConnectionEnvironmentKind
     Network = 0,
     Sleep = 1,
     Wake = 2,
+
+    // The monitor and the controller name the same kinds by these names.
+    InternetAvailability = Network,
+    Suspended = Sleep,
+    Resumed = Wake,
 }

@@ -2,6 +2,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
+using Dordator.Shared;
 
 namespace Dordator.Client.Runtime;
 
@@ -66,19 +67,16 @@ public sealed class GeoResourceDownload : IAsyncDisposable
 				{
 					foreach (var source in selected)
 					{
-						using var response = await SendAsync(client, source.Primary, linked.Token).ConfigureAwait(false);
-						var content = await ReadAsync(response, source.ExpectedLength, linked.Token).ConfigureAwait(false);
-						// The digest counts only when it is exactly 32 bytes and equals the
-						// SHA-256 of the content.
-						items.Add((source.Selector, new GeoResourceOverlayOwner(content, source,
-							source.Digest?.ToArray() is { Length: 32 } raw && CryptographicOperations.FixedTimeEquals(raw, SHA256.HashData(content)))));
+						using var response = await SendAsync(client, source.Address, linked.Token).ConfigureAwait(false);
+						var content = await ReadAsync(response, GeoResourceFormat.MaximumBytes(source.Kind), linked.Token).ConfigureAwait(false);
+						items.Add(new GeoResourceDownloadItem(source, content, GeoResourceFormat.Inspect(content, source.Kind)));
 					}
 				}
 				catch
 				{
-					// The batch is never returned on failure, so owners built so far are disposed
+					// The batch is never returned on failure, so the bytes fetched so far are wiped
 					// here.
-					try { foreach (var item in items) item.Owner.Dispose(); }
+					try { foreach (var item in items) CryptographicOperations.ZeroMemory(item.Bytes); }
 					catch { /* Keep the original transport failure visible. */ }
 					throw;
 				}

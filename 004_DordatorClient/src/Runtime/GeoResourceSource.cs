@@ -152,7 +152,7 @@ internal sealed class GeoResourceSources
             throw new InvalidDataException("Local Geo selection metadata could not be read.");
         // Any locally chosen file of a selected Kind blocks the whole set. Kinds without a local
         // choice never conflict.
-        if (snapshot.Selections.Any(s => s.Origin == GeoResourceSelectionOrigin.Local &&
+        if (snapshot.Selections.Any(s => s.Origin == GeoResourceOrigin.Local &&
                 selected.Any(source => source.Kind == s.Kind)))
             throw new InvalidDataException("Configured Geo sources conflict with a local Geo selection.");
     }

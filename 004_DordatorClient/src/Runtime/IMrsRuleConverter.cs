@@ -21,12 +21,3 @@ public readonly record struct MrsConversionRequest(
     MrsFormat Format,
     MrsBehavior Behavior,
     string SourceUri);
-
-public interface IMrsRuleConverter
-{
-    /// <summary>
-    /// Returns rule lines rendered as YAML, one string per rule.
-    /// </summary>
-    Task<IReadOnlyList<string>> ConvertToYamlRulesAsync(
-        MrsConversionRequest request, CancellationToken cancellationToken = default);
-}

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Dordator.Client.IO;
 using Dordator.Client.Localization;
 using Dordator.Client.UI;
 using Dordator.Shared;

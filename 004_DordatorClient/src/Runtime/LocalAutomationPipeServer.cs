@@ -1,6 +1,7 @@
 using System.IO;
 using System.IO.Pipes;
 using System.Text.Json;
+using Dordator.Shared;
 
 namespace Dordator.Client.Runtime;
 
@@ -104,6 +105,12 @@ sealed class LocalAutomationPipeServer : IAsyncDisposable
 
 sealed record LocalAutomationRequest(string Command, string[] Args)
 {
+    /// <summary>The command that shows the panel; startup probes readiness with it.</summary>
+    internal const string PanelCommand = "panel";
+
+    /// <summary>The switch before an automation link that the system hands to the client.</summary>
+    internal const string ProtocolArgument = "--automation";
+
     internal static LocalAutomationRequest FromArguments(string[] args)
     {
         // The first argument is the command, and the rest are its arguments.

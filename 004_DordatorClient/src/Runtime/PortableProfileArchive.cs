@@ -7,7 +7,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dordator.Client.UI;
-using Dordator.Service;
 using Dordator.Shared;
 
 namespace Dordator.Client.Runtime;

@@ -12,7 +12,7 @@ using Dordator.Shared;
 
 namespace Dordator.Client.Runtime;
 
-public sealed class ProfileRepository(string directory)
+public sealed partial class ProfileRepository(string directory)
 {
     private const string StoreName = "profiles";
     private const string IndexName = "profiles.json";
@@ -114,25 +114,6 @@ public sealed class ProfileRepository(string directory)
         ProfileFileResources.Validate(profile);
         // The resource directory is set only for profiles that have at least one file resource.
         return profile with { FileResourceDirectory = profile.FileResources is { Count: > 0 } ? ResourceDirectory : null };
-    }
-
-    public static JsonObject Parse(string text)
-    {
-        // The limit is 16 MiB of trimmed UTF-8, so 16 * 1024 * 1024 = 16,777,216 bytes. Blank text
-        // is rejected.
-        if (string.IsNullOrWhiteSpace(text) || Encoding.UTF8.GetByteCount(text.Trim()) > 16 * 1024 * 1024)
-            throw new InvalidDataException(L.T("profiles.jsonInvalid"));
-        // Text that does not start with a brace is read as YAML. Text that starts with a brace but
-        // fails to parse as JSON is tried as YAML too.
-        if (!text.TrimStart().StartsWith('{')) return YamlConfigurationReader.Parse(text);
-        try
-        {
-            return JsonNode.Parse(text) as JsonObject ?? throw new InvalidDataException(L.T("profiles.jsonInvalid"));
-        }
-        catch (JsonException)
-        {
-            return YamlConfigurationReader.Parse(text);
-        }
     }
 
     public static string Render(StoredProfile profile, ClientSettings settings)

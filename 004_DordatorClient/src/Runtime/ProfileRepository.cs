@@ -455,6 +455,3 @@ internal static class ProfileOptionsCodec
     };
   }
 }
-
-internal sealed class ProviderRouteUnavailable(string message) :
-    HttpRequestException(message);

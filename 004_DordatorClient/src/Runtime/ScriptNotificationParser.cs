@@ -1,7 +1,6 @@
 using System.IO;
 using System.Net.Sockets;
 using System.Text.Json;
-using Dordator.Logging;
 
 namespace Dordator.Client.Runtime;
 
@@ -113,4 +112,62 @@ public sealed record ScriptNotificationActivation(
     }
 
     private static InvalidDataException Invalid() => new("Invalid script notification activation.");
+}
+
+/// <summary>
+/// Reads the notification a detection script emits: a JSON object of version 1 whose texts are
+/// bounded and whose links are absolute http(s) addresses. An action needs what it acts on:
+/// "copy" its text, "open" its link.
+/// </summary>
+internal static class ScriptNotificationParser
+{
+    internal static readonly System.Text.UTF8Encoding Utf8 = new(false, true);
+
+    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web)
+    {
+        PropertyNameCaseInsensitive = false,
+        UnmappedMemberHandling = System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow,
+    };
+
+    internal static ScriptNotificationEvent Parse(JsonElement value)
+    {
+        if (value.ValueKind != JsonValueKind.Object) throw Invalid();
+        ScriptNotificationEvent? parsed;
+        try { parsed = value.Deserialize<ScriptNotificationEvent>(Options); }
+        catch (JsonException) { throw Invalid(); }
+        Validate(parsed ?? throw Invalid());
+        return parsed;
+    }
+
+    internal static void Validate(ScriptNotificationEvent value)
+    {
+        if (value.Version != 1
+            || !Text(value.Source, 2048, false) || !Text(value.Title, 256, false)
+            || !Text(value.Subtitle, 256, true) || !Text(value.Body, 4096, true, true)
+            || value.Text is not null && !Text(value.Text, 4096, false, true)
+            || value.Url is not null && !Link(value.Url)
+            || value.MediaUrl is not null && !Link(value.MediaUrl))
+            throw Invalid();
+        switch (value.Action)
+        {
+            case null: break;
+            case "copy" when value.Text is not null: break;
+            case "open" when value.Url is not null: break;
+            default: throw Invalid();
+        }
+    }
+
+    /// <summary>Bounded UTF-8 text without control characters (line breaks allowed where multiline).</summary>
+    private static bool Text(string? value, int maximumBytes, bool mayBeEmpty, bool multiline = false)
+    {
+        if (value is null || !mayBeEmpty && value.Trim().Length == 0) return false;
+        try { if (Utf8.GetByteCount(value) > maximumBytes) return false; }
+        catch (System.Text.EncoderFallbackException) { return false; }
+        return !value.Any(c => char.IsControl(c) && !(multiline && c is '\n' or '\r' or '\t'));
+    }
+
+    private static bool Link(string value) =>
+        Text(value, 2048, false) && Uri.TryCreate(value, UriKind.Absolute, out var uri) && uri.Scheme is "http" or "https" && uri.Host.Length > 0;
+
+    private static InvalidDataException Invalid() => new("The script notification is invalid.");
 }

@@ -73,7 +73,7 @@ internal sealed class UpdateHttpTransport : HttpMessageHandler
         // Each hop is a fresh request, so credentials are never carried across redirects.
         req.Headers.Authorization = null!;
         req.Headers.Accept.ParseAdd(JnsMVzEEaJWWTiIMTI.odbWfnHhgLCdoS9ewMYN());
-        var response = await transport.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, linked.Token);
+        var response = await transport.SendAsync(req, linked.Token);
         if (!response.IsSuccessStatusCode) return response;
         var length = response.Content.Headers.ContentLength;
         // GET responses must declare a length from 1 to MaximumPackageBytes; a missing length

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Runtime.ExceptionServices;
 using System.Text.Json.Nodes;
-using Dordator.Client.Service;
 using Dordator.Client.Storage;
 using Dordator.Shared;
 

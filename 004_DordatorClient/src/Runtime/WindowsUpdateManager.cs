@@ -10,8 +10,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Dordator.Client.Backend;
-using Dordator.Client.Services;
-using Dordator.Client.Shell;
 
 namespace Dordator.Client.Runtime;
 public sealed partial class WindowsUpdateManager : IDisposable

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Dordator.Client.Backend;
-using Dordator.Client.Json;
 
 namespace Dordator.Client.Storage;
 

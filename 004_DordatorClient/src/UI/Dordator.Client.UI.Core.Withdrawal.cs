@@ -1,6 +1,4 @@
 using System.Text.Json;
-using Dordator.Client.UI.Configuration;
-using Dordator.Client.UI.Constants;
 
 namespace Dordator.Client.UI;
 

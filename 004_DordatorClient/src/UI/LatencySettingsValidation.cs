@@ -9,6 +9,11 @@ namespace Dordator.Client.UI;
 
 internal static class LatencySettingsValidation
 {
+    /// <summary>The default test address; with it each proxy group is tested at its own address.</summary>
+    internal const string ProxyGroupDefaultUrl = ClientSettings.DefaultTestUrl;
+    /// <summary>The default of earlier versions, which settings move to the current default.</summary>
+    internal const string LegacyTestUrl = "http://www.gstatic.com/generate_204";
+
     internal static string TestUrl(string? address)
     {
         string target = address?.Trim() ?? "";

@@ -90,7 +90,7 @@ internal static class LocalAutomationStartup
                 await Task.Delay(100, deadline.Token);
             }
         }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested) { return LocalAutomationResponse.Failure("Panel is still starting", retryable: false); }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested) { return LocalAutomationResponse.Failure("Panel is still starting", unknown: false); }
         // A panel request is answered by the probe itself, which already sent the panel command,
         // so it is not sent twice.
         if (request.Command == LocalAutomationRequest.PanelCommand) return first;

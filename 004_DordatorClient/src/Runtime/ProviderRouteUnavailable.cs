@@ -1,0 +1,6 @@
+using System.Net.Http;
+
+namespace Dordator.Client.Runtime;
+
+internal sealed class ProviderRouteUnavailable(string message) :
+    HttpRequestException(message);

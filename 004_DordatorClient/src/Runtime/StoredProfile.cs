@@ -1,0 +1,37 @@
+using Dordator.Client.UI;
+
+namespace Dordator.Client.Runtime;
+
+public sealed record StoredProfile(
+    string Id,
+    string Name,
+    string Content,
+    string SourceUrl,
+    bool IsManaged,
+    string AccountScope,
+    DateTimeOffset UpdatedAt)
+{
+    /// <summary>Subscription bytes accepted for a background refresh but not yet applicable.</summary>
+    internal string? PendingSubscriptionContent { get; init; }
+    /// <summary>Internal apply path: promotes an already-awaited refresh while preserving
+    /// this object's consistent metadata snapshot.</summary>
+    internal StoredProfile SavedSource() =>
+        PendingSubscriptionContent is { } content
+            ? this with { Content = content, PendingSubscriptionContent = null }
+            : this;
+    public IReadOnlyList<ProfileChainItem> Chains { get; init; } = [];
+    public string? PublicSyncMetadataJson { get; init; }
+    public ProfileTransform ProfileTransform { get; init; } = new();
+    public SubscriptionDownloadOptions SubscriptionDownload { get; init; } = new();
+    [System.Text.Json.Serialization.JsonIgnore(
+        Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    public IReadOnlyList<ProfileFileResource>? FileResources { get; init; }
+    /// <summary>The profile's private resource folder. Not serialized.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string? FileResourceDirectory { get; init; }
+
+    /// <summary>
+    /// Prints only the id and the managed flag, leaving content out of logs.
+    /// </summary>
+    public override string ToString() => $"StoredProfile({Id}, managed={IsManaged})";
+}
