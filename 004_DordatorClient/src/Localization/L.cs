@@ -64,9 +64,9 @@ public static partial class L
         string[] parts = language?.Trim().Replace('_', '-').ToLowerInvariant().Split('-') ?? [];
         if (parts.Length == 0) return "zh-CN";
         string primary = parts[0];
-        if (parts.Length > 1 && primary == "zh" && parts[1] is "cn" or "tw" or "hk" or "mo" or "sg")
-            return "en-US";
-        return primary is "ja-JP" or "zh-Hant-TW" or "zh-Hant-HK" ? primary : "zh-CN";
+        if (parts.Length > 1 && primary == "zh" && parts[^1] is "tw" or "hk" or "mo")
+            return parts[^1] == "tw" ? "zh-Hant-TW" : "zh-Hant-HK";
+        return primary switch { "en" => "en-US", "ja" => "ja-JP", _ => "zh-CN" };
     }
 
     /// <summary>

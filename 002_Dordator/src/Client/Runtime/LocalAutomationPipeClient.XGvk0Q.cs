@@ -49,7 +49,7 @@ internal static class LocalAutomationPipeClient
 
 public sealed record AutomationCommand(AutomationCommandKind Kind, string? Mode = null, string? ProfileId = null, string? Group = null, string? Node = null)
 {
-    public string ToUri() => "vpnhood://" + Kind switch { AutomationCommandKind.Connect => "connect", AutomationCommandKind.Disconnect => "disconnect", AutomationCommandKind.Panel => "panel", AutomationCommandKind.Mode => "mode/" + Uri.EscapeDataString(Mode ?? ""), AutomationCommandKind.Profile => "profile/" + Uri.EscapeDataString(ProfileId ?? ""), AutomationCommandKind.Select => "select/group/" + Uri.EscapeDataString(Group ?? "") + "/node/" + Uri.EscapeDataString(Node ?? ""), _ => throw new InvalidDataException() };
+    public string ToUri() => "vpnhood://" + Kind switch { AutomationCommandKind.Connect => "connect", AutomationCommandKind.Disconnect => "disconnect", AutomationCommandKind.Panel => "panel", AutomationCommandKind.Mode => "mode?mode=" + Uri.EscapeDataString(Mode ?? ""), AutomationCommandKind.Profile => "profile?id=" + Uri.EscapeDataString(ProfileId ?? ""), AutomationCommandKind.Select => "select?group=" + Uri.EscapeDataString(Group ?? "") + "&node=" + Uri.EscapeDataString(Node ?? ""), _ => throw new InvalidDataException() };
     public override string ToString() => $"Dordator automation request: {Kind}";
 }
 
