@@ -209,15 +209,17 @@ internal static class CustomRoutingRules
             var ruleSet = fields[0].Equals("RULE-SET", StringComparison.OrdinalIgnoreCase);
             // A GLOBAL target is rewritten to the profile's default target when there is one, so
             // it also resolves in profiles that have no group named GLOBAL.
-            if (!ruleSet && fields[target] == "GLOBAL" && defaultTarget is not null)
+            if (fields[target] == "GLOBAL" && defaultTarget is not null)
             {
                 fields[target] = defaultTarget;
             }
-            // RULE-SET targets must name a key of rule-providers. Every other target must be a
-            // proxy, group, provider payload name or reserved word.
-            if (!(ruleSet ? ruleProviders : targets).Contains(fields[target]))
+            // A RULE-SET rule must name a key of rule-providers. Every target must be a proxy,
+            // group, provider payload name or reserved word.
+            var missing = ruleSet && !ruleProviders.Contains(fields[1]) ? fields[1]
+                : targets.Contains(fields[target]) ? null : fields[target];
+            if (missing is not null)
             {
-                throw new InvalidDataException(Client.Localization.L.F("自定义规则第 {0} 行的目标策略/规则集不存在：{1}", index + 1, fields[target]));
+                throw new InvalidDataException(Client.Localization.L.F("自定义规则第 {0} 行的目标策略/规则集不存在：{1}", index + 1, missing));
             }
             custom.Add(string.Join(',', fields));
         }

@@ -75,7 +75,7 @@ public sealed record ScriptNotificationActivation(
     {
         // An empty id could never match a stored record, so it is refused here as in Parse.
         if (RecordId == Guid.Empty) throw Invalid();
-        return "activation;id=" + RecordId.ToString("D") + ";action=" + ActionName;
+        return "id=" + RecordId.ToString("D") + ";action=" + ActionName;
     }
 
     internal ImportActivation ToPipeRequest() => new(

@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json.Nodes;
 using Dordator.Client.Runtime;
 
@@ -58,6 +60,11 @@ public class ConfigurationTests
     [InlineData("""{"rules":[{"Type":"url-302","Content":"x","Unknown":1}]}""")]
     [InlineData("""{"rules":[],"rules":[]}""")]
     [InlineData("""{"other":[]}""")]
+    [InlineData("""{"rules":[{"IsActive":"yes","Type":"url-302","Content":"x"}]}""")]
+    [InlineData("""{"rules":[{"Type":"url-302","Content":"x","Rule":{"Protocol":"h2","Extra":1}}]}""")]
+    [InlineData("""{"rules":[{"Type":"url-302","Content":"x","Rule":1}]}""")]
+    [InlineData("""{"rewrite_groups":[{"Name":"g"}]}""")]
+    [InlineData("""{"rewrite_groups":[{"Hostnames":["a.example:443"]}]}""")]
     public void RewriteRulesWithInvalidShapesAreRefused(string rules) =>
         Assert.Throws<InvalidDataException>(() => RewriteSettings.ImportRulesJson(rules));
 
@@ -68,5 +75,33 @@ public class ConfigurationTests
         Assert.Throws<InvalidDataException>(() => new RewriteSettings().GetRoutingPlan([18900]));
         Assert.Throws<InvalidDataException>(() => new RewriteSettings { Enabled = true }.GetRoutingPlan());
         Assert.Throws<InvalidDataException>(() => new RewriteSettings { Hostnames = "a.example/path" }.GenerateConfig());
+    }
+
+    [Fact]
+    public void ScriptAndEventRulesRouteWithoutHostsAndCacheTheirScripts()
+    {
+        var settings = new RewriteSettings
+        {
+            Enabled = true,
+            RulesJson = """
+                {"rules":[{"Type":"response-script","Content":"event-network","Replacement":"https://s.example/a.js"},
+                 {"IsActive":false,"Type":"request-script","Content":"x","Replacement":"https://s.example/b.js"},
+                 {"Type":"request-script","Content":"y","Original":"o","Replacement":"https://s.example/c.js"}]}
+                """,
+        };
+        Assert.Equal([Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes("https://s.example/a.js")))], settings.ScriptCacheKeys());
+        var plan = settings.GetRoutingPlan();
+        Assert.Equal((0, true), (plan.Hostnames.Count, plan.RoutePlainHttp));
+        // Once groups exist, top-level rules no longer count.
+        Assert.Throws<InvalidDataException>(() => (settings with { RulesJson = settings.RulesJson.TrimEnd()[..^1] + ""","rewrite_groups":[{"rules":[]}]}""" }).GetRoutingPlan());
+    }
+
+    [Fact]
+    public void InactiveDraftsAreKeptAndImportKeepsTheGivenForm()
+    {
+        Assert.Equal("""{"rules":[{"Type":"draft"}],"rewrite_groups":[{"IsActive":false,"rules":[{"Content":""}]}]}""",
+            RewriteSettings.ImportRulesJson("""{"rewrite_groups":[{"IsActive":false,"rules":[{"Content":""}]}],"rules":[{"Type":"draft"}]}"""));
+        Assert.Equal("""[{"IsActive":false,"Type":"draft"}]""", RewriteSettings.ImportRulesJson("""[{"IsActive":false,"Type":"draft"}]"""));
+        Assert.Equal("""{"rules":[],"rewrite_groups":[]}""", RewriteSettings.ImportRulesJson("""{"rules":[]}"""));
     }
 }
