@@ -23,6 +23,12 @@ public static class CoreConfigurationPolicy
     private static readonly HashSet<string> ListenerTypes = Keys(ej.gb.bP());
     /// <summary>The key that opens the core's listeners beyond loopback.</summary>
     public const string AllowLan = "allow-lan";
+    /// <summary>The provider sections, a provider's type key, and the provider types the client's refresh names.</summary>
+    public const string ProxyProvidersKey = "proxy-providers";
+    public const string RuleProvidersKey = "rule-providers";
+    public const string TypeKey = "type";
+    public const string InlineType = "inline";
+    public const string HttpProxyProviderType = "http";
 
     public static JsonObject Validate(string json)
     {

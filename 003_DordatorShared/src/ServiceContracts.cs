@@ -44,6 +44,7 @@ public enum ServiceAction
     ClearLogs = ClearCoreLogs,
     SetLogLevel = SetCoreLogLevel,
     ClearTunFallback = ActivateTun,
+    CoreProxyGroups = CorePut,
 }
 
 public static class ListenerPortDefaults

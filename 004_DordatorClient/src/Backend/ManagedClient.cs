@@ -8,7 +8,7 @@ using Dordator.Client.Runtime;
 namespace Dordator.Client.Backend;
 
 /// <summary>HTTP clients and reply helpers of the managed panel.</summary>
-internal static class ManagedClient
+internal sealed partial class ManagedClient
 {
     /// <summary>
     /// The subscription an account owns is named by its e-mail: the hex SHA-256 of the trimmed,

@@ -6,8 +6,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dordator.Client.UI;
-using Dordator.XCloud.Subscriptions;
-using Dordator.XXCloud;
 
 namespace Dordator.Client.Runtime;
 public sealed partial class ClientController : IClientController, IAsyncDisposable
@@ -50,10 +48,10 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         internal GeoRuntimePlan? GeoPlan { get; set; }
     }
     private sealed class LatencyState(string? fingerprint,
-        ClientController.LatencyPolicy policy, DateTimeOffset historyAfter)
+        LatencyPolicy policy, DateTimeOffset historyAfter)
     {
         public string? Fingerprint => fingerprint;
-        public ClientController.LatencyPolicy Policy => policy;
+        public LatencyPolicy Policy => policy;
         public DateTimeOffset HistoryAfter => historyAfter;
         /// <summary>
         /// Readings are keyed by endpoint and test URL together, so one endpoint measured against

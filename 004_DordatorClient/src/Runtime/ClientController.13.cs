@@ -6,10 +6,7 @@ using System.Text.Json;
 using System.Threading.Channels;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
-using Dordator.Client.Configuration;
-using Dordator.Client.Services;
 using Dordator.Client.UI;
-using Dordator.Shared.Protocol;
 
 namespace Dordator.Client.Runtime;
 

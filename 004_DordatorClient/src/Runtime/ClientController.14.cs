@@ -11,18 +11,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
-using Dordator.Client.Configuration;
-using Dordator.Client.Desktop;
-using Dordator.Client.Diagnostics;
-using Dordator.Client.SourceFetching;
-using Dordator.Client.Networking;
-using Dordator.Client.Nodes;
-using Dordator.Client.Protocol;
-using Dordator.Client.Telemetry;
 using Dordator.Client.UI;
-using Dordator.Client.UI.ViewModels;
-using Dordator.Client.Vpn;
-using Dordator.Client.WebBackend;
 
 namespace Dordator.Client.Runtime;
 

@@ -14,17 +14,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Dordator.Client.Backend;
-using Dordator.Client.Core;
-using Dordator.Client.Kernels;
-using Dordator.Client.Platform;
-using Dordator.Client.Rules;
 using Dordator.Client.UI;
-using Dordator.Client.Workspaces;
 using Dordator.Shared;
-using Dordator.Shared.Abstract;
-using Dordator.Shared.Connect;
 using YamlDotNet.RepresentationModel;
-using Trace = Dordator.Client.Core.Trace;
 
 namespace Dordator.Client.Runtime;
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows.Threading;
-using Dordator.Client.Core;
 using Dordator.Client.Localization;
 using Dordator.Client.UI;
 using Dordator.Shared;
@@ -285,7 +284,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     /// Switches or downloads geo rule data. With no owned connection, the change is staged locally;
     /// otherwise the core is stopped first and the service performs the change.
     /// </summary>
-    public async Task<GeoResourceSnapshot> ApplyGeoDataResourcesAsync(
+    internal async Task<GeoResourceSnapshot> ApplyGeoDataResourcesAsync(
         GeoResourceChange change, Action checkScope, CancellationToken ct)
     {
         // Matched by reference, so the id comes only from the exact current profile instance in

@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using Dordator.Client.Backend;
 using Dordator.Client.Localization;
 using Dordator.Client.UI;
-using Dordator.Client.Update;
 
 namespace Dordator.Client.Runtime;
 

@@ -6,11 +6,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
-using Dordator.Client.Backup;
 using Dordator.Client.Localization;
-using Dordator.Client.Platform;
-using Dordator.Client.Runtime.Memory;
-using Dordator.Client.Services;
 using Dordator.Client.UI;
 using Dordator.Shared;
 

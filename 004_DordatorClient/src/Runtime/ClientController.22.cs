@@ -12,7 +12,7 @@ namespace Dordator.Client.Runtime;
 
 public sealed partial class ClientController : IClientController, IAsyncDisposable
 {
-    public async Task<string[]> PortableImportAndSaveAsync(PortableProfileArchive.Plan plan, byte[]? pendingFolderPublication, CancellationToken ct)
+    internal async Task<string[]> PortableImportAndSaveAsync(PortableProfileArchive.Plan plan, byte[]? pendingFolderPublication, CancellationToken ct)
     {
         var warnings = new List<string>();
         StoredProfile[] importedProfiles = plan.Profiles.Where(static p => p is not null).ToArray();

@@ -6,8 +6,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
-using Dordator.Client.Security;
-using Dordator.Client.ServiceGateway;
 using Dordator.Client.Localization;
 using Dordator.Client.UI;
 using Dordator.Shared;

@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using Dordator.Client.Backend;
-using Dordator.Client.Services;
 using Dordator.Client.UI;
 using Dordator.Shared;
 

@@ -1,6 +1,4 @@
 using Dordator.Client.Localization;
-using Dordator.Client.Models;
-using Dordator.Client.OperatingSystem;
 using Dordator.Client.UI;
 using Dordator.Shared;
 using System.Diagnostics.CodeAnalysis;

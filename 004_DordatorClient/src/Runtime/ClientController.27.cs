@@ -8,7 +8,6 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using Dordator.Client.Backend;
 using Dordator.Client.UI;
-using Dordator.Platform.Windows;
 using Dordator.Shared;
 namespace Dordator.Client.Runtime;
 public sealed partial class ClientController : IClientController, IAsyncDisposable

@@ -6,7 +6,6 @@ using System.Net.NetworkInformation;
 using System.Text.Json.Nodes;
 using System.Windows;
 using Dordator.Client.UI;
-using Dordator.Client.UI.ViewModels;
 using Dordator.Shared;
 
 namespace Dordator.Client.Runtime;

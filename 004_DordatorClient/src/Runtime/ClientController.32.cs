@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Dordator.Client.Automation;
 using Dordator.Client.Backend;
 using Dordator.Client.Localization;
 using Dordator.Client.UI;

@@ -2,9 +2,7 @@ using Microsoft.Win32;
 using System.Text.Json;
 using System.Windows;
 using Dordator.Client.Backend;
-using Dordator.Client.Desktop;
 using Dordator.Client.Localization;
-using Dordator.Client.Model;
 using Dordator.Client.UI;
 using static baa.dli;
 
@@ -12,7 +10,7 @@ namespace Dordator.Client.Runtime;
 
 public sealed partial class ClientController : IClientController, IAsyncDisposable
 {
-    public async Task LeaveAccountAsync(bool guest, CancellationToken ct, PanelSession? expectedSession = null, AuthenticationScope? expected = null)
+    private async Task LeaveAccountAsync(bool guest, CancellationToken ct, PanelSession? expectedSession = null, AuthenticationScope? expected = null)
     {
         var authentication = expected ?? (backend == null ? null : CaptureAuthentication(backend));
         void CheckCurrent()

@@ -16,10 +16,7 @@ using System.Threading.Channels;
 using System.Windows.Forms;
 using System.Windows.Threading;
 using Dordator.Client.Backend;
-using Dordator.Client.Linux;
-using Dordator.Client.Native.Windows;
 using Dordator.Client.UI;
-using Dordator.Client.Update;
 using L = Dordator.Client.Localization.L;
 using Microsoft.Win32;
 

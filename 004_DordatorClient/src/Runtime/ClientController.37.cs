@@ -12,9 +12,7 @@ using System.Runtime.Versioning;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dordator.Client.Backend;
-using Dordator.Client.Infrastructure;
 using Dordator.Client.Localization;
-using Dordator.Client.Platform.Windows;
 using System.Windows.Threading;
 #pragma warning disable CS1591
 namespace Dordator.Client.Runtime;

@@ -7,8 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
 using Dordator.Client.Backend;
-using Dordator.Client.Configuration;
-using Dordator.Client.IpcContract;
 using Dordator.Client.Localization;
 using Dordator.Shared;
 using Dordator.Client.Storage;
@@ -162,7 +160,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         return JsonNode.Parse(reply.Data ?? "{}")?["geo-resources"] as JsonObject ?? [];
     }
 
-    public async Task<ManualImportDraft?> ImportConfigurationAsync(string file, bool manual, CancellationToken ct)
+    internal async Task<ManualImportDraft?> ImportConfigurationAsync(string file, bool manual, CancellationToken ct)
     {
         ManualImportDraft? draft = null;
         // The draft is captured through a callback because the wrapper returns no value.

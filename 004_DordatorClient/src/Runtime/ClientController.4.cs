@@ -13,7 +13,6 @@ using System.Windows;
 using Microsoft.Win32;
 using Emoji.Wpf;
 using Dordator.Client.Localization;
-using Dordator.Client.Release;
 using Dordator.Shared;
 
 public sealed partial class ClientController : IClientController, IAsyncDisposable

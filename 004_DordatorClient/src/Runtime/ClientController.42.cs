@@ -12,7 +12,6 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using Dordator.Client.Backend;
-using Dordator.Client.Launch;
 using Dordator.Client.Localization;
 using Dordator.Client.Storage;
 using Dordator.Client.UI;

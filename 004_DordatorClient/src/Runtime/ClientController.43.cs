@@ -18,7 +18,7 @@ namespace Dordator.Client.Runtime;
 
 public sealed partial class ClientController : IClientController, IAsyncDisposable
 {
-    async Task IClientController.RefreshTunServiceAsync(CancellationToken cancellationToken)
+    async Task IClientController.RefreshTunServiceStatusAsync(CancellationToken cancellationToken)
     {
         using var scope = OperationLifetime(cancellationToken);
 

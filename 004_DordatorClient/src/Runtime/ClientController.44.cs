@@ -5,15 +5,8 @@ using System.Windows;
 using System.Runtime.Versioning;
 using System.Net;
 using Microsoft.Win32;
-using Dordator.Client.Config;
 using Dordator.Client.Backend;
-using Dordator.Client.Process;
 using Dordator.Client.UI;
-using Dordator.Client.Ipc;
-using Dordator.Client.Geo;
-using Dordator.Client.SessionArchive;
-using Dordator.Client.TransferBundle;
-using Dordator.Client.Resources;
 using Dordator.Client.Localization;
 using Dordator.Shared;
 

@@ -1,5 +1,3 @@
-using Dordator.Client.Core;
-using Dordator.Client.Presentation;
 using Dordator.Client.UI;
 using System.Buffers;
 using System.IO.Pipes;

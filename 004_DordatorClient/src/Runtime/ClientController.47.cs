@@ -2,11 +2,8 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Security;
 using System.Text.Json.Nodes;
-using Dordator.Client.Native;
 using Dordator.Client.UI;
-using Dordator.Model;
 using Dordator.Shared;
-using Dordator.Wpf.Dev.Service;
 
 namespace Dordator.Client.Runtime;
 

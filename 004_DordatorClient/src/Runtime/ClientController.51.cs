@@ -6,14 +6,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
 using System.Windows;
-using Dordator.Client.Core;
-using Dordator.Client.Services;
 using Dordator.Client.UI;
 using Dordator.Shared;
-using CoreLogLevel = Dordator.Client.Core.LogLevel;
-using IpcCompatibilityMessage = Dordator.Shared.ClientCompatibilityMessage;
-using IpcCompatibilityState = Dordator.Shared.ClientCompatibilityState;
-using ServiceJsonContext = Dordator.Shared.ClientIpcProtocol.ClientJsonContext;
 
 namespace Dordator.Client.Runtime;
 

@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Win32;
 using Dordator.Client.Backend;
-using Dordator.Client.Coremanager;
 using Dordator.Client.Localization;
 using Dordator.Client.UI;
 

@@ -11,8 +11,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using Dordator.Client.Backend;
-using Dordator.Client.Integration;
-using Dordator.Client.Ipc;
 using Dordator.Client.Storage;
 using Dordator.Client.UI;
 

@@ -10,14 +10,10 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Text.Unicode;
 using System.Threading.Channels;
-using Dordator.Client.Handoff;
-using Dordator.Client.Core;
-using Dordator.Client.Core.Abstractions;
 using Dordator.Client.Storage;
 using Dordator.Client.UI;
 using IOPath = System.IO.Path;
 using IONetworkInformation = System.Net.NetworkInformation;
-using StorageConstants = Dordator.Shared.Storage.StorageConstants;
 
 namespace Dordator.Client.Runtime;
 

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
-using Dordator.Client.Core;
 using Dordator.Client.UI;
 
 namespace Dordator.Client.Runtime;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dordator.Client.Backend;
-using Dordator.Client.Configuration;
 using Dordator.Client.Localization;
 using Dordator.Client.UI;
 

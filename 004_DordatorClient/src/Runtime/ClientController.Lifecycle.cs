@@ -4,11 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows;
 using baa;
-using Dordator.Client.Configuration;
-using Dordator.Client.Core;
-using Dordator.Client.Core.Launch;
 using Dordator.Client.Localization;
-using Dordator.Client.Proxy;
 using Dordator.Client.UI;
 
 namespace Dordator.Client.Runtime;

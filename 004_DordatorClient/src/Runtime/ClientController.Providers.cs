@@ -1,9 +1,7 @@
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using Dordator.Client.Automation;
 using Dordator.Client.Backend;
-using Dordator.Client.Infrastructure;
 using Dordator.Client.Localization;
 using Dordator.Client.UI;
 using Dordator.Shared;

@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using Dordator.Client.Backend;
-using Dordator.Client.Infrastructure;
 using Dordator.Client.Localization;
 using Dordator.Client.UI;
 using Dordator.Shared;

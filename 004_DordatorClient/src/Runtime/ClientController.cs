@@ -15,13 +15,8 @@ using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Dordator.Client.Backend;
-using Dordator.Client.Configuration;
-using Dordator.Client.Panel;
-using Dordator.Client.Service;
 using Dordator.Client.UI;
-using Dordator.Client.Win32;
 using Dordator.Shared;
-using ServerControl = Dordator.Shared.Server;
 
 namespace Dordator.Client.Runtime;
 

@@ -404,6 +404,34 @@ internal static class ConfigurationEditing
     /// </summary>
     private static bool Match(string value, string pattern) => pattern.Split('`').Any(part => part.Length == 0 || Regex.IsMatch(value, part, RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(250)));
     private static bool Excluded(string name, JsonObject group) => Text(group, "filter_not_regex").Split('`', StringSplitOptions.RemoveEmptyEntries).Any(x => Match(name, x));
+    /// <summary>
+    /// Writes the client's DNS settings into a configuration. For a profile the user owns, the
+    /// advanced DNS text is merged over the profile's dns section key by key; enabled custom servers
+    /// then replace the nameservers and set the chosen mode. Invalid server lines are refused.
+    /// </summary>
+    internal static void ApplyDns(JsonObject root, ClientSettings settings, bool managed)
+    {
+        if (!managed && !string.IsNullOrWhiteSpace(settings.Dns))
+        {
+            var dns = DnsSection(root);
+            foreach (var (key, value) in ProfileRepository.Parse(settings.Dns)) dns[key] = value?.DeepClone();
+        }
+        if (!settings.DnsEnabled) return;
+        if (DnsAddressValidation.BasicIssue(settings.DnsNameservers) is { } issue) throw new InvalidDataException(issue);
+        if (!settings.UsesCustomDnsServers) return;
+        var section = DnsSection(root);
+        section["enable"] = true;
+        if (settings.DnsMode.Length > 0) section["enhanced-mode"] = settings.DnsMode;
+        section["nameserver"] = new JsonArray(DnsAddressValidation.Lines(settings.DnsNameservers)
+            .Select(line => (JsonNode?)JsonValue.Create(DnsAddressValidation.RuntimeAddress(line))).ToArray());
+    }
+
+    private static JsonObject DnsSection(JsonObject root)
+    {
+        if (root["dns"] is null) root["dns"] = new JsonObject();
+        return root["dns"] as JsonObject ?? throw new InvalidDataException(L.T("profiles.dnsInvalid"));
+    }
+
     internal static IEnumerable<JsonObject> Objects(JsonNode? node) => node is JsonArray array ? array.OfType<JsonObject>() : [];
     /// <summary>
     /// GetValue&lt;string&gt; throws InvalidOperationException when the value is not a JSON string.

@@ -49,12 +49,12 @@ internal static class GlobalNodeSelection
             {
                 if (GlobalNodePicker.Follow(global, groups, choices) is { } route)
                     return RouteMember(route, choices, routeOrder);
-                if (NodeGroupPresentation.SelectedLeaf(global, groups, choices) is { } observed && !NodeGroupPresentation.IsSystemMember(observed.Member))
+                if (NodeGroupPresentation.SelectedLeaf(global, groups, choices) is { } observed && !NodeGroupPresentation.IsSystemMember(observed.Name))
                 {
-                    var observedId = targetId?.Invoke(observed.Group, observed.Member);
+                    var observedId = targetId?.Invoke(observed.Group, observed.Name);
                     // The observed leaf is reused only if its target id matches a route's, or if
                     // no id function is given.
-                    if (routes.FirstOrDefault(r => r.Member == observed.Member && targetId?.Invoke(r.Group.Name, r.Member) == observedId) is { } observedRoute && (observedId is not null || targetId is null))
+                    if (routes.FirstOrDefault(r => r.Member == observed.Name && targetId?.Invoke(r.Group.Name, r.Member) == observedId) is { } observedRoute && (observedId is not null || targetId is null))
                         return RouteMember(observedRoute, choices, routeOrder);
                 }
                 if (indexed is null || HasProxyExit(directSaved, indexed, choices, true))

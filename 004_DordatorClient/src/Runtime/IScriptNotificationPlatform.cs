@@ -16,7 +16,7 @@ internal interface IScriptNotificationPlatform
     /// <summary>
     /// The expiry is optional; a null value sets no expiry time.
     /// </summary>
-    Task ShowAsync(ScriptNotificationRecord record, string localImagePath, DateTimeOffset? expiresAt, CancellationToken ct);
+    Task ShowAsync(ScriptNotificationRecord record, string? localImagePath, DateTimeOffset? expiresAt, CancellationToken ct);
 
     /// <summary>
     /// Removes one shown notification by the same identifier used for its record.

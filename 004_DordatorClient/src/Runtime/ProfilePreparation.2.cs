@@ -27,15 +27,8 @@ using System.Net.Sockets;
 using System.IO.Pipes;
 using System.IO.Compression;
 using System.IO.Packaging;
-using Dordator.Client.PluginIpc;
 using Dordator.Client.Runtime;
-using Dordator.Client.Settings;
-using Dordator.Client.Tray;
-using Dordator.Client.Ui;
 using Dordator.Client.Localization;
-using Dordator.Client.Subscriptions;
-using Dordator.Client.Support;
-using MessageBox = Dordator.Client.Ui.MessageBox;
 using WPoint = System.Windows.Point;
 using WVec = System.Windows.Vector;
 using WBrush = System.Windows.Media.Brush;
@@ -225,26 +218,6 @@ public static partial class ProfilePreparation
         return result;
     }
 
-    internal static async Task<byte[]> DownloadProviderBytesAsync(
-        Uri url, IReadOnlyDictionary<string, string[]> headers,
-        Func<HttpRequestMessage, CancellationToken, Task<HttpResponseMessage>>? send,
-        CancellationToken ct)
-    {
-        var policy = new SubscriptionTransport.RetryPolicy(
-            SingBoxClient.SubscriptionConnectTimeout, SingBoxClient.SubscriptionTimeout);
-        var content = await SubscriptionTransport.DownloadBytesAsync(
-            new SubscriptionTransport.Request(url, default, headers, "text/plain, +json, */*"),
-            policy, 16L * 1024 * 1024, ct, send: send);
-        // Any status other than 200 throws with the status attached, which lets
-        // ProviderCacheDownloadFailure classify 5xx responses as transient.
-        if (content.StatusCode != System.Net.HttpStatusCode.OK)
-            throw new HttpRequestException(SubscriptionProvider.HttpStatus(
-                (int)content.StatusCode), null, content.StatusCode);
-        // An empty 200 body is treated as invalid data rather than an empty rule list.
-        if (content.Body.Length == 0x0) throw new InvalidDataException(SubscriptionProvider.EmptyResponse);
-        return content.Body;
-    }
-
     // ---------------------------------------------------------------- share links
 
     /// <summary>Parse one share link URI into a subscription <c>outbound</c> JSON.</summary>
@@ -264,7 +237,7 @@ public static partial class ProfilePreparation
         var text = input.Trim();
         // Mieru input may yield several outbounds and reserves its own bytes, so it bypasses the
         // single-node path.
-        if (text.StartsWith(MieruParser.Scheme, StringComparison.OrdinalIgnoreCase))
+        if (text.StartsWith(UriScheme.Mieru, StringComparison.OrdinalIgnoreCase))
             return ParseMieru(text, warning, false, ref nodeBytes, ref budgetFailed);
         var node = ParseShareLinkCore(text, warning);
         // The node is reserved only after a successful parse, so rejected links cost no budget.

@@ -11,7 +11,7 @@ public static partial class ProfilePreparation
     /// <summary>
     /// The whole pass shares one 60 s budget, and each provider has its own 20 s budget inside it.
     /// </summary>
-    private static async Task<string> PrepareBytesAsync(StoredProfile profile, ClientSettings settings,
+    internal static async Task<string> PrepareBytesAsync(StoredProfile profile, ClientSettings settings,
         Func<Uri, IReadOnlyDictionary<string, string[]>?, CancellationToken, Task<byte[]>>? fetch,
         IMrsRuleConverter? converter, CancellationToken ct,
         ProviderMaterialCache.Batch? cache, IReadOnlySet<ProviderSourceId>? nodeRefreshTargets,
@@ -58,7 +58,7 @@ public static partial class ProfilePreparation
             if (!visiting.Add(source)) throw new InvalidDataException(L.T("profile_error.provider_cycle"));
             try
             {
-                await DownloadAndMaterializeProviderAsync(section, name, provider, root, false, true,
+                root[section]![name] = await DownloadAndMaterializeProviderAsync(section, name, provider, root, profile.IsManaged, true,
                     converter, cache, routedFetch, fetch!, token);
             }
             finally

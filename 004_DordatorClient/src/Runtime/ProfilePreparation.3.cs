@@ -3,7 +3,7 @@ using System.IO;
 using System.Text;
 using System.Text.Json.Nodes;
 using Dordator.Client.Localization;
-using Dordator.Client.Settings;
+using Dordator.Client.UI;
 namespace Dordator.Client.Runtime;
 public static partial class ProfilePreparation
 {

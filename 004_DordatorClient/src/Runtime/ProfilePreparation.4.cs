@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dordator.Client.Localization;
-using Dordator.Shared.Networking;
 
 namespace Dordator.Client.Runtime
 {

@@ -357,7 +357,7 @@ public static partial class ProfilePreparation
     {
         // When the whole input was base64-decoded, each failure line gets this prefix.
         var prefix = summary.DecodedBase64 ? L.T(E.manualImportDecodedBase64) : "";
-        var message = string.Join(Environment.NewLine, summary.Failures.Select(failure => prefix + failure.LineNumber + C.colon() + failure.Message));
+        var message = string.Join(Environment.NewLine, summary.Failures.Select(failure => prefix + failure.LineNumber + C.colon() + failure.Reason));
         // Some rejected lines may have no listed failure. For example, 5 rejected with 3 listed
         // appends a note for the other 2 of 5.
         if (summary.RejectedLineCount > summary.Failures.Count) message += L.F(E.manualImportFailureSummary, summary.RejectedLineCount - summary.Failures.Count, summary.RejectedLineCount);

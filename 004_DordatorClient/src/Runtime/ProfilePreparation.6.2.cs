@@ -19,6 +19,7 @@ public static partial class ProfilePreparation
         // gets the same amount again inside it.
         timeout.CancelAfter(Timing.NodeLoadInteractionTimeoutMs);
         var visiting = new HashSet<ProviderSourceId>();
+        JsonObject SourceRoot(string section) => (JsonObject)root[section]!;
         try
         {
             foreach (var section in new[] { ConfigurationSections.Proxies, ConfigurationSections.ProxyProviders })
@@ -69,10 +70,10 @@ public static partial class ProfilePreparation
                 }
 
                 providerCts.CancelAfter(Timing.NodeLoadInteractionTimeoutMs);
-                ValidateHttpProviderDeclaration(section, provider);
+                ValidateHttpProviderDeclaration(section, provider, profile.IsManaged);
                 if (Text(provider, P.Format, string.Empty) == P.Mrs && converter == null)
                     throw MissingMrsConverter();
-                var address = ProviderAddress(Text(provider, P.Url, string.Empty));
+                var address = ProviderAddress(Text(provider, P.Url, string.Empty), profile.IsManaged);
                 var headers = ProviderHeaders(provider["header"]);
                 // On this path a cached copy, whatever its age, always takes priority over the
                 // network.
@@ -81,7 +82,7 @@ public static partial class ProfilePreparation
                 try
                 {
                     bytes = cachedBytes ?? await AwaitProviderBytesAsync(routedFetch != null
-                        ? routedFetch(source, provider["node-source"]?.GetValue<string>(), address, headers, providerCts.Token)
+                        ? routedFetch(root.Root.AsObject(), provider["node-source"]?.GetValue<string>(), address, headers, providerCts.Token)
                         : fetch(address, headers, providerCts.Token), providerCts.Token).ConfigureAwait(false);
                 }
                 catch (Exception ex) when (ex is HttpRequestException or HttpIOException or OperationCanceledException)

@@ -16,43 +16,6 @@ namespace Dordator.Client.Runtime;
 
 public static partial class ProfilePreparation
 {
-    static async Task MaterializeProviderReferenceAsync(SourceSnapshot snapshot, JsonObject root,
-        string section, string name, ProfileCheckResult profile, DownloadDelegate fetch, IBodyConverter converter,
-        CancellationToken token, ByteCache? cache = null,
-        HashSet<ProviderSourceId>? visiting = null,
-        SnapshotRouteFetch? routedFetch = null)
-    {
-        token.ThrowIfCancellationRequested();
-        if(root[section] is not JsonObject providers ||
-                providers[name] is not JsonObject node)
-            throw new ProviderRouteUnavailable(ResourceProtocol.ProviderNotFound);
-        var operation=Text(node,ResourceProtocol.ProviderOperation,ResourceProtocol.Name);
-        // A delete needs no download; the node is left for later steps to handle.
-        if(operation=="delete")
-            return;
-        if(operation!=ResourceProtocol.Fetch)
-            throw new InvalidDataException(L.T("resource.provider_operation_invalid"));
-        var id=new ProviderSourceId(section,name);
-        // Guards against a provider that routes back to itself; the id is removed in finally so a
-        // sibling reference to the same provider is not mistaken for a cycle.
-        if(!visiting!.Add(id))
-            throw new ProviderRouteUnavailable(ResourceProtocol.ProviderCycle);
-        try
-        {
-            var result=await FetchProviderBytesAsync(section,node,profile.IsManaged,
-                    fetch,converter,token,name,cache,true,root,routedFetch is null?null:new ProviderRouteFetch(
-                    (section,name,operation,email)=>routedFetch(snapshot,section,name,operation,email,
-                    allowProviderProxies:true)));
-            // Replaces the reference node in place with the fetched result; on any exception the
-            // node is left unchanged.
-            providers[name]=result;
-        }
-        finally
-        {
-            visiting.Remove(id);
-        }
-    }
-
     static bool ExitProviderChanged(JsonObject running,JsonObject candidate,ProfileChainItem rule)=>
         !JsonNode.DeepEquals(running[ResourceProtocol.ProxyProviders]?[rule.ExitProvider],
             candidate[ResourceProtocol.ProxyProviders]?[rule.ExitProvider]);
@@ -198,8 +161,7 @@ public static partial class ProfilePreparation
         {
             while(true)
             {
-                var count=await HttpRedirectDownload.AwaitOwnedAsync(
-                        network.ReadAsync(buffer.AsMemory(),ct).AsTask().WaitAsync(ct),ct);
+                var count=await network.ReadAsync(buffer.AsMemory(),ct).AsTask().WaitAsync(ct);
                 if(count==0)
                     break;
                 // Checked on every chunk because Content-Length may be missing or wrong; the limit

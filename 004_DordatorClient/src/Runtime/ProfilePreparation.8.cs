@@ -37,7 +37,7 @@ public static partial class ProfilePreparation
             null, ct, null, null, false);
 
     /// <summary>Production path.</summary>
-    public static async Task<string> PrepareAsync(StoredProfile profile, ClientSettings settings,
+    internal static async Task<string> PrepareAsync(StoredProfile profile, ClientSettings settings,
         Func<Uri, IReadOnlyDictionary<string, string[]>?, CancellationToken, Task<byte[]>> fetch,
         IMrsRuleConverter? converter = null, CancellationToken ct = default,
         ProviderMaterialCache.Batch? cache = null, IReadOnlySet<ProviderSourceId>? nodeRefreshTargets = null,
@@ -81,7 +81,7 @@ public static partial class ProfilePreparation
     /// Passes a null converter, so a node refresh that meets an MRS provider fails rather than
     /// converting it.
     /// </summary>
-    public static Task<string> RefreshNodeSourcesAsync(StoredProfile profile, ClientSettings settings,
+    internal static Task<string> RefreshNodeSourcesAsync(StoredProfile profile, ClientSettings settings,
         string runningConfiguration, Func<Uri, IReadOnlyDictionary<string, string[]>?, CancellationToken, Task<byte[]>> fetch,
         CancellationToken ct, ProviderMaterialCache.Batch? cache,
         IReadOnlySet<ProviderSourceId>? nodeRefreshTargets = null, ProviderRouteFetch? routedFetch = null)

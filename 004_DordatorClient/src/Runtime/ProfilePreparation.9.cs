@@ -12,7 +12,7 @@ public static partial class ProfilePreparation
     /// Rebuilds only the targeted provider entries in the running configuration within 60 seconds.
     /// Fails on empty targets or any file-owned source. It returns the rendered text.
     /// </summary>
-    public static async Task<string> PrepareAsync(
+    internal static async Task<string> PrepareAsync(
         StoredProfile profile,
         ClientSettings settings,
         IReadOnlySet<ProviderSourceId> targets,
@@ -80,10 +80,9 @@ public static partial class ProfilePreparation
                         // through a fetch.
                         runningKind[item.Key] = Text(item.Value!.AsObject(), CoreConfigurationPolicy.TypeKey, nameof(AppStrings.TypeKey)) == CoreConfigurationPolicy.InlineType
                             ? item.Value.DeepClone()
-                            : await FetchProviderBytesAsync(
-                                kind, item.Value.AsObject(), profile.IsManaged,
-                                fetch, converter, source_cts.Token,
-                                item.Key, cache, false, validatedRunning, routedFetch);
+                            : await DownloadAndMaterializeProviderAsync(
+                                kind, item.Key, item.Value.AsObject(), validatedRunning, profile.IsManaged,
+                                false, converter, cache, routedFetch, fetch, source_cts.Token);
                     }
                     catch (OperationCanceledException) when (ct.IsCancellationRequested)
                     {

@@ -167,6 +167,9 @@ internal static class R
     internal const string TunChain = " tun chain ";
     internal const string ChainUnmatched = " route.chain_unmatched";
     internal const string RedactedRequired = "node:<redacted>";
+    internal const string Subscription = "route.subscription";
+    internal const string Succeeded = "route.succeeded";
+    internal const string Failed = "route.failed";
 }
 
 /// <summary>Keys of the configuration schema that the group snapshot reads.</summary>

@@ -19,6 +19,12 @@ public sealed record ProfileChainItem(string EntryName, string ExitName, bool Is
     [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
     public string? ExitProvider { get; init; }
 
+    /// <summary>The entry provider's source locator and request headers, when the chain names them.</summary>
+    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    public string? Source { get; init; }
+    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    public System.Text.Json.Nodes.JsonObject? EntryHeader { get; init; }
+
     /// <summary>链路状态文案。</summary>
     public string Status { get; init; } = "测速中..";
 }

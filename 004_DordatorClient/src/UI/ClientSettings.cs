@@ -87,6 +87,11 @@ public sealed record ClientSettings
 
     public int AutoRefreshMinutes { get; init; } = 480;
     internal const string DefaultTestUrl = "http://cp.cloudflare.com/generate_204";
+    /// <summary>Prefixes of the e-mail code deadline keys (ClientSnapshot.EmailCodeKey).</summary>
+    internal const string RegistrationCodeDeadlinePrefix = "register:";
+    /// <summary>The prefix length a bare IPv4 address of a share link gets.</summary>
+    internal const string DefaultIpv4Cidr = "/32";
+    internal const string PasswordResetCodeDeadlinePrefix = "reset:";
     public string TestUrl { get; init; } = DefaultTestUrl;
     internal const int DefaultTestTimeoutMs = 10000;
     public int TestTimeoutMs { get; init; } = DefaultTestTimeoutMs;

@@ -1,6 +1,5 @@
 using Dordator.Client.Localization;
 using Dordator.Client.Runtime;
-using Dordator.Client.Services;
 using Dordator.Shared;
 
 namespace Dordator.Client.UI;

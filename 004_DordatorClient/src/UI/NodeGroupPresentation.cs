@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using Dordator.Client.Localization;
-using Dordator.Client.Support;
 namespace Dordator.Client.UI;
 
 internal sealed record NodeGroupPresentation(NodeGroupItem Primary, IReadOnlyList<NodeGroupItem> Choices, IReadOnlyList<NodeGroupItem> OtherGroups)
