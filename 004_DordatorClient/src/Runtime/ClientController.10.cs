@@ -34,11 +34,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
     private static readonly string[] OrderAmountKeys = [CatalogKeys.DiscountAmount, CatalogKeys.CommissionBalance, CatalogKeys.BalanceAmount, CatalogKeys.SurplusAmount, CatalogKeys.RefundAmount];
 
-    public async Task RefreshTunServiceStatusAsync(CancellationToken cancellationToken = default)
-    {
-        await RefreshTunServiceAsync(cancellationToken).ConfigureAwait(true);
-    }
-
     private async Task RefreshTunServiceAsync(CancellationToken ct)
     {
         if (service is AdaptiveConnectionService adaptive)
