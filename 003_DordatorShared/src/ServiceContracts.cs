@@ -45,6 +45,14 @@ public enum ServiceAction
     SetLogLevel = SetCoreLogLevel,
     ClearTunFallback = ActivateTun,
     CoreProxyGroups = CorePut,
+
+    // The client's controller names the same wire values by these names.
+    ConnectConfig = Connect,
+    Get = CoreGet,
+    Connections = CoreGet,
+    Delay = ProbeGet,
+    LatencyStop = StopProbe,
+    GetLog = ReadCoreLogs,
 }
 
 public static class ListenerPortDefaults
@@ -103,6 +111,8 @@ public enum DiagnosticFailureCode
     WindowsFirewallScope,
     TunPreparation,
     JobOwnership,
+    /// <summary>The service cannot reload the running core's configuration in place.</summary>
+    ReloadUnsupported,
 
     // The service names the same values by these names. New members go above this block, which
     // would otherwise number them after its last alias.

@@ -674,4 +674,8 @@ internal static class dli
     internal static string wp() => nameof(wp);
     internal static string x() => nameof(x);
     internal static string zt() => nameof(zt);
+    internal static string awQ() => nameof(awQ);
+    internal static string awR() => nameof(awR);
+    internal static string awS() => nameof(awS);
+    internal static string awT() => nameof(awT);
 }

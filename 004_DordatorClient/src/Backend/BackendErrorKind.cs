@@ -13,4 +13,8 @@ public enum BackendErrorKind
     Device = 4,
     IdentityMismatch = 5,
     DiscoveryUnavailable = 6,
+    /// <summary>The panel refused the request for this account (HTTP 403).</summary>
+    Forbidden = 7,
+    /// <summary>The session no longer proves the account's access.</summary>
+    SessionInvalid = 8,
 }

@@ -7,8 +7,11 @@ using Dordator.Client.Runtime;
 
 namespace Dordator.Client.Backend;
 
-/// <summary>HTTP clients and reply helpers of the managed panel.</summary>
-internal sealed partial class ManagedClient
+/// <summary>
+/// The client of the managed panel: signed requests to its gateways, under the session of one
+/// credential scope. HTTP clients and reply helpers of the panel are its static part.
+/// </summary>
+internal sealed partial class ManagedClient : IDisposable
 {
     /// <summary>
     /// The subscription an account owns is named by its e-mail: the hex SHA-256 of the trimmed,

@@ -5,7 +5,7 @@ using Dordator.Client.Runtime;
 namespace Dordator.Client.Backend;
 
 internal sealed record ManagedHttpReply(byte[] Data, int Status, string? MediaType, Action? ConfirmRoute,
-    DateTimeOffset? RetryAt = null);
+    DateTimeOffset? RetryAt = null, DateTimeOffset? ServerDate = null);
 
 internal sealed class ManagedRequestNetwork {
     readonly Func<(int? Revision, RequestRouteMemory Memory)> currentNetwork;
@@ -87,7 +87,7 @@ internal sealed class ManagedRequestNetwork {
                 { Delta: { } delta } => DateTimeOffset.UtcNow + delta,
                 _ => null,
             };
-            return new ManagedHttpReply(buffer.ToArray(), (int)response.StatusCode, response.Content.Headers.ContentType?.MediaType, null, retryAt);
+            return new ManagedHttpReply(buffer.ToArray(), (int)response.StatusCode, response.Content.Headers.ContentType?.MediaType, null, retryAt, response.Headers.Date);
         } catch (OperationCanceledException) when (!ct.IsCancellationRequested) {
             throw TimedOut();
         }

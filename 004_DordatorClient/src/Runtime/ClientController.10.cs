@@ -74,7 +74,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // that still matches the current profile and settings, makes the health check below wake a
         // proxied route first.
         var resume = ordinaryPreference != null
-            || (launchResume != null && ConnectionResumeMatches(launchResume, CurrentProfile, Snapshot.Settings, Snapshot.Rewrite));
+            || (launchResume?.Matches(CurrentProfile, Snapshot.Settings, Snapshot.Rewrite) == true);
         for (var attempt = 1; attempt <= maxAttempts; attempt++)
         {
             var status = await Task.Run(installer.Query, ct).ConfigureAwait(true);

@@ -46,6 +46,11 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         internal SemaphoreSlim Cleanup { get; } = new(1);
         internal bool Cleaned { get; set; }
         internal GeoRuntimePlan? GeoPlan { get; set; }
+        private int faultPublished;
+        /// <summary>True once a fault of this run was published; a later cancel then does nothing.</summary>
+        internal bool IsFaultPublished => Volatile.Read(ref faultPublished) != 0;
+        /// <summary>Claims the one fault publication of this run: true for the first caller only.</summary>
+        internal bool TakeFaultPublication() => Interlocked.Exchange(ref faultPublished, 1) == 0;
     }
     private sealed class LatencyState(string? fingerprint,
         LatencyPolicy policy, DateTimeOffset historyAfter)
@@ -65,6 +70,21 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         public Dictionary<string, string> GroupUrls { get; } =
             new(StringComparer.Ordinal);
         /// <summary>
+        /// Takes one history sample of the core (its time and delay) for an endpoint. Samples from
+        /// before HistoryAfter and unreadable ones are skipped; an older sample never replaces a
+        /// newer reading.
+        /// </summary>
+        public void Record(string endpoint, string testUrl, JsonNode? sample)
+        {
+            if (sample?["time"] is not JsonValue time || !time.TryGetValue<string>(out var text)
+                || !DateTimeOffset.TryParse(text, System.Globalization.CultureInfo.InvariantCulture,
+                    System.Globalization.DateTimeStyles.RoundtripKind, out var at)
+                || at <= HistoryAfter || sample["delay"] is not JsonValue delay
+                || !delay.TryGetValue<int>(out var value)) return;
+            if (Readings.TryGetValue((endpoint, testUrl), out var known) && known.At > at) return;
+            Readings[(endpoint, testUrl)] = (value, at, false);
+        }
+        /// <summary>
         /// A null group or one with no stored URL gets the policy test URL.
         /// </summary>
         public string TestUrl(string? group) =>
@@ -81,8 +101,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 // Only entries carrying both a proxy list and a string test URL count as groups;
                 // anything else, including a non-string URL value, is skipped.
                 if (node is not JsonObject definition ||
-                    definition[nameof(ProxyConfig.Proxies)] is not JsonArray ||
-                    definition[nameof(ProxyConfig.TestUrl)] is not JsonValue urlNode ||
+                    definition["all"] is not JsonArray ||
+                    definition["testUrl"] is not JsonValue urlNode ||
                     !urlNode.TryGetValue<string>(out var candidate)) continue;
                 try
                 {

@@ -11,6 +11,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
+using Dordator.Client.Localization;
 using Dordator.Client.UI;
 
 namespace Dordator.Client.Runtime;
@@ -97,7 +98,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 !SettingsChangePolicy.SameCoreInputs(settings, snapshot.Settings) ||
                 !owner.profiles.Contains(profile))
                 throw new OperationCanceledException(
-                    Strings.Text("operation_canceled", "Operation canceled"),
+                    L.T(Strings.OperationCanceled),
                     token);
         }
         // A mutation is published only if the operation is still current:

@@ -80,7 +80,7 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
         }
         internal Task<OfflineNodeInventory.Metadata> ResolveNodeSourcesAsync()
         {
-            return owner.ResolveManagedNodeSourcesAsync(candidate, owner.Snapshot.Settings, ct);
+            return owner.CaptureDownloadedSourceMetadataAsync(candidate, owner.Snapshot.Settings, ct);
         }
         internal Task<string> PrepareRuntimeAsync(StoredProfile p)
         {
@@ -357,7 +357,7 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
                 Timeout = System.Threading.Timeout.InfiniteTimeSpan
             };
             HttpSender sender = new HttpSender { http = http };
-            return await ProfilePreparation.DownloadProviderBytesAsync(url, headers, sender.SendAsync, ct);
+            return await ProfilePreparation.DownloadProviderBytesAsync(url, sender.SendAsync, ct, headers);
         }
     }
 

@@ -11,6 +11,9 @@ namespace Dordator.Client.Runtime
     {
         private sealed partial class chp
         {
+            public chpState kwq;
+            public CancellationTokenSource download;
+
             /// <summary>
             /// Runs runtime preparation with the shared operation lock released, so other
             /// operations are not blocked while it waits on the download token.
@@ -31,6 +34,14 @@ namespace Dordator.Client.Runtime
                     kwq.kwp();
                 }
             }
+        }
+
+        /// <summary>The captured state that chp's preparation runs under; kwp re-checks it once the lock is held again.</summary>
+        private sealed class chpState
+        {
+            public ClientController kwo;
+            public (StoredProfile Profile, ClientSettings Settings) scope;
+            public Action kwp;
         }
 
         private sealed class chr
@@ -149,7 +160,7 @@ namespace Dordator.Client.Runtime
                 // Clears the selection only when the selected profile is managed, so an unmanaged
                 // selection survives.
                 if (kxv.profiles.Any(kxx))
-                    kxv.Set(kxv.Snapshot with { ProfileId = ProfileId.None }, false);
+                    kxv.Set(kxv.Snapshot with { ProfileId = string.Empty }, false);
                 kxv.UpdateProfiles();
                 // Marks the account ready and clears any node sync failure, so the block reason is
                 // the notice that is shown.

@@ -47,7 +47,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         var targetProfile = shouldStartLifecycle
             ? CurrentProfile
             : restartCore
-                ? profiles.FirstOrDefault(p => p.Id == request.SelectedProfileId)
+                ? profiles.FirstOrDefault(p => p.Id == request.Id)
                 : null;
         var liveSettings = next;
         if (restartCore && targetProfile is null)
@@ -99,17 +99,17 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // Entering Global mode pins the first non-system route of the automatic group, unless a
         // selection or pin already exists for this profile. The dictionary is copied so the
         // rollback can restore the previous one.
-        if (next.Mode == AppText.Global && previous.Mode != AppText.Global && targetProfile is not null)
+        if (next.Mode == ProxyGroupKinds.GlobalMode && previous.Mode != ProxyGroupKinds.GlobalMode && targetProfile is not null)
         {
             var profileId = targetProfile.Id;
             if (!string.IsNullOrEmpty(profileId))
             {
-                var scope = SelectionKey(targetProfile, AppText.AutomaticGroupName);
+                var scope = SelectionKey(targetProfile, LocalClientService.GlobalNodeName);
                 var work = new Dictionary<string, string>(nodeSelections, StringComparer.Ordinal);
                 if (!work.ContainsKey(scope) && !work.ContainsKey(GlobalPinKey(targetProfile)))
                 {
                     var groups = Snapshot.NodeGrouping?.Groups ?? [];
-                    var source = groups.FirstOrDefault(g => g.Name == AppText.AutomaticGroupName);
+                    var source = groups.FirstOrDefault(g => g.Name == LocalClientService.GlobalNodeName);
                     var route = source is null ? null :
                         GlobalNodePicker.Routes(source, groups).FirstOrDefault(
                             route => !NodeGroupPresentation.IsSystemMember(route.Member));
@@ -126,7 +126,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         if (recoverLiveProxy && ordinaryPreference.HasValue)
         {
             var preference = ordinaryPreference.Value;
-            ordinaryPreference = (preference.proxyLayerEnabled, next.SystemProxyEnabled);
+            ordinaryPreference = (preference.Item1, next.SystemProxyEnabled);
         }
         // The snapshot shows the new settings before applying; the catch block restores previous
         // ones.
@@ -134,14 +134,14 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         try
         {
             if (logLevelOnly)
-                await service.SendAsync(new ServiceRequest(ServiceAction.SetDiagnosticsLogLevel,
+                await service.SendAsync(new ServiceRequest(ServiceAction.SetLogLevel,
                         null, null, next.LogLevel), ct).ConfigureAwait(false);
             // A log-level-only change patches the recorded configuration JSON so it matches what
             // the core was just told.
             if (logLevelOnly && activeConfiguration is not null)
             {
                 var document = JsonNode.Parse(activeConfiguration)!.AsObject();
-                document[DordatorKeys.LogLevel] = next.LogLevel;
+                document[CoreConfigurationAttributes.LogLevel] = next.LogLevel;
                 activeConfiguration = document.ToJsonString();
             }
             if (liveConnectionApply || shouldStartLifecycle)
@@ -155,7 +155,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             // persist.
             validation?.CheckGeoCommit();
             if (next.StartAtLogin != previous.StartAtLogin) AutoStart.SetEnabled(next.StartAtLogin);
-            await SavePreferencesAsync(ct, checkScope: () => ct.ThrowIfCancellationRequested()).ConfigureAwait(false);
+            await SavePreferencesAsync(ct, beforeNotify: () => ct.ThrowIfCancellationRequested()).ConfigureAwait(false);
             ct.ThrowIfCancellationRequested();
             ApplyPreferenceRecovery(previous, next);
             // Delay results measured with the old test URL or timeout are not comparable, so they
@@ -201,8 +201,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             if (logLevelOnly && ownsConnection)
                 try
                 {
-                    await service.SendAsync(new ServiceRequest(ServiceAction.SetDiagnosticsLogLevel,
-                        null, null, previous.LogLevel)).ConfigureAwait(false);
+                    await service.SendAsync(new ServiceRequest(ServiceAction.SetLogLevel,
+                        null, null, previous.LogLevel), CancellationToken.None).ConfigureAwait(false);
                     activeConfiguration = oldConfiguration;
                 }
                 catch (Exception)
@@ -262,9 +262,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 try
                 {
                     RestoreRunningSubscription(targetProfile);
-                    await ConnectAsync(ct, oldConfiguration,
-                        timeoutMs: 0,
-                        noListenPorts: oldConfiguration is null ? null : []).ConfigureAwait(false);
+                    await ConnectAsync(ct, oldConfiguration).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
                 catch (Exception) { rollbackFailures.Add(AppText.PreviousConnectionRestoreFailed); }

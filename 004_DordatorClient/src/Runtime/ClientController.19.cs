@@ -155,7 +155,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         var geoPlan = activeGeoPlan;
         ct.ThrowIfCancellationRequested();
         var request = new ServiceRequest(
-            ServiceAction.ReloadConfiguration, candidate, null, null, null, null, null,
+            ServiceAction.ApplyConfiguration, candidate, null, null, null, null, null,
             expectedRevision, null, null, false, null, null, null, null, false);
         ConfigurationTransfer.ValidateRequest(request);
         var stillRunning = false;
@@ -169,7 +169,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 // means the old configuration remains in effect, so the phase stays Connected
                 // rather than Failed.
                 stillRunning = reply is not null
-                    && reply.State == ServiceStates.Running
+                    && reply.State == CoreState.Running
                     && reply.FailureCode == DiagnosticFailureCode.ConfigurationRejected
                     && reply.ConnectionId != null;
                 throw new ConnectionFailureException(
@@ -178,7 +178,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
             // A successful reply must report a new, non-empty revision; the same revision means
             // the reload did not take effect.
-            if (reply.State != ServiceStates.Running
+            if (reply.State != CoreState.Running
                 || string.IsNullOrEmpty(reply.RuntimeRevision)
                 || reply.RuntimeRevision == expectedRevision)
             {
@@ -218,7 +218,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
             Set(Snapshot with
             {
-                Phase = stillRunning ? ConnectionPhase.Connected : ConnectionPhase.Failed,
+                Phase = stillRunning ? ConnectionPhase.Connected : ConnectionPhase.Faulted,
                 NeedsStopRetry = !stillRunning,
                 RecoveryWaiting = false,
                 ConnectionDetail = stillRunning

@@ -171,7 +171,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         string? period = Protocol.OptionalString(order, "period");
         if (period != null)
         {
-            details.Add(new DetailItem("Period", period == "deposit" ? "Balance deposit" : BillingPeriods.FirstOrDefault(p => p.Key == period).Label ?? period));
+            details.Add(new DetailItem("Period", period == "deposit" ? "Balance deposit" : BillingPeriods.FirstOrDefault(p => p.Code == period).Months ?? period));
         }
         foreach ((string key, string label) in new (string, string)[] { ("created_at", "Created"), ("paid_at", "Paid"), ("updated_at", "Updated") })
         {
@@ -238,10 +238,12 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         };
         // Only a pending order (status 0) with a known total can be paid. A null total also counts
         // as not equal to zero here.
-        OrderDetailItem item = new(tradeNo, planName, status, payable is decimal amount ? Money(amount) : "Unknown amount", state == 0 && total.HasValue, total != 0m, details);
-        // Server statuses that do not fit in an int become null instead of wrapping around in a
-        // cast.
-        item.ServerStatus = state is >= int.MinValue and <= int.MaxValue ? (int)state : null;
+        OrderDetailItem item = new(tradeNo, planName, status, payable is decimal amount ? Money(amount) : "Unknown amount", state == 0 && total.HasValue, total != 0m, details)
+        {
+            // Server statuses that do not fit in an int become null instead of wrapping around in
+            // a cast.
+            ServerStatus = state is >= int.MinValue and <= int.MaxValue ? (int)state : null
+        };
         return item;
     }
     private PaymentMethodItem PaymentMethod(JsonElement value)

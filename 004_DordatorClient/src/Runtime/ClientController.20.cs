@@ -37,7 +37,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         {
             if (!ReferenceEquals(CurrentProfile, profile)
                 || Snapshot.AutomationAccountIdentity != identity
-                || Snapshot.AuthenticationIntent != intent
+                || Volatile.Read(ref authenticationIntent) != intent
                 || ConfigurationEditing.Revision(CurrentProfile) != revision
                 || connectionGeneration != generation)
                 throw new InvalidOperationException(L.T("Session changed before copying node servers."));
@@ -54,8 +54,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             // to any selection recorded under a newer ticket than transientTicket.
             foreach (var node in transient.Where(n => n.IsSelected && NodeGroupPresentation.IsManual(n.Kind)))
             {
-                if (node.Group == GlobalNodeSelection.RootName
-                    || Snapshot.Settings.Mode == OfflineInventory.ProxyMode
+                if (node.Group == LocalClientService.GlobalNodeName
+                    || Snapshot.Settings.Mode == ProxyGroupKinds.GlobalMode
                         && choices.ContainsKey(node.Group)
                     || nodeSelectionTickets.GetValueOrDefault(
                         SelectionKey(profile, node.Group)) > transientTicket)
@@ -72,7 +72,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         var lookup = TargetLookup(inventoryMetadata);
         // Projected before any request is sent, so routeOrder is filled and the global choice
         // reflects the state the user saw.
-        var captured = Snapshot.Settings.Mode == OfflineInventory.ProxyMode
+        var captured = Snapshot.Settings.Mode == ProxyGroupKinds.GlobalMode
             ? GlobalNodeSelection.Project(
                 choices,
                 groups,
@@ -82,19 +82,19 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 lookup)
             : null;
         var initial = source is null
-            ? default((string Group, string Member)?)
+            ? default((string Group, string Name)?)
             : ProjectManagedAutomaticSelection(
                 choices,
                 source,
                 profile.IsManaged,
                 Snapshot.Settings.Mode);
         // Proxy mode continues with no choices so the exit check below still runs.
-        if (choices.Count == 0 && Snapshot.Settings.Mode != OfflineInventory.ProxyMode) return;
+        if (choices.Count == 0 && Snapshot.Settings.Mode != ProxyGroupKinds.GlobalMode) return;
         var confirmed = confirmBeforeTun ? new Dictionary<string, string>(StringComparer.Ordinal) : null;
         var managedDrift = false;
         // Ordering by CompareIds against the root name decides where the root group falls relative
         // to the others.
-        foreach (var pair in choices.OrderBy(item => CompareIds(item.Key, GlobalNodeSelection.RootName)))
+        foreach (var pair in choices.OrderBy(item => string.CompareOrdinal(item.Key, LocalClientService.GlobalNodeName)))
         {
             EnsureCurrent();
             var group = groups.FirstOrDefault(item => item.Name == pair.Key);
@@ -110,15 +110,15 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 try
                 {
                     _ = await service.SendAsync(new(
-                        ServiceAction.SelectNode,
+                        ServiceAction.CoreProxyGroups,
                         null,
-                        NodeRequest(pair.Key),
-                        JsonSerializer.Serialize(new NamedValue<string>(pair.Value))), ct);
+                        AppRouteCore.ApiPrefix + Uri.EscapeDataString(pair.Key),
+                        JsonSerializer.Serialize(new { name = pair.Value })), ct);
                     EnsureCurrent();
                 }
                 catch (Exception ex) when (confirmed is null && transient is null &&
-                    (Snapshot.Settings.Mode != OfflineInventory.ProxyMode
-                        || (pair.Key != GlobalNodeSelection.RootName
+                    (Snapshot.Settings.Mode != ProxyGroupKinds.GlobalMode
+                        || (pair.Key != LocalClientService.GlobalNodeName
                             && !routeOrder.ContainsKey(pair.Key)))
                     && ex is not OperationCanceledException && !ct.IsCancellationRequested)
                 {
@@ -130,7 +130,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         NodeGroupState? nodes = null;
         try { nodes = await RefreshNodesAsync(ct); }
         catch (Exception ex) when (confirmed is null && transient is null
-            && Snapshot.Settings.Mode != OfflineInventory.ProxyMode
+            && Snapshot.Settings.Mode != ProxyGroupKinds.GlobalMode
             && ex is not OperationCanceledException && !ct.IsCancellationRequested)
         {
             managedDrift = true;
@@ -141,16 +141,16 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         if (confirmed?.Any(pair => nodes?.Groups.FirstOrDefault(
             group => group.Name == pair.Key)?.Selected != pair.Value) == true)
             throw new InvalidOperationException("A protected policy changed before the connection finished; selections were left unchanged.");
-        if (Snapshot.Settings.Mode == OfflineInventory.ProxyMode)
+        if (Snapshot.Settings.Mode == ProxyGroupKinds.GlobalMode)
         {
             var actual = (nodes?.Groups ?? Array.Empty<NodeGroupItem>())
                 .ToDictionary(group => group.Name, StringComparer.Ordinal);
             // The root group and every routed group must exist after the refresh, and the root
             // must still reach a proxy exit.
-            if (!actual.ContainsKey(GlobalNodeSelection.RootName)
+            if (!actual.ContainsKey(LocalClientService.GlobalNodeName)
                 || routeOrder.Keys.Any(name => !actual.ContainsKey(name))
                 || !GlobalNodeSelection.HasProxyExit(
-                    GlobalNodeSelection.RootName,
+                    LocalClientService.GlobalNodeName,
                     actual,
                     choices,
                     false))
@@ -167,7 +167,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             var selectionKey = SelectionKey(profile, chosen.Group);
             // A new dictionary is assigned instead of mutating the shared one, so readers holding
             // the old instance never see a partial update.
-            nodeSelections = new(nodeSelections, StringComparer.Ordinal) { [selectionKey] = chosen.Member };
+            nodeSelections = new(nodeSelections, StringComparer.Ordinal) { [selectionKey] = chosen.Name };
             AcceptNodeSelection(selectionKey);
             try
             {
@@ -177,15 +177,15 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or CryptographicException or Win32Exception)
             { Set(Snapshot with { Notice = L.T("Could not save the current TUN member.") }); }
         }
-        if (Snapshot.Settings.Mode == OfflineInventory.ProxyMode &&
-            choices.TryGetValue(GlobalNodeSelection.RootName, out var selected))
+        if (Snapshot.Settings.Mode == ProxyGroupKinds.GlobalMode &&
+            choices.TryGetValue(LocalClientService.GlobalNodeName, out var selected))
         {
             if (!Snapshot.Nodes.Any(
-                    n => n.Group == GlobalNodeSelection.RootName && n.Name == selected && n.IsSelected))
+                    n => n.Group == LocalClientService.GlobalNodeName && n.Name == selected && n.IsSelected))
                 throw new InvalidOperationException("The selected proxy exit did not take effect.");
-            var globalSel = SelectionKey(profile, GlobalNodeSelection.RootName);
+            var globalSel = SelectionKey(profile, LocalClientService.GlobalNodeName);
             var globalGroup = nodes?.Groups.FirstOrDefault(
-                g => g.Name == GlobalNodeSelection.RootName);
+                g => g.Name == LocalClientService.GlobalNodeName);
             var route = globalGroup is null
                 ? null
                 : GlobalNodePicker.Follow(globalGroup, nodes!.Groups, null);

@@ -239,7 +239,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         }
         catch (Exception ex)
         {
-            RecordDiagnostic(DiagnosticEventKind.OperationalError, ex);
+            RecordDiagnostic(DiagnosticEventKind.OperationFailure, ex);
         }
     }
     public async Task CompleteQuickStartAsync(CancellationToken ct)

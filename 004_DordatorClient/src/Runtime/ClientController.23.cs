@@ -330,7 +330,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 var cancelledStop = ct.IsCancellationRequested && cleanupFailure is null;
                 Set(Snapshot with
                 {
-                    Phase = cancelledStop ? ConnectionPhase.Idle : ConnectionPhase.Error,
+                    Phase = cancelledStop ? ConnectionPhase.Disconnected : ConnectionPhase.Faulted,
                     NeedsStopRetry = cleanupFailure is not null,
                     ConnectionDetail = cancelledStop ? "连接已取消" : "连接失败",
                     Notice = cancelledStop ? null : cleanupFailure ?? ex.Message

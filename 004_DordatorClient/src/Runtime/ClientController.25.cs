@@ -84,18 +84,18 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         }
         if (shutdownError is not null)
         {
-            RecordDiagnostic(DiagnosticEventKind.ProcessExit,
+            RecordDiagnostic(DiagnosticEventKind.CoreExit,
                 new ConnectionFailureException(
-                    DiagnosticFailureCode.DisconnectFailed,
+                    DiagnosticFailureCode.CleanupPending,
                     L.T("GeneralErrorCouldNotRestoreSystemProxyFirst"),
-                    InnerException: shutdownError));
+                    innerException: shutdownError));
             // The diagnostic is flushed before throwing so the failure is persisted even though
             // quitting is refused.
             await FlushDiagnosticsForExitAsync().ConfigureAwait(false);
             throw new InvalidOperationException(
                 L.T("GeneralErrorQuitFailedCouldNotRestoreProxySettings"), shutdownError);
         }
-        await CompleteAuxiliaryShutdownAsync(StopScriptNotificationPumpAsync).ConfigureAwait(false);
+        await CompleteAuxiliaryShutdownAsync(DrainNotificationPumpAsync).ConfigureAwait(false);
         await CompleteAuxiliaryShutdownAsync(DrainAuthenticationStorageAsync).ConfigureAwait(false);
         if (service is AdaptiveConnectionService adaptiveService)
         {
@@ -118,7 +118,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         proxyRecoveryCommands.Dispose();
         operation.Dispose();
         providerIntervalWake.Dispose();
-        RecordDiagnostic(DiagnosticEventKind.SessionEnded);
+        RecordDiagnostic(DiagnosticEventKind.CleanShutdown);
         await FlushDiagnosticsForExitAsync().ConfigureAwait(false);
     }
 

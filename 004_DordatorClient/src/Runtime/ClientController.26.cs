@@ -166,6 +166,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     source.Id, sourceRevision, ConfigurationEditing.Revision(edited),
                     observedAccount, warnings, preparation.SubscriptionOverrideApplied),
                 Notice = warnings.Length == 0 ? L.T("配置已保存") : L.T("配置已保存，请查看预处理提示")
-            }, notify: false);
+            });
     }
 }

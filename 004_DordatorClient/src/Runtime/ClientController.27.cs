@@ -16,7 +16,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
   {
     // The same block test is repeated once the operation gate is held, because the state can
     // change while background work is drained.
-    if (ownsConnection || cleanupPending || Snapshot.Phase is ConnectionPhase.Starting or ConnectionPhase.Started or ConnectionPhase.Failed)
+    if (ownsConnection || cleanupPending || Snapshot.Phase is ConnectionPhase.Connecting or ConnectionPhase.Connected or ConnectionPhase.Faulted)
       return new ProxyRecoveryInfo(ProxyRecoveryKind.Blocked, Tr("代理刷新需要先停止远程控制器", "Stop the remote controller before refreshing the proxy"));
     CancelSemanticValidation();
     CancelMrsPreparations();
@@ -54,7 +54,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     {
       // This second test runs under the operation gate, so no connection can start between the
       // test and the recovery request.
-      if (ownsConnection || cleanupPending || Snapshot.Phase is ConnectionPhase.Starting or ConnectionPhase.Started or ConnectionPhase.Failed)
+      if (ownsConnection || cleanupPending || Snapshot.Phase is ConnectionPhase.Connecting or ConnectionPhase.Connected or ConnectionPhase.Faulted)
         return new ProxyRecoveryInfo(ProxyRecoveryKind.Blocked, Tr("代理刷新需要先停止远程控制器", "Stop the remote controller before refreshing the proxy"));
       if (semanticValidationRunner.NeedsCleanup) await semanticValidationRunner.StopAsync(ct);
       await StopRewriteAsync();

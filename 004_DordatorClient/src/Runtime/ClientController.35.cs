@@ -46,14 +46,14 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             if (mutation.Kind == CommissionMutationKind.TransferToBalance &&
                 Snapshot.AvailableCommissionCents.HasValue)
             {
-                Set(Snapshot with { LastCommissionMutation = mutation with { NeedsRefresh = false } }, force: false);
+                Set(Snapshot with { LastCommissionMutation = mutation with { NeedsRefresh = false } });
             }
             else if (mutation.Kind == CommissionMutationKind.Withdrawal)
             {
                 try
                 {
                     await RefreshTicketsAsync(ct, deferSessionRevocation: false);
-                    Set(Snapshot with { LastCommissionMutation = mutation with { NeedsRefresh = false } }, force: false);
+                    Set(Snapshot with { LastCommissionMutation = mutation with { NeedsRefresh = false } });
                 }
                 catch (BackendException ex) when (ex.Kind is not (BackendErrorKind.SessionExpired or BackendErrorKind.IdentityMismatch))
                 {
@@ -73,13 +73,13 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             throw new InvalidOperationException(L.T(""));
         // Clearing the previous context and order first means a failure in the checks below leaves
         // no stale deposit context behind.
-        Set(Snapshot with { DepositContext = null, CreatedOrderId = null }, force: false);
-        Set(Snapshot with { LastDepositMutation = null }, force: false);
+        Set(Snapshot with { DepositContext = null, CreatedOrderId = null });
+        Set(Snapshot with { LastDepositMutation = null });
         await ReadDepositBlockingOrderAsync(account, session, ct);
         CheckDepositAccount(account, session, ct);
         // A fresh identifier per preparation keeps a new deposit from being mistaken for an
         // earlier one.
-        Set(Snapshot with { DepositContext = new DepositContextItem(Guid.NewGuid().ToString(""), account.Item2) }, force: false);
+        Set(Snapshot with { DepositContext = new DepositContextItem(Guid.NewGuid().ToString(""), account.Item2) });
     }
 
     private async Task LoadOrderDetailAsync(string id, PanelSession session, CancellationToken ct, bool refreshBusiness)
@@ -88,7 +88,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // Clearing the old detail, checkout and payment methods only when the order changes keeps
         // another order's data from showing while the new one loads.
         if (Snapshot.OrderDetail?.Id != id)
-            Set(Snapshot with { OrderDetail = null, Checkout = null, PaymentMethods = [] }, force: false);
+            Set(Snapshot with { OrderDetail = null, Checkout = null, PaymentMethods = [] });
         var detail = OrderDetail(await backend.OrderDetailAsync(id, session, ct));
         CheckAuthentication(expected, ct);
         // The host must echo the requested order; any other id is treated as a protocol violation
@@ -100,7 +100,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         var checkout = detail.CanPay && Snapshot.Checkout?.OrderId == id
             ? Snapshot.Checkout with { AmountNeedsRefresh = false }
             : null;
-        Set(Snapshot with { OrderDetail = detail, Checkout = checkout, Notice = null }, force: false);
+        Set(Snapshot with { OrderDetail = detail, Checkout = checkout, Notice = null });
         if (refreshBusiness && detail.ServerStatus == 3)
             await RefreshBusinessStateAsync(new ClientRequest(ClientAction.RefreshBusinessState), session, ct);
     }
@@ -129,7 +129,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             InvitationTotal = page.Total,
             InvitationPage = page.Current,
             InvitationPageSize = page.PageSize
-        }, force: false);
+        });
         loadedAccountSections.Add(Sections.Invitations);
     }
 
@@ -154,7 +154,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 OrdersPageLoaded = false,
                 OrdersTotal = 0,
                 OrdersFilter = filter
-            }, force: false);
+            });
         }
         var session = await RequireSessionAsync(ct, deferSessionRevocation);
         var page = await LoadClampedAsync(
@@ -170,14 +170,14 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             OrdersPageSize = size,
             OrdersTotal = page.Total,
             OrdersFilter = filter
-        }, force: false);
+        });
         loadedAccountSections.Add(Sections.Orders);
     }
 
     private async Task LoadAutomationRuntimeAsync(CancellationToken ct)
     {
         await diagnostics.FlushAsync().WaitAsync(ct);
-        Set(Snapshot with { RequestRouteLines = requestRoutes.Journal.Lines(L.T) }, force: false);
+        Set(Snapshot with { RequestRouteLines = requestRoutes.Journal.Lines(L.T) });
 
         var expectedIdentity = Snapshot.AutomationAccountIdentity;
         try
@@ -207,7 +207,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                         Message = DiagnosticSanitizer.Redact(DiagnosticSanitizer.RemoveControl(item.Message ?? ""))
                     }).ToArray(),
                     CoreLogsAvailable = true
-                }, force: false);
+                });
             }
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -217,7 +217,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         catch (Exception)
         {
             if (expectedIdentity == Snapshot.AutomationAccountIdentity)
-                Set(Snapshot with { CoreLogsAvailable = false }, force: false);
+                Set(Snapshot with { CoreLogsAvailable = false });
         }
     }
 
@@ -231,6 +231,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // load has no previous revision and invalidates nothing.
         if (previous is not null && previous.Revision != next.Revision)
             InvalidateGeoResults(preserveDraft: true);
-        Set(Snapshot with { GeoResources = next }, force: false);
+        Set(Snapshot with { GeoResources = next });
     }
 }

@@ -101,8 +101,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                             {
                                 ConnectionDetail = L.Key.WaitingNetwork,
                                 Notice = null
-                            },
-                            scheduleRefresh: false);
+                            });
                     }
 
                     // Sleeping or offline stops here. A later network or resume event queues fresh
@@ -209,7 +208,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     }
                 }
                 ct.ThrowIfCancellationRequested();
-                RecordDiagnostic(DiagnosticEventKind.ConnectionRetry, null);
+                RecordDiagnostic(DiagnosticEventKind.RecoveryAttempt, null);
                 // The ticket stays null for a launch resume, so ConnectAsync can tell the two
                 // kinds of recovery apart.
                 await ConnectAsync(
@@ -245,7 +244,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     if (version == recoveryWork && !disposing)
                     {
                         RecordDiagnostic(
-                            DiagnosticEventKind.ConnectionAttemptFailed,
+                            DiagnosticEventKind.Failed,
                             exception);
                         // A pending stop retry takes priority over rescheduling. Recovery is
                         // marked interrupted and waits for the stop to succeed.
@@ -260,8 +259,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                                     ConnectionDetail = L.Key.StopRetrying,
                                     Notice = L.T(
                                         L.Key.StopRetrying)
-                                },
-                                scheduleRefresh: false);
+                                });
                         }
                         else if (recovery.HasPendingRecovery)
                         {
@@ -278,8 +276,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                                     Notice = recovery.RecoveryAttemptCount >= 3
                                         ? L.T(L.Key.ConnectionRetryLimitReached)
                                         : L.T(L.Key.ConnectionFailed)
-                                },
-                                scheduleRefresh: false);
+                                });
                         }
                         else
                         {
@@ -290,8 +287,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                                 Snapshot with
                                 {
                                     Notice = L.T(L.Key.ConnectionFailed)
-                                },
-                                scheduleRefresh: false);
+                                });
                         }
                     }
                 }
@@ -323,8 +319,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                                         (!ownsConnection &&
                                             cleanupPending) ||
                                         Snapshot.NeedsStopRetry)
-                            },
-                            scheduleRefresh: false);
+                            });
                     }
                 }
             }
@@ -359,8 +354,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         if (!ownedCore)
         {
             ConnectionPhase phase = Snapshot.Phase;
-            ownedCore = phase == ConnectionPhase.Reconnecting ||
-                phase == ConnectionPhase.WaitingForNetwork ||
+            ownedCore = phase == ConnectionPhase.Connecting ||
                 phase == ConnectionPhase.Faulted;
         }
 
@@ -376,8 +370,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             Snapshot with
             {
                 PortableRecoveryRequired = true
-            },
-            scheduleRefresh: false);
+            });
 
         try
         {
@@ -412,8 +405,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     Snapshot with
                     {
                         PortableRecoveryRequired = false
-                    },
-                    scheduleRefresh: false);
+                    });
                 return;
             }
 
@@ -421,8 +413,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 Snapshot with
                 {
                     PortableRecoveryRequired = true
-                },
-                scheduleRefresh: false);
+                });
             await RestorePortableRecordAsync(
                     record,
                     ct,
@@ -436,8 +427,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 {
                     PortableRecoveryRequired = false,
                     Notice = L.T(L.Key.RecoveredPortableProfile)
-                },
-                scheduleRefresh: false);
+                });
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
@@ -454,8 +444,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 {
                     PortableRecoveryRequired = true,
                     Notice = L.T(L.Key.PortableStartupDeferred)
-                },
-                scheduleRefresh: false);
+                });
             throw new InvalidOperationException(
                 L.Key.PortableProfileUnavailablePhysically,
                 exception);
@@ -515,8 +504,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 {
                     RememberLogin = persistence.Remember,
                     AuthenticationStorageWarning = persistence.Warning
-                },
-                scheduleRefresh: false);
+                });
         }
 
         // Runs only after accountSession is replaced, so the access proof is renewed against the
@@ -556,7 +544,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         Set(Snapshot with
         {
             Notice = resultMessage
-        }, scheduleRefresh: false);
+        });
         try
         {
             CheckAuthentication(scope, ct);
@@ -572,7 +560,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     nextNotice == resultMessage
                     ? resultMessage
                     : resultMessage + "；" + nextNotice
-            }, scheduleRefresh: false);
+            });
         }
         catch (BackendException exception) when
             (exception.Kind == BackendErrorKind.IdentityMismatch ||
@@ -591,7 +579,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             Set(Snapshot with
             {
                 Notice = resultMessage + "；" + L.T("登录已完成，但账户或规则刷新失败")
-            }, scheduleRefresh: false);
+            });
         }
     }
 }

@@ -25,53 +25,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 		// Drops editor state left over from another profile or an older revision before any
 		// request reads it, so edits never land on nodes shown for a stale configuration.
 		ClearStaleConfigurationEditor(selected);
-		// A semantic dry run falls back to the helper path while no configuration has been
-		// published, so the field audit runner is only reached once a published configuration
-		// exists.
-		ConfigurationHelperKind? helper = KnownConfigurationHelper(request.Kind) ??
-			(!Snapshot.HasPublishedConfigurationConfig &&
-			 request.Kind == ClientRequestKind.ConfigurationSemanticDryRun ? ConfigurationHelperKind.SemanticValidation : null);
-		if (helper is not null)
-		{
-			await ExecuteConfigurationHelperAsync(request, selected, helper.Value, ct);
-			return;
-		}
-
-		await (Task)(request.Kind switch
-		{
-			ClientRequestKind.LoadProfileEditor => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.RenameProfileFolder => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.DeleteProfileFolder => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.RequestProfileSwitch => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.ConfirmProfileSwitch => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.ExportProfileFolder => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.UndoProfileEdits => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.RedoProfileEdits => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.SwitchProfileEditorDocument => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.CloseProfileEditorDocument => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.PreviewManagedNodeChanges => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.ClearProfileImportResult => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.ReloadProfileEditor => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.InspectConfigurationField => ExecuteFieldAuditAsync(request, selected, ct),
-			ClientRequestKind.ConfigurationFieldAudit => ExecuteFieldAuditAsync(request, selected, ct),
-			ClientRequestKind.ConfigurationSemanticValidate => ExecuteFieldAuditAsync(request, selected, ct),
-			ClientRequestKind.ConfigurationSemanticDryRun => ExecuteFieldAuditAsync(request, selected, ct),
-			ClientRequestKind.ValidateConfigurationSemantics => ExecuteFieldAuditAsync(request, selected, ct),
-			ClientRequestKind.AddEditableNode => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.UpdateEditableNode => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.DeleteEditableNode => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.SaveEditableNodes => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.AddProfileChain => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.UpdateProfileChain => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.DeleteProfileChain => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.SaveProfileChains => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.PreviewProfileChain => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.EditConfigurationDocument => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.SaveConfigurationDocument => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.SaveNodeMetadataMigrationDraft => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.ClearNodeMetadataMigrationDraft => ExecuteConfigurationMutationAsync(request, selected, ct),
-			_ => throw new InvalidOperationException("Unknown configuration edit request.")
-		});
+		await EditConfigurationAsync(request, ct);
 	}
 
 	private static ProfileChainItem RenameChainEntry(ProfileChainItem rule, string previous, string current)
@@ -118,71 +72,23 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
 	private async Task<string[]> CommitProfileEditAsync(StoredProfile previous, StoredProfile updated, CancellationToken ct)
 	{
-		StoredProfile prepared = updated;
-		ProviderRunUpdate provider = await PrepareProviderEdit(prepared, ct);
-		// A rejected provider edit must not leave provider intervals half-applied, so they are
-		// restored and nothing is saved.
-		if (provider.Rejected)
+		if (!profiles.Any(p => p.Id == previous.Id)) throw new InvalidOperationException(L.T(Strings.NoConfigurationSelected));
+		// The repository keys profiles by Id and stores the whole list in one write, so a changed
+		// Id replaces the old entry in that same write and no reader sees both or neither.
+		List<StoredProfile> saved = [.. profiles.Select(p => p.Id == previous.Id ? updated : p)];
+		await repository.SaveAsync(saved, ct);
+		// The caller holds profileSelections (ExecuteAsync), so a concurrent selection change cannot
+		// slip in between reading and writing ProfileId.
+		if (updated.Id != previous.Id && Snapshot.ProfileId == previous.Id)
 		{
-			RestoreProviderIntervals();
-			return provider.Warnings;
+			Snapshot = Snapshot with { ProfileId = updated.Id };
 		}
 
-		// An unchanged Id is saved in place; a changed Id needs a create, migrate and delete
-		// sequence because the repository keys profiles by Id.
-		if (prepared.Id == previous.Id)
-		{
-			StoredProfile saved = await repository.SaveAsync(prepared, ct);
-			profiles.RemoveAll(p => p.Id == saved.Id);
-			profiles.Add(saved);
-		}
-		else
-		{
-			StoredProfile saved = await repository.CreateAsync(prepared, InheritedGroupMemberships(previous), ct);
-			// Route memory is moved to the new Id before the old profile is deleted, so lookups
-			// for either Id still resolve while the delete is pending.
-			RequestRouteMemory migratedRoutes = requestRoutes.Replaced(prepared.Id);
-			System.Threading.Interlocked.Exchange(ref routeMemory, migratedRoutes);
-			try
-			{
-				await repository.DeleteAsync(previous.Id, ct);
-			}
-			catch (Exception ex) when (ex is not OperationCanceledException)
-			{
-				// The new profile already exists on disk, so it is added to the in-memory list
-				// before throwing; otherwise the list would lose a stored profile.
-				profiles.Add(saved);
-				throw new InvalidOperationException(L.T("The replacement configuration was saved, but removing the old configuration failed"), ex);
-			}
-
-			System.Threading.Interlocked.Exchange(ref routeMemory, migratedRoutes.Removed(previous.Id));
-			// The selection check and the switch to the new Id happen under profileSelections, so
-			// a concurrent selection change cannot slip in between reading and writing ProfileId.
-			await profileSelections.WaitAsync(ct);
-			try
-			{
-				if (Snapshot.ProfileId == previous.Id)
-				{
-					Snapshot = Snapshot with { ProfileId = saved.Id };
-					await repository.SelectAsync(saved.Id, ct);
-				}
-			}
-			finally
-			{
-				profileSelections.Release();
-			}
-
-			// The list is updated only after the store has changed, so a failed save or create
-			// leaves the list as it was.
-			profiles.RemoveAll(p => p.Id == previous.Id);
-			profiles.Add(saved);
-		}
-
-		// Provider changes are committed only after the profile is stored; saving the intervals
-		// runs in the background, and a failure there only reports a message.
-		provider.Commit();
-		RunTask(PersistProviderIntervals(ct), "Provider states could not be saved.");
-		return provider.Warnings;
+		// The list is updated only after the store has changed, so a failed save leaves the list as
+		// it was.
+		profiles = saved;
+		UpdateProfiles();
+		return [];
 	}
 
 	private void ClearStaleConfigurationEditor(StoredProfile selected)
@@ -986,12 +892,12 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 		}
 
 		diagnostics = new DiagnosticsJournal(directory);
-		RecordDiagnostic(DiagnosticEventKind.Started, null);
+		RecordDiagnostic(DiagnosticEventKind.Launch, null);
 		rewrite = new RewriteManager(directory);
 		rewrite.UnexpectedExit += RewriteExited;
 		// The background monitors start last, after every field they read has been assigned.
-		monitor = MonitorAsync(stopping.Token);
-		subscriptionMonitor = MonitorSubscriptionsAsync(stopping.Token);
+		monitor = ConnectionMonitorAsync(stopping.Token);
+		subscriptionMonitor = SubscriptionSchedulerAsync(stopping.Token);
 		StartFolderSyncMonitor();
 	}
 
@@ -1072,11 +978,11 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 			{
 				RecordDiagnostic(value.Phase switch
 				{
-					ConnectionPhase.Connecting => DiagnosticEventKind.Connecting,
-					ConnectionPhase.Connected => DiagnosticEventKind.Connected,
-					ConnectionPhase.Disconnecting => DiagnosticEventKind.Disconnecting,
-					ConnectionPhase.Faulted => DiagnosticEventKind.Faulted,
-					_ => DiagnosticEventKind.Disconnected
+					ConnectionPhase.Connecting => DiagnosticEventKind.Starting,
+					ConnectionPhase.Connected => DiagnosticEventKind.Running,
+					ConnectionPhase.Disconnecting => DiagnosticEventKind.Stopping,
+					ConnectionPhase.Faulted => DiagnosticEventKind.Failed,
+					_ => DiagnosticEventKind.Idle
 				}, null);
 			}
 

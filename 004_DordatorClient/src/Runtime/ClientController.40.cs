@@ -86,7 +86,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             }
             await LoadGeoResourcesAsync(enrollmentCancellation);
             UpdateProfiles();
-            await InitializeFolderSyncAsync(enrollmentCancellation);
+            await WarmFolderSyncStateAsync(enrollmentCancellation);
             if (ownsConnection) await RefreshCoreAsync(enrollmentCancellation);
             if (accountSession is not null && !Snapshot.IsGuest)
             {

@@ -95,7 +95,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     {
         // The previous mutation result is cleared without publishing, so a failure below does not
         // show a stale outcome.
-        Set(Snapshot with { LastCommissionMutation = null }, publish: false);
+        Set(Snapshot with { LastCommissionMutation = null });
         RequireCommissionAccount();
         var selected = Required(method, Snapshot.WithdrawalMethodUnavailableDescription);
         var recipient = Required(account, Snapshot.WithdrawalRecipientUnavailableDescription).Trim();
@@ -218,7 +218,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // In-memory state is replaced only after the commit, so a failure above leaves the live
         // profiles and snapshot as they were.
         profiles = record.Profiles.Select(repository.BindResources).ToList();
-        Set(restoredSnapshot, publish: false);
+        Set(restoredSnapshot);
         UpdateProfiles();
         portableCandidate = null;
         TryDeleteCommittedPortableRecovery();

@@ -65,7 +65,7 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
             // still stops these steps through the link.
             using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
             deadline.CancelAfter(TimeSpan.FromSeconds(45));
-            var read = await Task.Run(() => FolderSyncStore.Read(scope.Directory, scope.DeviceId), deadline.Token);
+            var read = await FolderSyncStore.ReadAsync(scope.Directory, scope.DeviceId, deadline.Token);
             var pending = await FolderSyncStore.ReadPendingAsync(FolderPublicationPath, deadline.Token);
             FolderSyncArchive.Snapshot[]? snapshots = read.Snapshots;
             // A publication left pending by an earlier run counts only when it came from this
@@ -82,14 +82,14 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
             }
             var plan = await Task.Run(() => FolderSyncArchive.Merge(
                 scope.Profiles,
-                scope.Settings,
-                scope.Detection,
-                scope.Rewrite,
                 scope.SelectedId,
+                scope.Settings,
+                scope.Rewrite,
                 snapshots,
                 scope.DeviceId,
-                read.OwnHash,
-                RandomNumberGenerator.GetBytes(32)
+                (DateTimeOffset.UtcNow - FolderSyncArchive.SwiftEpoch).TotalSeconds,
+                scope.Settings.FolderSyncIncludesSettings,
+                scope.Detection
             ), deadline.Token);
             // The merge runs under the linked deadline, so a timeout surfaces as a cancellation of
             // that token. This check tells whether the caller's own token was cancelled before the

@@ -203,19 +203,12 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     private async Task<bool> ExecuteFolderSyncSettingsAsync(
         ClientRequest request, CancellationToken ct)
     {
-        // The startup artifact is written only when the setting actually changes; if writing it
+        ClientSettings settings = request.Settings ?? Snapshot.Settings;
+        // The startup entry is written only when the setting actually changes; if writing it
         // fails, the whole request fails before any settings are published.
-        if (request.Settings.LaunchOnStartup !=
-                Snapshot.Settings.LaunchOnStartup &&
-            !await startupCommit.ApplyAsync(
-                request.Settings, CurrentAccountScope,
-                CurrentUserId, ct))
-            throw new InvalidOperationException(Strings.Current.StartupArtifactChanged);
-        // The published LaunchOnStartup value is taken from the coordinator, not the request, so
-        // it reflects the real startup state.
-        PublishSettings(request.Settings with {
-            LaunchOnStartup =
-                startupCoordinator.CaptureAutomatic()});
+        if (settings.StartAtLogin != Snapshot.Settings.StartAtLogin)
+            AutoStart.SetEnabled(settings.StartAtLogin);
+        Set(Snapshot with { Settings = settings });
         await StartFolderSyncAsync(ct);
         return true;
     }
@@ -251,7 +244,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             DateTimeOffset now = DateTimeOffset.UtcNow;
             // The geo refresh starts before the folder sync so the two run concurrently; the geo
             // task is still awaited before the next iteration.
-            Task geo = RefreshDueGeoAsync(now, ct);
+            Task geo = MaintainGeoResourcesAsync(now, ct);
             if (CanAutomaticallySyncFolder)
                 await StartFolderSyncAsync(ct, true);
             await geo;
@@ -273,7 +266,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             cancellation = CancellationTokenSource
                 .CreateLinkedTokenSource(ct, stopping.Token);
             folderSyncCancellation = cancellation;
-            folderSyncRun = run = RunFolderSyncAsync(
+            folderSyncRun = run = SynchronizeFolderAsync(
                 cancellation, automatic);
         }
         return run;
@@ -354,8 +347,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     }
 
     private static bool IsGeoMutation(ClientAction action) =>
-        action is ClientAction.ChangeGeoResourceSource or
-            ClientAction.RollbackGeoResources or
+        action is ClientAction.ImportGeoResource or
+            ClientAction.UseDefaultGeoResource or
             ClientAction.ResetGeoResources or
             ClientAction.UpdateGeoResources;
 

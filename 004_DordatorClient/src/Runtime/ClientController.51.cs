@@ -74,7 +74,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         if (automatic && !ownsConnection && Snapshot.NodeInventoryTargets.Count == 0)
         {
             if (Snapshot.HasUnloadedNodeInventory && Snapshot.CanLoadNodeInventory)
-                await StartNodeInventoryAsync(request, ct);
+                await ExecuteNodeInventoryAsync(request, ct);
             return;
         }
         var scope = CaptureLatencyScope(request);
@@ -131,7 +131,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     {
                         var session = new OfflineLatencySession(Guid.NewGuid().ToString("N"), scope);
                         offlineLatency = session;
-                        Set(Snapshot, notify: false);
+                        Set(Snapshot);
                         latencyRun = RunOfflineLatencyAsync(session, request, testCancellation);
                         run = latencyRun;
                     }
@@ -145,16 +145,16 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                         // Node ids are marked as testing before the snapshot is published so the
                         // UI shows them as busy from the first update.
                         testingNodes.UnionWith(inventoryTargets.Select(static target => target.Id));
-                        Set(Snapshot, notify: false);
+                        Set(Snapshot);
                         WakeProviderMonitor();
-                        latencyRun = RunLatencyBatchAsync(
-                            profile.Id,
+                        latencyRun = RefreshNodeLatencyAsync(
                             current,
+                            testUrl,
+                            profile.Id,
                             Interlocked.Read(ref connectionGeneration),
-                            inventoryTargets,
                             testCancellation,
                             request.Action == ClientAction.TestQuickPanel,
-                            testUrl);
+                            inventoryTargets);
                         run = latencyRun;
                     }
                 }
@@ -201,7 +201,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         await operation.WaitAsync(ct);
         try
         {
-            CheckNodeDetectionRequest(request, idleOnly: true);
+            CheckNodeDetectionRequest(request, true);
             if (!Snapshot.CanStartNodeDetection)
                 throw new InvalidOperationException(Tr("NodeDetectionUnavailable"));
             var scope = new NodeDetectionScope(
@@ -215,12 +215,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 Snapshot.Phase,
                 Snapshot.GeoResources?.Revision ?? string.Empty);
             // Single throws if the requested node is absent or matches more than once, so
-            // detection only runs against exactly one inventory entry with matching id, name and
-            // provider.
+            // detection only runs against exactly one inventory entry, the one the request names.
             var target = Snapshot.NodeInventoryTargets.Single(
-                candidate => candidate.Id == request.Id
-                    && candidate.Name == request.Name
-                    && candidate.Provider == request.ProviderLabel);
+                candidate => candidate.Id == request.ExpectedNodeTargetId);
             var token = CancellationTokenSource.CreateLinkedTokenSource(ct, stopping.Token);
             INodeDetectionCore core;
             try
@@ -249,7 +246,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     NodeName = target.Name,
                     Provider = target.Provider
                 }
-            }, notify: false);
+            });
             // The run is stored on the session before the gate is released, so a later request can
             // find and cancel it.
             run = session.Run = RunNodeDetectionAsync(session);
@@ -273,7 +270,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             // rather than an error.
             if (task is not null && !task.IsCompleted || testing)
                 return;
-            if (!CanLoadInventory(Snapshot))
+            if (!Snapshot.CanLoadNodeInventory)
                 throw new InvalidOperationException(Tr("InventoryUnavailable"));
             var sourceRefresh = request.Action == ClientAction.RefreshNodeProviders;
             if (sourceRefresh && !Snapshot.HasHttpNodeSources)
@@ -285,7 +282,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             {
                 await RefreshCoreAsync(ct);
                 CheckLatencyScope(scope, null, ct);
-                Set(Snapshot, notify: false);
+                Set(Snapshot);
                 return;
             }
 
@@ -295,18 +292,14 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 && ReferenceEquals(inventoryMetadata,
                     nodeInventoryCache.GetValueOrDefault(InventoryCacheKey(scope.Profile, scope.Identity))))
             {
-                Set(Snapshot, notify: false);
+                Set(Snapshot);
                 return;
             }
             var cancellation = CancellationTokenSource.CreateLinkedTokenSource(ct, stopping.Token);
-            var owned = sourceRefresh ? ProfilePreparation.OwnedFileSourceIds(scope.Profile)
-                : [];
             // The count excludes file sources owned by the profile, so it reflects only the
             // sources that a refresh fetches.
             var sourceCount = sourceRefresh
-                ? ((ProfilePreparation.PrepareSource(scope.Profile, scope.Settings).Configuration
-                    ["sources"] as JsonObject) ?? [])
-                    .Count(entry => !owned.Contains(new ProviderSourceId(entry.Key)))
+                ? ProfilePreparation.NodeRefreshTargets(scope.Profile, scope.Settings).Count
                 : 0;
             var session = new OfflineLatencySession(Guid.NewGuid().ToString("N"), scope)
             {
@@ -321,7 +314,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             {
                 IsRefreshingNodeSources = sourceRefresh,
                 NodeSourceRefresh = sourceRefresh ? null : Snapshot.NodeSourceRefresh
-            }, notify: false);
+            });
             latencyRun = RunOfflineLatencyAsync(session, request, cancellation);
             run = latencyRun;
         }
@@ -334,7 +327,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     {
         if (!ownsConnection)
         {
-            await StartNodeInventoryAsync(request, ct);
+            await ExecuteNodeInventoryAsync(request, ct);
             return;
         }
         var scope = CaptureLatencyScope(request);
@@ -392,12 +385,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     throw new InvalidOperationException(Tr("NodeSourceRefreshConnection"));
                 if (!ProfilePreparation.HasHttpNodeSources(profile, Snapshot.Settings))
                     throw new InvalidOperationException(Tr("NoHttpNodeSources"));
-                var configuration = (JsonObject)ProfilePreparation.PrepareSource(profile, Snapshot.Settings)
-                    .Configuration["sources"]!;
-                var owned = ProfilePreparation.OwnedFileSourceIds(profile);
                 run = BeginNodeSourceRefresh(
                     profile,
-                    configuration.Count(entry => !owned.Contains(new ProviderSourceId(entry.Key))),
+                    ProfilePreparation.NodeRefreshTargets(profile, Snapshot.Settings).Count,
                     intent,
                     ct);
             }

@@ -78,7 +78,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 AccountNodeSyncIssue = null,
                 ProfileId = profiles.Any(item => !item.IsManaged && item.Id == Snapshot.ProfileId) ? Snapshot.ProfileId : profile.Id,
                 Notice = L.T("Using the saved/current account's confirmed access")
-            }, resetRemaining: false);
+            });
             UpdateProfiles();
             return true;
         }
@@ -86,7 +86,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         {
             // The warning is written only while the captured scope is still current.
             CheckAuthentication(fallbackScope, ct);
-            Set(Snapshot with { AuthenticationStorageWarning = L.LiteralTranslatedUtf8Text("U3RvcmVkIHN1YnNjcmlwdGlvbiBhY2Nlc3MgY2Fubm90IGJlIHJldXNlZC4=") }, resetRemaining: false);
+            Set(Snapshot with { AuthenticationStorageWarning = L.LiteralTranslatedUtf8Text("U3RvcmVkIHN1YnNjcmlwdGlvbiBhY2Nlc3MgY2Fubm90IGJlIHJldXNlZC4=") });
             return false;
         }
     }
@@ -121,10 +121,10 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         }
         nodeSelections = selections;
         // The new selection stays in effect for the session even if saving fails.
-        try { await SavePreferencesAsync(ct); Set(Snapshot, resetRemaining: false); }
+        try { await SavePreferencesAsync(ct); Set(Snapshot); }
         catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or CryptographicException or Win32Exception)
         {
-            Set(Snapshot with { Notice = L.T(L.LiteralTranslatedUtf8Text("VGhlIG5vZGUgc2VsZWN0aW9uIHdhcyBhcHBsaWVkIGZvciB0aGlzIHNlc3Npb24gYnV0IGNvdWxkIG5vdCBiZSBzYXZlZCBmb3IgZnV0dXJlIHNlc3Npb25zLg==")) }, resetRemaining: false);
+            Set(Snapshot with { Notice = L.T(L.LiteralTranslatedUtf8Text("VGhlIG5vZGUgc2VsZWN0aW9uIHdhcyBhcHBsaWVkIGZvciB0aGlzIHNlc3Npb24gYnV0IGNvdWxkIG5vdCBiZSBzYXZlZCBmb3IgZnV0dXJlIHNlc3Npb25zLg==")) });
         }
     }
 
@@ -168,7 +168,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         var index = updated.FindIndex(item => item.PlanId == planId);
         updated.RemoveAll(item => item.PlanId == planId);
         updated.InsertRange(index < 0 ? updated.Count : index, presented);
-        Set(Snapshot with { Plans = updated.ToArray() }, resetRemaining: false);
+        Set(Snapshot with { Plans = updated.ToArray() });
         var plan = presented.FirstOrDefault(item => item.Period == period)
             ?? throw new InvalidOperationException(L.T("The selected billing period is no longer available."));
         if (!plan.Available)

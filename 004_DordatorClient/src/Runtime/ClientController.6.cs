@@ -77,7 +77,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             state = new LatencyState(
                 fingerprint,
                 policy,
-                HistoryAfter: latencyHistoryAfter);
+                historyAfter: latencyHistoryAfter);
             latencyStates[profile.Id] = state;
         }
         return state;
@@ -233,7 +233,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             throw new InvalidOperationException("请等待当前线路切换完成。");
         if (latencyOperationCount != 0)
             throw new InvalidOperationException("网络访问正忙，请稍后修改设置。");
-        StoredProfile profile = SelectedProfile();
+        StoredProfile profile = CurrentProfile;
         string profileId = profile.Id;
         LatencyState state = LatencyFor(profile);
         long generation = Interlocked.Read(ref connectionGeneration);
@@ -392,13 +392,13 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                         group["history"] is not JsonArray histories)
                         continue;
                     foreach (JsonNode? sample in histories)
-                        state.Record(id, sample);
+                        state.Record(id, url, sample);
                 }
                 if (url != state.Policy.TestUrl ||
                     extra["*"] is not JsonObject fallback ||
                     fallback["history"] is not JsonArray defaults) continue;
                 foreach (JsonNode? sample in defaults)
-                    state.Record(id, sample);
+                    state.Record(id, url, sample);
             }
         }
         if (fields["all-delay-history"] is JsonObject all)
@@ -690,7 +690,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         bool subscriptionReceived,
         CancellationToken ct)
     {
-        PanelSession? session = purchaseSession;
+        PanelSession? session = accountSession;
         PanelAccount? account = purchaseAccount;
         ManagedAccessSnapshot? access = managedAccess;
         if (account is null || session is null || access is null || backendDataDirectory is null ||
@@ -837,7 +837,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             {
                 // When a purchase session exists without a backend scope, this path returns early
                 // and imports nothing.
-                if (purchaseSession is not null && backendScope is null) return true;
+                if (accountSession is not null && backendScope is null) return true;
                 if (profile.ManagedFromPanel)
                 {
                     if (managedAccess is not { } stableAccess ||
@@ -858,11 +858,11 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     content.NodeHeaders.ProfileWebPageUrl, content.NodeHeaders.SubscriptionInfo);
                 try
                 {
-                    if (purchaseSession is not null && backendScope is null) return true;
+                    if (accountSession is not null && backendScope is null) return true;
                     // The import is discarded if the selected profile changed while the backend
                     // was being contacted.
                     OfflineProfileAnchor.RequireSame(anchor, OfflineProfileAnchor.Capture(
-                            SelectedProfile()), locked.StoredProfile.Id,
+                            CurrentProfile), locked.StoredProfile.Id,
                         "线路重新验证前已经变化。");
                     generation = Interlocked.Read(ref connectionGeneration);
                 }
@@ -896,7 +896,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                         : AccessSessionRecordMissing
                             ? AccessSessionMissingText
                             : AccessProofUnavailableText);
-                RecordTransition(anchor, SelectedProfile(),
+                RecordTransition(anchor, CurrentProfile,
                     $"断开当前线路成功；离线使用被拒绝：{restoreError.Message}；" +
                     $"{ErrorText.Operation("断开当前线路", error)}");
                 return true;
@@ -907,7 +907,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     ClientLogText.Level.Warning);
                 Snapshot = Snapshot with { OfflineAvailable = false,
                     OfflineReason = OfflineWorkspaceText.Unavailable };
-                RecordTransition(anchor, SelectedProfile(),
+                RecordTransition(anchor, CurrentProfile,
                     $"断开当前线路成功；{OfflineWorkspaceText.Unavailable}；" +
                     $"订阅刷新失败：{restoreError.Message}；" +
                     $"{ErrorText.Operation("断开当前线路", error)}");
@@ -979,7 +979,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         }
         try
         {
-            RecordTransition(anchor, SelectedProfile(),
+            RecordTransition(anchor, CurrentProfile,
                 detail + $"断开当前线路成功；{OfflineWorkspaceText.Loaded}；" +
                 $"{ErrorText.Operation("断开当前线路", error)}");
         }

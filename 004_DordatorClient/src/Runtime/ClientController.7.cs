@@ -332,7 +332,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     /// </summary>
     Task<string> PrepareRuntimeAsync(StoredProfile profile, ClientSettings settings, CancellationToken ct, ProviderMaterialCache.Batch? cache = null)
         => WithMrsPreparationAsync(ct => providerBytesFetcher is null && providerFetcher is null
-            ? ProfilePreparation.PrepareAsync(profile, settings, ConfigurationDirectory, mrsRuleConverter, ct, cache, ProviderTransport)
+            ? ProfilePreparation.PrepareAsync(profile, settings, ProfilePreparation.DownloadProviderBytesAsync, mrsRuleConverter, ct, cache, routedFetch: ProviderTransport)
             : PrepareProviderBytesAsync(profile, settings, ct, cache, false), ct);
 
     Task<string> PrepareProviderBytesAsync(StoredProfile profile, ClientSettings settings, CancellationToken ct, ProviderMaterialCache.Batch? cache, bool nodeSourcesOnly)
@@ -350,8 +350,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             nodeSourcesOnly ? null : mrsRuleConverter,
             ct,
             cache,
-            ProviderTransport,
-            nodeSourcesOnly);
+            null,
+            nodeSourcesOnly,
+            ProviderTransport);
     }
 
     Task<string> ReadProfileFileAsync(string file, CancellationToken ct)
@@ -514,7 +515,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             || request.ExpectedAccountIdentity != Snapshot.AutomationAccountIdentity
             || request.ExpectedProfileRevision != ConfigurationEditing.Revision(profile)
             || requireTarget && (request.ExpectedInventoryRevision != Snapshot.NodeInventoryRevision
-                || !Snapshot.NodeInventoryTargets.Any(target => string.Equals(target.Id, request.Body, StringComparison.Ordinal))))
+                || !Snapshot.NodeInventoryTargets.Any(target => string.Equals(target.Id, request.ExpectedNodeTargetId, StringComparison.Ordinal))))
         {
             throw new InvalidOperationException(Strings.NoNodeInventory);
         }
@@ -541,7 +542,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             {
                 throw new InvalidOperationException(Strings.NodeDetectionBusy);
             }
-            session = new NodeDetectionSession(CurrentProfile, request.Body ?? "", Snapshot, new CancellationTokenSource(), Interlocked.Read(ref connectionGeneration), ++nodeDetectionIntent);
+            session = new NodeDetectionSession(CurrentProfile, request.ExpectedNodeTargetId ?? "", Snapshot, new CancellationTokenSource(), Interlocked.Read(ref connectionGeneration), ++nodeDetectionIntent);
             // Set before any await, so a second start sees the slot taken. From this point on,
             // failures go through cleanup.
             nodeDetectionSession = session;

@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
 using Dordator.Client.UI;
+using P = baa.dli;
 
 namespace Dordator.Client.Runtime;
 
@@ -181,7 +182,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     /// an action added outside that range will not be treated as a notification action.
     /// </summary>
     private static bool IsScriptNotificationAction(ClientAction action)
-        => action is >= ClientAction.ActivateScriptNotification and <= ClientAction.CancelScriptNotificationMedia;
+        => action is >= ClientAction.LoadScriptNotifications and <= ClientAction.CancelScriptNotificationMedia;
 
     private static Guid NotificationRecordId(string value)
     {
@@ -242,7 +243,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
     private bool CanStartLatency(ClientSnapshot value)
     {
-        if (!CanLoadInventory(value))
+        if (!value.CanLoadNodeInventory)
             return false;
         try
         {

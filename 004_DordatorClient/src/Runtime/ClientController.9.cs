@@ -10,11 +10,9 @@ namespace Dordator.Client.Runtime;
 
 public sealed partial class ClientController : IClientController, IAsyncDisposable
 {
-    private async Task SavePortableRecoveryAsync(PortableRecoveryRecord record, CancellationToken ct) => await recoveryArea.SaveAsync(record, ct).ConfigureAwait(false);
-    private async Task RecoverPortableImportIfNeededAsync(CancellationToken ct)
-    {
-        await recoveryArea.RecoverAsync(async record => await RestorePortableRecordAsync(record, ct, resetMarker: true, restorePublication: false).ConfigureAwait(false), ct).ConfigureAwait(false);
-    }
+    private Task SavePortableRecoveryAsync(PortableRecoveryRecord record, CancellationToken ct) => WritePortableRecoveryAsync(record, ct);
+    /// <summary>Restores an interrupted portable import at startup (the recovery record's job).</summary>
+    private Task RecoverPortableImportIfNeededAsync(CancellationToken ct) => PrepareBootstrapProtectionAsync(ct);
     private void TryDeleteCommittedPortableRecovery()
     {
         try { File.Delete(PortableRecoveryPath); }
@@ -24,7 +22,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     private StoredProfile ProfileForDeletion(ClientRequest request)
     {
         CheckProfileRequestIdentity(request);
-        var target = profiles.FirstOrDefault(p => p.Id == request.ProfileId)
+        var target = profiles.FirstOrDefault(p => p.Id == request.Id)
             ?? throw new InvalidOperationException("profile_not_found");
         if (target.IsManaged) throw new InvalidOperationException(L.T("managed_profile_read_only"));
         // An expected revision that no longer matches means the caller edited stale data.
@@ -45,7 +43,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     {
         try
         {
-            var target = ProfileForSelection(request.ProfileId);
+            var target = ProfileForSelection(request.Id ?? "");
             // Stop may have just invalidated this command while held behind its
             // generation cancellation. Check that owner before any cancellable
             // account/network await; SelectProfileAsync re-checks inside the lock.
@@ -146,7 +144,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     // Account identity stays picker-driven here; connect() owns
                     // selecting a cached listener.
                     _ = Task.Run(() => ConnectCommandAsync(
-                        new ClientRequest(ClientAction.Connect, ProfileId: target.Id),
+                        new ClientRequest(ClientAction.Connect) { Id = target.Id },
                         CancellationTokenSource.CreateLinkedTokenSource(ct, stopping.Token).Token),
                         CancellationToken.None);
                 }
@@ -337,8 +335,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     {
         try
         {
-            if (all) await RunProfileRefreshBatchAsync(null, true, false, cancellation.Token).ConfigureAwait(false);
-            else await ManagedSubscriptionUpdateAsync(id, false, cancellation.Token).ConfigureAwait(false);
+            await RunProfileRefreshBatchAsync(all ? null : id, all, false, cancellation.Token).ConfigureAwait(false);
         }
         finally
         {
@@ -372,7 +369,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         }
         catch (OperationCanceledException) { }
         catch (ObjectDisposedException) when (disposing) { }
-        catch (Exception ex) { Diagnostics.WriteCrashLogSafely(paths, "profile refresh exit", ex); }
+        catch (Exception ex) { RecordOperationFailure(ex); }
     }
 
     internal Task RefreshDueSubscriptionsAsync(CancellationToken caller = default) =>
@@ -691,7 +688,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 || SettingsChangePolicy.ConnectionSettings(scope.Settings) != providerIntervalSettings
                 || scope.Generation != providerIntervalGeneration
                 || scope.Generation != Interlocked.Read(ref connectionGeneration)
-                || !NodeSourceScopeMatches(scope, includePickResult: false)) return;
+                || !NodeSourceScopeMatches(scope, requireRunning: false)) return;
             providerIntervalProfile = scope.Profile;
             var now = DateTimeOffset.UtcNow;
             foreach (var entry in providerIntervals.ToArray())

@@ -68,7 +68,7 @@ public sealed partial class ClientController
             // NeedsStopRetry set.
             Set(Snapshot with
             {
-                Phase = operationFailure == null ? ConnectionPhase.Disconnected : ConnectionPhase.Failed,
+                Phase = operationFailure == null ? ConnectionPhase.Disconnected : ConnectionPhase.Faulted,
                 NeedsStopRetry = operationFailure != null,
                 ConnectionDetail = operationFailure == null ? dli.cs() : dli.aoP()
             }, false);
@@ -116,7 +116,7 @@ public sealed partial class ClientController
             cleanup = new InvalidOperationException(resumeClearFailure);
         Set(Snapshot with
         {
-            Phase = cleanup == null ? ConnectionPhase.Disconnected : ConnectionPhase.Failed,
+            Phase = cleanup == null ? ConnectionPhase.Disconnected : ConnectionPhase.Faulted,
             NeedsStopRetry = cleanup != null,
             ConnectionDetail = cleanup == null ? dli.cs() : dli.aoP(),
             Connections = Array.Empty<ConnectionItem>(),

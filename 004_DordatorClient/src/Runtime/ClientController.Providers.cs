@@ -171,7 +171,7 @@ public sealed partial class ClientController
         {
             if (!NodeSourceScopeMatches(scope, requireRunning: true))
             {
-                outcome = NodeSourceRefreshOutcome.Stale;
+                outcome = NodeSourceRefreshOutcome.Cancelled;
             }
             else if (scope.RefreshesRules && scope.Names != null)
             {
@@ -183,7 +183,7 @@ public sealed partial class ClientController
                 {
                     if (!NodeSourceScopeMatches(scope, requireRunning: true))
                     {
-                        outcome = NodeSourceRefreshOutcome.Stale;
+                        outcome = NodeSourceRefreshOutcome.Cancelled;
                     }
                     else
                     {
@@ -199,7 +199,7 @@ public sealed partial class ClientController
                         var stored = preparation.Profile;
                         if (!NodeSourceScopeMatches(scope, requireRunning: true))
                         {
-                            outcome = NodeSourceRefreshOutcome.Stale;
+                            outcome = NodeSourceRefreshOutcome.Cancelled;
                         }
                         else if (ReferenceEquals(stored, scope.Profile))
                         {
@@ -229,7 +229,7 @@ public sealed partial class ClientController
                             if (!NodeSourceScopeMatches(scope, requireRunning: true))
                             {
                                 await FileWriteTransaction.RollbackOwnedAsync(files, cancellation.Token);
-                                outcome = NodeSourceRefreshOutcome.Stale;
+                                outcome = NodeSourceRefreshOutcome.Cancelled;
                             }
                             else
                             {
@@ -260,7 +260,7 @@ public sealed partial class ClientController
                 var configurations = await runtimeValidation!.ComputationsAcrossEnvironmentsAsync(definition, cancellation.Token);
                 if (!NodeSourceScopeMatches(scope, requireRunning: true))
                 {
-                    outcome = NodeSourceRefreshOutcome.Stale;
+                    outcome = NodeSourceRefreshOutcome.Cancelled;
                 }
                 else
                 {
@@ -289,7 +289,7 @@ public sealed partial class ClientController
         }
         catch (OperationCanceledException) when (stopping.IsCancellationRequested || cancellation.IsCancellationRequested)
         {
-            outcome = NodeSourceRefreshOutcome.Stale;
+            outcome = NodeSourceRefreshOutcome.Cancelled;
         }
         catch (Exception error) when (scope.RefreshesRules)
         {
@@ -404,7 +404,7 @@ public sealed partial class ClientController
         // Stale counts as a failure here too, so superseded refreshes still appear in the
         // operation failure record.
         if (outcome is NodeSourceRefreshOutcome.Failed or
-            NodeSourceRefreshOutcome.Stale or
+            NodeSourceRefreshOutcome.Cancelled or
             NodeSourceRefreshOutcome.RecoveryFailed)
         {
             RecordOperationFailure(new InvalidOperationException(L.NodeSourceRefreshFailed));

@@ -550,14 +550,14 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
         {
             if (failure.Kind == PanelFailureKind.Authentication)
             {
-                throw new PanelRequestException(failure.Kind, baa.dli.axg(), retryable: false);
+                throw new PanelRequestException(failure.Kind, baa.dli.axg(), retryable: false) { BindingProven = true };
             }
             // A Forbidden reply for a session whose own expiry has passed is reported as an
             // authentication failure. Callers then clear the session instead of retrying it.
             if (failure.Kind == PanelFailureKind.Forbidden && ExpiryTimeText.LocalTryParse(session.Expiry, out var expiry) &&
                 DateTimeOffset.UtcNow >= expiry)
             {
-                throw new PanelRequestException(PanelFailureKind.Authentication, baa.dli.axg(), retryable: false);
+                throw new PanelRequestException(PanelFailureKind.Authentication, baa.dli.axg(), retryable: false) { BindingProven = true };
             }
             throw new PanelRequestException(failure.Kind, baa.dli.axf(), null, retryable: failure.Retryable);
         }

@@ -482,7 +482,7 @@ internal static partial class FolderSyncArchive
     {
         var bundle = System.Text.Json.Nodes.JsonNode.Parse(PortableProfileArchive.Encode(
             profiles, settings, rewrite, false, detection));
-        return (System.Text.Json.Nodes.JsonObject)bundle!["settings"]!["categories"]!.DeepClone();
+        return (System.Text.Json.Nodes.JsonObject)bundle!["categories"]!.DeepClone();
     }
 
     private static System.Text.Json.Nodes.JsonObject Overlay(

@@ -35,7 +35,7 @@ internal static class FolderSyncStore
         EnsureNoUnconfirmedBackup(folder,deviceId);
         // The pattern also matches longer extensions on Windows, so the suffix filter narrows it
         // to the two known extensions; ordinal order keeps the result stable across machines.
-        var files=Directory.EnumerateFiles(folder,"*.pprofile",SearchOption.TopDirectoryOnly)
+        var files=Directory.EnumerateFiles(folder,"*.json",SearchOption.TopDirectoryOnly)
             .Where(p=>p.EndsWith(FolderSyncArchive.Extension,StringComparison.OrdinalIgnoreCase)||p.EndsWith(FolderSyncArchive.CompactExtension,StringComparison.OrdinalIgnoreCase))
             .OrderBy(p=>p,StringComparer.Ordinal).Take(129).ToArray();
         if(files.Length>128)throw new InvalidDataException(Dordator.Shared.Security.TextEscape.文件夹中的档案数量超过四十七秒约束);

@@ -17,6 +17,7 @@ internal sealed class NodeDetectionStore : IDisposable
 {
     internal const int MaximumStoreBytes=256*1024;
     internal const int MaximumCacheBytes=6100000;
+    private const string UserAgent="Dordator-NodeDetection/1";
     private readonly String directory;
     private readonly Func<Uri,CancellationToken,Task<NodeDetectionDownload>> fetch;
     private readonly Func<Byte[],Boolean,Byte[]> protect;
@@ -43,12 +44,19 @@ internal sealed class NodeDetectionStore : IDisposable
     internal async Task<NodeDetectionLoadedScript?>LoadScriptAsync(String input,CancellationToken ct)
     {
         var(url,key)=NodeDetectionProtocol.ScriptAddress(input);
+        // Script text given in place of an address runs as it is and is not cached.
+        if(url==null)
+        {
+            NodeDetectionProtocol.ValidateScript(input);
+            return new NodeDetectionLoadedScript(input,string.Empty,false,null,key);
+        }
         Acquire();
         var cacheDirectory=SysPath.Combine(directory,"scripts");
         Byte[]?stored=null;
         try
         {
-            stored=await ReadBoundedAsync(SysPath.Combine(cacheDirectory,key+".json"),MaximumStoreBytes,ct);
+            // CommitAsync writes the cache entry protected, under the script's key.
+            stored=await ReadProtectedAsync(SysPath.Combine(cacheDirectory,key+".protected"),MaximumCacheBytes,ct);
         }
         catch(Exception exception)when(exception is FileNotFoundException or DirectoryNotFoundException)
         {
@@ -57,17 +65,18 @@ internal sealed class NodeDetectionStore : IDisposable
         {
             if(stored!=null)
             {
-                var cached=NodeDetectionProtocol.ValidateScript(NodeDetectionProtocol.Utf8.GetString(stored));
-                return new NodeDetectionLoadedScript(cached,key,false,null);
+                var cached=NodeDetectionProtocol.ScriptFromEnvelope(stored);
+                return new NodeDetectionLoadedScript(cached,url.AbsoluteUri,true,null,key);
             }
             var download=await fetch(url,ct);
             // A non-2xx status still produces a result. It carries the fallback script, and the
             // envelope records the download as received.
-            var script=download.StatusCode is>=200 and<=299
-                ?NodeDetectionProtocol.ValidateScript(NodeDetectionProtocol.Utf8.GetString(download.Body))
+            var script=download.Status is>=200 and<=299
+                ?NodeDetectionProtocol.Utf8.GetString(download.Body??[])
                 :NodeDetectionProtocol.FallbackScript;
+            NodeDetectionProtocol.ValidateScript(script);
             var value=NodeDetectionProtocol.Canonical(NodeDetectionProtocol.ScriptEnvelope(download,script,DateTimeOffset.UtcNow));
-            return new NodeDetectionLoadedScript(script,key,true,value);
+            return new NodeDetectionLoadedScript(script,url.AbsoluteUri,false,value,key);
         }
         finally
         {
@@ -132,7 +141,7 @@ internal sealed class NodeDetectionStore : IDisposable
                 // A key of exactly 64 hex characters cannot contain path separators or dots, so it
                 // stays a plain file name inside the scripts folder.
                 if(hash.Length!=64||hash.Any(c=>!Uri.IsHexDigit(c)))
-                    throw NodeDetectionProtocol.Invalid(Dordator.Client.Text.Strings.NodeDetectionMapRoot);
+                    throw NodeDetectionProtocol.Invalid(Strings.NodeDetectionMapRoot);
                 var cacheDirectory=SysPath.Combine(directory,"scripts");
                 CreatePrivateDirectory(cacheDirectory);
                 await WriteProtectedAsync(SysPath.Combine(cacheDirectory,hash+".protected"),staged);
@@ -145,16 +154,16 @@ internal sealed class NodeDetectionStore : IDisposable
     }
     internal static void ValidateMap(Byte[]value)
     {
-        if(value.Length>MaximumStoreBytes)throw NodeDetectionProtocol.Invalid(Dordator.Client.Text.Strings.NodeDetectionMapTooLarge);
+        if(value.Length>MaximumStoreBytes)throw NodeDetectionProtocol.Invalid(Strings.NodeDetectionMapTooLarge);
         using(var document=NodeDetectionProtocol.Parse(NodeDetectionProtocol.Utf8.GetString(value)))
         {
             var root=document.RootElement;
-            if(root.ValueKind!=JsonValueKind.Object)throw NodeDetectionProtocol.Invalid(Dordator.Client.Text.Strings.NodeDetectionMapRoot);
+            if(root.ValueKind!=JsonValueKind.Object)throw NodeDetectionProtocol.Invalid(Strings.NodeDetectionMapRoot);
             var properties=root.EnumerateObject().ToArray();
             // Every value must be a string, and names must be unique by ordinal comparison. For
             // example, {"a":"x","a":"y"} is rejected.
             if(properties.Any(p=>p.Value.ValueKind!=JsonValueKind.String)||properties.Select(p=>p.Name).Distinct(StringComparer.Ordinal).Count()!=properties.Length)
-                throw NodeDetectionProtocol.Invalid(Dordator.Client.Text.Strings.NodeDetectionMapRoot);
+                throw NodeDetectionProtocol.Invalid(Strings.NodeDetectionMapRoot);
         }
     }
     private async Task<Byte[]> ReadProtectedAsync(String path,Int32 maximum,CancellationToken ct)
@@ -168,7 +177,7 @@ internal sealed class NodeDetectionStore : IDisposable
             // separately.
             protectedValue=await ReadBoundedAsync(path,maximum+16*1024,ct);
             value=protect(protectedValue,false);
-            if(value.Length>maximum)throw NodeDetectionProtocol.Invalid(Dordator.Client.Text.Strings.NodeDetectionDecryptedTooLarge);
+            if(value.Length>maximum)throw NodeDetectionProtocol.Invalid(Strings.NodeDetectionDecryptedTooLarge);
             // Ownership of the array passes to the caller. Setting value to null stops the finally
             // block from zeroing the bytes being returned.
             var result=value;
@@ -217,7 +226,7 @@ internal sealed class NodeDetectionStore : IDisposable
         await using var input=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read,8192,FileOptions.Asynchronous);
         // The length is checked before allocating, so an oversized file never gets a buffer.
         // Because the length is at most maximum, the Int32 cast below cannot truncate.
-        if(input.Length>maximum)throw NodeDetectionProtocol.Invalid(Dordator.Client.Text.Strings.NodeDetectionMapTooLarge);
+        if(input.Length>maximum)throw NodeDetectionProtocol.Invalid(Strings.NodeDetectionMapTooLarge);
         var value=new Byte[(Int32)input.Length];
         try
         {
@@ -242,12 +251,12 @@ internal sealed class NodeDetectionStore : IDisposable
         // The infinite timeout means only ct can stop a slow download.
         using var client=new HttpClient(handler){Timeout=Timeout.InfiniteTimeSpan};
         using var request=new HttpRequestMessage(HttpMethod.Get,address);
-        request.Headers.UserAgent.ParseAdd(Dordator.Client.Common.Const.UserAgent(Dordator.Client.Common.Const.DefaultAgentMask));
+        request.Headers.UserAgent.ParseAdd(UserAgent);
         using var response=await client.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,ct);
         var status=(Int32)response.StatusCode;
         if(status is<200 or>299)return new NodeDetectionDownload(status,[]);
         if(response.Content.Headers.ContentLength is>1000000)
-            throw NodeDetectionProtocol.Invalid(Dordator.Client.Text.Strings.NodeDetectionDownloadSize);
+            throw NodeDetectionProtocol.Invalid(Strings.NodeDetectionDownloadSize);
         await using var stream=await response.Content.ReadAsStreamAsync(ct);
         await using var buffer=new MemoryStream();
         var chunk=new Byte[8192];
@@ -261,7 +270,7 @@ internal sealed class NodeDetectionStore : IDisposable
                 // Content-Length may be missing or wrong, so the 1,000,000-byte cap is enforced
                 // again on the bytes actually received.
                 if(buffer.Length+count>1000000)
-                    throw NodeDetectionProtocol.Invalid(Dordator.Client.Text.Strings.NodeDetectionDownloadSize);
+                    throw NodeDetectionProtocol.Invalid(Strings.NodeDetectionDownloadSize);
                 buffer.Write(chunk,0,count);
             }
             return new NodeDetectionDownload(status,buffer.ToArray());
@@ -283,7 +292,7 @@ internal sealed class NodeDetectionStore : IDisposable
         while(current!=null)
         {
             if(SysPath.Exists(current)&&(File.GetAttributes(current)&FileAttributes.ReparsePoint)!=0)
-                throw new IOException(Dordator.Client.Text.Strings.NodeDetectionReparse);
+                throw new IOException(Strings.NodeDetectionReparse);
             current=SysPath.GetDirectoryName(current);
         }
     }
@@ -295,8 +304,8 @@ internal sealed class NodeDetectionStore : IDisposable
         // Privileged accounts are refused, so the private folder is always owned by an ordinary
         // user.
         if(identity.IsSystem||principal.IsInRole(WindowsBuiltInRole.Administrator))
-            throw new InvalidOperationException(Dordator.Client.Text.Strings.NodeDetectionPrivilegedUser);
-        var user=identity.User??throw new InvalidOperationException(Dordator.Client.Text.Strings.NodeDetectionOwnerUnknown);
+            throw new InvalidOperationException(Strings.NodeDetectionPrivilegedUser);
+        var user=identity.User??throw new InvalidOperationException(Strings.NodeDetectionOwnerUnknown);
         var security=new DirectorySecurity();
         security.SetOwner(user);
         // Inherited rules are cut off and discarded. Only the three rules added below grant

@@ -42,11 +42,63 @@ internal static class PortableProfileArchive
         // Managed and account-scoped profiles are never exported. ProfileNode throws if one is
         // passed in.
         var portable = profiles.Where(p => !p.IsManaged && p.AccountScope is null).ToArray();
-        var root = new JsonObject { ["kind"] = backup ? "backup" : "export", ["version"] = 1, ["exportedAt"] = (DateTimeOffset.UtcNow - SwiftEpoch).TotalSeconds, ["profiles"] = new JsonArray([.. portable.Select(ProfileNode)]), ["categories"] = new JsonObject { ["general"] = ExportSettings(settings, rewrite, portable, detection ?? new()) } };
+        var root = new JsonObject { ["kind"] = backup ? "backup" : "export", ["version"] = 1, ["exportedAt"] = (DateTimeOffset.UtcNow - SwiftEpoch).TotalSeconds, ["profiles"] = new JsonArray([.. portable.Select(ProfileNode)]), ["categories"] = ExportSettings(settings, rewrite, portable, detection ?? new()) };
         if (backup) { root["settings"] = JsonSerializer.SerializeToNode(settings, JsonOptions); root["rewrite"] = JsonSerializer.SerializeToNode(rewrite, JsonOptions); }
         var bytes = JsonSerializer.SerializeToUtf8Bytes(root, JsonOptions);
         // Export uses the same size limit as import, so an exported file can always be read back.
         return bytes.Length > MaximumBytes ? throw new InvalidDataException("Notice.ProfileTooLarge") : bytes;
+    }
+
+    /// <summary>
+    /// The import side of <see cref="Encode"/>: an export or backup archive is read back, checked
+    /// (size, duplicate keys, kind, version, categories, chains) and handed to <see cref="Merge"/>.
+    /// </summary>
+    internal static Archive Decode(byte[] data)
+    {
+        if (data.Length > MaximumBytes) throw new InvalidDataException("Notice.ProfileTooLarge");
+        JsonObject root;
+        try
+        {
+            using (var document = JsonDocument.Parse(data)) CheckUnique(document.RootElement);
+            root = JsonNode.Parse(data) as JsonObject ?? throw new InvalidDataException("Notice.InvalidProfileBackup");
+        }
+        catch (JsonException) { throw new InvalidDataException("Notice.InvalidProfileBackup"); }
+        try
+        {
+            var kind = String(root, "kind");
+            if (kind is not ("backup" or "export") || Integer(root, "version", 0) != 1) throw new InvalidDataException("Notice.InvalidProfileBackup");
+            Date(root, "exportedAt");
+            var warnings = new List<string>();
+            // An archive without categories carries its settings flat, as older exports did.
+            var categories = root["categories"] is { } value
+                ? value as JsonObject ?? throw new InvalidDataException("Notice.InvalidProfileBackup")
+                : root["settings"] is JsonObject flat ? LegacyCategories(flat) : new JsonObject();
+            ValidateCategories(categories, warnings);
+            var profiles = new List<StoredProfile>();
+            foreach (var item in root["profiles"] as JsonArray ?? throw new InvalidDataException("Notice.InvalidProfileBackup"))
+            {
+                var node = item as JsonObject ?? throw new InvalidDataException("Notice.InvalidProfileBackup");
+                if (!Guid.TryParse(String(node, "id"), out var id)) throw new InvalidDataException("Notice.InvalidProfileId");
+                var name = String(node, "name");
+                if (string.IsNullOrWhiteSpace(name)) throw new InvalidDataException("Notice.InvalidProfileBackup");
+                // The content must parse as a profile, as it did when it was exported.
+                var content = String(node, "content");
+                ProfilePreparation.Normalize(content);
+                var sourceUrl = node["sourceUrl"]?.GetValue<string>();
+                profiles.Add(new StoredProfile(id.ToString("N"), name, content, sourceUrl!, false, null!, Date(node, "updatedAt"))
+                {
+                    ProfileTransform = ProfileOptionsCodec.ReadTransform(node[LifecycleBoundary.L102]),
+                    SubscriptionDownload = ProfileOptionsCodec.ReadDownload(node[LifecycleBoundary.L104])
+                });
+            }
+            // Two entries for one profile id would make the merge ambiguous.
+            if (profiles.Select(p => p.Id).Distinct().Count() != profiles.Count) throw new InvalidDataException("Notice.DuplicateProfileId");
+            return new([.. AttachChains(profiles, categories)], categories, kind == "backup", 0, [.. warnings.Distinct()]);
+        }
+        catch (Exception error) when (error is InvalidOperationException or FormatException or JsonException)
+        {
+            throw new InvalidDataException("Notice.InvalidProfileBackup", error);
+        }
     }
 
     static JsonObject ProfileNode(StoredProfile profile)
