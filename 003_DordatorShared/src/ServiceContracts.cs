@@ -102,6 +102,22 @@ public enum DiagnosticFailureCode
     WindowsFirewallScope,
     TunPreparation,
     JobOwnership,
+    // Failures that only the client's views name.
+    BrowserEnvironmentUnavailable,
+    MathJaxFailure,
+    OutputSizeLimitExceeded,
+    RendererBridgeViolation,
+    ConfigurationLocked,
+    ConfigurationCorrupt,
+    ConfigurationUnreadable,
+    ConfigurationIncompatible,
+    RequestCancelled,
+    MessageTooLarge,
+    ResourceLimitExceeded,
+    UnsafeFileRejected,
+    ExportFileFailure,
+    InvalidPredefinedFileName,
+    InvalidProjectFormat,
 
     // The service names the same values by these names. New members go above this block, which
     // would otherwise number them after its last alias.
@@ -130,6 +146,25 @@ public enum DiagnosticFailureCode
     DriverNotInstalled = ConfigurationCheckStart,
     ServiceNotInstalled = ConfigurationCheckExit,
     CertificateMissing = ConfigurationCheckFiles,
+
+    // The client's views name the three stages of the configuration check, and other failures,
+    // by these names.
+    StartupFailure = ConfigurationCheckExit,
+    ServiceStartFailure = ConfigurationCheckStart,
+    InvalidConfiguration = ConfigurationCheckFiles,
+    ConfigurationValidationFailed = ConfigurationCheckExit,
+    ConfigurationValidatorUnavailable = ConfigurationCheckStart,
+    ConfigurationValidationTimedOut = ConfigurationCheckFiles,
+    CannotStart = ProcessStart,
+    IdleTimeout = Timeout,
+    UnexpectedExit = CoreExited,
+    GenerationFailed = ConfigurationRejected,
+    InvalidDocument = ConfigurationInvalid,
+    FileReadFailure = ResourceUnavailable,
+    ProtocolViolation = LocalProxyProtocolFailed,
+    ConfigurationWriteFailed = ConfigurationApplyUnknown,
+    PipelineClosed = ServiceUnresponsive,
+    ServiceFailure = ServiceUnavailable,
 }
 
 public enum DiagnosticCategory
@@ -139,6 +174,12 @@ public enum DiagnosticCategory
     Storage,
     System,
     Client,
+    // Categories that the client's views name.
+    Session,
+    Configuration,
+    Engine,
+    Desktop,
+    CoreRejectedConfiguration,
 }
 
 public enum DiagnosticEventKind
@@ -155,6 +196,21 @@ public enum DiagnosticEventKind
     RecoveryScheduled,
     RecoveryAttempt,
     CleanShutdown,
+    // Events that only the client's views name.
+    GenerationFailure,
+    ProtocolRejection,
+    RenderTimeout,
+    ClipboardAccessDenied,
+    ClipboardAccessRestricted,
+    ClipboardWriteFailure,
+
+    // The client's views name these events by these names.
+    EngineStart = Starting,
+    EngineReady = Running,
+    EngineStop = Stopping,
+    EngineCrash = CoreExit,
+    ServiceFault = Failed,
+    ConfigurationError = OperationFailure,
 }
 
 public enum GeoResourceKind
@@ -172,6 +228,11 @@ public enum GeoResourceKind
     Mmdb = GeoIp,
     Dat = GeoIp,
     Country = GeoSite,
+
+    // The client's geo resource view names the three kinds by these names.
+    Categories = GeoSite,
+    Merchants = Asn,
+    Grid2D = GeoIp,
 }
 
 public enum GeoResourceFormatKind

@@ -18,6 +18,9 @@ internal static class ClientStateDisplay
         _ => value ?? string.Empty,
     };
 
+    /// <summary>The name of a chosen local source shows as it is; null becomes empty.</summary>
+    internal static string SourceName(string value) => value ?? string.Empty;
+
     internal static string ManagedConfiguration(string value) => value is "尚未生成配置" or "当前目录配置与节点节流设置" ? L.T(value) : value ?? string.Empty;
 
     internal static string Geo(string value) => value switch

@@ -160,11 +160,11 @@ public static partial class L
     internal static string ResourceKey(string source) =>
         "m" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(source)))[..16];
 
-    public static void Bind(DependencyObject target, DependencyProperty property,
+    public static void Bind(this DependencyObject target, DependencyProperty property,
         string source, params object?[] arguments) =>
         BindingOperations.SetBinding(target, property, CreateBinding(source, arguments));
 
-    public static TControl WithText<TControl>(TControl control, DependencyProperty property,
+    public static TControl WithText<TControl>(this TControl control, DependencyProperty property,
         string source, params object?[] arguments) where TControl : DependencyObject
     {
         Bind(control, property, source, arguments);

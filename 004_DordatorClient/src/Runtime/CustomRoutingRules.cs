@@ -9,6 +9,11 @@ internal static class CustomRoutingRules
     internal sealed record Rule(string Text, bool IsEnabled = true)
     {
         public bool IsComment => Text.StartsWith('#');
+        // The fields of a "TYPE,VALUE,POLICY" rule, as the routing rules editor names them.
+        public string Type => Field(0);
+        public string Value => Field(1);
+        public string Policy => Field(2);
+        private string Field(int index) => Text.Split(',') is var fields && index < fields.Length ? fields[index].Trim() : "";
         public override string ToString() => Text;
     }
     const string DisabledPrefix = "# relaydesk-disabled: ";

@@ -123,6 +123,34 @@ public enum ClientAction
     CheckTunService,
     InstallTunService,
     PreferOrdinaryProxy,
+    // Actions that the view model sends and that no controller path handles.
+    FetchAccountProfile,
+    CancelAccountProfile,
+    ConfirmAccountProfile,
+    RestoreAccountProfiles,
+    OpenRuleFileEditor,
+    LoadRuleFileEdit,
+    SaveRuleFileEdit,
+    PreviewRuleFileEdit,
+    LoadDirectHostOperation,
+    SaveDirectHostOperation,
+    PreviewDirectHostOperation,
+    OpenEditorDocument,
+    SaveEditorDocument,
+
+    // The view model names these actions by these names.
+    LoginGuest = EnterGuest,
+    RefreshState = Refresh,
+    SwitchNode = SelectNode,
+    SwitchProfile = SelectProfile,
+    ImportWholeClipboard = ImportProfileText,
+    UpdateNodeInventorySources = RefreshNodeProviders,
+
+    // The record views name the record loads by these names.
+    TrafficRecords = LoadTrafficRecords,
+    TrafficRecordsPage = LoadTrafficRecords,
+    InvitationRecords = LoadInvitationRecords,
+    InvitationRecordsPage = LoadInvitationRecords,
 }
 
 /// <summary>
@@ -136,6 +164,9 @@ public enum ConnectionPhase
     Connected,
     Disconnecting,
     Faulted,
+
+    // The views name the disconnected phase by this name.
+    Idle = Disconnected,
 }
 
 /// <summary>
@@ -162,6 +193,9 @@ public enum TunServiceState
     Stopped,
     Running,
     Transitioning,
+    // The service is installed but must be installed again, or repaired.
+    Reinstall,
+    Repair,
 }
 
 /// <summary>
@@ -197,6 +231,9 @@ public enum DepositMutationOutcome
 {
     Accepted,
     Unknown,
+
+    // The deposit window names an accepted deposit by this name.
+    Success = Accepted,
 }
 
 public enum CommissionMutationKind
@@ -240,6 +277,9 @@ enum PlanChangeChoice
     Cancel,
     Continue,
     Renew,
+
+    // The purchase flow names the unanswered choice by this name.
+    None = Cancel,
 }
 
 enum RoutingEditorSection

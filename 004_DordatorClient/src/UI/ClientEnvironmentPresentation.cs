@@ -9,7 +9,7 @@ namespace Dordator.Client.UI;
 /// Each field is already passed through VersionText, so it is never null, blank, over 160
 /// characters or holding control characters.
 /// </summary>
-internal sealed record ClientVersionInfo(string Version, string Build, string Core);
+internal sealed record ClientVersionInfo(string Version, string Build, string BundledCore);
 
 internal readonly record struct LocalAddressCandidate(IPAddress Address, DuplicateAddressDetectionState State);
 

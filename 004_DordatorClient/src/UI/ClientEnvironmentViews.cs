@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 
 namespace Dordator.Client.UI;
+using Control = System.Windows.Controls.Control;
 
 internal sealed class LocalProxyAddressesView : StackPanel
 {

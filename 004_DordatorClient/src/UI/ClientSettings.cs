@@ -87,6 +87,15 @@ public sealed record ClientSettings
 
     public int AutoRefreshMinutes { get; init; } = 480;
     internal const string DefaultTestUrl = "http://cp.cloudflare.com/generate_204";
+    /// <summary>Prefixes of the e-mail code deadline keys (ClientSnapshot.EmailCodeKey).</summary>
+    internal const string RegistrationCodeDeadlinePrefix = "register:";
+    internal const string PasswordResetCodeDeadlinePrefix = "reset:";
+    /// <summary>The mode in which the Global group chooses among every node.</summary>
+    internal const string AutomaticMode = "global";
+    /// <summary>The mode in which no node can be chosen: traffic goes direct.</summary>
+    internal const string MixMode = "direct";
+    /// <summary>The mode in which the Global group carries all traffic.</summary>
+    internal const string ProxyMode = "global";
     public string TestUrl { get; init; } = DefaultTestUrl;
     internal const int DefaultTestTimeoutMs = 10000;
     public int TestTimeoutMs { get; init; } = DefaultTestTimeoutMs;

@@ -1,12 +1,13 @@
 using Dordator.Client.Localization;
 using Dordator.Client.Runtime;
-using Dordator.Client.Services;
 using Dordator.Shared;
 
 namespace Dordator.Client.UI;
 
 public sealed record ClientSnapshot
 {
+    /// <summary>The home page's text while no profile is chosen.</summary>
+    internal const string WaitingMessage = "Waiting for a profile";
     public TunServiceInfo TunService { get; init; }
     public ProfileImportResult ProfileImportResult { get; init; }
     public ProxyRecoveryInfo ProxyRecovery { get; init; }

@@ -11,6 +11,7 @@ using Dordator.Client.Localization;
 using Dordator.Client.ViewModels;
 
 namespace Dordator.Client.UI;
+using Control = System.Windows.Controls.Control;
 
 /// <summary>Balance transfer and withdrawal form with disabled-reason composer enforcement.</summary>
 internal static class CommissionWindow {

@@ -15,7 +15,7 @@ internal static class ContextHelp {
     // language when the language changes.
     BindingOperations.SetBinding(tip, AutomationProperties.NameProperty, new MultiBinding {
       Converter = HelpNameConverter.Instance,
-      Bindings = { new Binding { Source = title }, new Binding(nameof(L.Version)) { Source = L.BindingSource } }
+      Bindings = { new Binding { Source = title }, new Binding(nameof(L.BindingSource.Revision)) { Source = L.BindingSource } }
     });
     return tip;
   }

@@ -12,6 +12,7 @@ using System.Windows.Automation;
 using HtmlAgilityPack;
 
 namespace Dordator.Client.UI;
+using Control = System.Windows.Controls.Control;
 
 // Borderless text display control suited for WPF
 internal sealed class AccountDisplayText : TextBox

@@ -1,4 +1,3 @@
-using Dordator.Client.UI.Configuration;
 
 namespace Dordator.Client.UI;
 

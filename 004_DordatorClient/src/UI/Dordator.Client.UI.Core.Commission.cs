@@ -1,9 +1,5 @@
 using System.Net.Http;
 using System.Text.Json;
-using Shared;
-using Dordator.Client.UI.Configuration;
-using Dordator.Client.UI.Constants;
-using Dordator.Client.UI.Services;
 
 namespace Dordator.Client.UI;
 public sealed record CommissionMutationResult(

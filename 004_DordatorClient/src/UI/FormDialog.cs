@@ -9,6 +9,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 
 namespace Dordator.Client.UI;
+using Control = System.Windows.Controls.Control;
 
 public sealed class FormDialog : Window
 {
@@ -157,12 +158,23 @@ public sealed class FormDialog : Window
         actionFooter.Content = content;
     }
 
-    public FormDialog AddText(string key, string label, string value = "", bool multiline = false, bool readOnly = false, double minHeight = 130)
+    /// <summary>
+    /// A height makes the box multi-line with that minimum height. A required field, or one that
+    /// does not allow an empty value, is marked as required for assistive technology; an emoji
+    /// field falls back to the emoji font. The form lays every label above its field, so
+    /// preferNameColumn changes nothing.
+    /// </summary>
+    public FormDialog AddText(string key, string label, string value = "", bool multiline = false, bool readOnly = false, double minHeight = 130,
+        bool required = false, bool preferNameColumn = true, double? height = null, bool emoji = false, double? width = null, bool allowEmpty = true)
     {
+        if (height is { } fixedHeight) { multiline = true; minHeight = fixedHeight; }
         // Reusing a key overwrites both the label and field lookups. The earlier controls stay in
         // the form but can no longer be reached by key.
         labels[key] = AddLabel(label);
         var box = new TextBox { Text = value, IsReadOnly = readOnly, AcceptsReturn = multiline, TextWrapping = multiline ? TextWrapping.Wrap : TextWrapping.NoWrap };
+        if (width is { } fixedWidth) { box.Width = fixedWidth; box.HorizontalAlignment = HorizontalAlignment.Left; }
+        if (emoji) box.FontFamily = new FontFamily("Segoe UI, Segoe UI Emoji");
+        AutomationProperties.SetIsRequiredForForm(box, required || !allowEmpty);
         // The maximum height is never below the minimum. For example, minHeight 300 gives
         // MaxHeight 300, and 130 gives 260.
         if (multiline) { box.MinHeight = minHeight; box.MaxHeight = Math.Max(minHeight, 260); box.VerticalContentAlignment = VerticalAlignment.Top; box.VerticalScrollBarVisibility = ScrollBarVisibility.Auto; }
@@ -200,7 +212,7 @@ public sealed class FormDialog : Window
         return this;
     }
 
-    public FormDialog AddChoice(string key, string label, IEnumerable<KeyValuePair<string, string>> choices)
+    public FormDialog AddChoice(string key, string label, params IEnumerable<KeyValuePair<string, string>> choices)
     {
         labels[key] = AddLabel(label);
         // The choices are copied into an array, so later changes to the source do not show. The

@@ -95,7 +95,7 @@ internal static class GlobalNodePicker
             : null;
         var selectedRow = selected is null
             ? null
-            : source[(selected.Value.Leaf, selected.Value.Encoded)].FirstOrDefault();
+            : source[(selected.Value.Group, selected.Value.Name)].FirstOrDefault();
         // Leaves exposed by Global and every option whose selection can move it. Target selectors double as parent
         // groups, so the two sets deliberately overlap (for example P-yun/P-tttGame/ROOT).
         var directions = Routes(global, groups);
@@ -138,7 +138,7 @@ internal static class GlobalNodePicker
                 (!existing.Option.CanSelect || canSelect) && (existing.Option.CanSelect != canSelect || current))
                 // Keep this group's display fields (including kind-specific speed visibility) with the reachable route.
                 options[nodeKey] = (row with { Group = global.Name, Kind = global.Kind, IsSelected = current || expected,
-                    CanPinCurrentExit = expected && selected is { IsOfflineSelection: false },
+                    CanPinCurrentExit = expected && selectedRow is { IsOfflineSelection: false },
                     CanSelect = canSelect, IsOfflineSelection = current && row.IsOfflineSelection }, route);
         }
         // Offline grouping has no selector tree at all; this traversal is only an old-state compatibility fallback.

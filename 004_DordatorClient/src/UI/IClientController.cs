@@ -6,6 +6,8 @@ public interface IClientController : IAsyncDisposable
     event EventHandler? Changed;
     Task RefreshAsync(CancellationToken cancellationToken = default);
     Task ExecuteAsync(ClientRequest request, CancellationToken cancellationToken = default);
+    Task<NodeGroupState> RefreshNodesAsync(CancellationToken cancellationToken = default);
+    Task<System.Text.Json.JsonElement> ReadActionAsync(long actionId, CancellationToken cancellationToken = default);
     /// <summary>
     /// Default members let implementations skip TUN status refresh and announcement fetching;
     /// announcements then come from the current snapshot.

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Emoji.Wpf;
+using TextBlock = Emoji.Wpf.TextBlock;
 using Dordator.Client.Localization;
 using Dordator.Client.ViewModels;
 

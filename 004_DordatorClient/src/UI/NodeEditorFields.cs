@@ -4,7 +4,7 @@ using Dordator.Client.Localization;
 
 namespace Dordator.Client.UI;
 
-internal static class NodeEditorFields
+internal static partial class NodeEditorFields
 {
     internal const string VisionFlow = "xtls-rprx-vision";
 
@@ -12,7 +12,8 @@ internal static class NodeEditorFields
     [
         "Security", "Transport", "Flow", "Sni", "AllowInsecure", "Alpn", "Fingerprint",
         "CertificatePin", "PublicKey", "ShortId", "WsPath", "WsHost", "GrpcServiceName",
-        "H2Host", "H2Path", "HttpMethod", "HttpPath", "HttpHost"
+        "H2Host", "H2Path", "HttpMethod", "HttpPath", "HttpHost",
+        Encryption, LineLayer, PrependFlags, Ech, EchSni, VerifyPeerCertByName
     ];
 
     internal static readonly string[] ClientFingerprints =
@@ -76,7 +77,7 @@ internal static class NodeEditorFields
         if (node["Transport"] is { } transportNode && (transportNode as JsonValue)?.TryGetValue<string>(out _) != true) unsupported.Add("Transport");
         foreach (string key in Keys.Where(x => x is not ("Security" or "Transport")))
         {
-            string[] path = Path(node, key);
+            string[] path = FieldPath(node, key);
             JsonNode? raw = Get(node, path);
             bool parentsEditable = ParentsEditable(node, path);
             string value = "";
@@ -259,7 +260,7 @@ internal static class NodeEditorFields
             else parsed = value.Length == 0 ? null : JsonValue.Create(value);
             // The path is resolved against the original so WsHost and HttpHost reuse the existing
             // Host header's casing.
-            Write(root, Path(original, key), parsed);
+            Write(root, FieldPath(original, key), parsed);
         }
 
         // The pin is checked on the result, so turning security on also validates a pin that was
@@ -327,7 +328,7 @@ internal static class NodeEditorFields
 
     private static bool IsList(string name) => name is "Alpn" or "H2Host" or "HttpPath" or "HttpHost";
 
-    private static string[] Path(JsonObject original, string name) => name switch
+    private static string[] FieldPath(JsonObject original, string name) => name switch
     {
         "Sni" => [SniKey(Text(original, "Protocol"))],
         "PublicKey" or "ShortId" => ["RealityOptions", name],

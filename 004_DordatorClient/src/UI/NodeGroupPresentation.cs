@@ -2,11 +2,16 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using Dordator.Client.Localization;
-using Dordator.Client.Support;
 namespace Dordator.Client.UI;
 
 internal sealed record NodeGroupPresentation(NodeGroupItem Primary, IReadOnlyList<NodeGroupItem> Choices, IReadOnlyList<NodeGroupItem> OtherGroups)
 {
+    /// <summary>The group that the rule mode's final match hands traffic to.</summary>
+    internal const string MatchHandlerName = ProxyGroupKinds.Global;
+    /// <summary>The latency label of a node that has not been tested.</summary>
+    internal const string UntestedLabel = "Untested";
+    /// <summary>The group that lists every node when the mode chooses nodes automatically.</summary>
+    internal const string DefaultName = ProxyGroupKinds.Global;
     /// <summary>
     /// An empty protocol yields the fallback argument even when name is set. A known name maps to
     /// its label; an unknown one returns protocol as given, untrimmed.

@@ -64,8 +64,8 @@ sealed class NodeGroupsPanel : IDisposable
 		rangeChoice.ItemTemplate = new() { VisualTree = rangeText };
 		rangeChoice.ItemsSource = new[]
 		{
-			new KeyValuePair<string, string>(ModeKeys.Configured, UiKeys.CurrentGroup),
-			new KeyValuePair<string, string>(ModeKeys.Auto, UiKeys.AllGroups)
+			new ValueChoice(ModeKeys.Configured, UiKeys.CurrentGroup),
+			new ValueChoice(ModeKeys.Auto, UiKeys.AllGroups)
 		};
 		rangeChoice.SelectionChanged += (_, _) =>
 		{

@@ -37,7 +37,7 @@ internal static partial class ProfileEditors
 					if(!current())return Task.FromResult(false);exitJson=json;
 					form.SetValue(LanguageKeys.ProfileChainExit,NodeEditorWindow.Parse(json)[LanguageKeys.NodeName].ToString());
 					form.SetValue(LanguageKeys.ProfileChainStatus,L.T(LanguageKeys.ProfileChainSelected));return Task.FromResult(true);
-				},current,model,runtimePlan:true);
+				},current,model,exit:true);
 			editor.ShowDialog();
 		},LanguageKeys.ProfileChainExit);
 		form.OnSubmit=async ui=>

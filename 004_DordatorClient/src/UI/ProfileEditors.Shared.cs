@@ -2,10 +2,10 @@ namespace Dordator.Client.UI;
 using System.Linq;
 using System.Windows;
 using Localization;
-using NetworkTools;
 using System.Collections.Generic;
 using System.ComponentModel;
 using Dordator.Client.ViewModels;
+using WorkerPhase = Dordator.Client.UI.ConnectionPhase;
 
 internal static partial class ProfileEditors
 {

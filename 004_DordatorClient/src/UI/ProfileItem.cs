@@ -14,6 +14,12 @@ public sealed record ProfileItem(string Id, string Name, string Source, string U
 
     public bool CanRefresh { get; init; }
 
+    /// <summary>The active profile is the selected one.</summary>
+    public bool IsSelected => IsActive;
+
+    /// <summary>What activated the profile: a profile of its own ("profile"), unless set otherwise.</summary>
+    public string ActivatedKind { get; init; } = "profile";
+
     /// <summary>
     /// Defaults to empty rather than null, so callers can compare revisions without a null check.
     /// </summary>

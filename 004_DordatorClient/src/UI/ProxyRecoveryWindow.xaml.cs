@@ -6,6 +6,7 @@ using System.Windows.Media;
 using Dordator.Client.Localization;
 
 namespace Dordator.Client.UI;
+using Control = System.Windows.Controls.Control;
 
 internal sealed class ProxyRecoveryWindow : Window
 {

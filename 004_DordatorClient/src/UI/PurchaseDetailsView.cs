@@ -5,10 +5,12 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 using Dordator.Client.Localization;
 using Dordator.Client.ViewModels;
 
 namespace Dordator.Client.UI;
+using Control = System.Windows.Controls.Control;
 
 internal sealed class PurchaseDetailsView : UserControl, IDisposable
 {

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using Dordator.Client.Localization;
 
 namespace Dordator.Client.UI;
+using Control = System.Windows.Controls.Control;
 
 sealed class RecordRowsView : ScrollViewer
 {

@@ -10,6 +10,7 @@ using Dordator.Client.Runtime;
 using Dordator.Client.ViewModels;
 using M = System.Windows.Media;
 namespace Dordator.Client.UI;
+using Control = System.Windows.Controls.Control;
 
 /// <summary>
 /// Settings editor bound to the account, authentication state and guest state captured at

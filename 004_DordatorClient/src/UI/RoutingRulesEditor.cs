@@ -14,6 +14,7 @@ using Dordator.Client.Runtime;
 using Rule=Dordator.Client.Runtime.CustomRoutingRules.Rule;
 
 namespace Dordator.Client.UI;
+using Control = System.Windows.Controls.Control;
 
 /// <summary>
 /// Settings editor for the current profile's routing rules, proxy groups, configuration override

@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
-using Dordator.Shared.Data;
 
 namespace Dordator.Client.UI;
 
@@ -121,8 +120,3 @@ internal static partial class AutomationSettingsWindow {
     }
 }
 
-internal sealed record LocalAddressCandidate(IPAddress Address, DuplicateAddressDetectionState State);
-internal sealed record LocalNetworkAdapter(string Name, string Description, NetworkInterfaceType Type, OperationalStatus Status, IReadOnlyList<LocalAddressCandidate> Addresses);
-internal sealed record LocalAddressInventory(IReadOnlyList<LocalNetworkAdapter> Adapters, bool Incomplete = false);
-internal sealed record LocalProxyAddress(string Address, string InterfaceName, string Endpoint);
-internal sealed record ClientVersionInfo(string Version, string Build, string BundledCore);

@@ -95,6 +95,16 @@ public sealed record ConnectionItem(
     /// 获取或设置来源地址。
     /// </summary>
     public string Source { get; init; } = "";
+
+    /// <summary>The process that opened the connection, where the core reports it.</summary>
+    public string ProcessName { get; init; } = "";
+
+    public string ProcessPath { get; init; } = "";
+
+    /// <summary>The connection search reads the destination and the chain under these names.</summary>
+    public string Target => Destination;
+
+    public string Detail => Chain;
 }
 
 /// <summary>

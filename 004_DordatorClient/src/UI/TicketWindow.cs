@@ -5,6 +5,7 @@ using Microsoft.Win32;
 using Dordator.Client.Localization;
 using Dordator.Client.ViewModels;
 namespace Dordator.Client.UI;
+using Control = System.Windows.Controls.Control;
 
 internal sealed class TicketWindow : Window
 {

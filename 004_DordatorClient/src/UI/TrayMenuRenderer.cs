@@ -1,6 +1,8 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
+using FontStyle = System.Drawing.FontStyle;
+using SystemColors = System.Drawing.SystemColors;
 
 namespace Dordator.Client.UI;
 

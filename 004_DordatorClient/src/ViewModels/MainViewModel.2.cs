@@ -70,8 +70,6 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         {
             nodeSearch = value;
             Notify(nameof(FilteredNodes));
-            Notify(nameof(AlwaysAutomaticNodes));
-            Notify(nameof(FilteredNodeCompanies));
             Notify(nameof(NoNodes));
             Notify(nameof(NoNodesText));
             Notify(nameof(NoNodesTitle));
@@ -194,36 +192,21 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         _ => L.T(L.UpdateTunService)
     };
     /// <summary>
-    /// Reads the tunnel service state once at window open. A cancelled control acquisition is
-    /// retried every 100 ms until the view model is disposed. Any other exception propagates to the
-    /// caller.
+    /// Reads the tunnel service state once at window open. A cancelled read is retried every
+    /// 100 ms until the view model is disposed. Any other exception propagates to the caller.
     /// </summary>
     internal async Task ReadTunServiceOnOpenAsync()
     {
-        await RuntimeService.NotifyObservedOwnerChangedAsync(default).ConfigureAwait(true);
         while (!disposed)
         {
             try
             {
-                TunServiceInfo service;
-                using (await RuntimeService.AcquireControlAsync(default).ConfigureAwait(true))
-                    service = RuntimeService.InspectTunServiceForInitialization();
-                // Disposal can happen while the control lock is held, so it is checked again
-                // before and inside the UI callback, so a disposed view model never receives
-                // state.
-                if (disposed) return;
-                UI(() =>
-                {
-                    if (disposed) return;
-                    State.TunService = service;
-                    RefreshBindings();
-                });
+                await controller.RefreshTunServiceStatusAsync(lifetime.Token).ConfigureAwait(true);
+                if (!disposed) RefreshBindings();
                 return;
             }
             catch (OperationCanceledException) when (!disposed)
             {
-                // Cancellation from the control lock is treated as transient here. The loop ends
-                // only on success, on disposal, or on a non-cancellation exception.
                 await Task.Delay(100).ConfigureAwait(true);
             }
         }
@@ -411,186 +394,56 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         : L.T(L.StartAPaidPlanWithInvitationAccessToViewYourInvit);
     private static bool Matches(string input, string query) =>
         input.Contains(query, StringComparison.OrdinalIgnoreCase);
+    /// <summary>
+    /// Loads the controller's state once at start; a failure leaves the view usable without a
+    /// node list.
+    /// </summary>
     public async Task InitializeAsync()
     {
-        UI(() => State.AccountNodeSyncIssue = null);
         try
         {
-            // Helper provisioning and provider inspection both run under the control lock. Any
-            // failure is swallowed so startup can continue without a node list.
-            using var ctl = await RuntimeService.AcquireControlAsync(lifetime.Token).ConfigureAwait(true);
-            ctl.Helper().StartProvisioning();
-            State.SetNodeProviders(await ctl.Helper().InspectNodeProvidersAsync(lifetime.Token).ConfigureAwait(true));
-            await RuntimeService.NotifyObservedOwnerChangedAsync(default).ConfigureAwait(true);
+            await controller.RefreshAsync(lifetime.Token).ConfigureAwait(true);
         }
         catch
         {
             // Initialization remains useful without node enumeration.
         }
-    }
-
-    internal Task<ProxyRecoveryInfo?> InspectProxyRecoveryAsync(CancellationToken ct)
-        => ExecuteProxyRecoveryAsync(new(ClientAction.InspectProxyRecovery), ct);
-
-    internal Task<ProxyRecoveryInfo?> EndProxyRecoveryAsync(string ticket, CancellationToken ct)
-        => ExecuteProxyRecoveryAsync(new(ClientAction.EndProxyRecovery) { Text = ticket }, ct);
-
-    private async Task<ProxyRecoveryInfo?> ExecuteProxyRecoveryAsync(ClientRequest request, CancellationToken ct)
-    {
-        // The credential is disposed in finally on every path, including failures.
-        var credential = new Credential(L.T(L.SystemProxyTransaction), L.T(L.SystemProxyCleanup));
-        try
+        finally
         {
-            using var ctl = await RuntimeService.AcquireControlAsync(ct).ConfigureAwait(true);
-            ctl.ApplyAuthentication(State);
-            var result = await ProxyRecoveryEngine.ExecuteAsync(State, credential, request, ct).ConfigureAwait(true);
-            // Portable recovery stays required only after a successful inspect. A successful end,
-            // or any failure result, clears it.
-            UI(() => State.PortableRecoveryRequired = result == OperationResult.Success
-                && request.Action != ClientAction.EndProxyRecovery);
-            return request.Action == ClientAction.InspectProxyRecovery && result == OperationResult.Success
-                ? await ProxyRecoveryEngine.InspectAsync(ctl.Helper(), ct).ConfigureAwait(true)
-                : null;
+            if (!disposed) RefreshBindings();
         }
-        catch (Exception ex) when (ClientRuntimeResourceErrors.Blocks(ex))
-        {
-            UI(() => State.OwnerResourceFailure = ClientRuntimeResourceFailure.Describe(RuntimeService.PortableMode, ex));
-        }
-        catch (Exception ex)
-        {
-            FileLog.Error("Could not inspect or end system proxy recovery", ex);
-            UI(() => State.Message = L.T(L.CouldNotRecheckSystemProxyRecovery));
-            // On an unexpected failure the full state is refreshed, so the UI does not keep stale
-            // recovery flags.
-            await DoActionAsync(new ClientRequest(ClientAction.RefreshState), ct).ConfigureAwait(true);
-        }
-        finally { credential.Dispose(); }
-        return null;
     }
 
     internal bool CanOpenScriptNotifications => !disposed && !lifetime.IsCancellationRequested;
 
+    // The script notification, rewrite cache, node detection and geo resource requests go to the
+    // controller as they are; a failure reaches the caller as an exception.
     internal async Task ExecuteScriptNotificationAsync(ClientRequest request)
     {
-        try { await NotificationService.ShowScriptNotificationAsync(request.Text, request.Notification).ConfigureAwait(true); }
-        finally { request.Notification?.Dispose(); }
+        try { await controller.ExecuteAsync(request, lifetime.Token).ConfigureAwait(true); }
+        finally { if (!disposed) RefreshBindings(); }
     }
 
     internal async Task ExecuteRewriteScriptCacheAsync(ClientRequest request)
     {
-        if (request.Text is not { Length: > 0 } identifier)
-            throw new ArgumentException(L.T(L.InvalidScriptOverrideCacheIdentifier), nameof(request));
-        try
-        {
-            var result = await State.Helper().RewriteScriptCacheAsync(identifier, default).ConfigureAwait(true);
-            // A recovery-mode result resets the workflow and refreshes the state. The message
-            // depends on whether the client runs in portable mode.
-            if (LocalControlProtocol.RecoveryModeText == result)
-            {
-                State.ApplyRecoveryMode(new WorkflowSnapshot());
-                State.Message = RuntimeService.PortableMode
-                    ? L.T(L.PortableWorkingDataCouldNotBeCloned)
-                    : L.T(L.CloudProfileWasReusedBecauseTheCurrentProfileIsUnsafe);
-                await DoActionAsync(new ClientRequest(ClientAction.RefreshState), lifetime.Token).ConfigureAwait(true);
-            }
-            else if (LocalControlProtocol.CancelledText == result)
-            {
-                State.Message = L.T(L.TheSubscriptionChangedWhileTheOverrideWasBeingSaved);
-            }
-            else if (result == ShortcutManager.Outcomes.DesktopShortcutAlreadyCurrent)
-            {
-                State.Message = L.T(L.TheShortcutAlreadyUsesTheCurrentClient);
-            }
-            else
-            {
-                // Only the repointed and created outcomes are valid past this point. Anything else
-                // is logged and thrown, so no message is shown.
-                if (result is not (ShortcutManager.Outcomes.DesktopShortcutRepointed or ShortcutManager.Outcomes.DesktopShortcutCreated))
-                {
-                    FileLog.Error("Desktop shortcut synchronization returned an unrecognized script-cache result.");
-                    throw new InvalidDataException(L.T(L.TheClientProducedAnUnrecognizedShortcutResult));
-                }
-                State.Message = result == ShortcutManager.Outcomes.DesktopShortcutRepointed
-                    ? L.T(L.DesktopShortcutsForThisInstallationNowUseTheCurrentClien)
-                    : L.T(L.ACurrentClientDesktopShortcutWasCreatedForThisSubscripti);
-            }
-        }
-        finally { request.Notification?.Dispose(); }
+        try { await controller.ExecuteAsync(request, lifetime.Token).ConfigureAwait(true); }
+        finally { if (!disposed) RefreshBindings(); }
     }
 
     internal async Task ExecuteNodeDetectionAsync(ClientRequest request, CancellationToken ownerToken)
     {
-        // A null Text is keyed as the empty string, consistently across every update and the final
-        // removal.
-        UI(() => State.NodeDetectionUpdates[request.Text ?? ""] = L.T(L.Detecting));
-        try
-        {
-            var (_, nodes) = await State.Helper().DetectNodesAsync(request.Text ?? "", 20, ownerToken).ConfigureAwait(true);
-            UI(() => State.NodeDetectionUpdates[request.Text ?? ""] = L.F(L.NodeDetectionCompleteCount, nodes.Length));
-        }
-        catch (Exception ex) when (!ownerToken.IsCancellationRequested)
-        {
-            FileLog.Error("Node detection failed", ex);
-            UI(() => State.NodeDetectionUpdates[request.Text ?? ""] = ClientMessages.OperationFailed(ex));
-        }
-        finally
-        {
-            // The status entry is always removed at the end, so completion and failure texts are
-            // transient. A cancellation by the owner token leaves the status as "detecting" until
-            // this removal runs.
-            UI(() => State.NodeDetectionUpdates.Remove(request.Text ?? ""));
-        }
+        using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token, ownerToken);
+        try { await controller.ExecuteAsync(request, cancellation.Token).ConfigureAwait(true); }
+        finally { if (!disposed) RefreshBindings(); }
     }
 
     internal async Task ExecuteGeoResourcesAsync(ClientRequest request, CancellationToken ownerToken)
     {
-        List<string> updates = [];
-        try
-        {
-            var report = await GeoResourceUpdateCoordinator.UpdateAsync(
-                updates.Add, ownerToken, RuntimeService.ConfigurationMutex).ConfigureAwait(true);
-            UI(() => State.Message = report.Message, DispatcherPriority.Send);
-        }
-        catch (Exception ex) when (!ownerToken.IsCancellationRequested)
-        {
-            FileLog.Error("GEO component update encountered an exception", ex);
-            UI(() => State.Message = ClientMessages.OperationFailed(ex));
-        }
-        finally
-        {
-            // Only the six most recent progress lines are kept, newest first. This runs even after
-            // a failure or cancellation.
-            UI(() => State.RuleResourceUpdates = String.Join(
-                Environment.NewLine, updates.TakeLast(6).Reverse()));
-        }
+        using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token, ownerToken);
+        try { await controller.ExecuteAsync(request, cancellation.Token).ConfigureAwait(true); }
+        finally { if (!disposed) RefreshBindings(); }
     }
 
-    internal async Task EditGeoSourcesAsync(bool download)
-    {
-        try
-        {
-            // Yields one tick before the modal editor opens, and again before verification, so
-            // pending UI work can run. Cancellation of the lifetime token aborts both steps.
-            await Task.Delay(1, lifetime.Token).ConfigureAwait(true);
-            var result = GeoSourceEditor.Edit(State.Settings, download, out var selection, out var editorError);
-            if (result is Outcome value && value == Outcome.Saved)
-            {
-                await Task.Delay(1, lifetime.Token).ConfigureAwait(true);
-                OpenAndVerify(selection);
-                UI(() => State.Message = L.T(L.GeoUrlsSaved));
-            }
-            else if (editorError is { } error)
-            {
-                FileLog.Error("GEO source editor could not be opened", error);
-                UI(() => State.Message = L.T(L.CouldNotOpenTheGeoUrlEditor));
-            }
-        }
-        catch (Exception ex)
-        {
-            // Exceptions are logged only when classified as operational, but the user always sees
-            // the failure message.
-            if (FileLog.IsOperational(ex)) FileLog.Error("GEO source edit encountered an exception", ex);
-            UI(() => State.Message = L.T(L.CouldNotOpenTheGeoUrlEditor));
-        }
-    }
+    /// <summary>Saves the geo source drafts, or with download updates the geo resources.</summary>
+    internal Task EditGeoSourcesAsync(bool download) => SaveGeoSourcesAsync(download);
 }

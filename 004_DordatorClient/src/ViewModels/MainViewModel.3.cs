@@ -29,54 +29,30 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         => left.GeoUrls == right.GeoUrls
             && left.GeoAutoUpdate == right.GeoAutoUpdate
             && left.GeoUpdateInterval == right.GeoUpdateInterval;
-    internal async Task<ProfileImportResult> ImportProfileAsync(ClientRequest request, CancellationToken ct)
+    internal async Task<ProfileImportResult?> ImportProfileAsync(ClientRequest request, CancellationToken ct)
     {
-        ProfileImportResult result = await controller.ImportProfileAsync(request, ct);
-        if (disposed)
-        {
-            return result;
-        }
-        await dispatcher.InvokeAsync(() =>
-        {
-            if (disposed)
-            {
-                return;
-            }
-            localizedMessage = null;
-            ShowProfileUpdateMessage("ProfileImportSummary",
-                result.DisplayName,
-                result.TotalNodes,
-                result.ImportedNodes,
-                result.ReplacedNodes,
-                result.PreservedNodes);
-        });
-        return result;
+        // The result counts only if it carries this request's id.
+        if (!await RunAsync(request, ct)) return null;
+        var id = request.ImportRequestId ?? request.ManualImportId;
+        return State.ProfileImportResult is { } result && result.RequestId == id ? result : null;
     }
     public async Task<bool> RunAsync(ClientRequest request,
         CancellationToken cancellationToken = default)
     {
-        if (request.Action == ClientAction.PrepareConnection)
+        // Connecting first lets the window flush its pending settings through
+        // PrepareConnectionAsync.
+        if (request.Action == ClientAction.Connect
+            && !await TryPrepareConnectionAsync(request, cancellationToken))
         {
-            return await PrepareRequestedConnectionAsync(request, cancellationToken);
+            return false;
         }
-        // While a latency test or inventory load runs, Disconnect first cancels it; if that fails
-        // and work is still active, the disconnect is refused. After a successful cancel the
-        // request falls through to the generic run below.
-        if (request.Action == ClientAction.Disconnect && latencyScope is not null)
+        if (request.Action == ClientAction.Disconnect)
         {
-            bool canceled = await CancelLatencyAsync();
-            if (!canceled && (IsTesting || IsLoadingNodeInventory))
-            {
-                return false;
-            }
+            return await RunConnectionControlAsync(request, cancellationToken);
         }
-        else if (request.Action == ClientAction.Disconnect)
+        if (request.Action is ClientAction.TestLatency or ClientAction.AutomaticTestLatency)
         {
-            return await RunDisconnectAsync(request, cancellationToken);
-        }
-        if (request.Action == ClientAction.Test)
-        {
-            return await RunLatencyAsync(request, cancellationToken);
+            return await RunLatencyAsync(request, mainPage: true, cancellationToken);
         }
         // Quick panel tests go only through RunQuickPanelLatencyAsync; arriving here they are
         // rejected.
@@ -84,357 +60,77 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         {
             return false;
         }
-        if (request.Action == ClientAction.RefreshProfile)
+        if (request.Action is ClientAction.UpdateProfile or ClientAction.UpdateAllProfiles
+            or ClientAction.CancelProfileRefresh)
         {
             return await RunProfileRefreshAsync(request, cancellationToken);
         }
-        if (request.Action is ClientAction.CollectGeo or ClientAction.DownloadGeo)
+        if (request.Action == ClientAction.RefreshNodeProviders)
         {
-            return await RunNodeSourceRefreshAsync(request, cancellationToken);
+            return await RunProfileAvailabilityAsync(request, cancellationToken);
         }
-        var snapshot = await controller.RunAsync(request, cancellationToken);
-        if (!disposed)
+        if (request.Action == ClientAction.LoadNodeInventory)
         {
-            await dispatcher.InvokeAsync(() => controller.ApplySnapshot(snapshot), DispatcherPriority.Send, cancellationToken);
+            return await RunInventoryControlAsync(request, cancellationToken);
         }
-        return true;
+        if (request.Action == ClientAction.SelectNode)
+        {
+            return await RunNodeChoiceAsync(request, cancellationToken);
+        }
+        return await RunForegroundAsync(request, cancellationToken);
+    }
+
+    /// <summary>
+    /// Runs any other action in the foreground: the model is busy meanwhile, and a failure shows
+    /// its message unless a stop (a newer generation) or a cancellation overtook the run.
+    /// </summary>
+    private async Task<bool> RunForegroundAsync(ClientRequest request, CancellationToken caller)
+    {
+        if (disposed || lifetime.IsCancellationRequested) return false;
+        using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token, caller);
+        var generation = foregroundGeneration;
+        foregroundCancellation = cancellation;
+        foregroundAction = request.Action;
+        Error = null;
+        IsBusy = true;
+        try
+        {
+            await controller.ExecuteAsync(request, cancellation.Token);
+            return !cancellation.IsCancellationRequested && generation == foregroundGeneration;
+        }
+        catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
+        {
+            return false;
+        }
+        catch (Exception ex)
+        {
+            if (generation == foregroundGeneration && !disposed) Error = ex.Message;
+            return false;
+        }
+        finally
+        {
+            // A stop takes the source over; only a run that still owns it ends the busy state.
+            if (ReferenceEquals(foregroundCancellation, cancellation))
+            {
+                foregroundCancellation = null;
+                foregroundAction = null;
+                if (!disposed) IsBusy = false;
+            }
+        }
     }
 
     internal void CancelConnectionPreparation() => connectionPreparation?.Cancel();
 
-    private async Task<bool> PrepareRequestedConnectionAsync(ClientRequest request,
-        CancellationToken caller)
-    {
-        CancellationTokenSource run;
-        // Swaps connectionPreparation under the lifetime lock so a concurrent cancel or dispose
-        // never sees a disposed source. The new source is linked to the caller and to the view
-        // model lifetime.
-        lock (lifetime)
-        {
-            connectionPreparation?.Dispose();
-            connectionPreparation = run = CancellationTokenSource.CreateLinkedTokenSource(
-                caller, lifetime.Token);
-        }
-        ClientSnapshot prepared;
-        try
-        {
-            prepared = await controller.PrepareConnectionIntentAsync(
-                request, run.Token);
-        }
-        finally
-        {
-            // Clears the field only if no later operation replaced it, so a newer run's source is
-            // kept.
-            lock (lifetime)
-                if (ReferenceEquals(connectionPreparation, run))
-                    connectionPreparation = null;
-        }
-        // A disposed view model skips applying the snapshot; the result is reported as not
-        // applied.
-        if (disposed) return false;
-        await dispatcher.InvokeAsync(() =>
-            controller.ApplySnapshot(prepared), DispatcherPriority.Send, caller);
-        return true;
-    }
-
-    private async Task<bool> RunDisconnectAsync(ClientRequest request,
-        CancellationToken caller)
-    {
-        CancellationTokenSource run;
-        lock (lifetime)
-        {
-            // Disconnect cancels any pending preparation before taking its place, and stops a main
-            // page latency test.
-            connectionPreparation?.Cancel();
-            connectionPreparation?.Dispose();
-            connectionPreparation = run = CancellationTokenSource.CreateLinkedTokenSource(
-                caller, lifetime.Token);
-            if (latencyScope is not null)
-                mainLatencyCancellation?.Cancel();
-        }
-        ClientSnapshot snapshot;
-        try
-        {
-            snapshot = await controller.RunAsync(request, run.Token);
-        }
-        finally
-        {
-            lock (lifetime)
-                if (ReferenceEquals(connectionPreparation, run))
-                    connectionPreparation = null;
-        }
-        if (!disposed)
-            await dispatcher.InvokeAsync(() =>
-                controller.ApplySnapshot(snapshot), DispatcherPriority.Send, caller);
-        return true;
-    }
-
-    private async Task<bool> RunLatencyAsync(ClientRequest request,
-        CancellationToken caller, bool mainPage = true)
-    {
-        (string Account, string Profile, string Mode) scope = request.AutomationAccountIdentity is { } account
-            ? (account, request.ProfileId ?? string.Empty, request.Mode)
-            : (State.AutomationAccountIdentity, State.ProfileId, State.Settings.Mode);
-        SingleConnectionSession session = ((IClientRunController)controller).Session;
-        SingleConnectionOperation? testOperation = null;
-        SingleConnectionTarget? target = null;
-        bool disconnectWhenFinished = false;
-        // Only the main page test claims the single connection session; a busy session shows its
-        // localized reason and the test does not start.
-        if (mainPage)
-        {
-            (testOperation, target, disconnectWhenFinished, bool testCanceled, string? busyMessage) =
-                await session.TryEnterTest(scope, null, request.TestNodeName);
-            if (testCanceled)
-            {
-                return false;
-            }
-            if (busyMessage is not null)
-            {
-                await dispatcher.InvokeAsync(() => ShowMessage(
-                    ((IClientRunController)controller).Localize(busyMessage)), DispatcherPriority.Send);
-                return false;
-            }
-        }
-        CancellationTokenSource run;
-        lock (lifetime)
-        {
-            // A main page test replaces the connection preparation and runs under it, so
-            // disconnect or a later preparation cancels the test. Quick panel tests link only to
-            // the caller.
-            if (mainPage)
-            {
-                connectionPreparation?.Cancel();
-                connectionPreparation?.Dispose();
-                connectionPreparation = CancellationTokenSource.CreateLinkedTokenSource(
-                    caller, lifetime.Token);
-            }
-            run = CancellationTokenSource.CreateLinkedTokenSource(
-                mainPage ? connectionPreparation.Token : caller, lifetime.Token);
-            latencyCancellation = run;
-            if (mainPage)
-                mainLatencyCancellation = run;
-            // A new test starts with no cancel pending; latencyScope marks the test as active.
-            latencyCancelling = false;
-            latencyScope = scope;
-        }
-        try
-        {
-            await dispatcher.InvokeAsync(() =>
-            {
-                inventoryCancellation = null;
-                inventoryScope = null;
-                if (mainPage)
-                    localizedMessage = new((InboundActivation.LatencyTestStartedKey, null));
-                else
-                    ShowLocalizedMessage(InboundActivation.LatencyTestStartedKey);
-                RefreshBindings();
-            });
-            ClientSnapshot snapshot;
-            try
-            {
-                snapshot = testOperation is null
-                    ? await controller.RunLatencyAsync(request with
-                    {
-                        AutomationAccountIdentity = scope.Account,
-                        ProfileId = scope.Profile,
-                        Mode = scope.Mode
-                    }, run.Token)
-                    : await session.RunTestAsync(testOperation, target, (_, _) =>
-                        controller.RunLatencyAsync(request with
-                        {
-                            AutomationAccountIdentity = scope.Account,
-                            ProfileId = scope.Profile,
-                            Mode = scope.Mode
-                        }, run.Token), run.Token);
-            }
-            finally
-            {
-                // Always releases the session, even on failure or cancellation, optionally
-                // disconnecting if the session was connected only for the test.
-                session.ExitTest(testOperation, disconnectWhenFinished);
-            }
-            if (disposed) return true;
-            // Testing state and any message or error carried by the snapshot are cleared so the
-            // finished notice is shown.
-            var shown = snapshot with
-            {
-                IsTesting = false,
-                Error = null,
-                Message = null
-            };
-            await dispatcher.InvokeAsync(() =>
-            {
-                localizedMessage = (InboundActivation.LatencyTestFinishedKey, null);
-                controller.ApplySnapshot(shown);
-            }, DispatcherPriority.Send);
-            return true;
-        }
-        catch when (run.IsCancellationRequested && !disposed)
-        {
-            if (mainPage)
-            {
-                var inactive = State with
-                {
-                    IsTesting = false,
-                    Error = null,
-                    Message = null
-                };
-                await dispatcher.InvokeAsync(() =>
-                {
-                    localizedMessage = (InboundActivation.LatencyTestCancelledKey, null);
-                    controller.ApplySnapshot(inactive);
-                }, DispatcherPriority.Send);
-            }
-            return true;
-        }
-        finally
-        {
-            lock (lifetime)
-            {
-                if (mainPage && ReferenceEquals(mainLatencyCancellation, run))
-                    mainLatencyCancellation = null;
-            }
-            if (!disposed)
-            {
-                await dispatcher.InvokeAsync(() =>
-                {
-                    // Clears the scope only if no newer test replaced latencyCancellation.
-                    if (ReferenceEquals(latencyCancellation, run))
-                    {
-                        latencyCancellation = null;
-                        latencyScope = null;
-                    }
-                    inventoryCancellation = null;
-                    inventoryScope = null;
-                    RefreshBindings();
-                    CommandManager.InvalidateRequerySuggested();
-                }, DispatcherPriority.Send);
-            }
-        }
-    }
-
     internal Task<bool> RunQuickPanelLatencyAsync(ClientRequest request,
         CancellationToken ownerToken) =>
         request.Action == ClientAction.TestQuickPanel
-            ? RunLatencyAsync(request, ownerToken, mainPage: false)
+            ? RunLatencyAsync(request, mainPage: false, ownerToken)
             : Task.FromResult(false);
 
     internal void CancelMainLatency() => mainLatencyCancellation?.Cancel();
 
     internal Task<bool> RunNodeInventoryAsync(ClientRequest request,
-        CancellationToken ownerToken)
-    {
-        // No test node name marks a user started load. Automatic loads are skipped silently
-        // (reported as success) while the user looks at another account or the client is busy or
-        // remotely managed.
-        bool manual = request.TestNodeName == null;
-        bool visibleAccount = request.AutomationAccountIdentity is null
-            || string.Equals(request.AutomationAccountIdentity,
-                State.AutomationAccountIdentity, StringComparison.Ordinal);
-        if (!manual && (!visibleAccount || State.IsTesting
-            || State.IsChangingConnection || State.IsBusy
-            || State.RemoteManaged))
-            return Task.FromResult(true);
-        if (manual && State.IsTesting)
-        {
-            ShowLocalizedMessage(InboundActivation.NodeInventoryBusyKey);
-            return Task.FromResult(false);
-        }
-        (string Account, string Profile, string Mode) scope = request.AutomationAccountIdentity is { } account
-            ? (account, request.ProfileId ?? string.Empty, request.Mode)
-            : (State.AutomationAccountIdentity, State.ProfileId, State.Settings.Mode);
-        CancellationTokenSource run;
-        lock (lifetime)
-        {
-            if (manual)
-            {
-                mainLatencyCancellation?.Cancel();
-                connectionPreparation?.Cancel();
-                connectionPreparation?.Dispose();
-                connectionPreparation = CancellationTokenSource.CreateLinkedTokenSource(
-                    ownerToken, lifetime.Token);
-            }
-            // Manual loads run under connectionPreparation so disconnect and new connections
-            // cancel them; automatic loads link only to the owner token.
-            run = CancellationTokenSource.CreateLinkedTokenSource(
-                manual ? connectionPreparation.Token : ownerToken, lifetime.Token);
-            inventoryCancellation = run;
-            inventoryScope = scope;
-        }
-        return Task.Run(async () =>
-        {
-            try
-            {
-                dispatcher.Invoke(() =>
-                {
-                    if (manual)
-                        localizedMessage = new((InboundActivation.LatencyTestStartedKey, null));
-                    else
-                        localizedMessage = new((InboundActivation.NodeInventoryStartedKey, null));
-                    RefreshBindings();
-                });
-                var snapshot = await controller.RunLatencyAsync(request with
-                {
-                    AutomationAccountIdentity = scope.Account,
-                    ProfileId = scope.Profile,
-                    Mode = scope.Mode,
-                    TestNodeName = null,
-                    InventoryOnly = true
-                }, run.Token);
-                if (!disposed)
-                    await dispatcher.InvokeAsync(() =>
-                    {
-                        // The snapshot is applied only if the account and profile are still those
-                        // the load started for.
-                        if (State.AutomationAccountIdentity
-                            == scope.Account
-                            && State.ProfileId == scope.Profile)
-                            controller.ApplySnapshot(snapshot with
-                            {
-                                Message = null
-                            });
-                        if (manual)
-                            localizedMessage = (
-                                InboundActivation.LatencyTestFinishedKey, null);
-                    });
-                return true;
-            }
-            catch when (manual && run.IsCancellationRequested && !disposed)
-            {
-                await dispatcher.InvokeAsync(() =>
-                    localizedMessage = (
-                        InboundActivation.LatencyTestCancelledKey, null));
-                return true;
-            }
-            catch
-            {
-                if (!disposed)
-                    await dispatcher.InvokeAsync(() =>
-                        localizedMessage = manual
-                            ? (InboundActivation.LatencyTestFailedKey, null)
-                            : (InboundActivation.NodeInventoryFailedKey,
-                                InboundActivation.BackgroundTimeoutDetail));
-                // A failed automatic load still reports success so background scheduling
-                // continues; a failed manual load reports false.
-                return !manual;
-            }
-            finally
-            {
-                if (!disposed)
-                    await dispatcher.InvokeAsync(() =>
-                    {
-                        if (ReferenceEquals(inventoryCancellation, run))
-                        {
-                            inventoryCancellation = null;
-                            inventoryScope = null;
-                        }
-                        RefreshBindings();
-                        CommandManager.InvalidateRequerySuggested();
-                    });
-            }
-        });
-    }
+        CancellationToken ownerToken) => RunInventoryControlAsync(request, ownerToken);
 
     private bool LatencyScopeCurrent((string Account, string Profile, string Mode) scope) =>
         !disposed
@@ -471,23 +167,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     }
 
     public Task<bool> RefreshAccountNodesAsync() =>
-        RunProfileRefreshAsync(new(ClientAction.RefreshAccount, string.Empty,
-            controller.Snapshot.Mode), CancellationToken.None);
+        RunProfileRefreshAsync(new(ClientAction.RefreshSubscription), CancellationToken.None);
     public Task<bool> RefreshSelectedNodesAsync() =>
-        RunProfileRefreshAsync(new(ClientAction.RefreshProfile, string.Empty,
-            controller.Snapshot.Mode), CancellationToken.None);
-
-    private async Task<bool> RunNodeSourceRefreshAsync(ClientRequest request,
-        CancellationToken caller)
-    {
-        var snapshot = await controller.RunAsync(request, caller);
-        if (disposed)
-            return false;
-        await dispatcher.InvokeAsync(() =>
-            controller.ApplySnapshot(snapshot),
-            DispatcherPriority.Send, caller);
-        return true;
-    }
+        RunProfileRefreshAsync(new(ClientAction.UpdateProfile) { Id = State.ProfileId }, CancellationToken.None);
 
     public void ShowError(string text) { Error = text; Message = null; }
     public void ShowMessage(string text) { Message = text; Error = null; }
@@ -609,71 +291,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             && !IsConnectionChanging && !NeedsStopRetry
             && !State.RecoveryWaiting
             && !State.PortableRecoveryRequired && !State.FolderSyncBusy;
-    internal async Task SaveInboundSettingsAsync()
-    {
-        var scope = inboundDraftScope ?? State;
-        var settings = scope.Settings with
-        {
-            PreserveInboundPorts = PreserveInboundPortsDraft,
-            Listeners = ListenersDraft
-        };
-        var request = new ClientRequest(ClientAction.Save, scope.ProfileId,
-            scope.Settings.Mode) with
-            {
-                AutomationAccountIdentity = scope.AutomationAccountIdentity,
-                Settings = settings
-            };
-        CancellationTokenSource call;
-        lock (lifetime)
-        {
-            connectionPreparation?.Cancel();
-            connectionPreparation?.Dispose();
-            // Saving settings replaces and cancels any connection preparation; the save is linked
-            // only to the lifetime.
-            connectionPreparation = call = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
-            inboundSavingSettings = settings;
-            inboundRequestScope = scope;
-            inboundCancellation = call;
-        }
-        try
-        {
-            var snapshot = await controller.ApplySettingsAsync(request, call.Token);
-            if (!disposed) await dispatcher.InvokeAsync(() =>
-            {
-                // A newer save took over; this result is dropped.
-                if (inboundCancellation != call)
-                {
-                    inboundSavingSettings = null;
-                    return;
-                }
-                // The saved snapshot is applied only while the profile scope still matches and
-                // settings are either unchanged or already the saved ones.
-                if (GeoSourceScopeCurrent(scope, settings))
-                {
-                    ResetInboundDraft();
-                    controller.ApplySnapshot(snapshot);
-                }
-                else
-                {
-                    inboundSavingSettings = null;
-                }
-            });
-        }
-        finally
-        {
-            // Only the save that still owns inboundCancellation clears the save state.
-            lock (lifetime)
-            {
-                if (ReferenceEquals(inboundCancellation, call))
-                {
-                    inboundCancellation = null;
-                    inboundSavingSettings = null;
-                    inboundRequestScope = null;
-                    RefreshBindings();
-                }
-            }
-        }
-    }
+    // Saving goes through RunSettingsAsync, which sends the draft as an ApplySettings request.
+    internal Task SaveInboundSettingsAsync() => RunSettingsAsync();
     private void RefreshInboundDraft()
     {
         // Same rule as the geo draft: drop the draft when the profile changed or settings diverged
@@ -700,7 +319,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     }
     public string StartupNoticeText => State.Notice;
     public string InterfaceLanguageLabel
-        => L.Languages.First(item => item.Id == L.CurrentLanguage).Label;
+        => L.Languages.First(item => item.Tag == L.CurrentLanguage).Name;
     private string? AccountProfileStatus
         => State.IsAuthenticated && !State.IsGuest && !State.IsAccountReady
             && State.ProfileId.Length == 0

@@ -3,12 +3,8 @@ using System.ComponentModel;
 using System.IO;
 using System.Text.Json;
 using Dordator.Client.Localization;
-using Dordator.Client.Resources;
-using Dordator.Client.Services;
-using Dordator.Client.Services.GeoResources;
 using Dordator.Client.UI;
 using System.Windows;
-using Dordator.Client.Infrastructure;
 
 namespace Dordator.Client.ViewModels
 {
@@ -29,9 +25,9 @@ namespace Dordator.Client.ViewModels
                     return;
             }
             var previous = nodeRowsState;
-            // Cached latency and selection may carry over only when account, profile, inventory
-            // revision, mode and the active profile's revision all match the previous snapshot; a
-            // first build (no previous snapshot) never carries over.
+            // Cached latency may carry over only when account, profile, inventory revision, mode
+            // and the active profile's revision all match the previous snapshot; a first build (no
+            // previous snapshot) never carries over.
             var profileRevisionUnchanged = previous != null &&
                                            previous.AutomationAccountIdentity == state.AutomationAccountIdentity &&
                                            previous.ProfileId == state.ProfileId &&
@@ -40,10 +36,10 @@ namespace Dordator.Client.ViewModels
                                            previous.Profiles.FirstOrDefault(p => p.Id == previous.ProfileId)?.Revision ==
                                            state.Profiles.FirstOrDefault(p => p.Id == state.ProfileId)?.Revision;
             var oldMembers = profileRevisionUnchanged
-                ? memberRows.ToDictionary(RowIdentity)
+                ? memberRows.GroupBy(RowIdentity).ToDictionary(x => x.Key, x => x.First())
                 : [];
             var oldInventory = profileRevisionUnchanged
-                ? inventoryRows.ToDictionary(RowIdentity)
+                ? inventoryRows.GroupBy(RowIdentity).ToDictionary(x => x.Key, x => x.First())
                 : [];
             // The visible rows are cleared only when the scope changed, so a rebuild under the
             // same scope keeps the list stable.
@@ -58,120 +54,75 @@ namespace Dordator.Client.ViewModels
             var targets = state.NodeInventoryTargets.GroupBy(x => x.Id, StringComparer.Ordinal)
                 .Where(x => x.Count() == 1).ToDictionary(x => x.Key, x => x.Single(), StringComparer.Ordinal);
 
-            memberRows = GlobalNodePicker.Rows(state).Select(row =>
+            memberRows = GlobalNodePicker.Rows(state).Select(source =>
             {
-                // A nested group row takes the details of its chosen child: a single manual member
-                // first, then an explicit fallback member, and only when no stored state exists a
-                // computed fallback free of conflicts. With no choice, or no matching child, the
-                // row keeps its group form.
-                if (row.IsNestedGroup)
+                NodeInventoryTarget? target = null;
+                if (source.TargetId is { Length: > 0 } sourceTargetId) targets.TryGetValue(sourceTargetId, out target);
+                var nestedGroup = source.IsNestedGroup
+                    ? state.NodeGrouping?.Groups.FirstOrDefault(group => group.Name == source.Name)
+                    : null;
+                // Target latency fields take priority over the source row, and the source values
+                // are used only when no inventory target is found. Nothing can be selected while
+                // the mode is Direct, nor a row whose target id is not unique.
+                var row = source with
                 {
-                    var nested = state.NodeGrouping?.Groups.FirstOrDefault(item => item.Name == row.Name);
-                    if (nested != null)
-                    {
-                        var nestedState = state.NodeGrouping!.GroupStates.TryGetValue(nested.Name, out var stored)
-                            ? stored
-                            : null;
-                        string? selected;
-                        if (nestedState is { ManualMembers.Count: 1 and var name })
-                            selected = name;
-                        else if (nestedState is { UseFallback: true, FallbackMember: not null and var name2 })
-                            selected = name2;
-                        else if (nestedState is null &&
-                                 NodeGroupPresentation.ConflictFreeFallback(nested, state.NodeGrouping.Groups, null) is
-                                     { } calculated)
-                            selected = calculated;
-                        else selected = null;
-                        if (selected != null)
-                        {
-                            var child = NodeGroupPresentation.Capture(nested, state.NodeInventoryTargets, state.NodeGrouping.Groups)
-                                .Rows.FirstOrDefault(item => item.Name == selected && item.Kind != NodeType.GroupOption);
-                            if (child != null)
-                                row = row with
-                                {
-                                    Name = child.Name,
-                                    DisplayName = child.DisplayName,
-                                    Address = child.Address,
-                                    Detail = L.T(StringTable.NodesNestedGroupDetail(1)) + NodeGroupPresentation.Normalize(nested.Kind) + L.T(StringTable.SettingsProfilePickerSeparator) + child.Name,
-                                    TargetId = child.TargetId,
-                                    Provider = child.Provider,
-                                    Probe = child.Probe,
-                                    Latency = child.Latency,
-                                    LatencyState = child.LatencyState,
-                                    Network = child.Network,
-                                    Chain = child.Chain,
-                                    IsSelected = child.IsSelected,
-                                    IsPinnedSelection = false,
-                                    IsExplicitSelection = false,
-                                    IsPendingActionFallback = false,
-                                    CanEdit = false
-                                };
-                        }
-                    }
-                }
+                    CanSelect = source.CanSelect && state.Settings.Mode != ProxyMode.Direct
+                        && (source.TargetId is not { Length: > 0 } || target is not null),
+                    VisibleName = nestedGroup is not null
+                        ? NodeGroupPresentation.DisplayName(nestedGroup)
+                        : target is null ? source.VisibleName : TargetLabel(target),
+                    Detail = nestedGroup is not null
+                        ? NestedGroupDetail(nestedGroup, state)
+                        : NodeGroupPresentation.ProtocolLabel(target?.Protocol ?? "", source.Name, source.Detail),
+                    DelayMs = target?.DelayMs ?? source.DelayMs,
+                    RawDelayMs = target?.RawDelayMs ?? source.RawDelayMs,
+                    IsLatencyStale = target?.IsLatencyStale ?? source.IsLatencyStale,
+                    DelayDivisor = target?.DelayDivisor ?? source.DelayDivisor,
+                    IsTesting = target?.IsTesting ?? source.IsTesting
+                };
                 // While not connected, the last latency for the same row identity is kept, so
                 // results survive until a new test replaces them.
-                if (state.Phase != ConnectionPhase.Connected &&
+                if (state.Phase != ConnectionPhase.Connected && row.DelayMs is null &&
                     oldMembers.TryGetValue(RowIdentity(row), out var previousRow))
-                    row = row with
-                    {
-                        LatencyState = previousRow.LatencyState,
-                        Latency = previousRow.Latency
-                    };
-                // A row is selectable only if its target id is unique in the inventory and route
-                // or provider rows are allowed by the settings.
-                return row with
-                {
-                    CanSelect = targets.TryGetValue(row.TargetId, out _) &&
-                                (!row.IsRoute || state.Settings.RouteChoices) &&
-                                (!row.IsProvider || state.Settings.ProviderChoices)
-                };
+                    row = row with { DelayMs = previousRow.DelayMs, RawDelayMs = previousRow.RawDelayMs };
+                if (target is not null) nodeRowTargets[row] = target;
+                return row;
             }).ToArray();
             // Only members of the primary group that match the search decide which inventory
             // targets are listed; the lookup key pairs name with target id.
             var primaryMembers = memberRows.Where(row => row.Group == primary?.Name && MatchesNodeMember(row))
                 .ToLookup(row => (row.Name, row.TargetId));
-            inventoryRows = state.NodeInventoryTargets.Where(target => primaryMembers[(target.Name, target.Id)].Any())
+            inventoryRows = state.NodeInventoryTargets.Where(target => targets.ContainsKey(target.Id))
                 .Select(target =>
                 {
-                    // An old inventory row is reused only when it was explicitly selected, or is a
-                    // chained target shown as selected, and still points at the same target id;
-                    // otherwise latency and selection come fresh from the target.
-                    var old = oldInventory.TryGetValue(RowIdentity(target), out var row) &&
-                              (row.IsExplicitSelection ||
-                               target.IsChained &&
-                               row.IsVisualSelection) && row.TargetId == target.Id
-                        ? row
-                        : null;
-                    return new NodeItem
+                    // Member details are copied only when exactly one member row has this name and
+                    // target id. With none or several matches, the row falls back to empty group
+                    // and kind, cannot be selected, and is labelled as a test node.
+                    var matches = primaryMembers[(target.Name, target.Id)].ToArray();
+                    var current = matches.Length == 1 ? matches[0] : null;
+                    var row = new NodeItem(target.Name, current?.Group ?? string.Empty, current?.Kind ?? string.Empty,
+                        target.DelayMs, current?.IsSelected == true, target.IsTesting)
                     {
-                        Name = target.Name,
-                        DisplayName = target.Name,
-                        Address = target.Address,
-                        Detail = TargetLabel(target),
-                        Kind = target.Kind,
                         TargetId = target.Id,
-                        Provider = target.Provider,
-                        Group = target.Group,
-                        ProfileId = state.ProfileId,
-                        Probe = target.Probe,
-                        Latency = old?.Latency ?? 0,
-                        LatencyState = old?.LatencyState ?? L.T(StringTable.NodesLatencyIdle),
-                        Network = old?.Network,
-                        Chain = target.Chain,
-                        IsSelected = old?.IsSelected ?? target.IsSelected,
-                        IsExplicitSelection = old?.IsExplicitSelection ?? target.IsSelected,
-                        IsDisplaySelection = old?.IsDisplaySelection ?? target.IsSelected,
-                        IsPinnedSelection = old?.IsPinnedSelection ?? target.IsPinned,
-                        IsPendingActionFallback = old?.IsPendingActionFallback ?? false,
-                        IsCustom = target.IsCustom,
-                        CanEdit = false,
-                        CanSelect = targets.TryGetValue(target.Id, out _) &&
-                                    (state.Settings.Mode == ClientSettings.MixMode ||
-                                     state.Settings.RouteChoices) &&
-                                    (state.Settings.Mode == ClientSettings.MixMode ||
-                                     state.Settings.ProviderChoices)
+                        VisibleName = TargetLabel(target),
+                        IsChained = target.IsChained,
+                        CanSelect = current?.CanSelect == true,
+                        CanPinCurrentExit = current?.CanPinCurrentExit == true,
+                        IsOfflineSelection = current?.IsOfflineSelection == true,
+                        RawDelayMs = target.RawDelayMs,
+                        DelayDivisor = target.DelayDivisor,
+                        IsLatencyStale = target.IsLatencyStale,
+                        Detail = string.Join("  ·  ", new[]
+                        {
+                            NodeGroupPresentation.ProtocolLabel(target.Protocol, target.Name, string.Empty),
+                            current is null ? L.T("测试节点") : string.Empty
+                        }.Where(text => text.Length > 0))
                     };
+                    // Reuse the previous row instance when the rebuilt record is equal to it, so
+                    // unchanged rows keep their object identity.
+                    if (oldInventory.TryGetValue(RowIdentity(row), out var existing) && existing == row) row = existing;
+                    nodeRowTargets[row] = target;
+                    return row;
                 })
                 .ToArray();
         }
@@ -254,75 +205,6 @@ namespace Dordator.Client.ViewModels
                 ExpectedInventoryRevision = nodeRowsState.NodeInventoryRevision,
                 ExpectedNodeTargetId = row.TargetId
             };
-        }
-
-        async Task<bool> RunNodeSelectionAsync(ClientRequest request, CancellationToken caller)
-        {
-            // Guards against overlapping selections; the flag is cleared in finally on every path.
-            if (selectingNode) return false;
-            selectingNode = true;
-            RefreshBindings();
-            var request1 = await Foreground("NodeSelection", cancellationSource =>
-            {
-                cancellationSource.Add(new OperationCancellation
-                    { Token = caller, Observer = value => userCancellations = value });
-                return request;
-            });
-            try
-            {
-                using var guarded = await Foreground("NodeSelectionGuard");
-                var result = await backend.Guarded(request1, guarded.Token);
-                // A cleared cancellation observer means the user cancelled, so the pending refresh
-                // is discarded and the result ignored.
-                if (userCancellations == null)
-                {
-                    result.DiscardPendingRefresh();
-                    return false;
-                }
-
-                var transition = result.Transition;
-                // During an account switch the transition text names the old and new account
-                // instead of the selection.
-                if (result.StateUpdated &&
-                    result.State.AccountSwitch is
-                        { Phase: AccountSwitchPhase.Starting or AccountSwitchPhase.Switching, OldAccount: not null })
-                    transition = new ClientTransition(ClientAction.SwitchAccount,
-                        $"{L.T(StringTable.MainTransitionStoppingPrefix)}{result.State.AccountSwitch.OldAccount.Name}{L.T(StringTable.ActivePhasesTransitionMiddle)}{result.State.AccountSwitch.NewAccount.Name}");
-                // State is applied only if it was updated and its scope still matches the request;
-                // a whole-clipboard import never takes state here.
-                var acceptsState = result.StateUpdated &&
-                                   request1.Action != ClientAction.ImportWholeClipboard &&
-                                   !ScopeChanged(request1, result.State);
-                if (acceptsState) Apply(result.State);
-                if (acceptsState && result.HasNodeInventoryUpdate)
-                    ApplyConfirmedNodeInventoryUpdate(result.State, result.NodeInventoryUpdate, persist: false);
-                if (acceptsState && result.HasGeoUpdate)
-                    ApplyConfirmedGeoUpdate(result.State, result.GeoUpdate, persist: false);
-                if (acceptsState) Reboot("NodeSelectionAcceptedState", result);
-                // A rejected state still rebuilds from the result's projection, and presentation
-                // tied to authentication is purged when authentication changed.
-                if (!acceptsState)
-                {
-                    RebootWithProjection("NodeSelectionRejectedStateProjection", result);
-                    await Reboot("NodeSelectionRejectedState");
-                    if (AuthenticationChanged())
-                        PurgeAuthenticatedPresentation();
-                }
-
-                await P(result);
-                return true;
-            }
-            catch (Exception ex)
-            {
-                await ApplyInterrupted(ex);
-                return false;
-            }
-            finally
-            {
-                selectingNode = false;
-                userCancellations = null;
-                await UI(RefreshBindings);
-            }
         }
 
         /// <summary>

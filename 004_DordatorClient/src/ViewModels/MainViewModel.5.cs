@@ -1,19 +1,9 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Microsoft.Win32;
-using Dordator.Client.Configuration;
-using Dordator.Client.Connection;
-using Dordator.Client.Diagnostics;
-using Dordator.Client.Updates;
-using Dordator.Client.Profiles;
 using Dordator.Client.Localization;
 using Dordator.Client.Runtime;
-using Dordator.Client.Services;
 using Dordator.Client.UI;
-using Dordator.Client.Updates.Desktop;
-using Dordator.Client.Wpf.Services;
-using Dordator.Client.Wpf.UI;
-using Dordator.Client.Wpf.Views;
 
 namespace Dordator.Client.ViewModels;
 
@@ -186,7 +176,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                     ? GeoAutoUpdateChoice == 1
                     : null
             };
-            settings.GeoUpdateInterval = interval;
+            settings = settings with { GeoUpdateInterval = interval };
         }
         else
         {
@@ -339,144 +329,5 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 RefreshBindings();
             }
         }
-    }
-
-    public void RebuildNodeRows()
-    {
-        var state = State;
-        nodeRowTargets.Clear();
-        IReadOnlyList<NodeItem> normal;
-        NodeGroupItem? primary = null;
-        if (state.IsOfflineReview && state.OfflineReview is { } offline)
-        {
-            primary = offline.Primary;
-            normal =
-            [
-                ..offline.Members.Select(member => member.Node)
-            ];
-        }
-        else if (state.NodeGrouping is { Primary: { } activePrimary } grouping
-            && activePrimary.Visible)
-        {
-            primary = activePrimary;
-            // Only members of the visible primary group are shown, matched by group name.
-            normal = [
-                .. grouping.Members.Where(row => row.Group == primary?.Name)
-            ];
-        }
-        else
-        {
-            normal = state.Nodes;
-        }
-        var primaryMembers = normal.ToLookup(
-            node => (node.Name, node.TargetId));
-        var targets = state.NodeInventory.Targets.ToDictionary(
-            target => target.Id);
-        var oldMembers = NodeRows.ToDictionary(RowIdentity);
-        nodeRows.ResetCollection(normal.Select(source =>
-        {
-            NodeInventoryTarget? target = null;
-            if (source.TargetId is { } sourceTargetId)
-            {
-                targets.TryGetValue(sourceTargetId, out target);
-            }
-            if (target is not null)
-            {
-                // The inventory target is swapped for the one that matches this row's latency
-                // group, so delay and testing state come from that group rather than from the
-                // shared target.
-                target = state.TargetForLatencyGroup(target, source.Group);
-            }
-            var nestedGroup = source.IsNestedGroup
-                ? state.NodeGrouping?.Groups.FirstOrDefault(
-                    group => group.Name == source.Name)
-                : null;
-            // Target latency fields take priority over the source row, and the source values are
-            // used only when no inventory target is found. Nothing can be selected while the mode
-            // is Direct.
-            var row = source with
-            {
-                CanSelect = source.CanSelect
-                    && state.Settings.Mode != ProxyMode.Direct,
-                VisibleName = nestedGroup is not null
-                    ? NodeGroupPresentation.DisplayName(nestedGroup)
-                    : target is null
-                        ? source.VisibleName
-                        : TargetLabel(target),
-                Detail = nestedGroup is not null
-                    ? NestedGroupDetail(nestedGroup, state)
-                    : NodeGroupPresentation.ProtocolLabel(
-                        target?.Protocol,
-                        source.Name,
-                        source.Detail),
-                DelayMs = target?.DelayMs ?? source.DelayMs,
-                RawDelayMs = target?.RawDelayMs ?? source.RawDelayMs,
-                IsLatencyStale = target?.IsLatencyStale ?? source.IsLatencyStale,
-                DelayDivisor = target?.DelayDivisor ?? source.DelayDivisor,
-                IsTesting = target?.IsTesting ?? source.IsTesting
-            };
-            // Reuse the previous row instance when the rebuilt record is equal to it, so unchanged
-            // rows keep their object identity across ResetCollection.
-            if (oldMembers.TryGetValue(RowIdentity(row), out var existing)
-                && existing == row)
-            {
-                row = existing;
-            }
-            // nodeRowTargets was cleared at the start and is refilled here, so it holds only rows
-            // from this rebuild. Rows reused from the old collection are keyed again under their
-            // existing instance.
-            nodeRowTargets.Add(row, target);
-            return row;
-        }).ToArray());
-        var oldInventory = NodeInventoryRows.ToDictionary(RowIdentity);
-        nodeInventoryRows.ResetCollection(state.NodeInventory.Targets
-            .Where(target => targets.ContainsKey(target.Id))
-            .Select(target =>
-            {
-                // Member details are copied only when exactly one normal row has this name and
-                // target id. With none or several matches, the row falls back to empty group and
-                // kind, cannot be selected, and is labelled as a test node.
-                var matches = primaryMembers[(target.Name, target.Id)];
-                var current = matches.Count() == 1
-                    ? matches.First()
-                    : null;
-                var row = new NodeItem(
-                    target.Name,
-                    current?.Group ?? string.Empty,
-                    current?.Kind ?? string.Empty,
-                    target.DelayMs,
-                    current?.IsSelected == true,
-                    target.IsTesting)
-                {
-                    TargetId = target.Id,
-                    VisibleName = TargetLabel(target),
-                    IsChained = target.IsChained,
-                    CanSelect = current?.CanSelect == true,
-                    CanPinCurrentExit = current?.CanPinCurrentExit == true,
-                    IsOfflineSelection = current?.IsOfflineSelection == true,
-                    RawDelayMs = target.RawDelayMs,
-                    DelayDivisor = target.DelayDivisor,
-                    IsLatencyStale = target.IsLatencyStale,
-                    Detail = string.Join(
-                        "  ·  ",
-                        new[]
-                        {
-                            NodeGroupPresentation.ProtocolLabel(
-                                target.Protocol,
-                                target.Name,
-                                string.Empty),
-                            current is null
-                                ? L.T("测试节点")
-                                : string.Empty
-                        }.Where(text => text.Length > 0))
-                };
-                if (oldInventory.TryGetValue(RowIdentity(row), out var existing)
-                    && existing == row)
-                {
-                    row = existing;
-                }
-                nodeRowTargets.Add(row, target);
-                return row;
-            }).ToArray());
     }
 }

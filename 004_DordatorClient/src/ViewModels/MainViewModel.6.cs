@@ -5,18 +5,9 @@ using System.Media;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using Dordator.Client.Commercial;
-using Dordator.Client.Controls;
-using Dordator.Client.Helpers;
-using Dordator.Shared.Startup;
-using Dordator.Client.Update;
 using Dordator.Client.UI;
 using Dordator.Client.Localization;
-using Dordator.Client.Views;
 using Dordator.Shared;
-using Dordator.Client.Configuration;
-using Dordator.Client.Dialogs;
-using Dordator.Client.Startup;
 using System.Windows;
 
 namespace Dordator.Client.ViewModels;

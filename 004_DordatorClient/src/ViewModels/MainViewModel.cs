@@ -69,7 +69,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     private bool? preserveInboundDraft;
     private string? listenersDraft;
     private bool showAllGroupMembers;
-    private (string, string, string)? nodeGroupScope;
+    private (string Account, string Profile, string Mode)? nodeGroupScope;
     private ClientSnapshot? nodeRowsState;
     private string? nodeRowsGroup;
     private bool selectingNode;

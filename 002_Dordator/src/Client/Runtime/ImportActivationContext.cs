@@ -36,5 +36,9 @@ public enum AutomationCommandKind
     Panel = 2,
     Mode = 3,
     Profile = 4,
-    Select = 5
+    Select = 5,
+
+    // The tray menu names connecting and disconnecting by these names.
+    Start = Connect,
+    Stop = Disconnect
 }
