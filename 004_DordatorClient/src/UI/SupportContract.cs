@@ -27,16 +27,3 @@ internal static class Contract
     internal const string Colon = ":";
     internal const string Unit = "\u001f";
 }
-
-/// <summary>The keys of the support section of the page configuration.</summary>
-internal static class Keys
-{
-    internal const string Enabled = "enabled";
-    internal const string Mode = "mode";
-    internal const string Address = "url";
-    internal const string Destination = "supportUrl";
-    internal const string Slug = "slug";
-    internal const string EndpointBase = "endpoint";
-    internal const string WebsiteToken = "websiteToken";
-    internal const string Identity = "identity";
-}
