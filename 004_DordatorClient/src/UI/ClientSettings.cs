@@ -89,6 +89,8 @@ public sealed record ClientSettings
     internal const string DefaultTestUrl = "http://cp.cloudflare.com/generate_204";
     /// <summary>Prefixes of the e-mail code deadline keys (ClientSnapshot.EmailCodeKey).</summary>
     internal const string RegistrationCodeDeadlinePrefix = "register:";
+    /// <summary>The prefix length a bare IPv4 address of a share link gets.</summary>
+    internal const string DefaultIpv4Cidr = "/32";
     internal const string PasswordResetCodeDeadlinePrefix = "reset:";
     /// <summary>The mode in which the Global group chooses among every node.</summary>
     internal const string AutomaticMode = "global";

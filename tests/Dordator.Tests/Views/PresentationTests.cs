@@ -2,8 +2,6 @@ using Dordator.Client.UI;
 
 namespace Dordator.Tests.Views;
 
-// These classes read ClientSnapshot and GlobalNodePicker, which join the build with the runtime
-// core (issue 5).
 public class PresentationTests
 {
     private static NodeGroupItem Group(string name, string kind, string selected, params string[] members) => new(name, kind, selected, members);
