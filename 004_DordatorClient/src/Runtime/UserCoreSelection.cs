@@ -75,7 +75,31 @@ static class UserCoreSelection
         return versions.Distinct().ToArray();
     }
 
-    internal static async Task SelectAsync(string version, CancellationToken ct)
+    /// <summary>
+    /// Installs the official core of that version through the service executable's Official Core
+    /// verb, which asks for elevation; the connected proxy port, when there is one, carries the
+    /// download.
+    /// </summary>
+    internal static async Task InstallOfficialAsync(string version, int? connectedProxyPort, CancellationToken ct = default)
+    {
+        if (!MihomoDistribution.ValidVersion(version)) throw new ArgumentException("The core version is invalid.", nameof(version));
+        var directory = InstallationLayout.ServiceDirectoryForClient(AppContext.BaseDirectory);
+        var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(directory, InstallationLayout.ServiceExecutable))
+        {
+            UseShellExecute = true,
+            Verb = "open",
+            WorkingDirectory = directory
+        };
+        start.ArgumentList.Add(ServiceCommandLine.RepairOfficialCore);
+        start.ArgumentList.Add(version);
+        if (connectedProxyPort is >= 1 and <= 65535)
+            start.ArgumentList.Add(connectedProxyPort.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        using var process = System.Diagnostics.Process.Start(start) ?? throw new IOException("The Dordator service did not start.");
+        await process.WaitForExitAsync(ct);
+        if (process.ExitCode != 0) throw new IOException("The official core could not be installed.");
+    }
+
+    internal static async Task SelectAsync(string version, CancellationToken ct = default)
     {
         var probe = new NodeDetectionCore(DirectoryPath, Guid.NewGuid(), version);
         Exception? failure = null;

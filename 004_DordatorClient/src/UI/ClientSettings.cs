@@ -92,6 +92,12 @@ public sealed record ClientSettings
     /// <summary>The prefix length a bare IPv4 address of a share link gets.</summary>
     internal const string DefaultIpv4Cidr = "/32";
     internal const string PasswordResetCodeDeadlinePrefix = "reset:";
+    /// <summary>The mode in which the Global group chooses among every node.</summary>
+    internal const string AutomaticMode = "global";
+    /// <summary>The mode in which no node can be chosen: traffic goes direct.</summary>
+    internal const string MixMode = "direct";
+    /// <summary>The mode in which the Global group carries all traffic.</summary>
+    internal const string ProxyMode = "global";
     public string TestUrl { get; init; } = DefaultTestUrl;
     internal const int DefaultTestTimeoutMs = 10000;
     public int TestTimeoutMs { get; init; } = DefaultTestTimeoutMs;
