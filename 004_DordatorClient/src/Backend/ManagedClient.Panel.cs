@@ -8,6 +8,9 @@ using Dordator.Client.UI;
 
 namespace Dordator.Client.Backend;
 
+/// <summary>The payment settings of the purchase page; the CSRF token is used by the later order calls.</summary>
+internal sealed record PaymentSettings(string? Csrf);
+
 internal sealed partial class ManagedClient
 {
     static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(30);
@@ -57,8 +60,6 @@ internal sealed partial class ManagedClient
     internal bool DiscoveryDemanded { get; private set; }
     /// <summary>Accounts are e-mail addresses, so an account name compares without case.</summary>
     internal bool RequiresVerifiedAccountComparison => true;
-    /// <summary>The account binding of the session this client holds; provider cache work is owned by it.</summary>
-    internal string? ConnectionOwner { get { lock (sync) return session?.AccountBinding; } }
 
     internal void DemandDiscovery() => DiscoveryDemanded = true;
 
@@ -459,7 +460,8 @@ internal sealed partial class ManagedClient
                 failure = error;
                 continue;
             }
-            if (reply.ServerDate is { } date) ConfirmedServerDate = date;
+            // The confirmed date only moves forward, so a lagging gateway cannot set the clock back.
+            if (reply.ServerDate is { } date && !(ConfirmedServerDate >= date)) ConfirmedServerDate = date;
             var result = Read(reply);
             reply.ConfirmRoute?.Invoke();
             return result;

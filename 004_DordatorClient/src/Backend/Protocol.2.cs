@@ -69,6 +69,14 @@ public static class Protocol {
     /// outside the long range are rejected.
     /// </summary>
     public static long RequiredInt64(JsonElement value, string name) { if (!value.TryGetProperty(name, out var property) || !(property.ValueKind == JsonValueKind.Number && property.TryGetInt64(out var dollars) || property.ValueKind == JsonValueKind.String && long.TryParse(property.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out dollars))) throw new BackendException(BackendErrorKind.Response, Reserved.MissingInteger + name); return dollars; }
+    /// <summary>A JSON integer, or a string holding one; null when the field is absent or of another kind.</summary>
+    public static long? OptionalInt64(JsonElement value, string name) => value.ValueKind == JsonValueKind.Object && value.TryGetProperty(name, out var property)
+        && (property.ValueKind == JsonValueKind.Number && property.TryGetInt64(out var number) || property.ValueKind == JsonValueKind.String && long.TryParse(property.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out number)) ? number : null;
+    /// <summary>True for JSON true or a non-zero integer (the panel writes flags either way); false when absent.</summary>
+    public static bool OptionalBool(JsonElement value, string name) => value.ValueKind == JsonValueKind.Object && value.TryGetProperty(name, out var property)
+        && (property.ValueKind == JsonValueKind.True || OptionalInt64(value, name) is { } flag && flag != 0);
+    /// <summary>An id as the panel's paths and fields take it: the integer in invariant digits.</summary>
+    public static string RequiredInt64String(long value) => value.ToString(CultureInfo.InvariantCulture);
     /// <summary>
     /// Converts an amount to hundredths and rejects finer precision. For example, "12.34" gives
     /// 1234, while "12.345" throws.

@@ -25,4 +25,14 @@ public static partial class L
     /// is, neither decoded nor replaced by plain text.
     /// </summary>
     internal static string LiteralTranslatedUtf8Text(string encoded) => encoded;
+
+    // Source texts of node selection and the email code (ClientController.50.cs).
+    internal const string NODE_NOT_AVAILABLE = "That node is not available.";
+    internal const string NODE_SELECTED = "The node was selected.";
+    internal const string NODE_SELECTION_NOT_SAVED = "The node was switched, but the choice could not be saved.";
+    internal const string NODE_SWITCHED = "The node was switched.";
+    internal const string PROFILE_SWITCH_RESTORE_FAILED = "The profile could not be switched, and the previous profile could not be restored.";
+    internal const string EMAIL_FIELD = "email address";
+    internal const string EMAIL_CODE_COOLDOWN = "Wait {0} seconds before asking for another code.";
+    internal const string EMAIL_CODE_SENT = "The code was sent to your email.";
 }

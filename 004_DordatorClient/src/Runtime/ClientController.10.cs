@@ -869,7 +869,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             && profiles.Contains(scope.Profile);
 
     private Task RefreshTicketsAsync(CancellationToken ct, bool deferSessionRevocation = false)
-        => LoadTicketsAsync(1, 20, ct, deferSessionRevocation);
+        => RefreshTicketsAsync(1, 20, deferSessionRevocation, ct);
 
     private void CancelUpdateForAuthenticationChange()
     {

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Dordator.Client.Backend;
+using Dordator.Client.Localization;
 using Dordator.Client.UI;
 using Dordator.Shared;
 
@@ -58,10 +59,21 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
     /// Captures the client, intent, account identity, and session policy of one authentication attempt.
     private sealed record AuthenticationScope(ManagedClient Client, long Intent, string AccountIdentity,
-        RememberedSessionPolicy Policy);
+        RememberedSessionPolicy Policy)
+    {
+        /// <summary>The backend scope the authentication was captured under.</summary>
+        internal string BackendScope => Policy.Scope;
+    }
 
-    /// Reports whether the session is remembered, with an optional warning.
-    private sealed record RememberResult(bool Remember, string? Warning);
+    /// Reports whether the session is remembered, with an optional warning. Applied is false when
+    /// the choice was dropped because the sign-in it belonged to is no longer current.
+    private sealed record RememberResult(bool Remember, string? Warning, bool Applied = true)
+    {
+        internal static readonly RememberResult Saved = new(true, null);
+        internal static readonly RememberResult Cleared = new(false, null);
+        internal static readonly RememberResult Ignored = new(false, null, false);
+        internal static readonly RememberResult Unavailable = new(false, L.T(L.SignInNotRemembered));
+    }
 
     /// Describes the Windows service's product, application id, scope, and discovery sources.
     private sealed record WindowsServiceConfiguration(string Product, string ApplicationId, string Scope, string[] DiscoverySources);
@@ -72,7 +84,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                                       Dictionary<string, string>? NodeSelections = null,
                                       NodeDetectionOptions? NodeDetectionOptions = null,
                                       bool UnifiedLatencyDefaults = false,
-                                      DateTimeOffset LatencyHistoryAfter = default);
+                                      DateTimeOffset LatencyHistoryAfter = default,
+                                      int SchemaVersion = ConfigurationSchemaVersions.Preferences);
 
     /// Carries the identity, preference, profile, and route context that a folder import or export must revalidate.
     private sealed partial record FolderSyncScope(StoredProfile[] Profiles, ClientSettings Settings,

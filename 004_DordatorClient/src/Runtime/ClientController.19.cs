@@ -130,15 +130,15 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // Turning TUN on under the adaptive service needs its preparation first; if that
         // preparation declines, the setting is left unchanged.
         if (!systemProxy && request.Flag && service is AdaptiveConnectionService adaptive
-            && !await PrepareTunServiceAsync(adaptive, ct, false))
+            && !await adaptive.EnsureTunServiceAsync(ct, false))
         {
             return;
         }
 
-        await ApplyClientSettingsAsync(
+        await SaveConfigurationAsync(
             request with { Settings = settings },
-            ct,
             request.Flag,
+            ct,
             ownsConnection && wasActive != request.Flag);
     }
 

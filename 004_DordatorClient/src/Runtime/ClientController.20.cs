@@ -43,7 +43,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 throw new InvalidOperationException(L.T("Session changed before copying node servers."));
         }
         EnsureCurrent();
-        await EnsureNodeSelectionsLoadedAsync(ct);
+        await LoadNodeSelectionsAsync(false, ct);
         EnsureCurrent();
         var source = live ?? Snapshot.NodeGrouping;
         var groups = source?.Groups ?? Array.Empty<NodeGroupItem>();

@@ -49,7 +49,7 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
                         Set(Snapshot with { Notice = L.T(Dordator.Client.UI.BoundText.VrgCertificateSnapshotRefreshFailed) },
                             false);
                         return previousManaged is null
-                            ? Dordator.Client.UI.ProfileRefreshOutcome.RemovalCheckFailed
+                            ? Dordator.Client.UI.ProfileRefreshOutcome.Failed
                             : Dordator.Client.UI.ProfileRefreshOutcome.Unchanged;
                     }
                     try
@@ -163,7 +163,7 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
                 Set(Snapshot with { Notice = previousManaged is null ? reportedMessage
                     : L.T(Dordator.Client.UI.BoundText.VrgCertificateSnapshotRefreshFailed) }, false);
                 return previousManaged is null
-                    ? Dordator.Client.UI.ProfileRefreshOutcome.RemovalCheckFailed
+                    ? Dordator.Client.UI.ProfileRefreshOutcome.Failed
                     : Dordator.Client.UI.ProfileRefreshOutcome.Unchanged;
             }
             // A restore is attempted only if nothing owns the connection, no cleanup or stop retry
@@ -210,7 +210,7 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
 
     async Task<string[]> PrepareFieldAuditedConfigurationAsync(
         StoredProfile profile, Dordator.Client.UI.ClientSettings settings,
-        string preparedConfiguration, CancellationToken ct)
+        string? preparedConfiguration, CancellationToken ct)
     {
         var plan = ConfigurationFieldAuditPlan.Create(profile, settings,
             preparedConfiguration);

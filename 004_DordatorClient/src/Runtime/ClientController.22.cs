@@ -23,7 +23,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             importedProfiles = [new StoredProfile(L.T(LanguageKeys.NewProfileName), L.T(LanguageKeys.NewProfileName), AccountIdentity.CreatePortable(), null, false, null, DateTimeOffset.MinValue)];
         }
         using var validations = new SaveConfigurationValidations();
-        FieldAuditCommitGuard checkFields = CaptureFieldAuditCommitGuard(ct);
+        Action checkFields = CaptureFieldAuditCommitGuard(ct);
         long geoGeneration = Interlocked.Read(ref geoIntent);
         long semanticGeneration = Interlocked.Read(ref semanticValidationIntent);
         // Combines the field audit guard with the geo and semantic intent generations captured at
@@ -165,7 +165,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         int authenticationIntent = Volatile.Read(ref this.authenticationIntent);
         AppSettings settings = Snapshot.Settings;
         AccountIdentity identity = Snapshot.AutomationAccountIdentity;
-        FieldAuditCommitGuard checkAuditCommit = CaptureFieldAuditCommitGuard(ct);
+        Action checkAuditCommit = CaptureFieldAuditCommitGuard(ct);
         ProfilePreparation.ValidateForSave(updated, settings);
         using SaveConfigurationValidation validation = await ValidateProfileForSaveAsync(updated, settings, ct);
         string[] warnings = validation.Warnings;
@@ -183,7 +183,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         });
         // Editing the active profile cancels its connection recovery, so a reconnect does not
         // carry on with the old settings.
-        if (previous.Id == Snapshot.ProfileId) CancelConnectionRecovery(restorePriorRoute: true, releaseConnectionClient: true);
+        if (previous.Id == Snapshot.ProfileId) CancelConnectionRecovery(true, true);
         profiles = saved;
         InvalidateLatency(previous.Id, true);
         UpdateProfiles();

@@ -77,7 +77,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 // the connection state changed underneath it.
                 var guardConnectionState = CaptureFieldAuditCommitGuard(ct);
                 if (preparedConfiguration is null)
-                    providerCache = await BeginProviderCacheAsync(CurrentProfile, Snapshot.Settings,
+                    providerCache = await BeginProviderCacheOperationAsync(CurrentProfile, Snapshot.Settings,
                         true, ct);
                 if (CurrentProfile.IsManaged)
                     providerBatch = new ProviderMaterialCache.Batch(
@@ -181,11 +181,11 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 guardConnectionState();
                 activeConfiguration = prepared;
 
-                if (Snapshot.Settings.Mode != RuntimeMode.Rule)
+                if (Snapshot.Settings.Mode != ProxyGroupKinds.RuleMode)
                 {
                     var nodes = await RefreshNodesAsync(ct) ??
                         throw new InvalidOperationException("服务响应缺少节点列表。");
-                    await ApplyNodeSelectionsAsync(restoreSelections, selectionTicket, ct, nodes, prepUnified);
+                    if (restoreSelections) await CopyGroupServersAsync(nodes, null, selectionTicket ?? 0, prepUnified, ct);
                 }
                 guardConnectionState();
                 var abnormal = reply.DnsListenerIssue;
@@ -252,7 +252,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 InitializeProviderIntervals(CurrentProfile, Snapshot.Settings, carrier.Configuration,
                     providerCache?.Materials ?? providerBatch, DateTimeOffset.UtcNow);
                 RebuildGeoSchedule();
-                await CommitProviderCacheAsync(providerCache, ct);
+                await PublishProviderCacheAsync(providerCache, ct);
             }
             catch (Exception ex)
             {
@@ -274,13 +274,13 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                                  rewriteSocketsMayExist && ex is not OperationCanceledException) &&
                                 ex is not ConnectionFailureException
                                 {
-                                    FailureCode: DiagnosticFailureCode.ConfigurationInvalid or DiagnosticFailureCode.InsufficientPrivilege or
-                                    DiagnosticFailureCode.InstallationIncomplete or DiagnosticFailureCode.GeoDataCorrupt
+                                    FailureCode: DiagnosticFailureCode.ConfigurationInvalid or DiagnosticFailureCode.TunAccessDenied or
+                                    DiagnosticFailureCode.ComponentMissing or DiagnosticFailureCode.ResourceUnavailable
                                 });
                     }
                     else if (!recoveryBlocked && !(recoveryVersion is { } owned &&
                         (owned != recoveryWork || ex is OperationCanceledException && ct.IsCancellationRequested)))
-                        CancelConnectionRecovery(requestCancellation: true, !recoveryVersion.HasValue);
+                        CancelConnectionRecovery(true, !recoveryVersion.HasValue);
                 }
                 // Cleanup is allowed to finish even when the connect worker has been cancelled.
                 string? cleanupFailure = null;
@@ -346,10 +346,10 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                             recoveryScope = ConnectionResumeRecord.Create(CurrentProfile,
                                 Snapshot.Settings, Snapshot.Rewrite);
                             recovery.InitialNetworkFailed();
-                            QueueRecovery(retainAttempt: true);
+                            QueueRecovery(true);
                         }
                         else
-                            CancelConnectionRecovery(requestCancellation: true, true);
+                            CancelConnectionRecovery(true, true);
                     }
                 // A cleanup failure replaces the original exception, which is kept as the inner
                 // exception, and skips the rewrite cache clear.

@@ -33,7 +33,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         CancelLoginNodes();
         await CompleteAuxiliaryShutdownAsync(DrainLoginNodes).ConfigureAwait(false);
         await CompleteAuxiliaryShutdownAsync(DrainManagedRefreshAsync).ConfigureAwait(false);
-        await CompleteAuxiliaryShutdownAsync(() => CancelNodeDetectionAsync()).ConfigureAwait(false);
+        await CompleteAuxiliaryShutdownAsync(() => CancelNodeDetectionAsync(null)).ConfigureAwait(false);
         await CompleteAuxiliaryShutdownAsync(StopRecoveryForExitAsync).ConfigureAwait(false);
         await CompleteAuxiliaryShutdownAsync(() => monitor).ConfigureAwait(false);
         await CompleteAuxiliaryShutdownAsync(async () => await rewrite.DisposeAsync().ConfigureAwait(false))
@@ -107,7 +107,12 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         await mrsRuleConverter.DisposeAsync().ConfigureAwait(false);
         // Awaited after the converter is disposed, so a preparation run still in flight finishes
         // before script notifications are torn down.
-        await CompleteAuxiliaryShutdownAsync(() => mrsPrepareRun ?? Task.CompletedTask).ConfigureAwait(false);
+        await CompleteAuxiliaryShutdownAsync(() =>
+        {
+            Task[] running;
+            lock (mrsPreparationLock) running = [.. mrsPreparations.Values.Select(v => v.Task)];
+            return Task.WhenAll(running);
+        }).ConfigureAwait(false);
         await CompleteAuxiliaryShutdownAsync(DisposeScriptNotificationsAsync).ConfigureAwait(false);
         geoStore?.Dispose();
         updates?.Dispose();

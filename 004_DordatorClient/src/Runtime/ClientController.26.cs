@@ -115,7 +115,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     public async Task EditProfileAsync(ClientRequest request, CancellationToken ct)
     {
         CheckProfileRequestIdentity(request);
-        var source = profiles.FirstOrDefault(_ => _.Id == request.ProfileId)
+        var source = profiles.FirstOrDefault(_ => _.Id == request.Id)
             ?? throw new InvalidOperationException("配置不存在或已显示其他结果");
         // Account, intent and settings are captured before any await, so later changes can be
         // detected.

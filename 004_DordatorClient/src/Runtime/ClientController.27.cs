@@ -39,7 +39,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     await Task.WhenAll(recovery);
     await DrainGeoOperationsAsync();
     await CancelLatencyAsync();
-    await CancelNodeDetectionAsync();
+    await CancelNodeDetectionAsync(null);
     await AwaitProfileRefreshForExitAsync();
     var nodeSourceRefresh = nodeSourceRefreshRun;
     if (nodeSourceRefresh is not null) { try { await nodeSourceRefresh; } catch (Exception) { } }

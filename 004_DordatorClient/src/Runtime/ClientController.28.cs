@@ -14,7 +14,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         Action checkScope,
         CancellationToken cancellationToken)
     {
-        var(snapshot, sources) = await FindRequiredDefaultGeoAsync(
+        var(snapshot, sources) = await ConfigurationSources(
             configuration,
             settings,
             cancellationToken,
@@ -124,7 +124,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         var approved = new Dictionary<GeoResourceKind, GeoResourceSource>();
         foreach (var configuration in configurations)
         {
-            var (snapshot, required) = await FindRequiredDefaultGeoAsync(
+            var (snapshot, required) = await ConfigurationSources(
                 configuration,
                 settings,
                 ct,

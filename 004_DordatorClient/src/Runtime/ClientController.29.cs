@@ -21,7 +21,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             LoadConfigurationEditor(profile, nodeAction);
             return;
         }
-        await EnsureNodeSelectionsLoadedAsync(ct, false);
+        await LoadNodeSelectionsAsync(false, ct);
         string? oldName = null;
         if (nodeAction)
         {
@@ -110,7 +110,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         }, false);
         if (nodeAction)
         {
-            await UpdateEditedNodeSelectionsAsync(profile, request.Text ?? baa.dli.x(),
+            await ApplyExplicitNodeSelectionAsync(profile, request.Text ?? baa.dli.x(),
                 request.Action == ClientAction.SaveNode
                     ? ConfigurationEditing.Text(ConfigurationEditing.ParseNode(request.SecondaryText ?? baa.dli.x()), baa.dli.Og())
                     : null,
@@ -197,7 +197,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             // Cancelling the caller stops the wait only; earlier operations keep running and still
             // complete their own tasks.
             await previous.WaitAsync(caller);
-            await ExecuteGeoResourcesCoreAsync(request, expectedIntent, expectedAuth, caller, false, null);
+            await HandleRequestAsync(request, null, expectedIntent, expectedAuth, false, caller);
         }
         finally
         {

@@ -24,7 +24,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     static async Task<RecordPage> LoadClampedAsync(int current,int pageSize,Func<int,Task<RecordPage>> load)
     {
         try{return await load(current).ConfigureAwait(false);}
-        catch(BackendException error)when(error.StatusCode is>=400 and<500 && current!=1){}
+        catch(BackendException error)when(error.Status is>=400 and<500 && current!=1){}
         var first=await load(1).ConfigureAwait(false);
         // Last page is (Total-1)/pageSize+1, e.g. Total 41 with pageSize 20 gives 3, so a request
         // for page 7 becomes page 3; an empty result (Total 0) returns page 1 as is without a
@@ -698,7 +698,7 @@ static string RecordTime(JsonElement @record,string key,bool time){try{return Da
         if(ownsConnection&&profile.Id==Snapshot.ProfileId&&activeConfiguration is{} active
             &&JsonNode.Parse(active)?["nodes"] is JsonObject running&&source["nodes"] is JsonObject editing)
             foreach(var pair in running)
-                if(editing[pair.Key]?["type"]?.ToString()=="https"&&!profile.Chains.Any(chain=>chain.Entry==pair.Key))
+                if(editing[pair.Key]?["type"]?.ToString()=="https"&&!profile.Chains.Any(chain=>chain.Entry==new ChainExitChoice(pair.Key)))
                     editing[pair.Key]=pair.Value?.DeepClone();
         return source;
     }

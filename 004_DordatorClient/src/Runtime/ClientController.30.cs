@@ -90,7 +90,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 // Each intent counter is bumped before its job is canceled, so an in-flight node
                 // detection or latency run sees that it is stale.
                 Interlocked.Increment(ref nodeDetectionIntent);
-                await CancelNodeDetectionAsync();
+                await CancelNodeDetectionAsync(null);
                 Interlocked.Increment(ref utilityIntent);
                 await CancelLatencyAsync();
                 CancelProfileRefresh();

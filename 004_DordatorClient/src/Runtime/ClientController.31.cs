@@ -130,7 +130,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 CancelProfileRefresh(null);
                 CancelNodeSourceRefresh();
                 CancelConnectionRecovery(true, true);
-                var warnings = await CommitPortableCandidateAsync(candidate.Plan, ct, null);
+                var warnings = await PortableImportAndSaveAsync(candidate.Plan, null, ct);
                 // Reached only after the commit returns. If the commit throws, the candidate is
                 // kept.
                 portableCandidate = null;
@@ -188,11 +188,11 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 var settings = request.Rewrite ?? throw new InvalidDataException(ProtectedText.RewriteSettingsMissing());
                 // The routing plan itself is not used. It is built so that its checks run against
                 // the mixed and controller ports, where a missing controller port counts as 0.
-                settings.GetRoutingPlan(new ValueArray<int>(new[]
+                settings.GetRoutingPlan(new[]
                 {
                     Snapshot.Settings.MixedPort,
                     Snapshot.Settings.ControllerPort.GetValueOrDefault()
-                }));
+                });
                 await rewrite.ValidateAsync(settings, ct);
                 EnsureCurrent();
                 Set(Snapshot with { Notice = L.T(ProtectedText.RewriteSettingsValid()) }, false);
@@ -206,11 +206,11 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 // be turned off under any mode.
                 if (settings.Enabled)
                 {
-                    settings.GetRoutingPlan(new ValueArray<int>(new[]
+                    settings.GetRoutingPlan(new[]
                     {
                         Snapshot.Settings.MixedPort,
                         Snapshot.Settings.ControllerPort.GetValueOrDefault()
-                    }));
+                    });
                     if (Snapshot.Settings.Mode != ProtectedText.RewriteMode())
                     {
                         throw new InvalidDataException(ProtectedText.RewriteModeRequired());

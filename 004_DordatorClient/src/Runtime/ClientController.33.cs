@@ -73,7 +73,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 return applied;
             }, ct, false, existing);
             // A changed profile whose reload failed still gets its access proof saved.
-            if (outcome == ProfileRefreshOutcome.ChangedAndReloadFailed)
+            if (outcome == ProfileRefreshOutcome.SavedNotApplied)
                 await SaveManagedAccessProofAsync(true, ct);
             return outcome;
         }
@@ -110,10 +110,10 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         if (persistedSelection && reportNodeCount)
             Set(Snapshot with { Notice = AccountNodesUpdatedNotice() }, false);
         // With nothing pending, the outcome compares the stored source with the new content: equal
-        // means Current, anything else ChangedAndReloadFailed.
+        // means Unchanged, anything else SavedNotApplied.
         return existing?.SavedSource().Content == candidate.Content
-            ? ProfileRefreshOutcome.Current
-            : ProfileRefreshOutcome.ChangedAndReloadFailed;
+            ? ProfileRefreshOutcome.Unchanged
+            : ProfileRefreshOutcome.SavedNotApplied;
     }
 
     private async Task InitializeBackendAsync(CancellationToken ct)

@@ -91,7 +91,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             var page = Snapshot.InvitationPage;
             var size = Snapshot.InvitationPageSize;
             var session = await RequireSessionAsync(ct);
-            await LoadInvitationRecordsAsync(page, size, session, ct);
+            await LoadInvitationsAsync(session, size, page, ct);
         }
         // Verifies the account did not change during loading before marking the section as loaded.
         CheckAuthentication(authentication, ct);

@@ -40,7 +40,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested && cts.IsCancellationRequested)
         {
-            problem = new BackendException(BackendErrorKind.Network, L.T("web.connect.timeout"), null);
+            problem = new BackendException(BackendErrorKind.Transport, L.T("web.connect.timeout"), null);
         }
         catch (Exception exception) when (storedSession && AllowsAccessFallback(exception))
         {
@@ -63,7 +63,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     public async Task RefreshTicketDetailAsync(long id, PanelSession session, CancellationToken ct)
     {
         var element = await backend.TicketDetailAsync(id, session, ct);
-        var item = TicketPresentation.Parse(element, detail: true);
+        var item = TicketPresentation.Parse(element, true);
         ct.ThrowIfCancellationRequested();
         // A known ticket is replaced in place. An unknown one is put at the front of the list.
         var current = Snapshot.Tickets.Any(candidate => candidate.Id == item.Id)
@@ -73,25 +73,22 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         if (mutation?.TicketId == item.Id && mutation.NeedsRefresh)
         {
             // The optimistic reply counts as visible when the server already confirmed it, when a
-            // close is reflected in the status, or when a message with the same sender, text and
-            // attachments now appears. If a prior count was recorded, the number of matching
-            // messages must have grown, so an older identical reply does not count.
-            var optimisticMessageVisible = mutation.Outcome == TicketMutationOutcome.Confirmed ||
-                mutation.Kind == TicketMutationKind.Close && item.Status == TicketStatus.Closed ||
+            // close is reflected in the status, or when a reply of the user's own with the same
+            // text now appears that was not among the matching replies recorded before the
+            // mutation.
+            var optimisticMessageVisible = mutation.Outcome == TicketMutationOutcome.Accepted ||
+                // TicketPresentation labels a closed ticket (status 1) with this token.
+                mutation.Kind == TicketMutationKind.Close && item.Status == Tokens.T1047 ||
                 mutation.PendingReply is { } reply &&
                   item.MessageItems.Any(message =>
-                      message.Admin == reply.Admin &&
-                      string.Equals(message.Content, reply.Content, StringComparison.Ordinal) &&
-                      message.Attachments.SequenceEqual(reply.Attachments) &&
-                      (mutation.PreviousMatchingReplies is not { } before ||
-                       item.MessageItems.Count(current => matches(current, message)) > before));
-            bool matches(TicketMessageItem candidate, TicketMessageItem expected) =>
-                candidate.Admin == expected.Admin && string.Equals(candidate.Content, expected.Content, StringComparison.Ordinal) && candidate.Attachments.SequenceEqual(expected.Attachments);
+                      message.IsMe == true &&
+                      string.Equals(message.Text, reply, StringComparison.Ordinal) &&
+                      mutation.PreviousMatchingReplies?.Contains(message.Id) != true);
             // The mutation is settled either way, and its pending data is dropped so later
             // refreshes skip this block.
             mutation = mutation with
             {
-                Outcome = optimisticMessageVisible ? TicketMutationOutcome.Confirmed : TicketMutationOutcome.Reconciled,
+                Outcome = optimisticMessageVisible ? TicketMutationOutcome.Accepted : mutation.Outcome,
                 NeedsRefresh = false,
                 PendingReply = null,
                 PreviousMatchingReplies = null
@@ -105,7 +102,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // The snapshot stores the page the loader returned, which may differ from the page that
         // was requested.
         var page = await LoadClampedAsync(current, pageSize, page => backend.TrafficAsync(session, page, pageSize, ct));
-        var rows = page.Records.Select(ClientService.TrafficRow).ToArray();
+        var rows = page.Records.Select((x, index) => new TrafficRecords { page = page }.ToRow(x, index)).ToArray();
         ct.ThrowIfCancellationRequested();
         Set(Snapshot with { TrafficRecords = rows, TrafficTotal = page.Total, TrafficPage = page.Current, TrafficPageSize = page.PageSize }, false);
     }
@@ -116,7 +113,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         var session = await RequireSessionAsync(ct, deferSessionRevocation);
         var page = await LoadClampedAsync(current, pageSize,
             index => backend.TicketsAsync(session, index, pageSize, ct));
-        var tickets = page.Records.Select(x => TicketPresentation.Parse(x)).ToArray();
+        var tickets = page.Records.Select(x => TicketPresentation.Parse(x, false)).ToArray();
         // Publish nothing if authentication changed while the page was loading.
         CheckAuthentication(authentication, ct);
         Set(Snapshot with { Tickets = tickets, TicketsTotal = page.Total, TicketsPage = page.Current, TicketsPageSize = page.PageSize }, false);

@@ -132,7 +132,7 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
             }
             // Default geo data is ensured once for the whole batch after every candidate has been
             // audited.
-            await EnsureRequiredDefaultGeoBatchAsync(configurations,settings,checkScope,token);
+            await FindAndEnsureManyAsync(configurations,settings,checkScope,token);
             checkScope();
             return results.ToArray();
         }

@@ -174,9 +174,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                             proxy.HasRecoveryJournal ||
                             ResumeStore.Consume() != launchResult)
                         {
-                            CancelConnectionRecovery(
-                                clearPendingInterrupt: true,
-                                clearRecoveryWaiting: true);
+                            CancelConnectionRecovery(true, true);
                             return;
                         }
 
@@ -263,9 +261,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                         }
                         else if (recovery.HasPendingRecovery)
                         {
-                            QueueRecovery(
-                                clearPendingInterrupt: true,
-                                launchRecovery: false);
+                            QueueRecovery(true);
                         }
                         else if (recovery.RecoveryAttemptsExhausted)
                         {
@@ -280,9 +276,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                         }
                         else
                         {
-                            CancelConnectionRecovery(
-                                clearPendingInterrupt: true,
-                                clearRecoveryWaiting: true);
+                            CancelConnectionRecovery(true, true);
                             Set(
                                 Snapshot with
                                 {

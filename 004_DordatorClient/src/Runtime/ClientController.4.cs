@@ -57,9 +57,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 			// other node JSON, or text that fails to parse, is kept unchanged while EntryName
 			// still moves to the new name.
 			if (JsonNode.Parse(json) is JsonObject node &&
-				node[JsonNames.Name]?.ToString() == previous)
+				node["tag"]?.ToString() == previous)
 			{
-				node[JsonNames.Name] = current;
+				node["tag"] = current;
 				json = node.ToJsonString();
 			}
 		}
@@ -125,279 +125,25 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
 	private async Task<bool> ApplyProviderConfigurationAsync(NodeSourceScope scope, string candidate, CancellationToken ct)
 	{
-		await ReplaceConfigurationFromLiveBytesAsync(scope, Encoding.UTF8.GetBytes(candidate), ct);
-		// The live core is touched only while connected; when disconnected, the stored bytes alone
-		// are the result.
-		if (Snapshot.Phase == ConnectionPhase.Connected)
-		{
-			try
-			{
-				if (!await ApplyLiveConfigurationAsync(
-					ConfigurationEditing.Revision(scope.LifecycleIdentity), candidate,
-					new("12" + FileProviderAutomation.ActiveKey, FileProviderAutomation.ActiveFingerprint(scope.Provider, true)), ct))
-				{
-					return false;
-				}
-			}
-			catch (Exception ex) when (ex is not OperationCanceledException)
-			{
-				// A failure here leaves it unknown whether the core took the provider change, so
-				// the connection is stopped rather than left running in an unknown state.
-				await StopForConfigurationFaultAsync(
-					L.T("Provider change could not be confirmed") + ": " + ex.Message, ct).ConfigureAwait(false);
-				return false;
-			}
-		}
-
-		return true;
+		// The live core is touched only while connected (ApplyScopedCandidateAsync); when
+		// disconnected, the refreshed sources alone are the result and the next connection prepares
+		// them. A failed apply propagates: ReloadConfigurationAsync has already marked the
+		// connection for a stop retry, and the caller reports the unknown outcome.
+		return Snapshot.Phase != ConnectionPhase.Connected || await ApplyScopedCandidateAsync(scope, candidate, ct);
 	}
 
 	#endregion
 
 	#region Live configuration application
 
-	private async Task<bool> ApplyLiveConfigurationAsync(string expectedRevision, string candidate, (string Key, string Fingerprint)? geoUpdate, CancellationToken ct)
-	{
-		OfflineNodeInventory.Metadata cachedInventory = nodeInventoryCache
-			.GetValueOrDefault(inventoryIdentity) ?? OfflineNodeInventory.Preserved;
-		// The revision check ensures that a candidate built from an older configuration is never
-		// pushed to the core after the configuration has changed.
-		if (Snapshot.Phase != ConnectionPhase.Connected || ownershipLost || expectedRevision != Snapshot.ConfigurationRevision)
-		{
-			return false;
-		}
-
-		ProxyRecoveryCommand? recovery = null;
-		try
-		{
-			bool applied;
-			using (recovery = GuardProxyRecovery(TimeSpan.FromSeconds(20), ct))
-			{
-				bool authoritative = false;
-				try
-				{
-					AdaptiveConnectionService adaptive = service as AdaptiveConnectionService ??
-						throw new InvalidOperationException("Service reply is missing or invalid.");
-					RemoteRequestResult preparedRequest = await SendSnapshotPreparedConfigRequestAsync(candidate, recovery.Token);
-					JsonObject confirmation = preparedRequest.Reply;
-					// A reply other than ConfigConfirmed is a definite refusal; authoritative
-					// keeps the generic handler below from treating it as the core being
-					// unreachable.
-					if (confirmation[JsonNames.Type]?.GetValue<string>() != MessageTypes.ConfigConfirmed)
-					{
-						applied = false;
-						authoritative = true;
-					}
-					else
-					{
-						long? appliedLines = null;
-						if (confirmation[JsonNames.AppliedLines] is not null)
-						{
-							// checked makes a line count that does not fit in a long throw
-							// OverflowException; accepted values run from 1 to RuntimeLineMaximum.
-							long value = checked((long)confirmation[JsonNames.AppliedLines]!);
-							if (value is < 1 or > ManagedRuntime.RuntimeLineMaximum) throw new InvalidOperationException("Applied line revision is invalid.");
-							appliedLines = value;
-						}
-
-						if (confirmation[JsonNames.AppliedCompatibility]?.GetValue<string>() is not
-							ManagedRuntime.RuntimeCompatibilityRevision and not GeoResourceManifest.CompatibilityRevision)
-						{
-							throw new InvalidOperationException("Applied compatibility revision is not current.");
-						}
-
-						if (appliedLines is null)
-						{
-							if (ManagedRuntime.InstalledRuntimeRequiresNickel()) throw new InvalidOperationException("Applied line revision is unavailable.");
-						}
-						else
-						{
-							ManagedRuntime.NickelRuntime().ThrowIfStale(appliedLines.Value);
-						}
-
-						// The GEO fingerprint must be absent when no GEO update was sent, and must
-						// equal the sent fingerprint when one was.
-						if (geoUpdate is null && confirmation[JsonNames.AppliedGeoFingerprint] is not null)
-						{
-							throw new InvalidOperationException("Applied GEO fingerprint is unexpected.");
-						}
-
-						if (geoUpdate is not null &&
-							confirmation[JsonNames.AppliedGeoFingerprint]?.GetValue<string>() != geoUpdate.Value.Fingerprint)
-						{
-							throw new InvalidOperationException("Applied GEO fingerprint does not match.");
-						}
-
-						bool restarted = confirmation[JsonNames.Restarted]?.GetValue<bool>() ?? false;
-						// A restart is only handled when signatureLock can be taken at once; if it
-						// is busy the apply is reported as not applied. The lock is released
-						// straight away, so this only probes whether it is free.
-						if (restarted && !await signatureLock.WaitAsync(TimeSpan.Zero, recovery.Token))
-						{
-							applied = false;
-						}
-						else
-						{
-							if (restarted) signatureLock.Release();
-							ConfigurationAsset preparedConfiguration = ConfigurationAsset.Verify(
-								adaptive.MachineKeyManifest!, preparedRequest.Authority, candidate) ??
-								throw new InvalidOperationException("Configuration signature is invalid.");
-							// Without a restart the core keeps its listener and ownership, so only
-							// caches and audit state are refreshed.
-							if (!restarted)
-							{
-								ApplyGeoUpdate(geoUpdate);
-								cachedInventory = OfflineNodeInventory.Current;
-								RewriteReplacement replacement = rewrite.ReplaceSignedConfig(candidate, preparedConfiguration, managedProfile: true, appliedLines: appliedLines);
-								ApplyConfigurationCaches(candidate, replacement, preparedConfiguration.SourceIsX25519);
-								ApplyProviderCacheSnapshot(candidate);
-								ApplyNodeInventory();
-								ApplyConfigurationAudit();
-								Set(Snapshot with
-								{
-									RewriteAppliedLines = appliedLines ?? Snapshot.RewriteAppliedLines,
-									RewriteAppliedGeoFingerprint = geoUpdate?.Fingerprint ?? Snapshot.RewriteAppliedGeoFingerprint
-								});
-								applied = true;
-							}
-							else
-							{
-								StringBuilder firstCoreOutput = new();
-								void PreviewCoreOutput(CoreLogEntry entry)
-								{
-									// Collects at most 512 characters of the first core output
-									// lines while waiting, so a failure to listen can show what
-									// the core printed.
-									if (firstCoreOutput.Length < 512)
-									{
-										if (0 < firstCoreOutput.Length) firstCoreOutput.Append('\n');
-										firstCoreOutput.Append(entry.Line, 0, Math.Min(entry.Line.Length, 512 - firstCoreOutput.Length));
-									}
-								}
-
-								rewrite.ConfigurationPreviewReceived += PreviewCoreOutput;
-								bool listenerConfirmed;
-								try
-								{
-									listenerConfirmed = await WaitForListenerAsync(recovery.Token);
-								}
-								finally
-								{
-									// The handler is always removed, even when the wait throws, so
-									// later previews never append to this builder.
-									rewrite.ConfigurationPreviewReceived -= PreviewCoreOutput;
-								}
-
-								if (!listenerConfirmed)
-								{
-									applied = false;
-								}
-								else
-								{
-									try
-									{
-										// Runs only after the restarted core is listening; a
-										// configuration that allows access from other devices is
-										// refused with a localized reason.
-										AccessControlGate.Verify(candidate);
-									}
-									catch (Exception ex) when (ex is not OperationCanceledException)
-									{
-										throw new InvalidOperationException(
-											L.T("This configuration cannot run because it allows connections from other devices") +
-											": " + ex.Message, ex);
-									}
-
-									// Ownership is reserved before any state is published, so
-									// monitoring does not report the new listener as lost
-									// ownership.
-									ReserveExpectedOwnership();
-									ApplyGeoUpdate(geoUpdate);
-									cachedInventory = OfflineNodeInventory.Current;
-									RewriteReplacement replacement = rewrite.ReplaceSignedConfig(candidate, preparedConfiguration, managedProfile: true, appliedLines: appliedLines);
-									ApplyConfigurationCaches(candidate, replacement, preparedConfiguration.SourceIsX25519);
-									ApplyProviderCacheSnapshot(candidate);
-									ApplyConfigurationAudit();
-									ApplyNodeInventory();
-									CoreLogEntry generation = new(
-										CoreLogSource.Client,
-										Snapshot.RewriteGeneration,
-										CoreLogChannel.Output,
-										L.T("Core configuration applied"));
-									CoreLogEntry[] initial =
-										coreLogs.AddGeneration(
-											[.. Snapshot.CoreLogs],
-											generation);
-									ClientSnapshot state = Snapshot with
-									{
-										PreviewHttpPort = confirmation[JsonNames.HttpPort] is { } http ? (int)http : preparedRequest.Authority.HttpPort,
-										PreviewMixedPort = confirmation[JsonNames.MixedPort] is { } mixed ? (int)mixed : preparedRequest.Authority.MixedPort,
-										RewriteAppliedLines = appliedLines ?? Snapshot.RewriteAppliedLines,
-										RewriteAppliedGeoFingerprint = geoUpdate?.Fingerprint ?? Snapshot.RewriteAppliedGeoFingerprint,
-										CoreLogs = coreLogs.Display(initial),
-										CoreLogsAvailable = true
-									};
-									state = WithConfigurationWarnings(state);
-									state = state with { Diagnostics = diagnostics.Snapshot };
-									Set(state);
-									// Ownership and ports are recorded only after Set has
-									// published the new state, and the cancellation filter below
-									// rethrows once ownership has been taken.
-									ownsConnection = true;
-									applied = true;
-									connectionOwnership = preparedRequest.Authority;
-									connectionMixedPort = state.PreviewMixedPort;
-								}
-							}
-						}
-					}
-				}
-				catch (OperationCanceledException) when (ownsConnection)
-				{
-					throw;
-				}
-				catch (Exception ex) when (ignoreSocketCancellation && (ex is IOException or SocketException))
-				{
-					applied = false;
-				}
-				catch (Exception ex) when (
-					!authoritative &&
-					!ownsConnection &&
-					!ownershipLost &&
-					(
-						(ex is OperationCanceledException && recovery.TimedOut) ||
-						(ex is Dordator.Shared.ProtocolException && !ProtocolMalformation.IsOversize(ex)) ||
-						ex is JsonException ||
-						ex is FormatException ||
-						ex is OverflowException ||
-						ex is InvalidCastException ||
-						ex is InvalidOperationException ||
-						ex is KeyNotFoundException ||
-						ex is IOException ||
-						ex is SocketException
-					))
-				{
-					applied = false;
-					// Passive recovery is scheduled only when the controller answers and still
-					// confirms the API; an unavailable controller is handled elsewhere.
-					if (!await CoreControllerUnavailableAsync(connectionGeneration, recovery.Token, requireReply: true)) SchedulePassiveCoreRecovery();
-					return applied;
-				}
-			}
-
-			return applied;
-		}
-		catch (OperationCanceledException) when (recovery?.TimedOut == true)
-		{
-			throw new TimeoutException(L.T("Core configuration timed out"));
-		}
-		finally
-		{
-			// The pending apply request is always cleared, with no token, so cancellation cannot
-			// leave it set.
-			await ClearConfigurationApplyRequestAsync(CancellationToken.None);
-		}
-	}
+	/// <summary>
+	/// Applies a candidate to the running core through the service (ReloadConfigurationAsync); false
+	/// when nothing is connected or the core cannot reload in place.
+	/// </summary>
+	private Task<bool> ApplyLiveConfigurationAsync(string expectedRevision, string candidate, (string Key, string Fingerprint)? geoUpdate, CancellationToken ct) =>
+		Snapshot.Phase != ConnectionPhase.Connected
+			? Task.FromResult(false)
+			: ReloadConfigurationAsync(expectedRevision, ct, geoUpdate, candidate);
 
 	#endregion
 
@@ -480,39 +226,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 		};
 	}
 
-	private async Task ObserveSystemProxyAsync(long generation, CancellationToken ct)
-	{
-		try
-		{
-			SystemProxyObservation observation = await Task.Run(() => ReadProxyObservation(proxy.Port), ct);
-			lock (recoveryGate)
-			{
-				// Results from an earlier generation, or from one that never connected, are
-				// dropped so a late read cannot overwrite newer state.
-				if (!IsCurrentConnection(generation) || successfulConnection != generation) return;
-				// An external change to a managed proxy ends any retry and withdraws the retry
-				// offer.
-				if (observation == SystemProxyObservation.Changed && proxyManaged)
-				{
-					retryingSystemProxy = false;
-					proxyRetryAvailable = false;
-					CancelSystemProxyRetry();
-				}
-				else if (retryingSystemProxy && observation != SystemProxyObservation.Retryable)
-				{
-					retryingSystemProxy = false;
-				}
-
-				// While a retry is running or being offered, the issue text is hidden so it does
-				// not compete with the retry prompt.
-				Set(WithProxyObservation(Snapshot, observation, !retryingSystemProxy && !proxyRetryAvailable));
-			}
-		}
-		catch (OperationCanceledException)
-		{
-		}
-	}
-
 	private async Task<bool> CoreControllerUnavailableAsync(long generation, CancellationToken ct, bool requireReply = false)
 	{
 		// A newer generation or a service that is not adaptive is never reported as unavailable.
@@ -520,11 +233,11 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 			service is not AdaptiveConnectionService adaptive) return false;
 		try
 		{
-			ApiEvidence evidence = await adaptive.ApiEvidence.ConfirmCurrentAsync(ct);
-			// With requireReply, only a Verified answer counts as reachable; otherwise anything
-			// other than Current counts as unavailable.
-			if (requireReply && evidence != ApiEvidence.Verified) return true;
-			return evidence != ApiEvidence.Current;
+			// The service answers a status request for the core it runs; only a reply that reports
+			// the core running counts as reachable, so with or without requireReply anything else
+			// counts as unavailable.
+			ServiceReply reply = await adaptive.SendAsync(new ServiceRequest(ServiceAction.Status), ct);
+			return !reply.Success || reply.State != CoreState.Running;
 		}
 		catch (OperationCanceledException)
 		{
@@ -536,265 +249,29 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 		}
 	}
 
-	private async Task RetrySystemProxyAsync(CancellationToken ct)
-	{
-		long generation;
-		int port;
-		lock (recoveryGate)
-		{
-			// Only one retry runs at a time; retryingSystemProxy is set under the gate and is
-			// always cleared in finally.
-			if (retryingSystemProxy || !proxyRetryAvailable || Snapshot.Phase != ConnectionPhase.Connected)
-				return;
-			retryingSystemProxy = true;
-			generation = connectionGeneration;
-			if (!ownsConnection || configurationApplyUnknown)
-			{
-				retryingSystemProxy = false;
-				Set(WithProxyObservation(Snapshot, SystemProxyObservation.Unknown, true));
-				throw new InvalidOperationException(Strings.ProxyRecoveryRequires);
-			}
-			// A missing mixed port becomes 0 here.
-			port = connectionMixedPort ?? 0;
-		}
-
-		using var procedure = CancellationTokenSource.CreateLinkedTokenSource(ct, stopping.Token);
-		procedure.CancelAfter(ProxyRetryTimeout);
-		try
-		{
-			if (service is not AdaptiveConnectionService adaptive ||
-				!await adaptive.PreserveLocalStateAsync(generation, procedure.Token) ||
-				procedure.IsCancellationRequested)
-			{
-				throw new InvalidOperationException(Strings.ConnectionCoreUnreachable);
-			}
-
-			await NetworkConnectionService.ConfirmListenerAsync(port, adaptive.ConnectionKey, procedure.Token);
-			SystemProxyObservation observation = await Task.Run(() => ReadProxyObservation(proxy.Port), procedure.Token);
-			if (observation == SystemProxyObservation.Changed)
-				throw new InvalidOperationException(Strings.ProxyChangedWhileRetrying);
-			if (observation == SystemProxyObservation.Active)
-			{
-				lock (recoveryGate)
-				{
-					if (!IsCurrentConnection(generation) || successfulConnection != generation)
-						throw new InvalidOperationException(Strings.ConnectionClosedBeforeRecovery);
-					proxyRetryAvailable = false;
-					CancelSystemProxyRetry();
-					Set(WithProxyObservation(Snapshot, SystemProxyObservation.Active, false));
-				}
-				return;
-			}
-
-			using var applicationCommand = CancellationTokenSource.CreateLinkedTokenSource(procedure.Token, proxyRecoveryCommands.Token);
-			// The apply budget is the IPC request budget minus CopyBudget, which leaves room
-			// inside the request timeout.
-			applicationCommand.CancelAfter(JsonIpcClient.RequestBudget - CopyBudget);
-			if (!await ApplyProxyOwnershipToCurrentAsync(true, $"{generation:X16}:{Snapshot.ApiEpoch}", applicationCommand.Token))
-				throw new InvalidOperationException(Strings.LocalProxyNoLongerApplies);
-		}
-		catch (Exception ex) when (ex is not OperationCanceledException ||
-			(ct.IsCancellationRequested || stopping.IsCancellationRequested))
-		{
-			bool staleGeneration = false;
-			lock (recoveryGate)
-			{
-				if (IsCurrentConnection(generation) && successfulConnection == generation)
-				{
-					try
-					{
-						Set(WithProxyObservation(Snapshot, ReadProxyObservation(proxy.Port), true));
-					}
-					catch (Exception)
-					{
-					}
-				}
-				else
-				{
-					staleGeneration = true;
-				}
-			}
-			if (staleGeneration) throw new InvalidOperationException(Strings.RetryIgnoredStaleGeneration);
-			throw;
-		}
-		finally
-		{
-			lock (recoveryGate) retryingSystemProxy = false;
-		}
-	}
+	/// <summary>The retry the window offers: ProbeSystemProxyAsync applies the system proxy again and
+	/// reports what is set.</summary>
+	private Task RetrySystemProxyAsync(CancellationToken ct) => ProbeSystemProxyAsync(ct);
 
 	#endregion
 
 	#region Connection monitoring
 
+	/// <summary>
+	/// One pass of the connection monitor: samples the running core's connections and totals
+	/// (RefreshConnectionsAsync); a sample that fails marks the statistics unavailable and leaves the
+	/// connection alone.
+	/// </summary>
 	internal async Task MonitorConnectionOnceAsync(CancellationToken ct)
 	{
-		// Monitoring is skipped entirely unless the core binary's identity is Trusted.
-		if (EvaluateCoreBinaryIdentity() != CoreBinaryIdentity.Observation.Trusted) return;
-		BeginConnectionOwnershipMonitoring();
-		long generation = 0;
-		int mixedPort = 0;
-		bool statusIsCurrent = false;
-		bool statisticsIsCurrent = false;
+		if (!ownsConnection) return;
 		try
 		{
-			generation = Volatile.Read(ref connectionGeneration);
-			if (!ownsConnection || service is not AdaptiveConnectionService adaptive) return;
-			AdaptiveConnectionService.ApiSnapshot confirmed = await adaptive.AvailabilityAsync(ct);
-			if (confirmed is null) return;
-			bool compatibilityStale = !adaptive.CoreCompatibilityIsCurrent(confirmed);
-			// The listener is rebound only when the environment reports that it should be, and
-			// only after a verified API or when recovery asks for it.
-			if ((confirmed == AdaptiveConnectionService.ApiSnapshot.Verified ||
-					recovery.ShouldRebindListener(compatibilityStale)) &&
-				await (connectionEnvironment?.ShouldRebindCurrentListenerAsync(ct) ??
-					Task.FromResult(false)))
-			{
-				if (adaptive is NetworkConnectionService network)
-					network.AbandonListenerBinding();
-				adaptive.InvalidateApi();
-				if (await adaptive.PrepareForConfigureAsync(generation, ct) &&
-					await adaptive.AvailabilityAsync(ct) is { } rebound)
-				{
-					mixedPort = connectionMixedPort ?? 0;
-					await ClaimListenerAsync(mixedPort, rebound.ApiKey!, ct);
-					ownershipLost = false;
-					successfulConnection = generation;
-					statusIsCurrent =
-						await TryInitializeMonitoredStatusAsync(generation, mixedPort, preserveCoreLogs: true, ownsProxyRecovery: false, ct);
-				}
-				else
-				{
-					return;
-				}
-			}
-			else
-			{
-				// Port preference is the preview port, then the active port, then the recorded
-				// port, with 0 as the fallback.
-				mixedPort = Snapshot.PreviewMixedPort ?? Snapshot.ActiveMixedPort ?? connectionMixedPort ?? 0;
-				await ClaimListenerAsync(mixedPort, confirmed.ApiKey!, ct);
-				ownershipLost = false;
-				successfulConnection = generation;
-				statusIsCurrent = compatibilityStale;
-			}
-
-			await ReportOwnershipLossAsync(generation, mixedPort, ct);
-			if (ownershipLost) return;
-			if (NodeGroupSnapshot.Live(Snapshot.NodeGrouping, Snapshot.Nodes))
-				SetNodeHealth(Snapshot.Nodes, checkingHealth: true);
-
-			MemoryStream statisticsBuffer = new();
-			ApiEvidence statisticsStatus = await SnapshotJsonGateway.ReadJsonAsync(
-				adaptive.Transport, statisticsBuffer,
-				new ConnectionStatisticsRequest { Type = MessageTypes.StatsGet, ApiKey = adaptive.ApiKey, Epoch = adaptive.Epoch },
-				ct);
-			// An empty buffer means no reply to judge, so the state is left unchanged instead of
-			// being marked unavailable.
-			if (statisticsBuffer.Length == 0) return;
-			if (statisticsStatus == ApiEvidence.Verified)
-			{
-				JsonObject statistics = BoundedResponseObject(statisticsBuffer.ToArray());
-				// Statistics from another epoch are rejected so that data from a previous core
-				// instance is never shown.
-				if (statistics[JsonNames.Type]?.GetValue<string>() != MessageTypes.StatsData ||
-					statistics[JsonNames.Epoch]?.GetValue<long>() is not { } epoch || epoch != adaptive.Epoch)
-					throw new InvalidOperationException(Strings.CoreStatisticsVersionMismatch);
-				DateTimeOffset sampleAt = DateTimeOffset.UtcNow;
-				Confirmation authenticity = await VerifyCoreStatisticsAuthenticityAsync(statistics, adaptive.MachineKeyManifest!);
-				// Statistics that fail authentication clear the shown connections and rates;
-				// authentication being unavailable is handled as missing statistics.
-				if (authenticity != Confirmation.Verified && authenticity != Confirmation.Unavailable)
-				{
-					lastConnectionSample = default;
-					Set(Snapshot with {
-						Connections = Array.Empty<ConnectionItem>(), UploadRate = "--", DownloadRate = "--",
-						Notice = Snapshot.Notice is null ? Strings.CoreStatisticsUnauthenticated :
-							$"{Snapshot.Notice}{Environment.NewLine}{Strings.CoreStatisticsUnauthenticated}"
-					});
-				}
-				else if (authenticity == Confirmation.Unavailable)
-				{
-					MarkCoreStatisticsUnavailable();
-				}
-				else
-				{
-					ConnectionCollection collection = statistics[JsonNames.Connections] ??
-						throw new InvalidOperationException(Strings.RealTimeConnectionsGuardUsagePaths);
-					PreviousConnection[] previous = [.. Snapshot.Connections
-						.Select(connection => new PreviousConnection(
-							connection.Id, connection.ReceivedBytes, connection.SentBytes))];
-					// Rates are derived from the previous byte counts and the previous sample
-					// time, so lastConnectionSample is advanced only after use.
-					ConnectionItem[] connections = collection.ForDisplay(previous,
-							lastConnectionSample, sampleAt);
-					lastConnectionSample = sampleAt;
-					StringBuilder statisticsNotice = new();
-					UnconfirmedConnectionMetadata(statisticsNotice);
-					ClientSnapshot current = WithConfigurationWarnings(Snapshot with {
-						Connections = connections,
-						UploadRate = collection.SentRate == 0 ? "0 B/s" : RateText(collection.SentRate),
-						DownloadRate = collection.ReceivedRate == 0 ? "0 B/s" : RateText(collection.ReceivedRate),
-						Notice = statisticsNotice.Length == 0 ? null : statisticsNotice.ToString()
-					});
-					Set(current with { Diagnostics = diagnostics.Snapshot });
-				}
-			}
-			else
-			{
-				MarkCoreStatisticsUnavailable();
-			}
-			statisticsIsCurrent = true;
+			await RefreshConnectionsAsync(ct);
 		}
-		catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+		catch (Exception error) when (error is not OperationCanceledException || !ct.IsCancellationRequested)
 		{
-			// Faults after both status and statistics were refreshed are ignored; otherwise the
-			// configuration is revoked only if the controller is confirmed unavailable.
-			if (statusIsCurrent && statisticsIsCurrent) return;
-			if (!await CoreControllerUnavailableAsync(generation, ct)) return;
-			await RevokeRejectedConfigAsync(confirmApi: false, CancellationToken.None);
-		}
-		catch (ResponseJsonCancelledException) when (!ct.IsCancellationRequested)
-		{
-			if (statusIsCurrent && statisticsIsCurrent) return;
-			if (!await CoreControllerUnavailableAsync(generation, ct)) return;
-			await RevokeRejectedConfigAsync(confirmApi: false, CancellationToken.None);
-		}
-		catch (JsonException)
-		{
-			if (statusIsCurrent && statisticsIsCurrent) return;
-			if (!await CoreControllerUnavailableAsync(generation, ct)) return;
-			await RevokeRejectedConfigAsync(confirmApi: false, CancellationToken.None);
-		}
-		catch (OverflowException)
-		{
-			if (statusIsCurrent && statisticsIsCurrent) return;
-			if (!await CoreControllerUnavailableAsync(generation, ct)) return;
-			await RevokeRejectedConfigAsync(confirmApi: false, CancellationToken.None);
-		}
-		catch (Dordator.Shared.ProtocolException ex) when (!ct.IsCancellationRequested && !ProtocolMalformation.IsOversize(ex))
-		{
-			if (statusIsCurrent && statisticsIsCurrent) return;
-			if (!await CoreControllerUnavailableAsync(generation, ct)) return;
-			await RevokeRejectedConfigAsync(confirmApi: false, CancellationToken.None);
-		}
-		catch (IOException)
-		{
-			if (statusIsCurrent && statisticsIsCurrent) return;
-			if (!await CoreControllerUnavailableAsync(generation, ct)) return;
-			await RevokeRejectedConfigAsync(confirmApi: false, CancellationToken.None);
-		}
-		catch (SocketException)
-		{
-			if (statusIsCurrent && statisticsIsCurrent) return;
-			if (!await CoreControllerUnavailableAsync(generation, ct)) return;
-			await RevokeRejectedConfigAsync(confirmApi: false, CancellationToken.None);
-		}
-		catch (System.Net.Http.HttpRequestException)
-		{
-			// HTTP failures revoke without first checking that the controller is available.
-			if (statusIsCurrent && statisticsIsCurrent) return;
-			await RevokeRejectedConfigAsync(confirmApi: false, CancellationToken.None);
+			MarkCoreStatisticsUnavailable();
 		}
 	}
 

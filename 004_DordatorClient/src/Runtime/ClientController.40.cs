@@ -37,13 +37,13 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             // This is captured before loading, because loaded becomes true partway through. An
             // account refresh then runs only on later calls, not on the first one.
             var initialLoad = !loaded;
-            await EnsureNodeSelectionsLoadedAsync(enrollmentCancellation, initialLoad);
+            await LoadNodeSelectionsAsync(initialLoad, enrollmentCancellation);
             if (!loaded)
             {
                 repository.CheckStartupAccess();
                 repairStartupPreferenceLock = UserDataRepair.IsWriteBlocked(Path.Combine(PreferencesDirectory, Constants.LegacyClientSettingsFile))
                     || UserDataRepair.IsWriteBlocked(Path.Combine(PreferencesDirectory, SettingsFile));
-                var storedProfiles = await UserDataRepair.ReadAsync(ConfigurationDirectory, Constants.ProfileFile, path => SettingsStore.LoadProfilesAsync(path, enrollmentCancellation), enrollmentCancellation, error => RecordOperationFailure(error));
+                var storedProfiles = await repository.LoadAsync(enrollmentCancellation);
                 profiles = storedProfiles;
                 var startup = await ReadStartupPreferencesAsync(enrollmentCancellation);
                 string startupOptionsIssue = null;
@@ -69,8 +69,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 // recorded and reported in the joined notice after the backend starts.
                 try { await Task.Run(proxy.Restore); }
                 catch (Exception error) when (SystemProxyManager.IsRecoveryFailure(error)) { RecordOperationFailure(error); restoreNotice = L.T("connection:system_proxy_self_heal_failed"); }
-                var rewrite = await UserDataRepair.ReadAsync(ConfigurationDirectory, Constants.RewriteFile, path => SettingsStore.LoadRewriteAsync(path, enrollmentCancellation), enrollmentCancellation, error => RecordOperationFailure(error));
-                Set(Snapshot with { Rewrite = rewrite }, false);
+                var rewriteSettings = await rewrite.LoadSettingsAsync(enrollmentCancellation);
+                Set(Snapshot with { Rewrite = rewriteSettings }, false);
                 await InitializeBackendAsync(enrollmentCancellation);
                 // Null notices are dropped before joining. If both are present, they are separated
                 // by one space.
@@ -140,7 +140,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         }
         if (request.Text == "工单")
         {
-            await LoadTicketsAsync(Snapshot.TicketsPage, Snapshot.TicketsPageSize, ct, false);
+            await RefreshTicketsAsync(Snapshot.TicketsPage, Snapshot.TicketsPageSize, false, ct);
             CheckAuthentication(authentication, ct);
             var id = request.Id;
             // A ticket is loaded only when a non-empty id matches one on the freshly loaded page.
@@ -148,7 +148,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             {
                 var ticketId = Number(id);
                 var ticketSession = await RequireSessionAsync(ct, false);
-                await LoadTicketAsync(ticketId, ticketSession, ct);
+                await RefreshTicketDetailAsync(ticketId, ticketSession, ct);
                 CheckAuthentication(authentication, ct);
             }
         }

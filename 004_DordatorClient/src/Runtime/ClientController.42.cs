@@ -34,8 +34,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         var profileId = Snapshot.ProfileId;
         var identity = Snapshot.AutomationAccountIdentity;
         EnsureProductCurrent(generation, profileId, identity);
-        var reply = await service.SendAsync(new ServiceRequest(ServiceAction.ReadInventory,
-            TargetName: H.CurrentSelectorPrefix), ct);
+        var reply = await service.SendAsync(new ServiceRequest(ServiceAction.CoreGet,
+            Path: H.CurrentSelectorPrefix), ct);
         // Generation, profile and account identity are checked again after each await, so a reply
         // that arrives after a reconnect or profile switch throws instead of overwriting the newer
         // snapshot.
@@ -105,7 +105,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             Plans = records.SelectMany(plan => PresentPlan(plan, purchaseAccount)).ToArray(),
             CurrentPlanId = purchaseId?.ToString(CultureInfo.InvariantCulture)
         });
-        loadedAccountSections.Add(H.Plans);
+        loadedAccountSections.Add(Sections.Plans);
     }
 
     internal async Task RefreshPurchaseAccountAsync(PanelSession session, CancellationToken ct)

@@ -163,7 +163,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // either recover the previous bytes or finish an equal-to-newest set.
         ValidateSettings(record.Settings);
         record.Rewrite.GenerateConfig();
-        await EnsureNodeSelectionsLoadedAsync(cancellationToken, false);
+        await LoadNodeSelectionsAsync(false, cancellationToken);
         var nodeDetectionOptions = record.NodeDetectionOptions;
         // Preferences are read from disk only when the record carries no options and nothing is
         // loaded yet; otherwise the current snapshot value is the fallback.

@@ -132,7 +132,7 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
                         // Connection recovery is cancelled before the merged profiles replace the
                         // live ones.
                         CancelConnectionRecovery(true, true);
-                        fieldWarnings = await CommitPortableCandidateAsync(plan.Local, ct, archive);
+                        fieldWarnings = await PortableImportAndSaveAsync(plan.Local, archive, ct);
                         // From here on, failure and cancellation statuses report that local
                         // profiles were already replaced.
                         profilesCommitted = true;

@@ -127,7 +127,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 						{
 							RefreshingProfileIds = Snapshot.RefreshingProfileIds.Append(id).Distinct().ToArray(),
 							QueuedProfileRefreshIds = Snapshot.QueuedProfileRefreshIds.Append(id).Distinct().ToArray(),
-							ProfileRefreshResults = Snapshot.ProfileRefreshResults.Where(r => !System.StringComparer.Ordinal.Equals(r.Id, id)).ToArray()
+							ProfileRefreshResults = Snapshot.ProfileRefreshResults.Where(r => !System.StringComparer.Ordinal.Equals(r.ProfileId, id)).ToArray()
 						}, false);
 					}
 					finally
@@ -160,7 +160,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 						&& CurrentAccountScope == accountScope
 						&& Snapshot.IsAuthenticated == authenticated
 						&& Snapshot.IsGuest == guest
-						&& !results.Any(r => System.StringComparer.Ordinal.Equals(r.Id, id)))
+						&& !results.Any(r => System.StringComparer.Ordinal.Equals(r.ProfileId, id)))
 					{
 						results = results.Append(new ProfileRefreshResult(id, ProfileRefreshOutcome.Cancelled)).ToArray();
 					}
@@ -226,7 +226,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
 			CheckNodeDetectionScope(session);
 			await SetNodeDetectionStageAsync(session, ClientText.NodeDetectionRunningStage(), null);
-			pump = PumpNodeDetectionEventsAsync(session, events.Reader);
+			pump = ConsumeNodeDetectionEvents(session, events.Reader);
 			result = await nodeDetectionRunner.RunAsync(
 				new NodeDetectionRunRequest(session.Id, session.Target.Name, session.Options.Script, session.Options.Argument, session.Options.TimeoutSeconds, session.Core.ProxyPort),
 				value => events.Writer.TryWrite(value),

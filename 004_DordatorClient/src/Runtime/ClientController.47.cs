@@ -29,7 +29,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             string[] updated;
             try
             {
-                providerCache = await BeginProviderCacheAsync(
+                providerCache = await BeginProviderCacheOperationAsync(
                     scope.Profile, scope.Settings, false, cancellationToken);
                 if (scope.Profile.IsManaged)
                 {
@@ -102,7 +102,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     // it again as a failure.
                     tracksProviderInterval = true;
                     PublishNodeSourceResult(scope, NodeSourceRefreshOutcome.Unchanged, updated: updated);
-                    await CommitProviderCacheAsync(providerCache, cancellationToken);
+                    await PublishProviderCacheAsync(providerCache, cancellationToken);
                     return;
                 }
                 // When the provider chain needs a restart, the saved subscription path applies the
@@ -133,7 +133,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     PublishNodeSourceResult(scope, outcome, updated: updated);
                     // The cache is committed only after a successful update; on other restore
                     // outcomes it is released by disposal.
-                    if (tracksProviderInterval) await CommitProviderCacheAsync(providerCache, cancellationToken);
+                    if (tracksProviderInterval) await PublishProviderCacheAsync(providerCache, cancellationToken);
                     return;
                 }
 
@@ -197,12 +197,12 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     // The core refresh must precede reapplying selections, which target the
                     // refreshed core.
                     await RefreshCoreAsync(cancellationToken);
-                    await ApplyNodeSelectionsAsync(scope.Selections, scope.SelectionTicket,
-                        cancellationToken);
+                    await CopyGroupServersAsync(transient: scope.Selections, transientTicket: scope.SelectionTicket,
+                        ct: cancellationToken);
                     if (!NodeSourceScopeMatches(scope, false) || cancellationToken.IsCancellationRequested)
                         return;
                     PublishNodeSourceResult(scope, NodeSourceRefreshOutcome.Updated, updated: updated);
-                    await CommitProviderCacheAsync(providerCache, cancellationToken);
+                    await PublishProviderCacheAsync(providerCache, cancellationToken);
                 }
                 catch (Exception)
                 {

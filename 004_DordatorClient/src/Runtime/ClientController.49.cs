@@ -224,7 +224,7 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
         ClientSnapshot? source = null,
         Action? validateCommit = null)
     {
-        await EnsureNodeSelectionsLoadedAsync(ct, false);
+        await LoadNodeSelectionsAsync(false, ct);
         var value = source ?? Snapshot;
         var currentLatency = (value.Settings.TestUrl, value.Settings.TestTimeoutMs);
         // A change in test URL or timeout sets a new cutoff for latency history and, after saving,

@@ -20,8 +20,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         var group = groups.FirstOrDefault(item => string.Equals(item.Name, request.Group, StringComparison.Ordinal));
         // The pinned-route picker only applies in global mode on the global group, and only when
         // the expected automation context does not name an existing group.
-        bool globalPicker = Snapshot.Settings.Mode == GlobalMode
-            && group?.Name == GlobalGroupName
+        bool globalPicker = Snapshot.Settings.Mode == ProxyRouteModes.Enhanced
+            && group?.Name == ProxyRouteModes.GroupName
             && (request.ExpectedAutomationContext is null || !groups.Any(item => string.Equals(item.Name, request.ExpectedAutomationContext, StringComparison.Ordinal)));
         if (group is null) throw new InvalidOperationException(T(NODE_NOT_AVAILABLE));
 
@@ -35,7 +35,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             throw new InvalidOperationException(T(NODE_NOT_AVAILABLE));
         var node = matches[0].Item1;
 
-        await EnsureNodeSelectionsLoadedAsync(ct, false);
+        await LoadNodeSelectionsAsync(false, ct);
         // The scope is rechecked after the await because the selection may have been superseded
         // while preferences loaded.
         CheckNodeSelectionScope(scope, request, ct);
@@ -44,7 +44,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // save succeeds.
         var selections = new Dictionary<string, string>(nodeSelections, StringComparer.Ordinal);
         selections[key] = node.Name;
-        if (node.Group == GlobalGroupName)
+        if (node.Group == ProxyRouteModes.GroupName)
         {
             // A pin is kept only for picks made through the global picker; a plain global-group
             // pick drops any earlier pin.

@@ -1185,17 +1185,17 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             // instead of being replaced.
             if (managedRefreshCancellation is { } existing &&
                 !existing.IsCancellationRequested &&
-                !managedRefreshRun.IsCompleted)
+                managedRefreshRun is { IsCompleted: false })
             {
                 return;
             }
             // The new run awaits the previous one first, so a cancelled loop finishes before its
             // successor touches shared state.
-            Task previous = managedRefreshRun;
+            Task previous = managedRefreshRun ?? Task.CompletedTask;
             CancellationTokenSource cancellation = CancellationTokenSource
                 .CreateLinkedTokenSource(stopping.Token);
             managedRefreshCancellation = cancellation;
-            managedRefreshRun = RunManagedRefreshAsync(previous, cancellation);
+            managedRefreshRun = RunManagedRefreshLoopAsync(cancellation, previous);
         }
     }
 
@@ -1217,7 +1217,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         while (true)
         {
             Task run;
-            lock (managedRefreshSync) run = managedRefreshRun;
+            lock (managedRefreshSync) run = managedRefreshRun ?? Task.CompletedTask;
             if (run.IsCompleted)
             {
                 await run;
@@ -1228,7 +1228,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     if (ReferenceEquals(run, managedRefreshRun))
                     {
                         managedRefreshRun = Task.CompletedTask;
-                        managedRefreshOperation = null;
                         managedRefreshCancellation?.Dispose();
                         managedRefreshCancellation = null;
                         return;
@@ -1258,67 +1257,11 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 if (ReferenceEquals(run, managedRefreshRun))
                 {
                     managedRefreshRun = Task.CompletedTask;
-                    managedRefreshOperation = null;
                     managedRefreshCancellation?.Dispose();
                     managedRefreshCancellation = null;
                     return;
                 }
             }
-        }
-    }
-
-    private async Task RunManagedRefreshAsync(
-        Task previous,
-        CancellationTokenSource cancellation)
-    {
-        // The operation is captured once when the run starts; a later change to
-        // managedRefreshOperation does not affect a loop already in flight.
-        Func<Task<bool>> refreshOperation = managedRefreshOperation
-            ?? (async () =>
-            {
-                await RefreshManagedResolutionAsync();
-                return true;
-            });
-        await previous;
-        try
-        {
-            bool committed = false;
-            // Retries every 30 seconds until a refresh commits, the loop is cancelled, or the
-            // controller begins disposing or stopping.
-            while (!cancellation.IsCancellationRequested)
-            {
-                committed = await RunUntilProtectedAsync(
-                    TaskTimeout.BackendRefresh,
-                    token => refreshOperation(),
-                    cancellation.Token);
-                if (committed || disposing || stopping.IsCancellationRequested)
-                    break;
-                BackgroundFault.Record("managed line refresh",
-                    new InvalidOperationException(
-                        "后台刷新未能提交新的线路数据。"),
-                    ClientLogText.Level.Warning);
-                try
-                {
-                    await Task.Delay(TimeSpan.FromSeconds(30), cancellation.Token);
-                }
-                catch (OperationCanceledException) when
-                    (cancellation.Token.IsCancellationRequested)
-                {
-                    break;
-                }
-            }
-        }
-        catch (Exception error) when
-            (error is OperationCanceledException && cancellation.IsCancellationRequested ||
-                error is TimeoutException or OperationCanceledException or
-                    AccessProtectionException)
-        {
-            BackgroundFault.Record("managed line refresh", error,
-                ClientLogText.Level.Warning);
-        }
-        catch (Exception error)
-        {
-            RecordBackgroundFailure("managed line refresh", error);
         }
     }
 }

@@ -521,96 +521,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         }
     }
 
-    async Task StartNodeDetectionAsync(ClientRequest request, CancellationToken ct)
-    {
-        // Captured before waiting for the gate. If the session changed while waiting, the request
-        // was made against stale state and is rejected.
-        NodeDetectionSession? startedFrom = nodeDetectionSession;
-        long gate = await locks.WaitTurnAsync(ct).ConfigureAwait(false);
-        ConfigurationProjectionContext? context = null;
-        NodeDetectionSession? session = null;
-        Task? previousRun = null;
-        bool transactionPublished = false;
-        try
-        {
-            if (!ReferenceEquals(nodeDetectionSession, startedFrom))
-            {
-                throw new InvalidOperationException(Strings.NodeDetectionBusy);
-            }
-            CheckNodeDetectionRequest(request, true);
-            if (nodeDetectionSession is not null)
-            {
-                throw new InvalidOperationException(Strings.NodeDetectionBusy);
-            }
-            session = new NodeDetectionSession(CurrentProfile, request.ExpectedNodeTargetId ?? "", Snapshot, new CancellationTokenSource(), Interlocked.Read(ref connectionGeneration), ++nodeDetectionIntent);
-            // Set before any await, so a second start sees the slot taken. From this point on,
-            // failures go through cleanup.
-            nodeDetectionSession = session;
-            transactionPublished = true;
-            AuthenticatedAccountRecord detectionAccount = Snapshot.AutomationAccount;
-            AccountPartnerConfiguration? detectionPartner = ConfigurationAccountService.LoadPartner(detectionAccount.Id, ConfigurationDirectory);
-            NodeDetectionOptions detectionOptions = ValidateNodeDetectionOptions(DetectionOptionsDocument.Load(ConfigurationDirectory).Value);
-            // Fingerprint is the lowercase hex SHA-256 of the UTF-8 text "id\nuserKey\npartner
-            // JSON". It ties the cleanup record to these credentials.
-            string authenticationFingerprint = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(detectionAccount.Id + "\n" + detectionAccount.UserKey + "\n" + System.Text.Json.JsonSerializer.Serialize(detectionPartner, Dordator.Client.Storage.StorageJsonContext.Default.AccountPartnerConfiguration)))).ToLowerInvariant();
-            await accountSession.SubmitDetectionOptionsAsync(
-                detectionAccount,
-                null,
-                DetectionOptionsDocument.Encode(detectionOptions, Snapshot.Settings.PartnerUserAgent),
-                new ConfigurationProjectionContext(detectionAccount, detectionPartner, null).Identity,
-                Volatile.Read(ref authenticationIntent),
-                CancellationToken.None).ConfigureAwait(false);
-            Guid ownerId = Guid.NewGuid();
-            NodeDetectionCleanupRecord cleanupRecord = new(session.Id, ownerId, detectionAccount.Id, detectionAccount.UserKey, authenticationFingerprint);
-            NodeDetectionContext detectionContext = new(
-                session.Target.Id,
-                request.ExpectedAccountIdentity!,
-                request.ExpectedProfileRevision!,
-                request.ExpectedInventoryRevision!,
-                Snapshot.NodeInventoryRevision,
-                Dordator.Client.Detection.NodeDetectionApi.FriendlyName(session.Target),
-                session.Target.UrlTestGroup ?? session.Target.Name,
-                detectionOptions);
-            // Leftovers from an earlier run are cleaned first, with 35 seconds allowed. A timeout
-            // throws and falls into the catch with previousRun still set.
-            if (nodeDetectionRunner.NeedsCleanup)
-            {
-                previousRun = nodeDetectionRunner.CleanupDetectionAsync(CancellationToken.None);
-                await previousRun.WaitAsync(TimeSpan.FromSeconds(35), CancellationToken.None).ConfigureAwait(false);
-                previousRun = null;
-            }
-            // The run is recorded only when no cleanup is still outstanding.
-            if (!nodeDetectionRunner.NeedsCleanup)
-            {
-                await new RuntimeEconomyService(Snapshot.Settings, null, ConfigurationDirectory).RecordOperationAsync(Dordator.Client.UI.EconomyAction.NodeTestRun, 1, CancellationToken.None).ConfigureAwait(false);
-            }
-            // The cleanup record is handed to the runner before preparation, so a crash during
-            // preparation can still be cleaned up.
-            nodeDetectionRunner.DetectionCleanupRecord = cleanupRecord.ToMemory();
-            nodeDetectionRunner.DetectionTarget = session.Target;
-            nodeDetectionRunner.DetectionHelperIdentity = session.HelperIdentity;
-            nodeDetectionRunner.DetectionCertificate = session.Certificate;
-            await nodeDetectionRunner.PrepareDetectionAsync(detectionContext, cleanupRecord.ToMemory(), ct).ConfigureAwait(false);
-            context = new(CurrentProfile, request.ExpectedInventoryRevision, request.ExpectedProfileRevision, request.ExpectedAccountIdentity);
-            await SetNodeDetectionStageAsync(session, Strings.NodeDetectionStarting).ConfigureAwait(false);
-            session.PublishStarted();
-            // Not awaited. The run finishes on its own and clears the session.
-            Task run = RunNodeDetectionAsync(session);
-            session.Run = run;
-            Publish(Snapshot with { StatusChanged = false, NodeDetection = new NodeDetectionState { RunId = session.Id, IsRunning = true, CleanupRequired = true, Stage = Strings.LinuxTestSafeguardActive }, Status = Strings.LinuxTestStarted });
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException || previousRun is not null || !transactionPublished)
-        {
-            if (session is not null)
-            {
-                _ = CleanNodeDetectionAsync(session);
-                throw new InvalidOperationException(Strings.NodeDetectionCleanupRequired, ex);
-            }
-            throw;
-        }
-        finally { locks.Release(gate); }
-    }
-
     void CheckNodeDetectionScope(NodeDetectionSession session)
     {
         session.Cancellation.Token.ThrowIfCancellationRequested();
@@ -630,91 +540,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             Publish(Snapshot with { NodeDetection = new NodeDetectionState { RunId = session.Id, Stage = stage, Logs = logs ?? Snapshot.NodeDetection.Logs } });
         }
         finally { _ = nodeDetectionWrite.Release(); }
-    }
-
-    async Task PumpNodeDetectionEventsAsync(NodeDetectionSession session, ChannelReader<NodeDetectionEvent> events)
-    {
-        bool publishing = false;
-        try
-        {
-            int observed = 0;
-            int recorded = 0;
-            int browserOrigins = 0;
-            string? latestObservation = null;
-            Uri? originCandidate = null;
-            DateTimeOffset lastPublished = DateTimeOffset.UtcNow;
-            List<string> logs = [];
-            while (await events.WaitToReadAsync(session.Cancellation.Token).ConfigureAwait(false))
-            {
-                bool flushImmediately = false;
-                while (events.TryRead(out NodeDetectionEvent evt))
-                {
-                    if (session.GateForwarding())
-                    {
-                        switch (evt.Name)
-                        {
-                            case NodeDetectionEvents.Observed:
-                                observed++;
-                                // Non-string values keep the previous observation.
-                                latestObservation = evt.Value.ValueKind == JsonValueKind.String ? evt.Value.GetString() : latestObservation;
-                                break;
-                            case NodeDetectionEvents.Recorded:
-                                recorded++;
-                                break;
-                            case NodeDetectionEvents.BrowserOrigin when browserOrigins < NodeDetectionModels.BrowserOriginLimit
-                                    && LocalApiOriginPolicy.LocalBrowserOrigin(evt.Value.ValueKind == JsonValueKind.String ? evt.Value.GetString() : null) is { } origin:
-                                browserOrigins++;
-                                originCandidate ??= origin;
-                                break;
-                        }
-                    }
-                    // Browser origins and finish events are published at once. Other events are
-                    // throttled to about one publish per second.
-                    flushImmediately = evt.Name is NodeDetectionEvents.BrowserOrigin or NodeDetectionEvents.Finished;
-                    if ((evt.Name is NodeDetectionEvents.Completed or NodeDetectionEvents.Error or NodeDetectionEvents.NetworkRestore or NodeDetectionEvents.NetworkRestoreFinished or NodeDetectionEvents.CoreStopped or NodeDetectionEvents.CleanupFinished or NodeDetectionEvents.HelperTimeout or NodeDetectionEvents.HelperTimedOut) && evt.Value.ValueKind is JsonValueKind.Object or JsonValueKind.Array)
-                    {
-                        logs.Add($"[{evt.Name}] {DisplayDetectionValue(evt.Value)}");
-                    }
-                }
-                DateTimeOffset now = DateTimeOffset.UtcNow;
-                if (!flushImmediately && now - lastPublished < TimeSpan.FromSeconds(1))
-                {
-                    continue;
-                }
-                lastPublished = now;
-                publishing = true;
-                try
-                {
-                    // The last 12 log lines are shown. The stage goes from waiting to converting
-                    // to testing as the counts rise.
-                    await SetNodeDetectionStageAsync(session, observed == 0 ? Strings.WaitingForMrsProbe : recorded == 0 ? Strings.ConvertingProbeEpisodes : Strings.TestingRealUrl, logs.TakeLast(12).ToArray()).ConfigureAwait(false);
-                    if (originCandidate is { } candidate && await nodeDetectionRunner.SubmitDetectionBrowserOriginAsync(session.Cancellation.Token).ConfigureAwait(false))
-                    {
-                        link.Add(candidate);
-                        lock (rewriteCacheStateLock) { InvalidatePatchedProfiles(); InvalidateStagingInventory(); nodeInventoryCache.Clear(); }
-                        Publish(Snapshot with { LocalApiOrigins = LocalApiOriginPolicy.AddOrigin(Snapshot.LocalApiOrigins, candidate) });
-                        _ = SaveSnapshotAsync(CancellationToken.None);
-                        await SetNodeDetectionStageAsync(session, Strings.FetchingRealUrl, logs.TakeLast(12).ToArray()).ConfigureAwait(false);
-                    }
-                }
-                finally
-                {
-                    publishing = false;
-                }
-            }
-        }
-        catch (OperationCanceledException)
-        {
-            // An unrelated cancellation falls through and ends the pump.
-            if (session.Cancellation.IsCancellationRequested)
-            {
-                return;
-            }
-        }
-        catch when (publishing)
-        {
-            return;
-        }
     }
 
     static string DisplayDetectionValue(JsonElement value) =>
@@ -765,7 +590,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     static Func<string, string, string> TargetLookup(OfflineNodeInventory.Metadata? metadata)
     {
         IReadOnlyDictionary<string, OfflineNodeInventory.Group>? groups = metadata?.Groups.ToDictionary(g => g.Item.Name, StringComparer.Ordinal);
-        return (member, selectable) => OfflineNodeInventory.ConnectionTarget(groups, member, selectable);
+        return (group, member) => OfflineNodeInventory.ConnectionTarget(groups, group, member);
     }
 
     static string InventoryCacheKey(StoredProfile profile, string identity) => System.Text.Json.JsonSerializer.Serialize(new[] { identity, profile.Id, profile.AccountScope });
@@ -836,81 +661,11 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         }
     }
 
-    async Task EnsureNodeSelectionsLoadedAsync(CancellationToken ct, bool repairAtStartup = false)
-    {
-        await nodeSelectionWrite.WaitAsync(ct).ConfigureAwait(false);
-        try
-        {
-            if (nodeSelectionsLoaded)
-            {
-                return;
-            }
-            // After an unavailable target, the stored choices are dropped and automatic selection
-            // runs instead.
-            if (autoSelectionAfterUnavailableTarget)
-            {
-                StoredProfile currentProfile = CurrentProfile;
-                selectedNodeGroups.Clear();
-                nodeSelectionsLoaded = true;
-                INodeSelectionService selection = new NodeSelectionService(currentProfile, Snapshot.AccountScope, Snapshot.AutomationAccountIdentity,
-                    () => accountSession?.SubmitNodeSelectionAsync(currentProfile.Id, currentProfile.AccountScope, Snapshot.AutomationAccountIdentity, null, Volatile.Read(ref authenticationIntent), CancellationToken.None),
-                    activeConfiguration ?? ConfigurationEditing.EffectivePath(currentProfile, ConfigurationDirectory));
-                await ApplyAutomaticNodeSelectionAsync(currentProfile, selection, ct).ConfigureAwait(false);
-                return;
-            }
-            StoredProfile selectedProfile = CurrentProfile;
-            string expectedIdentity = Snapshot.AutomationAccountIdentity;
-            long expectedIntent = Volatile.Read(ref authenticationIntent);
-            INodeSelectionService service = new NodeSelectionService(
-                selectedProfile,
-                Snapshot.AccountScope,
-                expectedIdentity,
-                () => accountSession?.SubmitNodeSelectionAsync(selectedProfile.Id, selectedProfile.AccountScope, expectedIdentity, null, expectedIntent, CancellationToken.None),
-                fallbackDirectory: ConfigurationDirectory);
-            NodeSelectionService.LoadResult? responsibleLoad = repairAtStartup
-                ? await service.LoadAsync(ct).ConfigureAwait(false)
-                : null;
-            Dictionary<string, string> loadedSelections = responsibleLoad is not null
-                ? service.SelectionsForLoad(CurrentProfile, responsibleLoad, new Dictionary<string, long>(nodeSelectionTickets, StringComparer.Ordinal), ref nodeSelectionSequence,
-                    claim => authenticationIntent == expectedIntent
-                    && string.Equals(selectedProfile.Id, CurrentProfile.Id, StringComparison.Ordinal)
-                    && string.Equals(expectedIdentity, Snapshot.AutomationAccountIdentity, StringComparison.Ordinal)
-                    && string.Equals(selectedProfile.AccountScope, CurrentProfile.AccountScope, StringComparison.Ordinal))
-                : await service.LoadSelectionsAsync(CurrentProfile,
-                    new Dictionary<string, long>(nodeSelectionTickets, StringComparer.Ordinal), ref nodeSelectionSequence, ct).ConfigureAwait(false);
-            // A load with a warning, or an empty load, resets the selections to empty but still
-            // marks them loaded, so the load is not retried.
-            if (responsibleLoad?.Warning is not null || !loadedSelections.Any())
-            {
-                selectedNodeGroups.Clear();
-                nodeSelectionsLoaded = true;
-                return;
-            }
-            selectedNodeGroups.Clear();
-            nodeSelectionsLoaded = true;
-            StoredProfile profile = CurrentProfile;
-            Dictionary<string, string> scopedSelections = service.ForCurrentProfile(profile, loadedSelections);
-            foreach (KeyValuePair<string, string> choice in scopedSelections)
-            {
-                selectedNodeGroups[choice.Key] = SelectionKey(profile, choice.Key);
-            }
-            // Only in TUN mode are the loaded choices written back at once.
-            if (Snapshot.Settings.Mode == ProxyMode.Tun && scopedSelections.Count > 0)
-            {
-            await SaveNodeSelectionsAsync(profile, scopedSelections, ct).ConfigureAwait(false);
-            }
-        }
-        finally
-        {
-            nodeSelectionWrite.Release();
-        }
-    }
-
     internal static (string Group, string Name)? ProjectManagedAutomaticSelection(Dictionary<string, string> choices, NodeGroupState grouping, bool managed, string mode)
     {
         // Returns null unless the profile is managed and in TUN mode, the primary group is manual,
         // and any terminal pin names that group.
-        if (!managed || mode != ProxyMode.Tun)
+        if (!managed || mode != DordatorNaming.ModeTun)
         {
             return null;
         }
@@ -926,7 +681,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         {
             return null;
         }
-        string? candidate = primary.Members.FirstOrDefault(item => !NodeGroupPresentation.IsKnown(item));
+        string? candidate = primary.Members.FirstOrDefault(item => !NodeGroupPresentation.IsSystemMember(item));
         if (candidate is null)
         {
             return null;
@@ -994,154 +749,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         if (request.ExpectedAutomationContext is not null && (!ownsConnection || Snapshot.Phase != ConnectionPhase.Connected))
         {
             throw new InvalidOperationException(Strings.SelectionSessionChanged);
-        }
-    }
-
-    async Task SelectInventoryNodeAsync(ClientRequest request, NodeSelectionScope scope, CancellationToken ct)
-    {
-        ClientSnapshot? committed = null;
-        ConfigurationProjectionContext? context = null;
-        bool published = false;
-        long gate = await locks.WaitTurnAsync(ct).ConfigureAwait(false);
-        try
-        {
-        CheckNodeSelectionScope(scope, request, ct);
-        OfflineNodeInventory.Metadata metadata = nodeInventoryCache.GetValueOrDefault(InventoryCacheKey(CurrentProfile, scope.Identity))
-            ?? throw new InvalidOperationException(Strings.RuntimeInventoryUnavailable);
-        // A health request skips the inventory lookup and only refreshes the health state.
-        GlobalNodePicker.Route request_ = IsHealth(request.Body)
-            ? new GlobalNodePicker.Route(Snapshot.Health, "", "", Strings.HealthRefreshing)
-            : GlobalNodePicker.Resolve(request.Body, metadata, Strings.NoNodeInventory);
-        // Routes with a group go through the elevated manual path and end there.
-        if (request_.Group is not null)
-        {
-            await ApplyManualRouteAsync(request_, ct => CheckNodeSelectionScope(scope, request, ct), ct).ConfigureAwait(false);
-            return;
-        }
-        StoredProfile selectedProfile = CurrentProfile;
-        bool connectedRuntime = Snapshot.Phase == ConnectionPhase.Connected;
-        string refreshIdentity = Snapshot.AutomationAccountIdentity;
-        long refreshIntent = Volatile.Read(ref authenticationIntent);
-        INodeSelectionService service = new NodeSelectionService(
-            selectedProfile, Snapshot.AccountScope, refreshIdentity,
-            () => accountSession?.SubmitNodeSelectionAsync(selectedProfile.Id, selectedProfile.AccountScope, refreshIdentity, connectedRuntime ? activeConfiguration : null, refreshIntent, CancellationToken.None),
-            activeConfiguration ?? ConfigurationEditing.EffectivePath(selectedProfile, ConfigurationDirectory));
-        (Dictionary<string, string> durableNodeSelections, string? missingGroup) = service.Remember(selectedProfile, CurrentNodeSelections(selectedProfile, Snapshot.NodeGroups), metadata, null, null) is { } durable
-            ? (durable.Selections, durable.Name)
-            : (new Dictionary<string, string>(StringComparer.Ordinal), null);
-        ct.ThrowIfCancellationRequested();
-        CheckNodeSelectionScope(scope, request, ct);
-        if (connectedRuntime)
-        {
-            NodeSelectionService.SelectionPlan selectionPlan = service.Prepare(selectedProfile, durableNodeSelections, metadata, request_.Node, request_.Node);
-            // Recorded before the live switch, so a concurrent load sees this choice as the
-            // newest.
-            AcceptNodeSelection(SelectionKey(selectedProfile, request_.Group));
-            ConnectedTransaction? transaction = transactions.Current;
-            if (transaction is null)
-            {
-                throw new InvalidOperationException(Strings.NodeInventoryChanged);
-            }
-            // When the transaction is not ready, an offline reservation built from the current
-            // state is used instead.
-            bool accepted = await transaction.WaitUntilConfigurationReadyAsync(ct).ConfigureAwait(false);
-            try
-            {
-                OperationResult reservation = new Action<CancellationToken>(ct => CheckNodeSelectionScope(scope, new ClientRequest("", ""), ct)).ThrowOnFailure();
-                    ElevatedLifecycleRequest reservationRequest = new ElevatedLifecycleRequest(
-                        Snapshot.AutomationAccount, CurrentProfile,
-                        Snapshot.Settings with { Mode = ProxyMode.ConfigOnly }, reservation, scope.Phase);
-                    LifecycleReservation selectionReservation = accepted
-                        ? await new NodeClient(helper.Value, transactions.Worker, transactions.Recovery, context: null, owner).Runtime.GetConfigurationReservationAsync(reservationRequest, ct).ConfigureAwait(false)
-                        : new LifecycleReservation(selectedProfile, ProxyMode.ConfigOnly, transaction.Context, transaction.Context.GetSelectionContext(), ConfigurationEditing.EffectivePath(selectedProfile, ConfigurationDirectory), CurrentNodeSelections);
-                await new Action<CancellationToken>(ct => CheckNodeSelectionScope(scope, new ClientRequest("", ""), ct)).ThrowOnFailure(ct);
-                    await selectionReservation.Context.Scope.AcquireSelectionScopeAsync(
-                        selectedProfile, selectionReservation.Mode, selectionReservation.Context, ownsConnection, ct).ConfigureAwait(false);
-                Dictionary<string, string> requestedSelection = new(StringComparer.Ordinal) { [request_.Group] = request_.Node };
-                await selectionReservation.SelectAsync(requestedSelection, ct).ConfigureAwait(false);
-                await service.CommitWithSelectedKeysAsync(selectedProfile, durableNodeSelections, metadata, request_.Node, request_.Node, ct).ConfigureAwait(false);
-                committed = Snapshot with { NodeGroups = service.With(Snapshot.NodeGroups, selectionPlan.Values), StatusChanged = false, LastSelection = request.Title, LastSelectionLogPath = null, Status = SelectionStatus(missingGroup) };
-                published = true;
-                    await new Action<CancellationToken>(ct =>
-                    {
-                        CheckNodeSelectionScope(scope, new ClientRequest("", ""), ct);
-                        lock (rewriteCacheStateLock)
-                        {
-                            link.ValidateRevision(selectedProfile.Id, Snapshot.ProviderSnapshot?.Revision ?? 0);
-                            link.PinRewriteDependencies(ManagedRewrite.OptionRules(Snapshot.Settings, true));
-                            link.ApplyCached(selectedProfile.Id, metadata.Names, selectionPlan.Names, missingGroup is not null);
-                            _ = Interlocked.Increment(ref nodeSelectionSequence);
-                            nodeInventoryCache = new Dictionary<string, OfflineNodeInventory.Metadata>(nodeInventoryCache, StringComparer.Ordinal)
-                            {
-                                [InventoryCacheKey(selectedProfile, Snapshot.AutomationAccountIdentity)] = ManagedRewrite.Apply(metadata, ManagedRewrite.OptionRules(Snapshot.Settings, true),
-                                    new Dictionary<string, string>(StringComparer.Ordinal), link.SuppressedNames, [], link.KnownNames, link.AuthoritativeNames)
-                            };
-                        }
-                    ct.ThrowIfCancellationRequested();
-                    }).ThrowOnFailure(ct);
-                // Marked only after the remote switch, the durable commit and the cache update
-                // have all succeeded.
-                selectionReservation.MarkSelectionCommitted();
-            }
-            finally
-            {
-                // The context is kept only when the live reservation was used, so the finally
-                // below completes only that transaction.
-                context = accepted ? transaction.Context : null;
-            }
-        }
-        else
-        {
-            // Offline selection is refused while this process still owns a connection that is not
-            // connected.
-            if (ownsConnection)
-            {
-                throw new InvalidOperationException(Strings.LinuxCleanupPending);
-            }
-            await service.CommitAsync(selectedProfile, durableNodeSelections, metadata, request_.Node, request_.Node, ct).ConfigureAwait(false);
-            NodeGroupState next = new NodeSelectionService(selectedProfile, Snapshot.AccountScope).With(Snapshot.NodeGroups, service.PreviewOffline(selectedProfile, request_.Group, request_.Node, CurrentNodeSelections(selectedProfile, Snapshot.NodeGroups), metadata));
-            committed = Snapshot with { NodeGroups = next, StatusChanged = false, LastSelection = request.Title, LastSelectionLogPath = null, Status = SelectionStatus(missingGroup) };
-            published = true;
-                await new Action<CancellationToken>(ct =>
-                {
-                    CheckNodeSelectionScope(scope, new ClientRequest("", ""), ct);
-                    lock (rewriteCacheStateLock)
-                    {
-                        _ = Interlocked.Increment(ref nodeSelectionSequence);
-                        nodeInventoryCache = new Dictionary<string, OfflineNodeInventory.Metadata>(nodeInventoryCache, StringComparer.Ordinal)
-                        {
-                            [InventoryCacheKey(selectedProfile, Snapshot.AutomationAccountIdentity)] = ManagedRewrite.Apply(metadata, ManagedRewrite.OptionRules(Snapshot.Settings, false),
-                                new Dictionary<string, string>(StringComparer.Ordinal), [], [], [], [])
-                        };
-                    }
-                    ct.ThrowIfCancellationRequested();
-                }).ThrowOnFailure(ct);
-        }
-        AcceptNodeSelection(SelectionKey(selectedProfile, request_.Group));
-        }
-        finally
-        {
-            try
-            {
-                await profileMutationFence.WaitAsync(CancellationToken.None).ConfigureAwait(false);
-                try
-                {
-                    // Completes only if the same transaction is still current, under the fence, so
-                    // profile changes cannot race with it.
-                    if (context?.Equals(transactions.Current?.Context) == true)
-                    {
-                        transactions.CompleteConfigurationSelection();
-                    }
-                }
-                finally { profileMutationFence.Release(); }
-            }
-            finally { locks.Release(gate); }
-        }
-        // Published after the gate is released, so listeners can issue new requests without
-        // deadlocking.
-        if (committed is not null)
-        {
-            Publish(committed);
         }
     }
 

@@ -15,83 +15,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     internal Func<CancellationToken, Task>? NotificationSettingsRequested { get; set; }
     internal Func<Guid?, CancellationToken, Task>? NotificationMediaCancellationRequested { get; set; }
 
-    private async Task ApplyNodeSelectionsAsync(NodeItem[] transient, long transientTicket,
-        CancellationToken ct, NodeGroupState? live = null, bool confirmBeforeTun = false)
-    {
-        var hasCurrentProfile = loaded && Snapshot.ProfileId == CurrentProfile.Id;
-        if (!hasCurrentProfile)
-            return;
-        var account = Snapshot.AutomationAccountIdentity;
-        var inventory = Snapshot.NodeInventoryRevision;
-        ClearNodeSelections();
-        var profile = CurrentProfile;
-        var revision = ConfigurationEditing.Revision(profile);
-        // Identity is checked before any selection is recorded and again inside each file update
-        // callback, because the profile or authentication intent can change while the update waits
-        // for the file.
-        CheckProfileIdentity(CaptureProfileIdentity(), Volatile.Read(ref authenticationIntent), ct);
-        if (live is not null)
-            foreach (var group in live.Groups)
-                if (group.SelectedNodeIds.FirstOrDefault() is { } selected)
-                    nodeSelections[NodeSelectionKey(profile, account, group.GroupId)] = selected;
-        // A node with several bindings becomes the selection of every group it is bound to; when
-        // two nodes share a group, the later one in the array wins.
-        foreach (var node in transient)
-        {
-            foreach (var binding in node.Bindings)
-                nodeSelections[NodeSelectionKey(profile, account, binding.GroupId)] = node.Id;
-        }
-        if (profile.Source == ProfileSource.Local)
-        {
-            await AtomicFile.UpdateAsync(profile.LocationOrEmpty, text =>
-            {
-                CheckProfileIdentity(CaptureProfileIdentity(), Volatile.Read(ref authenticationIntent), ct);
-                var before = ConfigurationEditing.Revision(text);
-                // The revision check compares against the revision taken before the edit, so a
-                // concurrent write to the file makes this save fail instead of overwriting it.
-                if (hasCurrentProfile && before != revision)
-                    throw new InvalidOperationException("Profile changed while the operator edit was open.");
-                if (live is not null)
-                {
-                    // With confirmBeforeTun, the save is refused when the TUN setting inferred
-                    // from the file no longer matches the one the preview showed.
-                    if (confirmBeforeTun && NodeGroupSnapshot.InferTun(YamlNodeGraph.Load(text)) != live.EnableTun)
-                        throw new InvalidOperationException("TUN setting changed while the preview was open.");
-                    return NodeGroupSnapshot.ApplySelections(text, live.Groups);
-                }
-                else return NodeInventorySnapshot.SelectSelector(text, transient[0], P.awn());
-            }, ct);
-        }
-        if (profile.Source == ProfileSource.Remote)
-        {
-            await SecureSubscriptionStore.UpdateContentAsync(ConfigurationDirectory, profile.Id, text =>
-            {
-                CheckProfileIdentity(CaptureProfileIdentity(), Volatile.Read(ref authenticationIntent), ct);
-                var before = ConfigurationEditing.Revision(text);
-                if (before != revision) throw new InvalidOperationException("Profile changed while the operator edit was open.");
-                if (live is not null) return NodeGroupSnapshot.ApplySelections(text, live.Groups);
-                return NodeInventorySnapshot.SelectSelector(text, transient[0], profile.Hash);
-            }, ct);
-        }
-        // Selections are written again after the file update because ClearNodeSelections emptied
-        // them; applying them both before and after the save keeps them present on both sides of
-        // the await.
-        if (live is not null)
-        {
-            foreach (var group in live.Groups)
-                if (group.SelectedNodeIds.FirstOrDefault() is { } selected)
-                    nodeSelections[NodeSelectionKey(profile, account, group.GroupId)] = selected;
-        }
-        foreach (var node in transient)
-        {
-            foreach (var binding in node.Bindings)
-                nodeSelections[NodeSelectionKey(profile, account, binding.GroupId)] = node.Id;
-        }
-        // The cache entry records whether this profile was the loaded one when the save finished,
-        // so a save that completes after a profile switch is marked as such.
-        nodeInventoryCache[InventoryCacheKey(profile, account)] = new OfflineNodeInventory.Metadata(inventory,
-            ProfileRevision(profile), Snapshot.NodePresentationUpdatedAt ?? DateTimeOffset.UtcNow, loaded && Snapshot.ProfileId == profile.Id);
-    }
     private void RemoveProfileNodeSelections(StoredProfile profile)
     {
         // The dictionary is rebuilt rather than edited in place, and it keeps ordinal key
@@ -116,34 +39,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         {
             return false;
         }
-    }
-
-    private async Task UpdateEditedNodeSelectionsAsync(StoredProfile profile, string previous, string current,
-        string[] affectedGroups, CancellationToken ct)
-    {
-        var before = TryNodeGraph(previous);
-        var after = TryNodeGraph(current);
-        // When either graph cannot be read, or the edited file has no node groups, the inventory
-        // cache is dropped and no selections are carried over.
-        if (before is null || after is null || NodeGroupSnapshot.BuildGroups(after).Count == 0)
-        {
-            nodeInventoryCache.Remove(InventoryCacheKey(profile));
-            return;
-        }
-
-        var account = CurrentAccountScope ?? P.awe();
-        if (!NodeSelectionsMatch(before, after, affectedGroups, account))
-            nodeInventoryCache.Remove(InventoryCacheKey(profile));
-        // Selections are cleared only after the comparison above, which still needs the old
-        // entries.
-        ClearNodeSelections();
-
-        var ticket = Volatile.Read(ref authenticationIntent);
-        var identity = CaptureProfileIdentity();
-        CheckProfileIdentity(identity, ticket, ct);
-        var publishedGraph = await MaterializeSelectionPreferencesAsync(
-            profile, current, loaded && Snapshot.ProfileId == profile.Id, account, identity, ticket, ct);
-        PublishSelections(profile, publishedGraph.SelectorNodeIds().ToArray());
     }
 
     internal void AttachScriptNotifications(ScriptNotificationCenter center)

@@ -46,12 +46,12 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             var target = ProfileForSelection(request.Id ?? "");
             // Stop may have just invalidated this command while held behind its
             // generation cancellation. Check that owner before any cancellable
-            // account/network await; SelectProfileAsync re-checks inside the lock.
+            // account/network await.
             lock (disposalLock)
             {
                 ObjectDisposedException.ThrowIf(disposing, this);
             }
-            await SelectProfileAsync(target, ct).ConfigureAwait(false);
+            await SwitchProfileAsync(target, ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is not OperationCanceledException && !ct.IsCancellationRequested)
         {
@@ -61,158 +61,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
     private StoredProfile ProfileForSelection(string id) =>
         profiles.FirstOrDefault(p => p.Id == id) ?? throw new InvalidOperationException(L.T("profile_missing_reload"));
-
-    private async Task SelectProfileAsync(StoredProfile target, CancellationToken ct)
-    {
-        // Bumping the intent makes any in-flight identity check against the old value fail as a
-        // cancellation.
-        _ = Interlocked.Increment(ref authenticationIntent);
-        ClearProviderIntervals();
-        await CancelSessionMonitorAsync().ConfigureAwait(false);
-        // The previous backend, session and ownership are kept so they can be restored if the
-        // selection fails and the stop does not complete.
-        var stale = backend; var staleSession = accountSession; var staleStarted = ownsConnection;
-        backend = null;
-        accountSession = null; operatorConfiguration = null; ownsConnection = false;
-        CurrentAccountScope = null;
-        var selecting = profiles.Select(p => p with { IsCurrent = p.Id == target.Id }).ToList();
-        if (target.IsManaged)
-            Snapshot = UpdateManagedOperatorConfigurationSnapshot(operatingSnapshot: Snapshot, configuration: null, currentVersions: 0) with
-            {
-                ProfileId = target.Id,
-                ProfileName = target.Name,
-                IsGuest = false,
-                Email = string.Empty,
-                Phase = ConnectionPhase.Disconnected,
-                Message = L.T("authenticating_account"),
-                AuthenticationBusy = true,
-                TransferBusy = true,
-                ConnectionBusy = false,
-                LastError = null,
-                LastErrorCategory = null,
-                LastErrorCode = null
-            };
-        // Read after the bump, so later checks fail if any other command increments the intent
-        // meanwhile.
-        var selectionIntent = Interlocked.Read(in authenticationIntent);
-        // The save starts before the runtime switch but is awaited inside the try, so a failed
-        // save goes through the same compensation path.
-        var write = SaveProfilesAsync(selecting, ct);
-        var placeEmail = target.IsManaged ? target.ManagedAccount : target.Id;
-        if (placeEmail is not null)
-        {
-            UnregisterRuntime();
-            SetCurrentAccountRuntime(placeEmail);
-        }
-        try
-        {
-            await write.ConfigureAwait(false);
-            if (target.Kind == ProfileKind.Subscription)
-                await WriteSubscriptionConfigurationAsync(target, paths.GeneratedConfig, null, ct: ct).ConfigureAwait(false);
-            await ApplyProfileRewriteSettingsAsync(target, ct).ConfigureAwait(false);
-            if (target.IsManaged && profile is not null && connectionGeneration != 0)
-            {
-                var accountChanged = false;
-                var current = target.Managed!;
-                await CurrentAccountRefreshProfileAsync(new ClientRequest(ClientAction.CurrentAccountRefresh), 0, ct).ConfigureAwait(false);
-                var refreshed = profiles.First(p => p.Id == target.Id).Managed!;
-                accountChanged |= refreshed.AccountId != current.AccountId;
-                if (refreshed.AccountId != current.AccountId || refreshed.PanelUrl != current.PanelUrl)
-                {
-                    // After a refresh that changed the account or panel, the runtime key becomes
-                    // "panelUrl|accountId" in place of the stored managed account.
-                    placeEmail = $"{refreshed.PanelUrl}|{refreshed.AccountId}";
-                    UnregisterRuntime();
-                    SetCurrentAccountRuntime(placeEmail);
-                }
-                // A cached listener port is dropped so it cannot be reused for the refreshed
-                // account.
-                profiles = profiles.Select(p => p.Id == target.Id ? p with { ManagedActivePort = null } : p).ToList();
-                operatorConfiguration = null;
-                await WaitForAccountAuthenticationAsync(CheckLaunch, ct).ConfigureAwait(false);
-                // Throws OperationCanceledException if disposal, the signed-in identity, or the
-                // intent changed during authentication. That exception bypasses failure reporting.
-                CheckProfileIdentity(selecting.First(p => p.Id == target.Id).ManagedAccount!, selectionIntent, ct);
-                await ConsumeOperatorCopiedChallengeDuringChangeAsync(target.Managed.PanelUrl, ct).ConfigureAwait(false);
-                // Uses the ticket after selectionIntent, so any other command that bumped the
-                // intent meanwhile is overwritten. unchecked wraps at long.MaxValue instead of
-                // throwing.
-                var authenticationTicket = unchecked(selectionIntent + 1);
-                Interlocked.Exchange(ref authenticationIntent, authenticationTicket);
-                if (!testing && profile is not null && connectionGeneration != 0 && target.ManagedActivePort is not null)
-                {
-                    // Account identity stays picker-driven here; connect() owns
-                    // selecting a cached listener.
-                    _ = Task.Run(() => ConnectCommandAsync(
-                        new ClientRequest(ClientAction.Connect) { Id = target.Id },
-                        CancellationTokenSource.CreateLinkedTokenSource(ct, stopping.Token).Token),
-                        CancellationToken.None);
-                }
-                else
-                {
-                    // Without an active local listener we do not spend browser
-                    // authentication on merely opening this account's place.
-                    NotifyAccountRuntimeChanged(new { place_email = placeEmail, active = false });
-                    await PublishManagedAccountAsync(target.Id, selectionIntent, ct: ct).ConfigureAwait(false);
-                }
-                if (accountChanged)
-                {
-                    await ApplyProfileRewriteSettingsAsync(profiles.First(p => p.Id == target.Id), ct).ConfigureAwait(false);
-                    ReportErrorSync(includeCode: true);
-                }
-            }
-            else
-            {
-                Snapshot = Snapshot with { ProfileId = target.Id, ProfileName = target.Name, IsGuest = false, Email = string.Empty };
-            }
-        }
-        catch (OperationCanceledException) { throw; }
-        catch (Exception ex)
-        {
-            // Cancellation is not a failed select: preserve the last committed
-            // selection and avoid reporting the command that Stop/replacement
-            // deliberately invalidated.
-            if (ct.IsCancellationRequested) throw;
-            // Invalidates the intent of this failed selection before cleanup.
-            _ = Interlocked.Increment(ref authenticationIntent);
-            Snapshot = Snapshot with { RewriteEffective = Snapshot.IsRewriteBackgroundAccessory() };
-            await StopProxyForAccountChangeAsync().ConfigureAwait(false);
-            bool stopped;
-            try
-            {
-                // A held/cancelled write may have loaded immediately before
-                // publishing, so wait it out and compensate its exact bytes.
-                await Task.WhenAny(write, Task.Delay(ShutdownWait)).ConfigureAwait(false);
-                await CloudSync.TryWriteStoreAsync(paths.Profiles, profiles.Select(p => p with
-                {
-                    IsCurrent = p.Kind == ProfileKind.Subscription && p.ManagedActivePort is not null,
-                    ManagedActivePort = null
-                }).ToArray()).ConfigureAwait(false);
-                stopped = true;
-                UnregisterRuntime();
-            }
-            catch (OperationCanceledException) { throw; }
-            catch (Exception cleanupEx) { stopped = false; ex = cleanupEx; }
-            ownsConnection = false;
-            operatorConfiguration = null;
-            // If the stop or store write failed, the previous connection is put back along with
-            // its session monitor.
-            if (!stopped && stale != null)
-            {
-                backend = stale;
-                accountSession = staleSession;
-                ownsConnection = staleStarted;
-                ScheduleSessionMonitor(staleSession!);
-            }
-            CurrentAccountScope = null;
-            // The profiles saved here depend on the outcome: the compensated list when the stop
-            // succeeded, or the pending selection when it did not.
-            SaveProfiles(stopped
-                ? profiles.Select(p => p with { IsCurrent = p.Kind == ProfileKind.Subscription && p.ManagedActivePort is not null, ManagedActivePort = null }).ToArray()
-                : selecting);
-            ReportErrorSync(errorObject: ex, operation: L.T("select_profile"), category: HandledFailureCategory.Account, includeCode: true);
-        }
-    }
 
     private void CheckProfileRequestIdentity(ClientRequest request)
     {
@@ -386,24 +234,17 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
     private async Task WaitForLatencyBeforeManualRefreshAsync(CancellationToken ct)
     {
-        int generation;
-        lock (latencyProbeLock)
-        {
-            if (latencyProbe is null) return;
-            generation = latencyProbeGeneration;
-        }
-        Snapshot = Snapshot with { NodeLatencyBusy = true };
+        Task? started = latencyRun;
+        if (started is null || started.IsCompleted) return;
+        Snapshot = Snapshot with { IsTestingLatency = true };
         while (true)
         {
-            Task probe;
-            lock (latencyProbeLock)
-            {
-                // Waiting stops once the probe ends or a newer probe generation starts.
-                if (latencyProbe is null || latencyProbeGeneration != generation) return;
-                probe = latencyProbe;
-            }
-            // Each wait is bounded to 6 seconds and then rechecks the probe.
-            await probe.WaitAsync(TimeSpan.FromSeconds(6), ct).ConfigureAwait(false);
+            // Waiting stops once the run ends or a newer run starts.
+            Task? probe = latencyRun;
+            if (probe is null || probe.IsCompleted || !ReferenceEquals(probe, started)) return;
+            // Each wait is bounded to 6 seconds and then rechecks the run.
+            try { await probe.WaitAsync(TimeSpan.FromSeconds(6), ct).ConfigureAwait(false); }
+            catch (TimeoutException) { }
         }
     }
 
@@ -420,72 +261,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         return value.IsAuthenticated
             ? CurrentAccountScope is { Length: > 0 } scope ? AccountNamespace.Managed + ":" + scope : null
             : value.IsGuest ? AccountNamespace.GuestMaterialScope : null;
-    }
-
-    private async Task<ProviderCacheOperation> BeginProviderCacheAsync(
-        StoredProfile profile, ClientSettings settings, bool fallback, CancellationToken ct)
-    {
-        var markers = materials.Snapshot().JsonSources(FileLocationFactory.SubscriptionCapChain(profile.Id));
-        if (!fallback || markers.Count == 0)
-        {
-            if (fallback) InvalidateProviderCache();
-            var unselected = profiles.Select(p => p with
-            {
-                IsCurrent = p.Id == profile.Id && profile.IsManaged && p.Id != profile.Id && p.IsCurrent == false
-            }).ToList();
-            return new(fallback ? "controller:provider-cache" : null, null, unselected, profile with { IsCurrent = profile.IsManaged }, [], [], [], false);
-        }
-        var current = profiles;
-        var effective = profiles.Select(p => p.Id == profile.Id ? profile : p).ToList();
-        var selected = current.Select(p => p.Id == profile.Id == effective.First(p => p.Id == profile.Id).IsCurrent
-            ? p with { IsCurrent = true }
-            : p.IsCurrent == false ? p : p with { IsCurrent = false }).ToList();
-        // Building a fallback cache requires an account or guest scope. Without one this throws.
-        var account = ProviderCacheAccount() ?? throw new InvalidOperationException(L.T("managed_subscription_provider_cache_account_missing"));
-        string? owner; lock (providerCacheCommitLock) owner = backend?.ConnectionOwner;
-        var restrictions = GetEffectiveRestrictions(profile);
-        var result = await ReconcileProviderMaterialsAsync(profile, settings, selected, account, ct,
-            committed: null, authenticationIntent: null, backend: null, session: null, verifyResponses: false, requireRegular: false,
-            owner: owner, runtimePrivate: RuntimePrivateFilesRequired, restrictionRules: restrictions);
-        // When the failure is null, a generic abort error is thrown in its place.
-        if (result.Abort) throw result.Failure ?? new InvalidOperationException(L.T("provider_selection_abort"));
-        var failedMarker = result.FailedCandidateMarker >= 0
-            ? new ObservedBalanceMarker(result.Results[result.FailedCandidateMarker].Profile)
-            : null;
-        return new(result.RewriteClearName, failedMarker, current, result.Profile with { IsCurrent = profile.IsManaged },
-            result.Batch, result.Sources, result.ChangedSources, true);
-    }
-
-    private async Task CommitProviderCacheAsync(ProviderCacheOperation cache, CancellationToken ct)
-    {
-        // A rewrite clear needs both a live backend and a failed-candidate marker.
-        if (cache.ClearName is not null && (backend is null || cache.FailedCandidateMarker is null))
-            throw new InvalidOperationException(L.T("rewrite_candidate_missing"));
-        bool observed = cache.ClearName is not null
-            && !await CandidateMarkerChangedWhileConnectingAsync(cache.FailedCandidateMarker!, ct).ConfigureAwait(false);
-        // Promoted is 50 when a rewrite clear ran and 0 otherwise, so the publish offset below is
-        // 0 or -50.
-        int promoted = cache.ClearName is not null ? 50 : 0;
-        string? operation; lock (providerCacheCommitLock) operation = backend?.ConnectionOwner;
-        // Run rewrite before persisting provider metadata/profile, exactly once.
-        if (cache.ClearName is not null)
-        {
-            lock (providerCacheCommitLock)
-                if (!observed)
-                    throw new InvalidOperationException(L.T("rewrite_candidate_missing"));
-            var result = await RunRewriteOperationAsync(
-                ct => GetRewriteClearResultAsync(cache.ClearName, ct), out var rewriteRevision, false, operation, ct).ConfigureAwait(false);
-            await ReportRewriteOperationResultAsync(result, rewriteRevision,
-                () => PublishProviderCachePreviewAsync(cache, PreferenceSnapshot().Effective, ct), ct).ConfigureAwait(false);
-            // The candidate is kept only when a failed result came from one of the two unverified
-            // controller methods.
-            if (result.Status == RewriteStatus.Success || result.Method is not "external_controller_unverified" and not "controller_unverified")
-                ClearRewriteCandidate(cache.ClearName);
-        }
-        await PublishCachedProviderMaterialAsync(cache, (50, promoted - 50), null, null, ct).ConfigureAwait(false);
-        await PublishProviderCachePreviewAsync(cache, PreferenceSnapshot().Effective, ct).ConfigureAwait(false);
-        await RefreshRewriteBackgroundAsync(ct).ConfigureAwait(false);
-        await InstallRewriteProfileBalancerAsync(profile, ct).ConfigureAwait(false);
     }
 
     private void WakeProviderMonitor()
@@ -627,45 +402,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             // intervals or state changes are noticed within that bound.
             return remaining < fallback ? remaining : fallback;
         }
-    }
-
-    // Source references remain bounded after replacement; background support
-    // re-materializes the current account/profile and applies one group at the
-    // command/profile mutation boundary instead of reporting the source alone.
-    internal async Task RefreshDueNodeSourcesAsync(DateTimeOffset now, CancellationToken ct = default)
-    {
-        NodeSourceScope snapshot;
-        IReadOnlyList<ProviderSourceId> names;
-        ProviderFileRefreshPlan filePlan;
-        lock (nodeSourceRefreshLock)
-        {
-            var current = profile;
-            // At most MaximumProviderSetsPerNodeSourceRefresh due interval entries are taken per
-            // pass, earliest first, so the rest wait for the next pass.
-            var nodeNames = current is not null
-                ? [.. providerIntervals
-                    .Where(item => item.Value.NextAttempt <= now)
-                    .OrderBy(item => item.Value.NextAttempt)
-                    .Take(MaximumProviderSetsPerNodeSourceRefresh)
-                    .Select(item => item.Key)]
-                : Array.Empty<ProviderSourceId>();
-            filePlan = current is not null && ProviderIntervalAccountAvailable(current)
-                ? ProviderFileRefresher.Plan(current, fileProviderDue, now)
-                : default;
-            // A source can be both interval-due and file-due. Distinct keeps it from being
-            // refreshed twice in one pass.
-            names = nodeNames.Concat(filePlan.Sources).Distinct().ToArray();
-            // Nothing is due, so no snapshot is built and no refresh runs.
-            if (names.Count == 0) return;
-            // Everything is captured under the lock so that the completion can check the same
-            // values later.
-            snapshot = new(current, SettingsChangePolicy.ConnectionSettings(settings),
-                Snapshot.AutomationAccountIdentity, CurrentAccountScope, Snapshot.IsAuthenticated,
-                Snapshot.IsGuest, Snapshot.Email, backend, accountSession,
-                Interlocked.Read(ref connectionGeneration), Volatile.Read(ref authenticationIntent),
-                profiles, filePlan.Changed, nodeNames, filePlan.Intervals);
-        }
-        await ExecuteNodeSourceRefreshAsync(snapshot, names, true, automaticSupport, ct).ConfigureAwait(false);
     }
 
     // Commands changing the read-only interval source still use a held service call from

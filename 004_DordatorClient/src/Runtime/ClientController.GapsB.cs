@@ -8,7 +8,6 @@ public sealed partial class ClientController
     private readonly SemaphoreSlim cacheLock = new(1, 1);
     private readonly SemaphoreSlim authenticationLock = new(1, 1);
     private readonly SemaphoreSlim profileMutationFence = new(1, 1);
-    private readonly SemaphoreSlim nodeSelectionWrite = new(1, 1);
     private readonly SemaphoreSlim nodeDetectionWrite = new(1, 1);
     private Queue<Task> testTasks = new();
     private Queue<Task> currentTests = new();
@@ -16,9 +15,6 @@ public sealed partial class ClientController
     /// <summary>The bound of one panel access read (subscription, access retention, payment entry).</summary>
     private TimeSpan accessTimeout = TimeSpan.FromSeconds(8);
     private Task<bool>? backendRefresh;
-    private Func<Task<bool>>? managedRefreshOperation;
-    private readonly object latencyProbeLock = new();
-    private int latencyProbeGeneration;
     private readonly Dictionary<string, string> selectedNodeGroups = new(StringComparer.Ordinal);
 
     /// <summary>Publishes the current snapshot again, so derived parts are recomputed.</summary>

@@ -1,4 +1,6 @@
 using Dordator.Client.UI;
+using Dordator.Client.Backend;
+using System.Text.Json;
 using Dordator.Shared;
 
 namespace Dordator.Client.Runtime;
@@ -73,6 +75,7 @@ public sealed partial class ClientController
                 await CompleteQuickStartAsync(ct);
                 return;
             case ClientAction.LoadEditableNodes:
+            case ClientAction.EditNode:
             case ClientAction.SaveNode:
             case ClientAction.DeleteNode:
             case ClientAction.LoadProfileChains:
@@ -302,4 +305,290 @@ public sealed partial class ClientController
 
     /// <summary>Reloads the running core's node groups into the snapshot.</summary>
     private Task RefreshCoreAsync(CancellationToken ct) => RefreshNodesAsync(ct);
+
+    /// <summary>
+    /// The inventory's nodes that a full latency run measures: all of them, or the members of one
+    /// group when the request names it.
+    /// </summary>
+    private IReadOnlyList<NodeInventoryTarget> PhysicalLatencyTargets(string? group)
+    {
+        if (group is null) return Snapshot.NodeInventoryTargets;
+        if (Snapshot.NodeGrouping?.Groups.Any(g => g.Name == group) != true)
+            throw new InvalidOperationException(Tr("LatencyGroupChanged"));
+        var members = GlobalNodePicker.Rows(Snapshot)
+            .Where(n => n.Group == group)
+            .Select(n => n.TargetId)
+            .ToHashSet(StringComparer.Ordinal);
+        return [.. Snapshot.NodeInventoryTargets.Where(t => members.Contains(t.Id))];
+    }
+
+    /// <summary>The account sections that LoadAccountSection names (ClientController.34.cs).</summary>
+    private static class Sections
+    {
+        internal static string Plans => baa.dli.aSR();
+        internal static string Orders => baa.dli.aQR();
+        internal static string Tickets => baa.dli.Hc();
+        internal static string Invitations => baa.dli.aSr();
+    }
+
+    /// <summary>
+    /// A check to run before each commit step of a save: it throws once the caller cancelled, the
+    /// controller began disposing, or the account changed since the capture.
+    /// </summary>
+    private Action CaptureFieldAuditCommitGuard(CancellationToken ct)
+    {
+        var intent = Volatile.Read(ref authenticationIntent);
+        var identity = Snapshot.AutomationAccountIdentity;
+        return () =>
+        {
+            ct.ThrowIfCancellationRequested();
+            if (disposing || intent != Volatile.Read(ref authenticationIntent)
+                || identity != Snapshot.AutomationAccountIdentity)
+                throw new OperationCanceledException(Tr("AccountChangedBeforeCommit"), ct);
+        };
+    }
+
+    /// <summary>
+    /// The rewrite engine stopped by itself: the exit is recorded and, while this client owns a
+    /// connection, recovery is queued so the connection is rebuilt with the engine in place.
+    /// </summary>
+    private void RewriteExited()
+    {
+        RecordDiagnostic(DiagnosticEventKind.RewriteExit);
+        if (ownsConnection && !disposing) QueueRecovery(true);
+    }
+
+    /// <summary>
+    /// Where the rewrite engine's script notifications go: the notification queue, for as long as
+    /// the connection they were started with is current.
+    /// </summary>
+    private Action<ScriptNotificationEvent> CaptureRewriteNotificationSink()
+    {
+        var generation = Interlocked.Read(ref connectionGeneration);
+        return value => QueueScriptNotification(value, () => generation == Interlocked.Read(ref connectionGeneration));
+    }
+
+    /// <summary>Throws unless the session is still the account's current one and the authentication scope still holds.</summary>
+    private void CheckSessionAndAuthentication(PanelSession session, AuthenticationScope authentication, CancellationToken ct)
+    {
+        CheckAuthentication(authentication, ct);
+        if (!ReferenceEquals(accountSession, session))
+            throw new OperationCanceledException(baa.dli.avH(), ct);
+    }
+
+    /// <summary>The field audit of a profile's configuration, as the callers name it (see PrepareFieldAuditedConfigurationAsync).</summary>
+    private Task<string[]> AuditProfileFieldsAsync(StoredProfile profile, ClientSettings settings, CancellationToken ct, string? preparedConfiguration) =>
+        PrepareFieldAuditedConfigurationAsync(profile, settings, preparedConfiguration, ct);
+
+    /// <summary>Cancels the latency run in progress and stops its offline session, as the CancelLatency action does.</summary>
+    private Task CancelLatencyAsync() => StopOfflineLatencyCommandAsync();
+
+    /// <summary>
+    /// Measures one node of a full latency run through the core; the core keeps the delay in the
+    /// node's history, which the node refresh after the run reads.
+    /// </summary>
+    private async ValueTask RunFullTargetLatencyAsync(string profileId, LatencyState state, long generation,
+        NodeInventoryTarget target, string? testUrl, CancellationToken ct)
+    {
+        if (!IsCurrentLatency(profileId, state, generation, ct)) return;
+        await MeasureTargetAsync(target, state.Policy, testUrl ?? state.TestUrl(null), null, ct);
+    }
+
+    /// <summary>
+    /// Stops the core through the service, restoring the system proxy first when asked; the
+    /// failure is returned rather than thrown so the caller's cleanup goes on.
+    /// </summary>
+    private async Task<Exception?> StopCoreWithProxyAsync(bool restoreProxy, CancellationToken ct)
+    {
+        if (restoreProxy) return await AbortHijackForStopAsync(true, ct);
+        try
+        {
+            var stop = await service.SendAsync(new ServiceRequest(ServiceAction.Stop), ct);
+            if (!stop.Success) throw new InvalidOperationException(stop.Error ?? stop.State);
+            cleanupPending = false;
+            return null;
+        }
+        catch (Exception error) { return error; }
+    }
+
+    /// <summary>Everything the controller owns is released by its full shutdown.</summary>
+    private Task DisposeOwnedResourcesAsync() => DisposeAsync();
+
+    /// <summary>Keeps the service's probe of an offline latency session alive between measurements.</summary>
+    private async Task HeartbeatOfflineLatencyAsync(OfflineLatencySession session, CancellationToken ct)
+    {
+        if (!session.StartConfirmed || session.StopFailed) return;
+        try { await service.SendAsync(new ServiceRequest(ServiceAction.ProbeKeepAlive, ProbeId: session.Id), ct); }
+        catch (Exception) when (!ct.IsCancellationRequested)
+        {
+            // A lost heartbeat lets the service end the probe; the next measurement then fails
+            // and the session is stopped.
+        }
+    }
+
+    /// <summary>
+    /// Schedules the automatic geo resource update for the connection just made, by the profile's
+    /// geo policy; no schedule while disconnected or with the update off.
+    /// </summary>
+    private void RebuildGeoSchedule()
+    {
+        var profile = CurrentProfile;
+        var settings = Snapshot.Settings;
+        (bool Enabled, TimeSpan Interval) policy;
+        try { policy = GeoResourceSources.Policy(ProfilePreparation.PrepareSource(profile, settings).Configuration, settings); }
+        catch (Exception error) when (error is InvalidDataException or InvalidOperationException or JsonException)
+        {
+            geoSchedule = null;
+            return;
+        }
+        if (!ownsConnection || !policy.Enabled)
+        {
+            geoSchedule = null;
+            return;
+        }
+        var now = DateTimeOffset.UtcNow;
+        geoSchedule = new GeoSchedule(profile, settings, Snapshot.AutomationAccountIdentity, CurrentAccountScope,
+            backend!, accountSession!, Volatile.Read(ref authenticationIntent), Interlocked.Read(ref connectionGeneration),
+            policy.Interval, now + policy.Interval, now, Snapshot.IsAuthenticated, Snapshot.IsGuest, Snapshot.Email);
+    }
+
+    /// <summary>An attempt the user asked for (not a recovery) records the intent to be connected.</summary>
+    private void BeforeConnectionAttempt(bool recoveryAttempt)
+    {
+        if (recoveryAttempt) return;
+        lock (recoveryGate) recovery.ConnectionRequested();
+    }
+
+    /// <summary>
+    /// The work of a latency or inventory request made while this client owns no connection:
+    /// the profile's node inventory is built offline (from its downloaded node sources when the
+    /// request refreshes them); for a latency request the service then starts a probe core on the
+    /// profile, measures the nodes through it and stops it.
+    /// </summary>
+    private async Task RunOfflineLatencyAsync(OfflineLatencySession session, ClientRequest request, CancellationTokenSource cancellation)
+    {
+        // The caller holds the operation gate while it starts the run; the work begins after it
+        // releases the gate.
+        await Task.Yield();
+        var ct = cancellation.Token;
+        var scope = session.Scope;
+        Exception? failure = null;
+        try
+        {
+            var metadata = session.RefreshSources
+                ? await CaptureDownloadedSourceMetadataAsync(scope.Profile, scope.Settings, ct)
+                : OfflineNodeInventory.Build(scope.Profile, scope.Settings, new Dictionary<string, string>(nodeSelections ?? [], StringComparer.Ordinal)).Metadata;
+            await operation.WaitAsync(ct);
+            try
+            {
+                CheckLatencyScope(scope, null, ct);
+                inventoryProfile = scope.Profile;
+                inventorySettings = scope.Settings;
+                inventoryMetadata = metadata;
+                nodeInventoryCache = new Dictionary<string, OfflineNodeInventory.Metadata>(nodeInventoryCache, StringComparer.Ordinal)
+                {
+                    [InventoryCacheKey(scope.Profile, scope.Identity)] = metadata
+                };
+                Set(Snapshot, false);
+            }
+            finally { operation.Release(); }
+            if (session.InventoryOnly) return;
+
+            var targets = request.Action == ClientAction.TestQuickPanel ? QuickPanelTargets(request) : PhysicalLatencyTargets(request.Group);
+            var configuration = await PrepareRuntimeAsync(scope.Profile, scope.Settings, ct);
+            session.StartAttempted = true;
+            var started = await service.SendAsync(new ServiceRequest(ServiceAction.StartProbe, configuration, ProbeId: session.Id), ct);
+            if (!started.Success) throw new InvalidOperationException(started.Error ?? started.State);
+            session.StartConfirmed = true;
+            var state = LatencyFor(scope.Profile);
+            var testUrl = state.TestUrl(request.LatencyUrlGroup ?? request.Group);
+            foreach (var target in targets)
+            {
+                var delay = await MeasureTargetAsync(target, state.Policy, testUrl, session.Id, ct);
+                await operation.WaitAsync(ct);
+                try
+                {
+                    CheckLatencyScope(scope, null, ct);
+                    state.Readings[(target.Id, testUrl)] = (delay, DateTimeOffset.UtcNow, false);
+                    testingNodes.Remove(target.Id);
+                    Set(Snapshot, false);
+                }
+                finally { operation.Release(); }
+            }
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+        catch (Exception error) { failure = error; }
+        finally
+        {
+            await operation.WaitAsync(CancellationToken.None);
+            try
+            {
+                if (failure is not null && session.InventoryOnly)
+                {
+                    inventoryFailureScope = scope;
+                    inventoryLoadError = failure.Message;
+                }
+                if (ReferenceEquals(offlineLatency, session))
+                {
+                    try { await StopOfflineLatencyAsync(session); }
+                    catch (Exception stopFailure) { failure ??= stopFailure; }
+                }
+                if (ReferenceEquals(testCancellation, cancellation))
+                {
+                    testing = false;
+                    testCancellation = null;
+                    testingNodes.Clear();
+                }
+                Set(Snapshot with { IsRefreshingNodeSources = false }, false);
+            }
+            finally
+            {
+                operation.Release();
+                cancellation.Dispose();
+            }
+        }
+        if (failure is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
+    }
+
+    /// <summary>
+    /// Throws when the connection, profile or account that a read from the running core was
+    /// started under has changed, so a late reply never overwrites newer state.
+    /// </summary>
+    private void EnsureProductCurrent(long generation, string profileId, string identity)
+    {
+        if (generation != Interlocked.Read(ref connectionGeneration)
+            || !string.Equals(profileId, Snapshot.ProfileId, StringComparison.Ordinal)
+            || !string.Equals(identity, Snapshot.AutomationAccountIdentity, StringComparison.Ordinal))
+            throw new OperationCanceledException(Tr("ConnectionChangedWhileProcessing"));
+    }
+
+    private void EnsureStillCurrent(long generation, string profileId, string identity, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        EnsureProductCurrent(generation, profileId, identity);
+    }
+
+    /// <summary>The first of the values that holds non-empty text, else empty.</summary>
+    private static string FirstText(params System.Text.Json.Nodes.JsonNode?[] values) =>
+        values.Select(value => value?.ToString()).FirstOrDefault(text => !string.IsNullOrEmpty(text)) ?? string.Empty;
+
+    /// <summary>Messages of the default geo resource checks, by their source keys.</summary>
+    private static class SR
+    {
+        internal static string Fmt(string key, params object?[] arguments) => Dordator.Client.Localization.L.F(key, arguments);
+    }
+
+    /// <summary>
+    /// Throws when a geo operation was overtaken: cancelled, a newer geo intent, or another
+    /// backend, session or account scope than the one it started under.
+    /// </summary>
+    private void ThrowIfGeoOperationInterrupted(long intent, object? operationBackend, object? operationSession,
+        string operationScope, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        if (intent != Interlocked.Read(in geoIntent) || !ReferenceEquals(operationBackend, backend)
+            || !ReferenceEquals(operationSession, accountSession)
+            || !string.Equals(operationScope, CurrentAccountScope, StringComparison.Ordinal))
+            throw new OperationCanceledException(Text.GeoChanged, ct);
+    }
 }

@@ -126,7 +126,7 @@ public sealed partial class ClientController
 
                 try
                 {
-                    await RefreshDueNodeSourcesAsync(DateTimeOffset.UtcNow, ct);
+                    await MaintainProviderIntervalsAsync(DateTimeOffset.UtcNow, ct);
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
@@ -138,7 +138,7 @@ public sealed partial class ClientController
 
                 try
                 {
-                    await RefreshDueGeoAsync(DateTimeOffset.UtcNow, ct);
+                    await MaintainGeoResourcesAsync(DateTimeOffset.UtcNow, ct);
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
@@ -218,7 +218,7 @@ public sealed partial class ClientController
 
         // The ticket is reloaded before writing so the CanReply check uses current state; Single
         // throws if the load did not produce exactly one matching ticket.
-        await LoadTicketAsync(id, session, ct);
+        await RefreshTicketDetailAsync(id, session, ct);
         var ticketId = id.ToString(CultureInfo.InvariantCulture);
         var current = Snapshot.Tickets.Single(x => x.Id == ticketId);
         if (!current.CanReply)
@@ -249,13 +249,13 @@ public sealed partial class ClientController
                     ticketId,
                     kind,
                     TicketMutationOutcome.Unknown,
-                    Refreshed: true)
+                    NeedsRefresh: true)
                 {
                     PendingReply = text,
                     PreviousMatchingReplies = text is null
                         ? null
                         : current.MessageItems
-                            .Where(item => item.PreviousUserReplies == 0)
+                            .Where(item => item.IsMe == true && item.Text == text)
                             .Select(item => item.Id)
                             .ToHashSet(StringComparer.Ordinal)
                 },
@@ -270,7 +270,7 @@ public sealed partial class ClientController
                 ticketId,
                 kind,
                 TicketMutationOutcome.Accepted,
-                Refreshed: true),
+                NeedsRefresh: true),
             Notice = kind == TicketMutationKind.Reply
                 ? L.T(Local.BGG())
                 : L.T(Local.aVp())
@@ -279,7 +279,7 @@ public sealed partial class ClientController
         // The backend already accepted the mutation. Timeline refresh is useful best-effort work.
         try
         {
-            await LoadTicketAsync(id, session, ct);
+            await RefreshTicketDetailAsync(id, session, ct);
         }
         catch (BackendException error)
             when (error.Kind == BackendErrorKind.SessionExpired)

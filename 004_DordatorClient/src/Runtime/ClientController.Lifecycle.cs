@@ -35,7 +35,7 @@ public sealed partial class ClientController
         ClearProviderIntervals(preserveProviderRefresh);
         geoSchedule = null;
         if (!preserveRecoveryIntent)
-            CancelConnectionRecovery(dropLifecycles: true, clearBlockState: true);
+            CancelConnectionRecovery(true, true);
         Exception? operationFailure = null;
         try
         {

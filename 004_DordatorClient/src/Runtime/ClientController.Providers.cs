@@ -145,7 +145,7 @@ public sealed partial class ClientController
                             fileProviderDue.Remove(name);
                         }
                     }
-                    run = nodeSourceRefreshRun = RunNodeSourceRefreshAsync(scope, cancellation);
+                    run = nodeSourceRefreshRun = RunNodeSourceRefreshAsync(scope, scope.Names is null, cancellation);
                 }
                 else
                 {
@@ -156,213 +156,11 @@ public sealed partial class ClientController
         return run;
     }
 
-    /// <summary>
-    /// Every path ends in exactly one outcome; the snapshot's busy flag is always cleared at the
-    /// end, but results are published only if the scope still matches.
-    /// </summary>
-    private async Task RunNodeSourceRefreshAsync(
-        NodeSourceScope scope,
-        CancellationTokenSource cancellation)
-    {
-        NodeSourceRefreshOutcome outcome;
-        int? failedSource = null;
-        string[]? fieldWarnings = null;
-        try
-        {
-            if (!NodeSourceScopeMatches(scope, requireRunning: true))
-            {
-                outcome = NodeSourceRefreshOutcome.Cancelled;
-            }
-            else if (scope.RefreshesRules && scope.Names != null)
-            {
-                // File-provider updates rewrite the stored profile, so they hold syncGate and
-                // re-check the scope after every await, because each await can let a profile or
-                // connection change through.
-                await syncGate.WaitAsync(cancellation.Token);
-                try
-                {
-                    if (!NodeSourceScopeMatches(scope, requireRunning: true))
-                    {
-                        outcome = NodeSourceRefreshOutcome.Cancelled;
-                    }
-                    else
-                    {
-                        var preparation = await ProfilePreparation.RefreshFileProvidersAsync(
-                            scope.Profile,
-                            ProfileRoot,
-                            ProviderTransport,
-                            scope.Names,
-                            () => Runtime.CleanupPortableDefaultGeo(
-                                directory,
-                                candidates => Runtime.DefaultGeoReferences(backend!, ProfileRoot, candidates).ToArray()),
-                            cancellation.Token);
-                        var stored = preparation.Profile;
-                        if (!NodeSourceScopeMatches(scope, requireRunning: true))
-                        {
-                            outcome = NodeSourceRefreshOutcome.Cancelled;
-                        }
-                        else if (ReferenceEquals(stored, scope.Profile))
-                        {
-                            outcome = NodeSourceRefreshOutcome.Unchanged;
-                            fieldWarnings = preparation.Warnings;
-                        }
-                        else
-                        {
-                            // Captures the profile file before validating so an invalid or stale
-                            // result can be rolled back and only a validated, still-current update
-                            // is committed.
-                            var files = await FileWriteTransaction.CaptureAsync(ProfileRoot, StoredFilePath(stored));
-                            var validation = await ValidateProfileForSaveCoreAsync(
-                                stored,
-                                scope.Settings,
-                                cancellation.Token,
-                                stored.Content,
-                                preparation.Warnings,
-                                prepareDefaultGeo: false);
-                            // Only an InvalidSettings rejection aborts; other validation results
-                            // still let the update commit.
-                            if (validation is SaveConfigurationValidationFailed { Kind: ErrorCode.InvalidSettings } rejected)
-                            {
-                                await FileWriteTransaction.RollbackOwnedAsync(files, cancellation.Token);
-                                throw new ConfigurationValidationException(rejected.Category, rejected.Message);
-                            }
-                            if (!NodeSourceScopeMatches(scope, requireRunning: true))
-                            {
-                                await FileWriteTransaction.RollbackOwnedAsync(files, cancellation.Token);
-                                outcome = NodeSourceRefreshOutcome.Cancelled;
-                            }
-                            else
-                            {
-                                await FileWriteTransaction.CommitOwnedAsync(files, cancellation.Token);
-                                // The profile file is committed before the backend accepts the
-                                // providers, so the stored file already holds the new content when
-                                // the runtime switches to it.
-                                outcome = await RuntimeProcess.AcceptFileProvidersAsync(
-                                    backend!,
-                                    scope.Profile,
-                                    stored,
-                                    ProfileRoot,
-                                    cancellation.Token);
-                                if (outcome == NodeSourceRefreshOutcome.Updated)
-                                {
-                                    ResourcesChanged();
-                                }
-                                fieldWarnings = preparation.Warnings;
-                            }
-                        }
-                    }
-                }
-                finally { syncGate.Release(); }
-            }
-            else
-            {
-                var definition = Runtime.StoredProviderDefinitionId(scope.Profile);
-                var configurations = await runtimeValidation!.ComputationsAcrossEnvironmentsAsync(definition, cancellation.Token);
-                if (!NodeSourceScopeMatches(scope, requireRunning: true))
-                {
-                    outcome = NodeSourceRefreshOutcome.Cancelled;
-                }
-                else
-                {
-                    // Acceptance runs with effects recomputed across all environments;
-                    // useEarlierCacheEntry lets earlier cached validation entries be reused.
-                    outcome = await runtimeValidation.WithFreshEffectsAsync(
-                        definition,
-                        configurations,
-                        () => RuntimeProcess.AcceptSuccessfulNodeRefreshAsync(
-                            scope.RefreshesNodes ? backend! : BaseBackend,
-                            Snapshot.Rewrite.Snapshot,
-                            cancellation.Token),
-                        useEarlierCacheEntry: true,
-                        cancellationToken: cancellation.Token);
-                }
-                if (outcome == NodeSourceRefreshOutcome.Updated)
-                {
-                    // New nodes make pending semantic validation and cached proxy reads outdated,
-                    // so both are dropped and validation is queued again.
-                    CancelSemanticValidation();
-                    clashApi!.InvalidateProxyReads();
-                    runtimeValidation.Request();
-                    ResourcesChanged();
-                }
-            }
-        }
-        catch (OperationCanceledException) when (stopping.IsCancellationRequested || cancellation.IsCancellationRequested)
-        {
-            outcome = NodeSourceRefreshOutcome.Cancelled;
-        }
-        catch (Exception error) when (scope.RefreshesRules)
-        {
-            // For rule refreshes an exception with an empty message is read as a failed recovery
-            // of the core, and a non-empty message is matched against provider names to point at
-            // the failing source.
-            if (string.IsNullOrEmpty(error.Message))
-            {
-                outcome = NodeSourceRefreshOutcome.RecoveryFailed;
-            }
-            else
-            {
-                outcome = NodeSourceRefreshOutcome.Failed;
-                failedSource = scope.Profile.Providers
-                    .FindIndex(source => string.Equals(
-                        source.Name,
-                        error.Message,
-                        StringComparison.OrdinalIgnoreCase));
-                // For a managed profile the direct source has no provider entry, so it is reported
-                // at the index just past the named sources; e.g. with 3 named providers,
-                // DirectName maps to index 3.
-                if (failedSource < 0 && scope.Profile.IsManaged &&
-                    string.Equals(DirectName, error.Message, StringComparison.OrdinalIgnoreCase))
-                {
-                    failedSource = CustomRoutingRules.ProviderNames(
-                        CustomRoutingRules.SourceOrder(scope.Profile.Content)).Length;
-                }
-                if (failedSource < 0)
-                {
-                    failedSource = null;
-                }
-            }
-        }
-        catch (Exception)
-        {
-            outcome = NodeSourceRefreshOutcome.Failed;
-        }
-        bool publish;
-        lock (nodeSourceRefreshLock)
-        {
-            // Publication is decided under the lock with requireRunning false, so a finished run
-            // can still report after a disconnect, provided the profile and account are unchanged.
-            publish = NodeSourceScopeMatches(scope, requireRunning: false);
-            if (publish && outcome == NodeSourceRefreshOutcome.RecoveryFailed)
-            {
-                // After a failed recovery the controller no longer knows what configuration the
-                // core holds, so it gives up ownership and marks the apply state unknown, which
-                // makes later running scope checks fail.
-                ownsConnection = false;
-                configurationApplyUnknown = true;
-            }
-            Set(Snapshot with
-            {
-                IsRefreshingNodeSources = false
-            }, publish);
-            if (publish)
-            {
-                PublishNodeSourceResult(scope, outcome, failedSource, fieldWarnings);
-            }
-        }
-        if (publish)
-        {
-            // Subscriber exceptions are swallowed so a faulty handler cannot turn a finished
-            // refresh into a failure.
-            try { nodeSourceRefreshCompleted?.Invoke(this, outcome); } catch (Exception) { }
-        }
-    }
-
     private void PublishNodeSourceResult(
         NodeSourceScope scope,
         NodeSourceRefreshOutcome outcome,
-        int? failedSource = null,
-        string[]? fieldWarnings = null)
+        int? sourceIndex = null,
+        string[]? updated = null)
     {
         string text;
         if (scope.RefreshesRules)
@@ -386,16 +184,16 @@ public sealed partial class ClientController
         {
             text = L.T(L.CoreSwitchFailedRecoveryFailed);
         }
-        var message = fieldWarnings == null ? null : WithFieldWarnings(text, fieldWarnings);
+        var message = updated == null ? null : WithFieldWarnings(text, updated);
         Set(Snapshot with
         {
             NodeSourceRefresh = scope.RefreshesNodes
                 ? new NodeSourceRefreshResult(
                     outcome,
                     scope.SourceCount,
-                    scope.RefreshesRules ? failedSource : null)
+                    scope.RefreshesRules ? sourceIndex : null)
                 : Snapshot.NodeSourceRefresh,
-            Notice = (fieldWarnings?.Length > 0)
+            Notice = (updated?.Length > 0)
                 ? message
                 : scope.RefreshesRules || outcome == NodeSourceRefreshOutcome.RecoveryFailed
                         ? text
@@ -948,7 +746,7 @@ public sealed partial class ClientController
         {
             RecoveryWaiting = true
         }, false);
-        RecordDiagnostic(DiagnosticEventKind.ReconnectScheduled, null);
+        RecordDiagnostic(DiagnosticEventKind.RecoveryScheduled, null);
         var cancellation = CancellationTokenSource
             .CreateLinkedTokenSource(stopping.Token);
         recoveryCancellation = cancellation;

@@ -67,7 +67,7 @@ public sealed partial class ClientController
             throw new InvalidOperationException(L.T(L.AccountSnapshotStale));
         }
         // Non-rule modes also get profile-independent rule validation before profile validation.
-        if (settings.Mode != ConfigurationText.ModeRule)
+        if (settings.Mode != ProxyGroupKinds.RuleMode)
         {
             CustomRoutingRules.ValidateWithoutProfile(
                 settings,

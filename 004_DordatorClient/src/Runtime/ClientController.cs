@@ -96,7 +96,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
     private readonly DiagnosticsJournal diagnostics;
     private bool? directTrayAdded;
     private bool? desktopTrayRegistered;
-    private readonly IConfigurationFieldAuditRunner fieldAuditRunner = new ProcessConfigurationFieldAuditRunner(AppContext.BaseDirectory);
+    private readonly IConfigurationFieldAuditRunner fieldAuditRunner;
     private string[] configurationWarnings = [];
     private FileSystemWatcher? fileProviderWatcher;
     private readonly Dictionary<string, ProviderSourceId> fileProviderNames = new(StringComparer.OrdinalIgnoreCase);
@@ -108,7 +108,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
     private string? folderSyncDeviceId;
     private bool folderSyncInitialized;
     [SuppressMessage("Reliability", "CA2213:Disposable fields should be disposed", Justification = "Disposal coordinates cancellation, observation, exit lease, and shared pending-script draining.")]
-    private GeoSchedule geoSchedule = new();
+    private GeoSchedule? geoSchedule;
     private Task? automaticGeoRun;
     private GeoResourceStore? geoStore;
     private readonly GeoResourceDownload geoResourceDownload = new();
@@ -125,17 +125,17 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
     private readonly Dictionary<string, LatencyState> latencyStates = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> latencyPreparedSources = new(StringComparer.Ordinal);
     private DateTimeOffset latencyHistoryAfter = DateTimeOffset.UtcNow;
-    private (string Url, int TimeoutMilliseconds) savedLatencySettings = (ClientSettings.DefaultLatencyUrl, ClientSettings.DefaultLatencyTimeoutMilliseconds);
+    private (string Url, int TimeoutMilliseconds) savedLatencySettings = (ClientSettings.DefaultTestUrl, ClientSettings.DefaultTestTimeoutMs);
     private string? testingUrl;
     private readonly HashSet<string> testingNodes = new(StringComparer.Ordinal);
     private string[] latencySourceNames = [];
     private JsonObject latencyInventory = new();
     private JsonObject latencyProviders = new();
-    private ManagedAccessSnapshot managedAccess = new();
-    private ManagedAccessProof managedAccessProof = new();
-    private Func<AccessClock> accessClock = static () => AccessClock.Capture(new SystemAccessTimeSource());
-    private DiscoveryOptions backendDiscovery = new();
-    private Dordator.Client.Storage.ICredentialStore backendCredentials = Dordator.Client.Storage.LocalCredentialStore.Default;
+    private ManagedAccessSnapshot? managedAccess;
+    private ManagedAccessProof? managedAccessProof;
+    private Func<AccessClock> accessClock = AccessClock.Read;
+    private DiscoveryOptions? backendDiscovery;
+    private Dordator.Client.Storage.ICredentialStore? backendCredentials;
     private SiteResolution? managedResolution;
     private HttpClient? managedPublicHttp;
     private TimeProvider managedRefreshClock = TimeProvider.System;
@@ -186,7 +186,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
     private PortableCandidate? portableCandidate;
     private readonly Func<Uri, SubscriptionDownloadOptions, int?, CancellationToken, Task<string>> subscriptionFetcher;
     private readonly SemaphoreSlim profileSelections = new(1, 1);
-    private RequestRouteMemory routeMemory = new();
+    private RequestRouteMemory routeMemory = new(TimeProvider.System);
     private readonly object profileRefreshSync = new();
     private readonly Dictionary<string, CancellationTokenSource> profileRefreshCancellations = new(StringComparer.Ordinal);
     private readonly Dictionary<string, CancellationTokenSource> manualProfileRefreshCancellations = new(StringComparer.Ordinal);
@@ -254,28 +254,10 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
     private readonly object updateCancellationSync = new();
     private CancellationTokenSource? updateCancellation;
 
-    public async Task<IReadOnlyList<AnnouncementItem>> FetchAnnouncementsAsync(CancellationToken cancellationToken = default)
-    {
-        var client = await RequireBackendAsync(cancellationToken).ConfigureAwait(false);
-        var resolution = await client.ResolveAsync(null, cancellationToken).ConfigureAwait(false);
-        var node = new Client.Backend.Access.DefaultAccessNode(
-            resolution.Service,
-            new Client.Backend.Access.GatewayClient(resolution.Service),
-            maximumAttempts: backendDiscovery.MaximumAttempts,
-            memberCooldown: backendDiscovery.CooldownPeriod);
-        var announcements = await node.Announcements(cancellationToken).ConfigureAwait(false);
-        return announcements.Select(static value => new AnnouncementItem(
-                value.Identifier,
-                value.Blocks,
-                value.Title,
-                value.Text,
-                value.Scope == AccessAnnouncementScope.PreLogin,
-                value.BeforeLogin,
-                value.Popup,
-                value.Published,
-                value.Current
-            )).ToArray();
-    }
+    /// <summary>The announcement feed the window asks for (IClientController): GetAnnouncementsAsync
+    /// reads the panel's notices for the signed-in account.</summary>
+    public Task<IReadOnlyList<AnnouncementItem>> FetchAnnouncementsAsync(CancellationToken cancellationToken = default) =>
+        GetAnnouncementsAsync(cancellationToken);
 
     /// <summary>
     /// Login, deposit and logout move the authentication intent forward, which makes every captured
@@ -284,12 +266,12 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
     /// </summary>
     private long InvalidateAuthenticationIntent(ClientAction action)
     {
-        if (action is ClientAction.Login or ClientAction.Deposit or ClientAction.Logout or ClientAction.RefreshSubscription)
+        if (action is ClientAction.Login or ClientAction.CreateDeposit or ClientAction.Logout or ClientAction.RefreshSubscription)
         {
             CancelLoginNodes();
         }
 
-        if (action is ClientAction.Login or ClientAction.Deposit or ClientAction.Logout)
+        if (action is ClientAction.Login or ClientAction.CreateDeposit or ClientAction.Logout)
         {
             CancelManagedRefresh();
             CancelUpdateForAuthenticationChange();
@@ -302,7 +284,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
     private void CheckAuthenticationIntent(ClientAction action, long ticket, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
-        if (action is ClientAction.Login or ClientAction.Deposit or ClientAction.Logout or ClientAction.RefreshSubscription &&
+        if (action is ClientAction.Login or ClientAction.CreateDeposit or ClientAction.Logout or ClientAction.RefreshSubscription &&
             ticket != Volatile.Read(ref authenticationIntent))
         {
             throw new OperationCanceledException(baa.dli.avH(), ct);
@@ -340,92 +322,10 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
         error is IOException or InvalidDataException or UnauthorizedAccessException or
             System.Security.Cryptography.CryptographicException or System.ComponentModel.Win32Exception or JsonException;
 
-    private async Task<long> LoginAccountAsync(ManagedClient client, ClientRequest request, CancellationToken ct)
-    {
-        var publicAddress = request.Find(baa.dli.avX()) ?? request.Find(baa.dli.avY()) ?? throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.avZ()));
-        LoginIdentifierKind identifierKind = LoginIdentity.Classify(publicAddress);
-        if (identifierKind == LoginIdentifierKind.Unknown)
-        {
-            throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.awa()));
-        }
-
-        string? indexCode = request.Find(baa.dli.awb());
-        string? imageCode = request.Find(baa.dli.awc());
-        if (string.IsNullOrWhiteSpace(request.VisibleImageCaptcha))
-        {
-            imageCode = null;
-        }
-
-        var options = Snapshot.AccountOptions;
-        if (indexCode is not null && options.ImageCaptchaRequired != true && options.EmailCodeRequired != true)
-        {
-            throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.awd()));
-        }
-
-        if (options.ImageCaptchaRequired == true && indexCode is null)
-        {
-            if (string.IsNullOrWhiteSpace(indexCode) ||
-                imageCode is not { Length: >=4 and <=6 } || !char.IsAsciiDigit(imageCode[0]))
-            {
-                throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.awe()));
-            }
-        }
-        if (options.EmailCodeRequired == true && request.Find(baa.dli.awf()) is { } emailCode &&
-            string.IsNullOrWhiteSpace(emailCode))
-        {
-            throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.awg()));
-        }
-        long visibleIntent = request.VisibleIntent;
-        // The intent is rotated before the scope is captured. The scope therefore carries the new
-        // ticket, and any login or refresh already in flight sees a mismatch and abandons its
-        // writes.
-        long ticket = InvalidateAuthenticationIntent(ClientAction.Login);
-        var scope = CaptureAuthentication(client);
-        PanelSession result;
-        try {
-            // The caller token is linked with controller shutdown. A cancellation caused by
-            // shutdown is rethrown against the caller token so that callers see their own token on
-            // the exception.
-            using var operationCancellation = CancellationTokenSource.CreateLinkedTokenSource(ct, stopping.Token); var operationToken = operationCancellation.Token;
-            CheckAuthentication(scope, operationToken);
-            result = await client.Accounts.LoginAsync(request, operationToken).ConfigureAwait(false);
-            CheckAuthentication(scope, operationToken);
-        } catch (OperationCanceledException cancelled) when (cancelled.CancellationToken == stopping.Token) {
-            throw new OperationCanceledException(cancelled.Message, cancelled, ct);
-        }
-        // Remembering is only attempted when the request came from a visible sign-in (intent
-        // greater than zero). A background or automated login counts as remembered without
-        // touching credential storage.
-        bool remember = visibleIntent <= 0 || await PersistSessionChoiceCoreAsync(scope, result, true, ct, client).ConfigureAwait(false) is RememberResult.Saved or RememberResult.Cleared;
-        // A newer authentication change has won the race. When only the account identity moved,
-        // the server session just created is logged out so it does not linger. A failed logout is
-        // ignored because the result is discarded anyway.
-        if (!AuthenticationIsCurrent(scope))
-        {
-            if (AuthenticationIsCurrent(scope with { AccountIdentity = Snapshot.AutomationAccountIdentity }))
-            {
-                try { await client.Accounts.LogoutAsync(result).ConfigureAwait(false); }
-                catch (OperationCanceledException) { }
-            }
-            throw new OperationCanceledException(baa.dli.avW(), ct);
-        }
-        accountSession = result;
-        backendScope ??= client.GatewayBinding;
-        // Remembering could not be saved, so stale remembered material is cleared. A later launch
-        // must not restore a session that this sign-in chose not to keep.
-        if (!remember)
-        {
-            await DisableRememberingAsync(scope, client).ConfigureAwait(false);
-        }
-        // Clearing remembered material awaits storage, so the scope is checked again before the
-        // remember flag is published.
-        if (!AuthenticationIsCurrent(scope))
-        {
-            throw new OperationCanceledException(baa.dli.avW(), ct);
-        }
-        rememberCurrentSession = remember;
-        return ticket;
-    }
+    /// <summary>The sign-in that ClientAction.Login runs (SignInAsync), which reads the request as the
+    /// window sends it: the e-mail in Text, the password in Secret, remembering in Flag.</summary>
+    private Task<long> LoginAccountAsync(ManagedClient client, ClientRequest request, CancellationToken ct) =>
+        SignInAsync(client, request, ct);
 
     private async Task RestoreRememberedSessionCoreAsync(AuthenticationScope scope, CancellationToken ct)
     {
@@ -566,18 +466,20 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
     private async Task<RememberResult> PersistSessionChoiceCoreAsync(AuthenticationScope scope, PanelSession session,
         bool remember, CancellationToken ct, ManagedClient? credentialClient)
     {
+        // Saved and Cleared mean the store now matches the choice; Unavailable leaves it uncertain
+        // (the warning says so); Ignored changes nothing for a scope that is no longer current.
+        RememberResult Saved = new(true, null), Cleared = new(false, null),
+            Unavailable = new(false, UncertainRememberingWarning), Ignored = new(rememberCurrentSession, null);
         var client = credentialClient;
         RememberedSessionPolicy? policy = null;
-        // The connection-change intent is sampled before waiting on the credential lock. A clear
+        // The connection-change intent is sampled before anything is written. A clear
         // accepted while this save is in progress can then be detected afterwards.
         long policyIntent = client is null ? 0 : Volatile.Read(ref connectionChangeIntent);
         if (client is not null)
         {
+            // Credential writes are serialised: the caller (PersistSessionChoiceAsync) holds
+            // credentialMutation, so a save and a clear for the same store never interleave.
             policy = new RememberedSessionPolicy(directory, scope.BackendScope);
-            // Credential writes are serialised. A save and a clear for the same store never
-            // interleave. The lock is taken only when a credential client is given, and the
-            // finally block releases it under the same condition.
-            await credentialMutation.WaitAsync(ct).ConfigureAwait(false);
         }
 
         try
@@ -590,7 +492,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
                     ? StringComparison.OrdinalIgnoreCase
                     : StringComparison.Ordinal)))
             {
-                return RememberResult.Unavailable;
+                return Unavailable;
             }
             // Without a credential client, the choice applies only while the scope is current and
             // the shown remember state already equals the request. With a client, the backend must
@@ -598,7 +500,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
             bool current = client is null ? AuthenticationIsCurrent(scope) && Snapshot.SessionRemembered == remember : backend?.GatewayBinding == scope.BackendScope;
             if (!current)
             {
-                return RememberResult.Ignored;
+                return Ignored;
             }
 
             if (!remember)
@@ -611,7 +513,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
                 }
                 // Cleared is reported only when the clear intent itself was accepted. An accepted
                 // clear whose intent was rejected leaves the result Unavailable.
-                return clearing.Intent.Accepted ? RememberResult.Cleared : RememberResult.Unavailable;
+                return clearing.Intent.Accepted ? Cleared : Unavailable;
             }
 
             if (client is not null && policy is not null)
@@ -621,7 +523,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
                         session.IssuedAt, session.Expiry), ct).ConfigureAwait(false);
                 if (!saving.Accepted)
                 {
-                    return RememberResult.Unavailable;
+                    return Unavailable;
                 }
                 rememberCurrentSession = true;
                 // The connection-change intent moved during the save and the store now reads
@@ -631,15 +533,15 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
                 {
                     // MCC accepted a clear after this save request; a later logout must win cross-process.
                     rememberCurrentSession = false;
-                    return RememberResult.Cleared;
+                    return Cleared;
                 }
-                return RememberResult.Saved;
+                return Saved;
             }
-            return AuthenticationIsCurrent(scope) ? RememberResult.Unavailable : RememberResult.Ignored;
+            return AuthenticationIsCurrent(scope) ? Unavailable : Ignored;
         }
         catch (InvalidOperationException)
         {
-            return RememberResult.Unavailable;
+            return Unavailable;
         }
         catch (Exception error) when (CredentialStorageFailure(error))
         {
@@ -648,11 +550,11 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
             // the client accepts importing it.
             if (policy is not null)
             {
-                try { return await policy.RecoverUncertainSaveAsync(session, ct).ConfigureAwait(false) is { State: RememberedSessionState.Readable } recovered && recovered.Material is { } material && RememberedSessionRecovery.RepresentsSession(material, session) && await client!.Accounts.ImportRememberedMaterialAsync(material, ct).ConfigureAwait(false) ? RememberResult.Saved : RememberResult.Unavailable; }
+                try { return await policy.RecoverUncertainSaveAsync(session, ct).ConfigureAwait(false) is { State: RememberedSessionState.Readable } recovered && recovered.Material is { } material && RememberedSessionRecovery.RepresentsSession(material, session) && await client!.Accounts.ImportRememberedMaterialAsync(material, ct).ConfigureAwait(false) ? Saved : Unavailable; }
                 catch (OperationCanceledException) { throw; }
-                catch { return RememberResult.Unavailable; }
+                catch { return Unavailable; }
             }
-            return RememberResult.Unavailable;
+            return Unavailable;
         }
         catch (OperationCanceledException)
         {
@@ -660,14 +562,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
         }
         catch
         {
-            return RememberResult.Unavailable;
-        }
-        finally
-        {
-            if (client is not null)
-            {
-                credentialMutation.Release();
-            }
+            return Unavailable;
         }
     }
 
@@ -805,43 +700,8 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
         return options;
     }
 
-    private async Task SendEmailCodeAsync(ManagedClient client, ClientRequest request, CancellationToken ct)
-    {
-        string address = request.RequireText(baa.dli.axi());
-        try
-        {
-            var site = await client.ResolveAsync(null, ct).ConfigureAwait(false);
-            await site.Service.Email(ct).Send(address, ct).ConfigureAwait(false);
-        }
-        catch (PanelRequestException)
-        {
-            throw;
-        }
-        catch (HttpRequestException error)
-        {
-            throw new PanelRequestException(PanelFailureKind.Network, baa.dli.axj(), error, retryable: true);
-        }
-        catch (TimeoutException error)
-        {
-            throw new PanelRequestException(PanelFailureKind.Network, baa.dli.axk(), error, retryable: true);
-        }
-        catch (InvalidDataException error)
-        {
-            throw new PanelRequestException(PanelFailureKind.Service, baa.dli.axl(), error);
-        }
-        catch (JsonException error)
-        {
-            throw new PanelRequestException(PanelFailureKind.Service, baa.dli.axl(), error);
-        }
-        catch (AccessDataException error)
-        {
-            throw new PanelRequestException(PanelFailureKind.Service, baa.dli.axl(), error);
-        }
-        catch (ServiceFailureException error)
-        {
-            throw new PanelRequestException(PanelFailureKind.Service, baa.dli.axm(error.Message), error, retryable: error.Retryable);
-        }
-    }
+    private Task SendEmailCodeAsync(ManagedClient client, ClientRequest request, CancellationToken ct) =>
+        SendEmailCodeAsync(request, client, ct);
 
     /// <summary>
     /// Only the four listed billing period values are accepted. Any other value throws instead of
@@ -999,12 +859,12 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
         }
         catch (ArgumentException error)
         {
-            diagnostics.RecordException("payment.qr.database", error);
+            RecordOperationFailure(error);
             database.Message = Dordator.Client.Localization.L.T(baa.dli.axx());
         }
         catch (Exception error)
         {
-            diagnostics.RecordException("payment.qr.database", error);
+            RecordOperationFailure(error);
             database.Message = Dordator.Client.Localization.L.T(baa.dli.axy());
         }
 
@@ -1134,7 +994,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
                     Settings = Settings with { LockedAutomaticUpdate = false };
                     await repository.SaveSettingsAsync(Settings, ct).ConfigureAwait(false);
                 }
-                diagnostics.RecordEvent("preference-lock.conflict", Dordator.Client.Localization.L.T(CultureInfo.InvariantCulture, baa.dli.ayj(), conflict, compatibleLock, repair.UpdateApplied));
+                RecordDiagnostic(DiagnosticEventKind.OperationFailure);
             }
             PersistGeoSettings();
         }
@@ -1174,7 +1034,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
                 // The intent is rotated a second time after handling the rejection. Work that
                 // captured a ticket during that handling is invalidated as well.
                 ticket = Interlocked.Increment(ref authenticationIntent);
-                if (current) diagnostics.RecordEvent("session.invalid");
+                if (current) RecordDiagnostic(DiagnosticEventKind.OperationFailure);
             }
         }
         throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.ayk()));
@@ -1329,7 +1189,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
                 }
                 catch (Exception error) when (error is not OperationCanceledException)
                 {
-                    diagnostics.RecordEvent("node-selection.reset.acknowledge-failed", Dordator.Client.Localization.L.T(error.GetType().FullName));
+                    RecordDiagnostic(DiagnosticEventKind.OperationFailure);
                 }
             }
             finally
@@ -1719,7 +1579,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
             }
             catch (Exception error) when (error is not OperationCanceledException)
             {
-                diagnostics.RecordEvent("subscription.sibling-refresh-failed", Dordator.Client.Localization.L.T(error.GetType().FullName));
+                RecordDiagnostic(DiagnosticEventKind.OperationFailure);
             }
             await RequestProxyRefreshAsync().ConfigureAwait(false);
             try
@@ -1728,7 +1588,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
             }
             catch (Exception error) when (error is not OperationCanceledException)
             {
-                diagnostics.RecordEvent("geo.sibling-update-failed", Dordator.Client.Localization.L.T(error.GetType().FullName));
+                RecordDiagnostic(DiagnosticEventKind.OperationFailure);
             }
             if (ticket == Volatile.Read(ref authenticationIntent))
             {
@@ -1775,7 +1635,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
                 }
                 catch (Exception error)
                 {
-                    diagnostics.RecordEvent(Dordator.Client.Localization.L.T(baa.dli.aAf()), Dordator.Client.Localization.L.T(error.GetType().FullName));
+                    RecordDiagnostic(DiagnosticEventKind.OperationFailure);
                 }
             }
             // A policy refresh prepared its own new geography before reread; don't repeat a stale comparison.
@@ -1789,7 +1649,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
             {
                 OperatorNotice = Dordator.Client.Localization.L.T(baa.dli.aAg());
                 Publish(Snapshot);
-                diagnostics.RecordEvent("update.isolated-config-failed", error.GetType().FullName ?? Dordator.Client.Localization.L.T(baa.dli.aAh()));
+                RecordDiagnostic(DiagnosticEventKind.OperationFailure);
             }
             await RestoreAutomaticSubscriptionAsync(ct).ConfigureAwait(false);
             // Node materialization runs detached. Only a login given a prepared account, outside

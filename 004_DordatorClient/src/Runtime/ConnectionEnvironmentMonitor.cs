@@ -19,6 +19,7 @@ internal sealed class ConnectionEnvironmentMonitor : IConnectionEnvironment
     private PowerCallback? powerCallback;
     private bool? suspended;
     public event Action<ConnectionEnvironmentEvent>? Changed;
+    public Task DelayAsync(TimeSpan delay, CancellationToken ct) => Task.Delay(delay, ct);
     internal Func<PhysicalNetworkSnapshot> SnapshotReader { get; init; } = ReadSnapshot;
     internal Action<bool> AddressNotifications { get; init; }
     internal Action<bool> AvailabilityNotifications { get; init; }

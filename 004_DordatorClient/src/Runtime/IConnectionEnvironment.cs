@@ -10,4 +10,7 @@ internal interface IConnectionEnvironment : IDisposable
     event Action<ConnectionEnvironmentEvent> Changed;
 
     void Start();
+
+    /// <summary>Waits before a recovery step; a test environment can shorten the wait.</summary>
+    Task DelayAsync(TimeSpan delay, CancellationToken ct);
 }

@@ -43,6 +43,17 @@ internal sealed class NodeDetectionRunner : INodeDetectionRunner, IAsyncDisposab
 
     private static string HelperPath =>
         Path.Combine(InstallationLayout.NativeDirectory, NodeDetectionFiles.HelperBinary);
+    /// <summary>
+    /// The runner as the controller creates it: its store under the same directory, the bundled
+    /// helper started as a native child, and the helper's hash checked before each run.
+    /// </summary>
+    internal NodeDetectionRunner(string directory)
+        : this(directory, new NodeDetectionStore(directory),
+            (executable, workingDirectory, arguments) => new NativeChild(RewriteChild.Start(executable, workingDirectory, arguments)),
+            VerifyHelperAsync)
+    {
+    }
+
     /// <summary>创建仅供 runtime 构造的检测执行器。</summary>
     internal NodeDetectionRunner(string directory, NodeDetectionStore store,
         Func<string, string, IReadOnlyList<string>, IChild> start,

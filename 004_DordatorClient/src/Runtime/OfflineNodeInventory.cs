@@ -43,6 +43,13 @@ internal static class OfflineNodeInventory
         JsonSerializer.Serialize(new[] { provider, name });
 
     /// <summary>
+    /// The inventory target that a group's member stands for: the target the group recorded for
+    /// it, else the top-level node of that name.
+    /// </summary>
+    internal static string ConnectionTarget(IReadOnlyDictionary<string, Group>? groups, string group, string member) =>
+        groups?.GetValueOrDefault(group)?.Targets.GetValueOrDefault(member) ?? TargetId(null, member);
+
+    /// <summary>
     /// Group names with control characters are rejected before escaping. The escaped route must
     /// also pass the API policy before a group can be selected.
     /// </summary>

@@ -13,8 +13,11 @@ internal sealed class RememberedSessionPolicy
     public RememberedSessionPolicy(string directory, string scope)
     {
         this.directory = directory;
+        Scope = scope;
         name = "." + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(scope)));
     }
+    /// <summary>The backend scope (gateway binding) this policy keeps the remembered session for.</summary>
+    internal string Scope { get; }
     private string ActiveDirectory => UserDataRepair.Active(directory, name);
     internal string PathName => Path.Combine(ActiveDirectory, name + ".u");
     internal void PreserveUnreadable(string failedPath)

@@ -43,5 +43,5 @@ internal sealed partial class RewriteManager : IAsyncDisposable
         }
     }
 
-    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    public async ValueTask DisposeAsync() => await StopAsync().ConfigureAwait(false);
 }

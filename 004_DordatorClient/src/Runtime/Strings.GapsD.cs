@@ -2,11 +2,13 @@ namespace Dordator.Client.Runtime;
 
 internal static partial class Strings
 {
-    internal const string NodeDetectionMapRoot = "The node detection store is malformed.";
-    internal const string NodeDetectionMapTooLarge = "The node detection store is too large.";
-    internal const string NodeDetectionDecryptedTooLarge = "The node detection store is too large once unprotected.";
-    internal const string NodeDetectionDownloadSize = "The detection script download is too large.";
-    internal const string NodeDetectionReparse = "The node detection folder holds a link.";
-    internal const string NodeDetectionPrivilegedUser = "Node detection does not run as a privileged user.";
-    internal const string NodeDetectionOwnerUnknown = "The owner of the node detection folder is unknown.";
+    internal const string ConnectionRecoveryWaiting = "The connection is waiting to be restored.";
+    internal const string CurrentDeviceReportMalformedMessage = "The service's device report is malformed.";
+    internal const string KernelCrashed = "The proxy core stopped unexpectedly.";
+    internal const string RewriteScriptCacheClearFailed = "The rewrite script cache could not be cleared.";
+    internal const string RewriteScriptClearingMessage = "Clearing the rewrite script cache…";
+    internal const string ScriptCacheClearedFormatPrefix = "Cleared ";
+    internal const string ScriptCacheClearedFormatSuffix = " cached scripts.";
+    internal const string SystemProxyControlUnavailable = "The system proxy cannot be controlled now.";
+    internal const string SystemProxyRestoreFailed = "The system proxy could not be restored.";
 }

@@ -10,4 +10,6 @@ internal enum SystemProxyObservation
     Active = 1,
     Changed = 2,
     Retryable = 3,
+    /// <summary>The user's proxy setting is switched off.</summary>
+    Inactive = 4,
 }

@@ -123,6 +123,9 @@ public enum ClientAction
     CheckTunService,
     InstallTunService,
     PreferOrdinaryProxy,
+    // Named by the controller's node editing (ClientController.29.cs); added last so the values
+    // above keep their numbers.
+    EditNode,
     // Actions that the view model sends and that no controller path handles.
     FetchAccountProfile,
     CancelAccountProfile,

@@ -28,4 +28,8 @@ public static partial class L
     internal const string ServiceModeSwitchedToTun = "The service mode was switched to TUN.";
     internal const string SubmittedDataBroken = "The submitted data is incomplete.";
     internal const string ValidationRejected = "These settings cannot be changed for this profile.";
+    internal const string ProxyRecoveryReady = "The system proxy still points at this client; it can be put back.";
+    internal const string ProxyRecoveryChanged = "The system proxy was changed since this client set it; it is left as it is.";
+    internal const string ProxyRecoveryListening = "The system proxy's port is still in use; it can be put back once it is free.";
+    internal const string SignInNotRemembered = "The sign-in could not be remembered on this device.";
 }
