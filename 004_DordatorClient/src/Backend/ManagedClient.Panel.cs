@@ -163,37 +163,6 @@ internal sealed partial class ManagedClient
         };
     }
 
-    /// <summary>The subscription of the session this client holds, read within <paramref name="timeout"/>.</summary>
-    internal async Task<PanelSubscription> SubscriptionAsync(Func<AccessClock> clock, TimeSpan timeout, CancellationToken ct)
-    {
-        using var limited = Limit(timeout, ct);
-        return await SubscriptionAsync(await RequireSessionAsync(limited.Token).ConfigureAwait(false), limited.Token).ConfigureAwait(false);
-    }
-
-    /// <summary>
-    /// Reads account and subscription again and returns the access they prove now, or null when the
-    /// panel answers for another account than the one retained.
-    /// </summary>
-    internal async Task<ManagedAccessSnapshot?> RetainAccessAsync(PanelAccount retained, ManagedAccessSnapshot? current,
-        Func<AccessClock> clock, TimeSpan timeout, CancellationToken ct)
-    {
-        using var limited = Limit(timeout, ct);
-        var held = await RequireSessionAsync(limited.Token).ConfigureAwait(false);
-        var account = await AccountAsync(held, limited.Token).ConfigureAwait(false);
-        if (SubscriptionId(account.Email) != SubscriptionId(retained.Email)) return null;
-        var subscription = await SubscriptionAsync(held, limited.Token).ConfigureAwait(false);
-        if (current is not null && current.Subscription.Id != subscription.Id) return null;
-        var now = clock();
-        return new ManagedAccessSnapshot(account, subscription, now, ConfirmedServerDate ?? now.Utc);
-    }
-
-    /// <summary>Whether the payment entry may be shown: the billing stand-in answers unpaid, so never.</summary>
-    internal Task<bool> PaymentEntryEligibleAsync(ManagedAccessSnapshot access, Func<AccessClock> clock, TimeSpan timeout, CancellationToken ct)
-    {
-        ct.ThrowIfCancellationRequested();
-        return Task.FromResult(billing.EntryEligible());
-    }
-
     /// <summary>The subscription's configuration, fetched from the address the panel gives for it.</summary>
     internal async Task<string> DownloadConfigurationAsync(string subscriptionId, PanelSession current, CancellationToken ct)
     {
@@ -517,11 +486,4 @@ internal sealed partial class ManagedClient
 
     static DateTimeOffset? Time(JsonElement value, string name) =>
         Int(value, name) is { } seconds and > 0 ? DateTimeOffset.FromUnixTimeSeconds(seconds) : null;
-
-    static CancellationTokenSource Limit(TimeSpan timeout, CancellationToken ct)
-    {
-        var limited = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        if (timeout > TimeSpan.Zero) limited.CancelAfter(timeout);
-        return limited;
-    }
 }

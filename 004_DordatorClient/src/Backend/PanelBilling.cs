@@ -1,6 +1,5 @@
 // Stand-in for the panel's billing and payment service, which this build does not reach: every
-// order it takes stays unpaid, it offers no payment method, opens no payment page, and no account
-// is eligible for the payment entry.
+// order it takes stays unpaid, it offers no payment method and opens no payment page.
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -29,6 +28,4 @@ internal sealed class PanelBilling
     internal PaymentPage Page() => new(null, null, null);
 
     internal IReadOnlyList<JsonElement> Methods() => [];
-
-    internal bool EntryEligible() => false;
 }

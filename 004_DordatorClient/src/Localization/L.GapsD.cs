@@ -3,7 +3,7 @@ namespace Dordator.Client.Localization;
 public static partial class L
 {
     /// <summary>Source texts of the connection recovery and portable startup notices.</summary>
-    internal static class Key
+    internal static partial class Key
     {
         internal const string WaitingNetwork = "Waiting for the network…";
         internal const string StopRetrying = "Stop retrying";

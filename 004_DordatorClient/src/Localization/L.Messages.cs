@@ -77,7 +77,7 @@ public static partial class L
     internal const string WelcomeToDordaTor = "Welcome to Dordator";
 
     /// <summary>Source texts of the tray menu and the DNS window.</summary>
-    internal static class Key
+    internal static partial class Key
     {
         internal const string ActionDns = "DNS";
         internal const string ActionManual = "Action manual";

@@ -6,4 +6,8 @@ namespace Dordator.Client.Localization;
 internal sealed class LocalizedOperationException : InvalidOperationException, ILocalizedError
 {
     public string? LocalMessageKey { get; }
+
+    /// <summary>The message is the key's text in the UI language; the key stays for the caller.</summary>
+    internal LocalizedOperationException(string localMessageKey) : base(L.T(localMessageKey)) =>
+        LocalMessageKey = localMessageKey;
 }

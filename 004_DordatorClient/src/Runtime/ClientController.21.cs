@@ -233,7 +233,7 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
             return null;
         var source = ProfilePreparation.PrepareSource(profile, settings).Configuration;
         if (!new[] { Dordator.Client.UI.BoundText.Vfc,
-            Dordator.Client.UI.BoundText.Vfs }.Any(source.Contains))
+            Dordator.Client.UI.BoundText.Vfs }.Any(source.ContainsKey))
             return null;
         string? account;
         string expectedStatus;

@@ -70,7 +70,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             });
             try
             {
-                await EnsureManagedAccessAsync(CurrentProfile, ct);
+                await EnsureManagedFreshAsync(CurrentProfile, ct);
                 BeforeConnectionAttempt(recoveryVersion.HasValue);
                 explicitAttempt = explicitConnect;
                 // The returned guard is called after each await below to abandon the attempt if
@@ -81,7 +81,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                         true, ct);
                 if (CurrentProfile.IsManaged)
                     providerBatch = new ProviderMaterialCache.Batch(
-                        ProfilePreparation.PrepareOpenCode(), CurrentProfile.Id);
+                        ProviderMaterialCache.Default, CurrentProfile.Id, false);
                 string prepared = preparedConfiguration ?? await PrepareRuntimeAsync(CurrentProfile,
                     Snapshot.Settings, ct, providerCache?.Materials ?? providerBatch);
                 string[] profileFieldWarnings;
@@ -138,7 +138,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     .Select(n => ConfigurationEditing.Text(n, ProfilePreparation.NameField))
                     .ToHashSet(StringComparer.Ordinal);
                 var configAll = JsonNode.Parse(prepared)!.AsObject();
-                var prepUnified = configAll[ConfigurationEditing.UnifiedDelayField]?[ConfigurationEditing.UnifiedDelayEnabledField]?.GetValue<bool>() == true;
+                var prepUnified = configAll[CoreConfigurationAttributes.UnifiedDelay]?.GetValue<bool>() == true;
                 var configGroups = ConfigurationEditing.Objects(configAll[ProfilePreparation.ProxyGroupsField]).ToArray();
                 configurationHelpers = configGroups
                     .Select(n => ConfigurationEditing.Text(n, ProfilePreparation.NameField))

@@ -86,7 +86,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
       var selected = Snapshot.ProfileId;
       // This runs before and after each await, so a refresh cannot apply to a connection
       // generation, selected profile or login that changed meanwhile.
-      void Verify() { RequireAuthentication(authentication); if (connectionGeneration != generation || Snapshot.ProfileId != selected) throw new InvalidOperationException(baa.dli.BFB()); }
+      void Verify() { CheckAuthentication(authentication, ct); if (connectionGeneration != generation || Snapshot.ProfileId != selected) throw new InvalidOperationException(baa.dli.BFB()); }
       Verify();
       var current = managedAccess;
       if (current is not null && current.Subscription.Id != ManagedClient.SubscriptionId(current.Account.Email)) throw new BackendException(BackendErrorKind.IdentityMismatch, baa.dli.BFC());
@@ -126,7 +126,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
   {
     // Settings load only once; later calls keep any changes made in memory.
     if (nodeSelectionsLoaded) return;
-    Preferences? preferences = repairAtStartup ? await ReadStartupPreferencesAsync(ct) : await ReadPreferencesAsync(PreferencesDirectory, ct);
+    Preferences? preferences = repairAtStartup ? await ReadStartupPreferencesAsync(ct) : await ReadPreferencesAsync(Path.Combine(PreferencesDirectory, SettingsFile), ct);
     ClientSettings settings = preferences?.Settings ?? new();
     savedLatencySettings = new(settings.TestUrl, settings.TestTimeoutMs);
     latencyHistoryAfter = preferences?.LatencyHistoryAfter ?? default;

@@ -60,7 +60,7 @@ static string RecordTime(JsonElement @record,string key,bool time){try{return Da
             {
                 Busy="",
                 CaptchaSitekey=error.CaptchaSitekey,
-                Error=error.Kind==BackendErrorKind.Connection
+                Error=error.Kind==BackendErrorKind.Transport
                     ?T.T("Cannot connect to the managed access service. Check your network and try again.")
                     :error.Kind==BackendErrorKind.Response
                         ?T.T("Could not confirm registration details. Try again.")

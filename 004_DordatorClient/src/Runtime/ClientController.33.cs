@@ -74,7 +74,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             }, ct, false, existing);
             // A changed profile whose reload failed still gets its access proof saved.
             if (outcome == ProfileRefreshOutcome.SavedNotApplied)
-                await SaveManagedAccessProofAsync(true, ct);
+                await accountSubscription(true, ct);
             return outcome;
         }
         var saved = await SaveSubscriptionSourceAsync(existing, candidate, checkAuditCommit, ct);
@@ -87,7 +87,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         }, false);
         UpdateProfiles();
         await SavePreferencesAsync(ct);
-        await SaveManagedAccessProofAsync(true, ct);
+        await accountSubscription(true, ct);
         if (saved.PendingSubscriptionContent is not null)
         {
             // When an earlier apply ended in an unknown state, the pending content is kept saved

@@ -41,9 +41,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // A successful mutation loses its refresh flag only once the data it changed is reloaded:
         // a transfer needs a known balance, a withdrawal needs the tickets refreshed.
         var mutation = Snapshot.LastCommissionMutation;
-        if (mutation is not null && mutation.Outcome == MutationOutcome.Success)
+        if (mutation is not null && mutation.Outcome == CommissionMutationOutcome.Accepted)
         {
-            if (mutation.Kind == CommissionMutationKind.TransferToBalance &&
+            if (mutation.Kind == CommissionMutationKind.Transfer &&
                 Snapshot.AvailableCommissionCents.HasValue)
             {
                 Set(Snapshot with { LastCommissionMutation = mutation with { NeedsRefresh = false } });
@@ -94,7 +94,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // The host must echo the requested order; any other id is treated as a protocol violation
         // rather than shown.
         if (detail.Id != id)
-            throw new BackendException(BackendErrorKind.ProtocolViolation, L.T("宿主返回的订单详情与已验证请求不一致。"));
+            throw new BackendException(BackendErrorKind.Response, L.T("宿主返回的订单详情与已验证请求不一致。"));
         // A checkout survives only if it belongs to this order and the order can still be paid;
         // otherwise it is dropped.
         var checkout = detail.CanPay && Snapshot.Checkout?.OrderId == id
@@ -112,14 +112,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             current,
             pageSize,
             page => backend.InvitationsAsync(page, pageSize, session, ct));
-        // Both timestamps are stored as seconds offset by 946684800; for example a stored 0 is
-        // formatted as 946684800.
-        var records = page.Records.Select(row => new RecordRow(
-            row.InvitationRecordId(),
-            row.InvitationAccount(),
-            FormatTimestamp(Int(row, "activeTime") + 946684800),
-            FormatTimestamp(Int(row, "registerTime") + 946684800),
-            row.CeremonyString("cashBackStatus", L.T("已返现"), L.T("待返现")))).ToArray();
+        // Rows are built as the invitation record listing (ClientController.16.cs) builds them.
+        var records = page.Records.Select(row => new InviteRecords { owner = this }.ToRow(row)).ToArray();
         // The authentication check runs after the rows are built but before the snapshot changes,
         // so results from a session that changed mid-request are never applied.
         CheckAuthentication(expected, ct);
@@ -183,16 +177,16 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         try
         {
             var response = await service.SendAsync(
-                new ServiceRequest(ServiceAction.GetLog, AccountIdentity: expectedIdentity),
+                new ServiceRequest(ServiceAction.GetLog, CoreLogSessionId: expectedIdentity),
                 ct);
             var entries = JsonSerializer.Deserialize<CoreLogEntry[]>(response.Data ?? "[]")
                 ?? Array.Empty<CoreLogEntry>();
             // Rejects the whole log reply if it has more than 2000 entries, more than 131072 bytes
-            // counted as UTF-8 source plus message plus 8 per entry, or any incomplete entry.
+            // counted as UTF-8 level plus message plus 8 per entry, or any incomplete entry.
             if (entries.Length > 2000 || entries.Sum(static item =>
-                8L + Encoding.UTF8.GetByteCount(item.Source ?? "") +
+                8L + Encoding.UTF8.GetByteCount(item.Level ?? "") +
                 Encoding.UTF8.GetByteCount(item.Message ?? "")) > 131072 ||
-                entries.Any(item => !item.IsComplete))
+                entries.Any(item => item is null || item.Level is null || item.Message is null))
             {
                 throw new InvalidDataException("Core log response exceeds its bounded contract.");
             }
@@ -204,7 +198,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 {
                     CoreLogs = entries.Select(static item => item with
                     {
-                        Message = DiagnosticSanitizer.Redact(DiagnosticSanitizer.RemoveControl(item.Message ?? ""))
+                        Message = CoreLogPrivacy.Redact(item.Message ?? "")
                     }).ToArray(),
                     CoreLogsAvailable = true
                 });
@@ -230,7 +224,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // A changed revision invalidates earlier geo results but keeps the user's draft; the first
         // load has no previous revision and invalidates nothing.
         if (previous is not null && previous.Revision != next.Revision)
-            InvalidateGeoResults(preserveDraft: true);
+            InvalidateGeoResults(true);
         Set(Snapshot with { GeoResources = next });
     }
 }

@@ -49,7 +49,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // The caller may have cancelled while the request was failing, so check again before
         // attempting an offline restore.
         ct.ThrowIfCancellationRequested();
-        if (!await TryRestoreOfflineWorkspaceAsync(problem, ct))
+        if (!await FallBackToStoredSessionAfterCachedAccessAsync(problem, ct))
         {
             Set(Snapshot with
             {

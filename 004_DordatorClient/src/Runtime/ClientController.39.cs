@@ -474,7 +474,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             persistence = await PersistSessionChoiceAsync(
                     scope,
                     refreshed,
-                    persistMemoryWhenDeclined: true,
+                    true,
                     ct,
                     null);
         }
@@ -503,7 +503,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
         // Runs only after accountSession is replaced, so the access proof is renewed against the
         // session that is now current.
-        await RenewAccessProofSessionAsync(
+        await RebindManagedAccessProofAsync(
                 session,
                 refreshed,
                 ct);

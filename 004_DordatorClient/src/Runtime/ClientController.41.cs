@@ -81,7 +81,7 @@ namespace Dordator.Client.Runtime
 				// Any drift in settings, account, scope, backend, session, sign-in state,
 				// authentication intent or connection generation since scheduling cancels this
 				// run, so an update is never applied under a different identity or configuration.
-				if (geoResources is null || geoResources.MetadataInvalid || geoResources.Selections.Any((GeoResourceSelection s) => s.Origin != GeoResourceOrigin.DefaultRemote) || !ProviderIntervalAccountAvailable(geoSchedule.Profile) || !string.Equals(geoSchedule.Settings, Snapshot.Settings, StringComparison.Ordinal) || !string.Equals(geoSchedule.Account, Snapshot.AutomationAccountIdentity, StringComparison.Ordinal) || !string.Equals(geoSchedule.AccountScope, CurrentAccountScope, StringComparison.Ordinal) || !ReferenceEquals(geoSchedule.Backend, backend) || !ReferenceEquals(geoSchedule.Session, accountSession) || (geoSchedule.Authenticated, geoSchedule.Guest, geoSchedule.Email) != (Snapshot.IsAuthenticated, Snapshot.IsGuest, Snapshot.Email) || geoSchedule.Authentication != Volatile.Read(ref authenticationIntent) || geoSchedule.Generation != Interlocked.Read(ref connectionGeneration)) return;
+				if (geoResources is null || geoResources.MetadataInvalid || geoResources.Selections.Any((GeoResourceSelection s) => s.Origin != GeoResourceOrigin.DefaultRemote) || !ProviderIntervalAccountAvailable(geoSchedule.Profile) || geoSchedule.Settings != Snapshot.Settings || !string.Equals(geoSchedule.Account, Snapshot.AutomationAccountIdentity, StringComparison.Ordinal) || !string.Equals(geoSchedule.AccountScope, CurrentAccountScope, StringComparison.Ordinal) || !ReferenceEquals(geoSchedule.Backend, backend) || !ReferenceEquals(geoSchedule.Session, accountSession) || (geoSchedule.Authenticated, geoSchedule.Guest, geoSchedule.Email) != (Snapshot.IsAuthenticated, Snapshot.IsGuest, Snapshot.Email) || geoSchedule.Authentication != Volatile.Read(ref authenticationIntent) || geoSchedule.Generation != Interlocked.Read(ref connectionGeneration)) return;
 				var profile = CurrentProfile;
 				// The profile must equal the scheduled one apart from Name and UpdatedAt, so a
 				// rename or touch alone does not block the update.
@@ -99,7 +99,7 @@ namespace Dordator.Client.Runtime
 					// UpdatedAt.
 					this.geoSchedule = geoSchedule with { Profile = profile };
 					geoOperations.Add(completion.Task);
-					this.automaticGeoRun = RunAutomaticGeoAsync(request, Interlocked.Read(ref geoIntent), geoSchedule, completion, ct);
+					this.automaticGeoRun = RunGeoResourcesAsync(request, Interlocked.Read(ref geoIntent), geoSchedule, ct, completion);
 				}
 			}
 			finally
@@ -144,7 +144,7 @@ namespace Dordator.Client.Runtime
 				}
 				// Faults are observed here so an unawaited failure is not raised as unobserved;
 				// success and cancellation need no handling.
-				_ = BeginNodeSourceRefresh(profile, due.Count(id => id.Section == ProxySection), intent, ct, due, now).ContinueWith(static done => { _ = done.Exception; }, CancellationToken.None, TaskContinuationOptions.NotOnRanToCompletion | TaskContinuationOptions.NotOnCanceled | TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+				_ = BeginNodeSourceRefresh(profile, due.Count(id => id.Section == ProviderSections.ProviderSets), intent, ct, due, now).ContinueWith(static done => { _ = done.Exception; }, CancellationToken.None, TaskContinuationOptions.NotOnRanToCompletion | TaskContinuationOptions.NotOnCanceled | TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
 			}
 			finally
 			{

@@ -137,7 +137,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             candidate,
             settings,
             ct,
-            persistAutoDownload: true);
+            null,
+            true);
         var metadata = OfflineNodeInventory.FromDownloadedNodeSources(
             candidate,
             settings,

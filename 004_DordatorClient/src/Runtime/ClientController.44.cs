@@ -242,7 +242,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     return;
                 }
 
-                RecordDiagnostic(DiagnosticEventKind.Connection);
+                RecordDiagnostic(DiagnosticEventKind.CoreExit);
                 string? start = null;
                 try
                 {
@@ -297,13 +297,13 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         {
             try
             {
-                await ExecuteGeoResourcesCoreAsync(
+                await HandleRequestAsync(
                     request,
+                    () => entered = true,
                     intent,
                     admitted.Authentication,
-                    ct,
                     true,
-                    () => entered = true);
+                    ct);
             }
             catch (OperationCanceledException)
             {

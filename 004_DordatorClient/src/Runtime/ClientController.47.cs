@@ -122,7 +122,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     };
                     if (outcome == NodeSourceRefreshOutcome.Updated)
                     {
-                        InvalidateLatency(scope.Profile.Id, p2pRestarted: true);
+                        InvalidateLatency(scope.Profile.Id, true);
                         // Uses the current connection generation because the restore may have
                         // reconnected, and the old generation would no longer match.
                         CompleteProviderIntervalAttempt(
@@ -166,7 +166,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     // transport loss, or append loss is not observable enough to prove a switch.
                     if (configurationApplyUnknown)
                         PublishNodeSourceResult(scope,
-                            NodeSourceRefreshOutcome.Unknown,
+                            NodeSourceRefreshOutcome.Failed,
                             updated: Snapshot.Phase == ConnectionPhase.Connected ? null
                                 : (string[])[NativeText.ConnectionStateUnknownAction]);
                     else if (NodeSourceScopeMatches(scope, true) && !cancellationToken.IsCancellationRequested)
@@ -189,7 +189,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 {
                     if (scope.RefreshesNodes)
                     {
-                        InvalidateLatency(scope.Profile.Id, p2pRestarted: true);
+                        InvalidateLatency(scope.Profile.Id, true);
                         SetLatencySources(rebuilt);
                     }
                     cancellationToken.ThrowIfCancellationRequested();

@@ -95,7 +95,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             return;
         }
 
-        await EnsureManagedAccessAsync(target, ct);
+        await EnsureManagedFreshAsync(target, ct);
         using var validation = await ValidateProfileForSaveAsync(target, Snapshot.Settings, ct, null, null, null);
         validation.CheckCommit();
         // From here on, the validation token governs cancellation for the whole switch.

@@ -175,7 +175,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         {
             // The service is told to stop only if a start was sent for this stream.
             if (session.StartAttempted)
-                await service.SendAsync(new ServiceRequest(ServiceAction.LatencyStop, streamId: session.Id), CancellationToken.None);
+                await service.SendAsync(new ServiceRequest(ServiceAction.LatencyStop, ProbeId: session.Id), CancellationToken.None);
             offlineLatency = null;
             session.GeoPlan?.Dispose();
             session.GeoPlan = null;

@@ -101,11 +101,11 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // The pin is followed only when its last hop and target both still refer to the previous
         // node.
         if (pin?.Path is { Length: > 0 } committedPath && committedPath[^1] == previous
-            && pin.Target == OfflineNodeInventory.TargetId(compiledMode: null, previous))
+            && pin.Target == OfflineNodeInventory.TargetId(null, previous))
         {
             var key = SelectionKey(profile, L.LiteralTranslatedUtf8Text("RkxB"));
             if (current is null) { selections.Remove(key); selections.Remove(globalKey); }
-            else { selections[key] = current; selections[globalKey] = JsonSerializer.Serialize(new GlobalNodeSelection.Pin([.. committedPath.SkipLast(1), current], OfflineNodeInventory.TargetId(compiledMode: null, current))); }
+            else { selections[key] = current; selections[globalKey] = JsonSerializer.Serialize(new GlobalNodeSelection.Pin([.. committedPath.SkipLast(1), current], OfflineNodeInventory.TargetId(null, current))); }
             AcceptNodeSelection(key);
         }
         foreach (var group in affectedGroups)
@@ -152,7 +152,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     {
         // The plan is captured before the refresh so that a price or intent change since it was
         // shown can be detected.
-        var previousPlan = Snapshot.Plans.FirstOrDefault(item => item.PlanId == id.ToString(CultureInfo.InvariantCulture) && item.Period == period);
+        var previousPlan = Snapshot.Plans.FirstOrDefault(item => item.Id == id.ToString(CultureInfo.InvariantCulture) && item.Period == period);
         await RefreshPurchaseAccountAsync(session, ct);
         var plans = await backend!.PlansAsync(session, id, ct);
         var element = plans.FirstOrDefault(plan => plan.ValueKind == JsonValueKind.Object
@@ -165,8 +165,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // The index is taken before removal so the refreshed entries replace the old ones in
         // place. For example, if the old entries sat at 2 and 3, the new ones are inserted at 2;
         // an unknown plan is appended.
-        var index = updated.FindIndex(item => item.PlanId == planId);
-        updated.RemoveAll(item => item.PlanId == planId);
+        var index = updated.FindIndex(item => item.Id == planId);
+        updated.RemoveAll(item => item.Id == planId);
         updated.InsertRange(index < 0 ? updated.Count : index, presented);
         Set(Snapshot with { Plans = updated.ToArray() });
         var plan = presented.FirstOrDefault(item => item.Period == period)

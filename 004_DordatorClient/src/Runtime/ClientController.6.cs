@@ -348,7 +348,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     g => g.Name == request.Group) != true)
                 throw new InvalidOperationException("快速面板分组已变化。");
             members = GlobalNodePicker.Rows(Snapshot)
-                .Where(n => n.GroupName == request.Group)
+                .Where(n => n.Group == request.Group)
                 .Select(n => n.TargetId)
                 .ToHashSet(StringComparer.Ordinal);
         }
@@ -535,97 +535,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         }
     }
 
-    /// <summary>
-    /// Refreshes managed access for a panel profile: it loads the subscription if missing, obtains
-    /// an authentication proof and asks the backend to retain access. The purchase-account
-    /// fingerprint is checked after each await; a change of account surfaces as cancellation.
-    /// </summary>
-    private async Task EnsureManagedAccessAsync(StoredProfile profile,
-        CancellationToken ct)
-    {
-        PanelAccount? account = purchaseAccount;
-        ct.ThrowIfCancellationRequested();
-        if (account is null || !profile.ManagedFromPanel) return;
-        bool subscriptionCurrent = false;
-        if (!managedAccessSubscription.HasValue)
-        {
-            try
-            {
-                ApplyManagedSubscription(
-                    await backend!.SubscriptionAsync(accessClock, accessTimeout, ct));
-                subscriptionCurrent = true;
-            }
-            finally
-            {
-                CommitAuthenticatedSession(false);
-            }
-        }
-        if (!subscriptionCurrent &&
-            purchaseAccount?.Fingerprint != account.Fingerprint)
-            throw new OperationCanceledException(ct);
-        EnsureManagedNetworkReady();
-        ManagedAccessSnapshot? current = managedAccess;
-        if (managedResolution is null) throw new OperationCanceledException(ct);
-        AccountAuthenticationProof authentication = prepareAccountAuthentication is null
-            ? new RememberedAccountAuthenticationProof(
-                account.User,
-                currentAccountAuthentication!)
-            : RequireAccountAuthenticationProof(
-                await prepareAccountAuthentication(new CachedAccountAuthenticationRequest(
-                    "access-refresh", SelectedProfileName(),
-                    managedResolution.Website.AbsoluteUri, account.User,
-                    PanelAuthenticationPlatform(), false, ct)));
-        PanelAccount retained = new(account.User, account.Plan,
-            account.Fingerprint, account.AnnouncementConsentVersion,
-            authentication);
-        if (purchaseAccount?.Fingerprint != account.Fingerprint)
-            throw new OperationCanceledException(ct);
-        // Bumping the scope and swapping out the plain proof before the backend call ensures a
-        // proof from an older refresh cannot be reused. Remembered and lease proofs are not
-        // disposed here because they are owned elsewhere.
-        long scope = Interlocked.Increment(ref plainControlProofScope);
-        (Interlocked.Exchange(ref plainControlProof, null) is
-            IDisposable discarded and not
-            RememberedAccountAuthenticationProof &&
-            discarded is not ExactAccountAuthenticationLeaseProof ? discarded : null)?.Dispose();
-        ManagedAccessSnapshot? refreshed;
-        try
-        {
-            refreshed = await backend!.RetainAccessAsync(
-                retained, current, accessClock, accessTimeout, ct);
-        }
-        finally
-        {
-            CommitAuthenticatedSession(false);
-        }
-        if (purchaseAccount?.Fingerprint != account.Fingerprint)
-            throw new OperationCanceledException(ct);
-        // The new proof is stored only if no other refresh put one there meanwhile.
-        Interlocked.CompareExchange(ref plainControlProof, authentication,
-            null);
-        ManagedAccessSnapshot accepted = refreshed ??
-            throw new BackendException(BackendErrorKind.SessionInvalid,
-                "ACCESS_CONFIRMATION_REQUIRED",
-                "选中的线路无法确认当前订阅，无法连接；请稍后重试或重新登录。");
-        try
-        {
-            paymentEntryEligible = await backend.PaymentEntryEligibleAsync(
-                accepted, accessClock, accessTimeout, ct);
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch
-        {
-            paymentEntryEligible = current?.ProvesPaymentAccessNow(accessClock) == true;
-        }
-        SetManagedAccess(account, accepted.Subscription);
-        ApplyAccountPresentation(account);
-        DiscardPlainControlProof(rememberedOnly: true, scope);
-        RefreshSnapshot();
-    }
-
     private async Task<bool> RefreshAccessBeforeDeadlineAsync(TimeSpan limit,
         Action check, CancellationToken ct)
     {
@@ -684,25 +593,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         {
             if (!usesBackendFallback) cacheLock.Release();
         }
-    }
-
-    private async Task SaveManagedAccessProofAsync(
-        bool subscriptionReceived,
-        CancellationToken ct)
-    {
-        PanelSession? session = accountSession;
-        PanelAccount? account = purchaseAccount;
-        ManagedAccessSnapshot? access = managedAccess;
-        if (account is null || session is null || access is null || backendDataDirectory is null ||
-            backendCredentials is null || backend is null)
-            throw new OperationCanceledException(ct);
-        ManagedAccessProof proof = new(account, access.Subscription, access.AccessExpiresAtUtc,
-            access.AccessLedger.Anchors.Select(anchor => anchor.Clone()).ToArray(),
-            ManagedAccessStore.SealSession(session, backendCredentials), backend.GatewayBinding,
-            access.AccessLedger);
-        await WriteManagedAccessProofAsync(proof, new AuthenticationScope(backendDataDirectory,
-            Environment.ProcessId,
-            Process.GetCurrentProcess().StartTime.ToUniversalTime()), ct);
     }
 
     /// <summary>
@@ -783,284 +673,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         }
     }
 
-    /// <summary>
-    /// Tries to keep the user working offline after a backend error that allows fallback. It
-    /// returns true when the situation was handled, including when offline use was refused and
-    /// recorded; false means the fallback does not apply.
-    /// </summary>
-    private async Task<bool> TryRestoreOfflineWorkspaceAsync(
-        Exception error,
-        CancellationToken ct)
-    {
-        StoredProfile? profile = SelectedProfileOrNull();
-        if (!AllowsAccessFallback(error) || managedAccess is null ||
-            profile is not { ManagedFromPanel: true, SubscriptionError: null } ||
-            managedResolution is null)
-            return false;
-        OfflineProfileAnchor anchor = OfflineProfileAnchor.Capture(profile);
-        long? generation;
-        ProfileImport locked;
-        try
-        {
-            await EnsureManagedAccessAsync(profile, ct);
-            ManagedAccessSnapshot? currentAccess = managedAccess;
-            PanelSubscription? currentSubscription = managedAccessSubscription;
-            // Cached access that still proves the offline workspace, given the current used bytes
-            // (null when unlimited), is enough; no nodes are fetched.
-            if (currentAccess is { } cached && cached.ProvesOfflineWorkspace(accessClock(),
-                    currentSubscription?.Unlimited == true
-                        ? null : currentSubscription?.UsedBytes))
-            {
-                Snapshot = CreateManagedAccessSnapshot(true, null, null,
-                    cached.Subscription, false, managedResolution.RegistrationEnabled,
-                    managedResolution.InvitationsEnabled, Snapshot.QuotaProfile,
-                    cached.ServerDateConfirmed)
-                    with
-                    {
-                        OfflineAvailable = true, OfflineReason = OfflineWorkspaceText.Cached
-                    };
-                return true;
-            }
-            FirstPartyContent content = await backend!.NodesAsync(new OwnershipProof(profile.Id),
-                accessClock, accessTimeout, ct);
-            ManagedAccessSnapshot offlineAccess = content.Access
-                .UpgradeProvenanceWithoutNetwork(managedAccess!, accessClock())
-                ?? throw new BackendException(BackendErrorKind.Forbidden, "ACCESS_REJECTED",
-                    error.Message);
-            managedAccess = offlineAccess;
-            await SaveManagedAccessProofAsync(false, ct);
-            generation = null;
-            long? offlineUsedBytes = managedAccess.Subscription.Unlimited
-                ? null : managedAccess.Subscription.UsedBytes;
-            await cacheLock.WaitAsync(ct);
-            try
-            {
-                // When a purchase session exists without a backend scope, this path returns early
-                // and imports nothing.
-                if (accountSession is not null && backendScope is null) return true;
-                if (profile.ManagedFromPanel)
-                {
-                    if (managedAccess is not { } stableAccess ||
-                        !stableAccess.Observed(accessClock(), offlineUsedBytes))
-                        throw new AccessProtectionException(
-                            "当前设备无法验证访问授权。");
-                    Snapshot = CreateManagedAccessSnapshot(true, null, null,
-                        stableAccess.Subscription, false,
-                        managedResolution.RegistrationEnabled,
-                        managedResolution.InvitationsEnabled, content.QuotaProfile,
-                        stableAccess.ServerDateConfirmed)
-                        with
-                        { OfflineAvailable = true, OfflineReason = OfflineWorkspaceText.Cached };
-                    return true;
-                }
-                locked = subscriptionStore.ImportWithHeaders(content.Nodes,
-                    subscriptionName: profile.Name, content.NodeHeaders.ProfileUpdateIntervalHours,
-                    content.NodeHeaders.ProfileWebPageUrl, content.NodeHeaders.SubscriptionInfo);
-                try
-                {
-                    if (accountSession is not null && backendScope is null) return true;
-                    // The import is discarded if the selected profile changed while the backend
-                    // was being contacted.
-                    OfflineProfileAnchor.RequireSame(anchor, OfflineProfileAnchor.Capture(
-                            CurrentProfile), locked.StoredProfile.Id,
-                        "线路重新验证前已经变化。");
-                    generation = Interlocked.Read(ref connectionGeneration);
-                }
-                catch
-                {
-                    ImportProfile.Discard(ref locked);
-                    throw;
-                }
-            }
-            finally { cacheLock.Release(); }
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch (Exception restoreError)
-        {
-            // When access protection blocks use, the snapshot shows why offline use was refused,
-            // and the case counts as handled.
-            if (managedAccess is not null && accessProtectionBlocks &&
-                restoreError is not PurchaseAccountException)
-            {
-                Snapshot = CreateManagedAccessSnapshot(false,
-                    managedAccess.Observed(accessClock(),
-                        ManagedSubscriptionPolicy.ObservedUsedBytes(
-                            operatorConfiguration ?? default,
-                            managedAccessSubscription?.Unlimited == true
-                                ? null : managedAccessSubscription?.UsedBytes),
-                        requireCompleteLedger: false)
-                        ? OfflineWorkspaceText.Cached
-                        : AccessSessionRecordMissing
-                            ? AccessSessionMissingText
-                            : AccessProofUnavailableText);
-                RecordTransition(anchor, CurrentProfile,
-                    $"断开当前线路成功；离线使用被拒绝：{restoreError.Message}；" +
-                    $"{ErrorText.Operation("断开当前线路", error)}");
-                return true;
-            }
-            if (!CancellationRequested(ct, out OperationCanceledException? observerCancellation))
-            {
-                BackgroundFault.Record("offline access restore", restoreError,
-                    ClientLogText.Level.Warning);
-                Snapshot = Snapshot with { OfflineAvailable = false,
-                    OfflineReason = OfflineWorkspaceText.Unavailable };
-                RecordTransition(anchor, CurrentProfile,
-                    $"断开当前线路成功；{OfflineWorkspaceText.Unavailable}；" +
-                    $"订阅刷新失败：{restoreError.Message}；" +
-                    $"{ErrorText.Operation("断开当前线路", error)}");
-                return true;
-            }
-            throw observerCancellation!;
-        }
-        ct.ThrowIfCancellationRequested();
-        Task workVerification;
-        Task observerVerification;
-        lock (automationSync)
-        {
-            // Work counters are reset under automationSync before the drains are awaited, so new
-            // work is counted against the restored workspace.
-            activeWork = 0;
-            stopRequested = false;
-            workVerification = WaitOrAbandonAsync(appWorkDrained.Task,
-                TaskTimeout.RejectionCleanup, ct);
-            observerVerification = WaitOrAbandonAsync(observerDrained.Task,
-                TaskTimeout.RejectionCleanup, ct);
-        }
-        await Task.WhenAll(workVerification, observerVerification);
-        ct.ThrowIfCancellationRequested();
-        helpers.AssertVerificationComplete(workVerification, "offline access restore work drain");
-        helpers.AssertVerificationComplete(observerVerification, "offline access restore observer drain");
-        string detail;
-        try
-        {
-            await helpers.MapOfflineProfileAsync(locked.StoredProfile, profile.Id, ct);
-            SelectProfile(locked.StoredProfile.Id, ensureConnected: false);
-            EnableAutomatic();
-            ct.ThrowIfCancellationRequested();
-            detail = profile.SubscriptionUpdatedAt is null
-                ? "当前为未验证的线路副本。该副本可断开，但不能重新连接或替换。"
-                : $"离线使用截止：{ApiTime.Local(profile.SubscriptionUpdatedAt.Value)}。";
-            lock (DesktopStateGate)
-            {
-                lastBackendError = null;
-                usesBackendFallback = false;
-                managedResolution = null;
-                registrationEnabled = true;
-                paymentEntryEligible = false;
-                inviteCode = null;
-                accountAuthentication = null;
-                SetOperatorConfiguration(default);
-                Snapshot = CreateManagedAccessSnapshot(true, null, null, null,
-                    false, true, false, null) with
-                {
-                    OfflineAvailable = true,
-                    OfflineReason = OfflineWorkspaceText.Exhausted
-                };
-            }
-            // A missing generation fence means the import path never completed; the rollback below
-            // then stops everything instead of leaving a half-applied workspace.
-            if (generation is null) throw new InvalidOperationException("Offline workspace lost its generation fence.");
-        }
-        catch (Exception error2) when (error2 is not OperationCanceledException)
-        {
-            // On failure the imported copy is released and an emergency stop runs, so no
-            // connection stays on access that could not be verified.
-            await locked.DisposeAsync();
-            EmergencyStopAndWaitForHandoff(
-                dispose: false,
-                generation: null,
-                observeHardDisconnect: false,
-                drainControlGates: false);
-            throw new ClientControlTransitionException(
-                "账户访问已经失效，无法安全退回本地线路副本。", error2);
-        }
-        try
-        {
-            RecordTransition(anchor, CurrentProfile,
-                detail + $"断开当前线路成功；{OfflineWorkspaceText.Loaded}；" +
-                $"{ErrorText.Operation("断开当前线路", error)}");
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch (Exception completionError)
-        {
-            BackgroundFault.Record("offline access restore completion", completionError,
-                ClientLogText.Level.Warning);
-        }
-        return true;
-    }
-
-    /// <summary>
-    /// The renewed session is committed to disk first and then handed to the daemon; anything but
-    /// ClearNow counts as pending. Sealed session bytes are cleared on every path.
-    /// </summary>
-    private async Task RenewAccessProofSessionAsync(
-        PanelSession previous,
-        PanelSession next,
-        CancellationToken ct)
-    {
-        byte[]? previousSealed = null;
-        byte[]? nextSealed = null;
-        await authenticationLock.WaitAsync(ct);
-        try
-        {
-            helpers.ThrowIfConfirmedAuthenticationRejected();
-            if (backendDataDirectory is null || daemonClient is null ||
-                backendCredentials is null)
-                throw new AccessProtectionException("登录状态验证器接口不可用");
-            previousSealed = ManagedAccessStore.SealSession(previous, backendCredentials);
-            nextSealed = ManagedAccessStore.SealSession(next, backendCredentials);
-            ManagedAccessStore.CommitSessionRenewal(backendDataDirectory,
-                previousSealed, nextSealed);
-            try
-            {
-                ServiceHandoffOutcome outcome = helpers.AssertTask(token =>
-                        daemonClient.RenewAccessProofSessionAsync(new AuthenticationScope(
-                                backendDataDirectory,
-                                Environment.ProcessId,
-                                Process.GetCurrentProcess().StartTime.ToUniversalTime()),
-                            nextSealed!,
-                            new ServiceConnectionScope(requestAppHeader),
-                            new ServiceHandoffDisposition(), token), default,
-                    ct);
-                if (outcome.State != ServiceHandoffState.ClearNow)
-                    throw new ServiceHandoffPendingException();
-            }
-            finally
-            {
-                Array.Clear(nextSealed);
-            }
-            // Set to null after the inner clear, so the outer finally does not clear the array a
-            // second time.
-            nextSealed = null;
-        }
-        catch (Exception error) when (error
-            is IOException
-            or UnauthorizedAccessException
-            or System.ComponentModel.Win32Exception
-            or TimeoutException
-            or DaemonConnectionException
-            or InvalidOperationException
-            or KeyNotFoundException
-            or JsonException
-            or InvalidDataException
-            or CryptographicException)
-        {
-            throw new AccessProtectionException("登录状态验证器续期保存失败",
-                error);
-        }
-        finally
-        {
-            if (nextSealed is not null) Array.Clear(nextSealed);
-            if (previousSealed is not null) Array.Clear(previousSealed);
-            authenticationLock.Release();
-        }
-    }
     /// <summary>
     /// Requests use the verified subscription proxy only when no public HTTP client is configured.
     /// </summary>
@@ -1237,21 +849,17 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             }
             // Each wait on a still-running refresh is bounded by TaskTimeout.RejectionCleanup;
             // running past it is raised as an AccessProtectionException, not waited out forever.
-            CancellationToken drainToken = new CancellationTokenSource(
-                TaskTimeout.RejectionCleanup).Token;
-            Task completion;
+            using CancellationTokenSource drain = new(TaskTimeout.RejectionCleanup);
             try
             {
-                completion = helpers.CompleteTaskBeforeDeadlineAsync(
-                    run, TaskTimeout.RejectionCleanup, drainToken);
+                await run.WaitAsync(drain.Token);
             }
             catch (OperationCanceledException) when
-                (drainToken.IsCancellationRequested)
+                (drain.IsCancellationRequested)
             {
                 throw new AccessProtectionException(
                     "托管线路刷新未能及时停止。");
             }
-            await completion;
             lock (managedRefreshSync)
             {
                 if (ReferenceEquals(run, managedRefreshRun))

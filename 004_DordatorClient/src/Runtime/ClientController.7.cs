@@ -386,7 +386,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         {
             // While the connection is stopping, disconnecting or faulted, no announcement is made,
             // so a preparation started then does not reuse the announced profile.
-            announce = Snapshot.Phase is ConnectionPhase.Stopping or ConnectionPhase.Disconnecting or ConnectionPhase.Faulted ? null : mrsPreparationLease.Announce;
+            announce = Snapshot.Phase is ConnectionPhase.Disconnecting or ConnectionPhase.Faulted ? null : mrsPreparationLease.Announce;
             source = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // Registering under the same lock as CancelMrsPreparations means any source added
             // after a cancel sweep is not missed by a later drain, because the drain reads this
@@ -595,26 +595,28 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
     static string InventoryCacheKey(StoredProfile profile, string identity) => System.Text.Json.JsonSerializer.Serialize(new[] { identity, profile.Id, profile.AccountScope });
 
+    /// <summary>The saved choice of each of the groups, by group name (the loaded selections are keyed by SelectionKey).</summary>
     Dictionary<string, string> CurrentNodeSelections(StoredProfile profile, IReadOnlyList<NodeGroupItem> groups) =>
-        groups.Select(g => g.Name).Where(selectedNodeGroups.ContainsKey).ToDictionary(g => g, g => SelectionKey(profile, g), StringComparer.Ordinal);
+        groups.Select(g => g.Name).Distinct(StringComparer.Ordinal)
+            .Where(g => nodeSelections?.ContainsKey(SelectionKey(profile, g)) == true)
+            .ToDictionary(g => g, g => nodeSelections![SelectionKey(profile, g)], StringComparer.Ordinal);
 
     Dictionary<string, string> ChoicesForMetadata(StoredProfile profile, OfflineNodeInventory.Metadata metadata) =>
         metadata.Groups.Select(g => g.Item.Name).Where(selectedNodeGroups.ContainsKey)
             .ToDictionary(g => g, g => selectedNodeGroups.TryGetValue(g, out string? key) && key == SelectionKey(profile, g) ? Dordator.Client.Core.DomainText.CanonicalCor.Connection(profile.ManualNodeOrder, g) : Dordator.Client.Core.DomainText.CanonicalCor.Connection(profile.ManualNodeOrder, g, metadata.Groups.First(group => string.Equals(group.Item.Name, g, StringComparison.Ordinal)).Primary), StringComparer.Ordinal);
 
-    Task<Preferences> ReadStartupPreferencesAsync(CancellationToken ct)
-        => UserDataRepair.ReadAsync(ConfigurationDirectory, AccountConfigurationStore.LegacyPreferencesFile, async path =>
-        {
-            return await accountSession.ReviewPreferencesAsync(path, async delegated =>
-            {
-                return await ReadPreferencesAsync(delegated, ct).ConfigureAwait(false);
-            }, ct).ConfigureAwait(false);
-        }, ct, error =>
+    /// <summary>
+    /// The saved preferences at startup; a file that cannot be read moves the preferences folder on
+    /// (UserDataRepair) and reads as none.
+    /// </summary>
+    Task<Preferences?> ReadStartupPreferencesAsync(CancellationToken ct)
+        => UserDataRepair.ReadAsync(ConfigurationDirectory, Strings.PreferencesFolderName,
+            folder => ReadPreferencesAsync(Path.Combine(folder, SettingsFile), ct), ct, error =>
         {
             _ = error;
         });
 
-    static async Task<Preferences> ReadPreferencesAsync(string path, CancellationToken ct)
+    static async Task<Preferences?> ReadPreferencesAsync(string path, CancellationToken ct)
     {
         try
         {
@@ -624,9 +626,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             {
                 throw new InvalidDataException(Strings.PreferencesTooLarge);
             }
-            Preferences value = JsonSerializer.Deserialize(payload, ClientJsonContext.Default.Preferences) is { } decoded
-                ? UserDataRepair.Normalize(decoded)
-                : throw new InvalidDataException(Strings.PreferencesInvalidJson);
+            Preferences value = JsonSerializer.Deserialize(payload, ClientJsonContext.Default.Preferences)
+                ?? throw new InvalidDataException(Strings.PreferencesInvalidJson);
             if (value.SchemaVersion != ConfigurationSchemaVersions.Preferences)
             {
                 throw new InvalidDataException(Strings.PreferencesSchemaMismatch);
@@ -645,19 +646,15 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 };
             return value;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException && ex is not FileNotFoundException and not DirectoryNotFoundException)
+        catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException)
         {
-            try
-            {
-                string unreadable = UserDataRepair.MoveUnreadable(path);
-                string legacy = unreadable + ".legacy";
-                Dordator.Client.Storage.StorageIntegrity.AtomicWrite(Dordator.Client.Storage.StorageIntegrity.ProtectedKind.Preferences, legacy,
-                    JsonSerializer.SerializeToUtf8Bytes(StoredAccountSessionService.LegacyPreferences(), ClientJsonContext.Default.Preferences));
-                ExternalAuthConsent.UpgradePrivate(legacy);
-                Validate(legacy);
-            }
-            catch { }
-            throw new UserDataCorruptException(Strings.PreferencesRecoveryWarning, ex);
+            // Nothing saved yet.
+            return null;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException and not InvalidDataException)
+        {
+            // Any other failure reads as unreadable data, which UserDataRepair moves aside.
+            throw new InvalidDataException(Strings.PreferencesRecoveryWarning, ex);
         }
     }
 

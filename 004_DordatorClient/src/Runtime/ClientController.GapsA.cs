@@ -1,3 +1,4 @@
+using Dordator.Client.Backend;
 using Dordator.Client.UI;
 
 namespace Dordator.Client.Runtime;
@@ -39,4 +40,20 @@ public sealed partial class ClientController
                 value.Phase is ConnectionPhase.Disconnected or ConnectionPhase.Connected or ConnectionPhase.Faulted
         };
     }
+
+    /// <summary>
+    /// What a failed panel request means for the session: the panel's refusal of the session is
+    /// Authentication, a refusal for the account Forbidden, an unreachable panel Network (worth
+    /// retrying), any other reply Service. Anything else is not a panel failure (null).
+    /// </summary>
+    private static (PanelFailureKind Kind, bool Retryable)? ClassifyPanelFailure(Exception error) => error switch
+    {
+        BackendException { Kind: BackendErrorKind.SessionExpired or BackendErrorKind.SessionInvalid } => (PanelFailureKind.Authentication, false),
+        BackendException { Kind: BackendErrorKind.Forbidden } => (PanelFailureKind.Forbidden, false),
+        BackendException { Kind: BackendErrorKind.Transport or BackendErrorKind.DiscoveryUnavailable } => (PanelFailureKind.Network, true),
+        BackendException { Kind: BackendErrorKind.RateLimited } => (PanelFailureKind.Service, true),
+        BackendException => (PanelFailureKind.Service, false),
+        HttpRequestException or TimeoutException => (PanelFailureKind.Network, true),
+        _ => null
+    };
 }

@@ -1,5 +1,6 @@
 using Dordator.Client.Backend;
 using Dordator.Client.UI;
+
 namespace Dordator.Client.Runtime;
 
 public sealed partial class ClientController
@@ -11,11 +12,37 @@ public sealed partial class ClientController
     private readonly SemaphoreSlim nodeDetectionWrite = new(1, 1);
     private Queue<Task> testTasks = new();
     private Queue<Task> currentTests = new();
-    private bool paymentEntryEligible;
-    /// <summary>The bound of one panel access read (subscription, access retention, payment entry).</summary>
-    private TimeSpan accessTimeout = TimeSpan.FromSeconds(8);
     private Task<bool>? backendRefresh;
     private readonly Dictionary<string, string> selectedNodeGroups = new(StringComparer.Ordinal);
+
+    /// <summary>Access can be refreshed from the panel only while a panel client is held.</summary>
+    private bool usesBackendFallback => backend is not null;
+
+    /// <summary>
+    /// Reads the account and its subscription again through the held panel session and takes them
+    /// as the managed access; false when no panel session is held.
+    /// </summary>
+    private async Task<bool> RunAccessRefreshAsync(Func<AccessClock> clock, CancellationToken ct)
+    {
+        if (backend is not { } client || accountSession is not { } session) return false;
+        PanelAccount account = await client.AccountAsync(session, ct).ConfigureAwait(false);
+        PanelSubscription subscription = await client.SubscriptionAsync(session, ct).ConfigureAwait(false);
+        ct.ThrowIfCancellationRequested();
+        if (!ReferenceEquals(client, backend) || !ReferenceEquals(session, accountSession)) return false;
+        SetManagedAccess(account, subscription);
+        return true;
+    }
+
+    /// <summary>
+    /// Completes after <paramref name="limit"/>, or earlier when the deadline token fires or the
+    /// refresh's source is cancelled (the refresh already finished, or the caller gave up).
+    /// </summary>
+    private static async Task AwaitAccessDeadlineAsync(TimeSpan limit, CancellationTokenSource linked, CancellationToken deadline)
+    {
+        using CancellationTokenSource either = CancellationTokenSource.CreateLinkedTokenSource(linked.Token, deadline);
+        try { await Task.Delay(limit, either.Token).ConfigureAwait(false); }
+        catch (OperationCanceledException) { }
+    }
 
     /// <summary>Publishes the current snapshot again, so derived parts are recomputed.</summary>
     private void RefreshSnapshot() => Set(Snapshot);

@@ -34,6 +34,43 @@ public sealed partial class ClientController
             case ClientAction.LoadAuthenticationOptions:
                 await LoadAuthenticationOptionsAsync(await RequireBackendAsync(ct), ct);
                 return;
+            case ClientAction.ImportProfileText:
+                await SaveCoreAsync(null, request.Text ?? throw new InvalidOperationException(nameof(request.Text)), null, null,
+                    request.SecondaryText, null, null, request.ImportRequestId, null, ct);
+                return;
+            case ClientAction.ImportProfileUrl:
+            {
+                var address = request.Text ?? throw new InvalidOperationException(nameof(request.Text));
+                var downloaded = await FetchOrdinarySubscriptionAsync(new Uri(address.Trim()), request.SubscriptionDownload ?? new(), ct);
+                await SaveCoreAsync(address.Trim(), downloaded, null, null, request.SecondaryText, request.SubscriptionDownload,
+                    null, request.ImportRequestId, null, ct);
+                return;
+            }
+            case ClientAction.DeleteProfile:
+                await DeleteProfileAsync(request, ct);
+                return;
+            case ClientAction.Disconnect:
+                await DisconnectAsync(ct);
+                return;
+            case ClientAction.LoadDiagnostics:
+                await diagnostics.FlushAsync();
+                Set(Snapshot, false);
+                return;
+            case ClientAction.ClearDiagnostics:
+                await ClearCoreLogsAsync(ct);
+                return;
+            case ClientAction.LoadInvitationRecords:
+                await LoadInvitationsAsync(await RequireSessionAsync(ct), request.PageSize, request.Page, ct);
+                return;
+            case ClientAction.InstallTunService:
+                if (service is not AdaptiveConnectionService installer)
+                    throw new NotSupportedException(request.Action.ToString());
+                await EnsureTunServiceWithDispatchAsync(installer, ct);
+                return;
+            case ClientAction.CloseConnection:
+            case ClientAction.CloseAllConnections:
+                await CloseConnectionsAsync(request, ct);
+                return;
             case ClientAction.ImportProfileFile:
                 await ImportConfigurationAsync(request.Text ?? throw new InvalidOperationException(nameof(request.Text)), true, ct);
                 return;
@@ -591,4 +628,65 @@ public sealed partial class ClientController
             || !string.Equals(operationScope, CurrentAccountScope, StringComparison.Ordinal))
             throw new OperationCanceledException(Text.GeoChanged, ct);
     }
+
+    /// <summary>
+    /// Deletes the profile the request names (ProfileForDeletion refuses a managed, changed or
+    /// live one), saves the remaining profiles and moves the selection off a deleted selected
+    /// profile.
+    /// </summary>
+    private async Task DeleteProfileAsync(ClientRequest request, CancellationToken ct)
+    {
+        var target = ProfileForDeletion(request);
+        var remaining = profiles.Where(p => p.Id != target.Id).ToList();
+        await repository.SaveAsync(remaining, ct);
+        profiles = remaining;
+        if (Snapshot.ProfileId == target.Id)
+        {
+            Set(Snapshot with { ProfileId = remaining.FirstOrDefault()?.Id ?? string.Empty }, false);
+            await SavePreferencesAsync(ct);
+        }
+        UpdateProfiles();
+    }
+
+    /// <summary>
+    /// Closes connections of the running core: the one the request names, the listed ones, or
+    /// all of them when a close-all names none; the list is read again afterwards.
+    /// </summary>
+    private async Task CloseConnectionsAsync(ClientRequest request, CancellationToken ct)
+    {
+        if (!ownsConnection || Snapshot.Phase != ConnectionPhase.Connected)
+            throw new InvalidOperationException(Tr("ExecuteRequiresConnection"));
+        IReadOnlyList<string>? ids = request.Action == ClientAction.CloseConnection
+            ? [request.Id ?? throw new InvalidOperationException(nameof(request.Id))]
+            : request.ConnectionIds;
+        var paths = ids is null
+            ? ["/connections"]
+            : ids.Select(id => "/connections/" + Uri.EscapeDataString(id)).ToArray();
+        foreach (var path in paths)
+        {
+            var reply = await service.SendAsync(new ServiceRequest(ServiceAction.CoreDelete, Path: path), ct);
+            if (!reply.Success) throw new InvalidOperationException(reply.Error ?? reply.State);
+        }
+        await RefreshConnectionsAsync(ct);
+    }
+
+    /// <summary>A login node sync stays current while it is not cancelled and the same backend and sign-in are in place.</summary>
+    private bool IsLoginNodeSyncCurrent(ManagedClient client, long intent, CancellationToken ct) =>
+        !ct.IsCancellationRequested && !disposing && ReferenceEquals(backend, client)
+        && intent == Volatile.Read(ref authenticationIntent) && Snapshot.IsAuthenticated && !Snapshot.IsGuest;
+
+    /// <summary>The commit check of saved node detection options: the same profile and sign-in as when the save began.</summary>
+    private void CheckNodeDetectionCommit(ClientRequest request, long intent, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        if (intent != Volatile.Read(ref authenticationIntent))
+            throw new OperationCanceledException(Tr("AccountChangedBeforeCommit"), ct);
+        CheckNodeDetectionRequest(request, false);
+    }
+
+    /// <summary>A version text as the diagnostics export carries it: no control characters, at most 128 characters.</summary>
+    private static string? SafeBuildIdentity(string? value) =>
+        value is null ? null : new string([.. value.Where(c => !char.IsControl(c)).Take(128)]);
+
+    private const string SlowModeRequiresStopMessage = "Disconnect before starting the slow mode.";
 }

@@ -100,7 +100,7 @@ public sealed partial class ClientController
             Interlocked.Read(ref connectionGeneration),
             intent,
             sourceCount,
-            [.. Snapshot.Nodes.Where(n => n.IsSelected && n.Kind == L.Text(Language.Group))],
+            [.. Snapshot.Nodes.Where(n => n.IsSelected && n.Kind == Dordator.Client.UI.BoundText.Vbs)],
             nodeSelectionSequence,
             names,
             Snapshot.AutomationAccountIdentity,
@@ -349,7 +349,7 @@ public sealed partial class ClientController
                 ProxyRecovery = info,
                 ProxyRecoveryBusy = busy
             };
-            try { ProxyRecoveryStateChanged?.Invoke(this, EventArgs.Empty); }
+            try { Changed?.Invoke(this, EventArgs.Empty); }
             catch (Exception) { }
         }
     }
@@ -966,7 +966,7 @@ public sealed partial class ClientController
         Task[] tasks;
         lock (recoveryGate)
         {
-            recovery.Cancel();
+            recovery.ClearIntent();
             recoveryCancellation?.Cancel();
             cancellation = recoveryCancellation ?? new CancellationTokenSource();
             tasks = [.. recoveryTasks];

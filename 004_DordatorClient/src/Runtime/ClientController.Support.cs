@@ -19,7 +19,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         switch (request.Action)
         {
             case ClientAction.TestScriptNotification:
-                var deliveredId = await center.RecordAsync(new(ScriptNotificationKind.Test, "Dordator Notification Test", "Dynamic island fallback and action are working.", "dordator-settings", new { page = "overview" }, false, Total(), null, "Test action", null, false), ct).ConfigureAwait(false);
+                var deliveredId = await center.RecordAsync(new(1, "dordator-settings", "Dordator Notification Test", string.Empty, "Dynamic island fallback and action are working.", false, Action: "copy", Text: "Test action"), ct).ConfigureAwait(false);
                 // Delivery stops being attempted once the controller is disposing or stopping.
                 await center.DeliverAsync(deliveredId, () => !disposing && !stopping.IsCancellationRequested, ct).ConfigureAwait(false);
                 break;
@@ -141,7 +141,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         {
             schema = 1,
             generatedAt = DateTimeOffset.UtcNow,
-            app = BrandIdentity.ProductName,
+            app = DesktopUi.AppName,
             version = SafeBuildIdentity(supportAssembly.GetCustomAttribute<AssemblyFileVersionAttribute>()?.Version),
             trayMetadata = new { directOriginalIcon = directTrayAdded, desktopOriginalIcon = desktopTrayRegistered },
             informational = SafeBuildIdentity(supportAssembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion),
@@ -196,6 +196,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // A feed fetched for an identity that has since changed is discarded by throwing instead
         // of returned.
         CheckAuthentication(capturedIdentity, lifetime.Token);
-        return AnnouncementFeed.ReadRows(feed);
+        return AnnouncementFeed.ReadRows([.. feed.EnumerateArray()]);
     }
 }

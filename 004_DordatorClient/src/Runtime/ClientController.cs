@@ -331,7 +331,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
     {
         var client = scope.Client;
         // Having no stored session is a normal first-launch state, and nothing is restored.
-        if (client.Accounts.StoredSession() is not { } session)
+        if (await client.StoredSessionAsync(ct).ConfigureAwait(false) is not { } session)
         {
             return;
         }
@@ -347,7 +347,8 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
             {
                 return;
             }
-            await client.Accounts.ClearStoredSessionAsync().ConfigureAwait(false);
+            // The refused session is forgotten here and at the panel.
+            await client.LogoutAsync(CancellationToken.None).ConfigureAwait(false);
             CheckAuthentication(scope, ct);
             return;
         }
@@ -418,35 +419,13 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
     {
         try
         {
-            var refreshed = await client.Accounts.RefreshAsync(session, ct).ConfigureAwait(false);
-            PanelSubscription? info = await client.Accounts.SubscriptionAsync(refreshed, ct).ConfigureAwait(false);
-            OperatorConfiguration operatorConfig = await client.Operator.Configuration(refreshed, ct).ConfigureAwait(false);
-            var usable = new[]
-            {
-                operatorConfig.Page.Score,
-                operatorConfig.Page.SubscriptionSize,
-                operatorConfig.Page.ConfigurationNotice,
-                operatorConfig.Page.ReachableHelpers,
-                operatorConfig.Defaults.Text,
-                operatorConfig.Filter.Text
-            };
-            // A null subscription together with missing operator fields is the same provisioning
-            // window handled in RefreshAccountCoreAsync. One delayed reread is made before the
-            // service is reported as unusable.
-            if (info is null && !usable.All(static value => value is not null))
-            {
-                // This removes a transient provisioning window without retaining an unreadable service.
-                await Task.Delay(TimeSpan.FromSeconds(1.5), ct).ConfigureAwait(false);
-                info = await client.Accounts.SubscriptionAsync(refreshed, ct).ConfigureAwait(false);
-                operatorConfig = await client.Operator.Configuration(refreshed, ct).ConfigureAwait(false);
-            }
-            if (info is null && !usable.All(static value => value is not null))
-            {
-                throw new PanelRequestException(PanelFailureKind.Service, baa.dli.axf(), null, retryable: true);
-            }
+            var refreshed = await client.RefreshAsync(session, ct).ConfigureAwait(false);
+            // The subscription read confirms that the refreshed session still reaches the account,
+            // so a session the panel refuses fails here rather than in later work.
+            await client.SubscriptionAsync(refreshed, ct).ConfigureAwait(false);
             return refreshed;
         }
-        catch (Exception error) when (client.Accounts.ClassifyFailure(error) is { } failure)
+        catch (Exception error) when (ClassifyPanelFailure(error) is { } failure)
         {
             if (failure.Kind == PanelFailureKind.Authentication)
             {
@@ -454,7 +433,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
             }
             // A Forbidden reply for a session whose own expiry has passed is reported as an
             // authentication failure. Callers then clear the session instead of retrying it.
-            if (failure.Kind == PanelFailureKind.Forbidden && ExpiryTimeText.LocalTryParse(session.Expiry, out var expiry) &&
+            if (failure.Kind == PanelFailureKind.Forbidden && session.ExpiresAt is { } expiry &&
                 DateTimeOffset.UtcNow >= expiry)
             {
                 throw new PanelRequestException(PanelFailureKind.Authentication, baa.dli.axg(), retryable: false) { BindingProven = true };
@@ -466,10 +445,6 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
     private async Task<RememberResult> PersistSessionChoiceCoreAsync(AuthenticationScope scope, PanelSession session,
         bool remember, CancellationToken ct, ManagedClient? credentialClient)
     {
-        // Saved and Cleared mean the store now matches the choice; Unavailable leaves it uncertain
-        // (the warning says so); Ignored changes nothing for a scope that is no longer current.
-        RememberResult Saved = new(true, null), Cleared = new(false, null),
-            Unavailable = new(false, UncertainRememberingWarning), Ignored = new(rememberCurrentSession, null);
         var client = credentialClient;
         RememberedSessionPolicy? policy = null;
         // The connection-change intent is sampled before anything is written. A clear
@@ -492,7 +467,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
                     ? StringComparison.OrdinalIgnoreCase
                     : StringComparison.Ordinal)))
             {
-                return Unavailable;
+                return RememberResult.Unavailable;
             }
             // Without a credential client, the choice applies only while the scope is current and
             // the shown remember state already equals the request. With a client, the backend must
@@ -500,7 +475,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
             bool current = client is null ? AuthenticationIsCurrent(scope) && Snapshot.SessionRemembered == remember : backend?.GatewayBinding == scope.BackendScope;
             if (!current)
             {
-                return Ignored;
+                return RememberResult.Ignored;
             }
 
             if (!remember)
@@ -513,7 +488,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
                 }
                 // Cleared is reported only when the clear intent itself was accepted. An accepted
                 // clear whose intent was rejected leaves the result Unavailable.
-                return clearing.Intent.Accepted ? Cleared : Unavailable;
+                return clearing.Intent.Accepted ? RememberResult.Cleared : RememberResult.Unavailable;
             }
 
             if (client is not null && policy is not null)
@@ -523,7 +498,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
                         session.IssuedAt, session.Expiry), ct).ConfigureAwait(false);
                 if (!saving.Accepted)
                 {
-                    return Unavailable;
+                    return RememberResult.Unavailable;
                 }
                 rememberCurrentSession = true;
                 // The connection-change intent moved during the save and the store now reads
@@ -533,15 +508,15 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
                 {
                     // MCC accepted a clear after this save request; a later logout must win cross-process.
                     rememberCurrentSession = false;
-                    return Cleared;
+                    return RememberResult.Cleared;
                 }
-                return Saved;
+                return RememberResult.Saved;
             }
-            return AuthenticationIsCurrent(scope) ? Unavailable : Ignored;
+            return AuthenticationIsCurrent(scope) ? RememberResult.Unavailable : RememberResult.Ignored;
         }
         catch (InvalidOperationException)
         {
-            return Unavailable;
+            return RememberResult.Unavailable;
         }
         catch (Exception error) when (CredentialStorageFailure(error))
         {
@@ -550,11 +525,11 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
             // the client accepts importing it.
             if (policy is not null)
             {
-                try { return await policy.RecoverUncertainSaveAsync(session, ct).ConfigureAwait(false) is { State: RememberedSessionState.Readable } recovered && recovered.Material is { } material && RememberedSessionRecovery.RepresentsSession(material, session) && await client!.Accounts.ImportRememberedMaterialAsync(material, ct).ConfigureAwait(false) ? Saved : Unavailable; }
+                try { return await policy.RecoverUncertainSaveAsync(session, ct).ConfigureAwait(false) is { State: RememberedSessionState.Readable } recovered && recovered.Material is { } material && RememberedSessionRecovery.RepresentsSession(material, session) && await client!.Accounts.ImportRememberedMaterialAsync(material, ct).ConfigureAwait(false) ? RememberResult.Saved : RememberResult.Unavailable; }
                 catch (OperationCanceledException) { throw; }
-                catch { return Unavailable; }
+                catch { return RememberResult.Unavailable; }
             }
-            return Unavailable;
+            return RememberResult.Unavailable;
         }
         catch (OperationCanceledException)
         {
@@ -562,7 +537,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
         }
         catch
         {
-            return Unavailable;
+            return RememberResult.Unavailable;
         }
     }
 
@@ -610,9 +585,8 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
             AuthenticationOptions = null,
             EmailCodeDeadlines = emailCodeCooldown.Deadlines()
         }, false);
-        DiscoveredGateway site = await client.ResolveAsync(null, ct).ConfigureAwait(false);
-        var account = new AccountApi(site.Service);
-        JsonElement page = await account.PageConfiguration(ct).ConfigureAwait(false);
+        // The panel's client configuration carries its registration page settings.
+        JsonElement page = await client.ClientConfigurationAsync(ct).ConfigureAwait(false);
         if (page.ValueKind != JsonValueKind.Object || !page.TryGetProperty(baa.dli.awh(), out JsonElement register) ||
             register.ValueKind != JsonValueKind.Object)
         {
@@ -683,15 +657,9 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
                     : 0;
         }
 
-        // InviteCodeRequired holds only for mode 1. InviteCodeAccepted holds for modes 1 and 2.
-        var options = new AuthenticationOptions
-        {
-            EmailCodeRequired = emailCode,
-            ImageCaptchaRequired = imageCode,
-            InviteCodeRequired = inviteField == 1,
-            InviteCodeAccepted = inviteField > 0,
-            PendingReviewAllowed = register.TryGetProperty(baa.dli.awv(), out JsonElement pending) && pending.TryGetInt64(out long status) && status == 1
-        };
+        // An invite is required only for mode 1 (a sealed invite field). Registrations the site
+        // processes by hand (display code 2) are made on the website, not here.
+        var options = new AuthenticationOptions(officialWebsite.AbsoluteUri, handProcessing, emailCode, inviteField == 1, []);
         Set(Snapshot with
         {
             AuthenticationOptions = options,
@@ -704,11 +672,11 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
         SendEmailCodeAsync(request, client, ct);
 
     /// <summary>
-    /// Only the four listed billing period values are accepted. Any other value throws instead of
-    /// being sent to the service.
+    /// Only the listed billing period codes (BillingPeriods) are accepted. Any other value throws
+    /// instead of being sent to the service.
     /// </summary>
     private static (string Value, string Label, string Description) PurchasePeriod(string value) =>
-        BillingPeriods.FirstOrDefault(period => period.Value == value) is { Value: not null } match
+        BillingPeriods.FirstOrDefault(period => period.Code == value) is { Code: not null } match
             ? match
             : throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.avh()));
 
@@ -1009,7 +977,8 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
         }
         // Pending authentication work is drained so callers never act on a backend that is being
         // re-authenticated.
-        await backendAuthenticationGate.DrainAsync().ConfigureAwait(false);
+        await authenticationLock.WaitAsync(ct).ConfigureAwait(false);
+        authenticationLock.Release();
         return backend;
     }
 

@@ -89,6 +89,25 @@ internal sealed partial class SystemProxyManager
         catch (Exception error) when (IsRecoveryFailure(error)) { return false; }
     }
 
+    /// <summary>
+    /// The user turned the system proxy off while the core still listens: the recorded setting is
+    /// put back if the proxy still shows what the client applied; then the journal and the logon
+    /// entry go.
+    /// </summary>
+    internal void Disable()
+    {
+        if (ReadLease() is { } lease && SameProxy(Read(), lease.Applied))
+        {
+            try { Write(lease.Before); }
+            catch (Exception error) when (IsRecoveryFailure(error) && error is not SystemProxyApplyException)
+            {
+                throw new SystemProxyApplyException(error);
+            }
+        }
+        File.Delete(JournalPath);
+        SetLogonRegistration(false);
+    }
+
     /// <summary>Points the proxy at this client's port, taking over a journal an earlier run left.</summary>
     internal void TakeOver(int port, CancellationToken ct) => Enable(port, ct);
 
