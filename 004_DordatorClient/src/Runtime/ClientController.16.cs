@@ -469,8 +469,8 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
         public CancellationTokenSource cancellation;
         internal Task RecoverAsync()
         {
-            return owner.RecoverConnectionAsync(version, interrupt, checkOrdinaryListener,
-                cancellation);
+            return owner.ConnectionRecoveryLoopAsync(cancellation, version, interrupt,
+                checkOrdinaryListener);
         }
         internal void Forget(Task done)
         {

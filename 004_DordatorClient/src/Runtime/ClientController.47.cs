@@ -39,13 +39,13 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                         ProviderMaterialCache.Default, scope.Profile.Id, false);
                 }
                 rebuilt = scope.Names is null
-                    ? await ProfilePreparation.RefreshNodeSourcesAsync(scope.Profile, scope.Settings, scope.Configuration, providerFetcher,
+                    ? await ProfilePreparation.RefreshNodeSourcesAsync(scope.Profile, scope.Settings, scope.Configuration, FetchProviderContentAsync!,
                         cancellationToken, providerCache?.Materials ?? managedConsumption,
-                        providerTransport: ProviderTransport)
+                        routedFetch: ProviderTransport)
                     : await WithMrsPreparationAsync(
                         ct => ProfilePreparation.RefreshNodeSourcesAsync(scope.Profile,
-                            scope.Settings, scope.Configuration, providerFetcher, ct,
-                            names: scope.Names, providerTransport: ProviderTransport), cancellationToken);
+                            scope.Settings, scope.Configuration, FetchProviderContentAsync!, ct,
+                            null, scope.Names, ProviderTransport), cancellationToken);
                 // A scoped refresh may have been superseded while fetching, so both cancellation
                 // and the scope are checked before the result is used.
                 cancellationToken.ThrowIfCancellationRequested();

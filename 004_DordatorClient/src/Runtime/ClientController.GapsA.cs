@@ -56,4 +56,27 @@ public sealed partial class ClientController
         HttpRequestException or TimeoutException => (PanelFailureKind.Network, true),
         _ => null
     };
+
+    /// <summary>
+    /// The panel refused the session. Only a refusal of the session this client still holds, from
+    /// the gateway it is bound to, ends the sign-in: the stored session is forgotten and the window
+    /// shows the signed-out state. Any other failure kind changes nothing here.
+    /// </summary>
+    private async Task HandleServiceAuthenticationAsync(PanelFailureKind kind, bool current, bool bindingProven = true,
+        string? binding = null)
+    {
+        if (kind != PanelFailureKind.Authentication || !current || !bindingProven) return;
+        if (backend is not { } client || binding is not null && client.GatewayBinding != binding) return;
+        accountSession = null;
+        try
+        {
+            await client.LogoutAsync(CancellationToken.None).ConfigureAwait(false);
+        }
+        catch (Exception error) when (error is not OperationCanceledException)
+        {
+            // The panel already refused the session; LogoutAsync forgets it locally either way.
+        }
+        ClearAccountDisplay(false);
+        Set(Snapshot with { Notice = Dordator.Client.Localization.L.T("The sign-in has ended. Sign in again.") });
+    }
 }
