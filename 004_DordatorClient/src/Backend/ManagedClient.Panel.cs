@@ -355,6 +355,9 @@ internal sealed partial class ManagedClient
         lock (sync) return device ??= stored ?? DeviceIdentity.Create();
     }
 
+    /// <summary>The session saved for the client's scope and gateways, or null.</summary>
+    internal Task<PanelSession?> StoredSessionAsync(CancellationToken ct) => CurrentSessionAsync(ct);
+
     async Task<PanelSession?> CurrentSessionAsync(CancellationToken ct)
     {
         lock (sync) if (session is not null) return session;

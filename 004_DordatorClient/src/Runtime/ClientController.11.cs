@@ -63,6 +63,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     {
         /// <summary>The backend scope the authentication was captured under.</summary>
         internal string BackendScope => Policy.Scope;
+        /// <summary>The account scope current when the authentication was captured.</summary>
+        internal string? AccountScope { get; init; }
     }
 
     /// Reports whether the session is remembered, with an optional warning. Applied is false when

@@ -40,12 +40,12 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 }
             }
         }
-        string[][] defaultGeoWarnings = await PreparePortableDefaultGeoAsync(importedProfiles, plan.Settings, checkAuditCommit, ct);
+        string[][] defaultGeoWarnings = await AuditCandidateFieldsAsync(importedProfiles, plan.Settings, checkAuditCommit, ct);
         checkAuditCommit();
         for (int index = 0; index < importedProfiles.Length; index++)
         {
             SaveConfigurationValidation validation = await ValidateProfileForSaveCoreAsync(
-                importedProfiles[index], plan.Settings, ct, defaultGeoCachePaths: defaultGeoWarnings[index]);
+                importedProfiles[index], plan.Settings, ct, null, defaultGeoWarnings[index], false);
             validations.Add(validation);
             warnings.AddRange(validation.Warnings);
             checkAuditCommit();

@@ -294,7 +294,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     var committedStop = cleanupPending;
                     cleanupFailure = committedStop ? "服务回退失败" : "停止服务失败";
                 }
-                try { await StopRewriteAsync(); }
+                try { await RestoreRewriteProxyAfterCoreStoppedAsync(); }
                 catch (Exception) { cleanupFailure = "规则缓存单缓存回退失败"; }
                 finally
                 {
@@ -355,7 +355,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 // exception, and skips the rewrite cache clear.
                 if (cleanupFailure is not null)
                     throw new InvalidOperationException("连接失败且" + cleanupFailure, ex);
-                await ConsumeRewriteCacheClearAsync();
+                await ClearRewriteScriptCacheAsync(propagate: false);
                 if (cancelledStop)
                     throw new OperationCanceledException(ct);
                 throw;

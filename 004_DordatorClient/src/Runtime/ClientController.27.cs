@@ -57,7 +57,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
       if (ownsConnection || cleanupPending || Snapshot.Phase is ConnectionPhase.Connecting or ConnectionPhase.Connected or ConnectionPhase.Faulted)
         return new ProxyRecoveryInfo(ProxyRecoveryKind.Blocked, Tr("代理刷新需要先停止远程控制器", "Stop the remote controller before refreshing the proxy"));
       if (semanticValidationRunner.NeedsCleanup) await semanticValidationRunner.StopAsync(ct);
-      await StopRewriteAsync();
+      await RestoreRewriteProxyAfterCoreStoppedAsync();
       // Recovery goes ahead only when no earlier route owner still holds a session; otherwise the
       // old proxy state could be restored over live work.
       if (semanticValidationRunner.NeedsCleanup || mrsRuleConverter.NeedsCleanup || nodeDetectionRunner.NeedsCleanup || nodeDetectionSession != null || offlineLatency != null || rewrite.HasOwnedSession) throw new InvalidOperationException(Tr("代理恢复前旧路由清理未完成", "Cleanup of the old route did not finish before proxy recovery"));

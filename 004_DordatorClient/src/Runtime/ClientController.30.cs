@@ -58,7 +58,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 bool includeManual = localBase?[Text.UseManualGeo]?.GetValue<bool>() == true;
                 required = localBase is null ? [] : ConfigurationSemanticValidation.RequiredGeoData(
                     automatic ? JsonNode.Parse(activeGeoPlan?.BaseConfiguration ?? activeConfiguration ?? localBase.ToJsonString())!.AsObject() : localBase);
-                sources = GeoResourceSources.Resolve(localBase, settings.GeoUrls).Select(includeManual, required.Contains(Dordator.Shared.XYProvider.GeoKind, StringComparer.Ordinal));
+                sources = GeoResourceSources.Resolve(localBase, settings.GeoUrls).Select(includeManual, required.Contains(GeoFileNames.Asn, StringComparer.Ordinal));
                 if (sources.Count == 0) throw new InvalidOperationException(Text.NoGeoSource);
                 var current = await GeoStore.ReadAsync(ct);
                 if (current.Revision != request.ExpectedGeoRevision)
@@ -131,7 +131,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                         !activeGeoPlan.MatchesDefaultContents(change.After.Selections.Where(static selection => selection.Origin == GeoResourceOrigin.DefaultRemote));
                 // Validation is skipped only for a catalog update that brings nothing new.
                 if (!geoCatalog || changed)
-                    await ValidateGeoChangeAsync(change, ThrowIfCanceled, ct);
+                    await ValidateLiveConfigurationAsync(ThrowIfCanceled, change, ct);
                 GeoResourceSnapshot geo;
                 if (connected && (!geoCatalog || changed))
                     geo = await ApplyConnectedGeoAsync(change, ThrowIfCanceled, ct);

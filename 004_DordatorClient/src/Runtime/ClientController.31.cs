@@ -310,7 +310,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             {
                 ct.ThrowIfCancellationRequested();
                 CheckRewriteCacheRequest(request, accountIntent);
-                await ConsumeRewriteCacheClearAsync(intent, true);
+                await ClearRewriteScriptCacheAsync(true, intent);
             }
             finally
             {

@@ -26,41 +26,41 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 		var urls = GeoResourceSources.Resolve(configuration, settings.GeoUrls);
 		var snapshot = HasGeoStore()
 			? await GeoStore.ReadAsync(caller)
-			: new GeoResourceSnapshot(ClientSettingsCatalog.Definition.DefaultRevision, [], false, []);
-		// The configuration is cloned so the include-all flag can be set for the requirement check
+			: new GeoResourceSnapshot("", [], false, []);
+		// The configuration is cloned so the geodata-mode flag can be set for the requirement check
 		// without altering the caller's object.
 		var scoped = (System.Text.Json.Nodes.JsonObject)configuration.DeepClone();
 		var selection = snapshot.Selections.FirstOrDefault(s =>
-			s.Kind == GeoResourceKind.ProxyProvider && s.Origin == GeoResourceOrigin.Local);
+			s.Kind == GeoResourceKind.Mmdb && s.Origin == GeoResourceOrigin.Local);
 		if (selection is not null)
-			scoped[ClientSettingsCatalog.Definition.IncludeAllProxiesKey] = selection.Format == GeoResourceFormatKind.Inline;
+			scoped[ConfigurationPaths.GeoUpdateDefaultSchemaKey] = selection.Format == GeoResourceFormatKind.GeoIp2Mmdb;
 		var required = ConfigurationSemanticValidation.RequiredGeoData(scoped);
 		var check = required.Contains(
-			ClientSettingsCatalog.Definition.ConfigurationRequiredGeoData, StringComparer.Ordinal);
+			GeoResourceTransfer.Database.FileName, StringComparer.Ordinal);
 		using GeoResourceLease? lease = HasGeoStore()
 			? await GeoStore.AcquireAsync(
 				snapshot.Revision, check, null, caller,
-					scoped[ClientSettingsCatalog.Definition.IncludeAllProxiesKey]?.GetValue<bool>() ?? false,
+					scoped[ConfigurationPaths.GeoUpdateDefaultSchemaKey]?.GetValue<bool>() ?? false,
 					includeCached ? urls : null)
 			: null;
-		var sources = urls.Select(scoped[ClientSettingsCatalog.Definition.IncludeAllProxiesKey]?.GetValue<bool>() ?? false, check);
+		var sources = urls.Select(scoped[ConfigurationPaths.GeoUpdateDefaultSchemaKey]?.GetValue<bool>() ?? false,
+			required.Contains(GeoFileNames.Asn, StringComparer.Ordinal));
 		var usable = new List<GeoResourceSource>();
 		foreach (var name in required)
 		{
-			// A required name is already covered when a leased custom resource has a matching file
-			// name without extension, e.g. a source ending in "x.dat" covers "x".
-			if (lease?.CustomResources.Any(item => string.Equals(Path.GetFileNameWithoutExtension(
-				item.SourceUrl), name, StringComparison.Ordinal)) == true)
+			// A required name is already covered when a leased custom resource has that file name.
+			if (lease?.CustomResources.Any(item => string.Equals(GeoResourceTransfer.FileName(
+				item.Descriptor), name, StringComparison.Ordinal)) == true)
 				continue;
 			if (await ConfigurationSemanticValidationRunner.HasBundledGeoAsync(name, caller))
 				continue;
 			// Single throws unless exactly one resolved source carries the required name.
-			var source = sources.Single(s => string.Equals(s.Name, name, StringComparison.Ordinal));
+			var source = sources.Single(s => string.Equals(s.FileName, name, StringComparison.Ordinal));
 			// A selection that uses the same name under a different kind conflicts with this
 			// source, so resolution stops.
-			if (snapshot.Selections.Any(selected => selected.Kind != source.ResourceKind
-				&& string.Equals(selected.Name, source.Name, StringComparison.Ordinal)))
-				throw new InvalidDataException(L.T(ClientSettingsCatalog.Definition.ConfigurationRuntimeAssetConflictKey));
+			if (snapshot.Selections.Any(selected => selected.Kind != source.Kind
+				&& string.Equals(selected.SourceName, source.FileName, StringComparison.Ordinal)))
+				throw new InvalidDataException(Text.GeoAssetConflict);
 			usable.Add(source);
 		}
 		return (snapshot, usable);

@@ -160,7 +160,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             try
             {
                 var selected = await resolver.ResolveAsync(true, ct);
-                var remembered = await RememberedDestinationsAsync(selected, identity, ct);
+                var remembered = selected.Gateways;
                 backend = PublicManagedClient(remembered, identity, true);
                 managedResolution = selected;
                 // A guest has no remembered session to restore.

@@ -81,9 +81,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             || !proof.Matches(AccessServiceScope, previous, profile.SavedSource())
             || proof.AccountBinding != next.AccountBinding)
             return;
-        await WriteManagedAccessProofAsync(
+        await new ManagedAccessStore(directory).SaveAsync(
             proof with { SessionStamp = ManagedAccessProof.SessionStampFor(next) },
-            scope,
+            () => CheckAuthentication(scope, ct),
             ct);
     }
 

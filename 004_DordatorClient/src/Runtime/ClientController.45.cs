@@ -237,7 +237,7 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
         {
             if (quick)
             {
-                await RunQuickLatencyAsync(profileId, state, generation, targets, null, testUrl, ct);
+                await Parallel.ForEachAsync(targets, ct, (target, token) => RunFullTargetLatencyAsync(profileId, state, generation, target, testUrl, token));
             }
             else
             {

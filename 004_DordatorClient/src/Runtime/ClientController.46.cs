@@ -53,9 +53,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 						{
 							await RefreshReleaseHintAsync(token);
 						}
-						else
+						else if (backend is { } client && managedResolution is { } resolution)
 						{
-							await RefreshManagedConfigurationAsync(token);
+							await AttachAccountNodesAsync(client, resolution, token);
 						}
 					}
 					catch (OperationCanceledException) when (token.IsCancellationRequested)

@@ -58,7 +58,7 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
                 try
                 {
                     commands.Cancel();
-                    result = await EndProxyRecoveryCoreAsync(ticket, forExit, token);
+                    result = await Task.Run(new ProxyRecoveryEnd { owner = this, ticket = ticket, ct = token }.EndRecovery, token);
                 }
                 finally
                 {
@@ -171,7 +171,7 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
             return;
         var proof = new ManagedAccessProof(1, AccessServiceScope, session.AccountBinding,
             ManagedAccessProof.SessionStampFor(session), access, saved.Id, ManagedAccessProof.Stamp(saved.Content), raw);
-        await WriteManagedAccessProofAsync(proof, source, ct);
+        await new ManagedAccessStore(directory).SaveAsync(proof, () => CheckAuthentication(source, ct), ct);
     }
 
     public async Task SaveNodeDetectionOptionsAsync(ClientRequest request, CancellationToken ct)

@@ -56,7 +56,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         {
             // While connected, the route is applied first and the selection is accepted even if
             // saving fails; the failed save only downgrades the notice.
-            await ApplyManualRouteAsync(route, token => CheckNodeSelectionScope(scope, request, token), ct);
+            await SelectRouteOnCoreAsync(route, token => CheckNodeSelectionScope(scope, request, token), ct);
             nodeSelections = selections;
             AcceptNodeSelection(key);
             try

@@ -137,12 +137,12 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // empty preview profile is audited instead.
         var configuration = ConfigurationFieldAuditPlan.Create(profiles.FirstOrDefault(p => p.Id == Snapshot.ProfileId
             && (!p.IsManaged || p.AccountScope == CurrentAccountScope))
-            ?? new StoredProfile("preview", "Unsaved profile", ""), Snapshot.Settings, null).Inputs
+            ?? new StoredProfile("preview", "Unsaved profile", "", null!, false, null!, DateTimeOffset.UtcNow), Snapshot.Settings, null).Inputs
             .Single(i => i.IsEffective).Configuration;
         // The configuration is cloned so that writing the geo mapping leaves the profile's own
         // configuration unchanged.
         configuration = (JsonObject)configuration.DeepClone();
-        configuration[ModuleNames.Geo] = GeoResourceSources.Resolve(configuration, Snapshot.Settings.GeoUrls).ConfigurationMapping();
+        configuration[GeoResourceKeys.GeoResources] = GeoResourceSources.Resolve(configuration, Snapshot.Settings.GeoUrls).ConfigurationMapping();
         await semanticValidationRunner.ValidateAsync(configuration, GeoStore, ct, change);
         // Checked again because the account or profile may have changed during validation.
         checkScope();

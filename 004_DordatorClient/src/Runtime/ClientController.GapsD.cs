@@ -286,6 +286,7 @@ public sealed partial class ClientController
         /// <summary>The core's switch that takes the geo data (.dat) files instead of the databases.</summary>
         internal const string UseManualGeo = "geodata-mode";
         internal const string ConnectionChanged = "The connection changed while the geo resources were prepared.";
+        internal const string GeoAssetConflict = "A geo resource the configuration needs conflicts with a local selection of another kind.";
         internal const string GeoCanceled = "The geo resource update was cancelled.";
         internal const string GeoChanged = "The geo resources changed. Refresh and try again.";
         internal const string GeoCurrent = "The geo resources are up to date.";

@@ -1,9 +1,11 @@
+using System.Text.Json.Nodes;
 using Dordator.Client.UI;
 
 namespace Dordator.Client.Runtime;
 
-// The jobs of three members of ClientController.10.cs that were written against a bridge runtime
-// that exists nowhere (that file is out of the build), done here on the project's own types.
+// The jobs of members of ClientController.10.cs and ClientController.Routing.cs that were written
+// against a runtime that exists nowhere (those files are out of the build), done here on the
+// project's own types.
 public sealed partial class ClientController
 {
     /// <summary>
@@ -48,5 +50,69 @@ public sealed partial class ClientController
         var observation = await Task.Run(() => ReadProxyObservation(port), ct);
         systemProxyFailures = 0;
         Set(WithProxyObservation(Snapshot, observation, enabled && observation != SystemProxyObservation.Active));
+    }
+
+    /// <summary>
+    /// Validates a profile before it is saved: the field audit of its configuration (or of the
+    /// prepared one), the default geo data it needs, then the core's own check of the effective
+    /// configuration against the geo data that a save scope holds leased. The result carries the
+    /// warnings; its commit checks throw once the account, the authentication, a semantic, geo or
+    /// utility intent changed or the held geo files moved on; disposing it releases the lease.
+    /// </summary>
+    private async Task<SaveConfigurationValidation> ValidateProfileForSaveCoreAsync(
+        StoredProfile profile,
+        ClientSettings settings,
+        CancellationToken ct,
+        string? preparedConfiguration,
+        string[]? auditedWarnings,
+        bool prepareDefaultGeo,
+        string? importGroupDefinitions = null,
+        string? coreVersion = null)
+    {
+        var cancellation = CancellationTokenSource.CreateLinkedTokenSource(ct, stopping.Token);
+        var token = cancellation.Token;
+        var scope = new SemanticValidationScope
+        {
+            owner = this,
+            token = token,
+            account = Snapshot.AutomationAccountIdentity,
+            authentication = Volatile.Read(ref authenticationIntent),
+            intent = Interlocked.Read(ref semanticValidationIntent),
+            geoGeneration = Interlocked.Read(ref geoIntent),
+            utility = Interlocked.Read(ref utilityIntent),
+            checkScope = () => { },
+            cancellation = cancellation
+        };
+        semanticValidations.TryAdd(cancellation, 0);
+        try
+        {
+            var warnings = auditedWarnings
+                ?? await PrepareFieldAuditedConfigurationAsync(profile, settings, preparedConfiguration, token);
+            var configuration = (JsonObject)ConfigurationFieldAuditPlan.Create(profile, settings, preparedConfiguration)
+                .Inputs.Single(i => i.IsEffective).Configuration.DeepClone();
+            configuration[ModuleNames.Geo] = GeoResourceSources.Resolve(configuration, settings.GeoUrls).ConfigurationMapping();
+            if (prepareDefaultGeo)
+                await EnsureRequiredDefaultGeoAsync(configuration, settings,
+                    () => CheckProfileIdentity(scope.account, scope.authentication, token), token);
+            scope.resources = (await AcquireGeoSaveScopeAsync(configuration, token))!;
+            if (semanticValidationRunner.NeedsCleanup) await semanticValidationRunner.StopAsync(token);
+            var store = scope.resources.ValidationStore ?? GeoStore;
+            var findings = coreVersion is null
+                ? await semanticValidationRunner.ValidateAsync(configuration, store, token)
+                : await semanticValidationRunner.ValidateWithCoreAsync(configuration, store, token, coreVersion);
+            scope.Check();
+            return new SaveConfigurationValidation([.. warnings.Concat(findings).Distinct(StringComparer.Ordinal)],
+                token, scope.Check, scope.Check, scope.Release);
+        }
+        catch
+        {
+            if (scope.resources is not null) scope.Release();
+            else
+            {
+                semanticValidations.TryRemove(cancellation, out _);
+                cancellation.Dispose();
+            }
+            throw;
+        }
     }
 }

@@ -58,7 +58,7 @@ public sealed partial class ClientController
             // kept as the cause reported.
             try { await Task.Run(proxy.Restore).ConfigureAwait(false); }
             catch (Exception ex) { operationFailure ??= ex; }
-            try { await StopRewriteAsync().ConfigureAwait(false); }
+            try { await RestoreRewriteProxyAfterCoreStoppedAsync().ConfigureAwait(false); }
             catch (Exception ex) { operationFailure ??= ex; }
             // A resume-clear failure is reported only when nothing else failed, so it never hides
             // the first real error.
@@ -80,7 +80,7 @@ public sealed partial class ClientController
             // stop.
             if (operationFailure != null)
                 throw new InvalidOperationException(L.T(dli.BeS()), operationFailure);
-            await ConsumeRewriteCacheClearAsync().ConfigureAwait(false);
+            await ClearRewriteScriptCacheAsync(propagate: false).ConfigureAwait(false);
             activeGeoPlan?.Dispose();
             activeGeoPlan = null;
             return;
@@ -93,7 +93,7 @@ public sealed partial class ClientController
         Exception? cleanup = operationFailure;
         Exception? coreCleanup = await StopCoreWithProxyAsync(restoreProxy: true, ct).ConfigureAwait(false);
         cleanup ??= coreCleanup;
-        try { await StopRewriteAsync().ConfigureAwait(false); }
+        try { await RestoreRewriteProxyAfterCoreStoppedAsync().ConfigureAwait(false); }
         catch (Exception ex) { cleanup ??= ex; }
         // Ownership and the active configuration are kept only when cleanup is pending and the
         // apply state is unknown, so a later stop retry still knows what to tear down.
@@ -129,6 +129,6 @@ public sealed partial class ClientController
             EndOrdinaryOverride();
         if (cleanup != null)
             throw new InvalidOperationException(L.T(dli.Bes()), cleanup);
-        await ConsumeRewriteCacheClearAsync().ConfigureAwait(false);
+        await ClearRewriteScriptCacheAsync(propagate: false).ConfigureAwait(false);
     }
 }

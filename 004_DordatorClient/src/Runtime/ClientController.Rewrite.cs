@@ -77,4 +77,17 @@ public sealed partial class ClientController
             Snapshot.Settings.ControllerPort ?? 0);
         return route;
     }
+
+    private void PublishRewriteCacheWarning()
+    {
+        var warning = rewrite.CacheWarning;
+        if (warning != null)
+        {
+            lock (rewriteCacheStateLock)
+            {
+                rewriteCacheMessage = warning;
+                Set(Snapshot, false);
+            }
+        }
+    }
 }

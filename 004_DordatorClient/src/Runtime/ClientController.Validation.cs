@@ -109,4 +109,5 @@ public sealed partial class ClientController
             prepareDefaultGeo: true,
             importGroupDefinitions: null,
             coreVersion: coreVersion);
+
 }

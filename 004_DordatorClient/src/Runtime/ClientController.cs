@@ -297,7 +297,8 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
         client,
         Volatile.Read(ref authenticationIntent),
         Snapshot.AutomationAccountIdentity,
-        new RememberedSessionPolicy(directory, backendScope ?? client.GatewayBinding));
+        new RememberedSessionPolicy(directory, backendScope ?? client.GatewayBinding))
+    { AccountScope = CurrentAccountScope };
 
     /// <summary>
     /// A scope stays current only when four things hold: the controller is not disposing, the same
@@ -330,8 +331,13 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
     private async Task RestoreRememberedSessionCoreAsync(AuthenticationScope scope, CancellationToken ct)
     {
         var client = scope.Client;
+        // Only a session the user chose to remember is restored; a choice that cannot be read
+        // counts as not remembered.
+        bool? remembered;
+        try { remembered = await scope.Policy.ReadAsync(ct).ConfigureAwait(false); }
+        catch (Exception error) when (CredentialStorageFailure(error)) { remembered = null; }
         // Having no stored session is a normal first-launch state, and nothing is restored.
-        if (await client.StoredSessionAsync(ct).ConfigureAwait(false) is not { } session)
+        if (remembered != true || await client.StoredSessionAsync(ct).ConfigureAwait(false) is not { } session)
         {
             return;
         }
@@ -401,7 +407,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
         }
 
         // The session was restored from storage and refreshed successfully, so it is remembered by
-        // definition. The save below only renews the stored material.
+        // definition. The save below only records that choice again.
         rememberCurrentSession = true;
         if (accountSession is not null && AuthenticationIsCurrent(scope))
         {
@@ -445,74 +451,41 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
     private async Task<RememberResult> PersistSessionChoiceCoreAsync(AuthenticationScope scope, PanelSession session,
         bool remember, CancellationToken ct, ManagedClient? credentialClient)
     {
+        // The panel client keeps the session itself in its credential store; the scope's policy
+        // records whether that session is restored at the next start.
         var client = credentialClient;
-        RememberedSessionPolicy? policy = null;
-        // The connection-change intent is sampled before anything is written. A clear
-        // accepted while this save is in progress can then be detected afterwards.
-        long policyIntent = client is null ? 0 : Volatile.Read(ref connectionChangeIntent);
-        if (client is not null)
-        {
-            // Credential writes are serialised: the caller (PersistSessionChoiceAsync) holds
-            // credentialMutation, so a save and a clear for the same store never interleave.
-            policy = new RememberedSessionPolicy(directory, scope.BackendScope);
-        }
-
+        RememberedSessionPolicy policy = scope.Policy;
+        // The connection-change intent is sampled before anything is written. A clear accepted
+        // while this save is in progress can then be detected afterwards.
+        long policyIntent = Volatile.Read(ref connectionChangeIntent);
+        // Credential writes are serialised: the caller (PersistSessionChoiceAsync) holds
+        // credentialMutation, so a save and a clear for the same store never interleave.
         try
         {
-            // The remembered account must match the session label. The comparison ignores case
-            // only when the client requires verified account comparison. A mismatch means another
-            // account owns the store, so nothing is written.
-            if (client is not null && (policy!.CurrentAccount() is not { } existing2 || !string.Equals(existing2.Account,
-                session.Label, client.RequiresVerifiedAccountComparison
-                    ? StringComparison.OrdinalIgnoreCase
-                    : StringComparison.Ordinal)))
-            {
-                return RememberResult.Unavailable;
-            }
             // Without a credential client, the choice applies only while the scope is current and
             // the shown remember state already equals the request. With a client, the backend must
             // still be bound to the scope's gateway.
-            bool current = client is null ? AuthenticationIsCurrent(scope) && Snapshot.SessionRemembered == remember : backend?.GatewayBinding == scope.BackendScope;
+            bool current = client is null ? AuthenticationIsCurrent(scope) && Snapshot.RememberLogin == remember : backend?.GatewayBinding == scope.BackendScope;
             if (!current)
             {
                 return RememberResult.Ignored;
             }
 
+            await policy.SaveAsync(remember, ct).ConfigureAwait(false);
+            rememberCurrentSession = remember;
             if (!remember)
             {
-                // A voluntary logout must still be cancellable after its UI/progress ticket was rotated.
-                var clearing = await client!.Accounts.ClearRememberedMaterialAsync(session, ct).ConfigureAwait(false);
-                if (clearing.Accepted)
-                {
-                    rememberCurrentSession = false;
-                }
-                // Cleared is reported only when the clear intent itself was accepted. An accepted
-                // clear whose intent was rejected leaves the result Unavailable.
-                return clearing.Intent.Accepted ? RememberResult.Cleared : RememberResult.Unavailable;
+                return RememberResult.Cleared;
             }
-
-            if (client is not null && policy is not null)
+            // The connection-change intent moved during the save and the store now reads false.
+            // This means a logout's clear landed after the save, and the clear is honoured instead
+            // of reporting Saved.
+            if (Volatile.Read(ref connectionChangeIntent) != policyIntent && await policy.ReadAsync(ct).ConfigureAwait(false) == false)
             {
-                var saving = await client.Accounts.SaveRememberedMaterialAsync(
-                    new RememberedAccountMaterial(session.Token, session.SessionId, scope.AccountIdentity,
-                        session.IssuedAt, session.Expiry), ct).ConfigureAwait(false);
-                if (!saving.Accepted)
-                {
-                    return RememberResult.Unavailable;
-                }
-                rememberCurrentSession = true;
-                // The connection-change intent moved during the save and the store now reads
-                // Absent for this account. This means a logout's clear landed after the save, and
-                // the clear is honoured instead of reporting Saved.
-                if (Volatile.Read(ref connectionChangeIntent) != policyIntent && policy.ClearCompleted(scope.AccountIdentity)?.State == RememberedSessionState.Absent)
-                {
-                    // MCC accepted a clear after this save request; a later logout must win cross-process.
-                    rememberCurrentSession = false;
-                    return RememberResult.Cleared;
-                }
-                return RememberResult.Saved;
+                rememberCurrentSession = false;
+                return RememberResult.Cleared;
             }
-            return AuthenticationIsCurrent(scope) ? RememberResult.Unavailable : RememberResult.Ignored;
+            return RememberResult.Saved;
         }
         catch (InvalidOperationException)
         {
@@ -520,24 +493,16 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
         }
         catch (Exception error) when (CredentialStorageFailure(error))
         {
-            // A storage fault leaves it unclear whether the save landed. The store is re-read, and
-            // Saved is reported only when the readable material represents this exact session and
-            // the client accepts importing it.
-            if (policy is not null)
+            // A storage fault leaves it unclear whether the write landed. The store is re-read,
+            // and the choice is reported only when the store reads it back.
+            try
             {
-                try { return await policy.RecoverUncertainSaveAsync(session, ct).ConfigureAwait(false) is { State: RememberedSessionState.Readable } recovered && recovered.Material is { } material && RememberedSessionRecovery.RepresentsSession(material, session) && await client!.Accounts.ImportRememberedMaterialAsync(material, ct).ConfigureAwait(false) ? RememberResult.Saved : RememberResult.Unavailable; }
-                catch (OperationCanceledException) { throw; }
-                catch { return RememberResult.Unavailable; }
+                return await policy.ReadAsync(ct).ConfigureAwait(false) == remember
+                    ? remember ? RememberResult.Saved : RememberResult.Cleared
+                    : RememberResult.Unavailable;
             }
-            return RememberResult.Unavailable;
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch
-        {
-            return RememberResult.Unavailable;
+            catch (OperationCanceledException) { throw; }
+            catch { return RememberResult.Unavailable; }
         }
     }
 
@@ -553,10 +518,10 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
 
     private static async Task<bool> DisableRememberingAsync(AuthenticationScope scope, ManagedClient credentialClient)
     {
-        var policy = new RememberedSessionPolicy(credentialClient.GatewayBinding, scope.BackendScope);
         try
         {
-            return await policy.ClearAsync(CancellationToken.None).ConfigureAwait(false);
+            await scope.Policy.SaveAsync(false, CancellationToken.None).ConfigureAwait(false);
+            return true;
         }
         catch (InvalidOperationException)
         {
