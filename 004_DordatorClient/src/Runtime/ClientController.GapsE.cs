@@ -90,7 +90,7 @@ public sealed partial class ClientController
                 ?? await PrepareFieldAuditedConfigurationAsync(profile, settings, preparedConfiguration, token);
             var configuration = (JsonObject)ConfigurationFieldAuditPlan.Create(profile, settings, preparedConfiguration)
                 .Inputs.Single(i => i.IsEffective).Configuration.DeepClone();
-            configuration[ModuleNames.Geo] = GeoResourceSources.Resolve(configuration, settings.GeoUrls).ConfigurationMapping();
+            configuration[GeoResourceKeys.GeoResources] = GeoResourceSources.Resolve(configuration, settings.GeoUrls).ConfigurationMapping();
             if (prepareDefaultGeo)
                 await EnsureRequiredDefaultGeoAsync(configuration, settings,
                     () => CheckProfileIdentity(scope.account, scope.authentication, token), token);

@@ -578,4 +578,95 @@ public sealed partial class ClientController
         {rewriteBarrier?.Cancel();if(gateHeld)syncGate.Release();}
     }
 
+
+    /// <summary>
+    /// The request route downloads directly, bypassing any proxy, inside an app-request fence tied
+    /// to the current connection generation; other routes go through the backend.
+    /// </summary>
+    private async Task<byte[]> DownloadProviderOnRouteAsync(
+        System.Text.Json.Nodes.JsonObject source,
+        string route,
+        Uri url,
+        IReadOnlyDictionary<string, string[]> headers,
+        CancellationToken ct)
+    {
+        var content = new FetchContent();
+        if (route == ProviderRouteFetch.Request)
+        {
+            var state = new RequestProviderState(source);
+            var generation = Interlocked.Read(ref connectionGeneration);
+            await using var fence = await RuntimeProcess.EnterAppRequestAsync(
+                    BaseBackend,
+                    generation,
+                    "provider.refreshFile",
+                    rewrite.Snapshot,
+                    ownsConnection,
+                    cancellationToken: ct);
+            await backend!.WithAppRequestFenceAsync(
+                fence,
+                async () =>
+                {
+                    // Redirects are off and no proxy is used; a fresh client per fetch keeps its
+                    // handler lifetime within the fence.
+                    var direct = new HttpClient(new SocketsHttpHandler
+                    {
+                        AllowAutoRedirect = false,
+                        UseProxy = false,
+                        AutomaticDecompression = DecompressionMethods.All
+                    });
+                    try
+                    {
+                        return await state.FetchAsync(
+                            Runtime.RequestFetcherUsing(
+                                requested => direct.GetAsync(
+                                    requested,
+                                    HttpCompletionOption.ResponseHeadersRead,
+                                    ct)));
+                    }
+                    finally { direct.Dispose(); }
+                },
+                async response =>
+                {
+                    if (response.Content == null)
+                    {
+                        throw new FileNotFoundException();
+                    }
+                    // The limit is at least 1024 bytes even if MaximumStoredProfileBytes is
+                    // smaller or zero. The size is checked only after the whole body is buffered.
+                    var limit = Math.Max(1024, MaximumStoredProfileBytes);
+                    var buffer = new MemoryStream();
+                    try
+                    {
+                        await new System.Net.Http.StreamContent(response.Content)
+                            .CopyToAsync(buffer, ct);
+                    }
+                    catch (Exception transport)
+                    {
+                        buffer.Dispose();
+                        if (transport is OperationCanceledException)
+                        {
+                            throw;
+                        }
+                        throw new IOException(L.T(L.AppRequestProxyRead), transport);
+                    }
+                    if (buffer.Length > limit)
+                    {
+                        buffer.Dispose();
+                        throw new InvalidOperationException(L.T(
+                            L.FileSizeLimitExceeded));
+                    }
+                    var bytes = buffer.ToArray();
+                    buffer.Dispose();
+                    content.SetContent(
+                        bytes,
+                        response.ContentType,
+                        response.Filename);
+                });
+        }
+        else
+        {
+            await RuntimeProcess.DownloadProviderAsync(backend!, url, headers, content, ct);
+        }
+        return content.Bytes!;
+    }
 }
