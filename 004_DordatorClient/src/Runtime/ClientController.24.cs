@@ -118,12 +118,11 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         timeout.CancelAfter(TimeSpan.FromSeconds(3));
         try
         {
-            ServiceReply reply = await service.SendAsync(
-                new ServiceRequest(ServiceAction.DeviceClientInfo, ClientDeviceInfo: RuntimeInformation.OSDescription),
-                timeout.Token);
+            // The service has no operation that takes the device report (DeviceClientInfo).
+            ServiceReply reply = await RefuseServiceOperationAsync("DeviceClientInfo");
             // Success alone is not enough. The reply must also report the Stopped state, otherwise
             // it is treated as malformed.
-            if (!reply.Success || reply.State != ServiceState.Stopped)
+            if (!reply.Success || reply.State != CoreState.Stopped)
             {
                 throw new InvalidOperationException(Strings.CurrentDeviceReportMalformedMessage);
             }
@@ -171,7 +170,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 && Snapshot.IsAuthenticated
                 && !Snapshot.IsGuest
                 && CurrentAccountScope is { } scope
-                    ? profiles.FirstOrDefault(profile => scope.OwnsConfiguration(profile))
+                    ? profiles.FirstOrDefault(profile => string.Equals(profile.AccountScope, scope, StringComparison.Ordinal))
                     : null;
             if (current is null)
                 return null;

@@ -61,7 +61,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                         {
                             Logs = current.Logs
                             .Append((item.Kind == NodeDetectionEventKind.Notification
-                                ? AppLanguageManager.Instance.CurrentCode.StartsWith("zh", StringComparison.OrdinalIgnoreCase)
+                                ? L.CurrentLanguage.StartsWith("zh", StringComparison.OrdinalIgnoreCase)
                                     ? "订阅通知："
                                     : "Notification: "
                                 : string.Empty) + displayValue)
@@ -85,7 +85,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             {
                 return;
             }
-            BackendLog.Write(ex);
+            RecordOperationFailure(ex);
         }
     }
 
@@ -129,7 +129,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
     private async Task UpdatePendingOrderAsync(PanelSession session, (string, string) account, CancellationToken ct)
     {
-        RecordPage page = await backend!.OrdersPageAsync(1, 10, session, ClientMetadata.ClientKind, ct);
+        RecordPage page = await backend!.OrdersPageAsync(1, 10, session, "pending", ct);
         // The account is checked again after the await, so a result that arrives after the account
         // changed is rejected rather than shown.
         CheckDepositAccount(account, session, ct);

@@ -111,9 +111,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     {
         var page = await backend.OrdersPageAsync(1, 10, session, "pending", ct);
         // The page is rejected as an invalid reply when the total is negative, when any record's
-        // id is not 0 or 1, or when a positive total comes with no records. A bad reply throws
+        // status is not 0 or 1, or when a positive total comes with no records. A bad reply throws
         // instead of clearing the pending order.
-        if (page.Total < 0 || page.Records.Any(x => Protocol.RequiredInt64(x, "id") is not (0 or 1)) || (page.Total > 0 && page.Records.Count == 0)) throw new BackendException(BackendErrorKind.Response, L.T("response:invalid_reply"));
+        if (page.Total < 0 || page.Records.Any(x => Protocol.RequiredInt64(x, "status") is not (0 or 1)) || (page.Total > 0 && page.Records.Count == 0)) throw new BackendException(BackendErrorKind.Response, L.T("response:invalid_reply"));
         ct.ThrowIfCancellationRequested();
         Set(Snapshot with { PendingOrder = page.Records.Select(OrderSummary).FirstOrDefault() }, false);
     }

@@ -65,9 +65,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             // One three-second budget covers both the export request and the loopback connect
             // below.
             using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(3));
-            ServiceReply reply = await service.SendAsync(new ServiceRequest(
-                ServiceAction.ExportRestoration,
-                EncodedValue: "restoration"), deadline.Token);
+            // The service has no operation that hands the core's listener over (ExportRestoration),
+            // so the refusal is recorded below and the restore error is returned.
+            ServiceReply reply = await RefuseServiceOperationAsync("ExportRestoration");
             if (reply is { Success: true, State: "restored" }
                 && reply.Data is not null)
             {
@@ -171,13 +171,10 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
             try
             {
+                // Enable records the user's own setting (an earlier record is kept, so a takeover
+                // still restores what the user had) and keeps the user's bypass list.
                 await Task.Run(() =>
-                    proxy.Apply(Snapshot.Settings.MixedPort,
-                        Snapshot.Settings.SystemProxyBypass,
-                        takeover,
-                        configurationApplyUnknown,
-                        Snapshot.Settings.ProtectedSystemProxyBypass,
-                        Snapshot.Settings.SystemProxyGuard,
+                    proxy.Enable(Snapshot.Settings.MixedPort,
                         retry.Token),
                     retry.Token);
             }
@@ -322,7 +319,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 // Schedule changes apply only if nothing the request was built from has changed
                 // since; otherwise the result is stale and dropped.
                 if (!disposing && !stopping.IsCancellationRequested
-                    && admitted.Current()
+                    && IsGeoScheduleCurrent(admitted)
                     && intent == Interlocked.Read(in geoIntent)
                     && admitted.Authentication == Volatile.Read(in authenticationIntent)
                     && request.ExpectedAccountIdentity == Snapshot.AutomationAccountIdentity

@@ -143,8 +143,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     // failure here ends as Failed without touching the service.
                     if (string.IsNullOrEmpty(scope.RuntimeRevision)) throw new InvalidDataException(
                         "A public provider runtime revision is required");
-                    ConfigurationTransfer.ValidateRequest(new ServiceRequest(ServiceAction.PrepareRuntime, rebuilt,
-                        RuntimeRevision: scope.RuntimeRevision));
+                    ConfigurationTransfer.ValidateRequest(new ServiceRequest(ServiceAction.ConfigurationTransfer, rebuilt,
+                        ExpectedRuntimeRevision: scope.RuntimeRevision));
                 }
                 catch (Exception)
                 {

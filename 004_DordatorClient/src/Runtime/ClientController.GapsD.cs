@@ -71,9 +71,20 @@ public sealed partial class ClientController
             case ClientAction.CloseAllConnections:
                 await CloseConnectionsAsync(request, ct);
                 return;
-            case ClientAction.ImportProfileFile:
-                await ImportConfigurationAsync(request.Text ?? throw new InvalidOperationException(nameof(request.Text)), true, ct);
+            case ClientAction.RefreshBusinessState:
+            {
+                var session = await RequireSessionAsync(ct);
+                await RefreshBusinessStateAsync(request, session, ct);
                 return;
+            }
+            case ClientAction.ImportProfileFile:
+            {
+                var draft = await ImportConfigurationAsync(request.Text ?? throw new InvalidOperationException(nameof(request.Text)), true, ct)
+                    ?? throw new InvalidDataException(nameof(ClientAction.ImportProfileFile));
+                await SaveCoreAsync(null, draft.Configuration.ToJsonString(), draft.Summary, ProfilePreparation.ImportWarnings(draft),
+                    request.SecondaryText, null, draft.FileSources, request.ImportRequestId, null, ct);
+                return;
+            }
             case ClientAction.EditProfile:
                 await EditProfileAsync(request, ct);
                 return;

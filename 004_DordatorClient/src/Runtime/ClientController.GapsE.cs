@@ -115,4 +115,30 @@ public sealed partial class ClientController
             throw;
         }
     }
+
+    /// <summary>
+    /// Downloads a provider whose node-source names a route of the profile (a node or a group): a
+    /// detection core of its own is started with only what that route needs, and the provider is
+    /// read through that core's proxy port as providers are downloaded otherwise. The core is
+    /// disposed on every path.
+    /// </summary>
+    private async Task<byte[]> DownloadProviderOnRouteAsync(
+        JsonObject source,
+        string route,
+        Uri url,
+        IReadOnlyDictionary<string, string[]> headers,
+        CancellationToken ct)
+    {
+        var projection = ProviderBootstrap.Project(source, route);
+        var core = nodeDetectionCoreFactory.Create(Guid.NewGuid());
+        try
+        {
+            await core.StartRouteAsync(projection, route, ct);
+            using var handler = ResourceReadHandler.CreateHandler(
+                new SubscriptionRoute(SubscriptionRouteKind.Local, core.ProxyPort));
+            return await new ProviderDownload { owner = this, url = url, headers = headers, ct = ct }
+                .DownloadAsync(handler);
+        }
+        finally { await core.DisposeAsync(); }
+    }
 }

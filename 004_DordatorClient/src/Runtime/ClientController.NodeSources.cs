@@ -187,6 +187,6 @@ public sealed partial class ClientController
     /// </summary>
     private ProviderRouteFetch? ProviderTransport =>
         providerBytesFetcher == null && providerFetcher == null
-            ? new((source, route, url, headers, ct) => ReadResourceAsync(url, headers, route, source, ct))
+            ? new(DownloadProviderOnRouteAsync)
             : null;
 }

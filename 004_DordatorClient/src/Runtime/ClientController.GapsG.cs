@@ -1,0 +1,97 @@
+using System.IO;
+using System.Text;
+using Dordator.Client.Backend;
+using Dordator.Client.Localization;
+using Dordator.Client.UI;
+using Dordator.Shared;
+
+namespace Dordator.Client.Runtime;
+
+public sealed partial class ClientController
+{
+    /// <summary>
+    /// Reads a profile file chosen for import (a fully qualified path, within the profile size
+    /// limit, strict UTF-8) and parses it: a manual import reads share links leniently (see
+    /// ProfilePreparation.ParseManualImport), any other import strictly. The draft goes to
+    /// <paramref name="found"/>; the text read is returned.
+    /// </summary>
+    private async Task<string> InternalImportConfigurationAsync(string file, bool manual, Action<ManualImportDraft> found,
+        CancellationToken ct)
+    {
+        var text = new UTF8Encoding(false, true).GetString(await PortableProfileArchive.ReadAsync(file, ct));
+        ct.ThrowIfCancellationRequested();
+        if (manual)
+            found(ProfilePreparation.ParseManualImport(text));
+        else
+        {
+            var configuration = ProfilePreparation.ParseImport(text);
+            found(new ManualImportDraft(configuration, new ManualShareSummary(
+                (configuration[ProfilePreparation.ProxiesField] as System.Text.Json.Nodes.JsonArray)?.Count ?? 0, 0, [], false)));
+        }
+        return text;
+    }
+
+    /// <summary>
+    /// The refusal of a request the service (001, ServiceHost) has no operation for: the client
+    /// code that would send it can't work, so it stops here and says which operation is missing.
+    /// </summary>
+    private static NotSupportedException ServiceOperationMissing(string operation) =>
+        new($"The Dordator service has no '{operation}' operation.");
+
+    /// <summary>The same refusal where the code awaits the service's reply.</summary>
+    private static Task<ServiceReply> RefuseServiceOperationAsync(string operation) =>
+        Task.FromException<ServiceReply>(ServiceOperationMissing(operation));
+
+    /// <summary>
+    /// The account a deposit is for: the session's account binding and the account identity the
+    /// client shows. A guest or a signed-out client has none. Deposits go through the billing
+    /// stand-in (Backend/PanelBilling.cs), whose orders stay unpaid.
+    /// </summary>
+    private (string Binding, string Identity) RequireDepositAccount(PanelSession session)
+    {
+        if (!Snapshot.IsAuthenticated || Snapshot.IsGuest || string.IsNullOrEmpty(Snapshot.AutomationAccountIdentity))
+            throw new InvalidOperationException(L.T("Sign in to an account to make a deposit."));
+        return (session.AccountBinding, Snapshot.AutomationAccountIdentity);
+    }
+
+    /// <summary>Throws once the session or the shown account is no longer the one the deposit was prepared for.</summary>
+    private void CheckDepositAccount((string Binding, string Identity) account, PanelSession session, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        if (!ReferenceEquals(accountSession, session)
+            || account != (session.AccountBinding, Snapshot.AutomationAccountIdentity))
+            throw new BackendException(BackendErrorKind.IdentityMismatch, L.T("ApiError.AccountSessionMismatch"));
+    }
+
+    /// <summary>
+    /// Reads the account's pending order (see UpdatePendingOrderAsync); an unpaid one blocks a new
+    /// deposit until it is paid or cancelled.
+    /// </summary>
+    private async Task ReadDepositBlockingOrderAsync((string Binding, string Identity) account, PanelSession session, CancellationToken ct)
+    {
+        await UpdatePendingOrderAsync(session, account, ct);
+        if (Snapshot.PendingOrder is { CanCancel: true })
+            throw new InvalidOperationException(L.T("An unpaid order must be paid or cancelled before a deposit."));
+    }
+
+    /// <summary>After an order completes: the purchase account (plan, balance) and the order list again.</summary>
+    private async Task RefreshBusinessStateAsync(ClientRequest request, PanelSession session, CancellationToken ct)
+    {
+        await RefreshPurchaseAccountAsync(session, ct);
+        await RefreshOrdersAsync(ct);
+    }
+
+    /// <summary>
+    /// Whether nothing a geo schedule was built from has drifted since: settings, account, account
+    /// scope, backend, session, sign-in state, authentication intent and connection generation
+    /// (the checks the automatic geo run makes before it starts).
+    /// </summary>
+    private bool IsGeoScheduleCurrent(GeoSchedule schedule) =>
+        schedule.Settings == Snapshot.Settings
+        && string.Equals(schedule.Account, Snapshot.AutomationAccountIdentity, StringComparison.Ordinal)
+        && string.Equals(schedule.AccountScope, CurrentAccountScope, StringComparison.Ordinal)
+        && ReferenceEquals(schedule.Backend, backend) && ReferenceEquals(schedule.Session, accountSession)
+        && (schedule.Authenticated, schedule.Guest, schedule.Email) == (Snapshot.IsAuthenticated, Snapshot.IsGuest, Snapshot.Email)
+        && schedule.Authentication == Volatile.Read(ref authenticationIntent)
+        && schedule.Generation == Interlocked.Read(ref connectionGeneration);
+}
