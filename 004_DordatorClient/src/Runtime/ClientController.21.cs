@@ -43,7 +43,7 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
                     // This uses stopping.Token rather than ct, so cancelling the refresh cannot
                     // cut a live apply off midway. ct is checked only just before the apply
                     // starts.
-                    if (!await ApplyLiveConfigurationAsync(runtimeRevision, geo.Source,
+                    if (!await ApplyLiveConfigurationAsync(runtimeRevision, geo.Configuration,
                         geo, stopping.Token))
                     {
                         Set(Snapshot with { Notice = L.T(Dordator.Client.UI.BoundText.VrgCertificateSnapshotRefreshFailed) },
@@ -85,7 +85,7 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
                     }
                     RestoreRuntimeIntervals(previousManaged ?? stored, savedProfile);
                     InvalidateLatency(savedProfile.Id, true);
-                    SetLatencySources(geo.Source);
+                    SetLatencySources(geo.Configuration);
                     InitializeProviderIntervals(savedProfile,
                         Snapshot.Settings,
                         ProfilePreparation.PrepareSource(savedProfile,
@@ -102,9 +102,8 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
                 // From here the old connection may already be gone, so any failure, including
                 // cancellation, must go through recovery.
                 expectedProviderTransition = true;
-                await DisconnectAsync(stopping.Token, force: false,
-                    preserveProviderAuthority: providerRefresh,
-                    cancelLogicalMonitor: providerRefresh);
+                await DisconnectAsync(stopping.Token, manual: false,
+                    keepSavedSubscription: providerRefresh);
                 if (providerRefresh)
                     RestoreRunningSubscription(stored);
                 validation.CheckGeoCommit();

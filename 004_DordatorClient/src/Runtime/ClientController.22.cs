@@ -20,7 +20,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // validation loop and defaultGeoWarnings below always have at least one entry.
         if (importedProfiles.Length == 0)
         {
-            importedProfiles = [new StoredProfile(L.T(LanguageKeys.NewProfileName), L.T(LanguageKeys.NewProfileName), AccountIdentity.CreatePortable(), null, false, null, DateTimeOffset.MinValue)];
+            importedProfiles = [new StoredProfile(L.T(LanguageKeys.NewProfileName), L.T(LanguageKeys.NewProfileName), "", null!, false, null!, DateTimeOffset.MinValue)];
         }
         using var validations = new SaveConfigurationValidations();
         Action checkFields = CaptureFieldAuditCommitGuard(ct);
@@ -32,7 +32,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         void checkAuditCommit()
         {
             checkFields();
-            lock (indexDownloadCoordinator.IntentSync)
+            lock (disposalLock)
             {
                 if (geoGeneration != Interlocked.Read(ref geoIntent) || semanticGeneration != Interlocked.Read(ref semanticValidationIntent))
                 {
@@ -137,8 +137,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             try
             {
                 await RestorePortableRecordAsync(
-                    recovery, CancellationToken.None, importedRewriteApplied, rewriteSettingsApplied,
-                    preferencesApplied, committed, folderPublicationApplied);
+                    recovery, CancellationToken.None, restoreData: importedRewriteApplied, restoreSettings: rewriteSettingsApplied,
+                    restoreState: preferencesApplied, mutateLive: committed, restoreLaunchJournal: folderPublicationApplied);
             }
             catch (Exception)
             {
@@ -162,9 +162,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     public async Task<string[]> SaveProfileAsync(StoredProfile previous, StoredProfile updated, CancellationToken ct)
     {
         // This value is captured before the awaits.
-        int authenticationIntent = Volatile.Read(ref this.authenticationIntent);
-        AppSettings settings = Snapshot.Settings;
-        AccountIdentity identity = Snapshot.AutomationAccountIdentity;
+        long authenticationIntent = Volatile.Read(ref this.authenticationIntent);
+        ClientSettings settings = Snapshot.Settings;
+        string identity = Snapshot.AutomationAccountIdentity;
         Action checkAuditCommit = CaptureFieldAuditCommitGuard(ct);
         ProfilePreparation.ValidateForSave(updated, settings);
         using SaveConfigurationValidation validation = await ValidateProfileForSaveAsync(updated, settings, ct);

@@ -22,7 +22,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         var batchCancellation = batch.Token;
         var selections = new List<(StoredProfile Profile, CancellationTokenSource Cancellation)>();
         var acquiredAutomaticGate = false;
-        var accountScope = (CurrentAccountScope?)null;
+        var accountScope = (string?)null;
         var authenticated = false;
         var guest = false;
         try
@@ -50,7 +50,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     try { await darwinTrust.WaitAsync(batchCancellation); }
                     catch (Exception ex) when (!batchCancellation.IsCancellationRequested)
                     {
-                        throw new InvalidOperationException(T("subscription_trust_wait_failed"), ex);
+                        throw new InvalidOperationException(Tr("subscription_trust_wait_failed"), ex);
                     }
                 }
             }
@@ -73,7 +73,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     RequireKnownConfiguration();
                 }
                 if (!automatic && cleanupPending && !ownsConnection)
-                    throw new InvalidOperationException(T("legacy_cleanup_required"));
+                    throw new InvalidOperationException(Tr("legacy_cleanup_required"));
                 if (!loaded || disposing || proxyRecoveryMutation || Snapshot.PortableRecoveryRequired ||
                     Snapshot.FolderSyncBusy || (automatic && testing) ||
                     cleanupPending && !ownsConnection ||

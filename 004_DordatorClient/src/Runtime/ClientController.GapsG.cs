@@ -94,4 +94,69 @@ public sealed partial class ClientController
         && (schedule.Authenticated, schedule.Guest, schedule.Email) == (Snapshot.IsAuthenticated, Snapshot.IsGuest, Snapshot.Email)
         && schedule.Authentication == Volatile.Read(ref authenticationIntent)
         && schedule.Generation == Interlocked.Read(ref connectionGeneration);
+
+    /// <summary>
+    /// A saved subscription applied to the running core: .21's UpdateProfileAsync, which does this
+    /// job, with its parameters in the order its callers use (restorePlan is its providerRefresh).
+    /// </summary>
+    private Task<ProfileRefreshOutcome> ApplySavedSubscriptionAsync(StoredProfile profile,
+        Func<StoredProfile, Task<string>> prepare, CancellationToken ct, bool restorePlan = false,
+        StoredProfile? previous = null) =>
+        UpdateProfileAsync(profile, previous, ct, restorePlan, prepare);
+
+    /// <summary>
+    /// Hands the provider interval schedule from one revision of a profile to another: a schedule
+    /// kept for <paramref name="from"/> is kept for <paramref name="to"/> (intervals and next
+    /// attempts unchanged); a schedule for any other profile is left alone.
+    /// </summary>
+    private void RestoreRuntimeIntervals(StoredProfile? from, StoredProfile to)
+    {
+        lock (nodeSourceRefreshLock)
+            if (from is not null && providerIntervalProfile == from)
+                providerIntervalProfile = to;
+    }
+
+    /// <summary>
+    /// Puts back what a portable import changed, from its recovery record: the profile list
+    /// (<paramref name="restoreData"/>), the rewrite settings (<paramref name="restoreSettings"/>),
+    /// the preferences (<paramref name="restoreState"/>: selected profile, guest, settings, quick
+    /// start, node detection options) and the folder publication file the next launch's folder
+    /// sync reads (<paramref name="restoreLaunchJournal"/>: the earlier file written back, or the
+    /// imported one removed). With <paramref name="mutateLive"/> the in-memory profiles and
+    /// snapshot take the recorded values too. The record is then marked done and removed.
+    /// </summary>
+    private async Task RestorePortableRecordAsync(PortableRecoveryRecord record, CancellationToken ct,
+        bool restoreSettings, bool restoreData, bool restoreState, bool restoreLaunchJournal, bool mutateLive)
+    {
+        if (restoreData)
+            await repository.SaveAsync(record.Profiles, ct);
+        if (restoreSettings)
+            await rewrite.SaveSettingsAsync(record.Rewrite, ct);
+        var restored = Snapshot with
+        {
+            ProfileId = record.ProfileId,
+            IsGuest = record.IsGuest,
+            Settings = record.Settings,
+            Rewrite = record.Rewrite,
+            QuickStartCompleted = record.QuickStartCompleted,
+            NodeDetectionOptions = record.NodeDetectionOptions ?? Snapshot.NodeDetectionOptions
+        };
+        if (restoreState)
+            await SavePreferencesAsync(ct, record.QuickStartCompleted, restored);
+        if (restoreLaunchJournal && record.HasFolderPublication)
+        {
+            if (record.PreviousFolderPublication is { } previous)
+                await PortableProfileArchive.WriteAsync(FolderPublicationPath, previous, ct);
+            else if (File.Exists(FolderPublicationPath))
+                File.Delete(FolderPublicationPath);
+        }
+        if (mutateLive)
+        {
+            profiles = record.Profiles.ToList();
+            Set(restored);
+            UpdateProfiles();
+        }
+        await SavePortableRecoveryAsync(record with { Committed = true }, ct);
+        TryDeleteCommittedPortableRecovery();
+    }
 }

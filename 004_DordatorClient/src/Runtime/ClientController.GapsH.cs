@@ -123,4 +123,53 @@ public sealed partial class ClientController
         Set(Snapshot with { CreatedOrderId = order.Verification, Coupon = null }, false);
         await RefreshOrdersAsync(ct, deferSessionRevocation: true).ConfigureAwait(false);
     }
+
+    /// <summary>
+    /// Runs a panel read for the account workspace: the scope (and the session, when given) must
+    /// be current before the read and the scope again after it, so a read that a sign-out or an
+    /// account switch overtook is dropped. The workspace gate that .3 queued reads behind exists
+    /// nowhere; reads are not queued.
+    /// </summary>
+    private async Task<T> WorkspaceReadAsync<T>(bool releaseForRead, Func<Task<T>> fetch, AuthenticationScope? scope,
+        CancellationToken ct, PanelSession? expectedSession = null)
+    {
+        if (scope is not null) CheckAuthentication(scope, ct);
+        if (expectedSession is not null && !ReferenceEquals(expectedSession, accountSession))
+            throw new InvalidOperationException(L.T("Sign in first."));
+        T value = await fetch().ConfigureAwait(false);
+        if (scope is not null) CheckAuthentication(scope, ct);
+        return value;
+    }
+
+    /// <summary>The account workspace is ready once the account's node profile is loaded
+    /// (.41 RefreshManagedAccountNodesAsync sets IsAccountReady).</summary>
+    private async Task EnsureAccountWorkspaceReadyAsync(CancellationToken ct, bool backgroundLogin = false)
+    {
+        if (backend is null || Snapshot.IsAccountReady) return;
+        await RefreshManagedAccountNodesAsync(ct).ConfigureAwait(false);
+    }
+
+    /// <summary>The plans for purchase, with the requested one (.42 RefreshAccountPlansAsync).</summary>
+    private Task LoadPurchaseContextAsync(string? selectedId, CancellationToken ct) =>
+        RefreshAccountPlansAsync(selectedId is null ? null : Number(selectedId), ct);
+
+    private Task RefreshPlansAsync(CancellationToken ct, long? selectedId = default) =>
+        RefreshAccountPlansAsync(selectedId, ct);
+
+    /// <summary>A plan's rows for each billing period (.37 CreatePlanItems).</summary>
+    private IEnumerable<PlanItem> PresentPlan(JsonElement plan, PanelAccount? account) =>
+        CreatePlanItems(plan, account!);
+
+    /// <summary>The unpaid order that blocks a new purchase (.40 RefreshPendingOrderAsync: PendingOrder).</summary>
+    private Task RefreshBlockingOrderAsync(PanelSession session, CancellationToken ct) =>
+        RefreshPendingOrderAsync(session, ct);
+
+    private Task LoadCommissionStateAsync(PanelSession session, CancellationToken ct) =>
+        LoadCommissionsAsync(session, ct);
+
+    private Task<long?> LoadCommissionBalanceAsync(PanelSession session, CancellationToken ct) =>
+        RefreshCommissionSummaryAsync(session, ct);
+
+    private Task<WithdrawalOptions> LoadWithdrawalOptionsAsync(PanelSession session, CancellationToken ct) =>
+        RefreshWithdrawalAsync(session, ct);
 }

@@ -667,7 +667,18 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
         if (accountSession is { } session && ReferenceEquals(backend, client) && AuthenticationIsCurrent(new AuthenticationScope(client, ticket, Snapshot.AutomationAccountIdentity, new RememberedSessionPolicy(directory, backendScope ?? client.GatewayBinding))))
         {
             // Still accepted by the service; only a verification attempt is coalesced and time-bounded.
-            try { return await RefreshAccountSessionAsync(client, session, ct).ConfigureAwait(false); }
+            try
+            {
+                PanelSession refreshed = await RefreshAccountSessionAsync(client, session, ct).ConfigureAwait(false);
+                // The panel client keeps the refreshed session (ManagedClient adopts it); it becomes
+                // the held one too while the same sign-in is current, so the readers that compare a
+                // session with accountSession (ReferenceEquals) accept it.
+                if (ReferenceEquals(accountSession, session) && ticket == Volatile.Read(ref authenticationIntent))
+                {
+                    accountSession = refreshed;
+                }
+                return refreshed;
+            }
             catch (PanelRequestException error) when (!deferSessionRevocation && error.Kind == PanelFailureKind.Authentication)
             {
                 InvalidateAuthenticationIntent();
@@ -717,7 +728,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
     {
         JsonObject configuration = ProfileRepository.Parse(candidate.Content);
         ProfilePreparation.CheckManagedSubscriptionSource(configuration);
-        OfflineNodeInventory.Metadata discovered = OfflineNodeInventory.Build(candidate, settings, [], live: null).Metadata;
+        OfflineNodeInventory.Metadata discovered = OfflineNodeInventory.Build(candidate, settings, new Dictionary<string, string>(), live: null).Metadata;
         // No targets while every provider is resolved or in the given status means the
         // configuration has no nodes at all, which is rejected as invalid data.
         if (discovered.Targets.Length == 0 && discovered.Providers.All(static provider =>
