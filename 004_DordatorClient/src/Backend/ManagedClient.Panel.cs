@@ -253,6 +253,11 @@ internal sealed partial class ManagedClient
         await SendAsync(HttpMethod.Post, "/user/ticket/withdraw", await RequireSessionAsync(ct).ConfigureAwait(false), null,
             new Dictionary<string, object?> { ["withdraw_method"] = method, ["withdraw_account"] = account }, ct).ConfigureAwait(false);
 
+    /// <summary>Moves commission (in cents) to the account balance.</summary>
+    internal async Task<JsonElement> TransferCommissionAsync(PanelSession current, long amountCents, CancellationToken ct) =>
+        await SendAsync(HttpMethod.Post, "/user/transfer", current, null,
+            new Dictionary<string, object?> { ["transfer_amount"] = amountCents }, ct).ConfigureAwait(false);
+
     // ---- plans and orders ----
 
     internal async Task<IReadOnlyList<JsonElement>> PlansAsync(PanelSession? current, long? id = null, CancellationToken ct = default)

@@ -137,8 +137,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             try
             {
                 await RestorePortableRecordAsync(
-                    recovery, CancellationToken.None, restoreData: importedRewriteApplied, restoreSettings: rewriteSettingsApplied,
-                    restoreState: preferencesApplied, mutateLive: committed, restoreLaunchJournal: folderPublicationApplied);
+                    recovery, CancellationToken.None, importedRewriteApplied, rewriteSettingsApplied,
+                    preferencesApplied, committed, folderPublicationApplied);
             }
             catch (Exception)
             {

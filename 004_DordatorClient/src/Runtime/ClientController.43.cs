@@ -97,8 +97,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // show a stale outcome.
         Set(Snapshot with { LastCommissionMutation = null });
         RequireCommissionAccount();
-        var selected = Required(method, Snapshot.WithdrawalMethodUnavailableDescription);
-        var recipient = Required(account, Snapshot.WithdrawalRecipientUnavailableDescription).Trim();
+        var selected = Required(method, "withdrawal method");
+        var recipient = Required(account, "withdrawal account").Trim();
         var scope = CaptureAuthentication(backend);
         var options = await LoadWithdrawalOptionsAsync(session, ct);
         CheckAuthentication(scope, ct);
@@ -119,8 +119,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             throw new InvalidOperationException(L.T("runtime.withdrawal_minimum_required"));
         await MutateCommissionAsync(
             CommissionMutationKind.Withdrawal,
-            () => BalancesService.WithdrawCommissionAsync(
-                backend!,
+            () => backend!.SubmitCommissionWithdrawalAsync(
                 selected,
                 recipient,
                 ct),
@@ -170,8 +169,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // loaded yet; otherwise the current snapshot value is the fallback.
         if (nodeDetectionOptions == null && !loaded)
         {
-            var persisted = await PreferencesStore
-                .LoadAsync<Preferences>(PreferencesDirectory, cancellationToken);
+            var persisted = await ReadPreferencesAsync(
+                Path.Combine(PreferencesDirectory, SettingsFile), cancellationToken);
             nodeDetectionOptions = persisted?.NodeDetectionOptions;
         }
         nodeDetectionOptions = ValidateNodeDetectionOptions(nodeDetectionOptions ?? Snapshot.NodeDetectionOptions);

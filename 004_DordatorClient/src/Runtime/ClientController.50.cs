@@ -22,12 +22,12 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // the expected automation context does not name an existing group.
         bool globalPicker = Snapshot.Settings.Mode == ProxyRouteModes.Enhanced
             && group?.Name == ProxyRouteModes.GroupName
-            && (request.ExpectedAutomationContext is null || !groups.Any(item => string.Equals(item.Name, request.ExpectedAutomationContext, StringComparison.Ordinal)));
+            && (request.ExpectedAutomationContext?.Group is not { } contextGroup || !groups.Any(item => string.Equals(item.Name, contextGroup, StringComparison.Ordinal)));
         if (group is null) throw new InvalidOperationException(T(NODE_NOT_AVAILABLE));
 
         IReadOnlyList<(NodeItem, GlobalNodePicker.Route)> options = globalPicker
             ? GlobalNodePicker.Options(Snapshot, group)
-            : Snapshot.Nodes.Where(node => node.Group == group.Name).Select(node => (node, GlobalNodePicker.RouteFor(node))).ToArray();
+            : Snapshot.Nodes.Where(node => node.Group == group.Name).Select(node => (node, new GlobalNodePicker.Route(group, node.Name, null))).ToArray();
         // Taking two is enough to tell a unique name from a duplicate; any count other than one
         // rejects the request.
         var matches = options.Where(option => option.Item1.Name == request.Text).Take(2).ToArray();

@@ -117,46 +117,48 @@ public sealed partial class ClientController
     }
 
     /// <summary>
-    /// Puts back what a portable import changed, from its recovery record: the profile list
-    /// (<paramref name="restoreData"/>), the rewrite settings (<paramref name="restoreSettings"/>),
-    /// the preferences (<paramref name="restoreState"/>: selected profile, guest, settings, quick
-    /// start, node detection options) and the folder publication file the next launch's folder
-    /// sync reads (<paramref name="restoreLaunchJournal"/>: the earlier file written back, or the
-    /// imported one removed). With <paramref name="mutateLive"/> the in-memory profiles and
-    /// snapshot take the recorded values too. The record is then marked done and removed.
+    /// Puts back what a portable import changed, from its recovery record: .43's RestoreRecordAsync,
+    /// which does this job, under the parameter names and order its callers use. In order: the
+    /// profile list, the rewrite settings, the preferences, the launch journal (the recovery record
+    /// itself, marked not done again first when the import had already committed it) and the
+    /// folder publication that sync partners see.
     /// </summary>
-    private async Task RestorePortableRecordAsync(PortableRecoveryRecord record, CancellationToken ct,
-        bool restoreSettings, bool restoreData, bool restoreState, bool restoreLaunchJournal, bool mutateLive)
+    private Task RestorePortableRecordAsync(PortableRecoveryRecord record, CancellationToken ct,
+        bool restoreData, bool restoreSettings, bool restoreState, bool restoreLaunchJournal, bool mutateLive) =>
+        RestoreRecordAsync(record, resetMarker: restoreLaunchJournal, restoreProfiles: restoreData,
+            restoreRewrite: restoreSettings, restorePreferences: restoreState, restorePublication: mutateLive, ct);
+
+    /// <summary>
+    /// The publisher's release configuration read without a session (a public panel client on the
+    /// resolved gateways): .Events' LoadBackendErrorsAsync, which does this job, in the parameter
+    /// order its callers use.
+    /// </summary>
+    private Task<System.Text.Json.JsonElement> ReadPublisherReleaseAsync(ClientIdentity identity, CancellationToken ct,
+        bool loadErrorMessages) => LoadBackendErrorsAsync(identity, loadErrorMessages, ct);
+
+    /// <summary>The release configuration the update manager checks against, for this client's identity.</summary>
+    private Task<System.Text.Json.JsonElement> RefreshPublisherReleaseAsync(CancellationToken ct) =>
+        ReadPublisherReleaseAsync((backendDiscovery ?? throw new InvalidOperationException(L.T("Busy.Client"))).Identity, ct, false);
+
+    /// <summary>Moves <paramref name="amount"/> cents of commission to the account balance through the panel.</summary>
+    private Task<System.Text.Json.JsonElement> SendCommissionTransferAsync(PanelSession session, long amount, CancellationToken ct) =>
+        (backend ?? throw new InvalidOperationException(L.T("Busy.Client"))).TransferCommissionAsync(session, amount, ct);
+
+    /// <summary>
+    /// The core's proxy providers with their nodes' latency history (the core's /providers/proxies
+    /// API through the service; the probe core's when <paramref name="probeId"/> is given). Null
+    /// when the configuration declares no providers, or when the service does not answer it: the
+    /// history is then simply not imported.
+    /// </summary>
+    private async Task<System.Text.Json.Nodes.JsonObject?> ReadLatencyProvidersAsync(string configuration, string? probeId,
+        CancellationToken ct)
     {
-        if (restoreData)
-            await repository.SaveAsync(record.Profiles, ct);
-        if (restoreSettings)
-            await rewrite.SaveSettingsAsync(record.Rewrite, ct);
-        var restored = Snapshot with
-        {
-            ProfileId = record.ProfileId,
-            IsGuest = record.IsGuest,
-            Settings = record.Settings,
-            Rewrite = record.Rewrite,
-            QuickStartCompleted = record.QuickStartCompleted,
-            NodeDetectionOptions = record.NodeDetectionOptions ?? Snapshot.NodeDetectionOptions
-        };
-        if (restoreState)
-            await SavePreferencesAsync(ct, record.QuickStartCompleted, restored);
-        if (restoreLaunchJournal && record.HasFolderPublication)
-        {
-            if (record.PreviousFolderPublication is { } previous)
-                await PortableProfileArchive.WriteAsync(FolderPublicationPath, previous, ct);
-            else if (File.Exists(FolderPublicationPath))
-                File.Delete(FolderPublicationPath);
-        }
-        if (mutateLive)
-        {
-            profiles = record.Profiles.ToList();
-            Set(restored);
-            UpdateProfiles();
-        }
-        await SavePortableRecoveryAsync(record with { Committed = true }, ct);
-        TryDeleteCommittedPortableRecovery();
+        if (System.Text.Json.Nodes.JsonNode.Parse(configuration)?[ProviderSections.ProviderSets]
+            is not System.Text.Json.Nodes.JsonObject { Count: > 0 })
+            return null;
+        var reply = await service.SendAsync(new ServiceRequest(probeId is null ? ServiceAction.CoreGet : ServiceAction.ProbeGet,
+            Path: "/providers/proxies", ProbeId: probeId), ct);
+        if (!reply.Success || reply.Data is null) return null;
+        return System.Text.Json.Nodes.JsonNode.Parse(reply.Data)?["providers"] as System.Text.Json.Nodes.JsonObject;
     }
 }

@@ -22,6 +22,8 @@ public sealed class AutomationContext
     readonly string? targetProfileId;
     public string Summary { get; }
     public string Detail { get; }
+    /// <summary>The group an automation Select command names; null for other commands.</summary>
+    internal string? Group => command?.Group;
 
     AutomationContext(ClientSnapshot state, AutomationCommand? command, string? targetProfileId, string summary, string detail)
     {
