@@ -135,7 +135,11 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         JsonObject Declaration,
         TimeSpan Interval,
         DateTimeOffset? FetchedAt,
-        DateTimeOffset NextAttempt);
+        DateTimeOffset NextAttempt)
+    {
+        /// <summary>Whether a refresh of this source is running; nothing marks an entry in flight yet (false).</summary>
+        public bool InFlight { get; init; }
+    }
 
     // Owns a named profile's immutable protocol inputs.
     private sealed partial record NodeSourceScope(

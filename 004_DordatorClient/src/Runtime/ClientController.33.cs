@@ -26,7 +26,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     private async Task<ProfileRefreshOutcome> RefreshManagedAfterSaveAsync(bool selectForWorkspace, bool releaseForSources, Action checkAuditCommit, string content, PanelSubscription subscription, CancellationToken ct, bool reportNodeCount)
     {
         checkAuditCommit();
-        var profileId = ProfileIdentity.ManagedAccountScope(CurrentAccountScope);
+        var profileId = ManagedProfileId(CurrentAccountScope);
         var existing = profiles.FirstOrDefault(p => p.Id == profileId);
         var candidate = new StoredProfile(profileId, subscription.Name, content, null, true, CurrentAccountScope, DateTimeOffset.UtcNow) { Chains = existing?.Chains ?? [] };
         // The managed profile becomes the selection when asked to, when nothing is selected yet,
@@ -41,7 +41,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             var scope = CaptureAuthentication(backend);
             try
             {
-                refreshedNodeMetadata = await WorkspaceReadAsync(releaseForSources, () => backend!.GetNodeInventoryAsync(subscription.Id, ct), scope, ct);
+                refreshedNodeMetadata = await WorkspaceReadAsync(releaseForSources, () => CaptureDownloadedSourceMetadataAsync(candidate, Snapshot.Settings, ct), scope, ct);
             }
             catch (Exception ex) when (ex is not OperationCanceledException && AuthenticationIsCurrent(scope))
             {
@@ -65,7 +65,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             {
                 var applyScope = CaptureAuthentication(backend);
                 var applied = await WorkspaceReadAsync(releaseForSources,
-                    () => backend!.SetConfigurationAsync(content, persistedSelection, null, ct), applyScope, ct).ConfigureAwait(false);
+                    () => PrepareRuntimeAsync(profile, Snapshot.Settings, ct), applyScope, ct).ConfigureAwait(false);
                 // The retired-credential flag is cleared only when this profile is selected and
                 // the backend reports configuration safety status.
                 if (persistedSelection && backend?.ProtocolCapabilities.HasFlag(ProtocolProofCapabilities.ConfigurationSafetyStatus) == true)
@@ -77,7 +77,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 await accountSubscription(true, ct);
             return outcome;
         }
-        var saved = await SaveSubscriptionSourceAsync(existing, candidate, checkAuditCommit, ct);
+        var saved = await SaveProfileAsync(existing, candidate, checkAuditCommit, ct);
         PublishManagedInventory(saved, refreshedNodeMetadata);
         Set(Snapshot with
         {
@@ -101,7 +101,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             {
                 var applyScope = CaptureAuthentication(backend);
                 var applied = await WorkspaceReadAsync(releaseForSources,
-                    () => backend!.SetConfigurationAsync(content, persistedSelection, null, ct), applyScope, ct).ConfigureAwait(false);
+                    () => PrepareRuntimeAsync(profile, Snapshot.Settings, ct), applyScope, ct).ConfigureAwait(false);
                 if (persistedSelection && backend?.ProtocolCapabilities.HasFlag(ProtocolProofCapabilities.ConfigurationSafetyStatus) == true)
                     WorkspaceCredentialRetiredSinceHistory = false;
                 return applied;

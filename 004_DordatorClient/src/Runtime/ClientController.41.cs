@@ -183,7 +183,7 @@ namespace Dordator.Client.Runtime
 			}
 			CheckAuthentication(authentication, ct);
 			commitGuard();
-			var profileOutcome = await ImportManagedProfileContentAsync(subscription, content, ct, commitGuard, false, true, true);
+			var profileOutcome = await RefreshManagedAfterSaveAsync(false, true, commitGuard, content, subscription, ct, true);
 			CheckAuthentication(authentication, ct);
 			Set(Snapshot with { IsAccountReady = true, AccountNodeSyncFailed = false, AccountNodeSyncIssue = null, AccountNodeSyncDetail = null, AccountNodeUpdateOutcome = profileOutcome });
 		}

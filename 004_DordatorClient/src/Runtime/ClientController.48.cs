@@ -94,7 +94,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                                      (automatic || profile.Id != ProfileStorage.StartingProfileId) &&
                                      (automatic || profile.Id != ProfileStorage.CurrentProfileId) &&
                                      (automatic || profile.Id != ProfileStorage.CurrentNodeProfileId) &&
-                                     (automatic || profile.SubscriptionUrl is null) &&
+                                     (automatic || string.IsNullOrEmpty(profile.SourceUrl)) &&
                                      (all || !Snapshot.ProfileRefreshResults.Any(result => result.ProfileId == profile.Id)) &&
                                      (all || !Snapshot.RefreshingProfileIds.Contains(profile.Id)) &&
                                      (all || !cancelledQueuedProfiles.Contains(profile.Id)) &&
@@ -105,7 +105,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                                      result.Outcome is ProfileRefreshOutcome.RequiresRepairImport &&
                                      profile.Subscription?.KeyGenerationKind == SubscriptionKeyGenerationKind.ServerKey))) &&
                                      (automatic ?
-                                     Snapshot.ProfileRefreshResult(profile.Id)?.Outcome != ProfileRefreshOutcome.ManagedOwnership &&
+                                     Snapshot.ProfileRefreshResults.LastOrDefault(result => result.ProfileId == profile.Id)?.Outcome != ProfileRefreshOutcome.ManagedOwnership &&
                                      (ProfileSubscriptionDue(profile, managedSeconds, now) ||
                                       cancelledQueuedProfiles.Contains(profile.Id)) :
                                       !cancelledQueuedProfiles.Contains(profile.Id)))

@@ -13,6 +13,8 @@ public sealed record StoredProfile(
 {
     /// <summary>Subscription bytes accepted for a background refresh but not yet applicable.</summary>
     internal string? PendingSubscriptionContent { get; init; }
+    /// <summary>The subscription record of another storage model (its key generation); this one keeps none.</summary>
+    internal StoredSubscription? Subscription => null;
     /// <summary>Internal apply path: promotes an already-awaited refresh while preserving
     /// this object's consistent metadata snapshot.</summary>
     internal StoredProfile SavedSource() =>

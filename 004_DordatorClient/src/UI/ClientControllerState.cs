@@ -214,6 +214,10 @@ public enum ProfileRefreshOutcome
     RecoveryFailed,
     Cancelled,
     SavedNotApplied,
+    // Outcomes .48's refresh batch tests for (another storage model's); no path here produces them yet.
+    DeletedByUser,
+    ManagedOwnership,
+    RequiresRepairImport,
 }
 
 public enum NodeSourceRefreshOutcome

@@ -57,6 +57,8 @@ internal static class SB
 
 internal static class Constants
 {
+    /// <summary>The earlier client settings file in the preferences folder (no file here names it; the plain name .40 implies).</summary>
+    internal const string LegacyClientSettingsFile = "settings.json";
     internal static class Strings
     {
         internal const string aC = nameof(aC);
