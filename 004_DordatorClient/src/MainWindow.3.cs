@@ -1,4 +1,3 @@
-using Common;
 using ICSharpCode.AvalonEdit.Highlighting;
 using Microsoft.Win32;
 using System;
@@ -21,10 +20,8 @@ using Windows.ApplicationModel.Activation;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Security.Authorization.AppCapabilityAccess;
 using Dordator.Client.Localization;
-using Dordator.Client.Platform;
 using Dordator.Client.UI;
 using Dordator.Client.ViewModels;
-using Dordator.Client.Views.App;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Windows.AppLifecycle;
 using Microsoft.Windows.AppNotifications;

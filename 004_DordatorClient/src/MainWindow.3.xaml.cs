@@ -10,7 +10,6 @@ using System.Windows.Media;
 using Dordator.Client.Diagnostics;
 using Dordator.Client.Localization;
 using Dordator.Client.Runtime;
-using Dordator.Client.Security;
 using Dordator.Client.UI;
 using Dordator.Client.ViewModels;
 

@@ -3,17 +3,13 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Markup;
-using Dordator.Client.Automation;
-using Dordator.Client.Contracts;
 using Dordator.Client.Localization;
 using Dordator.Client.Runtime;
-using Dordator.Client.Transport;
 using Dordator.Client.UI;
-using Dordator.Fixed;
 
 namespace Dordator.Client;
 
-public partial class MainWindow : Window, IComponentConnector, IStyleConnector
+public partial class MainWindow : Window
 {
     private async Task OfferWindowsUpdateAsync(WindowsUpdateStatus update)
     {

@@ -16,17 +16,17 @@ public partial class MainWindow
             }
             // A mismatched confirmation is rejected locally so the request is never sent with a
             // typo in the new password.
-            if (form.Value(Localization.Key.CurrentPassword).Length == 0
-                || form.Value(Localization.Key.NewPassword).Length == 0
-                || form.Value(Localization.Key.NewPassword) != form.Value(Localization.Key.ConfirmPassword))
+            if (form.Value(Localization.L.Key.CurrentPassword).Length == 0
+                || form.Value(Localization.L.Key.NewPassword).Length == 0
+                || form.Value(Localization.L.Key.NewPassword) != form.Value(Localization.L.Key.ConfirmPassword))
             {
-                form.SetError(Localization.L.T(Localization.Key.PasswordInvalid));
+                form.SetError(Localization.L.T(Localization.L.Key.PasswordInvalid));
                 return false;
             }
             if (await edh.model.RunAsync(new UI.ClientRequest(UI.ClientAction.ChangePassword)
             {
-                Secret = form.Value(Localization.Key.CurrentPassword),
-                SecondaryText = form.Value(Localization.Key.NewPassword),
+                Secret = form.Value(Localization.L.Key.CurrentPassword),
+                SecondaryText = form.Value(Localization.L.Key.NewPassword),
                 ExpectedAccountIdentity = identity
             }))
             {
@@ -38,7 +38,7 @@ public partial class MainWindow
             {
                 return false;
             }
-            form.SetError(edh.model.Error ?? Localization.L.T(Localization.Key.PasswordChangeFailed));
+            form.SetError(edh.model.Error ?? Localization.L.T(Localization.L.Key.PasswordChangeFailed));
             return false;
         }
     }
@@ -66,7 +66,7 @@ public partial class MainWindow
 
         public Task AttachFilesAsync(UI.FormDialog form) => owner.UploadTicketImageAsync(
             form,
-            Localization.Key.TicketBody,
+            Localization.L.Key.TicketBody,
             identity,
             TargetMatches);
 
@@ -84,14 +84,14 @@ public partial class MainWindow
                 return;
             }
             invalidated = true;
-            dialog.SetValue(Localization.Key.TicketTitle, string.Empty);
-            dialog.SetValue(Localization.Key.TicketBody, string.Empty);
+            dialog.SetValue(Localization.L.Key.TicketTitle, string.Empty);
+            dialog.SetValue(Localization.L.Key.TicketBody, string.Empty);
             dialog.SetSubmitEnabled(false);
-            dialog.SetFieldEnabled(Localization.Key.TicketTitle, false);
-            dialog.SetFieldEnabled(Localization.Key.TicketBody, false);
-            dialog.SetFieldEnabled(Localization.Key.TicketPriority, false);
-            dialog.SetButton(Localization.Key.TicketFiles, Controls.ButtonKind.Secondary, false);
-            dialog.SetError(Localization.L.T(Localization.Key.TicketIdentityChanged));
+            dialog.SetFieldEnabled(Localization.L.Key.TicketTitle, false);
+            dialog.SetFieldEnabled(Localization.L.Key.TicketBody, false);
+            dialog.SetFieldEnabled(Localization.L.Key.TicketPriority, false);
+            dialog.SetButton(Localization.L.Key.TicketFiles, Controls.ButtonKind.Secondary, false);
+            dialog.SetError(Localization.L.T(Localization.L.Key.TicketIdentityChanged));
         }
 
         /// <summary>
@@ -101,8 +101,8 @@ public partial class MainWindow
         public void OnClosed(object? _, EventArgs __)
         {
             closed = true;
-            dialog.SetValue(Localization.Key.TicketTitle, string.Empty);
-            dialog.SetValue(Localization.Key.TicketBody, string.Empty);
+            dialog.SetValue(Localization.L.Key.TicketTitle, string.Empty);
+            dialog.SetValue(Localization.L.Key.TicketBody, string.Empty);
             owner.model.PropertyChanged -= changed;
         }
 
@@ -112,18 +112,18 @@ public partial class MainWindow
             {
                 return false;
             }
-            if (string.IsNullOrWhiteSpace(form.Value(Localization.Key.TicketTitle))
-                || string.IsNullOrWhiteSpace(form.Value(Localization.Key.TicketBody)))
+            if (string.IsNullOrWhiteSpace(form.Value(Localization.L.Key.TicketTitle))
+                || string.IsNullOrWhiteSpace(form.Value(Localization.L.Key.TicketBody)))
             {
-                form.SetError(Localization.L.T(Localization.Key.TicketInvalid));
+                form.SetError(Localization.L.T(Localization.L.Key.TicketInvalid));
                 return false;
             }
             // Title and body are trimmed before sending, matching the whitespace-only check above.
             var created = await owner.model.RunAsync(new UI.ClientRequest(UI.ClientAction.CreateTicket)
             {
-                Text = form.Value(Localization.Key.TicketTitle).Trim(),
-                SecondaryText = form.Value(Localization.Key.TicketBody).Trim(),
-                TicketPriority = int.Parse(form.Value(Localization.Key.TicketPriority), System.Globalization.CultureInfo.InvariantCulture),
+                Text = form.Value(Localization.L.Key.TicketTitle).Trim(),
+                SecondaryText = form.Value(Localization.L.Key.TicketBody).Trim(),
+                TicketPriority = int.Parse(form.Value(Localization.L.Key.TicketPriority), System.Globalization.CultureInfo.InvariantCulture),
                 ExpectedAccountIdentity = identity
             });
             // Preserve a failed draft, but never paint it into a newer authenticated session.
@@ -133,7 +133,7 @@ public partial class MainWindow
             }
             if (!created)
             {
-                form.SetError(owner.model.Error ?? Localization.L.T(Localization.Key.TicketFailed));
+                form.SetError(owner.model.Error ?? Localization.L.T(Localization.L.Key.TicketFailed));
             }
             return created;
         }
@@ -155,11 +155,11 @@ public partial class MainWindow
 
         public async Task<bool> InstallAsync(UI.FormDialog form)
         {
-            form.SetSubmitLabel(Localization.Key.UpdateChecking);
+            form.SetSubmitLabel(Localization.L.Key.UpdateChecking);
             if (!await owner.model.RunAsync(new UI.ClientRequest(UI.ClientAction.CheckForUpdates), offerToken))
             {
-                form.SetSubmitLabel(Localization.Key.UpdateCheck);
-                form.SetError(owner.model.Error ?? Localization.L.T(Localization.Key.UpdateCheckFailed));
+                form.SetSubmitLabel(Localization.L.Key.UpdateCheck);
+                form.SetError(owner.model.Error ?? Localization.L.T(Localization.L.Key.UpdateCheckFailed));
                 return false;
             }
             var current = owner.model.State.Update;
@@ -177,11 +177,11 @@ public partial class MainWindow
                 replacement = current;
                 return true;
             }
-            form.SetSubmitLabel(Localization.Key.UpdateDownloading);
+            form.SetSubmitLabel(Localization.L.Key.UpdateDownloading);
             if (!await owner.model.RunAsync(new UI.ClientRequest(UI.ClientAction.DownloadUpdate), offerToken))
             {
-                form.SetSubmitLabel(Localization.Key.UpdateCheck);
-                form.SetError(owner.model.Error ?? Localization.L.T(Localization.Key.UpdateCheckFailed));
+                form.SetSubmitLabel(Localization.L.Key.UpdateCheck);
+                form.SetError(owner.model.Error ?? Localization.L.T(Localization.L.Key.UpdateCheckFailed));
                 return false;
             }
             // The download may finish after the window or the dialog has gone; installing then
@@ -190,11 +190,11 @@ public partial class MainWindow
             {
                 return false;
             }
-            form.SetSubmitLabel(Localization.Key.UpdateInstalling);
+            form.SetSubmitLabel(Localization.L.Key.UpdateInstalling);
             if (!await owner.model.RunAsync(new UI.ClientRequest(UI.ClientAction.InstallUpdate), offerToken))
             {
-                form.SetSubmitLabel(Localization.Key.UpdateCheck);
-                form.SetError(owner.model.Error ?? Localization.L.T(Localization.Key.UpdateInstallFailed));
+                form.SetSubmitLabel(Localization.L.Key.UpdateCheck);
+                form.SetError(owner.model.Error ?? Localization.L.T(Localization.L.Key.UpdateInstallFailed));
                 return false;
             }
             return true;
@@ -295,7 +295,7 @@ public partial class MainWindow
             owner.model.RefreshLanguage();
             if (!saved)
             {
-                owner.model.ShowError(Localization.L.T(Localization.Key.LanguageSaveFailed));
+                owner.model.ShowError(Localization.L.T(Localization.L.Key.LanguageSaveFailed));
             }
         }
     }
@@ -415,7 +415,7 @@ public partial class MainWindow
         // selection, uses the updates label.
         AccountRefreshButton.Content = AccountSections.SelectedIndex switch
         {
-            1 => Localization.L.T(Localization.Key.AccountRefreshPlan), 3 => Localization.L.T(Localization.Key.AccountRefreshTickets), 4 => Localization.L.T(Localization.Key.AccountRefreshOrders), _ => Localization.L.T(Localization.Key.AccountRefreshUpdates)
+            1 => Localization.L.T(Localization.L.Key.AccountRefreshPlan), 3 => Localization.L.T(Localization.L.Key.AccountRefreshTickets), 4 => Localization.L.T(Localization.L.Key.AccountRefreshOrders), _ => Localization.L.T(Localization.L.Key.AccountRefreshUpdates)
         };
         await LoadVisibleAccountSectionAsync(true);
     }

@@ -1,4 +1,3 @@
-using Dordator.Client.Service;
 using HtmlAgilityPack;
 using Microsoft.Web.WebView2.Core;
 using QRCoder;

@@ -217,7 +217,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
     private long nodeSourceRefreshIntent;
     private readonly SemaphoreSlim proxyRecoveryGate = new(1, 1);
     private CancellationTokenSource? proxyRecoveryCancellation;
-    private CancellationTokenSource? proxyRecoveryCommands;
+    private CancellationTokenSource proxyRecoveryCommands = new();
     private volatile bool proxyRecoveryMutation;
     private long proxyRecoveryIntent;
     private Action? connectionChanged;

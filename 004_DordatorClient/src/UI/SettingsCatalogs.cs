@@ -9,7 +9,7 @@ internal static class RunningModeCatalog
 /// <summary>The core's log levels that the settings offer.</summary>
 internal static class LogLevelCatalog
 {
-    internal const string Info = "info";
+    internal const string Info = "Information";
 }
 
 internal static class NodeDetectionStages

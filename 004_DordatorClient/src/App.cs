@@ -1,0 +1,240 @@
+using System.IO;
+using System.Windows.Media;
+using System.Windows.Threading;
+using Dordator.Client.Localization;
+using Dordator.Client.Runtime;
+using Dordator.Client.UI;
+
+namespace Dordator.Client;
+
+using Control = System.Windows.Controls.Control;
+
+/// <summary>
+/// The desktop client's application (issue 7: the first commit lacked it), in its plainest form:
+/// it defines its styles and brushes in code, holds one instance per user through the automation
+/// pipe, creates the controller and the main window, starts the tray and the automation pipe, and
+/// hands the start's own arguments to the window. Program.Main creates it.
+/// </summary>
+public sealed class App : Application
+{
+    /// <summary>Exit codes MainWindow ends the program with when a rewrite restart is due.</summary>
+    internal const int RewriteExitCode = 3;
+    internal const int RewriteAutoStartExitCode = 4;
+
+    private ClientController? controller;
+    private MainWindow? window;
+    private LocalAutomationPipeServer? pipe;
+    private TrayWindow? tray;
+    private TrayMenuController? trayMenu;
+    private bool quitting;
+
+    // (key, light, dark) of every brush the views read from the application.
+    private static readonly (string Key, Color Light, Color Dark)[] Palette =
+    [
+        ("AccentBrush", Color.FromRgb(8, 127, 139), Color.FromRgb(64, 190, 200)),
+        ("SuccessBrush", Color.FromRgb(0, 128, 96), Color.FromRgb(80, 200, 150)),
+        ("WarningBrush", Color.FromRgb(176, 106, 0), Color.FromRgb(240, 180, 60)),
+        ("DangerText", Color.FromRgb(178, 34, 34), Color.FromRgb(240, 110, 110)),
+        ("ErrorText", Color.FromRgb(178, 34, 34), Color.FromRgb(240, 110, 110)),
+        ("DangerBackground", Color.FromRgb(253, 236, 236), Color.FromRgb(80, 30, 30)),
+        ("TextBrush", Color.FromRgb(32, 51, 56), Color.FromRgb(230, 236, 238)),
+        ("WindowTextBrush", Color.FromRgb(32, 51, 56), Color.FromRgb(230, 236, 238)),
+        ("AccessibleForeground", Color.FromRgb(32, 51, 56), Color.FromRgb(230, 236, 238)),
+        ("MutedTextBrush", Color.FromRgb(119, 137, 144), Color.FromRgb(150, 165, 170)),
+        ("MutedBrush", Color.FromRgb(119, 137, 144), Color.FromRgb(150, 165, 170)),
+        ("SecondaryText", Color.FromRgb(119, 137, 144), Color.FromRgb(150, 165, 170)),
+        ("SecondaryTextBrush", Color.FromRgb(119, 137, 144), Color.FromRgb(150, 165, 170)),
+        ("WindowBackground", Color.FromRgb(247, 250, 250), Color.FromRgb(28, 32, 34)),
+        ("SurfaceBrush", Colors.White, Color.FromRgb(38, 43, 46)),
+        ("SurfaceAltBrush", Color.FromRgb(242, 246, 247), Color.FromRgb(46, 52, 55)),
+        ("PanelBrush", Color.FromRgb(242, 246, 247), Color.FromRgb(46, 52, 55)),
+        ("PaneBrush", Color.FromRgb(242, 246, 247), Color.FromRgb(46, 52, 55)),
+        ("GlassRecessBrush", Color.FromRgb(242, 246, 247), Color.FromRgb(34, 38, 40)),
+        ("DialogPanel", Colors.White, Color.FromRgb(38, 43, 46)),
+        ("EditorBackground", Colors.White, Color.FromRgb(30, 30, 30)),
+        ("TintBackground", Color.FromRgb(231, 248, 249), Color.FromRgb(30, 60, 64)),
+        ("BorderBrush", Color.FromRgb(227, 235, 237), Color.FromRgb(64, 72, 76)),
+        ("Panel.Border", Color.FromRgb(227, 235, 237), Color.FromRgb(64, 72, 76)),
+    ];
+
+    public void InitializeComponent()
+    {
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
+        ApplyPalette();
+        ClientTheme.Instance.Changed += (_, _) => Dispatcher.BeginInvoke(ApplyPalette);
+        static Style TextStyle(double size = 13, bool strong = false, string? brush = null)
+        {
+            var style = new Style(typeof(TextBlock));
+            style.Setters.Add(new Setter(TextBlock.FontSizeProperty, size));
+            style.Setters.Add(new Setter(TextBlock.TextWrappingProperty, TextWrapping.Wrap));
+            if (strong) style.Setters.Add(new Setter(TextBlock.FontWeightProperty, FontWeights.SemiBold));
+            if (brush is not null) style.Setters.Add(new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension(brush)));
+            return style;
+        }
+        foreach (var key in new[] { "Label", "FieldLabel", "FieldLabelText", "SettingsLabel", "DialogText", "StatusText" })
+            Resources[key] = TextStyle();
+        foreach (var key in new[] { "FormHelpText", "Hint", "SettingsNote", "MutedTextStyle", "WorkspaceDetailText" })
+            Resources[key] = TextStyle(12, brush: "MutedTextBrush");
+        foreach (var key in new[] { "SettingsTitleText", "SectionTextStyle", "Form.Label.Strong" })
+            Resources[key] = TextStyle(15, strong: true);
+        Resources["SuiteHead"] = TextStyle(20, strong: true);
+
+        var primary = new Style(typeof(Button));
+        primary.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("AccentBrush")));
+        primary.Setters.Add(new Setter(Control.ForegroundProperty, Brushes.White));
+        primary.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(12, 4, 12, 4)));
+        Resources["PrimaryButton"] = primary;
+        var danger = new Style(typeof(Button), primary);
+        danger.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("DangerText")));
+        Resources["DangerButton"] = danger;
+        Resources["CaptionButton"] = new Style(typeof(Button));
+        Resources["TitleHelpButtonStyle"] = new Style(typeof(Button));
+
+        var card = new Style(typeof(Border));
+        card.Setters.Add(new Setter(Border.BackgroundProperty, new DynamicResourceExtension("SurfaceBrush")));
+        card.Setters.Add(new Setter(Border.BorderBrushProperty, new DynamicResourceExtension("BorderBrush")));
+        card.Setters.Add(new Setter(Border.BorderThicknessProperty, new Thickness(1)));
+        card.Setters.Add(new Setter(Border.PaddingProperty, new Thickness(16)));
+        card.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(0, 0, 0, 12)));
+        Resources["ClientCard"] = card;
+        Resources["RuleList"] = new Style(typeof(ItemsControl));
+        Resources["RuleListItem"] = new Style(typeof(FrameworkElement));
+        Resources[nameof(ClientProgressStyle.ProxyRecoveryIndicator)] = new Style(typeof(ProgressBar));
+        var dialog = new Style(typeof(Window));
+        dialog.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("WindowBackground")));
+        Resources["DialogWindow"] = dialog;
+    }
+
+    private void ApplyPalette()
+    {
+        var dark = ClientTheme.Instance.IsDark;
+        foreach (var (key, light, darkColor) in Palette)
+            Resources[key] = new SolidColorBrush(dark ? darkColor : light);
+    }
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        L.Initialize();
+        var activation = ClientActivationParser.ParseArguments(e.Args);
+        try
+        {
+            // The pipe is the first instance of its per-user name; a second start cannot create it.
+            pipe = new LocalAutomationPipeServer(ReceiveAsync);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            HandOnToRunningClient(activation);
+            Shutdown();
+            return;
+        }
+        controller = new ClientController();
+        window = new MainWindow(controller)
+        {
+            QuitApplicationAsync = QuitAsync,
+            AutomationStatus = () => pipe is null ? L.T("Automation stopped") : L.T("Automation running"),
+            OverrideAutomationEnabled = enabled =>
+            {
+                if (enabled == false) pipe?.Stop();
+                else pipe ??= new LocalAutomationPipeServer(ReceiveAsync);
+            }
+        };
+        MainWindow = window;
+        window.Show();
+        tray = new TrayWindow(ShowWindow, (_, _) => { });
+        trayMenu = new TrayMenuController(window.ViewModel, Dispatcher,
+            () => new TrayApplicationState(window.AutomationReady, window.HasBlockingModal, quitting, false, false),
+            ShowWindow, window.CheckForUpdatesAsync, QuitAsync, tray.SetTooltip,
+            message => AppDialog.Show(window, message, L.T("Dordator"), MessageBoxButton.OK, MessageBoxImage.Warning));
+        tray.Start(trayMenu.Menu, false);
+        if (activation is not null) OpenActivation(activation);
+    }
+
+    /// <summary>
+    /// The running client takes an automation link as its command; any other start, with or
+    /// without an import, brings its window forward.
+    /// </summary>
+    private static void HandOnToRunningClient(ImportActivation? activation)
+    {
+        var request = new LocalAutomationRequest(LocalAutomationRequest.PanelCommand, []);
+        if (activation?.Kind == ImportActivationKind.Automation)
+        {
+            var command = AutomationCommandParser.Parse(activation.Value);
+            request = command.Kind switch
+            {
+                AutomationCommandKind.Mode => new("mode", [command.Mode!]),
+                AutomationCommandKind.Profile => new("profile", [command.ProfileId!]),
+                AutomationCommandKind.Select => new("select", [command.Group!, command.Node!]),
+                _ => new(command.Kind.ToString().ToLowerInvariant(), [])
+            };
+        }
+        try { LocalAutomationStartup.RunAsync(request).GetAwaiter().GetResult(); }
+        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or TimeoutException or OperationCanceledException) { }
+    }
+
+    /// <summary>The window takes the activation when it can show a dialog; until then it is retried.</summary>
+    private void OpenActivation(ImportActivation activation)
+    {
+        if (window is null || window.TryOpenExternalImport(activation)) return;
+        var retry = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+        retry.Tick += (_, _) =>
+        {
+            if (window is null || quitting || window.TryOpenExternalImport(activation)) retry.Stop();
+        };
+        retry.Start();
+    }
+
+    /// <summary>Runs one automation command from the pipe through the controller.</summary>
+    private Task<LocalAutomationResponse> ReceiveAsync(LocalAutomationRequest request, CancellationToken ct) =>
+        Dispatcher.InvokeAsync(async () =>
+        {
+            if (controller is null || window is null || !window.AutomationReady)
+                return LocalAutomationResponse.Failure("Panel is still starting");
+            if (request.Command is "ping" or "desktop" or LocalAutomationRequest.PanelCommand)
+            {
+                if (request.Command != "ping") ShowWindow();
+                return Response(true, "");
+            }
+            try
+            {
+                var state = controller.Snapshot;
+                await controller.ExecuteAsync(AutomationContext.Capture(state, request.Automation()).CreateRequest(state), ct);
+                return Response(true, "");
+            }
+            catch (Exception error) when (error is not OperationCanceledException)
+            {
+                return Response(false, error.Message);
+            }
+        }).Task.Unwrap();
+
+    private LocalAutomationResponse Response(bool ok, string message)
+    {
+        var state = controller!.Snapshot;
+        return new(ok, message, window!.AutomationReady, window.ViewModel.IsBusy, state.Phase.ToString(),
+            state.ProfileId, state.ProfileName, state.Settings.Mode);
+    }
+
+    private void ShowWindow()
+    {
+        if (window is null) return;
+        window.Show();
+        if (window.WindowState == WindowState.Minimized) window.WindowState = WindowState.Normal;
+        window.Activate();
+    }
+
+    private Task QuitAsync()
+    {
+        quitting = true;
+        Shutdown();
+        return Task.CompletedTask;
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        trayMenu?.Dispose();
+        tray?.Dispose();
+        pipe?.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        controller?.DisposeAsync().GetAwaiter().GetResult();
+        base.OnExit(e);
+    }
+}
