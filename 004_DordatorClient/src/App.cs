@@ -4,6 +4,7 @@ using System.Windows.Threading;
 using Dordator.Client.Localization;
 using Dordator.Client.Runtime;
 using Dordator.Client.UI;
+using Microsoft.Windows.ApplicationModel.DynamicDependency;
 
 namespace Dordator.Client;
 
@@ -88,6 +89,7 @@ public sealed class App : Application
         danger.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("DangerText")));
         Resources["DangerButton"] = danger;
         Resources["CaptionButton"] = new Style(typeof(Button));
+        Resources["InvitationButton"] = new Style(typeof(Button));
         Resources["TitleHelpButtonStyle"] = new Style(typeof(Button));
 
         var card = new Style(typeof(Border));
@@ -116,6 +118,9 @@ public sealed class App : Application
     {
         base.OnStartup(e);
         L.Initialize();
+        // The notifications run on the Windows App Runtime installed on the machine (release 2.7,
+        // the package the program is built with); where it is missing they stay off.
+        Bootstrap.TryInitialize(0x00020007, out _);
         var activation = ClientActivationParser.ParseArguments(e.Args);
         try
         {

@@ -53,7 +53,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task LoadAccountPageAsync(bool enqueue)
+    private async Task LoadVisibleAccountSectionAsync(bool enqueue = true)
     {
         if (enqueue)
         {

@@ -14,6 +14,7 @@ using Emoji.Wpf;
 using Dordator.Client.Localization;
 using Dordator.Client.Runtime;
 using Dordator.Client.UI;
+using Dordator.Client.ViewModels;
 using WpfApplication = System.Windows.Application;
 using WpfButton = System.Windows.Controls.Button;
 using WpfTextBox = System.Windows.Controls.TextBox;
@@ -170,10 +171,10 @@ public partial class MainWindow : Window
         initializing = true;
         try
         {
-            model.LanguageChanged += RefreshAutomationLinks;
-            await model.RefreshAsync().ConfigureAwait(true);
-            await model.RefreshAccountAsync().ConfigureAwait(true);
-            automaticLatency.Start(TryAutomaticLatencyAsync);
+            L.LanguageChanged += RefreshAutomationLinks;
+            await model.InitializeAsync().ConfigureAwait(true);
+            await model.RefreshAccountProfileAsync().ConfigureAwait(true);
+            automaticLatency.Start();
         }
         finally
         {
@@ -182,16 +183,16 @@ public partial class MainWindow : Window
             initializing = false;
             initialized = true;
             model.CleanupProfile(restart: false);
-            await ApplyStartupAutomationAsync().ConfigureAwait(true);
+            await RunStartupMaintenanceAsync().ConfigureAwait(true);
         }
     }
     private async Task TryAutomaticLatencyAsync()
     {
-        if (!model.State.Running)
+        if (!model.IsConnected)
         {
             return;
         }
-        await model.RunAsync(new ClientRequest(ClientAction.TestLatency) { AutomaticLatency = true }).ConfigureAwait(true);
+        await model.RunAsync(new ClientRequest(ClientAction.AutomaticTestLatency)).ConfigureAwait(true);
     }
     /// <summary>
     /// Sets windowClosed before cancelling work, so pending continuations that check it stop. The
@@ -203,6 +204,7 @@ public partial class MainWindow : Window
         windowClosed = true;
         CloseAuthenticationPage();
         DisposeAnnouncements();
+        L.LanguageChanged -= RefreshAutomationLinks;
         loginCancellation?.Cancel();
         windowFitOperation?.Abort();
         windowFitOperation = null; windowSource?.RemoveHook(WindowDisplayMessage);
@@ -233,9 +235,9 @@ public partial class MainWindow : Window
             ((CollectionView)InvitationStatisticsList.Items).Refresh();
             AutomationLinks.ItemsSource = new[]
             {
-                new { Label = L.T(L.AutomationConnect), Uri = new AutomationCommand(AutomationCommandKind.Connect, null, null, null, null).ToUri() },
-                new { Label = L.T(L.AutomationDisconnect), Uri = new AutomationCommand(AutomationCommandKind.Disconnect, null, null, null, null).ToUri() },
-                new { Label = L.T(L.AutomationRuleMode), Uri = new AutomationCommand(AutomationCommandKind.Mode, ProxyModes.Rule, null, null, null).ToUri() }
+                new { Label = L.T(S.ConnectCopyable), Uri = new AutomationCommand(AutomationCommandKind.Connect, null, null, null, null).ToUri() },
+                new { Label = L.T(S.DisconnectCopyable), Uri = new AutomationCommand(AutomationCommandKind.Disconnect, null, null, null, null).ToUri() },
+                new { Label = L.T(L.AutomationRuleMode), Uri = new AutomationCommand(AutomationCommandKind.Mode, DordatorNaming.ModeProxy, null, null, null).ToUri() }
             };
             return;
         }
@@ -244,7 +246,7 @@ public partial class MainWindow : Window
             CloseAuthenticationPage();
         }
         SynchronizeStartup();
-        if (e.PropertyName == nameof(ClientModel.Page))
+        if (e.PropertyName == nameof(MainViewModel.SelectedPage))
         {
             LoadVisibleAccountSectionAsync(true);
         }
@@ -252,16 +254,16 @@ public partial class MainWindow : Window
         {
             LoadVisibleAccountSectionAsync(false);
         }
-        if (e.PropertyName is null or nameof(ClientModel.Notice) or nameof(ClientModel.Error))
+        if (e.PropertyName is null or nameof(MainViewModel.Message) or nameof(MainViewModel.Error))
         {
             SynchronizeAnnouncements();
             QueueAnnouncementSync();
         }
-        if (e.PropertyName == nameof(ClientModel.Page))
+        if (e.PropertyName == nameof(MainViewModel.SelectedPage))
         {
             _ = TryAutomaticLatencyAsync();
         }
-        if (e.PropertyName is null or nameof(ClientModel.Notice))
+        if (e.PropertyName is null or nameof(MainViewModel.Message))
         {
             UpdateLoginFields();
             SynchronizeSecurityFields();
@@ -323,20 +325,24 @@ public partial class MainWindow : Window
     {
         // Only a value that differs from the current mode counts. Any rejection resets the
         // selector to the model's mode, so the UI never shows a mode that was not applied.
-        string? target = e.AddedItems.OfType<string>().FirstOrDefault(value => value != model.State.Mode);
+        string? target = e.AddedItems.OfType<string>().FirstOrDefault(value => value != model.State.Settings.Mode);
         if (!initialized || windowClosed || !CanUseHomeControl() || target is null)
         {
-            ((Selector)sender).SelectedValue = model.State.Mode;
+            ((Selector)sender).SelectedValue = model.State.Settings.Mode;
             return;
         }
-        bool succeeded = await model.RunAsync(new ClientRequest(ClientAction.SetMode) { Id = target }).ConfigureAwait(true);
+        bool succeeded = await model.RunAsync(new ClientRequest(ClientAction.ApplySettings)
+        {
+            Settings = model.State.Settings with { Mode = target },
+            ExpectedAutomationContext = AutomationContext.CaptureLocalSettings(model.State)
+        }).ConfigureAwait(true);
         if (!succeeded)
         {
-            ((Selector)sender).SelectedValue = model.State.Mode;
+            ((Selector)sender).SelectedValue = model.State.Settings.Mode;
         }
-        else if (target != model.State.Mode)
+        else if (target != model.State.Settings.Mode)
         {
-            ((Selector)sender).SelectedValue = model.State.Mode;
+            ((Selector)sender).SelectedValue = model.State.Settings.Mode;
         }
     }
     private void HomeProfile_ItemsUpdated(object sender, DataTransferEventArgs e)
@@ -362,7 +368,7 @@ public partial class MainWindow : Window
             return;
         }
         var profileSelector = (ComboBox)sender;
-        bool succeeded = await model.RunAsync(new ClientRequest(ClientAction.UseProfile) { Id = selected.Id, Revision = selected.Revision }).ConfigureAwait(true);
+        bool succeeded = await model.RunAsync(new ClientRequest(ClientAction.SelectProfile) { Id = selected.Id, ExpectedProfileRevision = selected.Revision }).ConfigureAwait(true);
         if (!succeeded)
         {
             // The failed action may refresh /profiles. If this selector is then rebuilt, its
@@ -382,13 +388,13 @@ public partial class MainWindow : Window
         {
             return;
         }
-        await model.RefreshAsync().ConfigureAwait(true);
+        await model.RunAsync().ConfigureAwait(true);
         await model.RunAsync(new ClientRequest(ClientAction.TestLatency)).ConfigureAwait(true);
     }
     private void Dismiss_Click(object sender, RoutedEventArgs e) => model.DismissNotice();
     private async void Refresh_Click(object sender, RoutedEventArgs e)
     {
-        bool succeeded = await model.RefreshAsync().ConfigureAwait(true);
+        bool succeeded = await model.RunAsync().ConfigureAwait(true);
         if (succeeded)
         {
             await model.RunAsync(new ClientRequest(ClientAction.TestLatency)).ConfigureAwait(true);
@@ -402,7 +408,7 @@ public partial class MainWindow : Window
     private async void OrdinaryProxyOnce_Click(object sender, RoutedEventArgs e)
     {
         bool succeeded = await model.RunAsync(new ClientRequest(
-            ClientAction.OrdinaryProxyOnce)).ConfigureAwait(true);
+            ClientAction.Connect) { OrdinaryProxyOnce = true }).ConfigureAwait(true);
         if (!succeeded || string.IsNullOrWhiteSpace(model.TerminalCommand))
         {
             return;
@@ -411,7 +417,7 @@ public partial class MainWindow : Window
         try
         {
             Clipboard.SetText(command);
-            model.ShowNotice(L.T(L.ManualProxyCommandCopied));
+            model.ShowMessage(L.T(L.ManualProxyCommandCopied));
         }
         catch (Exception exception) when (exception is ExternalException
             or ObjectDisposedException or ArgumentException)
@@ -426,8 +432,8 @@ public partial class MainWindow : Window
         {
             // ProcessStatus is treated as a comma-separated list, so whole entries are matched
             // rather than substrings.
-            string[] states = System.Text.RegularExpressions.Regex.Split(model.ProcessStatus, ", *");
-            model.ShowNotice(states.Contains(L.T(L.ProcessStatusRetried))
+            string[] states = System.Text.RegularExpressions.Regex.Split(model.HomeConnectionDetail, ", *");
+            model.ShowMessage(states.Contains(L.T(L.ProcessStatusRetried))
                 ? L.T(L.TerminalProxyRecovered)
                 : L.T(L.ProxyRecoveryRetried));
         }
@@ -438,21 +444,24 @@ public partial class MainWindow : Window
         {
             return;
         }
-        await model.LoginAsync(email, password, true).ConfigureAwait(true);
+        await model.RunAsync(new ClientRequest(ClientAction.Login)
+        {
+            Text = email,
+            Secret = password,
+            Flag = true
+        }).ConfigureAwait(true);
         // Local copies of the credentials are cleared as soon as login returns.
         email = string.Empty;
         password = string.Empty;
-        ClearPasswordFields();
+        LoginPassword.Clear();
     }
     private async void Register_Click(object sender, RoutedEventArgs e)
     {
-        model.ShowAccountRegistration();
-        await WaitAuthenticationAsync().ConfigureAwait(true);
+        await ShowAuthenticationPageAsync(false).ConfigureAwait(true);
     }
     private async void ResetPassword_Click(object sender, RoutedEventArgs e)
     {
-        model.ShowAccountPasswordReset();
-        await WaitAuthenticationAsync().ConfigureAwait(true);
+        await ShowAuthenticationPageAsync(true).ConfigureAwait(true);
     }
     private void Import_Click(object sender, RoutedEventArgs e)
     {
@@ -501,16 +510,16 @@ public partial class MainWindow : Window
     }
     private async void UseProfile_Click(object sender, RoutedEventArgs e)
     {
-        if (SelectedProfile() is { } profile && await model.RunAsync(new ClientRequest(ClientAction.UseProfile)
+        if (SelectedProfile() is { } profile && await model.RunAsync(new ClientRequest(ClientAction.SelectProfile)
         {
             Id = profile.Id,
-            Revision = profile.Revision
+            ExpectedProfileRevision = profile.Revision
         }).ConfigureAwait(true))
         {
             await Task.Delay(RuntimeSettings.GetUiMs("UiProfileReloadDelayMs", 20000, 0, 600000)).ConfigureAwait(true);
             if (!windowClosed)
             {
-                await model.RefreshAsync().ConfigureAwait(true);
+                await model.RunAsync().ConfigureAwait(true);
             }
         }
     }
@@ -521,7 +530,7 @@ public partial class MainWindow : Window
             await model.RunAsync(new ClientRequest(ClientAction.UpdateProfile)
             {
                 Id = profile.Id,
-                Revision = profile.Revision
+                ExpectedProfileRevision = profile.Revision
             }).ConfigureAwait(true);
         }
     }
@@ -570,19 +579,18 @@ public partial class MainWindow : Window
             model.ShowError(L.T(L.ProfileChangedBeforeEdit));
             return;
         }
-        if (!Dialogs.Confirm(RuntimeSettings.GetText("ProfileDeleteConfirmText", RuntimeSettings.UnicodeLines(@"\u5220\u9664\u8fd9\u6761\u8ba2\u9605\u914d\u7f6e\uff1f\n\n\u914d\u7f6e\u4f1a\u88ab\u79fb\u5165\u672c\u673a Recycle Bin / \u56de\u6536\u7ad9\uff1b\u5982\u679c\u5b83\u6b63\u5728\u4f7f\u7528\uff0c\u5ba2\u6237\u7aef\u4f1a\u5230\u670d\u52a1\u5668\u9009\u8282\u70b9\u53e3\u540e\u5207\u53bb\u53e6\u4e00\u6761\u8ba2\u9605\uff1b\u56de\u6536\u7ad9\u60f3\u5199\u5165 Rule-based profile / \u89c4\u5219\u914d\u7f6e\uff0c\u5b83\u4ecd\u4f1a\u5c5e\u4e8e\u4f60\u81ea\u5df1\uff0c\u4e0d\u5728\u670d\u52a1\u5668\u81ea\u52a8\u4fee\u590d\u8303\u56f4\u5185\u3002")), RuntimeSettings.GetText("ProfileDeleteConfirmTitle", RuntimeSettings.UnicodeText(@"\u5220\u9664\u914d\u7f6e")), this))
+        if (!Confirm(RuntimeSettings.GetText("ProfileDeleteConfirmTitle", RuntimeSettings.UnicodeText(@"\u5220\u9664\u914d\u7f6e")), RuntimeSettings.GetText("ProfileDeleteConfirmText", RuntimeSettings.UnicodeLines(@"\u5220\u9664\u8fd9\u6761\u8ba2\u9605\u914d\u7f6e\uff1f\n\n\u914d\u7f6e\u4f1a\u88ab\u79fb\u5165\u672c\u673a Recycle Bin / \u56de\u6536\u7ad9\uff1b\u5982\u679c\u5b83\u6b63\u5728\u4f7f\u7528\uff0c\u5ba2\u6237\u7aef\u4f1a\u5230\u670d\u52a1\u5668\u9009\u8282\u70b9\u53e3\u540e\u5207\u53bb\u53e6\u4e00\u6761\u8ba2\u9605\uff1b\u56de\u6536\u7ad9\u60f3\u5199\u5165 Rule-based profile / \u89c4\u5219\u914d\u7f6e\uff0c\u5b83\u4ecd\u4f1a\u5c5e\u4e8e\u4f60\u81ea\u5df1\uff0c\u4e0d\u5728\u670d\u52a1\u5668\u81ea\u52a8\u4fee\u590d\u8303\u56f4\u5185\u3002"))))
         {
-            await model.RunAsync(new ClientRequest(ClientAction.RemoveProfile) { Id = profile.Id, Revision = profile.Revision }).ConfigureAwait(true);
+            await model.RunAsync(new ClientRequest(ClientAction.DeleteProfile) { Id = profile.Id, ExpectedProfileRevision = profile.Revision }).ConfigureAwait(true);
         }
     }
-    private async void RetryAccountNodes_Click(object sender, RoutedEventArgs e) => await model.RefreshAccountAsync().ConfigureAwait(true);
+    private async void RetryAccountNodes_Click(object sender, RoutedEventArgs e) => await model.RefreshAccountNodesAsync().ConfigureAwait(true);
     private async void RefreshSubscription_Click(object sender, RoutedEventArgs e)
     {
         // The notice appears only when nodes, orders and plans all refreshed successfully.
-        if (await model.RefreshAccountAsync().ConfigureAwait(true) is (var nodes, var orders, var plans)
-            && nodes && orders && plans)
+        if (await model.RefreshSubscriptionAsync().ConfigureAwait(true))
         {
-            model.ShowNotice(L.T(L.SubscriptionUpdated));
+            model.ShowMessage(L.T(L.SubscriptionUpdated));
         }
     }
     private async void SelectNode_Click(object sender, RoutedEventArgs e)
@@ -621,14 +629,14 @@ public partial class MainWindow : Window
     private async void CreateOrder_Click(object sender, RoutedEventArgs e)
     {
         if (((FrameworkElement)sender).Tag is not PlanItem { Available: true } plan
-            || !Dialogs.Confirm(string.Format(L.T(L.CreateOrderConfirm), plan.Name)))
+            || !Confirm(plan.Name, string.Format(L.T(L.CreateOrderConfirm), plan.Name)))
         {
             return;
         }
         await model.RunAsync(new ClientRequest(ClientAction.CreateOrder)
         {
             Id = plan.Id,
-            Period = plan.Period
+            Text = plan.Period
         }).ConfigureAwait(true);
     }
     private void UpdateCommerce()
@@ -643,7 +651,7 @@ public partial class MainWindow : Window
             // With no category chosen yet, the first monthly plan's category is used, if any
             // exists.
             if (PlanCategory.SelectedValue is null && model.State.Plans.FirstOrDefault(
-                x => x.Category is LeastTotalCategory.MonthlyHighSpeed or LeastTotalCategory.MonthlyStandard)
+                x => x.Category == LeastTotalCategory.MonthlyHighSpeed || x.Category == LeastTotalCategory.MonthlyStandard)
                 is { } defaultPlan)
             {
                 category = defaultPlan.Category;
@@ -665,7 +673,7 @@ public partial class MainWindow : Window
             OrdersPageLabel.Text = L.F(L.PageCounter, model.State.OrdersPage, pages);
             OrdersCount.Text = model.State.OrdersTotal > 0
                 ? L.F(L.OrderCount, model.State.OrdersTotal)
-                : !model.State.OrdersPageLoaded ? "" : L.T(model.State.OrdersFilter == OrdersFilterCodes.Open
+                : !model.State.OrdersPageLoaded ? "" : L.T(model.State.OrdersFilter == DordatorCommerceFilters.Open
                     ? L.NoOpenOrders : L.NoOrders);
             PreviousOrders.IsEnabled = model.State.IsAuthenticated && model.State.OrdersPage > 1;
             NextOrders.IsEnabled = model.State.IsAuthenticated && model.State.OrdersPage < pages;
@@ -683,7 +691,11 @@ public partial class MainWindow : Window
         PlansList.ItemsSource = cards;
         PlanCategoryEmpty.Visibility = cards.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
     }
-    private async void RefreshPlans_Click(object sender, RoutedEventArgs e) => await model.RefreshCommerceAsync().ConfigureAwait(true);
+    private async void RefreshPlans_Click(object sender, RoutedEventArgs e) =>
+        await model.RunAsync(new ClientRequest(ClientAction.LoadPurchaseContext)
+        {
+            ExpectedAccountIdentity = model.State.AutomationAccountIdentity
+        }).ConfigureAwait(true);
     private async void OrdersFilter_Changed(object sender, SelectionChangedEventArgs e)
     {
         if (updatingCommerce || !IsLoaded)

@@ -91,10 +91,10 @@ public partial class MainWindow
         await model.RunAsync(new ClientRequest(
             model.State.RefreshingProfileIds.Contains(profile.Id)
                 ? Client.UI.ClientAction.CancelProfileRefresh
-                : Client.UI.ClientAction.RefreshProfile)
+                : Client.UI.ClientAction.UpdateProfile)
         { Id = profile.Id });
     }
-    private async void OnAccountSectionChanged(object sender, SelectionChangedEventArgs e)
+    private async void OnAccountSectionChanged(object sender, RoutedEventArgs e)
     {
         if (!CanUseAccountPage)
         {
@@ -152,16 +152,16 @@ public partial class MainWindow
                     ClientAction.RefreshBusinessState)
                 {
                     ExpectedAccountIdentity = identity,
-                    Flag = true
+                    Flag = true,
+                    Text = AccountSections.SelectedIndex == 4
+                        ? U.Ticket
+                        : U.UsageDetail,
+                    // The selected ticket id is sent only when the tickets section (index 4) is
+                    // shown; otherwise Id stays null.
+                    Id = AccountSections.SelectedIndex == 4 && TicketsGrid.SelectedItem is TicketItem ticket
+                        ? ticket.Id
+                        : null
                 };
-                refresh.Text = AccountSections.SelectedIndex == 4
-                    ? U.Ticket
-                    : U.UsageDetail;
-                // The selected ticket id is sent only when the tickets section (index 4) is shown;
-                // otherwise Id stays null.
-                refresh.Id = AccountSections.SelectedIndex == 4 && TicketsGrid.SelectedItem is TicketItem ticket
-                    ? ticket.Id
-                    : null;
                 await model.RunAsync(refresh, source.Token);
             }
         }
@@ -218,7 +218,7 @@ public partial class MainWindow
         await model.RunAsync(new ClientRequest(
             model.IsRefreshingProfiles
                 ? ClientAction.CancelProfileRefresh
-                : ClientAction.RefreshProfiles));
+                : ClientAction.UpdateAllProfiles));
     }
 
     private async Task RunLoginAsync()

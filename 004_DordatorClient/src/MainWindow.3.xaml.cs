@@ -20,7 +20,7 @@ public partial class MainWindow : Window
     private async void RefreshOrder_Click(object sender, RoutedEventArgs e)
     {
         if (!CanUseAccountPage || !model.State.IsAuthenticated) return;
-        await model.RefreshOrders(showMessage: true);
+        await LoadOrdersAsync(model.State.OrdersPage);
     }
 
     private async void OrderDetails_Click(object sender, RoutedEventArgs e)
@@ -37,35 +37,35 @@ public partial class MainWindow : Window
 
     private async Task ShowOrderAsync()
     {
-        if (!CanUseAccountPage || model.Orders.SelectedOrder is not {} order) return;
+        if (!CanUseAccountPage || OrdersGrid.SelectedItem is not OrderItem order) return;
         // The order is captured before the await, so a later account switch or a different row
         // selection turns this check false and the details dialog is not shown for stale data.
-        bool sameAccount() => model.State.IsAuthenticated && model.Orders.SelectedOrder == order;
-        await model.Orders.ShowOrder(order.OrderId, sameAccount);
-        if (sameAccount())
+        bool sameAccount() => model.State.IsAuthenticated && Equals(OrdersGrid.SelectedItem, order);
+        await model.RunAsync(new ClientRequest(ClientAction.LoadOrderDetail) { Id = order.Id, ExpectedAccountIdentity = model.State.AutomationAccountIdentity });
+        if (sameAccount() && model.State.OrderDetail is { } detail && detail.Id == order.Id)
         {
-            DialogService.ShowOrder(this, model.Orders.OrderDetail, model.Orders.PaymentReceipt);
+            OrderWindow.CreateDetailDialog(this, model, detail).ShowDialog();
         }
     }
 
     private async void CancelOrder_Click(object sender, RoutedEventArgs e)
     {
-        // Only orders with status 0 or 5 can be cancelled here; any other status returns without
-        // asking for confirmation.
-        if (!CanUseAccountPage || model.Orders.SelectedOrder is not {} order ||
-            (order.Status != 0 && order.Status != 5)) return;
+        // Only orders the service marks cancellable can be cancelled here; any other order returns
+        // without asking for confirmation.
+        if (!CanUseAccountPage || OrdersGrid.SelectedItem is not OrderItem order ||
+            !order.CanCancel) return;
         if (!Confirm(L.T("OrderClosing"), L.T("OrderClosingConfirm"))) return;
         // Captures the selected order so the result message is suppressed if the user signed out
         // or picked another order while the cancel request was pending.
-        bool sameAccount() => model.State.IsAuthenticated && model.Orders.SelectedOrder == order;
-        await model.Orders.CancelOrder(order.OrderId, sameAccount);
+        bool sameAccount() => model.State.IsAuthenticated && Equals(OrdersGrid.SelectedItem, order);
+        await model.RunAsync(new ClientRequest(ClientAction.CancelOrder) { Id = order.Id, ExpectedAccountIdentity = model.State.AutomationAccountIdentity });
         if (sameAccount()) model.ShowMessage(L.T("OrderCancel"));
     }
 
     private async void CreateInvite_Click(object sender, RoutedEventArgs e)
     {
         if (!CanUseAccountPage || !model.State.IsAuthenticated) return;
-        await model.CreateInvitation();
+        await model.RunAsync(new ClientRequest(ClientAction.CreateInvite) { ExpectedAccountIdentity = model.State.AutomationAccountIdentity });
         UpdateInvitationQr();
     }
 
@@ -92,8 +92,13 @@ public partial class MainWindow : Window
 
     private async void CheckIn_Click(object sender, RoutedEventArgs e)
     {
-        if (!CanUseAccountPage || !model.State.IsAuthenticated || !model.State.CheckinEnabled) return;
-        string? receipt = await model.CheckIn();
+        if (!CanUseAccountPage || !model.State.IsAuthenticated) return;
+        string? receipt = null;
+        await model.RunAsync(new ClientRequest(ClientAction.CheckIn)
+        {
+            ExpectedAccountIdentity = model.State.AutomationAccountIdentity,
+            BackendMutationAccepted = (message, _) => receipt = message
+        });
         if (!string.IsNullOrWhiteSpace(receipt))
         {
             // The identity is captured when the check-in starts, so the reward is only shown to
@@ -112,7 +117,7 @@ public partial class MainWindow : Window
         {
             if (!initialized || windowClosed || !sameAccount() || HasBlockingModal) return;
             ShowSuccessCelebration();
-            DialogService.ShowReward(this, receipt);
+            AppDialog.Show(this, receipt);
         });
     }
 
@@ -125,17 +130,17 @@ public partial class MainWindow : Window
         string identity = model.State.AutomationAccountIdentity;
         // Captured before the renew call so its result is not shown after an account switch.
         bool sameAccount() => model.State.IsAuthenticated && SameIdentity(identity, model.State.AutomationAccountIdentity);
-        var user = await model.RenewUser();
+        var renewed = await model.RunAsync(new ClientRequest(ClientAction.RenewPeriod) { ExpectedAccountIdentity = identity });
         if (!sameAccount()) return;
-        // On success, the balance of the returned user is formatted into the days message.
-        DialogService.ShowMessage(this, user is null ? L.T("OperationFail") : L.Format("LogDaysFmt", user.Balance),
+        // On success, the controller's notice tells the renewed period.
+        AppDialog.Show(this, !renewed ? L.T("OperationFail") : model.State.Notice,
             L.T("ControlTitle"));
     }
 
     private void TrafficRecords_Click(object sender, RoutedEventArgs e)
     {
         if (!CanUseHomeControl() || !model.State.IsAuthenticated) return;
-        model.SelectedPage = NavigationView.Account;
+        model.SelectedPage = 5;
         AccountSections.SelectedIndex = 3;
         TrafficRecordsHost.BringIntoView();
     }
@@ -143,7 +148,7 @@ public partial class MainWindow : Window
     private void InvitationRecords_Click(object sender, RoutedEventArgs e)
     {
         if (!CanUseHomeControl() || !model.State.IsAuthenticated || !model.State.InvitationsEnabled) return;
-        model.SelectedPage = NavigationView.Sales;
+        model.SelectedPage = 4;
         InvitationRecordsHost.BringIntoView();
     }
 
@@ -152,30 +157,29 @@ public partial class MainWindow : Window
         if (!CanUseAccountPage || !model.State.IsAuthenticated) return;
         // Checked when the transfer completes, so the records are not reloaded for an account that
         // signed out in the meantime.
-        bool sameAccount() => model.State.IsAuthenticated && MainViewModel.IsAccountIdentity(model.State.AutomationAccountIdentity);
-        await model.Commissions.Transfer(onComplete: () =>
-        {
-            if (!sameAccount()) return;
-            TrafficRecordsHost.ReloadData();
-            InvitationRecordsHost.ReloadData();
-        });
+        string identity = model.State.AutomationAccountIdentity;
+        bool sameAccount() => model.State.IsAuthenticated && SameIdentity(identity, model.State.AutomationAccountIdentity);
+        await CommissionWindow.OpenAsync(this, model, withdrawal: false);
+        if (!sameAccount()) return;
+        if (TrafficRecordsHost.Content is RecordsPanel traffic) await traffic.LoadAsync(1);
+        if (InvitationRecordsHost.Content is RecordsPanel invitations) await invitations.LoadAsync(1);
     }
 
     private async void WithdrawCommission_Click(object sender, RoutedEventArgs e)
     {
         if (!CanUseAccountPage || !model.State.IsAuthenticated) return;
-        await model.Commissions.Withdraw();
+        await CommissionWindow.OpenAsync(this, model, withdrawal: true);
     }
 
     private async void Rewrite_Click(object sender, RoutedEventArgs e)
     {
         if (!CanUseHomeControl()) return;
         if (!Confirm(L.T("Reconfiguration"), L.T("ReconfigurationConfirm"))) return;
-        // Either auto-start flag selects the exit code that tells the app to restart the
+        // The start-at-login setting selects the exit code that tells the app to restart the
         // reconfiguration with auto-start.
-        bool autoStart = model.Service.AutoStart || model.Service.AutoStartLoginSilent;
+        bool autoStart = model.State.Settings.StartAtLogin;
         // The model is closed before shutdown so the exit code is the last thing this window sets.
-        model.Close();
+        model.Dispose();
         Application.Current.Shutdown(autoStart ? App.RewriteAutoStartExitCode : App.RewriteExitCode);
     }
 
@@ -187,21 +191,21 @@ public partial class MainWindow : Window
     private async void EditNodes_Click(object sender, RoutedEventArgs e)
     {
         if (!CanUseHomeControl()) return;
-        await (model.IsCurrentNodeConfigured()
-            ? model.ShowCurrentCustomNodeEditor(this)
-            : model.EditCustomSubscriptions());
+        await (model.State.EditableNodes.Count > 0
+            ? ProfileEditors.OpenNodesAsync(this, model)
+            : ProfileEditors.OpenAddNodeAsync(this, model));
     }
 
     private async void RefreshNodeSources_Click(object sender, RoutedEventArgs e)
     {
         if (!CanUseHomeControl()) return;
-        await model.RefreshNodeSources(this);
+        if (model.NodeInventoryRequest(true) is { } request) await model.RunNodeInventoryAsync(request, CancellationToken.None);
     }
 
     private async void EditChains_Click(object sender, RoutedEventArgs e)
     {
         if (!CanUseHomeControl()) return;
-        await model.EditCustomChains();
+        await ProfileEditors.OpenChainsAsync(this, model);
     }
 
     private void ChangePassword_Click(object sender, RoutedEventArgs e)
@@ -222,14 +226,14 @@ public partial class MainWindow : Window
         // True only while the account that opened the dialog is still signed in. The identity is
         // captured once when the dialog is built and compared on every check.
         bool currentAccount() => model.State.IsAuthenticated &&
-                                 MainViewModel.IsAccountIdentity(model.State.AutomationAccountIdentity) &&
+                                 !model.State.IsGuest &&
                                  SameIdentity(identity, model.State.AutomationAccountIdentity);
         // Watches for session changes while the dialog is open. If the account changes, any later
         // submit is refused, and a dialog already marked accepted is reset to false with a
         // session-expired error.
         void onModel(object? sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName is not (nameof(MainViewModel.State) or nameof(MainState.AutomationAccountIdentity)))
+            if (e.PropertyName is not (nameof(MainViewModel.State) or nameof(ClientSnapshot.AutomationAccountIdentity)))
                 return;
             if (currentAccount()) return;
             invalidated = true;
@@ -237,7 +241,7 @@ public partial class MainWindow : Window
             {
                 string message = L.T("SessionExpired");
                 dialog.DialogResult = false;
-                AppDialog.ShowError(this, message, L.T("PasswordChangeTitle"));
+                AppDialog.Show(this, message, L.T("PasswordChangeTitle"), MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         // The handler is removed in Closed, so the view model keeps no reference to a dialog that
@@ -253,32 +257,30 @@ public partial class MainWindow : Window
             // Refuses the submit as soon as the session changed, even if the dialog is still
             // showing.
             if (invalidated || !currentAccount()) return false;
-            // The two secure values are revealed in nested callbacks and compared ordinally, so
-            // plaintext exists only inside the callbacks. The current password is not checked
-            // locally; the server decides.
-            bool passwordsMatch = CredentialHandling.Reveal(form.SecureValue("new").Password,
-                password => CredentialHandling.Reveal(form.SecureValue("confirm").Password,
-                    confirmation => string.Equals(password, confirmation, StringComparison.Ordinal)));
+            // The two values are compared ordinally. The current password is not checked locally;
+            // the server decides.
+            bool passwordsMatch = string.Equals(form.Value("new"), form.Value("confirm"),
+                StringComparison.Ordinal);
             if (!passwordsMatch)
             {
-                form.Error(L.T("PasswordMismatch"));
+                form.SetError(L.T("PasswordMismatch"));
                 return false;
             }
 
-            form.SetBusy(L.T("PasswordChangeSubmitting"));
-            bool? accepted = await model.Auth.ChangePassword(
-                identity,
-                email,
-                form.SecureValue("current").Password,
-                form.SecureValue("new").Password,
-                form.SecureValue("confirm").Password);
+            form.SetStatus(L.T("PasswordChangeSubmitting"));
+            bool? accepted = await model.RunAsync(new ClientRequest(ClientAction.ChangePassword)
+            {
+                ExpectedAccountIdentity = identity,
+                Secret = form.Value("current"),
+                SecondaryText = form.Value("new"),
+            });
             // The session is checked again after the await because the account may have changed or
             // the dialog may have closed while the request was in flight.
             if (invalidated || closed || !currentAccount()) return false;
             if (accepted == true)
             {
-                form.Accept();
-                DialogService.ShowMessage(this, L.T("PasswordChanged"), L.T("PasswordChangeTitle"));
+                form.SetSubmitEnabled(false);
+                AppDialog.Show(this, L.T("PasswordChanged"), L.T("PasswordChangeTitle"));
                 // The dialog is reopened after the success message only if it is still open, valid
                 // and unobstructed. The checks run again inside the dispatcher callback because
                 // the state can change before it runs.
@@ -289,11 +291,10 @@ public partial class MainWindow : Window
                 });
                 return true;
             }
-            // A null result means the outcome is unknown, so the view model's last operation
-            // message is shown, or a generic failure if that is blank. False means the server
-            // rejected the change.
-            form.Error(accepted == false ? L.T("PasswordChangeFail") :
-                string.IsNullOrWhiteSpace(model.LastOperation.Message) ? L.T("OperationFail") : model.LastOperation.Message);
+            // A null result means the outcome is unknown, so the view model's error is shown, or a
+            // generic failure if that is blank. False means the server rejected the change.
+            form.SetError(accepted == false ? L.T("PasswordChangeFail") :
+                string.IsNullOrWhiteSpace(model.Error) ? L.T("OperationFail") : model.Error);
             return false;
         };
         return dialog;
@@ -333,7 +334,7 @@ public partial class MainWindow : Window
         }
         void onModel(object? sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName is not (nameof(MainViewModel.State) or nameof(MainState.AutomationAccountIdentity)))
+            if (e.PropertyName is not (nameof(MainViewModel.State) or nameof(ClientSnapshot.AutomationAccountIdentity)))
                 return;
             if (currentSession(identity, email)) return;
             invalidated = true;
@@ -341,7 +342,7 @@ public partial class MainWindow : Window
             {
                 string message = L.T("SessionExpired");
                 dialog.DialogResult = false;
-                AppDialog.ShowError(this, message, L.T("CreateTicket"));
+                AppDialog.Show(this, message, L.T("CreateTicket"), MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         model.PropertyChanged += onModel;
@@ -353,20 +354,23 @@ public partial class MainWindow : Window
         dialog.OnSubmit = async form =>
         {
             if (invalidated || !currentSession(identity, email)) return false;
-            string level = form.Choice("level");
-            form.SetBusy(L.T("TicketSubmitting"));
+            string level = form.Value("level");
+            form.SetStatus(L.T("TicketSubmitting"));
             // Maps the choice keys to the levels the request takes: "0" to 0, "20" to 2, and
             // anything else, including the default "10", to 1.
-            bool? created = await model.Tickets.Create(
-                form.Value("subject"),
-                form.Value("body"),
-                string.Equals(level, "0", StringComparison.Ordinal) ? 0 :
-                string.Equals(level, "20", StringComparison.Ordinal) ? 2 : 1);
+            bool? created = await model.RunAsync(new ClientRequest(ClientAction.CreateTicket)
+            {
+                Text = form.Value("subject"),
+                SecondaryText = form.Value("body"),
+                TicketPriority = string.Equals(level, "0", StringComparison.Ordinal) ? 0 :
+                string.Equals(level, "20", StringComparison.Ordinal) ? 2 : 1,
+                ExpectedAccountIdentity = identity,
+            });
             if (invalidated || closed || !currentSession(identity, email)) return false;
             if (created == true)
             {
-                form.Accept();
-                DialogService.ShowMessage(this, L.T("TicketCreated"), L.T("CreateTicket"));
+                form.SetSubmitEnabled(false);
+                AppDialog.Show(this, L.T("TicketCreated"), L.T("CreateTicket"));
                 Dispatcher.InvokeAsync(() =>
                 {
                     if (!closed && !invalidated && currentSession(identity, email) && !HasBlockingModal && IsVisible && IsEnabled)
@@ -374,8 +378,8 @@ public partial class MainWindow : Window
                 });
                 return true;
             }
-            form.Error(created == false ? L.T("TicketCreateFail") :
-                string.IsNullOrWhiteSpace(model.LastOperation.Message) ? L.T("OperationFail") : model.LastOperation.Message);
+            form.SetError(created == false ? L.T("TicketCreateFail") :
+                string.IsNullOrWhiteSpace(model.Error) ? L.T("OperationFail") : model.Error);
             return false;
         };
         return dialog;
@@ -383,16 +387,14 @@ public partial class MainWindow : Window
 
     private async void ReplyTicket_Click(object sender, RoutedEventArgs e)
     {
-        if (!CanUseAccountPage || !model.State.IsAuthenticated || model.Tickets.SelectedTicket is null) return;
+        if (!CanUseAccountPage || !model.State.IsAuthenticated || TicketsGrid.SelectedItem is not TicketItem selectedTicket) return;
         string identity = model.State.AutomationAccountIdentity;
         string email = model.State.Email;
-        string ticketId = model.Tickets.SelectedTicket.TicketId;
-        // The ticket details are looked up before the dialog opens. System and testing entries are
-        // skipped, and the match on the id ignores case. The result only selects which failure
-        // message to show.
-        var currentTicket = model.Tickets.Details.FirstOrDefault(entry =>
-            entry is { IsSystem: false, FromTesting: false } &&
-            string.Equals(entry.TicketId, ticketId, StringComparison.OrdinalIgnoreCase));
+        string ticketId = selectedTicket.Id;
+        // The ticket is looked up before the dialog opens; the match on the id ignores case. The
+        // result only selects which failure message to show.
+        var currentTicket = model.State.Tickets.FirstOrDefault(entry =>
+            string.Equals(entry.Id, ticketId, StringComparison.OrdinalIgnoreCase));
 
         bool currentSession() => model.State.IsAuthenticated &&
                                  SameIdentity(identity, model.State.AutomationAccountIdentity) &&
@@ -407,13 +409,13 @@ public partial class MainWindow : Window
         // keeps the error from appearing again on later property changes.
         void onModel(object? sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName is not (nameof(MainViewModel.State) or nameof(MainState.AutomationAccountIdentity)))
+            if (e.PropertyName is not (nameof(MainViewModel.State) or nameof(ClientSnapshot.AutomationAccountIdentity)))
                 return;
             if (currentSession()) return;
             invalidated = true;
             if (replyClosed) return;
             replyClosed = true;
-            AppDialog.ShowError(this, L.T("SessionExpired"), L.T("TicketReply"));
+            AppDialog.Show(this, L.T("SessionExpired"), L.T("TicketReply"), MessageBoxButton.OK, MessageBoxImage.Error);
         }
         model.PropertyChanged += onModel;
 
@@ -427,13 +429,14 @@ public partial class MainWindow : Window
             {
                 if (!submitter.TryAcquire())
                 {
-                    input.Error(L.T("TicketSubmitting"));
+                    input.SetError(L.T("TicketSubmitting"));
                     return false;
                 }
                 try
                 {
-                    input.SetBusy(L.T("TicketSubmitting"));
-                    bool? replied = await model.Tickets.Reply(ticketId, input.Text);
+                    input.SetStatus(L.T("TicketSubmitting"));
+                    bool? replied = await model.RunAsync(new ClientRequest(ClientAction.ReplyTicket)
+                        { Id = ticketId, Text = input.Value(AppDialog.ImageResultText), ExpectedAccountIdentity = identity });
                     // After the await, a changed session marks the reply closed and returns false,
                     // so the dialog does not report success for another account.
                     if (invalidated || replyClosed || !currentSession())
@@ -444,12 +447,12 @@ public partial class MainWindow : Window
                     if (replied != true)
                     {
                         // A false result shows a reason based on the captured ticket: missing,
-                        // closed (status 2), or a generic failure. Null uses the last operation
-                        // message.
-                        input.Error(replied == false
+                        // closed (no longer taking replies), or a generic failure. Null uses the
+                        // view model's error.
+                        input.SetError(replied == false
                             ? currentTicket is null
                                 ? L.T("TicketUnavailable")
-                                : currentTicket.Status == 2
+                                : !currentTicket.CanReply
                                     ? L.T("TicketClosed")
                                     : L.T("TicketReplyFail")
                             : LastOperationMessage());
@@ -459,7 +462,7 @@ public partial class MainWindow : Window
                 }
                 catch
                 {
-                    input.Error(L.T("OperationFail"));
+                    input.SetError(L.T("OperationFail"));
                     return false;
                 }
                 finally
@@ -485,12 +488,13 @@ public partial class MainWindow : Window
         // The text returned by the dialog is sent again as a reply here, separately from any reply
         // posted in onSubmit.
         bool replyAccepted = replyPresent && !invalidated && currentSession() &&
-                             await model.Tickets.Reply(ticketId, imageResult!.Text) == true;
+                             await model.RunAsync(new ClientRequest(ClientAction.ReplyTicket)
+                                 { Id = ticketId, Text = imageResult!.Text, ExpectedAccountIdentity = identity });
         // Without attachments, the ticket closes only after an explicit confirmation. With
         // attachments, it closes when the reply was accepted or no text was given.
         bool closeAccepted = !attachmentsPresent
-            ? confirmedClose && !invalidated && currentSession() && await model.Tickets.Close(ticketId)
-            : (replyAccepted || !replyPresent) && !invalidated && currentSession() && await model.Tickets.Close(ticketId);
+            ? confirmedClose && !invalidated && currentSession() && await model.RunAsync(new ClientRequest(ClientAction.CloseTicket) { Id = ticketId, ExpectedAccountIdentity = identity })
+            : (replyAccepted || !replyPresent) && !invalidated && currentSession() && await model.RunAsync(new ClientRequest(ClientAction.CloseTicket) { Id = ticketId, ExpectedAccountIdentity = identity });
         if (!currentSession()) return;
 
         // Messages depend on the outcome. When content was sent but the close failed, the user is
@@ -498,19 +502,19 @@ public partial class MainWindow : Window
         // shown. When nothing was sent and nothing closed, the failure message is shown.
         if ((attachmentsPresent || replyPresent) && !closeAccepted)
         {
-            DialogService.ShowMessage(this, L.T("TicketClosePendingAttachment"), L.T("TicketCloseTitle"));
+            AppDialog.Show(this, L.T("TicketClosePendingAttachment"), L.T("TicketCloseTitle"));
         }
         else if (closeAccepted && !confirmedClose)
         {
-            DialogService.ShowMessage(this, L.T("TicketCloseSubmittedMessage"), L.T("TicketCloseTitle"));
+            AppDialog.Show(this, L.T("TicketCloseSubmittedMessage"), L.T("TicketCloseTitle"));
         }
         else if (!replyPresent && !closeAccepted)
         {
-            DialogService.ShowMessage(this, L.T("TicketCloseFailure"), L.T("TicketCloseFailureTitle"));
+            AppDialog.Show(this, L.T("TicketCloseFailure"), L.T("TicketCloseFailureTitle"));
         }
 
-        string LastOperationMessage() => string.IsNullOrWhiteSpace(model.LastOperation.Message)
-            ? L.T("OperationFail") : model.LastOperation.Message;
+        string LastOperationMessage() => string.IsNullOrWhiteSpace(model.Error)
+            ? L.T("OperationFail") : model.Error;
     }
 
     private async void Tickets_DoubleClick(object sender, MouseButtonEventArgs e)
@@ -521,13 +525,13 @@ public partial class MainWindow : Window
 
     private async Task ShowTicketAsync()
     {
-        if (!CanUseAccountPage || model.Tickets.SelectedTicket is not {} ticket) return;
+        if (!CanUseAccountPage || TicketsGrid.SelectedItem is not TicketItem ticket) return;
         string identity = model.State.AutomationAccountIdentity;
         string email = model.State.Email;
         bool sameAccount() => model.State.IsAuthenticated && SameIdentity(identity, model.State.AutomationAccountIdentity)
                               && SameIdentity(email, model.State.Email);
-        await model.Tickets.ShowTicket(ticket.TicketId, sameAccount);
-        if (sameAccount()) DialogService.ShowTicket(this, model.Tickets.TicketDetails);
+        await model.RunAsync(new ClientRequest(ClientAction.LoadTicket) { Id = ticket.Id, ExpectedAccountIdentity = identity });
+        if (sameAccount() && model.State.Tickets.FirstOrDefault(x => x.Id == ticket.Id) is { } details) new TicketWindow(this, model, details).ShowDialog();
     }
 
     private async Task UploadTicketImageAsync(FormDialog form, string field, string? identity, Func<bool> sameAccount)
@@ -542,38 +546,40 @@ public partial class MainWindow : Window
         // is then compared before and after the upload.
         identity ??= model.State.AutomationAccountIdentity;
         if (!sameAccount() || !SameIdentity(identity, model.State.AutomationAccountIdentity)) return;
-        form.SetBusy(L.T("Loading"));
-        string? url = await model.UploadTicketImage(picker.FileName);
+        form.SetStatus(L.T("Loading"));
+        string? url = await model.RunAsync(new ClientRequest(ClientAction.UploadTicketImage)
+            { ImageData = await TicketImagePreparation.PrepareAsync(picker.FileName), MimeType = "image/jpeg", ExpectedAccountIdentity = identity })
+            ? model.State.LastUploadedTicketImage : null;
         // If the session changed during the upload, the URL is dropped silently and the busy state
         // is not cleared, because the form belongs to a stale session.
         if (!sameAccount() || !SameIdentity(identity, model.State.AutomationAccountIdentity)) return;
         if (url is null)
         {
-            form.Error(L.T("OperationFail"));
+            form.SetError(L.T("OperationFail"));
             return;
         }
         form.SetValue(field, url);
-        form.ClearBusy();
+        form.SetStatus("");
     }
 
     private async void CloseTicket_Click(object sender, RoutedEventArgs e)
     {
-        if (!CanUseAccountPage || !model.State.IsAuthenticated || model.Tickets.SelectedTicket is null) return;
+        if (!CanUseAccountPage || !model.State.IsAuthenticated || TicketsGrid.SelectedItem is not TicketItem ticket) return;
         if (!Confirm(L.T("TicketCloseTitle"), L.T("TicketCloseConfirm"))) return;
-        await model.Tickets.Close(model.Tickets.SelectedTicket.TicketId);
+        await model.RunAsync(new ClientRequest(ClientAction.CloseTicket) { Id = ticket.Id, ExpectedAccountIdentity = model.State.AutomationAccountIdentity });
     }
 
     private async void CloseConnection_Click(object sender, RoutedEventArgs e)
     {
-        if (!CanUseAccountPage || model.SelectedConnection is null) return;
-        await model.Connections.Close();
+        if (!CanUseAccountPage || ConnectionsGrid.SelectedItem is not ConnectionItem connection) return;
+        await Run(ClientAction.CloseConnection, connection.Id);
     }
 
     private async void CloseAllConnections_Click(object sender, RoutedEventArgs e)
     {
-        if (!CanUseAccountPage || model.Connections.Connections.Count == 0) return;
+        if (!CanUseAccountPage || model.State.Connections.Count == 0) return;
         if (!Confirm(L.T("ConnectionsCloseAll"), L.T("ConnectionsCloseAllConfirm"))) return;
-        await model.Connections.CloseAll();
+        await Run(ClientAction.CloseAllConnections);
     }
 
     private void Announcements_Click(object sender, RoutedEventArgs e)
@@ -585,22 +591,22 @@ public partial class MainWindow : Window
     private async void Support_Click(object sender, RoutedEventArgs e)
     {
         if (!initialized || windowClosed || !IsVisible || !IsEnabled || model.IsBusy || HasBlockingModal) return;
-        // The offline homepage comes first, then the configured support URL, then the general URL.
-        // The null placeholder marks the case where neither URL is absolute.
-        string url = model.OfflineMode ? L.T("HomepageOffline") :
-            Uri.TryCreate(model.State.Config.SupportUrl, UriKind.Absolute, out _) ? model.State.Config.SupportUrl :
-            Uri.TryCreate(model.State.Config.Url, UriKind.Absolute, out _) ? model.State.Config.Url :
+        // The offline homepage comes first for a guest, then the service's community URL, then its
+        // website. The null placeholder marks the case where neither URL is absolute.
+        string url = model.State.IsGuest ? L.T("HomepageOffline") :
+            Uri.TryCreate(model.State.CommunityUrl, UriKind.Absolute, out _) ? model.State.CommunityUrl :
+            Uri.TryCreate(model.State.OfficialWebsiteUrl, UriKind.Absolute, out _) ? model.State.OfficialWebsiteUrl :
             null!;
         if (url is null)
         {
-            DialogService.ShowMessage(this, L.T("HomepageUnavailable"));
+            AppDialog.Show(this, L.T("HomepageUnavailable"));
             return;
         }
 
-        if (!ExternalUrlProcessStarter.TryStart(url, out string? failureMessage))
+        if (!TryOpenWebsite(url, out string? failureMessage))
         {
-            DialogService.ShowMessage(this,
-                L.Format("HomepageBrowserOpen", failureMessage ?? ExternalUrlProcessStarter.LastFailureMessage ?? L.T("OperationFail")),
+            AppDialog.Show(this,
+                L.F("HomepageBrowserOpen", failureMessage ?? L.T("OperationFail")),
                 L.T("HomepageOpenFailedTitle"));
         }
     }
@@ -614,26 +620,27 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             model.ShowError(ex.Message);
-            DialogService.ShowMessage(this, ex.Message);
+            AppDialog.Show(this, ex.Message);
         }
     }
 
     internal async Task CheckForUpdatesAsync()
     {
         if (!CanUseHomeControl()) return;
-        var update = await new VelopackUpdateService().CheckAsync();
+        bool reached = await Run(ClientAction.CheckForUpdates);
+        var update = model.State.Update;
         // The control is checked again after the network call because the window may have closed
         // or become busy while it ran.
         if (!CanUseHomeControl()) return;
-        if (!update.SourceReached)
+        if (!reached || update is null)
         {
-            DialogService.ShowUpdateCheckFailed(this, L.T("TestCheckUpdateFail"));
+            AppDialog.Show(this, L.T("TestCheckUpdateFail"), L.T("CheckUpdate"), MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
-        if (!update.Available)
+        if (!update.CanInstall)
         {
             model.ShowMessage(L.T("CheckUpdateOk"));
-            DialogService.ShowMessage(this, L.T("CheckUpdateOk"), L.T("CheckUpdateOk"));
+            AppDialog.Show(this, L.T("CheckUpdateOk"), L.T("CheckUpdateOk"));
             return;
         }
 
@@ -643,7 +650,7 @@ public partial class MainWindow : Window
     private async Task ShowUpdateOfferAsync(WindowsUpdateStatus update)
     {
         if (!CanUseHomeControl()) return;
-        var dialog = DialogService.CreateUpdateAvailable(this, update.TargetVersion ?? L.T("AppShort"));
+        var dialog = new FormDialog(this, "CheckUpdate", update.FullVersion ?? L.T("AppShort"), "DownloadUpdate");
         dialog.ShowDialog();
         // Any result other than true or false, that is a dialog closed without a choice, ends here
         // along with a declined offer.
@@ -655,33 +662,33 @@ public partial class MainWindow : Window
         model.Service.SilenceUpdate = false;
         // The scope supplies the cancellation token for the download and is disposed when this
         // method exits.
-        using var downloadScope = CleanupService.CreateSearchScope();
+        using var downloadScope = new CancellationTokenSource();
         if (!CanUseHomeControl()) return;
-        var percent = new Progress<int>(value =>
-            dialog.SetProgress(L.Format("DownloadUpdateProgressFmt", value), value));
-        var download = await new VelopackUpdateService().DownloadAsync(percent, downloadScope.Token);
+        dialog.SetStatus(L.T("DownloadUpdate"));
+        bool downloaded = await model.RunAsync(new ClientRequest(ClientAction.DownloadUpdate), downloadScope.Token);
         // Checked again after the download, since the user may have dismissed the dialog or the
         // window may no longer be usable.
         if (dialog.DialogResult is not (true or false) || !CanUseHomeControl()) return;
-        if (!download.Downloaded)
+        if (!downloaded)
         {
-            DialogService.ShowMessage(this, L.T("DownloadUpdateFail"), L.T("CheckUpdate"));
+            AppDialog.Show(this, L.T("DownloadUpdateFail"), L.T("CheckUpdate"));
             return;
         }
 
-        dialog.SetBusy(L.T("ApplyUpdateProgress"));
-        // The completion callback is marshalled to the UI thread because it closes the model and
-        // shows a dialog.
-        bool result = new VelopackUpdateService().ApplyDownloadedUpdate(_ => { }, () => Dispatcher.Invoke(() =>
+        dialog.SetStatus(L.T("ApplyUpdateProgress"));
+        // The completion is marshalled to the UI thread because it closes the model and shows a
+        // dialog.
+        bool result = await model.RunAsync(new ClientRequest(ClientAction.InstallUpdate), downloadScope.Token);
+        if (result) Dispatcher.Invoke(() =>
         {
             model.ShowMessage(L.T("CheckUpdateOk"));
-            model.Close();
-            DialogService.ShowMessage(this, L.T("CheckUpdateOk"), L.T("CheckUpdate"));
-        }));
+            model.Dispose();
+            AppDialog.Show(this, L.T("CheckUpdateOk"), L.T("CheckUpdate"));
+        });
         if (!result)
         {
-            dialog.ClearBusy();
-            DialogService.ShowMessage(this, L.T("ApplyUpdateFail"), L.T("CheckUpdate"));
+            dialog.SetStatus("");
+            AppDialog.Show(this, L.T("ApplyUpdateFail"), L.T("CheckUpdate"));
         }
     }
 
@@ -709,19 +716,19 @@ public partial class MainWindow : Window
             if (!settingsSameAccount() || !CanUseHomeControl()) return;
         }
 
-        // When check-in is off for a non-zero identity, the page is shifted up 37 and made taller
-        // (212 instead of 175) to fit the extra controls.
-        double y = !model.State.CheckinEnabled && model.State.Identity != 0 ? -37 : 0;
-        double height = model.State.CheckinEnabled || model.State.Identity == 0 ? 175 : 212;
+        // For a signed-in account, the page is shifted up 37 and made taller (212 instead of 175)
+        // to fit the extra controls.
+        double y = model.State.IsAuthenticated ? -37 : 0;
+        double height = !model.State.IsAuthenticated ? 175 : 212;
         var service = model.Service;
         var nodeSource = model.NodeSource;
         var password = new PasswordEntry();
         var token = HandleComparison.RevealText(service.PasswordHandle, value => new Credential(nodeSource.Token, value));
         var auth = new LoginPage(this, y, height, password, token);
-        if (model.State.Identity != 0) auth.NodeModesButton.Click += (_, _) => service.ShowPanel = !service.ShowPanel;
-        // Identity 0 shows only the credentials form. Its handles are destroyed right after the
-        // dialog closes and no restart happens.
-        if (model.State.Identity == 0)
+        if (model.State.IsAuthenticated) auth.NodeModesButton.Click += (_, _) => service.ShowPanel = !service.ShowPanel;
+        // Without a signed-in account only the credentials form is shown. Its handles are
+        // destroyed right after the dialog closes and no restart happens.
+        if (!model.State.IsAuthenticated)
         {
             auth.CancelButton.Click += (_, _) => auth.Close();
             auth.OkButton.Click += (_, _) => auth.DialogResult = true;
@@ -748,16 +755,19 @@ public partial class MainWindow : Window
         var proxies = new TabControl();
         auth.Menu.Items.Add(new TabItem { Header = L.T("Mode"), Content = general });
         auth.Menu.Items.Add(new TabItem { Header = L.T("Node"), Content = proxies });
+        // The node tab holds the source list and the node list that RefreshProxyTabs fills.
+        proxies.Items.Add(new TabItem { Header = L.T("NodeSources"), Content = new StackPanel() });
+        proxies.Items.Add(new TabItem { Header = L.T("Nodes"), Content = new Border { Child = new StackPanel() } });
         var mode = new ComboBox { Height = LoginPage.ItemHeight, FontSize = 15, Width = 112, Margin = new Thickness(0, -3, 0, -3) };
-        mode.Items.Add(new ComboBoxItem { Content = L.T(ProxyMode.Rule.MapLabel()) });
-        mode.Items.Add(new ComboBoxItem { Content = L.T(ProxyMode.Global.MapLabel()) });
-        mode.Items.Add(new ComboBoxItem { Content = L.T(ProxyMode.Direct.MapLabel()) });
-        mode.SelectedIndex = (int)service.Mode;
+        mode.Items.Add(new ComboBoxItem { Content = L.T(ProxyMode.Rule) });
+        mode.Items.Add(new ComboBoxItem { Content = L.T(ProxyMode.Global) });
+        mode.Items.Add(new ComboBoxItem { Content = L.T(ProxyMode.Direct) });
+        mode.SelectedIndex = Array.IndexOf(new[] { ProxyMode.Rule, ProxyMode.Global, ProxyMode.Direct }, service.Mode);
         general.Items.Add(new TabItem { Header = L.T("Mode"), Content = new StackPanel
         {
             Children =
             {
-                auth.ModeRow(L.T("Mode"), mode), auth.CheckboxRow(L.T("ModeTun"), service.Tun = model.State.TunMode && service.Tun),
+                auth.ModeRow(L.T("Mode"), mode), auth.CheckboxRow(L.T("ModeTun"), service.Tun = model.State.TunService?.State == TunServiceState.Running && service.Tun),
                 auth.CheckboxRow(L.T("ModeLan"), service.Lan),
             },
         }});
@@ -783,7 +793,7 @@ public partial class MainWindow : Window
             if (urls is null || listPanel is null) return;
             urls.Children.Clear();
             listPanel.Children.Clear();
-            auth.NodeSubscribers(urls, nodeSource.Token, model.Nodes.NodeProvider, nodeSource.SourceIndex,
+            auth.NodeSubscribers(urls, nodeSource.Token, model.NodeProvider, nodeSource.SourceIndex,
                 nodeSource.SourceCount, false, RefreshProxyTabs, (i, source) =>
                 {
                     int count = source?.Nodes.Count ?? 0;
@@ -847,7 +857,6 @@ public partial class MainWindow : Window
                 return;
             }
             success = true;
-            latestUrl.DestroySecureString();
         }
 
         var latestChains = model.TryCreateConfiguredChainUrls();
@@ -929,7 +938,7 @@ public partial class MainWindow : Window
 
         // Restart path: the tutorial, the dialog and the owner window are closed before the
         // background process restarts.
-        quickStart.HideTutorial();
+        quickStart.Dispose();
         Window? owner = Window.GetWindow(this);
         auth.Close();
         owner?.Close();
@@ -949,7 +958,7 @@ public partial class MainWindow : Window
     private async void ModeSetting_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (!initialized || windowClosed || !IsVisible || !IsEnabled) return;
-        ProxyMode value = model.Service.Mode;
+        string value = ModeSetting.SelectedValue as string ?? model.Service.Mode;
         // Nothing happens when the selected mode already matches the applied mode, which also
         // covers the rollback below setting Mode back.
         if (value == model.Service.AppliedMode) return;
@@ -961,6 +970,7 @@ public partial class MainWindow : Window
                 // On cancel, the selection is rolled back to the applied mode so the control does
                 // not show a mode that is not in effect.
                 model.Service.Mode = model.Service.AppliedMode;
+                ModeSetting.SelectedValue = model.Service.AppliedMode;
                 return;
             }
 
@@ -975,7 +985,7 @@ public partial class MainWindow : Window
 
         if (!model.Service.TryAssignMode(value)) return;
         await new WindowsMainProcess(model.Service).Restart();
-        quickStart.HideTutorial();
+        quickStart.Dispose();
         Close();
     }
 
@@ -1017,8 +1027,9 @@ public partial class MainWindow : Window
             return;
         }
 
-        ushort port = model.Service.Port;
-        ushort controllerPort = model.Service.ControllerPort;
+        ushort port = ushort.TryParse(PortSetting.Text, out ushort typedPort) ? typedPort : model.Service.Port;
+        ushort controllerPort = ushort.TryParse(ControllerPortSetting.Text, out ushort typedControllerPort)
+            ? typedControllerPort : model.Service.ControllerPort;
         // Only a change to either port causes a restart.
         if (port == model.Service.AppliedPort && controllerPort == model.Service.AppliedControllerPort) return;
 
@@ -1034,7 +1045,7 @@ public partial class MainWindow : Window
 
         if (!model.Service.TryAssignPorts(port, controllerPort)) return;
         await new WindowsMainProcess(model.Service).Restart();
-        quickStart.HideTutorial();
+        quickStart.Dispose();
         Close();
     }
 

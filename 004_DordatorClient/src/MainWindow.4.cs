@@ -18,10 +18,11 @@ public partial class MainWindow : Window
         using var closed = new CancellationTokenSource();
         var offerToken = closed.Token;
 
-        var dialog = new FormDialog(this, UpdateActionKey, DeferActionKey, UpdateAvailableTitleKey)
+        var dialog = new FormDialog(this, UpdateAvailableTitleKey, S.None, UpdateActionKey)
         {
             OnSubmit = async form => await StartCancellableAutomaticUpdateAsync(update, form, offerToken).ConfigureAwait(false)
         };
+        dialog.SetCloseLabel(DeferActionKey);
         // The local build line is shown only when the assembly build string parses as a version;
         // otherwise the template gets null.
         var build = ClientEnvironmentPresentation.Versions(ClientEnvironmentViewSources.VersionAssembly()).Build;
@@ -86,7 +87,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task ConnectionActionAsync()
+    private async Task ToggleConnectionAsync()
     {
         // The native enabled check also catches windows disabled by another owner's modal dialog,
         // which IsEnabled does not reflect.

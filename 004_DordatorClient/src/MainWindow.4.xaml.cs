@@ -169,8 +169,8 @@ public partial class MainWindow : Window
     internal readonly CheckBox RestoreConnectionSetting = new();
     internal readonly CheckBox TunSetting = new();
     /// <summary>
-    /// The install, prefer-ordinary-proxy and refresh buttons all raise TunServiceAction_Click, so
-    /// the handler must tell them apart by sender.
+    /// The install, prefer-ordinary-proxy and refresh buttons all raise HomeActionAsync, which
+    /// tells them apart by the action in their Tag.
     /// </summary>
     internal readonly Button InstallTunServiceButton = new();
     internal readonly Button PreferOrdinaryProxyButton = new();
@@ -260,7 +260,7 @@ public partial class MainWindow : Window
 
         // Home
         CheckInButton.Click += CheckIn_Click;
-        GiftCardButton.Click += GiftCard_Click;
+        GiftCardButton.Click += (_, _) => UI.GiftCardWindow.Open(this, model);
         HomeModeSelector.SelectionChanged += HomeMode_SelectionChanged;
         HomeConnectButton.Content = HomeConnectText;
         HomeConnectButton.Click += Connect_Click;
@@ -308,9 +308,8 @@ public partial class MainWindow : Window
             PlanCategory,
             PlansList,
             PlanCategoryEmpty,
-            ResetPlansSection,
-            PurchaseDetailsHost);
-        PlansPageScroll.Content = PlanCatalogContent;
+            ResetPlansSection);
+        PlansPageScroll.Content = Stack(PlanCatalogContent, PurchaseDetailsHost);
 
         // Invitations
         GuestInvitationPrompt.Children.Add(CreateButton(GoAccount_Click));
@@ -320,7 +319,7 @@ public partial class MainWindow : Window
         InvitationLinkCard.Child = Stack(InvitationQrHost, InvitationLinkText, CreateButton(CopyInvite_Click));
         InvitationPageScroll.Content = Stack(
             GuestInvitationPrompt,
-            CreateButton(RefreshInvitation_Click),
+            CreateButton(OnInvitationsRefresh),
             InvitationRewardBanner,
             InvitationStatisticsList,
             CreateButton(TransferCommission_Click),
@@ -337,7 +336,7 @@ public partial class MainWindow : Window
         GuestAccountPrompt.Children.Add(CreateButton(GoAccount_Click));
         LoginPassword.KeyDown += Password_KeyDown;
         Fill(LoginFields, LoginEmail, LoginEmailHint, LoginPassword, RememberLoginSetting);
-        LoginSubmitButton.Click += Login_Click;
+        LoginSubmitButton.Click += LoginButton_Click;
         Fill(LoginForm,
             LoginFields,
             LoginSubmitButton,
@@ -346,8 +345,8 @@ public partial class MainWindow : Window
             AuthenticationCardHost,
             CreateButton(Guest_Click));
         AccountLoginHost.Content = LoginForm;
-        AccountRefreshButton.Click += RefreshAccountSection_Click;
-        AccountSections.SelectionChanged += AccountSections_SelectionChanged;
+        AccountRefreshButton.Click += OnAccountSectionChanged;
+        AccountSections.SelectionChanged += AccountSegmentChanged;
 
         var overviewTab = new TabItem
         {
@@ -370,12 +369,12 @@ public partial class MainWindow : Window
             OrdersGrid,
             Fill(new StackPanel { Orientation = Orientation.Horizontal }, PreviousOrders, OrdersPageLabel, NextOrders, OrdersPageSize));
 
-        var walletTab = new TabItem { Content = Stack(WalletDepositAmount, CreateButton(Deposit_Click)) };
+        var walletTab = new TabItem { Content = Stack(WalletDepositAmount, CreateButton(AddLocalBalance)) };
         var trafficTab = new TabItem { Content = TrafficRecordsHost };
 
         TicketsGrid.MouseDoubleClick += Tickets_DoubleClick;
-        PreviousTickets.Click += PreviousTickets_Click;
-        NextTickets.Click += NextTickets_Click;
+        PreviousTickets.Click += TicketPageClick;
+        NextTickets.Click += TicketNextButton_Click;
         TicketsPageSize.SelectionChanged += TicketsPageSize_Changed;
         var ticketsTab = new TabItem
         {
@@ -392,7 +391,7 @@ public partial class MainWindow : Window
                 NewPasswordInput,
                 ConfirmPasswordInput,
                 SecurityStatus,
-                CreateButton(ChangePasswordInline_Click),
+                CreateButton((_, _) => ChangePasswordAsync()),
                 CreateButton(Logout_Click))
         };
 
@@ -454,9 +453,12 @@ public partial class MainWindow : Window
         AutoReconnectSetting.Click += Setting_Click;
         RestoreConnectionSetting.Click += Setting_Click;
         TunSetting.Click += ConnectionSwitch_Click;
-        InstallTunServiceButton.Click += TunServiceAction_Click;
-        PreferOrdinaryProxyButton.Click += TunServiceAction_Click;
-        RefreshTunServiceButton.Click += TunServiceAction_Click;
+        InstallTunServiceButton.Tag = UI.ClientAction.InstallTunService;
+        PreferOrdinaryProxyButton.Tag = UI.ClientAction.PreferOrdinaryProxy;
+        RefreshTunServiceButton.Tag = UI.ClientAction.CheckTunService;
+        InstallTunServiceButton.Click += HomeActionAsync;
+        PreferOrdinaryProxyButton.Click += HomeActionAsync;
+        RefreshTunServiceButton.Click += HomeActionAsync;
         var tunServiceCard = new Border
         {
             Child = Stack(
@@ -464,9 +466,9 @@ public partial class MainWindow : Window
                 InstallTunServiceButton,
                 PreferOrdinaryProxyButton,
                 RefreshTunServiceButton,
-                CreateButton(TunOptions_Click))
+                CreateButton((_, _) => CheckTunDriverAsync()))
         };
-        tunServiceCard.IsVisibleChanged += TunServiceCard_IsVisibleChanged;
+        tunServiceCard.IsVisibleChanged += SettingPropertyChangedAsync;
         var connectionTab = new TabItem
         {
             Content = Stack(
@@ -502,7 +504,7 @@ public partial class MainWindow : Window
         var rewriteTab = new TabItem { Content = RewriteSettingsHost };
         var automationTab = new TabItem { Content = AutomationLinks };
 
-        LogLevelSetting.SelectionChanged += LogLevelSetting_SelectionChanged;
+        LogLevelSetting.SelectionChanged += LogLevelSetting_Changed;
         ProxyRecoverySettingsEntry.Click += ProxyRecovery_Click;
         var aboutTab = new TabItem
         {
@@ -539,7 +541,9 @@ public partial class MainWindow : Window
         Fill(WorkspaceContent, sidebar, workspaceArea);
 
         // Startup
-        StartupStatusPanel.Children.Add(CreateButton(Refresh_Click));
+        StartupRefreshButton.Click += Refresh_Click;
+        StartupStatusPanel.Children.Add(StartupStatusText);
+        StartupStatusPanel.Children.Add(StartupRefreshButton);
         StartupStatusPanel.Children.Add(CreateButton(Logout_Click));
         StartupStatusPanel.Children.Add(CreateButton(ProxyRecovery_Click));
         StartupLanguageButton.Click += Language_Click;

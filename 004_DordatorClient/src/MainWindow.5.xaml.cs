@@ -108,7 +108,7 @@ public partial class MainWindow : Window {
     }
 
     async void QueuedSettingsChanged(object? sender, RoutedEventArgs e)
-        => await FlushQueuedSettingsAsync();
+        => await FlushInlineSettingsAsync();
 
     async void Connect(object? sender, RoutedEventArgs e) {
         await model.RunAsync(new ClientRequest(

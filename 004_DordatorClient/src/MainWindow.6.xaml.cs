@@ -90,7 +90,7 @@ public partial class MainWindow
             dialog.SetFieldEnabled(Localization.L.Key.TicketTitle, false);
             dialog.SetFieldEnabled(Localization.L.Key.TicketBody, false);
             dialog.SetFieldEnabled(Localization.L.Key.TicketPriority, false);
-            dialog.SetButton(Localization.L.Key.TicketFiles, Controls.ButtonKind.Secondary, false);
+            dialog.SetButton(Localization.L.Key.TicketFiles, "TicketAttachImage", false);
             dialog.SetError(Localization.L.T(Localization.L.Key.TicketIdentityChanged));
         }
 

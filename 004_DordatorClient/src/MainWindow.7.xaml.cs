@@ -32,7 +32,7 @@ public partial class MainWindow : Window
             model.SelectedPage = 5;
             return;
         }
-        if (sender is FrameworkElement element && element.Tag is PlanItem plan) await OpenPurchaseDetailsAsync(plan);
+        if (sender is FrameworkElement element && element.Tag is PlanItem plan) await PurchasePlanDetails(plan);
     }
     private async void DeleteSelectedProfile(object sender, RoutedEventArgs e)
     {
@@ -57,14 +57,14 @@ public partial class MainWindow : Window
     }
     private async void EditProfileChains(object sender, RoutedEventArgs e) { await ProfileEditors.OpenChainsAsync(this, model); }
     private async void EditActiveNode(object sender, RoutedEventArgs e) { await ProfileEditors.OpenNodesAsync(this, model); }
-    private async Task EditNodeAsync(object sender, bool deleting)
+    private async Task EditNodeCardAsync(object sender, bool deleting)
     {
         if (!CurrentNodeCard(sender, out var node) || node.IsNestedGroup || !model.CanEditNodeRow(node)) return;
         // Chained nodes are edited through the chains editor; deleting one from here does nothing.
         if (node.IsChained) { if (!deleting) await ProfileEditors.OpenChainsAsync(this, model); return; }
         // Managed profiles are skipped silently, while a running connection on a local profile
         // gets the "only local" message.
-        if (model.State.IsManaged || model.State.Phase != ConnectionPhase.Stopped) { if (!model.State.IsManaged) model.ShowError(L.T(Strings.OnlyLocalConfigurationsCanBeEdited)); return; }
+        if (model.State.IsManaged || model.State.Phase != ConnectionPhase.Disconnected) { if (!model.State.IsManaged) model.ShowError(L.T(Strings.OnlyLocalConfigurationsCanBeEdited)); return; }
         var profile = model.State.ProfileId;
         var email = model.State.Email;
         var account = model.State.AutomationAccountIdentity;
@@ -79,7 +79,7 @@ public partial class MainWindow : Window
         // Editable node content is loaded fresh for this profile; if another profile's editable
         // nodes arrived meanwhile, EditingProfileId differs and the edit stops.
         if (profile.Length==0||!await model.RunAsync(new(ClientAction.LoadEditableNodes){Id=profile})||!Current()||!NodeCardsReady()||model.State.EditingProfileId!=profile) return;
-        var editableNode=model.State.EditableNodes.FirstOrDefault(item=>item.Id==node.Id);
+        var editableNode=model.State.EditableNodes.FirstOrDefault(item=>item.Id==node.Name);
         if (editableNode == null) { model.ShowError(L.T(Strings.NodeToDeleteNotFound)); return; }
         // The deletion carries the configuration revision read after loading, so the delete is
         // expected to apply only to the configuration as it was when the node was found.
@@ -88,11 +88,11 @@ public partial class MainWindow : Window
         {
             // The confirmation dialog blocks, so state is rechecked after it closes; a connection
             // started meanwhile cancels the deletion.
-            if (ProfileEditors.ConfirmNodeDeletion(this, editableNode.Name) && Current() && model.State.Phase == ConnectionPhase.Stopped)
+            if (ProfileEditors.ConfirmNodeDeletion(this, editableNode.Name) && Current() && model.State.Phase == ConnectionPhase.Disconnected)
                 await model.RunAsync(new(ClientAction.DeleteNode) { Id = profile, Text = editableNode.Name, ExpectedProfileRevision = revision });
             return;
         }
-        var dialog=NodeEditorWindow.CreateDialog(this,editableNode.Content,async value=>await SaveProfileSourceAsync(value),Current,model,false);
+        var dialog=NodeEditorWindow.CreateDialog(this,editableNode.Content,async value=>Current()&&model.State.Phase==ConnectionPhase.Disconnected&&await model.RunAsync(new(ClientAction.SaveNode){Id=profile,Text=editableNode.Name,SecondaryText=value,ExpectedProfileRevision=revision}),Current,model,false);
         var submit=dialog.OnSubmit;dialog.OnSubmit=async item=>await submit(item);
         if(Current()&&NodeCardsReady())dialog.ShowDialog();
     }
@@ -118,7 +118,7 @@ public partial class MainWindow : Window
         }
         finally { savingInlineSettings = false; if (textSavePending) { settingsSaveTimer.Interval = TimeSpan.FromMilliseconds(650); settingsSaveTimer.Start(); } }
     }
-    private async Task UpdateRoutingEditorEmbedAsync()
+    private async Task EnsureRoutingEditorAsync()
     {
         // Only acts while the settings page is shown on sections 4 to 6, and never reenters while
         // an editor load is in progress.

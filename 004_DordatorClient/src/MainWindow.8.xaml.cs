@@ -61,9 +61,9 @@ public partial class MainWindow : Window
             this,
             model,
             plan,
-            next => _ = PurchasePlanDetails(next),
+            ShowPurchaseDetails,
             () => revision == purchaseNavigationRevision && plan.Available
-                && !purchaseWindow!.IsChangingSession
+                && loginCancellation is null
                 && !model.IsBusy && CanUsePurchasePage()
                 && string.Equals(purchaseAccount, model.State.Email, StringComparison.OrdinalIgnoreCase)
                 && string.Equals(purchaseIdentity,

@@ -106,7 +106,7 @@ public partial class MainWindow : Window
         {
             // When a stop is pending, the retry stops the service instead of toggling the proxy
             // again.
-            await Run(model.NeedsStopRetry ? ClientAction.Stop : ClientAction.ToggleProxy);
+            await Run(model.NeedsStopRetry ? ClientAction.Disconnect : ClientAction.RetrySystemProxy);
         }
     }
 
@@ -125,7 +125,7 @@ public partial class MainWindow : Window
     {
         if (CanUseHomeControl())
         {
-            await model.EditGeoSourcesAsync();
+            await model.EditGeoSourcesAsync(false);
         }
     }
 
@@ -156,6 +156,7 @@ public partial class MainWindow : Window
         var card = new AuthenticationCard(model, reset, LoginEmail.Text.Trim(), StartAuthenticationRequest);
         // The card is stored before the await, so a close during loading can find it.
         authenticationCard = card;
+        card.Returned += ReturnToLogin;
         LoginFields.Visibility = Visibility.Collapsed;
         AuthenticationCardHost.Content = card;
         AuthenticationCardHost.Visibility = Visibility.Visible;

@@ -14,14 +14,14 @@ public partial class MainWindow
     private async Task RefreshStartupAsync()
     {
         SynchronizeStartup();
-        StartupStatusText.Text = L.T(model.State.RefreshStatus);
-        L.SetTooltipOnly(StartupRefreshButton, model.State.RefreshTooltipKey);
-        StartupRefreshButton.IsEnabled = model.CanRefresh;
-        AccountRefreshButton.IsEnabled = model.CanRefresh;
-        if (model.WorkspaceReadyForConnection)
+        StartupStatusText.Text = model.StartupStatus;
+        StartupRefreshButton.ToolTip = model.StartupDetail;
+        StartupRefreshButton.IsEnabled = model.CanInteract;
+        AccountRefreshButton.IsEnabled = model.CanInteract;
+        if (AnnouncementPresentation.WorkspaceReady(model.State))
         {
             await LoadVisibleAccountSectionAsync();
-            await model.RefreshResourceOnlyAsync();
+            await model.RunAsync();
         }
     }
 
@@ -44,16 +44,11 @@ public partial class MainWindow
         UpdateLoginFields();
     }
 
-    private async Task ToggleConnectionAsync()
-    {
-        await model.ToggleConnectionAsync();
-    }
-
     private async void SaveGeoSources_Click(object sender, RoutedEventArgs e) =>
-        await model.SaveGeoSourcesAsync();
+        await model.SaveGeoSourcesAsync(false);
 
     private async void UpdateGeoSources_Click(object sender, RoutedEventArgs e) =>
-        await model.UpdateSelectedGeoSourceAsync();
+        await model.SaveGeoSourcesAsync(true);
 
     private void GeoResources_Click(object sender, RoutedEventArgs e)
     {
@@ -138,7 +133,7 @@ public partial class MainWindow
         // The handler is removed on close so the model holds no reference to the popup.
         void AccountChanged(object? _, System.ComponentModel.PropertyChangedEventArgs args)
         {
-            if (args.PropertyName != nameof(LogbookModel.State)) return;
+            if (args.PropertyName != nameof(ViewModels.MainViewModel.State)) return;
             if (!model.State.IsAuthenticated ||
                 !string.Equals(model.State.AutomationAccountIdentity, account,
                     StringComparison.OrdinalIgnoreCase))
@@ -161,7 +156,7 @@ public partial class MainWindow
                 IsCheckable = true,
                 IsChecked = code == L.CurrentLanguage
             };
-            item.Click += (_, _) => SetLanguage(code);
+            item.Click += new LanguageMenuInteraction { code = code, owner = this }.OnClick;
             menu.Items.Add(item);
         }
         button.ContextMenu = menu;
@@ -243,16 +238,6 @@ public partial class MainWindow
     private async void NodeCardDelete_Click(object sender, RoutedEventArgs e) =>
         await EditNodeCardAsync(sender, true);
 
-    private async Task EditNodeCardAsync(object sender, bool delete)
-    {
-        if (!CurrentNodeCard(sender, out var node))
-            return;
-        if (delete)
-            await model.DeleteNodeAsync(node);
-        else
-            await model.EditNodeAsync(node);
-    }
-
     internal Func<Task>? QuitApplicationAsync { get; set; }
 
     private void InitializeParityControls()
@@ -283,7 +268,7 @@ public partial class MainWindow
             () => model.ShowWorkspace && model.CanConnect && !model.CanStopConnection);
         Bind(System.Windows.Input.ApplicationCommands.Stop, System.Windows.Input.Key.OemPeriod,
             System.Windows.Input.ModifierKeys.Control,
-            async void () => await model.StopConnectionAsync(),
+            async void () => await Run(ClientAction.Disconnect),
             () => model.CanStopConnection);
         var quitCommand = new System.Windows.Input.RoutedCommand(
             TranslationCatalog.Resources.Control.QuitCommand(), typeof(MainWindow));
@@ -297,17 +282,7 @@ public partial class MainWindow
         QuitApplicationButton.Command = quitCommand;
         // Leaving a settings section flushes its edits before switching. The routing editor is
         // built lazily on first visit.
-        SettingsSections.SelectionChanged += async (_, e) =>
-        {
-            await FlushInlineSettingsAsync();
-            if (e.AddedItems.Count == 0 || e.AddedItems[0] is not SettingsSection section) return;
-            switch (section)
-            {
-                case SettingsSection.Routing:
-                    await EnsureRoutingEditorAsync();
-                    break;
-            }
-        };
+        SettingsSections.SelectionChanged += SettingsSections_SelectionChanged;
         ListenersSetting.TextChanged += (_, _) => QueueInlineSettingsSave(inbound: true);
         PreserveInboundPortsSetting.Click += (_, _) => QueueInlineSettingsSave(inbound: true, discrete: true);
         GeoSourcesInput.TextChanged += (_, _) => QueueInlineSettingsSave(inbound: false);
@@ -383,71 +358,10 @@ public partial class MainWindow
             await ToggleConnectionAsync();
             return;
         }
-        if (model.Phase == ConnectionPhase.Disconnecting)
+        if (model.State.Phase == ConnectionPhase.Disconnecting)
             return;
         if (model.CanConnect && await FlushPendingSettingsAsync())
             await ToggleConnectionAsync();
-    }
-
-    /// <summary>
-    /// When enqueue is true, the Profiles refresh is handed to the model queue. If the model
-    /// declines the request, the method returns early and does not mark the section refreshed or
-    /// update the login page.
-    /// </summary>
-    private async Task LoadVisibleAccountSectionAsync(bool enqueue = true)
-    {
-        if (AccountSectionEditor == null || windowClosed || !IsVisible || !model.CanInteract ||
-            AccountSectionEditor.SelectedIndex < 0)
-            return;
-        var section = AccountSection;
-        // The Connection Mode section is skipped here because its load replaces
-        // ConnectionModeItems from disk.
-        if (section != AccountPageSection.ConnectionMode)
-            await FlushInlineSettingsAsync();
-        switch (section)
-        {
-            case AccountPageSection.ConnectionMode:
-                await Task.Run(() => AppData.LoadConnectionModes(AppPaths.ConnectionModes));
-                ConnectionModeItems.Clear();
-                foreach (var node in await Task.Run(() => AppData.LoadNodes(AppPaths.Nodes)))
-                    ConnectionModeItems.Add(node);
-                refreshedAccountSections.Add(section);
-                break;
-            case AccountPageSection.Profiles:
-                if (!enqueue)
-                    await model.RefreshProfilesOnlyAsync();
-                else if (!model.RequestProfilesRefresh())
-                    return;
-                refreshedAccountSections.Add(section);
-                break;
-            case AccountPageSection.Routing:
-                await EnsureRoutingEditorAsync();
-                break;
-        }
-        UpdateLoginPage();
-    }
-
-    /// <summary>
-    /// Checked again after the await because the window may have closed, or a concurrent call may
-    /// have created the editors, while the service was resolving. Without this, a second set of
-    /// editors would be created.
-    /// </summary>
-    private async Task EnsureRoutingEditorAsync()
-    {
-        if (IsClosed || routingRulesEditor != null) return;
-        try
-        {
-            var service = await Dordator.Client.Runtime.RoutingEditor.ResolveAsync(ServiceExecutablePath);
-            if (IsClosed || routingRulesEditor != null) return;
-            routingRulesEditor = new RoutingRulesEditor(RuleSectionHost, RuleEmptyText, GeoRuleSourceData, service);
-            configurationTransformsEditor = new ConfigurationTransformsEditor(ConfigurationTransformsHost,
-                AdvancedEmptyText, service);
-            rewriteSettingsEditor = new RewriteSettingsEditor(RewriteSettingsHost, service);
-        }
-        catch (Exception ex)
-        {
-            CreateHint(L.T(L.AdvancedEditorUnavailable).Replace("{0}", ex.Message));
-        }
     }
 
     /// <summary>
@@ -459,7 +373,7 @@ public partial class MainWindow
     private void QueueInlineSettingsSave(bool inbound, bool discrete = false)
     {
         if (!initialized || windowClosed || savingInlineSettings ||
-            model.SelectedPage != (int)ClientNavigationPage.Settings)
+            model.SelectedPage != 7)
             return;
         if (inbound) inboundSavePending = model.InboundSettingsHaveChanges;
         else geoSavePending = model.GeoUrlsHaveChanges;
@@ -486,26 +400,21 @@ public partial class MainWindow
 
     /// <summary>
     /// Installed as the model's connection preparation step. The order matters: pending edits are
-    /// saved first, then the configuration is synchronized if needed, then the routing editors are
-    /// applied. Any step returning false stops the connection.
+    /// saved first, then the routing editors are applied. Any step returning false stops the
+    /// connection.
     /// </summary>
     private async Task<bool> FlushSettingsBeforeConnectAsync(CancellationToken cancellationToken)
     {
         if (!await FlushPendingSettingsAsync(cancellationToken)) return false;
         var applied = true;
-        if (model.ConfigurationSyncNeeded)
-            applied = await model.SynchronizeConfigurationAsync(cancellationToken);
-        // Routing changes are applied only while the Routing section is open and all three editors
+        // Routing changes are applied only while the Settings page is open and all three editors
         // exist; otherwise their contents are not part of this connection.
-        if (applied && LoginPath != null && AccountSection == AccountPageSection.Routing &&
+        if (model.ShowWorkspace && model.SelectedPage == 7 &&
             routingRulesEditor != null && configurationTransformsEditor != null &&
             rewriteSettingsEditor != null && !windowClosed)
         {
-            applied = await model.ApplyRoutingConfigurationAsync(
-                routingRulesEditor.ToModel(), configurationTransformsEditor.ToText(), rewriteSettingsEditor.ToModel(),
-                routingRulesEditor.ToText(), routingRulesEditor.HasManagedSections,
-                configurationTransformsEditor.HasManagedSections,
-                cancellationToken);
+            applied = await routingRulesEditor.FlushAsync() && await configurationTransformsEditor.FlushAsync() &&
+                await rewriteSettingsEditor.FlushAsync();
         }
         return applied;
     }
@@ -543,39 +452,29 @@ public partial class MainWindow
         var succeeded = true;
         if (inbound)
         {
-            // Only a plain saved result counts as success: applied, with no connection attached,
-            // nothing applied at runtime and no connection required. Any other outcome, including
-            // a result that needs a reconnect, leaves succeeded false.
-            if (await model.SaveInboundSettingsAsync(new(this, true),
-                AccountPageSection.ConnectionMode, LoginPath != null) is { Applied: true, Connection: null, RuntimeApplied: false, RequiresConnection: false } result)
-            {
+            // Only a saved draft counts as success: the model resets its draft once the settings
+            // are applied, so changes still reported afterwards leave succeeded false.
+            await model.SaveInboundSettingsAsync();
+            if (!model.InboundSettingsHaveChanges)
                 inboundSavePending = false;
-                // Edits made while the save was awaited bump inboundChangeVersion past
-                // inboundSaveVersion; in that case the pending flag is re-derived so those later
-                // edits are not dropped.
-                if (inboundChangeVersion != inboundSaveVersion)
-                    inboundSavePending = model.InboundSettingsHaveChanges;
-                await ReloadSettingsAfterConnectionChangeAsync(result);
-            }
             else succeeded = false;
         }
-        if (geo && await model.SaveGeoUrlsNowAsync())
+        if (geo)
         {
-            geoSavePending = false;
-        }
-        else if (geo)
-        {
-            succeeded = false;
+            await model.SaveGeoSourcesAsync(false);
+            if (!model.GeoUrlsHaveChanges)
+                geoSavePending = false;
+            else succeeded = false;
         }
         // Both flags are cleared before the timer restarts so the next Tick sees no flush in
         // progress.
         savingInlineSettings = false;
         settingsFlushPending = false;
-        // The held timer restarts only on the Settings page with a login path and a live,
+        // The held timer restarts only on the workspace's Settings page with a live,
         // initialized window; otherwise the queued save is left for the next edit or an explicit
         // flush.
         if (settingsFlushSaveTimerHeld && initialized && !windowClosed &&
-            LoginPath != null && model.SelectedPage == (int)ClientNavigationPage.Settings)
+            model.ShowWorkspace && model.SelectedPage == 7)
             settingsSaveTimer.Start();
         settingsFlushSaveTimerHeld = false;
         // A cancelled token makes the result false even when every save succeeded, so connection
@@ -590,8 +489,8 @@ public partial class MainWindow
     /// </summary>
     internal async Task<bool> FlushSettingsBeforeExitAsync(bool allowDiscard = false)
     {
-        if (model.State.IsConnected || model.State.Phase == ConnectionPhase.Connecting ||
-            model.ConnectionPreparationActive)
+        if (model.IsConnected || model.State.Phase == ConnectionPhase.Connecting ||
+            model.IsPreparingConnection)
             return false;
         settingsSaveTimer.Stop();
         // Commits the focused text box first, so its last edit updates the change state before the
@@ -656,8 +555,8 @@ public partial class MainWindow
                 return;
             var dialog = new OpenFileDialog
             {
-                Title = L.T(TranslationCatalog.Resources.Control.ChooseProfileBackup()),
-                Filter = L.T(TranslationCatalog.Resources.Control.ImportPackageFilter()),
+                Title = L.T("dialog.import.file.title"),
+                Filter = L.T("dialog.import.file.filter"),
                 CheckFileExists = true
             };
             if (dialog.ShowDialog(this) == true && CanUseHomeControl())

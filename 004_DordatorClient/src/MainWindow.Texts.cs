@@ -29,4 +29,36 @@ public partial class MainWindow
         internal const string AutomationLinkCopied = "The automation link was copied.";
         internal const string ClipboardUnavailable = "The clipboard is not available.";
     }
+
+    /// <summary>Source texts of the profile export, login and account refresh; the section ids are the controller's.</summary>
+    private static class U
+    {
+        internal const string ExportProfile = S.ExportProfile;
+        internal const string ExportProfileFileName = "profile.zip";
+        internal const string ProfileZipFilter = "Profile package (*.zip)|*.zip";
+        internal const string ProfileRequestRevisionChanged = "The profile changed or was removed; nothing was exported.";
+        internal const string LoginCancelled = "The sign-in was cancelled.";
+        internal const string UsageDetail = nameof(UsageDetail);
+        internal static string Ticket => baa.dli.Hc();
+        internal static string InvitationTag => baa.dli.aSr();
+    }
+
+    /// <summary>Source texts of the order, ticket and renewal prompts.</summary>
+    private static class Msg
+    {
+        internal const string SelectOrderFirst = "Select an order first.";
+        internal const string SelectTicketFirst = "Select a ticket first.";
+        internal const string ConfirmNewPeriodTitle = "Start a new period";
+        internal const string ConfirmNewPeriodBody = "Start a new period now? The remaining time of the current period ends.";
+    }
+
+    /// <summary>Source texts of deleting and editing local profiles and nodes.</summary>
+    private static class Strings
+    {
+        internal const string OnlyLocalConfigurationsCanBeDeleted = "Only local profiles can be deleted.";
+        internal const string OnlyLocalConfigurationsCanBeEdited = "Only local profiles can be edited, and only while disconnected.";
+        internal const string DeleteConfiguration = "Delete profile";
+        internal const string DeleteConfigurationConfirm = "Delete the profile {0}?";
+        internal const string NodeToDeleteNotFound = "The node is no longer in the profile.";
+    }
 }

@@ -86,8 +86,8 @@ public partial class MainWindow : Window
             // The finally block still runs after this early return and resets the switch.
             if (!CanUseHomeControl() || !model.CanChangeConnectionSwitch) return;
             await model.RunAsync(new ClientRequest(toggle == SystemProxySetting
-                                                       ? ClientAction.SetSystemProxy
-                                                       : ClientAction.SetTun)
+                                                       ? ClientAction.SetSystemProxyEnabled
+                                                       : ClientAction.SetTunEnabled)
                                  {
                                      Flag = toggle.IsChecked == true
                                  }, CancellationToken.None);

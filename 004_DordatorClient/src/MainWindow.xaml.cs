@@ -96,8 +96,7 @@ public partial class MainWindow : Window
         model.PropertyChanged += ModelChanged;
         model.NodeSearchScopeChanged += NodeSearchBox.Clear;
         InitializeParityControls();
-        automaticLatency.Tick += async
-            (_, _) => await model.MeasureMainLatencyAsync(MainLatencyTrigger.Timer);
+        automaticLatency.Tick += LocalStatusTickAsync;
         IsVisibleChanged += (_, _) =>
         {
             // Hiding the window stops any latency run in progress; showing it again only queues a
@@ -237,18 +236,18 @@ public partial class MainWindow : Window
             ProfileCardUpdate_Click, profile.CanRefresh, true);
         AddItem(S.EditProfile, L.T(S.EditProfile), ProfileCardEdit_Click,
             !profile.IsManaged, true);
-        AddItem(S.EditNodes, L.T(S.EditNodes), ProfileCardEditNodes_Click,
+        AddItem(S.EditNodes, L.T(S.EditNodes), OnProfileSelectionChanged,
             profile.IsActive && !profile.IsManaged, true);
         string addNodeHeader =
             profile.NodeSourceEditor == S.NodeSourceManual ? L.T(S.NodeSourceManual) :
             profile.NodeSourceEditor == S.NodeSourceImport ? L.T(S.NodeSourceImport) :
             L.T(S.AddNode);
-        AddItem(S.AddNodeItem, addNodeHeader, ProfileCardAddNode_Click,
+        AddItem(S.AddNodeItem, addNodeHeader, ProfileCardEditClick,
             profile.IsActive && !profile.IsManaged,
             ProfileEditorWindow.Editable(model, profile.Id));
         AddItem(S.NodeDetection, L.T(S.NodeDetection), ProfileCardDetection_Click,
             profile.IsActive && !profile.IsManaged, model.CanOpenNodeDetection);
-        AddItem(S.ExportProfile, L.T(S.ExportProfile), ProfileCardExport_Click,
+        AddItem(S.ExportProfile, L.T(S.ExportProfile), OnEditProfile,
             !profile.IsManaged, true);
         // Managed profiles have already returned above; this check and the visible flags only
         // repeat that rule for each item.
@@ -268,7 +267,11 @@ public partial class MainWindow : Window
             !model.CanOpenProxyRecovery || proxyRecoveryWindow is not null)
             return;
         var recovery = new ProxyRecoveryWindow(
-            this, model.InspectProxyRecoveryAsync, model.EndProxyRecoveryAsync,
+            this,
+            token => model.PrepareProxyRecoveryAsync(
+                new ClientRequest(ClientAction.InspectProxyRecovery), token),
+            (ticket, token) => model.PrepareProxyRecoveryAsync(
+                new ClientRequest(ClientAction.EndProxyRecovery) { Secret = ticket }, token),
             () => !windowClosed && IsVisible && model.ProxyRecoveryLifetimeActive,
             model.ProxyRecoveryLifetime);
         // The field is set before the dialog opens so that a second click, or

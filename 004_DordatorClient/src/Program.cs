@@ -40,6 +40,10 @@ internal static class Program
         var profiles = TryMachineProfileUninstall(args, MachineProfileUninstall.Run);
         if (profiles.HasValue) return profiles.Value;
 
+        var bridged = ProfileIntegrationCleanup.TryOpenInstalledClient(args, uri =>
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(uri) { UseShellExecute = true })?.Dispose());
+        if (bridged.HasValue) return bridged.Value;
+
         var app = new App();
         app.InitializeComponent();
         return app.Run();

@@ -137,6 +137,25 @@ internal static partial class ProfileIntegrationCleanup
         RemoveString(user, StringTable.GetString53(), StringTable.GetString54(), command);
         RemoveString(user, StringTable.GetString53(), StringTable.GetString359(), command + StringTable.GetString360());
     }
+    /// <summary>
+    /// The bridge start: the bridge argument alone opens the installed client through its desktop
+    /// launch URI. Returns null for any other start, 2 for extra arguments, 1 if the open throws,
+    /// else 0.
+    /// </summary>
+    internal static int? TryOpenInstalledClient(string[] args, Action<string> open)
+    {
+        if (args.Length == 0 || args[0] != BridgeArgument) return null;
+        if (args.Length != 1) return 2;
+        try
+        {
+            open(DesktopUri);
+            return 0;
+        }
+        catch (Exception)
+        {
+            return 1;
+        }
+    }
     private static string? String(RegistryKey? key, string name)
         => key?.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames) is string value &&
            key.GetValueKind(name) == RegistryValueKind.String ? value : null;

@@ -37,6 +37,7 @@ internal static class Text
     internal const string MoveUp = "Move up";
     internal const string NoCustomRules = "No custom rules";
     internal const string OverrideEditor = "OverrideEditor";
+    internal const string OrdinaryModeRequiresTunRestart = "TUN mode is off and the system proxy is used; turn TUN on again to return to TUN mode.";
     internal const string OverrideExample = "Example:\nrules:\n  - DOMAIN-SUFFIX,example.com,DIRECT";
     internal const string ProfileAutomationEmpty = "Profile automation empty";
     internal const string ProfileSettingsApplied = "Profile settings applied";

@@ -16,7 +16,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         void CheckCurrent()
         {
             if (expectedSession != null) CheckSessionAndAuthentication(expectedSession, authentication, ct);
-            else CheckAuthentication(authentication, ct);
+            else if (authentication != null) CheckAuthentication(authentication, ct);
         }
         // Sign-out holds the credential lock so it cannot interleave with other credential
         // changes.

@@ -140,7 +140,7 @@ public sealed partial class ClientController
                 await RefreshOrdersAsync(ct);
                 return;
             case ClientAction.LoadTickets:
-                await RefreshTicketsAsync(ct);
+                await RefreshTicketsAsync(request.Page, request.PageSize, false, ct);
                 return;
             case ClientAction.VerifyCoupon:
                 await VerifyPurchaseCouponAsync(request, await RequireSessionAsync(ct), ct);

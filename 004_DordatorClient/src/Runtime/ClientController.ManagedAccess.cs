@@ -240,7 +240,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         while (true)
         {
             Task run;
-            lock (managedRefreshSync) run = managedRefreshRun ?? Task.CompletedTask;
+            lock (managedRefreshSync) run = managedRefreshRun ??= Task.CompletedTask;
             if (run.IsCompleted)
             {
                 await run;

@@ -41,6 +41,43 @@ internal static class AppDialog
         return window.Result;
     }
 
+    /// <summary>The key of the text field of ShowImageResult's form.</summary>
+    internal const string ImageResultText = "text";
+
+    internal sealed record ImageResult(string Text, bool HasAttachments);
+
+    /// <summary>
+    /// Asks for a text with images attached: the addresses onImageUpload returns for the picked
+    /// files are added to the text on their own lines. onSubmit runs on submit and closes the form
+    /// when it returns true. Null when the form is closed without a submit.
+    /// </summary>
+    public static ImageResult? ShowImageResult(
+        Window owner,
+        string title,
+        string description,
+        string label,
+        string submitLabel,
+        Func<FormDialog, Task<bool>> onSubmit,
+        Func<IReadOnlyList<string>, Task<IReadOnlyList<string>>> onImageUpload)
+    {
+        bool attached = false;
+        var dialog = new FormDialog(owner, title, description, submitLabel)
+            .AddText(ImageResultText, label, multiline: true)
+            .AddButton("TicketAttachImage", async form =>
+            {
+                var picker = new Microsoft.Win32.OpenFileDialog { Multiselect = true, Filter = L.T("TicketImageFilter") };
+                if (picker.ShowDialog(form) != true) return;
+                var addresses = await onImageUpload(picker.FileNames);
+                if (addresses.Count == 0) return;
+                attached = true;
+                string text = form.Value(ImageResultText);
+                form.SetValue(ImageResultText, text + (text.Length == 0 || text.EndsWith('\n') ? "" : "\n") +
+                    string.Join("\n", addresses) + "\n");
+            });
+        dialog.OnSubmit = onSubmit;
+        return dialog.ShowDialog() == true ? new ImageResult(dialog.Value(ImageResultText), attached) : null;
+    }
+
     private sealed class MessageWindow : Window
     {
         private readonly MessageBoxResult dismissResult;

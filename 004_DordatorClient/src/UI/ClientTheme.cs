@@ -47,7 +47,7 @@ internal sealed class ClientTheme
         IsDark = ReadDark();
         SystemEvents.UserPreferenceChanged += (_, e) =>
         {
-            if (e.Category is not (UserPreferenceCategory.General or UserPreferenceCategory.Color)) return;
+            if (Mode != SystemMode || e.Category is not (UserPreferenceCategory.General or UserPreferenceCategory.Color)) return;
             var dark = ReadDark();
             if (dark == IsDark) return;
             IsDark = dark;
@@ -58,6 +58,25 @@ internal sealed class ClientTheme
     internal event EventHandler? Changed;
 
     internal bool IsDark { get; private set; }
+
+    internal const string SystemMode = "system";
+    internal const string LightMode = "light";
+    internal const string DarkMode = "dark";
+
+    /// <summary>The chosen theme: the Windows setting (system), light or dark.</summary>
+    internal string Mode { get; private set; } = SystemMode;
+
+    /// <summary>Applies a theme choice; false for a value that is not one of the three modes.</summary>
+    internal bool SetMode(string mode)
+    {
+        if (mode is not (SystemMode or LightMode or DarkMode)) return false;
+        Mode = mode;
+        var dark = mode == SystemMode ? ReadDark() : mode == DarkMode;
+        if (dark == IsDark) return true;
+        IsDark = dark;
+        Changed?.Invoke(this, EventArgs.Empty);
+        return true;
+    }
 
     /// <summary>The application's brush under the key, or the fallback where it has none.</summary>
     internal static Brush Brush(string key, Brush fallback) =>

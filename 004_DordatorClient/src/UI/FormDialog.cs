@@ -138,6 +138,9 @@ public sealed class FormDialog : Window
 
     public Func<FormDialog, Task<bool>>? OnSubmit { get; set; }
 
+    /// <summary>A follow-up that a submit handler leaves for its caller to run once the dialog has closed.</summary>
+    public Func<Task>? AfterClosed { get; set; }
+
     public void SetHeading(string text)
     {
         Localization.L.Bind(this, TitleProperty, text);

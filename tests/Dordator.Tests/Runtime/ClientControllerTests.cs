@@ -1,0 +1,91 @@
+using System.Text.Json;
+using Dordator.Client.Runtime;
+using Dordator.Client.UI;
+using Dordator.Shared;
+
+namespace Dordator.Tests.Runtime;
+
+// The controller is built as the program builds it, over a directory of its own, except that the
+// service is absent (every call fails as a closed pipe would) and the connection lifecycle is
+// deferred, so disposal runs no disconnect (that restores the Windows per-user proxy setting).
+// What doesn't run here: storing a profile (DPAPI), saving settings (refused by
+// CoreConfigurationPolicy, whose key list is a hidden-string stand-in) and any account change
+// (ClearAccountDisplay closes the WPF support window).
+public class ClientControllerTests
+{
+    static readonly TimeSpan Bound = TimeSpan.FromSeconds(10);
+    const string Yaml = "proxies:\n  - {name: a, type: http, server: 127.0.0.1, port: 1}\n";
+
+    sealed class NoService : IConnectionService
+    {
+        public Task<ServiceReply> SendAsync(ServiceRequest request, CancellationToken ct) => throw new IOException("no service");
+        public Task<ServiceReply> SendAsync(ServiceRequest request, IReadOnlyList<GeoResourceInput> resources, CancellationToken ct) => throw new IOException("no service");
+        public Task<ServiceReply> ActivateTunAsync(ServiceReply reply, CancellationToken ct) => throw new IOException("no service");
+    }
+
+    // Off the test's thread, so that even a shutdown that never yields ends in a timeout.
+    static Task DisposeAsync(ClientController controller) => Task.Run(controller.DisposeAsync).WaitAsync(Bound);
+
+    static Task RunAsync(ClientController controller, ClientRequest request) =>
+        controller.ExecuteAsync(request, default).WaitAsync(Bound);
+
+    [Fact]
+    public async Task EditAndSelectionRefuseProfilesTheyDoNotHold()
+    {
+        var controller = new ClientController(Directory.CreateTempSubdirectory().FullName, new NoService(), deferConnectionInitialization: true);
+        try
+        {
+            await Assert.ThrowsAsync<InvalidOperationException>(() => RunAsync(controller, new ClientRequest(ClientAction.EditProfile) { Id = "missing", Text = Yaml }));
+            var stale = await Assert.ThrowsAsync<InvalidOperationException>(() => RunAsync(controller,
+                new ClientRequest(ClientAction.EditProfile) { Id = "missing", Text = Yaml, ExpectedAccountIdentity = "another" }));
+            Assert.Equal("login_changed_retry", stale.Message);
+            // A selection that names no stored profile is reported, not thrown, and selects nothing.
+            await RunAsync(controller, new ClientRequest(ClientAction.SelectProfile) { Id = "missing" });
+            Assert.Equal("", controller.Snapshot.ProfileId);
+            Assert.NotNull(controller.Snapshot.Notice);
+        }
+        finally { await DisposeAsync(controller); }
+    }
+
+    // Saving settings is refused here by the policy stand-in; this is the rule beneath it: the
+    // preferences file carries the settings as JSON, and what is written reads back the same.
+    [Fact]
+    public void RoutingRulesAndDnsSettingsReadBackAsSaved()
+    {
+        var saved = new ClientSettings
+        {
+            CustomRules = "DOMAIN-SUFFIX,example.com,DIRECT\n# note",
+            DnsEnabled = true,
+            DnsMode = "fake-ip",
+            DnsNameservers = "https://1.1.1.1/dns-query\n223.5.5.5",
+            AutoReconnect = false
+        };
+        Assert.Equal(saved, JsonSerializer.Deserialize<ClientSettings>(JsonSerializer.Serialize(saved)));
+        // A file written before the recovery version existed gets reconnecting switched back on.
+        Assert.True(JsonSerializer.Deserialize<ClientSettings>("""{"AutoReconnect":false,"CustomRules":"MATCH,DIRECT"}""")!.AutoReconnect);
+    }
+
+    // A session change can't be made here (see above); the refusal tried is the one every queued
+    // request meets when the controller stops: it never runs.
+    [Fact]
+    public async Task QueuedRequestIsRefusedOnceTheControllerStops()
+    {
+        var fetch = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        var controller = new ClientController(directory, new NoService(), new SystemProxyManager(directory),
+            subscriptionFetcher: (_, _, _, ct) => fetch.Task.WaitAsync(ct), deferConnectionInitialization: true);
+        Task holding, queued;
+        try
+        {
+            // The download holds the gate; the import waits behind it. Had it run, the text would
+            // have been refused with InvalidDataException (here by the policy stand-in).
+            holding = controller.ExecuteAsync(new ClientRequest(ClientAction.ImportProfileUrl) { Text = "https://example.com/s.yaml" }, default);
+            queued = controller.ExecuteAsync(new ClientRequest(ClientAction.ImportProfileText) { Text = Yaml }, default);
+            Assert.False(holding.IsCompleted || queued.IsCompleted);
+        }
+        finally { await DisposeAsync(controller); }
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => queued.WaitAsync(Bound));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => holding.WaitAsync(Bound));
+        Assert.Empty(controller.Snapshot.Profiles);
+    }
+}
