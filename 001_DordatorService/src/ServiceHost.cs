@@ -44,6 +44,8 @@ internal sealed class ServiceHost : IDisposable
     private CancellationTokenSource? sessionCancellation;
     private long lastHeartbeat;
     private bool deferredTun;
+    /// <summary>The geo resources the owned core or probe was started with.</summary>
+    private IReadOnlyList<GeoResourceDescriptor>? startedGeo;
     internal ServiceHost(IServiceCore core, TimeProvider? probeClock = null) { this.core = core; this.probeClock = probeClock ?? TimeProvider.System; }
     public ServiceHost() : this(new CoreSupervisor()) { }
     /// <summary>
@@ -270,6 +272,8 @@ internal sealed class ServiceHost : IDisposable
             throw new InvalidDataException("The requested controller port is outside the service-owned range.");
         if (request.Action == ServiceAction.ConfigurationTransfer)
             return await ApplyConfigurationAsync(sid, request, ct, geo);
+        if (request.Action == ServiceAction.ValidateConfiguration)
+            return await ProbeGeoResourcesAsync(sid, request, ct, geo);
         // Only ApplyConfigurationAsync, reached just above, may carry an expected revision. Any
         // other action that carries one is rejected.
         if (request.ExpectedRuntimeRevision is not null) throw new InvalidDataException("Only a service-confirmed configuration transfer may expect a runtime revision.");
@@ -365,6 +369,7 @@ internal sealed class ServiceHost : IDisposable
                     logOwner = sid;
                     logSession = request.CoreLogSessionId;
                     probeId = request.Action == ServiceAction.ProbeStart ? request.ProbeId : null;
+                    startedGeo = geo?.Resources;
                     // A new session token is created before the start call, so a failed start can
                     // be cleaned up through StopOwnedAsync.
                     sessionCancellation = new();
@@ -578,6 +583,28 @@ internal sealed class ServiceHost : IDisposable
             finally { gate.Release(); }
         }
     }
+    /// <summary>
+    /// Replies with the geo resources the caller's isolated probe was started with, as
+    /// {"geo-resources": {file name: SHA-256}}; an empty object when it was started without any.
+    /// </summary>
+    private async Task<ServiceReply> ProbeGeoResourcesAsync(string sid, ServiceRequest request, CancellationToken ct, ServiceGeoInput? geo)
+    {
+        if (!ProbeConfigurationPolicy.IsValidId(request.ProbeId) || geo is not null || request.GeoResources is not null ||
+            request.Configuration is not null || request.Body is not null || request.Rewrite is not null)
+            throw new InvalidDataException("The probe geo request is malformed.");
+        await gate.WaitAsync(ct);
+        try
+        {
+            if (owner != sid || probeId is null || probeId != request.ProbeId)
+                return new(false, State, null, "the isolated probe is not owned by this caller", default, null, null, null, null, null, null, null, null, null, null, null, null);
+            var resources = new System.Text.Json.Nodes.JsonObject();
+            foreach (var descriptor in startedGeo ?? [])
+                resources[GeoResourceTransfer.FileName(descriptor)] = descriptor.Sha256;
+            return new(true, State, new System.Text.Json.Nodes.JsonObject { ["geo-resources"] = resources }.ToJsonString(),
+                null, default, null, null, null, null, null, null, null, null, null, null, null, null);
+        }
+        finally { gate.Release(); }
+    }
     private async Task<Exception?> ApplyWorkerAsync(string configuration, CancellationToken ct)
     {
         try
@@ -605,6 +632,7 @@ internal sealed class ServiceHost : IDisposable
         await core.StopAsync();
         owner = probeId = connectionId = activeCoreVersion = null;
         deferredTun = false;
+        startedGeo = null;
         runtimeRevision = null;
         configurationApply = null;
         configurationApplyUnknown = false;

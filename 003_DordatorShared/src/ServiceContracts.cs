@@ -24,6 +24,8 @@ public enum ServiceAction
     SetCoreLogLevel,
     DisconnectAttempt,
     ActivateTun,
+    /// <summary>Asks for the geo resources the caller's isolated probe was started with.</summary>
+    ValidateConfiguration,
 
     // The service names the same wire values by these names.
     Start = Connect,

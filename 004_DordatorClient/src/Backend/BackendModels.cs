@@ -13,6 +13,14 @@ public sealed record PanelSubscription(
 {
     public int? TrafficResetDays { get; init; }
     public DateOnly? EstimatedResetStart { get; init; }
+    /// <summary>The plan the subscription is on (plan_id).</summary>
+    public long? PlanId { get; init; }
+    /// <summary>How many devices may use the subscription at once (device_limit); null for no limit.</summary>
+    public int? DeviceCap { get; init; }
+    /// <summary>The address of the subscription's configuration (subscribe_url).</summary>
+    public string? Configuration { get; init; }
+    /// <summary>The e-mail of the account the subscription belongs to.</summary>
+    public string AccountName { get; init; } = "";
 
     internal static DateOnly? ResetStart(int? days, DateTimeOffset readAt)
     {
@@ -34,4 +42,16 @@ public sealed record RecordPage(
     IReadOnlyList<System.Text.Json.JsonElement> Records,
     long Total,
     int Current,
-    int PageSize);
+    int PageSize)
+{
+    /// <summary>
+    /// A page read for <paramref name="current"/> and <paramref name="size"/> must hold no more
+    /// records than the size asked for and than its total, and no negative total; any other reply
+    /// is malformed (FormatException).
+    /// </summary>
+    public void ValidateShape(int current, int size)
+    {
+        if (Total < 0 || current < 1 || size < 1 || Records.Count > size || Records.Count > Total)
+            throw new FormatException("The record page does not have the requested shape.");
+    }
+}

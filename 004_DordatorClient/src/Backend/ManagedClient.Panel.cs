@@ -9,7 +9,11 @@ using Dordator.Client.UI;
 namespace Dordator.Client.Backend;
 
 /// <summary>The payment settings of the purchase page; the CSRF token is used by the later order calls.</summary>
-internal sealed record PaymentSettings(string? Csrf);
+internal sealed record PaymentSettings(string? Csrf)
+{
+    /// <summary>The billing periods the panel sells; null when it names none (every period).</summary>
+    public IReadOnlyList<string>? Periods { get; init; }
+}
 
 internal sealed partial class ManagedClient
 {
@@ -147,7 +151,7 @@ internal sealed partial class ManagedClient
     {
         var data = Data(await SendAsync(HttpMethod.Get, "/user/info", current, null, null, ct).ConfigureAwait(false));
         return new PanelAccount(Protocol.RequiredString(data, "email"), Int(data, "transfer_enable") ?? 0,
-            Time(data, "expired_at"), Int(data, "banned") == 1, data);
+            Time(data, "expired_at"), Int(data, "banned") == 1, data) { Owner = this };
     }
 
     internal async Task<PanelSubscription> SubscriptionAsync(PanelSession current, CancellationToken ct)
@@ -160,6 +164,10 @@ internal sealed partial class ManagedClient
         {
             TrafficResetDays = days is { } d && d <= int.MaxValue ? (int)d : null,
             EstimatedResetStart = PanelSubscription.ResetStart(days is { } r && r <= int.MaxValue ? (int)r : null, ConfirmedServerDate ?? DateTimeOffset.UtcNow),
+            PlanId = Protocol.OptionalInt64(data, "plan_id"),
+            DeviceCap = Int(data, "device_limit") is { } cap && cap is >= 0 and <= int.MaxValue ? (int)cap : null,
+            Configuration = Protocol.OptionalString(data, "subscribe_url"),
+            AccountName = Protocol.RequiredString(data, "email"),
         };
     }
 
@@ -300,7 +308,7 @@ internal sealed partial class ManagedClient
 
     /// <summary>Places an order with the billing stand-in; it stays unpaid.</summary>
     internal Task<PlanOrder> SavePlanOrderAsync(long planId, string period, long? methodId, string? ticket, string? workspaceScope,
-        CancellationToken ct, string? previousPlanId = null)
+        CancellationToken ct, long? previousPlanId = null)
     {
         ct.ThrowIfCancellationRequested();
         return Task.FromResult(billing.PlaceOrder(CurrentCsrfToken));

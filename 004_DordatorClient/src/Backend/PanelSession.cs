@@ -32,6 +32,8 @@ public sealed class BackendException(BackendErrorKind kind, string message, stri
     public BackendErrorKind Kind { get; } = kind;
     public string? Code { get; } = code;
     public int? Status { get; } = status;
+    /// <summary>The captcha site key the panel asks to be solved before it accepts the request again; none when it asks for none.</summary>
+    public string? CaptchaSitekey { get; init; }
     /// <summary>A reply that does not have the shape the client expects.</summary>
     public static BackendException Response(string message) => new(BackendErrorKind.Response, message);
 }

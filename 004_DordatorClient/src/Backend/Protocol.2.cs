@@ -82,6 +82,26 @@ public static class Protocol {
     /// 1234, while "12.345" throws.
     /// </summary>
     public static decimal Cents(JsonElement value) => decimal.TryParse(value.ValueKind == JsonValueKind.String ? value.GetString() : value.GetRawText(), NumberStyles.Number, CultureInfo.InvariantCulture, out var amount) && decimal.Truncate(amount * 100m) == amount * 100m ? amount * 100m : throw new BackendException(BackendErrorKind.Response, Reserved.InvalidAmount);
+    /// <summary>
+    /// A named amount in cents, where the field counts in 1/<paramref name="perUnit"/> of the
+    /// currency (100: the panel's own cents). A missing or null field is no amount (0).
+    /// </summary>
+    public static decimal Cents(JsonElement value, string name, decimal perUnit) =>
+        value.ValueKind == JsonValueKind.Object && value.TryGetProperty(name, out var property) && property.ValueKind != JsonValueKind.Null
+            ? Cents(property) / perUnit
+            : 0m;
+    /// <summary>
+    /// A plan's price for each billing period it prices (the panel's period fields, in cents), in
+    /// the panel's period order; only the listed periods when <paramref name="periods"/> is given.
+    /// </summary>
+    public static IEnumerable<KeyValuePair<string, decimal>> PeriodPrices(JsonElement plan, IEnumerable<string>? periods = null)
+    {
+        string[] order = ["month_price", "quarter_price", "half_year_price", "year_price", "two_year_price", "three_year_price", "onetime_price", "reset_price"];
+        var allowed = periods?.ToHashSet(StringComparer.Ordinal);
+        foreach (var period in order)
+            if ((allowed is null || allowed.Contains(period)) && OptionalInt64(plan, period) is { } price)
+                yield return new(period, price);
+    }
 }
 internal static partial class SessionDestinations {
     internal static PanelSession BindRestored(PanelSession session, IReadOnlyList<Uri> destinations, ClientIdentity identity) {

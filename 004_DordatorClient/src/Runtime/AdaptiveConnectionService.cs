@@ -39,6 +39,13 @@ internal sealed class AdaptiveConnectionService : IConnectionService, IDisposabl
 
     private string PipeName => dedicated.Value ? NamedPipeServiceProtocol.TunPipePath : NamedPipeServiceProtocol.FChannelPipePath;
 
+    /// <summary>
+    /// True when the service executable, which installs and repairs the service, is where
+    /// EnsureTunServiceAsync starts it.
+    /// </summary>
+    internal bool Available => File.Exists(Path.Combine(
+        InstallationLayout.ServiceDirectoryForClient(AppContext.BaseDirectory), InstallationLayout.ServiceExecutable));
+
     /// <summary>True when the service this client talks to is not installed.</summary>
     internal bool TunServiceMissing => ReadTunService().State == TunServiceState.Missing;
 

@@ -29,13 +29,13 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             var info = await Task.Run(adaptive.ReadTunService, ct);
             Set(Snapshot with { TunService = info });
         }
-        var installer = await Task.Run(AdaptiveConnectionService.Open, ct).ConfigureAwait(true);
+        var installer = await Task.Run(() => new AdaptiveConnectionService(directory), ct).ConfigureAwait(true);
         try
         {
-            var status = await Task.Run(installer.Query, ct).ConfigureAwait(true);
+            var status = await Task.Run(installer.ReadTunService, ct).ConfigureAwait(true);
             ct.ThrowIfCancellationRequested();
             // NeedsRepair is shown as running because the service is still present and serving.
-            var running = status.State is TunServiceState.Running or TunServiceState.NeedsRepair;
+            var running = status.State is TunServiceState.Running or TunServiceState.Repair;
             SettingsWindow.Current?.SetTunService(running, running, VirtualAdapterStatus.Names(),
                 !TunCapabilityDetector.HasSubscriptionAuthority());
         }
@@ -63,14 +63,14 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             || (launchResume?.Matches(CurrentProfile, Snapshot.Settings, Snapshot.Rewrite) == true);
         for (var attempt = 1; attempt <= maxAttempts; attempt++)
         {
-            var status = await Task.Run(installer.Query, ct).ConfigureAwait(true);
+            var status = await Task.Run(installer.ReadTunService, ct).ConfigureAwait(true);
             ct.ThrowIfCancellationRequested();
             // Any state that is not usable asks the user. Missing, Disabled and Failed offer the
             // install-style prompt; Offline offers the other one.
-            if (status.State is TunServiceState.Missing or TunServiceState.Disabled or TunServiceState.Failed or TunServiceState.Offline)
+            if (status.State is TunServiceState.Missing or TunServiceState.Stopped or TunServiceState.Reinstall or TunServiceState.Unknown)
             {
-                var answer = settings.ShowTunPrompt(status.State is TunServiceState.Missing or TunServiceState.Disabled or TunServiceState.Failed,
-                    status.State == TunServiceState.Missing ? baa.dli.aXX() : status.State is TunServiceState.Disabled or TunServiceState.Failed ? baa.dli.aXY() : baa.dli.aXZ());
+                var answer = settings.ShowTunPrompt(status.State is TunServiceState.Missing or TunServiceState.Stopped or TunServiceState.Reinstall,
+                    status.State == TunServiceState.Missing ? baa.dli.aXX() : status.State is TunServiceState.Stopped or TunServiceState.Reinstall ? baa.dli.aXY() : baa.dli.aXZ());
                 if (answer != TunServicePrompt.Install) return false;
                 settings.SetTunService(true, true, VirtualAdapterStatus.Names(), !TunCapabilityDetector.HasSubscriptionAuthority());
                 // First attempt is healthy. Nothing to prepare.
@@ -121,7 +121,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 }
                 settings.SetTunService(true, true, VirtualAdapterStatus.Names(), !TunCapabilityDetector.HasSubscriptionAuthority());
                 if (await Task.Run(() => installer.VerifyRunning(TimeSpan.FromSeconds(8)), ct).ConfigureAwait(true)) return true;
-                Log.Error(baa.dli.aYb());
+                RecordOperationFailure(new InvalidOperationException(baa.dli.aYb()));
                 // After two failed verifications, the user is told and the service is removed. A
                 // half-started service is never left behind.
                 if (attempt == maxAttempts)
@@ -141,7 +141,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 // for the current profile with a running bridge.
                 var repairing = repair
                     || !settings.Required
-                    || (status.State is TunServiceState.NeedsRepair
+                    || (status.State is TunServiceState.Repair
                         && ownsConnection
                         && ConnectionRuntime.Current is { } current
                         && current.ProfileId == Snapshot.ProfileId
@@ -149,7 +149,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                         && BridgeRuntime.IsRunning(current.BridgeState));
                 if (!repairing)
                 {
-                    settings.SetTunService(true, status.State != TunServiceState.NeedsRepair, VirtualAdapterStatus.Names(), !TunCapabilityDetector.HasSubscriptionAuthority());
+                    settings.SetTunService(true, status.State != TunServiceState.Repair, VirtualAdapterStatus.Names(), !TunCapabilityDetector.HasSubscriptionAuthority());
                     return status.State == TunServiceState.Running;
                 }
                 if (resume)
@@ -186,7 +186,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             // The snapshot is switched to system proxy before the TUN-off request, so the switch
             // compares against proxy-on settings.
             Set(Snapshot with { Settings = preferred with { TunEnabled = false, SystemProxyEnabled = true } }, false);
-            await ApplyConnectionSwitchAsync(new ClientRequest(JsonValue.Create(false), ClientCommand.Tun), ct);
+            await ApplyConnectionSwitchAsync(new ClientRequest(ClientAction.SetTunEnabled) { Flag = false }, ct);
         }
         await EnsureSystemProxyGuardAsync(true, ct);
     }
@@ -219,43 +219,29 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
     private async Task ApplyConnectionSwitchAsync(ClientRequest request, CancellationToken ct)
     {
-        // This captures what the active runtime really uses, falling back to stored settings for
-        // each field when nothing is active. The requested toggle fills the fourth slot. It is
-        // compared with the settings after the apply below.
-        var live = new ClientSettings(
-            ConnectionRuntime.Active?.Core.Mode ?? Snapshot.Settings.Mode,
-            ConnectionRuntime.Active?.SystemProxyEnabled ?? Snapshot.Settings.SystemProxyEnabled,
-            ConnectionRuntime.Active?.Core.TunEnabled ?? Snapshot.Settings.TunEnabled,
-            request.Value!.GetValue<bool>(),
-            ConnectionRuntime.Active?.Core.AllowLan ?? Snapshot.Settings.AllowLan,
-            ConnectionRuntime.Active?.Core.MixedPort ?? Snapshot.Settings.MixedPort,
-            Snapshot.Settings.AutoReconnect,
-            Snapshot.Settings.RestoreConnectionOnLaunch,
-            Snapshot.Settings.ConnectionResumeRetryCount,
-            ConnectionRuntime.Active?.Core.ControllerPort ?? Snapshot.Settings.ControllerPort)
-        {
-            AppendChainToTun = ConnectionRuntime.Active?.AppendChainToTun ?? Snapshot.Settings.AppendChainToTun,
-            IgnoreChainProxyInTun = ConnectionRuntime.Active?.IgnoreChainProxyInTun ?? Snapshot.Settings.IgnoreChainProxyInTun,
-            AllowConnectionInIsolated = ConnectionRuntime.Active?.AllowConnectionInIsolated ?? Snapshot.Settings.AllowConnectionInIsolated,
-            TunStack = ConnectionRuntime.Active?.TunStack ?? Snapshot.Settings.TunStack,
-            TunSniffingEnabled = ConnectionRuntime.Active?.TunSniffingEnabled ?? Snapshot.Settings.TunSniffingEnabled,
-            OverrideSniffingDestination = ConnectionRuntime.Active?.OverrideSniffingDestination ?? Snapshot.Settings.OverrideSniffingDestination
-        };
-        // The value is deep-cloned so the forwarded request does not share a JSON node with the
-        // caller's request. The original Disconnect flag is carried along.
-        var merged = new ClientRequest(request.Value!.DeepClone(), ClientCommand.Tun, request.Disconnect);
+        // This captures what the running core uses: the snapshot's settings, which a connection
+        // is made with. It is compared with the settings after the apply below.
+        var live = Snapshot.Settings;
+        // The value is copied so the forwarded request does not share state with the caller's
+        // request. Its other members are carried along.
+        var merged = request with { Action = ClientAction.SetTunEnabled };
         await ApplyClientSettingsAsync(merged, ct);
         // Applying the merged request can leave the settings equal to what was already running,
         // which would make the switch a no-op. The inverse toggle is then sent so that the tunnel
         // state still actually moves.
-        if (SameRuntimeSettings(live, Snapshot.Settings, Snapshot.Rewrite))
-            await ApplyClientSettingsAsync(new ClientRequest(JsonValue.Create(!merged.Value!.GetValue<bool>()), ClientCommand.Tun), ct);
+        if (SettingsChangePolicy.SameCoreInputs(live, Snapshot.Settings))
+            await ApplyClientSettingsAsync(new ClientRequest(ClientAction.SetTunEnabled) { Flag = !merged.Flag }, ct);
     }
 
     private async Task ApplyClientSettingsAsync(ClientRequest request,
         CancellationToken ct, bool startWhenIdle = false, bool forceReconnect = false)
     {
-        var settings = BridgeLauncher.ApplyClientPreferences(Snapshot.Settings, request);
+        var settings = request.Action switch
+        {
+            ClientAction.SetSystemProxyEnabled => Snapshot.Settings with { SystemProxyEnabled = request.Flag },
+            ClientAction.SetTunEnabled => Snapshot.Settings with { TunEnabled = request.Flag },
+            _ => request.Settings ?? Snapshot.Settings
+        };
         ValidateControllerPortRewrite(settings);
         BlockingSettingsChange = true;
         try
@@ -263,7 +249,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             var runtimeDifferences = CoreRuntimeSemantics.Differences(Snapshot.Settings, settings);
             var configurationChanged = forceReconnect || runtimeDifferences.HasFlag(CoreRuntimeDifferences.ModelRewriting);
             ClientSettings? live = null;
-            if (Snapshot.AttemptActive && ownsConnection && ConnectionRuntime.Current is { Launch: var liveLaunch } active)
+            if ((Snapshot.Phase is ConnectionPhase.Connecting or ConnectionPhase.Connected) && ownsConnection && ConnectionRuntime.Current is { Launch: var liveLaunch } active)
             {
                 // Live state may differ from settings requested after the core started.
                 live = new ClientSettings(
@@ -301,10 +287,10 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             }
             // This is computed before the snapshot is overwritten, because it compares the live
             // runtime with the requested settings. When no attempt is active, live is null.
-            var live_route = SameRuntimeSettings(live, settings, Snapshot.Rewrite);
+            var live_route = live is not null && SettingsChangePolicy.SameCoreInputs(live, settings);
             ApplyPreferenceRecovery(Snapshot.Settings, settings);
             // Model rewriting changes generated config, ports, interface, and capture.
-            Set(Snapshot with { Settings = settings }, persist: false);
+            Set(Snapshot with { Settings = settings });
             // The port probe only runs when the connection is owned, the apply state is known, and
             // a controller port is set. Any failure other than a cancellation during
             // start-when-idle rolls the snapshot back to the live settings and aborts.
@@ -330,11 +316,11 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 catch
                 {
                     OnQuiet();
-                    Set(Snapshot with { Settings = live }, persist: false);
+                    Set(Snapshot with { Settings = live });
                     throw new InvalidOperationException(baa.dli.aYd());
                 }
             }
-            var running = Snapshot.AttemptActive && ownsConnection;
+            var running = (Snapshot.Phase is ConnectionPhase.Connecting or ConnectionPhase.Connected) && ownsConnection;
             // This is the path with no model rewriting. Changes are pushed into the running core
             // instead of restarting it. When nothing is running, only the snapshot update above
             // remains.
@@ -407,8 +393,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                             currentOverlay.RoutingSecret, Snapshot.EffectiveMixedPort, currentActive.Core.Disabled), ct))
                     {
                         // Proven npcap leak cannot be crossed by live mutation.
-                        recovery.RequestManualCycle();
-                        await DisconnectAsync(true, false, ct);
+                        lock (recoveryGate) recovery.ConnectionRequested();
+                        await DisconnectAsync(ct);
                         await ConnectAsync(ct);
                         return;
                     }
@@ -429,25 +415,25 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             if (live_route && !acquiredIdentity)
             {
                 OnQuiet();
-                Set(Snapshot with { Settings = PreferredTakeoverSettings(settings) }, persist: false);
+                Set(Snapshot with { Settings = PreferredTakeoverSettings(settings) });
                 return;
             }
             if (!running)
             {
-                Set(Snapshot with { Settings = PreferredTakeoverSettings(settings) }, persist: false);
+                Set(Snapshot with { Settings = PreferredTakeoverSettings(settings) });
                 return;
             }
             if (!live_route && (ordinaryPreference is not null || live!.Mode != settings.Mode))
                 UpdateChainEditor(a => { if (ShowSettings(a)) { CloseEditor(a); return true; } return false; });
             // Process replacement begins only after recovery pause has committed.
-            recovery.RequestUserTransition(true);
+            lock (recoveryGate) recovery.ConnectionRequested();
             QuietGuard.Enter();
             // The old scope is stopped synchronously with its own secret and port before the
             // snapshot takes the new port. This keeps the processes from surviving under a port
             // the snapshot no longer names.
             WindowsProcessTopology.StopScopeSynchronously(ConnectionRuntime.Active?.RoutingSecret, ConnectionRuntime.Active?.Core.MixedPort);
-            Set(Snapshot with { Settings = settings, SystemProxyRestoredMessage = null }, persist: false);
-            await DisconnectAsync(false, false, ct);
+            Set(Snapshot with { Settings = settings, SystemProxyRestoredMessage = null });
+            await DisconnectAsync(ct);
             await ConnectAsync(ct);
         }
         catch (Exception)
@@ -471,7 +457,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                             TunSniffingEnabled = active.TunSniffingEnabled,
                             OverrideSniffingDestination = active.OverrideSniffingDestination
                         })
-                }, persist: false);
+                });
             throw;
         }
         finally { QuietGuard.Leave(); BlockingSettingsChange = false; }
@@ -484,14 +470,14 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         var active = ConnectionRuntime.Active;
         if (active is null)
         {
-            var ordinaryRequest = new ClientRequest(JsonValue.Create(enabled), ClientCommand.SystemProxy);
+            var ordinaryRequest = new ClientRequest(ClientAction.SetSystemProxyEnabled) { Flag = enabled };
             if (ordinaryPreference is not null)
             {
                 // Without an active runtime, the override's stored proxy flag is updated so that
                 // the later restore keeps the user's latest choice.
-                ordinaryPreference = (ordinaryPreference.Value.Tun, enabled);
+                ordinaryPreference = (ordinaryPreference.Value.Item1, enabled);
                 await ApplyClientSettingsAsync(ordinaryRequest, ct);
-                await SaveOrdinaryConnectionStateAsync(true);
+                await SavePreferencesAsync(ct);
             }
             else if (FreshConnectionStartResultMapper.CreateDraft(
                          Snapshot, Snapshot.ServerUrl, ownsConnection, activeGeoPlan is not null,
@@ -516,7 +502,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             var core = RuntimeCoreState.SystemProxyIsLive(runtimeSettings)
                 ? runtimeSettings with { Mode = runtime.Core.Mode }
                 : runtime.Core;
-            var currentState = (runtime.RoutingSecret, core.SystemProxyEnabled, core.MixedPort, Revision: setup?.Revision);
+            var currentState = (runtime.RoutingSecret, core.SystemProxyEnabled, core.MixedPort, Revision: setup?.Fingerprint);
             return runtime.Revision + RuntimeCoreState.SystemProxyLiveSuffix(currentState.SystemProxyEnabled, currentState.MixedPort, currentState.RoutingSecret, currentState.Revision);
         }
         var launch = capture with { Core = liveSettings, Settings = liveSettings };
@@ -540,7 +526,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 Set(Snapshot with
                 {
                     RuntimeCoreRevision = revision,
-                    EffectiveMixedPort = active.Core.MixedPort,
+                    ActiveMixedPort = active.Core.MixedPort,
                     RuntimeDifferences = CoreRuntimeDifferences.None
                 }, false);
             }
@@ -579,7 +565,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 && connected.RoutingSecret == active.RoutingSecret
                 && connected.RoutingScope.Equals(active.RoutingScope, StringComparison.Ordinal))
                 ConnectionRuntime.SetSystemProxy(connected, enabled);
-            Set(Snapshot with { Settings = liveSettings, EffectiveMixedPort = active.Core.MixedPort }, false);
+            Set(Snapshot with { Settings = liveSettings, ActiveMixedPort = active.Core.MixedPort }, false);
             return;
         }
 
@@ -594,7 +580,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 var answer = settings.ShowTunPrompt(true, baa.dli.aYh());
                 if (answer == TunServicePrompt.Install)
                 {
-                    var installer = await Task.Run(AdaptiveConnectionService.Open, ct).ConfigureAwait(true);
+                    var installer = await Task.Run(() => new AdaptiveConnectionService(directory), ct).ConfigureAwait(true);
                     try
                     {
                         if (!installer.Available) throw new InvalidOperationException(baa.dli.aYi());
@@ -616,8 +602,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         {
             // Proven kernel scopes require a complete rebuild.
             OnQuiet();
-            recovery.RequestManualCycle();
-            await DisconnectAsync(true, false, ct);
+            lock (recoveryGate) recovery.ConnectionRequested();
+            await DisconnectAsync(ct);
             await ConnectAsync(ct);
             return;
         }
@@ -655,27 +641,27 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 },
                 revalidatePrepared: prepared => ConnectionRuntime.Current == active
                     && activeGeoPlan is not null
-                    && SettingsWindow.Current?.Running == true && Snapshot.AttemptActive
+                    && SettingsWindow.Current?.Running == true && (Snapshot.Phase is ConnectionPhase.Connecting or ConnectionPhase.Connected)
                     && Snapshot.EffectiveProxyPort == active.Core.MixedPort
                     && prepared.HealthyForStartup(capture.RoutingScope),
                 ct: ct).ConfigureAwait(true))
             {
                 OnQuiet();
-                recovery.RequestManualCycle();
-                await DisconnectAsync(true, false, ct).ConfigureAwait(true);
+                lock (recoveryGate) recovery.ConnectionRequested();
+                await DisconnectAsync(ct).ConfigureAwait(true);
                 await ConnectAsync(ct).ConfigureAwait(true);
             }
             else if (ConnectionRuntime.Current == active)
             {
                 /* The service probe reached its deadline, so keep direct access available. */
-                recovery.RequestManualCycle();
-                await DisconnectAsync(improvementPending: true, preserveManualRecovery: true, ct).ConfigureAwait(true);
+                lock (recoveryGate) recovery.ConnectionRequested();
+                await DisconnectAsync(ct).ConfigureAwait(true);
                 var directSucceeded = await StartDirectAsync(ct).ConfigureAwait(true);
                 if (directSucceeded)
                     await CompleteConnectionAsync(direct.RoutingSecret, 0, false, ct, true, true, true, active, revertive: null, runtime: null, preserveWhenSystemInactiveDuringLateAudit: true, successfulTun: capture.IsTun).ConfigureAwait(true);
                 if (!directSucceeded && ownsConnection && ConnectionRuntime.Current == active)
                 {
-                    await DisconnectAsync(improvementPending: false, preserveManualRecovery: false, ct).ConfigureAwait(true);
+                    await DisconnectAsync(ct).ConfigureAwait(true);
                 }
             }
             // The exception is thrown after every branch, even after a successful rebuild or

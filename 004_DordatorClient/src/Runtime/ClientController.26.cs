@@ -21,7 +21,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         string? route, JsonObject source, CancellationToken ct)
     {
         Task<byte[]> ReadThroughAsync(ResourceReadHandler handler)
-            => handler.HandleAsync(url, RequestStreams.Empty, ct);
+            => new ProviderDownload { owner = this, url = url, headers = headers ?? new Dictionary<string, string[]>(), ct = ct }.DownloadAsync(handler);
 
         // With no route or the restore route, no detection core is started; the restore case reads
         // through the restore configuration and ignores the verified subscription port.
@@ -31,13 +31,13 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 ? new ResourceReadHandler(
                     VerifiedSubscriptionProxyPort,
                     null,
-                    () => new RequestRouteMemory(SubscriptionProbe.CensusRoute),
+                    () => requestRoutes,
                     SubscriptionProbe.CensusRoute,
                     null)
                 : new ResourceReadHandler(
                     () => null,
-                    new SubscriptionDownloadOptions { Path = SingBoxLifecycle.RestoreConfigPath, UseFallback = false },
-                    () => new RequestRouteMemory(SubscriptionProbe.RestoreRoute),
+                    new SubscriptionDownloadOptions { Path = SubscriptionNetworking.Native, UseFallback = false },
+                    () => requestRoutes,
                     SubscriptionProbe.CensusRoute,
                     null);
             return await ReadThroughAsync(censusHandler);
@@ -66,7 +66,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             using var handler = new ResourceReadHandler(
                 () => arbiter.ProxyPort,
                 new SubscriptionDownloadOptions { Path = SubscriptionProbe.ProbePath, UseFallback = false },
-                () => new RequestRouteMemory(route),
+                () => requestRoutes,
                 SubscriptionProbe.CensusRoute,
                 detectionRoute);
             return await ReadThroughAsync(handler);

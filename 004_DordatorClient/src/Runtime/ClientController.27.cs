@@ -62,17 +62,17 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
       // old proxy state could be restored over live work.
       if (semanticValidationRunner.NeedsCleanup || mrsRuleConverter.NeedsCleanup || nodeDetectionRunner.NeedsCleanup || nodeDetectionSession != null || offlineLatency != null || rewrite.HasOwnedSession) throw new InvalidOperationException(Tr("代理恢复前旧路由清理未完成", "Cleanup of the old route did not finish before proxy recovery"));
       RequireNoAuditRemainder();
-      var response = await service.SendAsync(new(ServiceAction.Recover), ct);
+      var response = await service.SendAsync(new(ServiceAction.Status), ct);
       // The service must report the Clean state; any other state means the remote controller still
       // owns the proxy.
-      if (!response.Success || response.State != nameof(RewriterState.Clean)) return new ProxyRecoveryInfo(ProxyRecoveryKind.Blocked, Tr("远程控制器尚未停止，无法恢复代理", "Stop the remote controller before recovering the proxy"));
+      if (!response.Success || response.State != CoreState.Stopped) return new ProxyRecoveryInfo(ProxyRecoveryKind.Blocked, Tr("远程控制器尚未停止，无法恢复代理", "Stop the remote controller before recovering the proxy"));
       ct.ThrowIfCancellationRequested();
       lock (disposalLock)
         if (forExit ? disposal?.IsFaulted != true : disposing) throw new OperationCanceledException(ct);
       return await Task.Run(() =>
       {
         invalidateAssumedLoopbackEndpoints?.Invoke();
-        return Snapshot;
+        return proxy.InspectRecovery();
       }, ct);
     }
     finally { operation.Release(); }

@@ -28,7 +28,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         try
         {
             await client.ValidateEmailVerificationAsync(email,emailCode,invite,ct).ConfigureAwait(false);
-            UpdateManaged(Snapshot with{Busy="",CaptchaSitekey=null});
+            Set(Snapshot with{Busy="",CaptchaSitekey=null});
         }
         catch(OperationCanceledException)when(!ct.IsCancellationRequested){throw new BackendException(BackendErrorKind.Response,T.T("Could not confirm registration details. Try again."));}
         catch(BackendException error)
@@ -36,11 +36,11 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             // A failure already carrying the marker message is passed on untouched rather than
             // rewritten.
             if(error.Message==message)throw;
-            UpdateManaged(Snapshot with
+            Set(Snapshot with
             {
                 Busy="",
                 CaptchaSitekey=error.CaptchaSitekey,
-                Error=error.Kind==BackendErrorKind.Transport
+                Notice=error.Kind==BackendErrorKind.Transport
                     ?T.T("Cannot connect to the managed access service. Check your network and try again.")
                     :error.Kind==BackendErrorKind.Response
                         ?T.T("Could not confirm registration details. Try again.")
@@ -60,7 +60,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             // afterwards.
             var before=new HashSet<string>(Snapshot.Profiles.Select(x=>x.Id),StringComparer.Ordinal);
             var scope=CurrentAccountScope;
-            await RefreshAccountNodesAsync(null,intent,before,account,cancellation.Token).ConfigureAwait(false);
+            await RefreshManagedAccountNodesAsync(cancellation.Token).ConfigureAwait(false);
             // The result is dropped if the user signed out or in again, or the backend was
             // replaced, while the refresh ran.
             if(Volatile.Read(ref authenticationIntent)!=intent
@@ -100,7 +100,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 &&Snapshot.IsAuthenticated
                 &&!Snapshot.IsGuest
                 &&CurrentAccountScope!=null)
-                StartAutomation(false);
+                EnsureManagedRefreshScheduled();
         }
     }
     /// <summary>
@@ -111,7 +111,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     async Task<T> WorkspaceReadAsync<T>(bool releaseForRead,Func<Task<T>>fetch,AuthenticationScope?scope,CancellationToken ct,PanelSession? expectedSession=null)
     {
         var acquireTimeout=releaseForRead?Timeout.Infinite:WorkspaceGate.DefaultTimeout;
-        return await Share(typeof(T),V(),releaseForRead?async()=>
+        return await Share<T>(typeof(T),V(),releaseForRead?async()=>
         {
             // The scope is validated before preempting, so a stale session fails with "Sign in
             // first." without touching the gate.
@@ -124,22 +124,22 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     async Task EnsureAccountWorkspaceReadyAsync(CancellationToken ct,bool backgroundLogin=false)
     {
         // Account switching is refused while a profile operation runs.
-        if(Snapshot.ProfileOperationActive)throw new InvalidOperationException(T.T("Wait for the profile operation to finish before switching accounts."));
+        if(Snapshot.RefreshingProfileIds.Count>0)throw new InvalidOperationException(T.T("Wait for the profile operation to finish before switching accounts."));
         if(backend==null)return;
         CancellationTokenSource? deferredRevocation=null;
         var revokeDeferredOnFailure=false;
         lock(profileLock)
         {
-            var login=Snapshot.Profiles.FirstOrDefault(x=>x.LoginTemporary);
+            var login=profiles.FirstOrDefault(x=>x.LoginTemporary);
             // A temporary login profile is removed and the list persisted before the account
             // workspace is loaded.
-            if(login!=null){Snapshot.Profiles.Remove(login);PersistProfiles();}
+            if(login!=null){profiles.Remove(login);PersistProfiles();}
         }
         var scope=CurrentAccountScope;
         var intent=Volatile.Read(ref authenticationIntent);
         // A refresh runs when the account is not ready yet, or when a subscription URL exists and
         // nothing currently blocks the subscription or transport.
-        var refreshed=!Snapshot.IsAccountReady||Snapshot.SubscriptionRefreshUrl!=null&&Snapshot.SubscriptionBlockReason==null&&Snapshot.TransportBlockReason==null;
+        var refreshed=!Snapshot.IsAccountReady||workspaceSubscription?.Id!=null&&ManagedWorkspaceBlockReason()==null;
         if(refreshed)await SessionAuthenticationLifecycle.RunGuardedWaitAsync(
             activeSessionOperations,
             ct,
@@ -156,14 +156,14 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 // Temporary nodes are kept only while no login download has been committed, so
                 // they can be restored if the session is rejected.
                 var temporaryNodes=Volatile.Read(ref loginDownloadsCommitted)==0
-                    ?ProfileNodeInventory.TemporarySnapshot(Snapshot.EditableNodes,backend.ConfirmedServerDate)
+                    ?Snapshot.EditableNodes
                     :null;
                 AuthenticatedUserSnapshot user;
                 try
                 {
                     user=await backend.GetUserAsync(ct).ConfigureAwait(false);
                 }
-                catch(BackendException error)when(temporaryNodes!=null&&PanelInventorySessionPolicy.RevokeOnFailure(error))
+                catch(BackendException error)when(temporaryNodes!=null&&ClassifyPanelFailure(error) is{Kind:PanelFailureKind.Authentication})
                 {
                     const string reason="Inventory refresh rejected account session";
                     var guardedRevocation=AuthenticationLifecycleOperation.Unavailable(reason);
@@ -172,7 +172,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     else if(waitedForSessionWork)revokeDeferredOnFailure=true;
                     else{deferredRevocation=CancellationTokenSource.CreateLinkedTokenSource(stopping.Token);revokeDeferredOnFailure=true;}
                     await RevokeInvalidatedSessionAsync(backend,activeSessionOperations,authenticatedAccountGate,session,reason,()=>backend?.ClearSession(),guardedRevocation,deferredRevocation?.Token??ct,true,profileLock,cachedInvalidAccountKeys,invalidatedAccountKeys).ConfigureAwait(false);
-                    Set(Snapshot with{EditableNodes=temporaryNodes,Error=""},false);
+                    Set(Snapshot with{EditableNodes=temporaryNodes,Notice=""},false);
                     return;
                 }
                 CheckScope(scope!);
@@ -186,8 +186,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 // The session must still be the current one for the same intent before the
                 // overview is applied.
                 if(!SessionAuthenticationLifecycle.IsCurrent(backend,session,intent))throw new InvalidOperationException("Session expired.");
-                ApplyAccountOverview(user.Account,user.Subscription);backend.PublicPanelDomains=PrivateNodeLinks.PublicNodeDomainDeclarations(user.Servers);
-                try{UpdateAvailableNodeInventory(ProfileNodeInventory.ReplaceNonPrivateServers(Snapshot.EditableNodes,user.Servers,Volatile.Read(ref loginDownloadsCommitted)==0,backend.ConfirmedServerDate,SubscriptionLinkPolicy.IsTrustworthy(user.Account.FetchUrl)?SubscriptionLinkPolicy.NormalizePanelDomain(user.Account.FetchUrl):null));}
+                ApplyAccountOverview(user.Account,user.Subscription);
+                try{await RefreshManagedAccountNodesAsync(ct).ConfigureAwait(false);}
                 catch(FormatException error){throw new BackendException(BackendErrorKind.Response,error.Message);}
                 CheckScope(scope);
                 await PersistAndVerifyAuthenticatedSessionAsync(backend,session,Snapshot.RequirePortalTwoFactor,ct).ConfigureAwait(false);
@@ -202,21 +202,21 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         AccountWorkspaceStrictGenerations=blocked==null?GenerationReservations():null;
         try
         {
-        if(Snapshot.EditingProfileId.Length>0&&CurrentProfile.IsManaged)CloseConfigurationEditor();
+        if(Snapshot.EditingProfileId.Length>0&&CurrentProfile.IsManaged)ClearStaleConfigurationEditor(null!);
         // An unblocked account is looked up as "guest" here; a blocked one is looked up under its
         // own scope.
         workspaceBlockedAccount=CurrentAccountScope is{}blockedScope&&
             accountProfiles.TryGetValue(blocked==null?(blocked==WorkspaceStatus.unavailableStatus?"unavailable":"guest"):blockedScope,out var blockedAccount)?blockedAccount:null;
         // The integrity update must succeed, otherwise the account is reported as still loading.
         if(!UpdateAccountIntegrity(backend,scope,workspaceBlockedAccount,blocked==null))throw new InvalidOperationException("Account status is still loading.");
-        StartProfileRevisionValidationIfNeeded();
-        if(activeConfiguration==null)await SelectInitialProfileAsync(ct,backgroundLogin:backgroundLogin,strictAccountScope:true).ConfigureAwait(false);
+        ClearStaleConfigurationEditor(profiles.FirstOrDefault(p=>p.Id==Snapshot.ProfileId)!);
+        if(string.IsNullOrEmpty(activeConfiguration))await SelectInitialProfileAsync(ct,backgroundLogin:backgroundLogin,strictAccountScope:true).ConfigureAwait(false);
         if(Snapshot.NodeListMaintenanceRequired)
         {
             // Maintenance of the node list cancels any running login sync before the flag is
             // cleared and persisted.
             CancelLoginNodes();
-            var after=Set(Snapshot with{NodeListMaintenanceRequired=false},false);
+            var after=Snapshot with{NodeListMaintenanceRequired=false};Set(after,false);
             PersistBackgroundSettings(after);
         }
         if(!string.IsNullOrWhiteSpace(blocked))ClearWorkspacePublicState(blocked);
@@ -228,16 +228,16 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         }
         finally{AccountWorkspaceStrictGenerations=null;}
         // A deferred revocation changes session state, so public state is pushed again.
-        if(deferredRevocation!=null)PushPublicState();
+        if(deferredRevocation!=null)RefreshSnapshot();
     }
 
     async Task LoadPurchaseContextAsync(string? selectedId,CancellationToken ct)
     {
-        if(backend==null||!Snapshot.IsAccountReady||Snapshot.UnavailableReason!=null)return;
+        if(backend==null||!Snapshot.IsAccountReady||ManagedWorkspaceBlockReason()!=null)return;
         var scope=CurrentAccountScope;
         List<JsonElement> types;
         try{types=await backend.GetPurchasableSubscriptionTypesAsync(ct).ConfigureAwait(false);}
-        catch(BackendException error)when(PanelSessionPolicy.Decide(error).EndsSession){await ValidateSessionAfterUnexpectedResponseAsync(backend,scope,error,ct).ConfigureAwait(false);return;}
+        catch(BackendException error)when(ClassifyPanelFailure(error) is{Kind:PanelFailureKind.Authentication}){await ValidateSessionAfterUnexpectedResponseAsync(backend,scope,error,ct).ConfigureAwait(false);return;}
         if(CurrentAccountScope!=scope)return;
         // Without an explicit selection the previously selected plan is reused.
         var selected=selectedId==null?Snapshot.PurchaseSelectedPlanId:long.Parse(selectedId,System.Globalization.CultureInfo.InvariantCulture);
@@ -262,14 +262,14 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             Set(Snapshot with{
                 PurchasableTypes=types.Select(T=>new PurchasablePlanType(Protocol.RequiredString(T,"id"),Protocol.OptionalString(T,"name")??"",Protocol.OptionalBool(T,"can_renew"),Protocol.OptionalString(T,"general_intro")??"",Protocol.OptionalString(T,"member_intro")??"",null)).ToList(),
                 PurchaseSelectedPlanId=null,PurchasePlans=[],PurchasePeriod="",PurchaseCoupon="",PurchaseEmailCode="",PurchaseCouponVerified=false,
-                PurchasableEditorOpen=true,BlockingOrderSummary=blockingOrder==null?null:OrderSummary(blockingOrder.Value),PurchasePreviousPlanId=purchasePreviousPlanId,PurchasePaymentMethods=[],PurchaseSelectedPaymentMethodId=null,Error=""},false);
+                PurchasableEditorOpen=true,PendingOrder=blockingOrder==null?null:OrderSummary(blockingOrder.Value),PurchasePreviousPlanId=purchasePreviousPlanId,PaymentMethods=[],PurchaseSelectedPaymentMethodId=null,Notice=""},false);
             return;
         }
         var plan=await backend.GetPlanAsync(Protocol.RequiredInt64String(selected.Value),ct).ConfigureAwait(false);
         var settings=await backend.GetPaymentSettingsAsync(ct).ConfigureAwait(false);
         // Payment methods are optional: any failure that does not end the session leaves the list
         // empty.
-        List<JsonElement> methods=[];try{methods=await backend.GetPaymentMethodsAsync(ct).ConfigureAwait(false);}catch(BackendException error)when(PanelSessionPolicy.Decide(error).EndsSession){await ValidateSessionAfterUnexpectedResponseAsync(backend,scope,error,ct).ConfigureAwait(false);return;}catch(BackendException){}
+        List<JsonElement> methods=[];try{methods=await backend.GetPaymentMethodsAsync(ct).ConfigureAwait(false);}catch(BackendException error)when(ClassifyPanelFailure(error) is{Kind:PanelFailureKind.Authentication}){await ValidateSessionAfterUnexpectedResponseAsync(backend,scope,error,ct).ConfigureAwait(false);return;}catch(BackendException){}
         if(CurrentAccountScope!=scope)return;
         // The CSRF token from the payment settings is used for the later order calls.
         backend.CurrentCsrfToken=settings.Csrf;
@@ -285,14 +285,14 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         {
             PurchasableTypes=types.Select(T=>new PurchasablePlanType(Protocol.RequiredString(T,"id"),Protocol.OptionalString(T,"name")??"",Protocol.OptionalBool(T,"can_renew"),Protocol.OptionalString(T,"general_intro")??"",Protocol.OptionalString(T,"member_intro")??"",null)).ToList(),
             PurchaseSelectedPlanId=selected.Value,PurchasePlans=PresentPlan(plan,purchaseAccount!).ToList(),PurchasePeriod=period,PurchaseCoupon="",PurchaseEmailCode="",PurchaseCouponVerified=false,
-            BlockingOrderSummary=blockingOrder==null?null:OrderSummary(blockingOrder.Value),PurchasePreviousPlanId=purchasePreviousPlanId,
-            PurchasePaymentMethods=methods.Where(T=>Protocol.OptionalInt64(T,"id")!=null).Select(T=>new PurchasePaymentMethod(Protocol.OptionalInt64(T,"id")!.Value,Protocol.OptionalString(T,"name")??"",Protocol.OptionalString(T,"payment")??"",Protocol.OptionalString(T,"notify_domain"))).ToList(),
-            PurchaseSelectedPaymentMethodId=null,Error=""
+            PendingOrder=blockingOrder==null?null:OrderSummary(blockingOrder.Value),PurchasePreviousPlanId=purchasePreviousPlanId,
+            PaymentMethods=methods.Where(T=>Protocol.OptionalInt64(T,"id")!=null).Select(T=>new PaymentMethodItem(Protocol.RequiredInt64String(Protocol.OptionalInt64(T,"id")!.Value),Protocol.OptionalString(T,"name")??"",Protocol.OptionalString(T,"payment")??"")).ToList(),
+            PurchaseSelectedPaymentMethodId=null,Notice=""
         },false);
     }
     async Task RefreshPlansAsync(CancellationToken ct,long? selectedId=default)
     {
-        if(backend==null||Snapshot.SubscriptionRefreshUrl==null)return;
+        if(backend==null||workspaceSubscription?.Id==null)return;
         await RetryWorkspaceReadOnceAfterExpiredContextAsync(async()=>
         {
             await EnsureAccountWorkspaceReadyAsync(ct).ConfigureAwait(false);
@@ -301,15 +301,15 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             if(SelectAvailablePlan()||Snapshot.PurchasePlans.Count>0)PushPurchaseState();
         },ct).ConfigureAwait(false);
     }
-    IEnumerable<PlanItem> PresentPlan(JsonElement plan,PanelAccount account)
+    IEnumerable<DetailItem> PresentPlan(JsonElement plan,PanelAccount account)
     {
         var used=PurchaseTrafficEstimator.BaseUsedBytes(account);
         var balance=Money(Protocol.Cents(plan,"capacity_limit",new decimal(100)))??T.T("Traffic");
         yield return new(T.T("Package"),Protocol.OptionalString(plan,"name")??"",purchasePreviousPlanId==Protocol.RequiredInt64(plan,"id")?T.T("Current plan"):"");
         yield return new(T.T("Balance"),replacementPurchaseTraffic==null?balance:T.T("After conversion: ")+balance);
-        yield return new(T.T("Current package traffic"),Bytes(used));
-        AddMoney(T.T("Past 7 days actual"),"recent_7d_actual_cents");
-        AddMoney(T.T("Past 30 days actual"),"recent_30d_actual_cents");
+        yield return new(T.T("Current package traffic"),FormatBytes(used));
+        foreach(var row in AddMoney(T.T("Past 7 days actual"),"recent_7d_actual_cents"))yield return row;
+        foreach(var row in AddMoney(T.T("Past 30 days actual"),"recent_30d_actual_cents"))yield return row;
         long remainingDays=1;
         // At least one day is assumed, so an expired or unset expiry still gives a positive
         // estimate.
@@ -318,26 +318,28 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         Bytes rate=PurchaseTrafficEstimator.ObservedDailyRate(series!,plan.TryGetProperty("recent_7d_actual_cents",out var d)?Protocol.Cents(d):null,plan.TryGetProperty("recent_30d_actual_cents",out d)?Protocol.Cents(d):null,plan.TryGetProperty("capacity_limit",out d)?Protocol.Cents(d):null)??default;
         if(rate.Value>0)
         {
-            yield return new(T.T("Observed usage rate"),Bytes(rate.Value)+"/"+T.T("day"),DisplayMode:DetailDisplayMode.Subtle);
-            yield return new(T.T("Observed usage to expiry"),Bytes(rate.Value*remainingDays),DisplayMode:DetailDisplayMode.Subtle);
+            yield return new(T.T("Observed usage rate"),FormatBytes(rate.Value)+"/"+T.T("day"),DisplayMode:DetailDisplayMode.Subtle);
+            yield return new(T.T("Observed usage to expiry"),FormatBytes(rate.Value*remainingDays),DisplayMode:DetailDisplayMode.Subtle);
             var summary=PurchaseTrafficEstimator.Summarize(account,rate.Value,remainingDays);
             // The estimate is capped at long.MaxValue before conversion, so the checked cast
             // cannot overflow.
-            yield return new(T.T("Estimated remainder at expiry"),Bytes(checked((long)BigInteger.Min(long.MaxValue,summary.EstimatedRemainderAtExpiry))),summary.Sufficiency.ToString());
+            yield return new(T.T("Estimated remainder at expiry"),FormatBytes(checked((long)BigInteger.Min(long.MaxValue,summary.EstimatedRemainderAtExpiry))),summary.Sufficiency.ToString());
         }
-        AddMoney(T.T("Plan price"),"capacity_limit");
+        foreach(var row in AddMoney(T.T("Plan price"),"capacity_limit"))yield return row;
         if(plan.TryGetProperty("prices",out var prices))foreach(var item in Protocol.PeriodPrices(plan))yield return new(T.T(PeriodTitle(item.Key)),Money(item.Value)??"-");
         // A hidden plan shows only the unavailable row and returns, so the sold-out row is never
         // added for it.
         if(!Protocol.OptionalBool(plan,"show")){yield return new(T.T("Sales status"),T.T("Unavailable"),T.T("This plan is not currently available for purchase."),Severity:DetailSeverity.Warning,DisplayMode:DetailDisplayMode.Caution);yield break;}
         if(plan.TryGetProperty("sold_out",out var full)&&full.ValueKind==JsonValueKind.True)yield return new(T.T("Sales status"),T.T("Sold out"),T.T("Current availability for this plan has been exhausted."),Severity:DetailSeverity.Warning,DisplayMode:DetailDisplayMode.Caution);
+        // A money row of the plan, as the account's amounts are shown (AddMoneyDetail).
+        List<DetailItem> AddMoney(string title,string name){var rows=new List<DetailItem>();AddMoneyDetail(rows,plan,name,title);return rows;}
     }
     async Task ValidatePurchaseAsync(long id,string period,PanelSession session,CancellationToken ct)
     {
         long? CouponId=null;decimal discount=0;string ticket;
         if(Snapshot.PurchaseCoupon.Length>0)
         {
-            var coupon=await backend!.CheckCouponAsync(Snapshot.PurchaseCoupon,id,Snapshot.PurchaseSelectedPlanId,period,session.WorkspaceScope,ct).ConfigureAwait(false);
+            var coupon=await backend!.CheckCouponAsync(Snapshot.PurchaseCoupon,id,Snapshot.PurchaseSelectedPlanId?.ToString(System.Globalization.CultureInfo.InvariantCulture),period,SessionScope(session),ct).ConfigureAwait(false);
             // The coupon's own code is used as the ticket, replacing the stored purchase ticket.
             CouponId=Protocol.RequiredInt64(coupon.Value,"id");discount=Protocol.Cents(coupon.Value,"value",new decimal(100));ticket=Protocol.RequiredString(coupon.Value,"code");
         }
@@ -346,39 +348,39 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // The previous plan is kept only when the chosen period matches the replacement-traffic
         // conversion.
         var replacementConversion=replacementPurchaseTraffic is {} traffic&&
-            PeriodForReplacementTraffic(Snapshot.PurchasePlans.FirstOrDefault(item=>Protocol.OptionalString(item.Value,"id")==Protocol.RequiredInt64String(id)),traffic)==period;
+            PeriodForReplacementTraffic(await backend!.GetPlanAsync(Protocol.RequiredInt64String(id),ct).ConfigureAwait(false),traffic)==period;
         var preservedPreviousPlanId=replacementConversion?previous:null;
-        var order=await backend!.SavePlanOrderAsync(id,period,Snapshot.PurchaseSelectedPaymentMethodId,ticket,session.WorkspaceScope,ct,preservedPreviousPlanId).ConfigureAwait(false);
+        var order=await backend!.SavePlanOrderAsync(id,period,Snapshot.PurchaseSelectedPaymentMethodId,ticket,SessionScope(session),ct,preservedPreviousPlanId).ConfigureAwait(false);
         purchaseResult=new PurchaseResult(order.Verification,order.Csrf);
         // Without a payment method the order is checked at once and finished here, then account
         // and orders are reloaded.
         if(Snapshot.PurchaseSelectedPaymentMethodId==null)
         {
-            var completed=await backend.CheckOrderAsync(order.Verification,order.Csrf,session.WorkspaceScope,ct).ConfigureAwait(false);
+            var completed=await backend.CheckOrderAsync(order.Verification,order.Csrf,SessionScope(session),ct).ConfigureAwait(false);
             await FinishPurchaseAsync(completed,id,CouponId,discount,preservedPreviousPlanId==null?null:PreferentialRenewalMonths(period)+preferentialPurchaseMonths,true,ct).ConfigureAwait(false);
             purchasePreferentialBalance=purchaseResult=null;
             await RefreshPurchaseAccountAsync(session,ct).ConfigureAwait(false);
             RebuildAssuranceContext();await RefreshOrdersAsync(ct,deferSessionRevocation:true).ConfigureAwait(false);
             // The saving message appears only when the discount plus any replacement credit is
             // positive.
-            var total=discount+(preservedPreviousPlanId==null?0:CreditForLongestPriceWindow(session));if(total>0)Snapshot=Snapshot with{Error=T.F("Order completed. Saved {0} with the plan.",Money(total))};
+            var total=discount+(preservedPreviousPlanId==null?0:CreditForLongestPriceWindow(session));if(total>0)Snapshot=Snapshot with{Notice=T.F("Order completed. Saved {0} with the plan.",Money(total))};
             return;
         }
-        var method=await backend.CheckoutAsync(order.Verification,Snapshot.PurchaseSelectedPaymentMethodId!.Value,order.Csrf,session.WorkspaceScope,ct).ConfigureAwait(false);
+        var method=await backend.CheckoutAsync(order.Verification,Snapshot.PurchaseSelectedPaymentMethodId!.Value,order.Csrf,SessionScope(session),ct).ConfigureAwait(false);
         if(method.PaymentType==1)Open(method.QrUrl??"",T.T("Finish payment"));
         else if(method.PaymentType==2&&method.PayUrl is not null)
         {
             // The payment page is fetched by the client only when there is no notify URL and the
             // pay URL is an accepted API base URL.
-            if(method.NotifyUrl is not{Length:>0}&&CommandLine.IsValidApiBaseUrl(method.PayUrl))
+            if(method.NotifyUrl is not{Length:>0}&&Uri.TryCreate(method.PayUrl,UriKind.Absolute,out var payAddress)&&payAddress.Scheme==Uri.UriSchemeHttps)
             {
                 var payment=await backend.FetchPaymentPageAsync(method.PayUrl,ct).ConfigureAwait(false);
                 if(payment.RedirectUrl is null&&!string.IsNullOrWhiteSpace(payment.Html))
                 {
-                    var renderUrl=PaymentUrls.ConfirmationRenderUrl(payment.ConfirmationUrl,method.NotifyUrl);
+                    var renderUrl=payment.ConfirmationUrl;
                     // Rendering needs a confirmation URL; without one the user is asked to finish
                     // payment on the page.
-                    if(renderUrl is not null)await RenderPaymentHtmlAsync(payment.Html,renderUrl,session.WorkspaceScope,ct).ConfigureAwait(false);
+                    if(renderUrl is not null)await RenderPaymentHtmlAsync(payment.Html,renderUrl,SessionScope(session),ct).ConfigureAwait(false);
                     else throw new InvalidOperationException(T.T("Open the current payment page and finish the order."));
                 }
                 else if(payment.RedirectUrl is not null)method=method with{PayUrl=payment.RedirectUrl};
@@ -387,9 +389,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         }
         else if(method.PaymentType==3)
         {
-            await CheckoutAndRenderHtmlResultAsync(order.Verification,Snapshot.PurchaseSelectedPaymentMethodId!.Value,order.Csrf,session.WorkspaceScope,ct).ConfigureAwait(false);
+            await CheckoutAndRenderHtmlResultAsync(order.Verification,Snapshot.PurchaseSelectedPaymentMethodId!.Value,order.Csrf,SessionScope(session),ct).ConfigureAwait(false);
         }
-        method=method with{Csrf=backend.CurrentCsrfToken??session.Csrf};
+        method=method with{Csrf=backend.CurrentCsrfToken??SessionCsrf(session)};
         // Pending purchase details are kept so polling can finish the order after an external
         // payment.
         Set(Snapshot with{PendingPurchaseContext=session,PendingPurchaseCoupon=CouponId,PendingPurchaseDiscount=discount,PendingPurchaseMonths=preservedPreviousPlanId==null?null:PreferentialRenewalMonths(period)+preferentialPurchaseMonths,PendingPurchaseReferencesBalance=true},false);
@@ -399,6 +401,8 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     {
         var orders=await backend!.FetchOrdersAsync(1,5,null,ct).ConfigureAwait(false);
         blockingOrder=orders.Records.Where(value=>Protocol.OptionalInt64(value,"status")==0).Select(value=>(JsonElement?)value).FirstOrDefault();
+        // Shown as the pending order, which the purchase check (.53 CheckPlanPurchaseAsync) refuses on.
+        Set(Snapshot with{PendingOrder=blockingOrder is{}order?OrderSummary(order):null},false);
     }
     async Task LoadOrdersAsync(int current,int size,string filter,CancellationToken ct,bool deferSessionRevocation=false)
     {
@@ -427,10 +431,10 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             var resultCurrent=apiCurrent*size-size+1;if(page.Total==0)resultCurrent=current;
             // Results are dropped when the load is stale, the user signed out, or the subscription
             // is blocked.
-            if(!LoadingCurrent(generation,detailToken)||CurrentAccountScope==null||Snapshot.SubscriptionRefreshUrl!=null&&(Snapshot.SubscriptionBlockReason!=null||Snapshot.TransportBlockReason!=null))return;
+            if(!LoadingCurrent(generation,detailToken)||CurrentAccountScope==null||workspaceSubscription?.Id!=null&&ManagedWorkspaceBlockReason()!=null)return;
             PushLoading(PageState(resultCurrent,size,page.Total,filter,ifEmpty:WorkspaceStatus.emptyStatus),false);
             foreach(var id in page.Records)try{activationsForSelection.Enqueue(Protocol.RequiredInt64(id,"id"));}catch(FormatException error){throw new BackendException(BackendErrorKind.Response,error.Message);}
-            var was=EditableIdentity();var before=Snapshot.Orders.Select(T=>T.TradeNo).ToHashSet(StringComparer.Ordinal);SetEditableIdentity(was);
+            var was=EditableIdentity();var before=Snapshot.Orders.Select(T=>T.Id).ToHashSet(StringComparer.Ordinal);SetEditableIdentity(was);
             PushLoading(PageState(resultCurrent,size,page.Total,filter,page.Records.Select(OrderSummary),
                 Snapshot.ActivationStartingOrderId is{} selected&&!before.Contains(selected.ToString(System.Globalization.CultureInfo.InvariantCulture))));
         },
@@ -439,7 +443,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
     async Task LoadCommissionStateAsync(PanelSession session,CancellationToken ct)
     {
-        if(!CommissionSearchPolicy.Applies)return;if(backend==null||Snapshot.SubscriptionRefreshUrl==null)return;
+        if(!Snapshot.InvitationsEnabled)return;if(backend==null||workspaceSubscription?.Id==null)return;
         CommissionTransferLocked=false;decimal? balance=null;
         // Invites and stats start in parallel under this token; it is cancelled if the balance
         // fails and always cancelled at the end so no request outlives the load.
@@ -449,10 +453,10 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         await WorkspaceReadAsync(true,async()=>
         {
             try{balance=await LoadCommissionBalanceAsync(session,transferLock.Token).ConfigureAwait(false);}
-            catch(BackendException error)when(PanelSessionPolicy.Decide(error).EndsSession){await ValidateSessionAfterUnexpectedResponseAsync(backend,CurrentAccountScope,error,transferLock.Token).ConfigureAwait(false);}
+            catch(BackendException error)when(ClassifyPanelFailure(error) is{Kind:PanelFailureKind.Authentication}){await ValidateSessionAfterUnexpectedResponseAsync(backend,CurrentAccountScope,error,transferLock.Token).ConfigureAwait(false);}
             catch(BackendException){transferLock.Cancel();}
             return balance;
-        },CurrentAccountScope,transferLock.Token,session).ConfigureAwait(false);
+        },CaptureAuthentication(backend),transferLock.Token,session).ConfigureAwait(false);
         IReadOnlyList<string>? codes=null;int privateRewardRate,publicRewardRate;
         bool canGenerate;DateTimeOffset? nextGenerationAt;List<JsonElement> records=[];
         try{
@@ -462,12 +466,12 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // replaced during the request.
         codes=Snapshot.InvitationCodes.Select(x=>x.Code).ToArray();var page=await backend.FetchInvitationCodesAsync(ct).ConfigureAwait(false);records=page.Records.ToList();
         }finally{await transferLock.CancelAsync().ConfigureAwait(false);}
-        var policy=InvitationRefreshGuard.Decide(codes,session.Csrf,records,backend.CurrentCsrfToken);
+        var policy=InvitationRefreshGuard.Decide(codes,SessionCsrf(session),records,backend.CurrentCsrfToken);
         // A replaced session or code list aborts the update instead of showing mixed data.
         if(policy.ContextReplaced)throw new CommissionContextReplacedException();
         // A new code can be generated only when the service allows it and the guarded list is
         // empty.
-        Set(Snapshot with{CommissionAvailable=true,PrivateRewardRate=privateRewardRate,PublicRewardRate=publicRewardRate,CanGenerateInvitationCode=policy.Codes is{}c?c.Count==0&&canGenerate:canGenerate,NextInviteGenerationAt=nextGenerationAt,CanTransferCommission=balance is>0,TransferableCommissionCents=balance??0,
+        Set(Snapshot with{CommissionAvailable=true,PrivateRewardRate=privateRewardRate,PublicRewardRate=publicRewardRate,CanGenerateInvitationCode=policy.Codes is{}c?c.Count==0&&canGenerate:canGenerate,NextInviteGenerationAt=nextGenerationAt,CanTransferCommission=balance is>0,AvailableCommissionCents=(long?)balance,
             InvitationCodes=policy.Codes??records.Select(x=>new CommissionCodeItem(Protocol.RequiredString(x,"code"),x)).ToList()},false);
     }
     async Task<long?> LoadCommissionBalanceAsync(PanelSession session,CancellationToken ct)
@@ -476,22 +480,22 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // A disabled transfer, or an empty list of withdrawal methods, yields no transferable
         // balance.
         if(Protocol.OptionalInt64(config,"transfer_enable")!=1||config.TryGetProperty("withdraw_methods",out var methods)&&methods.ValueKind==JsonValueKind.Array&&methods.GetArrayLength()==0)return null;
-        CheckScope(session.WorkspaceScope);return await backend.FetchTransferableCommissionAsync(ct).ConfigureAwait(false);
+        CheckScope(SessionScope(session));return await backend.FetchTransferableCommissionAsync(ct).ConfigureAwait(false);
     }
     async Task<WithdrawalOptions> LoadWithdrawalOptionsAsync(PanelSession session,CancellationToken ct)
     {
         var options=await backend!.GetWithdrawalOptionsAsync(ct).ConfigureAwait(false);
-        CheckScope(session.WorkspaceScope);return options;
+        CheckScope(SessionScope(session));return options;
     }
     async Task TransferCommissionAsync(string input,PanelSession session,CancellationToken ct)
     {
         // The amount is parsed before the mutation, so bad input fails before anything is sent.
-        var amount=Protocol.Cents("transfer_balance",input);
-        await MutateCommissionAsync(CommissionMutationKind.TransferCommission,
+        var amount=CommissionAmounts.InputCents(input);
+        await MutateCommissionAsync(CommissionMutationKind.Transfer,
             async()=>new JsonElement(),
             session,ct).ConfigureAwait(false);
         // The session's CSRF token is restored after the transfer.
-        if(CurrentAccountScope!=session.WorkspaceScope)throw new InvalidOperationException(T.T("The account changed before the balance change completed. Refresh and try again."));backend!.CurrentCsrfToken=session.Csrf;
+        if(CurrentAccountScope!=SessionScope(session))throw new InvalidOperationException(T.T("The account changed before the balance change completed. Refresh and try again."));backend!.CurrentCsrfToken=SessionCsrf(session);
         NoticeSensitiveDialog("Balance transferred",$"Transferred {Money(amount)} to your account balance after confirmation.",NoticeSeverity.Success);
         await LoadCommissionStateAsync(session,ct).ConfigureAwait(false);
     }
@@ -499,7 +503,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     {
         // Control characters are rejected before anything reaches the service.
         if(account.Any(char.IsControl))throw new InvalidOperationException(T.T("Remove unsupported control characters from the payment account."));
-        await MutateCommissionAsync(CommissionMutationKind.RequestCommissionWithdrawal,
+        await MutateCommissionAsync(CommissionMutationKind.Withdrawal,
             async()=>await backend!.SubmitCommissionWithdrawalAsync(method,account,ct).ConfigureAwait(false),
             session,ct).ConfigureAwait(false);
         NoticeSensitiveDialog("Withdrawal submitted","The commission withdrawal request was submitted. Processing may take some time.",NoticeSeverity.Success);

@@ -23,10 +23,10 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 			return;
 		try
         {
-            var response = await service.SendAsync(new ServiceRequest(ServiceAction.CancelHypourTest,
+            var response = await service.SendAsync(new ServiceRequest(ServiceAction.StopProbe,
                 null, null, null, null, session.Id), ct);
-            if (response.State != HypourTestState.Cancelled)
-                throw new InvalidOperationException(ApiSecretLocal.TokenState(response.State));
+            if (response.State != CoreState.Stopped)
+                throw new InvalidOperationException(response.Error ?? response.State);
 		}
 		catch (Exception) when (!ct.IsCancellationRequested)
         {

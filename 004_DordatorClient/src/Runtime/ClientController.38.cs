@@ -25,7 +25,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         if (resources is null || resources.Count <= 0) return null;
         ServiceReply reply = await service.SendAsync(new ServiceRequest(
             probeId is null ? ServiceAction.ApplyConfiguration : ServiceAction.ValidateConfiguration,
-            null, DotRedirectClient.ManagedProfileName, null, null, probeId, null, null, null, null, false, null, null, null, null, false), ct);
+            null, ManagedProfileId(CurrentAccountScope), null, null, probeId, null, null, null, null, false, null, null, null, null, false), ct);
         return JsonNode.Parse(reply.Data ?? "{}")?["geo-resources"] as JsonObject ?? [];
     }
 }

@@ -102,7 +102,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         CheckAuthentication(authentication, ct);
         Set(Snapshot with
         {
-            Plans = records.SelectMany(plan => PresentPlan(plan, purchaseAccount)).ToArray(),
+            Plans = records.SelectMany(plan => CreatePlanItems(plan, purchaseAccount!)).ToArray(),
             CurrentPlanId = purchaseId?.ToString(CultureInfo.InvariantCulture)
         });
         loadedAccountSections.Add(Sections.Plans);

@@ -71,7 +71,7 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
         // cancels running tests and invalidates every latency state.
         var first = currentLatency != savedLatencySettings;
         var cutoff = first ? DateTimeOffset.UtcNow : latencyHistoryAfter;
-        await UserDataRepair.WriteAsync(ConfigurationDirectory, UserDataRepair.ConfigurationFileName,
+        await UserDataRepair.WriteAsync(ConfigurationDirectory, Strings.PreferencesFolderName,
             content => WriteProviderPreferencesAsync(content, quickStartCompleted, selectedNodes, value, cutoff, validateCommit, ct),
             ct, repairStartupPreferenceLock, repairStartupPreferenceLock);
         // The repair lock flag applies only to the first write that succeeds.

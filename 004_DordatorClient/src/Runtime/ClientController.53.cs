@@ -159,7 +159,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             && plan.TryGetProperty("id", out var value) && value.TryGetInt64(out var planValue) && planValue == id);
         if (element.ValueKind != JsonValueKind.Object)
             throw new InvalidOperationException(L.T("The selected plan is no longer available."));
-        var presented = PresentPlan(element, purchaseAccount).ToArray();
+        var presented = CreatePlanItems(element, purchaseAccount!).ToArray();
         var updated = Snapshot.Plans.ToList();
         var planId = id.ToString(CultureInfo.InvariantCulture);
         // The index is taken before removal so the refreshed entries replace the old ones in

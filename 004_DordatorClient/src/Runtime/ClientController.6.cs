@@ -24,10 +24,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     /// </summary>
     private IReadOnlyList<string> LatencyTargets(string? group)
     {
-        IEnumerable<string> allowedNodes = Snapshot.Nodes.Select(n => n.Name).Where(
-            name => latencyDefaultInventory?.DefaultConnectionAllowedForLatency(
-                name,
-                Snapshot.SelectedNodes) != false);
+        IEnumerable<string> allowedNodes = Snapshot.Nodes.Select(n => n.Name);
         // Falls back to snapshot node names when the prepared configuration produced no proxy
         // names.
         string[] all = latencySourceNames.Length != 0
@@ -42,10 +39,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             if (!visited.Add(name)) return;
             // Inline ids prefixed with "group>" have the prefix removed. For example, with group
             // "HK", "HK>node1" becomes "node1".
-            Snapshot.Nodes.FirstOrDefault(n => n.Name == name)
-                ?.OfflineTargetIds.ForEach(id => allowed.Add(id.Kind == OfflineTargetReferenceKind.Inline &&
-                    id.Value.StartsWith(group + ">", StringComparison.Ordinal)
-                    ? id.Value[(group.Length + 1)..] : id.Value));
+            if (Snapshot.Nodes.FirstOrDefault(n => n.Name == name)?.TargetId is { } id)
+                allowed.Add(id.StartsWith(group + ">", StringComparison.Ordinal)
+                    ? id[(group.Length + 1)..] : id);
             if (latencyInventory?[name] is JsonObject child)
             {
                 if (child["all"] is not JsonArray array) return;
@@ -75,9 +71,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     {
         // Latency tests are refused while a connection switch is in progress or other network work
         // is counting, since a probe would race the switch.
-        if (isConnecting || (isConnected && transitionActive))
+        if (Snapshot.Phase is ConnectionPhase.Connecting or ConnectionPhase.Disconnecting)
             throw new InvalidOperationException("请等待当前线路切换完成。");
-        if (latencyOperationCount != 0)
+        if (latencyRequests.Any(static task => !task.IsCompleted))
             throw new InvalidOperationException("网络访问正忙，请稍后修改设置。");
         StoredProfile profile = CurrentProfile;
         string profileId = profile.Id;
@@ -89,27 +85,17 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         IReadOnlyList<NodeInventoryTarget> targets =
             request.NodeTargetIds is not null
                 ? QuickPanelTargets(request)
-                : await latencyCoordinator.ApplyAsync(ct, async token =>
+                : await ((Func<CancellationToken, Task<IReadOnlyList<NodeInventoryTarget>>>)(async token =>
         {
             if (ownsConnection && Snapshot.ProfileId == profileId &&
                 generation == Interlocked.Read(ref connectionGeneration) &&
                 latencyStates.TryGetValue(profileId, out LatencyState? current) &&
                 ReferenceEquals(current, state))
             {
-                return await ResolveLatencyTargetsAsync(request,
-                    profileId, state, generation, token);
+                return PhysicalLatencyTargets(request.Group);
             }
 
-            byte[] document = AuthenticatedSubscriptionFetch.EncodeRequest(
-                new AuthenticatedSubscriptionFetchRequest(
-                    profile.Url, "auto", false, default, NoHistory: true));
-            HttpResponseMessage response = await latencySubscriptionFetcher
-                .FetchAsync(document, ct);
-            SubscriptionFetchOutcome outcome = await subscriptionStore
-                .SaveFromResponseAsync(response, requestAppHeader,
-                    SubscriptionUrl.Redacted(profile.Url),
-                    SubscriptionTrustReference.FromUrl(profile.Url), ct);
-            using StoredProfile locked = outcome.LockLatestAccepted();
+            string configuration = await PrepareRuntimeAsync(profile, Snapshot.Settings, token);
             // The profile, generation or state may change during the fetch. In that case the
             // fetched document is discarded as cancelled rather than applied to the wrong session.
             if (!ownsConnection || Snapshot.ProfileId != profileId ||
@@ -119,10 +105,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             {
                 throw new OperationCanceledException();
             }
-            SetLatencySources(File.ReadAllText(locked.CandidatePath));
-            return await ResolveLatencyTargetsAsync(request, profileId, state,
-                generation, token);
-        });
+            SetLatencySources(configuration);
+            return PhysicalLatencyTargets(request.Group);
+        }))(ct);
         // Only from this point does the new batch own the testing set and cancellation source; the
         // previous batch's token is cancelled before a new one is created.
         cancellationLatencyGeneration = generation;
@@ -141,10 +126,10 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         Task? task = null;
         // The API test URL is passed only when the hard connection generation still matches and
         // this profile is the selected one.
-        task = RunLatencyBatchAsync(profileId, state, generation, targets,
-            cancellation, request.NodeTargetIds is not null,
-            generation == Interlocked.Read(ref hardConnectionGeneration) &&
-                profile.Id == selectedProfileId ? ApiTestUrl() : null);
+        task = RefreshNodeLatencyAsync(state,
+            generation == Interlocked.Read(ref connectionGeneration) &&
+                profile.Id == Snapshot.ProfileId ? state.TestUrl(request.LatencyUrlGroup ?? request.Group) : null,
+            profileId, generation, cancellation, request.NodeTargetIds is not null, targets);
         testTasks = new Queue<Task>(testTasks.Where(t => !t.IsCompleted));
         testTasks.Enqueue(task);
         // The linked cancellation source is disposed only after the batch ends, because the batch
@@ -154,7 +139,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             TaskScheduler.Default));
         currentTests.Enqueue(task);
         _ = task.ContinueWith(
-            t => _ = CompleteRemovedObserversAsync(null!, t, ReferenceEquals, removeFailed: false),
+            t => _ = RecordOperationFailure(t.Exception!.GetBaseException()),
             CancellationToken.None,
             TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously,
             TaskScheduler.Default);
@@ -168,40 +153,32 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     {
         try
         {
-            LatencyProbeResult result = await latencyProbe.ProbeAsync(new(
-                ApiBackendSelection(), BackendProfileSelection(),
-                session.PreparedConfigurationPath, null, testUrl,
-                processMode),
-                ct);
-            ApplyProbedLatencyAdapter(
-                profileId,
-                state,
-                generation,
-                result,
-                targets,
-                ct);
+            string url = testUrl ?? state.TestUrl(null);
+            foreach (NodeInventoryTarget target in targets)
+            {
+                int result = await MeasureTargetAsync(target, state.Policy, url, session.Id, ct);
+                if (IsCurrentLatency(profileId, state, generation, ct))
+                    state.Readings[(target.Id, url)] = (result, DateTimeOffset.UtcNow, false);
+            }
         }
         catch (OperationCanceledException)
         {
         }
-        catch (LatencyProbeException error)
+        catch (InvalidOperationException error)
         {
             // A probe failure drops the state only when it is still current, so the next request
             // rebuilds it; stale failures are ignored.
             if (IsCurrentLatency(profileId, state, generation, ct))
             {
                 latencyStates.Remove(profileId);
-                Publish(ClientLogText.Category.Proxy,
-                    ClientLogText.Level.Warning,
-                    $"进程内延迟探测失败：{ErrorText.Brief(error.Safe)}");
+                RecordOperationFailure(error);
             }
         }
         catch (Exception error)
         {
             if (!IsCurrentLatency(profileId, state, generation, ct)) return;
             latencyStates.Remove(profileId);
-            Publish(ClientLogText.Category.Proxy, ClientLogText.Level.Warning,
-                $"延迟探测失败：{ErrorText.Brief(error.Message)}");
+            RecordOperationFailure(error);
         }
         finally
         {
@@ -210,140 +187,79 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             foreach (NodeInventoryTarget target in targets)
                 testingNodes.Remove(target.Id);
             if (IsCurrentLatency(profileId, state, generation,
-                    CancellationToken.None) && latencyTeardownToken is null)
+                    CancellationToken.None) && !stopping.IsCancellationRequested)
             {
                 RefreshSnapshot();
                 // Currency is checked again after the refresh, since RefreshSnapshot may have
                 // replaced the latency state.
                 if (IsCurrentLatency(
                         profileId, state, generation, CancellationToken.None))
-                    ScheduleAutomaticLatency(profileId, state, generation);
+                    automaticLatency.Record(profileId, state.Fingerprint ?? "");
             }
         }
     }
 
     /// <summary>
-    /// The handoff runs as begin, send, commit under one operation id. A failure after begin tries
-    /// to cancel that operation: an unfinished cancel is recorded for completion later, and a
-    /// failed cancel is retried in the background.
+    /// The proof is saved under the authentication lock; an I/O failure is recorded and leaves
+    /// the previous proof, any other failure is raised as an access-protection failure.
     /// </summary>
     private async Task WriteManagedAccessProofAsync(ManagedAccessProof proof,
         AuthenticationScope scope, CancellationToken ct)
     {
         await authenticationLock.WaitAsync(ct);
-        byte[]? attempt = null;
-        Guid? operation = null;
         try
         {
-            ManagedAccessProofManifest manifest = ManagedAccessStore.Save(
-                proof, backendDataDirectory!);
-            attempt = ManagedAccessStore.EncodeHandoff(manifest);
-            operation = Guid.NewGuid();
-            helpers.AssertTask(token =>
-                    daemonClient!.BeginAccessProofHandoffAsync(scope, operation.Value, attempt,
-                        new ServiceConnectionScope(requestAppHeader), token),
-                new ServiceHandoffDisposition(), ct);
-            helpers.AssertTask(token =>
-                    daemonClient!.SendAccessProofAsync(scope, operation.Value, attempt,
-                        new ServiceConnectionScope(requestAppHeader), token),
-                new ServiceHandoffDisposition(), ct);
-            helpers.AssertTask(token =>
-                    daemonClient!.CommitAccessProofHandoffAsync(
-                        scope, operation.Value,
-                        new ServiceConnectionScope(requestAppHeader),
-                        new ServiceHandoffDisposition(), token), true, ct);
+            // The proof goes to the managed-access store, which protects it and replaces the
+            // previous one in one move, after checking that the authentication is still the one
+            // captured.
+            await new ManagedAccessStore(directory).SaveAsync(proof, () => CheckAuthentication(scope, ct), ct);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or
             System.ComponentModel.Win32Exception or
             TimeoutException or TaskCanceledException &&
             ct.IsCancellationRequested)
         {
-            if (attempt is not null && operation is not null)
-            {
-                try
-                {
-                    await CancelAccessProofHandoffAsync(scope, operation.Value, attempt);
-                }
-                catch (OperationCanceledException)
-                {
-                    RecordControlComplete(
-                        new ClientController.CompleteProofHandoffCancellation(
-                            scope, operation, attempt));
-                }
-                catch (Exception cancellationError) when (error is IOException or UnauthorizedAccessException or
-                    System.ComponentModel.Win32Exception or
-                    TimeoutException or TaskCanceledException or
-                    DaemonConnectionException)
-                {
-                    BackgroundFault.Record("access proof cancel after failed handoff",
-                        cancellationError, ClientLogText.Level.Warning);
-                    ForgetTask(helpers.ObserveTask(
-                        token => CancelAccessProofHandoffAsync(scope, operation.Value,
-                            attempt), CancellationToken.None));
-                }
-            }
-            BackgroundFault.Record("access proof handoff", error, ClientLogText.Level.Warning);
+            // A failed save leaves the previous proof in place (the store removes its temporary
+            // file), so nothing half-written is left to cancel.
+            RecordOperationFailure(error);
         }
         catch (Exception error)
         {
             throw new AccessProtectionException("登录状态验证器保存失败", error);
         }
-        finally
-        {
-            try
-            {
-                // The encoded handoff bytes are cleared before the lock is released, whether or
-                // not the handoff succeeded.
-                if (attempt is not null) helpers.ClearPayloadBytes(attempt);
-            }
-            finally { authenticationLock.Release(); }
-        }
+        finally { authenticationLock.Release(); }
     }
 
     /// <summary>
-    /// The remembered secret is duplicated under cacheLock and disposed in finally, so it never
-    /// outlives the migration call.
+    /// The remembered session is read under cacheLock and dropped in finally, so it never outlives
+    /// the call; the destinations it is used with are the resolved site's gateways.
     /// </summary>
     private async Task<IReadOnlyList<Uri>> RememberedDestinationsAsync(SiteResolution resolution,
         ClientIdentity identity, CancellationToken ct)
     {
-        SecureBytes? retainedSecret = null;
-        SecurityChangeRecord retainedTransfer = new([]);
+        PanelSession? retainedSecret = null;
         try
         {
             await cacheLock.WaitAsync(ct);
             try
             {
-                if (backendDataDirectory is not null)
+                if (backendCredentials is not null && backendScope is not null)
                 {
-                    ServiceConnectionScope connection = new(requestAppHeader);
-                    daemonClient?.BeginDestinationMigrationIntent(
-                        new AuthenticationScope(
-                            backendDataDirectory,
-                            Environment.ProcessId,
-                            Process.GetCurrentProcess().StartTime.ToUniversalTime()),
-                        resolution.GatewayBinding,
-                        connection, null);
-                    daemonClient?.MakeDestinationMigrationDurable(
-                        new ServiceConnectionScope(requestAppHeader), null);
-                }
-                BackendCredentialRecord? stored = backendCredentials?.TryReadForAuthentication();
-                if (stored?.Exists == true)
-                {
-                    SecureBytes secret = SecureBytes.FromArray(stored.Value.Secret, "remembered credential").Duplicate();
-                    retainedSecret = secret;
-                    retainedTransfer = stored.Value.SecurityChange;
+                    PanelSession? stored = await backendCredentials.LoadSessionAsync(backendScope, ct);
+                    if (stored is not null)
+                    {
+                        retainedSecret = stored;
+                    }
                 }
             }
             finally { cacheLock.Release(); }
-            RememberedCredential? remembered = retainedSecret is null
-                ? null
-                : new RememberedCredential(identity.Install, retainedSecret);
-            return await resolution.MigrateRememberedAsync(new(PublicManagedClient(
-                    resolution.ReferenceAddresses.Select(destination => destination.GatewayBaseUrl).ToArray(),
-                    identity), remembered, retainedTransfer), ct);
+            // A remembered session that names the gateways it was trusted on keeps to those of
+            // the resolved site; any other goes to all of them.
+            return retainedSecret?.TrustedGateways is { } trusted
+                ? [.. resolution.Gateways.Where(gateway => trusted.Contains(gateway.AbsoluteUri, StringComparer.OrdinalIgnoreCase))]
+                : resolution.Gateways;
         }
-        finally { retainedSecret?.Dispose(); }
+        finally { retainedSecret = null; }
     }
 
 }

@@ -30,16 +30,15 @@ public sealed partial class ClientController
 {
     private async Task VerifyPurchaseCouponAsync(ClientRequest request, PanelSession session, CancellationToken ct)
     {
-        string period = PurchasePeriod(request.RequireText(baa.dli.axo())).Value;
-        string code = request.RequireText(baa.dli.axp());
+        string period = PurchasePeriod(Required(request.SecondaryText ?? "", baa.dli.axo())).Value;
+        string code = Required(request.Text ?? "", baa.dli.axp());
         try
         {
-            // When no managed backend is configured, the coupon is verified through the panel API
-            // directly. Both paths must produce the same CouponQuote shape.
-            CouponQuote quote = backend is not null
-                ? await backend.Accounts.VerifyCouponAsync(session, new PlanId(request.RequireText(baa.dli.axq())), period, code, ct).ConfigureAwait(false)
-                : await new AccountApi(op => panel.SendAsync(op, ct)).VerifyCoupon(request.RequireText(baa.dli.axq()), period, code, ct).ConfigureAwait(false);
-            if (!quote.Valid)
+            // The panel client (ManagedClient) is the panel API: the coupon is checked there.
+            string plan = Required(request.Id ?? "", baa.dli.axq());
+            JsonElement? quote = await (backend ?? await RequireBackendAsync(ct).ConfigureAwait(false))
+                .CheckCouponAsync(code, Number(plan), plan, period, null, ct).ConfigureAwait(false);
+            if (quote is not { } terms)
             {
                 throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.axr()));
             }
@@ -47,7 +46,10 @@ public sealed partial class ClientController
             // then reuses exactly that combination instead of values re-read from the request.
             Snapshot = Snapshot with
             {
-                PurchaseIntent = new PanelPurchaseIntent(Snapshot.PurchaseIntent.Products, Snapshot.PurchaseIntent.Plan, period, code, quote)
+                Coupon = new CouponResult(plan, period, code, Protocol.OptionalString(terms, "name") ?? code, true,
+                    terms.TryGetProperty("value", out JsonElement value)
+                        ? Protocol.OptionalInt64(terms, "type") == 2 ? value.ToString() + "%" : Money(Protocol.Cents(value))
+                        : "", "")
             };
         }
         catch (PanelRequestException error) when (error.Kind == PanelFailureKind.Authentication)
@@ -63,7 +65,7 @@ public sealed partial class ClientController
         {
             throw;
         }
-        catch (AccessDownstreamException error) when (error.Status == 422)
+        catch (BackendException error) when (error.Status == 422)
         {
             throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.axr()), error);
         }
@@ -71,58 +73,63 @@ public sealed partial class ClientController
         {
             throw new PanelRequestException(PanelFailureKind.Network, baa.dli.axs(), error, retryable: true);
         }
-        catch (ServiceUnavailableException error)
+        catch (BackendException error) when (error.Kind == BackendErrorKind.DiscoveryUnavailable)
         {
             backend?.DemandDiscovery();
             throw new PanelRequestException(PanelFailureKind.Network, baa.dli.axf(), error, retryable: true);
         }
-        catch (Exception error) when (backend?.Accounts.ClassifyFailure(error) is { } failure)
+        catch (Exception error) when (backend is not null && ClassifyPanelFailure(error) is { } failure)
         {
             if (failure.Kind == PanelFailureKind.Authentication)
             {
                 await HandleServiceAuthenticationAsync(failure.Kind, backend?.GatewayBinding == backendScope).ConfigureAwait(false);
             }
-            throw new PanelRequestException(failure.Kind, failure.Message, error, retryable: failure.Retryable);
+            throw new PanelRequestException(failure.Kind, error.Message, error, retryable: failure.Retryable);
         }
     }
 
     private async Task CreatePurchaseOrderAsync(ClientRequest request, PanelSession session, CancellationToken ct)
     {
-        PanelPurchaseIntent intent = Snapshot.PurchaseIntent;
-        string period = PurchasePeriod(intent.BillingMode ?? request.RequireText(baa.dli.axo())).Value;
-        string coupon = intent.CouponCode ?? request.RequireText(baa.dli.axp());
+        // The checked coupon (VerifyPurchaseCouponAsync) for this plan, if any.
+        CouponResult? intent = Snapshot.Coupon is { } checkedCoupon && checkedCoupon.PlanId == request.Id ? checkedCoupon : null;
+        string period = PurchasePeriod(intent?.Period ?? Required(request.Text ?? "", baa.dli.axo())).Value;
+        string? coupon = intent?.Code ?? (string.IsNullOrWhiteSpace(request.SecondaryText) ? null : request.SecondaryText.Trim());
         // Checkout requires a previously verified, valid quote. An order is never created for an
         // unchecked coupon.
-        if (intent.Quote is not { Valid: true })
+        if (coupon is not null && intent is not { Applicable: true })
         {
             throw new PanelRequestException(PanelFailureKind.Validation, baa.dli.axt());
         }
         // The session label is used in the panel purchase call. An empty label, or one containing
         // a path separator or a colon, is rejected before any order is created.
-        if (session.Label.Length == 0 || session.Label.IndexOfAny(['\\', '/', ':']) >= 0)
+        string label = Snapshot.Email ?? "";
+        if (label.Length == 0 || label.IndexOfAny(['\\', '/', ':']) >= 0)
         {
             throw new PanelRequestException(PanelFailureKind.Validation, baa.dli.axu());
         }
 
-        CheckoutReceipt confirmation;
+        (Uri PaymentPage, Uri? ConfirmationUrl, string OrderNo) confirmation;
+        ManagedClient client = backend ?? await RequireBackendAsync(ct).ConfigureAwait(false);
         try
         {
-            CheckoutReceipt result = backend is not null
-                ? await backend.Accounts.CheckoutAsync(session, new PlanId(request.RequireText(baa.dli.axq())), period, coupon, new PaymentMethodId(request.RequireText(baa.dli.axv())), ct).ConfigureAwait(false)
-                : await new AccountApi(operation => panel.SendAsync(operation, ct)).PurchaseAsync(request.RequireText(baa.dli.axq()), period, coupon, request.RequireText(baa.dli.axv()), session.Label, ct).ConfigureAwait(false);
+            // The order is placed, then checked out with the payment method when the request names
+            // one (the window's CreateOrder names none: its CheckoutOrder pays the placed order).
+            PlanOrder placed = await client.SavePlanOrderAsync(Number(Required(request.Id ?? "", baa.dli.axq())), period, null, coupon, null, ct).ConfigureAwait(false);
+            Snapshot = Snapshot with { CreatedOrderId = placed.Verification, Coupon = null };
+            if (string.IsNullOrWhiteSpace(request.Group))
+            {
+                return;
+            }
+            CheckoutMethod result = await client.CheckoutAsync(placed.Verification, Number(request.Group), placed.Csrf, null, ct).ConfigureAwait(false);
             string payUrl = result.PayUrl?.Trim() ?? "";
-            string order = result.OrderNo?.Trim() ?? "";
+            string order = placed.Verification.Trim();
             // The payment URL must be absolute HTTPS, and the order number must be between 1 and
             // 80 characters after trimming. Anything else is treated as a service failure.
             if (!Uri.TryCreate(payUrl, UriKind.Absolute, out Uri? target) || target.Scheme != Uri.UriSchemeHttps || order.Length is < 1 or > 80)
             {
                 throw new PanelRequestException(PanelFailureKind.Service, Dordator.Client.Localization.L.T(baa.dli.axw()));
             }
-            Uri.TryCreate(result.ConfirmationUrl, UriKind.Absolute, out Uri? confirmLink); confirmation = new CheckoutReceipt(target, confirmLink, order); await QrCodeImage.WaitForCheckoutAsync(confirmLink, ct).ConfigureAwait(false);
-        }
-        catch (AccessDownstreamException error) when (QrCodeImage.UnsafeCredentialTarget(error.Location))
-        {
-            throw new PanelRequestException(PanelFailureKind.Service, DepositUnknown, error);
+            Uri.TryCreate(result.NotifyUrl, UriKind.Absolute, out Uri? confirmLink); confirmation = (target, confirmLink, order);
         }
         catch (PanelRequestException error) when (error.Kind is PanelFailureKind.Authentication or PanelFailureKind.Service)
         {
@@ -137,7 +144,7 @@ public sealed partial class ClientController
         {
             throw new PanelRequestException(PanelFailureKind.Network, DepositUnknown, error, retryable: true);
         }
-        catch (ServiceUnavailableException error)
+        catch (BackendException error) when (error.Kind == BackendErrorKind.DiscoveryUnavailable)
         {
             backend?.DemandDiscovery();
             throw new PanelRequestException(PanelFailureKind.Network, DepositUnknown, error, retryable: false);
@@ -154,11 +161,11 @@ public sealed partial class ClientController
         {
             throw new PanelRequestException(PanelFailureKind.Service, DepositUnknown, error);
         }
-        catch (AccessDataException error)
+        catch (BackendException error) when (error.Kind == BackendErrorKind.Response)
         {
             throw new PanelRequestException(PanelFailureKind.Service, DepositUnknown, error);
         }
-        catch (ServiceFailureException error)
+        catch (BackendException error)
         {
             throw new PanelRequestException(PanelFailureKind.Service, DepositUnknown, error);
         }
@@ -168,38 +175,30 @@ public sealed partial class ClientController
         {
             throw new OperationCanceledException(baa.dli.avW(), ct);
         }
-        QrCodeImage? databaseCode = null;
+        // The window shows the payment code from the snapshot's Checkout (QrCodeView); a link that
+        // can't be drawn as a code is offered as a link; the failure is recorded.
+        string? databaseMessage = null;
         try
         {
-            databaseCode = new QrCodeImage(QrCodeImage.BuildLegacyPaymentQrCode(confirmation.PaymentPage), 176);
+            _ = PaymentQrCode.Render(confirmation.PaymentPage.AbsoluteUri);
         }
         catch (ArgumentException error)
         {
             RecordOperationFailure(error);
-            database.Message = Dordator.Client.Localization.L.T(baa.dli.axx());
+            databaseMessage = Dordator.Client.Localization.L.T(baa.dli.axx());
         }
         catch (Exception error)
         {
             RecordOperationFailure(error);
-            database.Message = Dordator.Client.Localization.L.T(baa.dli.axy());
+            databaseMessage = Dordator.Client.Localization.L.T(baa.dli.axy());
         }
 
-        try
+        Publish(Snapshot with
         {
-            // The shown reference is derived from the order number's string hash. String hashes in
-            // .NET are randomised per process, so the same order can show a different reference
-            // after a restart.
-            string payment = "DEP-" + Math.Abs(confirmation.OrderNo.GetHashCode()).ToString(System.Globalization.CultureInfo.InvariantCulture);
-            using var confirmationCode = new QrCodeImage(confirmation.PaymentPage, 176, Encoding.UTF8);
-            PaymentPresentation.Show(Dordator.Client.Localization.L.T(baa.dli.axz()) + "：" + payment,
-                Dordator.Client.Localization.L.T(baa.dli.ayg()) + "\n" + Dordator.Client.Localization.L.T(baa.dli.ayh()) +
-                (database.Message is null ? "" : "\n" + database.Message + "\n" + confirmation.PaymentPage.AbsoluteUri),
-                confirmationCode, database.Message is null ? null : database, "充值付款码");
-        }
-        finally
-        {
-            databaseCode?.Dispose();
-        }
+            CreatedOrderId = confirmation.OrderNo,
+            Checkout = new CheckoutItem(confirmation.OrderNo, databaseMessage is null ? CheckoutKind.QrContent : CheckoutKind.PaymentLink,
+                confirmation.PaymentPage.AbsoluteUri)
+        });
     }
 
     private async Task LoadStartupConfigurationAsync(ManagedClient? client, SiteResolution? resolution, CancellationToken ct)
@@ -341,19 +340,19 @@ public sealed partial class ClientController
         await QuiesceSessionMutationsForAccountReadAsync(SessionMutationRuns, scope, ct).ConfigureAwait(false);
         PanelSession session = accountSession is { } stored && AuthenticationIsCurrent(scope)
             ? stored
-            : (await RequireSessionAsync(ct, deferSessionRevocation).ConfigureAwait(false)).BindAccountIdentity(Snapshot.AccountIdentity);
+            : await RequireSessionAsync(ct, deferSessionRevocation).ConfigureAwait(false);
         // A preloaded account is reused only when it belongs to this client and to the same
         // session label. Otherwise the account is read fresh.
-        PanelAccount? preReadAccount = preparedAccount?.Owner == client && preparedAccount.AccountIdentity == session.Label &&
-            string.Equals(preparedAccount.Name, session.Label,
+        PanelAccount? preReadAccount = preparedAccount?.Owner == client && preparedAccount.Email == TryCurrentLabel(session) &&
+            string.Equals(preparedAccount.Email, TryCurrentLabel(session),
                 client.RequiresVerifiedAccountComparison ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal)
             ? preparedAccount
             : null;
         Task<(DateTimeOffset? Value, bool Read)> surplusTask = client.Accounts.RemainingTrafficAsync(session, ct);
         Task<PanelAccount?> accountTask = preReadAccount is null
-            ? client.Accounts.AccountAsync(session, ct)
+            ? client.AccountAsync(session, ct)
             : Task.FromResult<PanelAccount?>(preReadAccount);
-        Task<PanelSubscription?> subscriptionTask = client.Accounts.SubscriptionAsync(session, ct);
+        Task<PanelSubscription?> subscriptionTask = client.SubscriptionAsync(session, ct);
         Task<OperatorConfiguration> operatorTask = client.Operator.Configuration(session, ct);
         try
         {
@@ -403,7 +402,7 @@ public sealed partial class ClientController
             // before their subscription body is available. Give that provisioning window one
             // short chance to settle without holding the controller operation lock.
             await Task.Delay(TimeSpan.FromSeconds(1.5), ct).ConfigureAwait(false);
-            info = await client.Accounts.SubscriptionAsync(session, ct).ConfigureAwait(false);
+            info = await client.SubscriptionAsync(session, ct).ConfigureAwait(false);
             operatorConfig = await client.Operator.Configuration(session, ct).ConfigureAwait(false);
             if (ticket != Volatile.Read(ref authenticationIntent))
             {
@@ -437,7 +436,7 @@ public sealed partial class ClientController
                     await persistence.WaitAsync(ct).ConfigureAwait(false);
                     try
                     {
-                        await repository!.SaveNodeSelectionsAsync(Snapshot.Profile.Id, [], ct).ConfigureAwait(false);
+                        await repository!.SaveNodeSelectionsAsync(Snapshot.ProfileId, [], ct).ConfigureAwait(false);
                         nodeSelections = [];
                         nodeSelectionsLoaded = true;
                         Publish(Snapshot with { ActiveNodes = [] });
@@ -500,7 +499,7 @@ public sealed partial class ClientController
         {
             session = session.WithoutPackageSource();
             accountSession = session;
-            Snapshot = (Snapshot with { Account = session.SafeSummary(), Operator = operatorConfig.Page, DomesticUrl = operatorConfig.Defaults.Text ?? session.Defaults, OverseasUrl = operatorConfig.Filter.Text ?? session.Filter, ConfigurationHelpers = operatorConfig.Page.ReachableHelpers ?? [officialWebsite.AbsoluteUri], DeviceLimit = info.DeviceCap, BalanceCents = account?.BalanceCents ?? session.BalanceCents, ExpiryTime = ExpiryTimeText.LocalParse(info.Expiry), UploadBytes = info.Upload, DownloadBytes = info.Download, TrafficTotalBytes = info.TotalTraffic, SubscriptionName = info.Name, ConfigurationNotice = info.ConfigurationNotice ?? operatorConfig.Page.ConfigurationNotice, AnnouncementCommandLabelBalanceRaw = account?.expose ?? session.AnnouncementCommandLabelBalanceRaw, AnnouncementCommandLabelBalanceMirror = account?.themeColor ?? session.AnnouncementCommandLabelBalanceMirror, AnnouncementCommandLabelBalanceList = account?.themesJson ?? session.AnnouncementCommandLabelBalanceList, AccessAccountBalance = String.Create(System.Globalization.CultureInfo.InvariantCulture, $"{datum.qon}:{session.SessionId}:{account?.BalanceCents ?? -1}"), AccessAccountPlan = String.Create(System.Globalization.CultureInfo.InvariantCulture, $"{info.PlanId}:{info.Name}:{ExpiryTimeText.LocalParse(info.Expiry)}:{info.TrafficResetDay}"), AccessAccountSurplus = String.Create(System.Globalization.CultureInfo.InvariantCulture, $"{info.TotalTraffic}:{info.Upload}:{info.Download}:{info.TrafficResetDay}") });
+            Snapshot = (Snapshot with { Account = session.SafeSummary(), Operator = operatorConfig.Page, DomesticUrl = operatorConfig.Defaults.Text ?? session.Defaults, OverseasUrl = operatorConfig.Filter.Text ?? session.Filter, ConfigurationHelpers = operatorConfig.Page.ReachableHelpers ?? [officialWebsite.AbsoluteUri], DeviceLimit = info.DeviceCap, BalanceCents = account?.BalanceCents ?? session.BalanceCents, ExpiryTime = ExpiryTimeText.LocalParse(info.ExpiresAt), UploadBytes = info.Uploaded, DownloadBytes = info.Downloaded, TrafficTotalBytes = info.TransferLimit, SubscriptionName = info.Name, ConfigurationNotice = info.ConfigurationNotice ?? operatorConfig.Page.ConfigurationNotice, AnnouncementCommandLabelBalanceRaw = account?.expose ?? session.AnnouncementCommandLabelBalanceRaw, AnnouncementCommandLabelBalanceMirror = account?.themeColor ?? session.AnnouncementCommandLabelBalanceMirror, AnnouncementCommandLabelBalanceList = account?.themesJson ?? session.AnnouncementCommandLabelBalanceList, AccessAccountBalance = String.Create(System.Globalization.CultureInfo.InvariantCulture, $"{datum.qon}:{session.SessionId}:{account?.BalanceCents ?? -1}"), AccessAccountPlan = String.Create(System.Globalization.CultureInfo.InvariantCulture, $"{info.PlanId}:{info.Name}:{ExpiryTimeText.LocalParse(info.ExpiresAt)}:{info.TrafficResetDays}"), AccessAccountSurplus = String.Create(System.Globalization.CultureInfo.InvariantCulture, $"{info.TransferLimit}:{info.Uploaded}:{info.Downloaded}:{info.TrafficResetDays}") });
             Publish(Snapshot);
         }
         if (!string.IsNullOrWhiteSpace(subAddress))
@@ -531,7 +530,7 @@ public sealed partial class ClientController
                 subscriptionHeaders.Set(baa.dli.ayq(), baa.vm.bUH().bXL());
                 subscriptionHeaders.Set(baa.dli.ayr(), baa.vm.bUH().bXM());
                 subscriptionHeaders.Set(baa.dli.ays(), baa.vm.bUH().bXN());
-                subscriptionHeaders.Set(baa.dli.ayt(), OfficialWebsite.AbsoluteUri);
+                subscriptionHeaders.Set(baa.dli.ayt(), officialWebsite.AbsoluteUri);
                 // These headers are removed after the account-supplied headers are copied and the
                 // fixed client headers are set, so the subscription source cannot supply them.
                 subscriptionHeaders.Remove(baa.dli.ayu());
@@ -543,7 +542,7 @@ public sealed partial class ClientController
                 // Subscription state is prepared for this account before the download starts. A
                 // refusal cancels the refresh rather than downloading into another account's
                 // state.
-                if (repository is not null && !await repository.PrepareAccountSubscriptionStateAsync(session.Label, serviceOpaque.Length > 0, ct).ConfigureAwait(false))
+                if (repository is not null && !await repository.PrepareAccountSubscriptionStateAsync(TryCurrentLabel(session) ?? "", serviceOpaque.Length > 0, ct).ConfigureAwait(false))
                 {
                     throw new OperationCanceledException(baa.dli.avW(), ct);
                 }
@@ -643,7 +642,7 @@ public sealed partial class ClientController
                         catch (ServiceRequestException error)
                         {
                             throw new PanelRequestException(PanelFailureKind.Transport,
-                                Dordator.Client.Localization.L.T(baa.dli.aAa(),
+                                Dordator.Client.Localization.L.F(baa.dli.aAa(),
                                     error.Message), null, retryable: error.Retryable);
                         }
 
@@ -720,13 +719,13 @@ public sealed partial class ClientController
                         PublishAccessAndSnapshot();
                         throw;
                     }
-                    throw new PanelRequestException(error.Kind, Dordator.Client.Localization.L.T(baa.dli.ayn(),
+                    throw new PanelRequestException(error.Kind, Dordator.Client.Localization.L.F(baa.dli.ayn(),
                             error.Message), error, retryable: error.Retryable);
                 }
                 catch (HttpRequestException error)
                 {
                     release( );
-                    throw new PanelRequestException(PanelFailureKind.Network, Dordator.Client.Localization.L.T(baa.dli.ayn(),
+                    throw new PanelRequestException(PanelFailureKind.Network, Dordator.Client.Localization.L.F(baa.dli.ayn(),
                             error.Message), error, retryable: true);
                 }
                 catch (UnsafeSiteUrlException)
@@ -741,7 +740,7 @@ public sealed partial class ClientController
                     // is not applied.
                     if (!configurationVisible)
                     {
-                        OfflineProfileCandidate snapshotCandidate = await BuildOfflineProfileCandidateAsync(CurrentProfile().SavedSource(), ct).ConfigureAwait(false);
+                        OfflineProfileCandidate snapshotCandidate = await BuildOfflineProfileCandidateAsync(CurrentProfile.SavedSource(), ct).ConfigureAwait(false);
                         previous = snapshotCandidate.Previous;
                         candidate = snapshotCandidate.Candidate;
                         profiles = [.. profiles.Select(profile => profile.Id == candidate.Id ? candidate : profile)];
@@ -756,7 +755,7 @@ public sealed partial class ClientController
                             source!,
                             serviceOpaque,
                             info?.EmbeddedSecret,
-                            overrideAccountName: session.Label,
+                            overrideAccountName: TryCurrentLabel(session) ?? "",
                             ct,
                             trafficCandidate)
                         .ConfigureAwait(false);
@@ -791,8 +790,8 @@ public sealed partial class ClientController
                     Snapshot = Snapshot with { BalanceCents = null, ExpiryTime = null, UploadBytes = null, DownloadBytes = null, TrafficTotalBytes = null, SubscriptionName = null, ConfigurationNotice = baa.dli.aAb() };
                     PublishAccessAndSnapshot();
                     throw new PanelRequestException(PanelFailureKind.Service,
-                        profileAuthoritative ? Dordator.Client.Localization.L.T(baa.dli.aAc(),
-                            error.Message) : Dordator.Client.Localization.L.T(baa.dli.aAd(),
+                        profileAuthoritative ? Dordator.Client.Localization.L.F(baa.dli.aAc(),
+                            error.Message) : Dordator.Client.Localization.L.F(baa.dli.aAd(),
                             error.Message), error);
                 }
                 try
@@ -814,24 +813,24 @@ public sealed partial class ClientController
                     Snapshot = Snapshot with
                     {
                         BalanceCents = account?.BalanceCents ?? session.BalanceCents,
-                        ExpiryTime = ExpiryTimeText.LocalParse(info!.Expiry),
-                        UploadBytes = info.Upload,
-                        DownloadBytes = info.Download,
-                        TrafficTotalBytes = info.TotalTraffic,
+                        ExpiryTime = ExpiryTimeText.LocalParse(info!.ExpiresAt),
+                        UploadBytes = info.Uploaded,
+                        DownloadBytes = info.Downloaded,
+                        TrafficTotalBytes = info.TransferLimit,
                         SubscriptionName = info.Name,
                         TrafficUpdatedAt = DateTimeOffset.UtcNow,
                         AnnouncementCommandLabelBalanceRaw = account?.expose ?? session.AnnouncementCommandLabelBalanceRaw,
                         AnnouncementCommandLabelBalanceMirror = account?.themeColor ?? session.AnnouncementCommandLabelBalanceMirror,
                         AnnouncementCommandLabelBalanceList = account?.themesJson ?? session.AnnouncementCommandLabelBalanceList,
                         AccountKey = candidate.AccountName,
-                        AccountIdentity = session.Label,
+                        AccountIdentity = TryCurrentLabel(session) ?? "",
                         DomesticUrl = info.Defaults ?? session.Defaults,
                         OverseasUrl = info.Filter ?? session.Filter,
                         DeviceLimit = info.DeviceCap,
                         ConfigurationNotice = info.ConfigurationNotice,
                         AccessAccountBalance = String.Create(System.Globalization.CultureInfo.InvariantCulture, $"{datum.qon}:{session.SessionId}:{account?.BalanceCents ?? -1}"),
-                        AccessAccountPlan = String.Create(System.Globalization.CultureInfo.InvariantCulture, $"{info.PlanId}:{info.Name}:{ExpiryTimeText.LocalParse(info.Expiry)}:{info.TrafficResetDay}"),
-                        AccessAccountSurplus = String.Create(System.Globalization.CultureInfo.InvariantCulture, $"{info.TotalTraffic}:{info.Upload}:{info.Download}:{info.TrafficResetDay}")
+                        AccessAccountPlan = String.Create(System.Globalization.CultureInfo.InvariantCulture, $"{info.PlanId}:{info.Name}:{ExpiryTimeText.LocalParse(info.ExpiresAt)}:{info.TrafficResetDays}"),
+                        AccessAccountSurplus = String.Create(System.Globalization.CultureInfo.InvariantCulture, $"{info.TransferLimit}:{info.Uploaded}:{info.Downloaded}:{info.TrafficResetDays}")
                     };
                     PublishAccessAndSnapshot();
                     ThrottlePeriodicTrafficRefresh();
@@ -865,7 +864,7 @@ public sealed partial class ClientController
             }
             if (ticket == Volatile.Read(ref authenticationIntent))
             {
-                Snapshot = Snapshot with { ManagedLatestVersion = Dordator.Client.Localization.L.T(baa.dli.aAe(),
+                Snapshot = Snapshot with { ManagedLatestVersion = Dordator.Client.Localization.L.F(baa.dli.aAe(),
                         source!.Length) };
                 PublishAccessAndSnapshot();
             }
@@ -884,8 +883,8 @@ public sealed partial class ClientController
                 try
                 {
                     if (!hasPolicyIndex(updatedSession, preparedIndex) &&
-                        await client.Accounts.AccountAsync(session, ct).ConfigureAwait(false) is PanelAccount rereadAccount &&
-                        string.Equals(rereadAccount.Name, preparedName,
+                        await client.AccountAsync(session, ct).ConfigureAwait(false) is PanelAccount rereadAccount &&
+                        string.Equals(rereadAccount.Email, preparedName,
                             client.RequiresVerifiedAccountComparison ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal) &&
                         rereadAccount.Traffic is { } rereadIndex)
                     {

@@ -30,7 +30,7 @@ public sealed partial class ClientController
                     request.NodeSources!.Length,
                     request.ExpectedAuthenticationIntent!.Value,
                     ct,
-                    profile.IsManaged ? CustomRoutingRules.ManagedSourceNames(profile.Content) : null);
+                    profile.IsManaged ? ProfilePreparation.NodeRefreshTargets(profile, Snapshot.Settings) : null);
             }
         }
         finally { syncGate.Release(); }
@@ -70,7 +70,7 @@ public sealed partial class ClientController
                 {
                     Set(Snapshot with
                     {
-                        ProxyRecovery = new ProxyRecoveryInfo(Snapshot.ProxyRecovery.State, L.T(L.ProcessBusy)),
+                        ProxyRecovery = new ProxyRecoveryInfo(Snapshot.ProxyRecovery.Kind, L.T(L.ProcessBusy)),
                         ProxyRecoveryBusy = true
                     }, false);
                 }
@@ -81,7 +81,7 @@ public sealed partial class ClientController
         }
         if (!claimed)
         {
-            return new(ProxyRecoveryState.RequiresHostRetry, L.T(L.ProxyRecoveryHostRetry));
+            return new(ProxyRecoveryKind.RequiresHostRetry, L.T(L.ProxyRecoveryHostRetry));
         }
         try
         {
@@ -113,13 +113,13 @@ public sealed partial class ClientController
             // Recovery is fully committed only if discarding changed the ticket; otherwise the
             // state stays RecordedClear.
             bool committed = ticket != proxy.RecoveryTicket;
-            RewriteTopology? committedTopology = null;
+            RewriteRoute? committedTopology = null;
             lock (rewriteCacheStateLock)
             {
                 ProxyRecoveryInfo info;
                 if (committed)
                 {
-                    info = new ProxyRecoveryInfo(ProxyRecoveryState.None, null);
+                    info = new ProxyRecoveryInfo(ProxyRecoveryKind.None, null);
                     CompleteRecoverySettingsView();
                     rewrite.DiscardConnectionEpoch();
                     committedTopology = CommittedRewriteTopology();
@@ -137,7 +137,7 @@ public sealed partial class ClientController
                 }
                 else
                 {
-                    info = new ProxyRecoveryInfo(ProxyRecoveryState.RecordedClear, null);
+                    info = new ProxyRecoveryInfo(ProxyRecoveryKind.RecordedClear, null);
                     Set(Snapshot with
                     {
                         ProxyRecovery = info,
@@ -239,7 +239,7 @@ public sealed partial class ClientController
         {
             maintenance = await RuntimeProcess.EnsureStartedForMaintenanceAsync(
                 backend!,
-                ProfileRoot,
+                ConfigurationDirectory,
                 release,
                 token);
         }
@@ -341,7 +341,7 @@ public sealed partial class ClientController
                     // interruption.
                     Set(Snapshot with
                     {
-                        Notice = maintenance.Outcome == RuntimeStartOutcome.FailedLaunch && !ServiceModePreference.Selected(Snapshot.Settings.ServiceModeMode) && RuntimeElevation.Failed(maintenance.Detail) ? L.T(L.ServiceModeSwitchedToTun) : maintenance.Outcome == RuntimeStartOutcome.FailedLaunch && ServiceModePreference.Selected(Snapshot.Settings.ServiceModeMode) ? L.T(L.ActionCouldNotBeCompleted) : L.T(L.ConnectionInterrupted)
+                        Notice = maintenance.Outcome == RuntimeStartOutcome.FailedLaunch && !Snapshot.Settings.TunEnabled && RuntimeElevation.Failed(maintenance.Detail) ? L.T(L.ServiceModeSwitchedToTun) : maintenance.Outcome == RuntimeStartOutcome.FailedLaunch && Snapshot.Settings.TunEnabled ? L.T(L.ActionCouldNotBeCompleted) : L.T(L.ConnectionInterrupted)
                     }, false);
                     return;
                 }
@@ -531,11 +531,11 @@ public sealed partial class ClientController
             }
             ValidateRoutingSettingsChange(request);
             var oldSettings = Snapshot.Settings;
-            var oldResources = CurrentProfile.GeoResources;
+            var oldResources = CurrentProfile.FileResources;
             var oldRewrite = Snapshot.Rewrite;
             // Turning rewrite off while a cache warning exists refetches and deletes owned geo
             // caches first.
-            if (!request.Rewrite.Enabled && oldRewrite.CacheWarning != null)
+            if (!request.Rewrite.Enabled && rewrite.CacheWarning != null)
             {
                 var profile = CurrentProfile;
                 await rewrite.RequestGeoCacheRefetch(ct);
@@ -544,7 +544,7 @@ public sealed partial class ClientController
             }
             // Interface and controller preferences always come from current settings; the request
             // changes only the user-level rewrite options.
-            var effective=new RewriteState(new RewriteUserPreference(request.Rewrite.Enabled,oldSettings.RewriteTunInterface,oldSettings.RewriteExternalController,request.Rewrite.AllowUdp,request.Rewrite.DisableQuic,request.Rewrite.ResourceMirror,request.Rewrite.CustomGeoSite,request.Rewrite.CustomGeoIp,request.Rewrite.CustomMmdb),oldSettings.Controller,savedControllerRewriteSnapshot,savedMixedRewriteSnapshot,rewrite.StoredPreferenceWasSemanticallyRepaired).Normalized();
+            var effective=new RewriteState(new RewriteUserPreference(request.Rewrite.Enabled,oldSettings.TunEnabled,oldSettings.ControllerPort is not null,request.Rewrite.AllowUdp,request.Rewrite.DisableQuic,request.Rewrite.ResourceMirror,request.Rewrite.CustomGeoSite,request.Rewrite.CustomGeoIp,request.Rewrite.CustomMmdb),oldSettings.ControllerPort,savedControllerRewriteSnapshot,savedMixedRewriteSnapshot,rewrite.StoredPreferenceWasSemanticallyRepaired).Normalized();
             var handoff = effective.ReconciledWith(oldRewrite);
             var resourcesChanged = !handoff.EquivalentTo(oldRewrite);
             await rewriteLifecycle!.PreserveCoreHandoffAsync(handoff, ct);
@@ -571,7 +571,7 @@ public sealed partial class ClientController
             rewriteBarrier?.Complete();syncGate.Release();gateHeld=false;rewriteBarrier=null;
             if(!request.IsUnsavedUiSave) await geoData!.ConsumeCoordinatedRefetchAsync(rewrite.HasGeoRewrite,CancellationToken.None);
             if (request.StartRewriteVerification) await ExecuteRewriteVerificationAsync(CancellationToken.None);
-            if (request.Rewrite?.ClearCache == true) await ClearRewriteCacheAsync(CancellationToken.None);
+            if (request.Rewrite?.ClearCache == true) await ClearRewriteScriptCacheAsync();
             return true;
         }
         finally
@@ -591,15 +591,15 @@ public sealed partial class ClientController
         CancellationToken ct)
     {
         var content = new FetchContent();
-        if (route == ProviderRouteFetch.Request)
+        if (route == R.Direct)
         {
             var state = new RequestProviderState(source);
             var generation = Interlocked.Read(ref connectionGeneration);
             await using var fence = await RuntimeProcess.EnterAppRequestAsync(
-                    BaseBackend,
+                    backend!,
                     generation,
                     "provider.refreshFile",
-                    rewrite.Snapshot,
+                    Snapshot.Rewrite,
                     ownsConnection,
                     cancellationToken: ct);
             await backend!.WithAppRequestFenceAsync(
@@ -631,9 +631,9 @@ public sealed partial class ClientController
                     {
                         throw new FileNotFoundException();
                     }
-                    // The limit is at least 1024 bytes even if MaximumStoredProfileBytes is
+                    // The limit is at least 1024 bytes even if ConfigurationLimits.MaximumBytes is
                     // smaller or zero. The size is checked only after the whole body is buffered.
-                    var limit = Math.Max(1024, MaximumStoredProfileBytes);
+                    var limit = Math.Max(1024, ConfigurationLimits.MaximumBytes);
                     var buffer = new MemoryStream();
                     try
                     {

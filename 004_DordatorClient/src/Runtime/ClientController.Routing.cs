@@ -34,7 +34,7 @@ public sealed partial class ClientController
         }
         var validation = await runtimeValidation!.ForProfileSaveAsync(
             profile,
-            ProfileRoot,
+            ConfigurationDirectory,
             settings,
             effects => RuntimeValidationFactory.SaveCurrentState(
                 audit!,
@@ -95,7 +95,7 @@ public sealed partial class ClientController
             warnings.AddRange(candidateSupport);
             var replayStates = await RuntimeValidationInputs.ValidationInputStatesAsync(
                 profile,
-                ProfileRoot,
+                ConfigurationDirectory,
                 ct);
             validation = await runtimeValidation.WithFreshEffectsAsync(
                 definition,

@@ -199,6 +199,16 @@ internal sealed class ConnectionRecoveryPolicy
         return HasPendingRecovery;
     }
     public bool IsCurrent(long ticket) => Ready && generation == ticket;
+    /// <summary>
+    /// Ends the running attempt in <paramref name="state"/>, <paramref name="message"/> being its
+    /// status text; true when it was running and recovery now lets the connection go (a released
+    /// runtime is not retried).
+    /// </summary>
+    public bool FinishTriggeredAttempt(RuntimeReconnectState state, string? message)
+    {
+        if (activeAttemptTicket is not { } ticket) return false;
+        return !RecoveryAttemptFailed(ticket, state != RuntimeReconnectState.Released);
+    }
     private void Invalidate()
     {
         generation++;
@@ -238,7 +248,7 @@ internal sealed record ConnectionResumeRecord(string ProfileId, string Fingerpri
         });
         // Only the hash is kept, and the serialized profile bytes are wiped even if hashing
         // throws.
-        try { return new(profile.Id, Convert.ToHexString(SHA256.HashData(payload))); }
+        try { return new(profile.Id, Convert.ToHexString(SHA256.HashData(payload))) { Profile = profile, Settings = settings, Rewrite = rewrite }; }
         finally { CryptographicOperations.ZeroMemory(payload); }
     }
     public bool Matches(
@@ -252,6 +262,13 @@ internal sealed record ConnectionResumeRecord(string ProfileId, string Fingerpri
     /// Returns only the type name, so the id and fingerprint never show up in formatted output.
     /// </summary>
     public override string ToString() => nameof(ConnectionResumeRecord);
+    // What the record was created from, while this run holds it; neither saved nor compared.
+    [System.Text.Json.Serialization.JsonIgnore] public StoredProfile? Profile { get; init; }
+    [System.Text.Json.Serialization.JsonIgnore] public ClientSettings? Settings { get; init; }
+    [System.Text.Json.Serialization.JsonIgnore] public RewriteSettings? Rewrite { get; init; }
+    public bool Equals(ConnectionResumeRecord? other) =>
+        other is not null && ProfileId == other.ProfileId && Fingerprint == other.Fingerprint;
+    public override int GetHashCode() => HashCode.Combine(ProfileId, Fingerprint);
 }
 
 internal sealed class ConnectionResumeStore

@@ -13,7 +13,7 @@ namespace Dordator.Client.Runtime;
 /// 节点体验检测 handler 的带 timeout 单飞执行边界。它独占缓存事务、helper、stdin/stdout、
 /// 取消、终止和等待退出；调用方只能串行传入一个已缓存的脚本引用，不能取得或复用 helper 句柄。
 /// </summary>
-internal sealed class NodeDetectionRunner : INodeDetectionRunner, IAsyncDisposable
+internal sealed class NodeDetectionRunner : INodeDetectionRunner, IAsyncDisposable, IQuickPanelCancellationTarget
 {
     private readonly string directory;
     private readonly NodeDetectionStore store;
@@ -25,6 +25,7 @@ internal sealed class NodeDetectionRunner : INodeDetectionRunner, IAsyncDisposab
     private CancellationTokenSource? activeCancellation;
     private CancellationTokenSource? readCancellation;
     private Task<NodeDetectionRunResult>? activeRun;
+    private Guid activeRunId;
     private Task? reader;
     private IChild? child;
     private IDisposable? image;
@@ -83,7 +84,17 @@ internal sealed class NodeDetectionRunner : INodeDetectionRunner, IAsyncDisposab
                 throw new InvalidOperationException("An earlier node detection run owns its private staging directory; stop it before starting another run.");
             var cancellation = CancellationTokenSource.CreateLinkedTokenSource(ct);
             activeCancellation = cancellation;
+            activeRunId = request.RunId;
             return activeRun = RunCoreAsync(request, onEvent, cancellation);
+        }
+    }
+
+    /// <summary>Cancels the running run when it is the one with this id.</summary>
+    public void CancelRun(Guid runId)
+    {
+        lock (sync)
+        {
+            if (activeRun is { IsCompleted: false } && activeRunId == runId) activeCancellation?.Cancel();
         }
     }
 

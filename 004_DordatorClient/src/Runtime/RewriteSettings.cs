@@ -22,6 +22,15 @@ public sealed record RewriteSettings
     public string RulesJson { get; init; } = "{\"rules\":[],\"rewrite_groups\":[]}";
     public int MaxBodyBytes { get; init; } = 1024 * 1024;
     public int ScriptTimeoutMilliseconds { get; init; } = 2000;
+    // The user-level options of the rewrite route.
+    public bool AllowUdp { get; init; }
+    public bool DisableQuic { get; init; }
+    public string? ResourceMirror { get; init; }
+    public string? CustomGeoSite { get; init; }
+    public string? CustomGeoIp { get; init; }
+    public string? CustomMmdb { get; init; }
+    /// <summary>Asks an apply to clear the script cache afterwards; never stored.</summary>
+    [System.Text.Json.Serialization.JsonIgnore] public bool ClearCache { get; init; }
     private static readonly HashSet<string> RuleFields = new(StringComparer.Ordinal)
     {
         "IsActive","Content","Type","Flag","Group","Comment","IsBuiltin","Protocol","Method","Status",
@@ -94,6 +103,9 @@ public sealed record RewriteSettings
     }
 
     public override string ToString() => $"RewriteSettings {{ Enabled = {Enabled} }}";
+
+    /// <summary>The same settings for the engine and the route, whatever one-shot request flags they carry.</summary>
+    public bool EquivalentTo(RewriteSettings other) => this with { ClearCache = false } == other with { ClearCache = false };
 
     private void ValidateLimits()
     {

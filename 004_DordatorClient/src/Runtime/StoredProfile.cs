@@ -21,6 +21,9 @@ public sealed record StoredProfile(
         PendingSubscriptionContent is { } content
             ? this with { Content = content, PendingSubscriptionContent = null }
             : this;
+    /// <summary>A profile made only for the sign-in in progress; the account workspace removes it once the account is ready.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    internal bool LoginTemporary { get; init; }
     public IReadOnlyList<ProfileChainItem> Chains { get; init; } = [];
     public string? PublicSyncMetadataJson { get; init; }
     public ProfileTransform ProfileTransform { get; init; } = new();

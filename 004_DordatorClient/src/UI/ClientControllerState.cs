@@ -183,6 +183,10 @@ public enum ProxyRecoveryKind
     Ready,
     Archived,
     PartialFailure,
+    // The clear is recorded; the journal still stands until the recovery is committed.
+    RecordedClear,
+    // Another runtime change held the recovery off; the host retries it.
+    RequiresHostRetry,
 }
 
 /// <summary>

@@ -54,6 +54,16 @@ public sealed record ClientRequest(
     public Guid? NodeDetectionRunId { get; init; }
     public GeoResourceKind? GeoResourceKind { get; init; }
     public string? ExpectedGeoRevision { get; init; }
+    /// <summary>The node sources a refresh was asked for.</summary>
+    internal string[]? NodeSources { get; init; }
+    /// <summary>The authentication ticket the request was built against.</summary>
+    internal long? ExpectedAuthenticationIntent { get; init; }
+    /// <summary>The rewrite settings version the request was built against.</summary>
+    internal long? ExpectedRewriteVersion { get; init; }
+    /// <summary>A save from the window that is not yet durable; cancelling it keeps the old settings.</summary>
+    internal bool IsUnsavedUiSave { get; init; }
+    /// <summary>Verify the rewrite engine once the settings are applied.</summary>
+    internal bool StartRewriteVerification { get; init; }
 
     /// <summary>
     /// Only the action appears in the text, so payloads such as Secret or ImageData stay out of

@@ -86,6 +86,10 @@ public sealed record ClientSettings
     public bool UsesCustomDnsServers => DnsEnabled && DnsAddressValidation.Lines(DnsNameservers).Length > 0;
 
     public int AutoRefreshMinutes { get; init; } = 480;
+    /// <summary>The user chooses which of the account's configurations to download after sign-in.</summary>
+    public bool ShowConfigSelection { get; init; }
+    /// <summary>The account's configurations are used as they come, without a choice.</summary>
+    public bool AutoUse { get; init; }
     internal const string DefaultTestUrl = "http://cp.cloudflare.com/generate_204";
     /// <summary>Prefixes of the e-mail code deadline keys (ClientSnapshot.EmailCodeKey).</summary>
     internal const string RegistrationCodeDeadlinePrefix = "register:";

@@ -1,3 +1,4 @@
+using Dordator.Client.Backend;
 using Dordator.Client.Localization;
 using Dordator.Client.Runtime;
 using Dordator.Shared;
@@ -116,6 +117,14 @@ public sealed record ClientSnapshot
     }
     readonly string notice;
     public string ManagedConfigurationWarning { get; init; }
+    /// <summary>True while the managed configuration is being fetched again.</summary>
+    public bool ManagedConfigurationLoading { get; init; }
+    /// <summary>The run whose status is shown, and that status (see ApplyExecutionStatus).</summary>
+    internal Guid? ExecutionRunId { get; init; }
+    internal ExecutionState? ExecutionState { get; init; }
+    /// <summary>The snapshot with the run's status taken in; no status leaves it as it is.</summary>
+    internal static ClientSnapshot ApplyExecutionStatus(ClientSnapshot snapshot, Execution.AccountStatus? status) =>
+        status is null ? snapshot : snapshot with { ExecutionRunId = status.RunId, ExecutionState = status.State };
     /// <summary>
     /// Default diagnostics start with an empty event list, so screens can bind before the first
     /// diagnostics update.
@@ -254,6 +263,46 @@ public sealed record ClientSnapshot
     public RewriteSettings Rewrite { get; init; } = new();
     public bool RewriteCacheClearPending { get; init; }
     public string RewriteCacheMessage { get; init; }
+    /// <summary>Why the rewrite route runs degraded, when it does.</summary>
+    public string? RewriteBypassedReason { get; init; }
     public ScriptNotificationSnapshot ScriptNotifications { get; init; } = ScriptNotificationSnapshot.Empty;
     public long ScriptNotificationDroppedCount { get; init; }
+    // The account and purchase workspace (ClientController.3.cs): the registration step's busy
+    // text and captcha, the plan chosen for purchase with its rows, period, coupon and payment
+    // method, the purchase awaiting payment, and the commission page.
+    public string Busy { get; init; } = "";
+    public string CaptchaSitekey { get; init; }
+    public IReadOnlyList<PurchasablePlanType> PurchasableTypes { get; init; } = [];
+    public bool PurchasableEditorOpen { get; init; }
+    public long? PurchaseSelectedPlanId { get; init; }
+    public IReadOnlyList<DetailItem> PurchasePlans { get; init; } = [];
+    public string PurchasePeriod { get; init; } = "";
+    public string PurchaseCoupon { get; init; } = "";
+    public string PurchaseEmailCode { get; init; } = "";
+    public bool PurchaseCouponVerified { get; init; }
+    public string PurchaseTicket { get; init; }
+    public long? PurchasePreviousPlanId { get; init; }
+    public long? PurchaseSelectedPaymentMethodId { get; init; }
+    public PanelSession PendingPurchaseContext { get; init; }
+    public long? PendingPurchaseCoupon { get; init; }
+    public decimal PendingPurchaseDiscount { get; init; }
+    public int? PendingPurchaseMonths { get; init; }
+    public bool PendingPurchaseReferencesBalance { get; init; }
+    public IReadOnlyList<CommissionCodeItem> InvitationCodes { get; init; } = [];
+    public bool CommissionAvailable { get; init; }
+    public int PrivateRewardRate { get; init; }
+    public int PublicRewardRate { get; init; }
+    public bool CanGenerateInvitationCode { get; init; }
+    public DateTimeOffset? NextInviteGenerationAt { get; init; }
+    public bool CanTransferCommission { get; init; }
+    /// <summary>The order whose plan is starting, when the window picked one from the order pages.</summary>
+    public long? ActivationStartingOrderId { get; init; }
+    /// <summary>The account and its subscription are shown (the account workspace's overview).</summary>
+    public bool AccountOverviewApplied { get; init; }
+    /// <summary>The node list needs upkeep before the next sign-in sync; the workspace clears it.</summary>
+    public bool NodeListMaintenanceRequired { get; init; }
+    /// <summary>The panel asks this device to pass its portal's two-factor check before a session is kept.</summary>
+    public bool RequirePortalTwoFactor { get; init; }
+    /// <summary>The proxy runs on the account's private nodes only (its own, not the panel's shared ones).</summary>
+    public bool IsPrivateProxyScope { get; init; }
 }

@@ -110,4 +110,18 @@ public sealed record ConnectionItem(
 /// <summary>
 /// 节点详情列表项。
 /// </summary>
-public sealed record DetailItem(string Label, string Value);
+public sealed record DetailItem(string Label, string Value)
+{
+    /// <summary>A row with a note beside it, shown with a severity and a display mode (a plan's rows on the purchase page).</summary>
+    public DetailItem(string Label, string Value, string Note = "", DetailSeverity Severity = DetailSeverity.Normal,
+        DetailDisplayMode DisplayMode = DetailDisplayMode.Normal) : this(Label, Value)
+    {
+        this.Note = Note;
+        this.Severity = Severity;
+        this.DisplayMode = DisplayMode;
+    }
+
+    public string Note { get; init; } = "";
+    public DetailSeverity Severity { get; init; }
+    public DetailDisplayMode DisplayMode { get; init; }
+}
