@@ -21,6 +21,20 @@ public sealed record PanelSubscription(
     public string? Configuration { get; init; }
     /// <summary>The e-mail of the account the subscription belongs to.</summary>
     public string AccountName { get; init; } = "";
+    // Read from the reply by the names the account refresh (ClientController.AccountRuntime) uses.
+    /// <summary>A node-selection policy the panel asks this client to apply (reset-node-selections).</summary>
+    public string? NodePolicyAction { get; init; }
+    public TrafficResetPolicy TrafficResetPolicy { get; init; } = new(null, null);
+    /// <summary>The account index a policy is meant for.</summary>
+    public long? ExpectedAccountIndex { get; init; }
+    public string? ConfigurationNotice { get; init; }
+    /// <summary>Request headers the configuration address asks for.</summary>
+    public IReadOnlyDictionary<string, string>? ConfigurationHeaders { get; init; }
+    public string? Defaults { get; init; }
+    public string? Filter { get; init; }
+    public string? EmbeddedSecret { get; init; }
+    /// <summary>The panel has revoked the session this subscription was read with.</summary>
+    public bool SessionRevoked { get; init; }
 
     internal static DateOnly? ResetStart(int? days, DateTimeOffset readAt)
     {
@@ -33,6 +47,13 @@ public sealed record PanelSubscription(
         // the start date plus 3.
         return start.DayNumber + days.Value + 1 <= DateOnly.MaxValue.DayNumber ? start.AddDays(days.Value) : null;
     }
+}
+
+/// <summary>A traffic-reset policy: its action (reset-traffic-record) and the account index it waits for.</summary>
+public sealed record TrafficResetPolicy(string? Action, long? ExpectedAccountIndex)
+{
+    /// <summary>The account index of a reset still to be applied; none when there is no reset.</summary>
+    public long? PendingExpectedAccountIndex() => Action is null ? null : ExpectedAccountIndex;
 }
 
 /// <summary>

@@ -159,7 +159,7 @@ internal sealed partial class ManagedClient
         var data = Data(await SendAsync(HttpMethod.Get, "/user/getSubscribe", current, null, null, ct).ConfigureAwait(false));
         var plan = data.TryGetProperty("plan", out var p) && p.ValueKind == JsonValueKind.Object ? Protocol.OptionalString(p, "name") : null;
         var days = Int(data, "reset_day");
-        return new PanelSubscription(SubscriptionId(Protocol.RequiredString(data, "email")), plan ?? "", Int(data, "u") ?? 0,
+        return LastSubscription = new PanelSubscription(SubscriptionId(Protocol.RequiredString(data, "email")), plan ?? "", Int(data, "u") ?? 0,
             Int(data, "d") ?? 0, Int(data, "transfer_enable") ?? 0, Time(data, "expired_at"))
         {
             TrafficResetDays = days is { } d && d <= int.MaxValue ? (int)d : null,
@@ -168,6 +168,19 @@ internal sealed partial class ManagedClient
             DeviceCap = Int(data, "device_limit") is { } cap && cap is >= 0 and <= int.MaxValue ? (int)cap : null,
             Configuration = Protocol.OptionalString(data, "subscribe_url"),
             AccountName = Protocol.RequiredString(data, "email"),
+            NodePolicyAction = Protocol.OptionalString(data, "node_policy_action"),
+            TrafficResetPolicy = data.TryGetProperty("traffic_reset_policy", out var reset) && reset.ValueKind == JsonValueKind.Object
+                ? new TrafficResetPolicy(Protocol.OptionalString(reset, "action"), Protocol.OptionalInt64(reset, "expected_account_index"))
+                : new TrafficResetPolicy(null, null),
+            ExpectedAccountIndex = Protocol.OptionalInt64(data, "expected_account_index"),
+            ConfigurationNotice = Protocol.OptionalString(data, "configuration_notice"),
+            ConfigurationHeaders = data.TryGetProperty("configuration_headers", out var headers) && headers.ValueKind == JsonValueKind.Object
+                ? headers.EnumerateObject().Where(h => h.Value.ValueKind == JsonValueKind.String).ToDictionary(h => h.Name, h => h.Value.GetString()!)
+                : null,
+            Defaults = Protocol.OptionalString(data, "defaults"),
+            Filter = Protocol.OptionalString(data, "filter"),
+            EmbeddedSecret = Protocol.OptionalString(data, "embedded_secret"),
+            SessionRevoked = Int(data, "session_revoked") == 1,
         };
     }
 

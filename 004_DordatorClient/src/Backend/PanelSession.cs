@@ -13,6 +13,21 @@ public sealed record PanelSession(string AccessToken, string RefreshToken, DateT
     /// Sessions without a scope binding fall back to the gateway binding.
     /// </summary>
     [JsonIgnore] public string AccountBinding => AccountScopeBinding ?? GatewayBinding;
+    /// <summary>The token of the account's downloaded configuration (its package source); none once dropped.</summary>
+    public string? PackageSource { get; init; }
+    /// <summary>The account name the session's configuration was confirmed for.</summary>
+    public string? Account { get; init; }
+    public string? Defaults { get; init; }
+    public string? Filter { get; init; }
+    public long? BalanceCents { get; init; }
+    public string? AnnouncementCommandLabelBalanceRaw { get; init; }
+    public string? AnnouncementCommandLabelBalanceMirror { get; init; }
+    public string? AnnouncementCommandLabelBalanceList { get; init; }
+    /// <summary>Names the session without its tokens: the gateway binding and the account binding.</summary>
+    [JsonIgnore] public string SessionId => AccountBinding;
+    internal PanelSession WithoutPackageSource() => this with { PackageSource = null, Account = null };
+    /// <summary>The account the session stands for, with no token in it.</summary>
+    internal string SafeSummary() => Account ?? "";
     [JsonIgnore] public string Authorization => Reserved.Bearer + AccessToken;
     /// <summary>
     /// Refresh is due within 60 seconds of expiry. When there is no expiry, no refresh is ever

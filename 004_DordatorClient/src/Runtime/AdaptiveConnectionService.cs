@@ -122,6 +122,66 @@ internal sealed class AdaptiveConnectionService : IConnectionService, IDisposabl
         return process.ExitCode == 0 && ReadTunService().State == TunServiceState.Running;
     }
 
+    /// <summary>
+    /// Has the service run for <paramref name="launch"/>: an installed service is (re)started
+    /// through the service executable's repair verb. The service is installed by the installer, not
+    /// by the client, so a missing one is an error. The connection itself is then made over the pipe.
+    /// </summary>
+    internal void InstallAndStart(ConnectionLaunch launch, string secret)
+    {
+        ArgumentNullException.ThrowIfNull(launch);
+        if (TunServiceMissing) throw new InvalidOperationException("The Dordator service is not installed; run the installer again.");
+        if (!EnsureTunServiceAsync(disposed.Token, repair: true).GetAwaiter().GetResult())
+            throw new InvalidOperationException("The Dordator service did not start.");
+    }
+
+    /// <summary>
+    /// Has the running service take <paramref name="launch"/>: it is restarted when
+    /// <paramref name="restart"/> is set, else only started when it is not running.
+    /// </summary>
+    internal void Reconnect(ConnectionLaunch launch, string secret, bool restart)
+    {
+        ArgumentNullException.ThrowIfNull(launch);
+        if (!EnsureTunServiceAsync(disposed.Token, restart).GetAwaiter().GetResult())
+            throw new InvalidOperationException("The Dordator service did not start.");
+    }
+
+    /// <summary>
+    /// Stops the service, so it is not left running with old parameters; removing it is the
+    /// installer's. A service this user may not stop is left as it is.
+    /// </summary>
+    internal void Uninstall()
+    {
+        try
+        {
+            using var controller = new ServiceController(ServiceName);
+            if (controller.Status is ServiceControllerStatus.Stopped or ServiceControllerStatus.StopPending) return;
+            controller.Stop();
+            controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+        }
+        catch (Exception error) when (error is InvalidOperationException or Win32Exception or System.ServiceProcess.TimeoutException) { }
+    }
+
+    /// <summary>True when the service runs and answers on its pipe within <paramref name="timeout"/>.</summary>
+    internal bool VerifyRunning(TimeSpan timeout)
+    {
+        var deadline = DateTime.UtcNow + timeout;
+        while (true)
+        {
+            if (ReadTunService().State == TunServiceState.Running)
+            {
+                try
+                {
+                    using var wait = new CancellationTokenSource(timeout);
+                    if (SendAsync(new ServiceRequest(ServiceAction.Status), wait.Token).GetAwaiter().GetResult().Success) return true;
+                }
+                catch (Exception error) when (error is IOException or OperationCanceledException or System.TimeoutException) { }
+            }
+            if (DateTime.UtcNow >= deadline) return false;
+            Thread.Sleep(500);
+        }
+    }
+
     public void Dispose()
     {
         // Requests still on the pipe end with a cancellation.

@@ -36,7 +36,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             ct.ThrowIfCancellationRequested();
             // NeedsRepair is shown as running because the service is still present and serving.
             var running = status.State is TunServiceState.Running or TunServiceState.Repair;
-            SettingsWindow.Current?.SetTunService(running, running, VirtualAdapterStatus.Names(),
+            SettingsView?.SetTunService(running, running, VirtualAdapterStatus.Names(),
                 !TunCapabilityDetector.HasSubscriptionAuthority());
         }
         catch (OperationCanceledException) { throw; }
@@ -44,7 +44,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         {
             // Any query failure other than cancellation shows the service as stopped, with no
             // adapters.
-            SettingsWindow.Current?.SetTunService(false, false, [], !TunCapabilityDetector.HasSubscriptionAuthority());
+            SettingsView?.SetTunService(false, false, [], !TunCapabilityDetector.HasSubscriptionAuthority());
         }
         finally { installer.Dispose(); }
     }
@@ -53,7 +53,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         AdaptiveConnectionService installer, CancellationToken ct,
         bool repair = false)
     {
-        if (!installer.Available || SettingsWindow.Current is not { } settings) return false;
+        if (!installer.Available || SettingsView is not { } settings) return false;
         const int windowMs = 800;
         const int maxAttempts = 2;
         // This is decided once before the loop. A pending ordinary preference, or a launch resume
@@ -82,13 +82,13 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 // The launch source is chosen in order: the owned live runtime, then a guest
                 // profile when not signed in, then the geo plan, then the stored access token. A
                 // null result means there is nothing to run.
-                var launch = ownsConnection && ConnectionRuntime.Current != null
-                    ? ConnectionRuntime.Current.Launch
+                var launch = ownsConnection && CurrentRuntime != null
+                    ? CurrentRuntime.Launch
                     : !Snapshot.IsAuthenticated
-                        ? await Task.Run(() => ConnectionLauncher.Resolve(StoredProfile.FromContent(BlankProfile.GuestContent(settings.Applied), "guest"), settings.Applied, null), ct).ConfigureAwait(true)
+                        ? await Task.Run(() => ConnectionLauncher.Resolve(new StoredProfile("guest", "guest", BlankProfile.GuestContent(settings.Applied), "", false, "", DateTimeOffset.UtcNow), settings.Applied, null), ct).ConfigureAwait(true)
                         : activeGeoPlan is { } plan
-                            ? ConnectionLauncher.CreateFromGeoPlan(plan)
-                            : SavePasswordToken(await AccessStore.ReadAsync(ct).ConfigureAwait(true), allowPersist: false) is { } p
+                            ? ConnectionLauncher.CreateFromGeoPlan(plan, settings.Applied)
+                            : SavePasswordToken(await ReadAccessTokenAsync(ct).ConfigureAwait(true), allowPersist: false) is { } p
                             && await Task.Run(() => p.ReadRuntimeText(), ct).ConfigureAwait(true) is { } text
                                 ? await Task.Run(() => ConnectionLauncher.Resolve(CurrentProfile, Snapshot.Settings, text), ct).ConfigureAwait(true)
                                 : null;
@@ -143,7 +143,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     || !settings.Required
                     || (status.State is TunServiceState.Repair
                         && ownsConnection
-                        && ConnectionRuntime.Current is { } current
+                        && CurrentRuntime is { } current
                         && current.ProfileId == Snapshot.ProfileId
                         && current.Launch.IsTun
                         && BridgeRuntime.IsRunning(current.BridgeState));
@@ -175,7 +175,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
     private async Task PreferOrdinaryProxyAsync(CancellationToken ct)
     {
-        if (SettingsWindow.Current is not { } settings) return;
+        if (SettingsView is not { } settings) return;
         var preferred = Snapshot.Settings;
         // The first override records the user's toggles. Later calls keep that original pair, so
         // EndOrdinaryOverride restores the pre-override state.
@@ -249,18 +249,13 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             var runtimeDifferences = CoreRuntimeSemantics.Differences(Snapshot.Settings, settings);
             var configurationChanged = forceReconnect || runtimeDifferences.HasFlag(CoreRuntimeDifferences.ModelRewriting);
             ClientSettings? live = null;
-            if ((Snapshot.Phase is ConnectionPhase.Connecting or ConnectionPhase.Connected) && ownsConnection && ConnectionRuntime.Current is { Launch: var liveLaunch } active)
+            if ((Snapshot.Phase is ConnectionPhase.Connecting or ConnectionPhase.Connected) && ownsConnection && CurrentRuntime is { Launch: var liveLaunch } active)
             {
                 // Live state may differ from settings requested after the core started.
-                live = new ClientSettings(
-                    active.Core.Mode, active.SystemProxyEnabled, active.Core.TunEnabled, InboundInterfaceNames.IsTunKillSwitchEnabled(active.Core.Disabled),
-                    active.Core.AllowLan, active.Core.MixedPort, Snapshot.Settings.AutoReconnect,
-                    Snapshot.Settings.RestoreConnectionOnLaunch, Snapshot.Settings.ConnectionResumeRetryCount,
-                    active.Core.ControllerPort)
+                live = active.Core with
                 {
-                    AppendChainToTun = active.AppendChainToTun, IgnoreChainProxyInTun = active.IgnoreChainProxyInTun,
-                    AllowConnectionInIsolated = active.AllowConnectionInIsolated, TunStack = active.TunStack,
-                    TunSniffingEnabled = active.TunSniffingEnabled, OverrideSniffingDestination = active.OverrideSniffingDestination
+                    SystemProxyEnabled = active.SystemProxyEnabled, AutoReconnect = Snapshot.Settings.AutoReconnect,
+                    RestoreConnectionOnLaunch = Snapshot.Settings.RestoreConnectionOnLaunch
                 };
                 // Ordinary overrides restore original toggles; network settings remain staged.
                 if (ordinaryPreference is { })
@@ -294,13 +289,13 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             // The port probe only runs when the connection is owned, the apply state is known, and
             // a controller port is set. Any failure other than a cancellation during
             // start-when-idle rolls the snapshot back to the live settings and aborts.
-            if (!configurationApplyUnknown && ownsConnection && ConnectionRuntime.Current is { } overlay
+            if (!configurationApplyUnknown && ownsConnection && CurrentRuntime is { } overlay
                 && settings.ControllerPort is { } controllerPort)
             {
                 try
                 {
                     var rewrite = Snapshot.Rewrite.Enabled
-                        ? Snapshot.Rewrite.SelectProviderModels(Snapshot.SelectedProvider, Snapshot.SelectedModel, Snapshot.ManualPort)
+                        ? Snapshot.Rewrite
                         : null;
                     var details = await Task.Run(()
                         => overlay.Launcher.ControllerClient.GetConnections(overlay.RoutingScope, ct), ct)
@@ -336,14 +331,14 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     // live is non-null here, because running implies the same AttemptActive and
                     // ownsConnection test that assigned it above.
                     if (settings.Mode != live!.Mode)
-                        await ConnectionRuntime.Current!.Launcher.ControllerClient.SwitchMode(
-                            ConnectionRuntime.Current.RoutingScope, settings.Mode, ct).ConfigureAwait(true);
+                        await CurrentRuntime!.Launcher.ControllerClient.SwitchMode(
+                            CurrentRuntime.RoutingScope, settings.Mode, ct).ConfigureAwait(true);
                     var liveInterface = InboundInterfaceNames.HasChanged(live.AllowLan, live.TunEnabled,
                         settings.AllowLan, settings.TunEnabled)
                         ? await Task.Run(() => WindowsNetworkAdapters.PollQuietInterface(stopping.Token), ct).ConfigureAwait(true)
                         : SystemNetworkInterfaces.Empty;
-                    var currentActive = ConnectionRuntime.Active ?? ConnectionRuntime.Current!;
-                    var currentOverlay = ConnectionRuntime.Current!;
+                    var currentActive = ActiveRuntime ?? CurrentRuntime!;
+                    var currentOverlay = CurrentRuntime!;
                     // The revision and routing scope are recomputed from the new settings. When
                     // the scope string matches the current one, the existing launcher is reused
                     // unchanged.
@@ -363,34 +358,34 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                         };
 
                     // TUN counts as unusable when the bridge reports any lifecycle other than
-                    // "running" or the stored tunnel state is not Running. The user is then asked
+                    // "running" or the TUN service is not Running. The user is then asked
                     // to wait until recovery reports a healthy runtime, or to abort.
                     var tunUnusable = settings.TunEnabled && running
-                        && ConnectionRuntime.Current is { } capture
+                        && CurrentRuntime is { } capture
                         && (capture.BridgeState is { LifecycleState: not "running" }
-                            || StateStore.Load<TunnelState>(BridgeNames.State(capture.RoutingSecret), "tunnel")?.Running != true);
+                            || Snapshot.TunService?.State != TunServiceState.Running);
                     if (tunUnusable)
                         while (true)
                         {
-                            if (SettingsWindow.Current is { } window
+                            if (SettingsView is { } window
                                 && window.ShowTunPrompt(false, baa.dli.aYf()) != TunServicePrompt.Wait)
                                 throw new InvalidOperationException(baa.dli.aYg());
                             if (await Task.Run(() => TunCapabilityDetector.Recover(
                                     TimeSpan.FromSeconds(60), Snapshot.EffectiveMixedPort), ct))
                             {
-                                if (ConnectionRuntime.Current is { Healthy: true }) break;
+                                if (CurrentRuntime is { Healthy: true }) break;
                                 continue;
                             }
                             // A failed recovery either retries or returns silently. In the second
                             // case the snapshot already holds the new settings, while the core was
                             // not updated.
-                            if (SettingsWindow.Current?.WaitMayRetry() != true) return;
+                            if (SettingsView?.WaitMayRetry() != true) return;
                         }
                     // When the kernel rebuild scope has completed, live mutation is not enough. A
                     // manual cycle is requested before the disconnect so that auto-recovery does
                     // not race the reconnect.
                     if (await Task.Run(() => WindowsProcessTopology.TunKernelRebuildScopeCompleted(
-                            currentOverlay.RoutingSecret, Snapshot.EffectiveMixedPort, currentActive.Core.Disabled), ct))
+                            currentOverlay.RoutingSecret, Snapshot.EffectiveMixedPort), ct))
                     {
                         // Proven npcap leak cannot be crossed by live mutation.
                         lock (recoveryGate) recovery.ConnectionRequested();
@@ -408,9 +403,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             // equal to the canonical machine id while this client owns the connection. Such
             // requests always force the reconnect path.
             var acquiredIdentity = ownsConnection
-                && string.Equals(request.Value!.GetValueKind().ToString(), JsonValueKind.String.ToString(), StringComparison.Ordinal)
+                && request.Text is { } value
                 && JsonSemantics.Canonical(JsonValue.Create(GlobalSettings.MachineId))
-                    is { } machineId && request.Value.GetValue<string>() == machineId;
+                    is { } machineId && value == machineId;
             // Live-safe switches do not disturb active service traffic.
             if (live_route && !acquiredIdentity)
             {
@@ -431,7 +426,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             // The old scope is stopped synchronously with its own secret and port before the
             // snapshot takes the new port. This keeps the processes from surviving under a port
             // the snapshot no longer names.
-            WindowsProcessTopology.StopScopeSynchronously(ConnectionRuntime.Active?.RoutingSecret, ConnectionRuntime.Active?.Core.MixedPort);
+            WindowsProcessTopology.StopScopeSynchronously(ActiveRuntime?.RoutingSecret, ActiveRuntime?.Core.MixedPort);
             Set(Snapshot with { Settings = settings, SystemProxyRestoredMessage = null });
             await DisconnectAsync(ct);
             await ConnectAsync(ct);
@@ -439,7 +434,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         catch (Exception)
         {
             // The last active runtime remains the desired configuration.
-            if (ConnectionRuntime.Active is { } active)
+            if (ActiveRuntime is { } active)
                 Set(Snapshot with
                 {
                     Settings = PreferredTakeoverSettings(Snapshot.Settings with
@@ -450,12 +445,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                             AllowLan = active.Core.AllowLan,
                             TunEnabled = active.Core.TunEnabled,
                             SystemProxyEnabled = active.SystemProxyEnabled,
-                            AppendChainToTun = active.AppendChainToTun,
-                            IgnoreChainProxyInTun = active.IgnoreChainProxyInTun,
-                            AllowConnectionInIsolated = active.AllowConnectionInIsolated,
-                            TunStack = active.TunStack,
-                            TunSniffingEnabled = active.TunSniffingEnabled,
-                            OverrideSniffingDestination = active.OverrideSniffingDestination
+                            TunOptions = active.Core.TunOptions
                         })
                 });
             throw;
@@ -467,7 +457,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     // Payload must equal both the running settings and the running overlay plan.
     private async Task ApplyLiveSystemProxyAsync(bool enabled, CancellationToken ct)
     {
-        var active = ConnectionRuntime.Active;
+        var active = ActiveRuntime;
         if (active is null)
         {
             var ordinaryRequest = new ClientRequest(ClientAction.SetSystemProxyEnabled) { Flag = enabled };
@@ -480,13 +470,13 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 await SavePreferencesAsync(ct);
             }
             else if (FreshConnectionStartResultMapper.CreateDraft(
-                         Snapshot, Snapshot.ServerUrl, ownsConnection, activeGeoPlan is not null,
-                         activeGeoPlan?.DetectionResult) is { } draft)
+                         Snapshot, ServerUrl, ownsConnection, activeGeoPlan is not null,
+                         activeGeoPlan?.Fingerprint) is { } draft)
             {
                 // The settings apply is passed as an already-started task. The coordinator
                 // connects only after that change has committed.
                 await FreshConnectionStartCoordinator.StartSequentiallyAfterCommittedChangeAsync(
-                    ApplyClientSettingsAsync(ordinaryRequest, ct), draft, ConnectAsync);
+                    ApplyClientSettingsAsync(ordinaryRequest, ct), draft, token => ConnectAsync(token));
             }
             else
             {
@@ -521,7 +511,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 var revision = RuntimeCoreState.RevisionFor(profiles, active.Core, Snapshot.Rewrite);
                 var geoScope = RuntimeScope(revision, active.RoutingSecret);
                 var direct = (capture with { Core = active.Core, Settings = active.Core })
-                    .ForServerPlan(GeoProxyPlan.Retarget(capture.ServerPlan, Snapshot.ServerUrl, Snapshot.Server?.HostEdges), geoScope);
+                    .ForServerPlan(GeoProxyPlan.Retarget(capture.ServerPlan, ServerUrl), geoScope);
                 await BridgeLauncher.StartBridgeAsync(direct, stopping.Token);
                 Set(Snapshot with
                 {
@@ -561,10 +551,10 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             /* Roaming and proxy preferences restart the next TCP connection once. */
             BridgeLauncher.Reload(BridgeNames.State(capture.RoutingSecret), enabled, BridgeNames.BridgeForeground(),
                 capture.AdapterName, capture.RouteAdapterIndex, capture.AdapterMetric, capture.TunDevice, capture.TunStack);
-            if ((ConnectionRuntime.Current ?? active) is var connected
+            if ((CurrentRuntime ?? active) is var connected
                 && connected.RoutingSecret == active.RoutingSecret
                 && connected.RoutingScope.Equals(active.RoutingScope, StringComparison.Ordinal))
-                ConnectionRuntime.SetSystemProxy(connected, enabled);
+                SetRuntimeSystemProxy(connected, enabled);
             Set(Snapshot with { Settings = liveSettings, ActiveMixedPort = active.Core.MixedPort }, false);
             return;
         }
@@ -575,7 +565,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             TimeSpan.FromSeconds(15), Snapshot.EffectiveMixedPort), ct).ConfigureAwait(true);
         if (!liveTunPrepared)
         {
-            if (SettingsWindow.Current is { } settings)
+            if (SettingsView is { } settings)
             {
                 var answer = settings.ShowTunPrompt(true, baa.dli.aYh());
                 if (answer == TunServicePrompt.Install)
@@ -598,7 +588,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             else throw new InvalidOperationException(baa.dli.aYk());
         }
         if (await Task.Run(() => WindowsProcessTopology.TunKernelRebuildScopeCompleted(
-                active.RoutingSecret, Snapshot.EffectiveMixedPort, active.Core.Disabled), ct))
+                active.RoutingSecret, Snapshot.EffectiveMixedPort), ct))
         {
             // Proven kernel scopes require a complete rebuild.
             OnQuiet();
@@ -622,7 +612,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             /* The service probe reached its deadline, so keep direct access available. */
             var directRoutingScope = RuntimeScope(capture.ConfigurationRevision, capture.RoutingSecret);
             var direct = (capture with { RoutingScope = directRoutingScope })
-                .ForServerPlan(GeoProxyPlan.Retarget(capture.ServerPlan, Snapshot.ServerUrl, Snapshot.Server?.HostEdges), directRoutingScope);
+                .ForServerPlan(GeoProxyPlan.Retarget(capture.ServerPlan, ServerUrl), directRoutingScope);
             // The swap stages the direct bridge, tunnel, controller and backup processes, with
             // empty health files for both scopes. It commits only if the runtime, geo plan, window
             // and proxy port are all unchanged at revalidation time.
@@ -639,10 +629,10 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     if (directBridge is not null) prepared.StagedProcess(directBridge);
                     if (directTun is not null) prepared.StagedProcess(directTun);
                 },
-                revalidatePrepared: prepared => ConnectionRuntime.Current == active
+                revalidatePrepared: prepared => CurrentRuntime == active
                     && activeGeoPlan is not null
-                    && SettingsWindow.Current?.Running == true && (Snapshot.Phase is ConnectionPhase.Connecting or ConnectionPhase.Connected)
-                    && Snapshot.EffectiveProxyPort == active.Core.MixedPort
+                    && SettingsView?.Running == true && (Snapshot.Phase is ConnectionPhase.Connecting or ConnectionPhase.Connected)
+                    && Snapshot.EffectiveMixedPort == active.Core.MixedPort
                     && prepared.HealthyForStartup(capture.RoutingScope),
                 ct: ct).ConfigureAwait(true))
             {
@@ -651,7 +641,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 await DisconnectAsync(ct).ConfigureAwait(true);
                 await ConnectAsync(ct).ConfigureAwait(true);
             }
-            else if (ConnectionRuntime.Current == active)
+            else if (CurrentRuntime == active)
             {
                 /* The service probe reached its deadline, so keep direct access available. */
                 lock (recoveryGate) recovery.ConnectionRequested();
@@ -659,7 +649,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 var directSucceeded = await StartDirectAsync(ct).ConfigureAwait(true);
                 if (directSucceeded)
                     await CompleteConnectionAsync(direct.RoutingSecret, 0, false, ct, true, true, true, active, revertive: null, runtime: null, preserveWhenSystemInactiveDuringLateAudit: true, successfulTun: capture.IsTun).ConfigureAwait(true);
-                if (!directSucceeded && ownsConnection && ConnectionRuntime.Current == active)
+                if (!directSucceeded && ownsConnection && CurrentRuntime == active)
                 {
                     await DisconnectAsync(ct).ConfigureAwait(true);
                 }

@@ -25,7 +25,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     private sealed partial record NodeSourceScope
     {
     }
-    private sealed class GeoSaveScope(
+    private sealed partial class GeoSaveScope(
         GeoResourceStore store,
         GeoResourceStore.HeldFile metadata,
         GeoResourceLease? assets,
@@ -41,7 +41,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         {
             // The assets lease is released before the metadata file it was taken under.
             assets?.Dispose();
-            metadata.Dispose();
+            metadata?.Dispose();
         }
     }
     private sealed class SaveConfigurationValidation(

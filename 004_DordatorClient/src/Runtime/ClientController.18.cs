@@ -13,7 +13,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 {
     /// <summary>
     /// Switches or downloads geo rule data. With no owned connection, the change is staged locally;
-    /// otherwise the core is stopped first and the service performs the change.
+    /// otherwise the core is stopped first and the change is committed then.
     /// </summary>
     internal async Task<GeoResourceSnapshot> ApplyGeoDataResourcesAsync(
         GeoResourceChange change, Action checkScope, CancellationToken ct)
@@ -25,26 +25,15 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         var targetProfile = profiles.FirstOrDefault(p => p.Id == profileId);
         // A one-element array lets the loop body store the statistics from the stop.
         var statistics = new[] { (ConnectionCount?)null };
-        // Without an owned core, the plan is built off the UI thread against the rule-provider
-        // directories. The trailing separator marks them as directory prefixes.
+        // Without an owned core, the change is committed to the client's geo store, which the
+        // core reads its geo files from at the next start.
         if (!ownsConnection)
         {
-            var plan = await Task.Run(() => GeoRuntimePlan.ForStagedGeoChange(
-                targetProfile, Snapshot.Settings, change,
-                IsRuntimeMirror,
-                Path.Combine(Paths.Home, "rule-providers", "geoip") + Path.DirectorySeparatorChar,
-                Path.Combine(Paths.Home, "rule-providers", "geosite") + Path.DirectorySeparatorChar),
-                ct).ConfigureAwait(false);
             checkScope();
             return CheckGeoCommit(
-                await geoAssetGuardian.ApplyAsync(plan.Change, checkScope, ct)
+                await GeoStore.CommitAsync(change, checkScope, ct)
                     .ConfigureAwait(false));
         }
-        var action = change.Mode == GeoResourceChangeMode.DefaultSources
-            ? ServiceAction.UseDefaultGeoDataSources
-            : change.Mode == GeoResourceChangeMode.Download
-                ? ServiceAction.DownloadGeoDataResources
-                : ServiceAction.UseCustomGeoDataSources;
         // Stop is retried when an attempt was aborted by the abort mechanism or disposal rather
         // than by the caller's token. The latch is reset so the next attempt can be aborted again.
         while (!ct.IsCancellationRequested)
@@ -76,17 +65,12 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             }
         }
         ct.ThrowIfCancellationRequested();
-        // The configuration is recorded after the stop and before the service request, using the
+        // The configuration is recorded after the stop and before the commit, using the
         // statistics the stop captured.
         await RecordActiveConfigurationAsync(statistics: statistics[0]).ConfigureAwait(false);
         checkScope();
-        var response = await service.SendAsync(new ServiceRequest(action,
-            null, change.Urls)).ConfigureAwait(false);
-        // A failed response or an empty message both count as no result, since the message carries
-        // the snapshot JSON.
-        if (!response.Ok || string.IsNullOrWhiteSpace(response.Message))
-            throw new InvalidOperationException(AppText.GeoDataResultUnavailable);
-        return CheckGeoCommit(JsonSerializer.Deserialize(response.Message!, DordatorSourceJsonContext.Default.GeoResourceSnapshot)
-            ?? throw new InvalidOperationException(AppText.GeoDataResultUnavailable));
+        // The service takes geo files only with Start, so the client's store commits the change
+        // and the next start hands the files on.
+        return CheckGeoCommit(await GeoStore.CommitAsync(change, checkScope, ct).ConfigureAwait(false));
     }
 }

@@ -233,6 +233,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
     async Task LoadPurchaseContextAsync(string? selectedId,CancellationToken ct)
     {
+        // The window's plan list is Snapshot.Plans (.42 RefreshAccountPlansAsync fills it); the
+        // purchase workspace below adds the blocking order, payment methods and the chosen plan.
+        if(backend!=null)await RefreshAccountPlansAsync(selectedId==null?null:long.Parse(selectedId,System.Globalization.CultureInfo.InvariantCulture),ct).ConfigureAwait(false);
         if(backend==null||!Snapshot.IsAccountReady||ManagedWorkspaceBlockReason()!=null)return;
         var scope=CurrentAccountScope;
         List<JsonElement> types;
@@ -292,7 +295,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     }
     async Task RefreshPlansAsync(CancellationToken ct,long? selectedId=default)
     {
-        if(backend==null||workspaceSubscription?.Id==null)return;
+        // Without an account workspace (a guest, or access not read yet) only the window's plan
+        // list is loaded.
+        if(backend==null||workspaceSubscription?.Id==null){if(backend!=null)await RefreshAccountPlansAsync(selectedId,ct).ConfigureAwait(false);return;}
         await RetryWorkspaceReadOnceAfterExpiredContextAsync(async()=>
         {
             await EnsureAccountWorkspaceReadyAsync(ct).ConfigureAwait(false);
@@ -479,13 +484,15 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         var config=await backend!.FetchCommissionTransferConfigurationAsync(ct).ConfigureAwait(false);
         // A disabled transfer, or an empty list of withdrawal methods, yields no transferable
         // balance.
-        if(Protocol.OptionalInt64(config,"transfer_enable")!=1||config.TryGetProperty("withdraw_methods",out var methods)&&methods.ValueKind==JsonValueKind.Array&&methods.GetArrayLength()==0)return null;
-        CheckScope(SessionScope(session));return await backend.FetchTransferableCommissionAsync(ct).ConfigureAwait(false);
+        if(Protocol.OptionalInt64(config,"transfer_enable")!=1||config.TryGetProperty("withdraw_methods",out var methods)&&methods.ValueKind==JsonValueKind.Array&&methods.GetArrayLength()==0){Set(Snapshot with{AvailableCommissionCents=null},false);return null;}
+        var balance=await backend.FetchTransferableCommissionAsync(ct).ConfigureAwait(false);
+        // Published as the balance the commission window and the commission steps read.
+        CheckScope(SessionScope(session));Set(Snapshot with{AvailableCommissionCents=balance},false);return balance;
     }
     async Task<WithdrawalOptions> LoadWithdrawalOptionsAsync(PanelSession session,CancellationToken ct)
     {
         var options=await backend!.GetWithdrawalOptionsAsync(ct).ConfigureAwait(false);
-        CheckScope(SessionScope(session));return options;
+        CheckScope(SessionScope(session));Set(Snapshot with{Withdrawal=options},false);return options;
     }
     async Task TransferCommissionAsync(string input,PanelSession session,CancellationToken ct)
     {

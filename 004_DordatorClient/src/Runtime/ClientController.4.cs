@@ -19,15 +19,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 {
 	#region Configuration editing
 
-	private async Task ExecuteConfigurationEditAsync(ClientRequest request, CancellationToken ct)
-	{
-		StoredProfile selected = CurrentProfile;
-		// Drops editor state left over from another profile or an older revision before any
-		// request reads it, so edits never land on nodes shown for a stale configuration.
-		ClearStaleConfigurationEditor(selected);
-		await EditConfigurationAsync(request, ct);
-	}
-
 	private static ProfileChainItem RenameChainEntry(ProfileChainItem rule, string previous, string current)
 	{
 		if (previous == current) return rule;
@@ -70,27 +61,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 		return rule with { EntryName = current, ExitNodeJson = json };
 	}
 
-	private async Task<string[]> CommitProfileEditAsync(StoredProfile previous, StoredProfile updated, CancellationToken ct)
-	{
-		if (!profiles.Any(p => p.Id == previous.Id)) throw new InvalidOperationException(L.T(Strings.NoConfigurationSelected));
-		// The repository keys profiles by Id and stores the whole list in one write, so a changed
-		// Id replaces the old entry in that same write and no reader sees both or neither.
-		List<StoredProfile> saved = [.. profiles.Select(p => p.Id == previous.Id ? updated : p)];
-		await repository.SaveAsync(saved, ct);
-		// The caller holds profileSelections (ExecuteAsync), so a concurrent selection change cannot
-		// slip in between reading and writing ProfileId.
-		if (updated.Id != previous.Id && Snapshot.ProfileId == previous.Id)
-		{
-			Snapshot = Snapshot with { ProfileId = updated.Id };
-		}
-
-		// The list is updated only after the store has changed, so a failed save leaves the list as
-		// it was.
-		profiles = saved;
-		UpdateProfiles();
-		return [];
-	}
-
 	private void ClearStaleConfigurationEditor(StoredProfile selected)
 	{
 		// Editor state is kept when nothing is being edited, or when it belongs to the selected
@@ -123,27 +93,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
 	#region Provider management
 
-	private async Task<bool> ApplyProviderConfigurationAsync(NodeSourceScope scope, string candidate, CancellationToken ct)
-	{
-		// The live core is touched only while connected (ApplyScopedCandidateAsync); when
-		// disconnected, the refreshed sources alone are the result and the next connection prepares
-		// them. A failed apply propagates: ReloadConfigurationAsync has already marked the
-		// connection for a stop retry, and the caller reports the unknown outcome.
-		return Snapshot.Phase != ConnectionPhase.Connected || await ApplyScopedCandidateAsync(scope, candidate, ct);
-	}
-
 	#endregion
 
 	#region Live configuration application
-
-	/// <summary>
-	/// Applies a candidate to the running core through the service (ReloadConfigurationAsync); false
-	/// when nothing is connected or the core cannot reload in place.
-	/// </summary>
-	private Task<bool> ApplyLiveConfigurationAsync(string expectedRevision, string candidate, (string Key, string Fingerprint)? geoUpdate, CancellationToken ct) =>
-		Snapshot.Phase != ConnectionPhase.Connected
-			? Task.FromResult(false)
-			: ReloadConfigurationAsync(expectedRevision, ct, geoUpdate, candidate);
 
 	#endregion
 
@@ -249,31 +201,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 		}
 	}
 
-	/// <summary>The retry the window offers: ProbeSystemProxyAsync applies the system proxy again and
-	/// reports what is set.</summary>
-	private Task RetrySystemProxyAsync(CancellationToken ct) => ProbeSystemProxyAsync(ct);
-
 	#endregion
 
 	#region Connection monitoring
-
-	/// <summary>
-	/// One pass of the connection monitor: samples the running core's connections and totals
-	/// (RefreshConnectionsAsync); a sample that fails marks the statistics unavailable and leaves the
-	/// connection alone.
-	/// </summary>
-	internal async Task MonitorConnectionOnceAsync(CancellationToken ct)
-	{
-		if (!ownsConnection) return;
-		try
-		{
-			await RefreshConnectionsAsync(ct);
-		}
-		catch (Exception error) when (error is not OperationCanceledException || !ct.IsCancellationRequested)
-		{
-			MarkCoreStatisticsUnavailable();
-		}
-	}
 
 	#endregion
 
@@ -504,4 +434,124 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 		throw new InvalidOperationException(L.T(Strings.NoConfigurationSelected));
 
 	#endregion
+
+	private async Task ObserveSystemProxyAsync(long generation, CancellationToken ct)
+	{
+		try
+		{
+			SystemProxyObservation observation = await Task.Run(() => ReadProxyObservation(proxy.Port ?? 0), ct);
+			lock (recoveryGate)
+			{
+				// Results from an earlier generation, or from one that never connected, are
+				// dropped so a late read cannot overwrite newer state.
+				if (!IsCurrentConnection(generation) || successfulConnection != generation) return;
+				// An external change to a managed proxy ends any retry and withdraws the retry
+				// offer.
+				if (observation == SystemProxyObservation.Changed && proxyManaged)
+				{
+					retryingSystemProxy = false;
+					proxyRetryAvailable = false;
+					CancelSystemProxyRetry();
+				}
+				else if (retryingSystemProxy && observation != SystemProxyObservation.Retryable)
+				{
+					retryingSystemProxy = false;
+				}
+
+				// While a retry is running or being offered, the issue text is hidden so it does
+				// not compete with the retry prompt.
+				Set(WithProxyObservation(Snapshot, observation, !retryingSystemProxy && !proxyRetryAvailable));
+			}
+		}
+		catch (OperationCanceledException)
+		{
+		}
+	}
+
+	private async Task RetrySystemProxyAsync(CancellationToken ct)
+	{
+		long generation;
+		int port;
+		lock (recoveryGate)
+		{
+			// Only one retry runs at a time; retryingSystemProxy is set under the gate and is
+			// always cleared in finally.
+			if (retryingSystemProxy || !proxyRetryAvailable || Snapshot.Phase != ConnectionPhase.Connected)
+				return;
+			retryingSystemProxy = true;
+			generation = connectionGeneration;
+			if (!ownsConnection || configurationApplyUnknown)
+			{
+				retryingSystemProxy = false;
+				Set(WithProxyObservation(Snapshot, SystemProxyObservation.Unknown, true));
+				throw new InvalidOperationException(Strings.ProxyRecoveryRequires);
+			}
+			// A missing mixed port becomes 0 here.
+			port = connectionMixedPort ?? 0;
+		}
+
+		using var procedure = CancellationTokenSource.CreateLinkedTokenSource(ct, stopping.Token);
+		procedure.CancelAfter(ProxyRetryTimeout);
+		try
+		{
+			if (service is not AdaptiveConnectionService adaptive ||
+				await CoreControllerUnavailableAsync(generation, procedure.Token) ||
+				procedure.IsCancellationRequested)
+			{
+				throw new InvalidOperationException(Strings.ConnectionCoreUnreachable);
+			}
+
+			if (!await adaptive.VerifyOrdinaryProxyAsync(port, procedure.Token)) throw new InvalidOperationException(Strings.ConnectionCoreUnreachable);
+			SystemProxyObservation observation = await Task.Run(() => ReadProxyObservation(proxy.Port ?? 0), procedure.Token);
+			if (observation == SystemProxyObservation.Changed)
+				throw new InvalidOperationException(Strings.ProxyChangedWhileRetrying);
+			if (observation == SystemProxyObservation.Active)
+			{
+				lock (recoveryGate)
+				{
+					if (!IsCurrentConnection(generation) || successfulConnection != generation)
+						throw new InvalidOperationException(Strings.ConnectionClosedBeforeRecovery);
+					proxyRetryAvailable = false;
+					CancelSystemProxyRetry();
+					Set(WithProxyObservation(Snapshot, SystemProxyObservation.Active, false));
+				}
+				return;
+			}
+
+			using var applicationCommand = CancellationTokenSource.CreateLinkedTokenSource(procedure.Token, proxyRecoveryCommands.Token);
+			// The apply budget is the IPC request budget minus CopyBudget, which leaves room
+			// inside the request timeout.
+			applicationCommand.CancelAfter(ServiceTimeouts.ForRequest(new ServiceRequest(ServiceAction.Status)) - CopyBudget);
+			if (!await ApplyProxyOwnershipToCurrentAsync(true, $"{generation:X16}:{runtimeRevision}", applicationCommand.Token))
+				throw new InvalidOperationException(Strings.LocalProxyNoLongerApplies);
+		}
+		catch (Exception ex) when (ex is not OperationCanceledException ||
+			(ct.IsCancellationRequested || stopping.IsCancellationRequested))
+		{
+			bool staleGeneration = false;
+			lock (recoveryGate)
+			{
+				if (IsCurrentConnection(generation) && successfulConnection == generation)
+				{
+					try
+					{
+						Set(WithProxyObservation(Snapshot, ReadProxyObservation(proxy.Port ?? 0), true));
+					}
+					catch (Exception)
+					{
+					}
+				}
+				else
+				{
+					staleGeneration = true;
+				}
+			}
+			if (staleGeneration) throw new InvalidOperationException(Strings.RetryIgnoredStaleGeneration);
+			throw;
+		}
+		finally
+		{
+			lock (recoveryGate) retryingSystemProxy = false;
+		}
+	}
 }

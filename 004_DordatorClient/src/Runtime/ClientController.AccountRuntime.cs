@@ -208,7 +208,8 @@ public sealed partial class ClientController
         {
             try
             {
-                operatorConfiguration = await client.Operator.Configuration(accountSession, resolution, ct).ConfigureAwait(false);
+                // The panel's client configuration is read and applied by .36 (ApplyManagedConfiguration sets operatorConfiguration).
+                if (resolution is not null) await AttachAccountNodesAsync(client, resolution, ct).ConfigureAwait(false);
             }
             catch (Client.Backend.Access.AccessSignatureUnavailableException error) when (error.InnerException is Client.Backend.Access.AccessSignatureVerifierUnavailableException)
             {
@@ -229,7 +230,7 @@ public sealed partial class ClientController
             // The startup disposition load is tried first. If it hits a storage fault, the
             // repository is opened plainly below, and resume state is discarded so that a
             // half-read store cannot trigger a reconnect.
-            repository = ProfileRepository.LoadStartupDisposition(UpdateHelperName, currentHelpers: configurationHelpers, currentChained: chainedEntries, configurationTrusted: true, cancellationToken: ct);
+            repository = ProfileRepository.LoadStartupDisposition(ConfigurationDirectory, currentHelpers: configurationHelpers, currentChained: chainedEntries, configurationTrusted: true, cancellationToken: ct);
             // A rollback from a newer client must resume an update already staged by this build.
             await CompleteRepositoryUpdateAsync(ct).ConfigureAwait(false);
             _ = RepairNetEaseExtensionDefaultsOnce();
@@ -245,13 +246,13 @@ public sealed partial class ClientController
             if (suppressLaunchResume)
             {
                 launchResume = null;
-                await repository.ClearConnectionResumeAsync(ct).ConfigureAwait(false);
+                ResumeStore.Clear();
             }
             recoveryScope = launchResume ?? durableScope;
         }
         catch (Exception error) when (CredentialStorageFailure(error))
         {
-            repository = ProfileRepository.Open(UpdateHelperName, currentHelpers: configurationHelpers, currentChained: chainedEntries, configurationTrusted: true, cancellationToken: ct);
+            repository = ProfileRepository.Open(ConfigurationDirectory, currentHelpers: configurationHelpers, currentChained: chainedEntries, configurationTrusted: true, cancellationToken: ct);
             launchResume = null;
             recoveryScope = null;
         }
@@ -279,7 +280,7 @@ public sealed partial class ClientController
                         : Settings.AdvancedControlAccess,
                     LockedAutomaticUpdate = false
                 };
-                await repository.SaveSettingsAsync(relaxed, ct).ConfigureAwait(false);
+                await SavePreferencesAsync(ct, restoredSnapshot: Snapshot with { Settings = relaxed }).ConfigureAwait(false);
                 string user = conflict == PreferenceLockConflict.User ? Environment.UserName : "";
                 string fallback = FormatLockedAdministratorPolicyForScope((user, ""));
                 string[]? policies = Windows.Win32.Windows.TryReadAdministratorPolicies(out string? password);
@@ -307,7 +308,7 @@ public sealed partial class ClientController
                 if (compatibleLock)
                 {
                     Settings = Settings with { LockedAutomaticUpdate = false };
-                    await repository.SaveSettingsAsync(Settings, ct).ConfigureAwait(false);
+                    await SavePreferencesAsync(ct, restoredSnapshot: Snapshot with { Settings = Settings }).ConfigureAwait(false);
                 }
                 RecordDiagnostic(DiagnosticEventKind.OperationFailure);
             }
@@ -384,7 +385,7 @@ public sealed partial class ClientController
             throw new OperationCanceledException(baa.dli.avW(), ct);
         }
         CheckAuthentication(scope, ct);
-        var usable = new[]
+        var usable = new object?[]
         {
             operatorConfig.Page.Score,
             operatorConfig.Page.SubscriptionSize,
@@ -436,7 +437,7 @@ public sealed partial class ClientController
                     await persistence.WaitAsync(ct).ConfigureAwait(false);
                     try
                     {
-                        await repository!.SaveNodeSelectionsAsync(Snapshot.ProfileId, [], ct).ConfigureAwait(false);
+                        await SavePreferencesAsync(ct, nodeSelections: new(StringComparer.Ordinal)).ConfigureAwait(false);
                         nodeSelections = [];
                         nodeSelectionsLoaded = true;
                         Publish(Snapshot with { ActiveNodes = [] });
@@ -481,8 +482,8 @@ public sealed partial class ClientController
             }
             string announcementTitle = string.IsNullOrWhiteSpace(account.UserPromptTitle) ? Dordator.Client.Localization.L.T(baa.dli.ayl()) : account.UserPromptTitle;
             return visibleAccess = PresentMessageOnceAsync(
-                AnnouncementKeyFactory.Build(ClientBranding.Name, AnnouncementSourceKind.AccountPrompt, announcementTitle, announcementBody),
-                ClientBranding.Name, announcementTitle, announcementBody, false, AnnouncementSourceKind.AccountPrompt);
+                AnnouncementKeyFactory.Build(DesktopUi.AppName, AnnouncementSourceKind.AccountPrompt, announcementTitle, announcementBody),
+                DesktopUi.AppName, announcementTitle, announcementBody, false, AnnouncementSourceKind.AccountPrompt);
         }
         visibleAccess = CaptureVisibleAccess();
         DateTimeOffset? backendExpiry = surplusExpiry;
@@ -514,6 +515,7 @@ public sealed partial class ClientController
             PanelSession updatedSession;
             StoredProfile previous;
             StoredProfile candidate;
+            string? source = null;
             while (true)
             {
                 RequestHeaders subscriptionHeaders = new();
@@ -550,7 +552,8 @@ public sealed partial class ClientController
                 bool configurationVisible = (ticket == Volatile.Read(ref authenticationIntent) &&
                                              AuthenticationIsCurrent(scope)) || nodeUpdate;
                 trafficCancellation = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                Task<string> trafficFetch = subscriptionFetcher(new Uri(subAddress, UriKind.Absolute), new SubscriptionDownloadOptions(
+                // Without a host-given fetcher the configuration is fetched the ordinary way (.9).
+                Task<string> trafficFetch = (subscriptionFetcher ?? ((address, options, _, token) => FetchOrdinarySubscriptionAsync(address, options, token)))(new Uri(subAddress, UriKind.Absolute), new SubscriptionDownloadOptions(
                     subscriptionHeaders, ClientVersion, null,
                     nextSourceGeneration || APIVersion is null ? IPMode : null,
                     Settings is { UserAgentMode: UserAgentMode.Disabled } ? "" : null,
@@ -561,7 +564,6 @@ public sealed partial class ClientController
                     serviceOpaque,
                     nextSourceGeneration ? APIVersion : null), flowCap, trafficCancellation.Token);
                 StoredProfile? trafficCandidate = null;
-                string? source;
                 bool explicitRefresh = false;
                 long downloadLease = 0;
                 CancellationToken queued = CancellationToken.None;
@@ -575,7 +577,7 @@ public sealed partial class ClientController
                     }
                     else
                     {
-                        string deviceReplyPath = AppState.StatePath("active-device.json");
+                        string deviceReplyPath = Path.Combine(directory, "active-device.json");
                         string? deviceCredential = null;
                         string? deviceExpiry = null;
                         // The device reply file is optional. A missing, unreadable or malformed

@@ -18,7 +18,7 @@ using IONetworkInformation = System.Net.NetworkInformation;
 namespace Dordator.Client.Runtime;
 
 // Node detection: option limits, scope checks, stage publication and cancellation (moved verbatim
-// out of ClientController.7.cs; what stayed there is out of the build).
+// out of ClientController.7.cs).
 public sealed partial class ClientController : IClientController, IAsyncDisposable
 {
     internal static NodeDetectionOptions ValidateNodeDetectionOptions(NodeDetectionOptions options)

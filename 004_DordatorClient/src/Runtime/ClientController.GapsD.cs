@@ -23,13 +23,14 @@ public sealed partial class ClientController
                 await LeaveAccountAsync(true, ct);
                 return;
             case ClientAction.Login:
-                await LoginAccountAsync(await RequireBackendAsync(ct), request, ct);
+                // The window's sign-in (e-mail in Text, password in Secret, remembering in Flag).
+                await SignInAsync(await RequireBackendAsync(ct), request, ct);
                 return;
             case ClientAction.Logout:
                 await LeaveAccountAsync(false, ct);
                 return;
             case ClientAction.SendEmailCode:
-                await SendEmailCodeAsync(await RequireBackendAsync(ct), request, ct);
+                await SendEmailCodeAsync(request, await RequireBackendAsync(ct), ct);
                 return;
             case ClientAction.LoadAuthenticationOptions:
                 await LoadAuthenticationOptionsAsync(await RequireBackendAsync(ct), ct);
@@ -98,6 +99,8 @@ public sealed partial class ClientController
                 CancelProfileRefresh(request.Id);
                 return;
             case ClientAction.Connect:
+                // The window's "ordinary proxy once" start (.10).
+                if (request.OrdinaryProxyOnce) { await ConnectOrdinaryOnceAsync(ct); return; }
                 await ConnectInternalAsync(null, null, null, ct, explicitConnect: true);
                 return;
             case ClientAction.SelectNode:
@@ -167,7 +170,9 @@ public sealed partial class ClientController
                 await MutateTicketAsync(TicketMutationKind.Close, null, long.Parse(request.Id ?? string.Empty), await RequireSessionAsync(ct), ct);
                 return;
             case ClientAction.LoadCommissionState:
-                await LoadCommissionStateAsync(await RequireSessionAsync(ct), ct);
+                // .35 LoadCommissionsAsync loads what the commission window reads (balance,
+                // withdrawal options, the last mutation's refresh).
+                await LoadCommissionsAsync(await RequireSessionAsync(ct), ct);
                 return;
             case ClientAction.TransferCommission:
                 await TransferCommissionAsync(await RequireSessionAsync(ct), ct, request.Text ?? string.Empty);

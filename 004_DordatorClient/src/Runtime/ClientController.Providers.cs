@@ -602,7 +602,7 @@ public sealed partial class ClientController
                     Snapshot.Rewrite,
                     ownsConnection,
                     cancellationToken: ct);
-            await backend!.WithAppRequestFenceAsync(
+            await ManagedClient.WithAppRequestFenceAsync(
                 fence,
                 async () =>
                 {

@@ -210,6 +210,7 @@ public sealed partial class ClientController
         lock (recoveryGate)
         {
             ct.ThrowIfCancellationRequested(); recovery.ConnectionSucceeded();
+            successfulConnection = Volatile.Read(ref connectionGeneration);
             if (Snapshot.RecoveryWaiting)
             {
                 Set(Snapshot with { RecoveryWaiting = false }, false);

@@ -26,21 +26,21 @@ public sealed partial class ClientController
     {
         if (prepareDefaultGeo)
         {
-            await Runtime.PreparePortableDefaultGeoAsync(profile,settings,CheckDefaultGeoPreparationScope,ct);
+            await PreparePortableDefaultGeoAsync(profile,settings,CheckDefaultGeoPreparationScope,ct);
         }
         else
         {
-            await Runtime.PortableDefaultGeoIdsAsync(profile,settings,CheckDefaultGeoPreparationScope,ct);
+            await PortableDefaultGeoIdsAsync(profile,settings,CheckDefaultGeoPreparationScope,ct);
         }
         var validation = await runtimeValidation!.ForProfileSaveAsync(
             profile,
             ConfigurationDirectory,
             settings,
             effects => RuntimeValidationFactory.SaveCurrentState(
-                audit!,
+                fieldAuditRunner,
                 updaterProfilePath,
                 rewrite,
-                new RewriteState(new RewriteUserPreference(settings.RewriteEnabled,settings.RewriteTunInterface,settings.RewriteExternalController,settings.RewriteAllowUdp,settings.RewriteDisableQuic,settings.RewriteResourceMirror,settings.RewriteCustomGeoSite,settings.RewriteCustomGeoIp,settings.RewriteCustomMmdb),settings.Controller,savedControllerRewriteSnapshot,savedMixedRewriteSnapshot,rewrite.StoredPreferenceWasSemanticallyRepaired),
+                new RewriteState(new RewriteUserPreference(Snapshot.Rewrite.Enabled,settings.TunEnabled,settings.ControllerPort is not null,Snapshot.Rewrite.AllowUdp,Snapshot.Rewrite.DisableQuic,Snapshot.Rewrite.ResourceMirror,Snapshot.Rewrite.CustomGeoSite,Snapshot.Rewrite.CustomGeoIp,Snapshot.Rewrite.CustomMmdb),settings.ControllerPort,savedControllerRewriteSnapshot,savedMixedRewriteSnapshot,rewrite.StoredPreferenceWasSemanticallyRepaired),
                 RuntimeProcess.ReadinessProjector(backend!, clashApi!),
                 RuntimeProcess.CurrentMaintainedToolsState(backend!, clashApi!),
                 preparedConfiguration == null
@@ -80,7 +80,7 @@ public sealed partial class ClientController
                 profile,
                 validationSession:runtimeValidation.Session,
                 ct: ct);
-            await Runtime.PreparePortableDefaultGeoAsync(
+            await PreparePortableDefaultGeoAsync(
                 profile,
                 settings,
                 scopes => geoData.PrepareAsync(
@@ -91,7 +91,7 @@ public sealed partial class ClientController
                     scopes,
                     ct),
                 ct);
-            var warnings=Runtime.GeoAssetWarnings(ct);
+            var warnings=GeoAssetWarnings(ct);
             warnings.AddRange(candidateSupport);
             var replayStates = await RuntimeValidationInputs.ValidationInputStatesAsync(
                 profile,
@@ -101,8 +101,8 @@ public sealed partial class ClientController
                 definition,
                 configurations,
                 () => RuntimeValidationFactory.SaveCurrentState
-                    (audit!,updaterProfilePath,rewrite,
-                        new RewriteState(new RewriteUserPreference(settings.RewriteEnabled,settings.RewriteTunInterface,settings.RewriteExternalController,settings.RewriteAllowUdp,settings.RewriteDisableQuic,settings.RewriteResourceMirror,settings.RewriteCustomGeoSite,settings.RewriteCustomGeoIp,settings.RewriteCustomMmdb),settings.Controller,savedControllerRewriteSnapshot,savedMixedRewriteSnapshot,rewrite.StoredPreferenceWasSemanticallyRepaired),
+                    (fieldAuditRunner,updaterProfilePath,rewrite,
+                        new RewriteState(new RewriteUserPreference(Snapshot.Rewrite.Enabled,settings.TunEnabled,settings.ControllerPort is not null,Snapshot.Rewrite.AllowUdp,Snapshot.Rewrite.DisableQuic,Snapshot.Rewrite.ResourceMirror,Snapshot.Rewrite.CustomGeoSite,Snapshot.Rewrite.CustomGeoIp,Snapshot.Rewrite.CustomMmdb),settings.ControllerPort,savedControllerRewriteSnapshot,savedMixedRewriteSnapshot,rewrite.StoredPreferenceWasSemanticallyRepaired),
                         RuntimeProcess.ReadinessProjector(backend!, clashApi!),
                         RuntimeProcess.CurrentMaintainedToolsState(backend!, clashApi!),
                         new RuntimeValidationRenderState(
@@ -121,7 +121,7 @@ public sealed partial class ClientController
             SaveConfigurationValidationAccepted accepted =>
                 accepted with
                 {
-                    Warnings = Runtime.GeoAssetWarnings(ct)
+                    Warnings = GeoAssetWarnings(ct)
                 },
             _ => validation
         };
@@ -138,22 +138,22 @@ public sealed partial class ClientController
         CancellationToken ct)
     {
         checkScope();
-        var ids = await Runtime.PortableDefaultGeoIdsAsync(
+        var ids = await PortableDefaultGeoIdsAsync(
             candidates[0],
             settings,
             checkScope,
             ct);
-        await Runtime.PreparePortableDefaultGeoAsync(
+        await PreparePortableDefaultGeoAsync(
             candidates[0],
             settings,
             geoData!.PrepareAsync,
             ct);
         if (candidates.Length > 1 && ids.Length > 0)
         {
-            ClearClashAssetState();
-            ResourcesChanged();
+            clashApi?.InvalidateProxyReads();
+            InvalidateGeoResults();
             geoData.ClearRejectedPrepares();
-            await Runtime.PreparePortableDefaultGeoAsync(
+            await PreparePortableDefaultGeoAsync(
                 candidates[1],
                 settings,
                 scopes => geoData.PrepareAsync(scopes, ids, ct),
@@ -175,13 +175,13 @@ public sealed partial class ClientController
             return new GeoSaveScope();
         }
         var scopes = new List<(string[] Ids,GeoCacheScope Scope)>([
-            (Snapshot.GeoResources, geoData!.Scope(Snapshot.GeoResources))]);
+            (CurrentGeoResourceIds, geoData!.Scope(CurrentGeoResourceIds))]);
         var cleared = cachesClearedOnStartup.Contains(Snapshot.ProfileId);
         string[] defaults = rewrite.HasGeoRewrite
                     ? DefaultGeoResourceIds.ToArray()
                     : [];
         if (Runtime.ObservesDefaultGeoCache(defaults, cleared) &&
-            !Snapshot.GeoResources.SequenceEqual(defaults, StringComparer.Ordinal))
+            !CurrentGeoResourceIds.SequenceEqual(defaults, StringComparer.Ordinal))
         {
             scopes.Add((defaults, geoData.Scope(defaults)));
         }

@@ -254,11 +254,6 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
     private readonly object updateCancellationSync = new();
     private CancellationTokenSource? updateCancellation;
 
-    /// <summary>The announcement feed the window asks for (IClientController): GetAnnouncementsAsync
-    /// reads the panel's notices for the signed-in account.</summary>
-    public Task<IReadOnlyList<AnnouncementItem>> FetchAnnouncementsAsync(CancellationToken cancellationToken = default) =>
-        GetAnnouncementsAsync(cancellationToken);
-
     /// <summary>
     /// Login, deposit and logout move the authentication intent forward, which makes every captured
     /// ticket stale. A subscription refresh only cancels login node downloads and keeps the current
@@ -322,11 +317,6 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
     private static bool CredentialStorageFailure(Exception error) =>
         error is IOException or InvalidDataException or UnauthorizedAccessException or
             System.Security.Cryptography.CryptographicException or System.ComponentModel.Win32Exception or JsonException;
-
-    /// <summary>The sign-in that ClientAction.Login runs (SignInAsync), which reads the request as the
-    /// window sends it: the e-mail in Text, the password in Secret, remembering in Flag.</summary>
-    private Task<long> LoginAccountAsync(ManagedClient client, ClientRequest request, CancellationToken ct) =>
-        SignInAsync(client, request, ct);
 
     private async Task RestoreRememberedSessionCoreAsync(AuthenticationScope scope, CancellationToken ct)
     {
@@ -623,7 +613,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
 
         // An invite is required only for mode 1 (a sealed invite field). Registrations the site
         // processes by hand (display code 2) are made on the website, not here.
-        var options = new AuthenticationOptions(officialWebsite.AbsoluteUri, handProcessing, emailCode, inviteField == 1, []);
+        var options = new AuthenticationOptions(officialWebsite.AbsoluteUri, handProcessing, emailCode, inviteField == 1, []) { ImageCaptchaRequired = imageCode };
         Set(Snapshot with
         {
             AuthenticationOptions = options,
@@ -631,9 +621,6 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
         }, false);
         return options;
     }
-
-    private Task SendEmailCodeAsync(ManagedClient client, ClientRequest request, CancellationToken ct) =>
-        SendEmailCodeAsync(request, client, ct);
 
     /// <summary>
     /// Only the listed billing period codes (BillingPeriods) are accepted. Any other value throws
@@ -736,5 +723,129 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
 
         // Node sources are needed only when the configuration carries no inline managed nodes.
         return !ProfilePreparation.HasInlineManagedNodes(configuration);
+    }
+
+    private async Task<long> LoginAccountAsync(ManagedClient client, ClientRequest request, CancellationToken ct)
+    {
+        var publicAddress = request.Text ?? throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.avZ()));
+        LoginIdentifierKind identifierKind = LoginIdentity.Classify(publicAddress);
+        if (identifierKind == LoginIdentifierKind.Unknown)
+        {
+            throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.awa()));
+        }
+
+        string? indexCode = request.Find(baa.dli.awb());
+        string? imageCode = request.Find(baa.dli.awc());
+        if (string.IsNullOrWhiteSpace(request.VisibleImageCaptcha))
+        {
+            imageCode = null;
+        }
+
+        var options = Snapshot.AuthenticationOptions;
+        if (indexCode is not null && options?.ImageCaptchaRequired != true && options?.EmailCodeRequired != true)
+        {
+            throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.awd()));
+        }
+
+        if (options?.ImageCaptchaRequired == true && indexCode is null)
+        {
+            if (string.IsNullOrWhiteSpace(indexCode) ||
+                imageCode is not { Length: >=4 and <=6 } || !char.IsAsciiDigit(imageCode[0]))
+            {
+                throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.awe()));
+            }
+        }
+        if (options?.EmailCodeRequired == true && request.Find(baa.dli.awf()) is { } emailCode &&
+            string.IsNullOrWhiteSpace(emailCode))
+        {
+            throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.awg()));
+        }
+        long visibleIntent = request.VisibleIntent;
+        // The intent is rotated before the scope is captured. The scope therefore carries the new
+        // ticket, and any login or refresh already in flight sees a mismatch and abandons its
+        // writes.
+        long ticket = InvalidateAuthenticationIntent(ClientAction.Login);
+        var scope = CaptureAuthentication(client);
+        PanelSession result;
+        try {
+            // The caller token is linked with controller shutdown. A cancellation caused by
+            // shutdown is rethrown against the caller token so that callers see their own token on
+            // the exception.
+            using var operationCancellation = CancellationTokenSource.CreateLinkedTokenSource(ct, stopping.Token); var operationToken = operationCancellation.Token;
+            CheckAuthentication(scope, operationToken);
+            result = await client.LoginAsync(publicAddress, request.Secret ?? "", operationToken).ConfigureAwait(false);
+            CheckAuthentication(scope, operationToken);
+        } catch (OperationCanceledException cancelled) when (cancelled.CancellationToken == stopping.Token) {
+            throw new OperationCanceledException(cancelled.Message, cancelled, ct);
+        }
+        // Remembering is only attempted when the request came from a visible sign-in (intent
+        // greater than zero). A background or automated login counts as remembered without
+        // touching credential storage.
+        bool remember = visibleIntent <= 0 || await PersistSessionChoiceCoreAsync(scope, result, true, ct, client).ConfigureAwait(false) is { } choice && (choice == RememberResult.Saved || choice == RememberResult.Cleared);
+        // A newer authentication change has won the race. When only the account identity moved,
+        // the server session just created is logged out so it does not linger. A failed logout is
+        // ignored because the result is discarded anyway.
+        if (!AuthenticationIsCurrent(scope))
+        {
+            if (AuthenticationIsCurrent(scope with { AccountIdentity = Snapshot.AutomationAccountIdentity }))
+            {
+                try { await client.LogoutAsync(CancellationToken.None).ConfigureAwait(false); }
+                catch (OperationCanceledException) { }
+            }
+            throw new OperationCanceledException(baa.dli.avW(), ct);
+        }
+        accountSession = result;
+        backendScope ??= client.GatewayBinding;
+        // Remembering could not be saved, so stale remembered material is cleared. A later launch
+        // must not restore a session that this sign-in chose not to keep.
+        if (!remember)
+        {
+            await DisableRememberingAsync(scope, client).ConfigureAwait(false);
+        }
+        // Clearing remembered material awaits storage, so the scope is checked again before the
+        // remember flag is published.
+        if (!AuthenticationIsCurrent(scope))
+        {
+            throw new OperationCanceledException(baa.dli.avW(), ct);
+        }
+        rememberCurrentSession = remember;
+        return ticket;
+    }
+
+    private async Task SendEmailCodeAsync(ManagedClient client, ClientRequest request, CancellationToken ct)
+    {
+        string address = Required(request.Text ?? "", baa.dli.axi());
+        try
+        {
+            await client.SendVerificationAsync(address, request.Flag, null, ct).ConfigureAwait(false);
+        }
+        catch (PanelRequestException)
+        {
+            throw;
+        }
+        catch (HttpRequestException error)
+        {
+            throw new PanelRequestException(PanelFailureKind.Network, baa.dli.axj(), error, retryable: true);
+        }
+        catch (TimeoutException error)
+        {
+            throw new PanelRequestException(PanelFailureKind.Network, baa.dli.axk(), error, retryable: true);
+        }
+        catch (InvalidDataException error)
+        {
+            throw new PanelRequestException(PanelFailureKind.Service, baa.dli.axl(), error);
+        }
+        catch (JsonException error)
+        {
+            throw new PanelRequestException(PanelFailureKind.Service, baa.dli.axl(), error);
+        }
+        catch (BackendException error) when (error.Kind == BackendErrorKind.Response)
+        {
+            throw new PanelRequestException(PanelFailureKind.Service, baa.dli.axl(), error);
+        }
+        catch (BackendException error)
+        {
+            throw new PanelRequestException(PanelFailureKind.Service, baa.dli.axm(error.Message), error, retryable: error.RetryAt is not null || error.Kind == BackendErrorKind.Transport);
+        }
     }
 }

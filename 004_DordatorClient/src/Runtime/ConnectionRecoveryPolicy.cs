@@ -209,6 +209,24 @@ internal sealed class ConnectionRecoveryPolicy
         if (activeAttemptTicket is not { } ticket) return false;
         return !RecoveryAttemptFailed(ticket, state != RuntimeReconnectState.Released);
     }
+    /// <summary>
+    /// Starts a manual connect on the ordinary route as the running attempt; refused while another
+    /// attempt runs. A client that does not own a connection asks for one first.
+    /// </summary>
+    public bool BeginManualOrdinary(bool ownsConnection)
+    {
+        if (activeAttemptTicket.HasValue) return false;
+        if (!ownsConnection) ConnectionRequested();
+        activeAttemptTicket = generation;
+        return true;
+    }
+    /// <summary>The attempt that is running now.</summary>
+    public ConnectionRecoveryScope AttemptScope => new(activeAttemptTicket ?? -1);
+    /// <summary>Ends the attempt of <paramref name="scope"/> if it is still the running one.</summary>
+    public void Finish(ConnectionRecoveryScope scope)
+    {
+        if (activeAttemptTicket == scope.Ticket) activeAttemptTicket = null;
+    }
     private void Invalidate()
     {
         generation++;

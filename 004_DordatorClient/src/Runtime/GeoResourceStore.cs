@@ -22,6 +22,8 @@ internal sealed class GeoResourceStore : IDisposable
     internal GeoResourceStore(string directory) => root = Path.Combine(Path.GetFullPath(directory), "geo-resources");
 
     private string MetadataPath => Path.Combine(root, "selections.json");
+    /// <summary>The selections file, which a save holds open to see that the store did not move.</summary>
+    internal string MetadataFile => MetadataPath;
     private string AssetPath(Guid id) => Path.Combine(root, id.ToString("N") + ".bin");
     private string StagedPath(Guid id) => AssetPath(id) + ".staged";
 

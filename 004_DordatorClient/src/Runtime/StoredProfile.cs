@@ -34,6 +34,22 @@ public sealed record StoredProfile(
     /// <summary>The profile's private resource folder. Not serialized.</summary>
     [System.Text.Json.Serialization.JsonIgnore]
     public string? FileResourceDirectory { get; init; }
+    // A managed account's downloaded configuration (ClientController.AccountRuntime); none is stored.
+    /// <summary>The account subscription state the download was prepared under.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    internal AccountSubscriptionState? AccountState { get; init; }
+    /// <summary>The account the downloaded configuration says it belongs to.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    internal string? ObservedAccountName { get; init; }
+    /// <summary>The token the configuration's source carries; none when it has no package source.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    internal string? OpaqueToken { get; init; }
+    /// <summary>The account the profile was built for.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    internal string? AccountName { get; init; }
+    /// <summary>The traffic each source of the configuration reports.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    internal IReadOnlyList<SubscriptionSourceView> SourceViews { get; init; } = [];
 
     /// <summary>
     /// Prints only the id and the managed flag, leaving content out of logs.

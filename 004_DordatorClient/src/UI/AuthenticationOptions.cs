@@ -11,4 +11,8 @@ public sealed record AuthenticationOptions(
     bool RequiresWebRegistration,
     bool EmailCodeRequired,
     bool InviteRequired,
-    IReadOnlyList<string> EmailSuffixes);
+    IReadOnlyList<string> EmailSuffixes)
+{
+    /// <summary>The panel's form asks for an image captcha.</summary>
+    public bool ImageCaptchaRequired { get; init; }
+}

@@ -140,6 +140,8 @@ public enum ClientAction
     PreviewDirectHostOperation,
     OpenEditorDocument,
     SaveEditorDocument,
+    // Named by the account section (ClientController.7 LoadAccountSectionAsync): probe one provider.
+    ProbeProvider,
 
     // The view model names these actions by these names.
     LoginGuest = EnterGuest,

@@ -64,6 +64,17 @@ public sealed record ClientRequest(
     internal bool IsUnsavedUiSave { get; init; }
     /// <summary>Verify the rewrite engine once the settings are applied.</summary>
     internal bool StartRewriteVerification { get; init; }
+    /// <summary>A sign-in form's further fields (an image captcha, an e-mail code), by the panel's
+    /// field name.</summary>
+    internal IReadOnlyDictionary<string, string>? Fields { get; init; }
+    /// <summary>The image captcha the window showed with the form; an answer without one is dropped.</summary>
+    internal string? VisibleImageCaptcha { get; init; }
+    /// <summary>The intent ticket of a sign-in the user started in the window; 0 for one started in
+    /// the background.</summary>
+    internal long VisibleIntent { get; init; }
+
+    /// <summary>The form field of that name, or null when the request does not carry it.</summary>
+    internal string? Find(string field) => Fields?.GetValueOrDefault(field);
 
     /// <summary>
     /// Only the action appears in the text, so payloads such as Secret or ImageData stay out of

@@ -125,4 +125,27 @@ public sealed record ClientSettings
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public int? GeoUpdateInterval { get; init; }
+    /// <summary>How the advanced controls are offered (an administrator may hide them).</summary>
+    public AdvancedControlAccessMode AdvancedControlAccess { get; init; }
+    /// <summary>Automatic updates are locked on by an administrator's policy.</summary>
+    public bool LockedAutomaticUpdate { get; init; }
+    /// <summary>Whether subscription downloads send the client's user agent.</summary>
+    public UserAgentMode UserAgentMode { get; init; }
+    /// <summary>Subscription downloads ask for the compatible configuration form.</summary>
+    public bool CompatibilityMode { get; init; }
+}
+
+/// <summary>How the advanced controls are offered.</summary>
+public enum AdvancedControlAccessMode
+{
+    Visible,
+    Verification,
+    Hidden
+}
+
+/// <summary>Whether subscription downloads send the client's user agent.</summary>
+public enum UserAgentMode
+{
+    Enabled,
+    Disabled
 }

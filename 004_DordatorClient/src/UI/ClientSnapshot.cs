@@ -122,6 +122,8 @@ public sealed record ClientSnapshot
     /// <summary>The run whose status is shown, and that status (see ApplyExecutionStatus).</summary>
     internal Guid? ExecutionRunId { get; init; }
     internal ExecutionState? ExecutionState { get; init; }
+    /// <summary>The account section's providers, as their last probe (ClientAction.ProbeProvider) left them.</summary>
+    public IReadOnlyList<ProviderItem> Providers { get; init; } = [];
     /// <summary>The snapshot with the run's status taken in; no status leaves it as it is.</summary>
     internal static ClientSnapshot ApplyExecutionStatus(ClientSnapshot snapshot, Execution.AccountStatus? status) =>
         status is null ? snapshot : snapshot with { ExecutionRunId = status.RunId, ExecutionState = status.State };
@@ -265,6 +267,12 @@ public sealed record ClientSnapshot
     public string RewriteCacheMessage { get; init; }
     /// <summary>Why the rewrite route runs degraded, when it does.</summary>
     public string? RewriteBypassedReason { get; init; }
+    /// <summary>The note that the system proxy was put back, shown until the core is replaced.</summary>
+    public string? SystemProxyRestoredMessage { get; init; }
+    /// <summary>The configuration revision the running core was last live-applied with.</summary>
+    internal string? RuntimeCoreRevision { get; init; }
+    /// <summary>Core inputs that differ between the settings and what the running core took live.</summary>
+    internal Dordator.Client.Runtime.CoreRuntimeDifferences RuntimeDifferences { get; init; }
     public ScriptNotificationSnapshot ScriptNotifications { get; init; } = ScriptNotificationSnapshot.Empty;
     public long ScriptNotificationDroppedCount { get; init; }
     // The account and purchase workspace (ClientController.3.cs): the registration step's busy
@@ -305,4 +313,35 @@ public sealed record ClientSnapshot
     public bool RequirePortalTwoFactor { get; init; }
     /// <summary>The proxy runs on the account's private nodes only (its own, not the panel's shared ones).</summary>
     public bool IsPrivateProxyScope { get; init; }
+    // The signed-in account as the account refresh (ClientController.AccountRuntime) shows it.
+    public long? BalanceCents { get; init; }
+    public string? ExpiryTime { get; init; }
+    public long? UploadBytes { get; init; }
+    public long? DownloadBytes { get; init; }
+    public long? TrafficTotalBytes { get; init; }
+    public DateTimeOffset? TrafficUpdatedAt { get; init; }
+    /// <summary>The session's account summary without its tokens (PanelSession.SafeSummary).</summary>
+    public string? Account { get; init; }
+    /// <summary>The operator's page facts read with the account.</summary>
+    public OperatorPage? Operator { get; init; }
+    public string? DomesticUrl { get; init; }
+    public string? OverseasUrl { get; init; }
+    public IReadOnlyList<string> ConfigurationHelpers { get; init; } = [];
+    public int? DeviceLimit { get; init; }
+    public string? ConfigurationNotice { get; init; }
+    public string? AnnouncementCommandLabelBalanceRaw { get; init; }
+    public string? AnnouncementCommandLabelBalanceMirror { get; init; }
+    public string? AnnouncementCommandLabelBalanceList { get; init; }
+    /// <summary>Balance, plan and traffic of the account as one comparable text each.</summary>
+    public string? AccessAccountBalance { get; init; }
+    public string? AccessAccountPlan { get; init; }
+    public string? AccessAccountSurplus { get; init; }
+    /// <summary>The account the downloaded configuration names, and the session's account name.</summary>
+    public string? AccountKey { get; init; }
+    public string AccountIdentity { get; init; } = "";
+    public string? ManagedLatestVersion { get; init; }
+    /// <summary>The nodes chosen per group; a node-selection reset empties it.</summary>
+    public IReadOnlyList<string> ActiveNodes { get; init; } = [];
+    /// <summary>The traffic each source of the account's configuration reports.</summary>
+    public IReadOnlyList<SubscriptionSourceView> SourceViews { get; init; } = [];
 }

@@ -14,6 +14,48 @@ public sealed record ProfileTransform
 
 public sealed record SubscriptionDownloadOptions
 {
+    public SubscriptionDownloadOptions()
+    {
+    }
+
+    /// <summary>
+    /// A managed account's download (ClientController.AccountRuntime): the request headers and the
+    /// client facts the configuration address is asked with. None of them is stored.
+    /// </summary>
+    internal SubscriptionDownloadOptions(RequestHeaders headers, string clientVersion, string? proxy, string? ipMode,
+        string? userAgent, bool? compatibility, string deviceId, string deviceName, string deviceModel,
+        string operatingSystem, bool managed, string configurationToken, string? apiVersion)
+    {
+        Headers = headers;
+        ClientVersion = clientVersion;
+        Proxy = proxy;
+        IpMode = ipMode;
+        UserAgent = userAgent;
+        Compatibility = compatibility;
+        DeviceId = deviceId;
+        DeviceName = deviceName;
+        DeviceModel = deviceModel;
+        OperatingSystem = operatingSystem;
+        Managed = managed;
+        ConfigurationToken = configurationToken;
+        ApiVersion = apiVersion;
+    }
+
+    [JsonIgnore] internal RequestHeaders? Headers { get; init; }
+    [JsonIgnore] internal string? ClientVersion { get; init; }
+    [JsonIgnore] internal string? Proxy { get; init; }
+    [JsonIgnore] internal string? IpMode { get; init; }
+    /// <summary>The user agent to send; empty sends none, null the default.</summary>
+    [JsonIgnore] internal string? UserAgent { get; init; }
+    [JsonIgnore] internal bool? Compatibility { get; init; }
+    [JsonIgnore] internal string? DeviceId { get; init; }
+    [JsonIgnore] internal string? DeviceName { get; init; }
+    [JsonIgnore] internal string? DeviceModel { get; init; }
+    [JsonIgnore] internal string? OperatingSystem { get; init; }
+    [JsonIgnore] internal bool Managed { get; init; }
+    [JsonIgnore] internal string? ConfigurationToken { get; init; }
+    [JsonIgnore] internal string? ApiVersion { get; init; }
+
     public double TimeoutSeconds { get; init; } = 30;
 
     public bool UseFallback { get; init; } = true;
