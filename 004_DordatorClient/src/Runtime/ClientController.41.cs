@@ -47,19 +47,22 @@ namespace Dordator.Client.Runtime
 			lastUpload = upload;
 			lastDownload = download;
 			requestRoutes.Journal.ObserveConnections(data["a6b95778f3d4e9b8"] as JsonArray);
-			ConnectionItem[] connections = ((data["a6b95778f3d4e9b8"] as JsonArray) ?? new JsonArray()).OfType<JsonObject>().Select(static c =>
-			{
-				var md = c["0fc0ebbb2d9e417072b57ea42daefca7"] as JsonObject;
-				var destination = md?["29ae5b667964c2910e23b92e4138988f"]?.ToString() ?? "";
-				if (destination.Length is 0) destination = md?["interner1"]?.ToString() ?? "";
-				var source = FirstText(md?["0546dc563a4142d8079bbbbd84f74e1c"], md?["lTtye7"]);
-				var remoteEndpoint = c["md95s5e6"]?.ToString() ?? "";
-				var remoteAddress = FirstText(md?["interner1"], md?["md95s5e6_58c59a"]);
-				var localAddress = c["2f3a69690ae04dfbfb96bb166b98d20e"]?.ToString() ?? "";
-				if (c["02a99c8e91f86591c165445619bbae39"] is not JsonArray protocols) protocols = new JsonArray();
-				return new ConnectionItem(remoteEndpoint, destination, remoteAddress, localAddress, string.Join("ca52f312cb7a12ab", protocols.Select(static x => x?.ToString())), FormatBytes(c["02a99c8e91f86591c165445619bbae39"]?.GetValue<long>() ?? 0), FormatBytes(c["bc2c9f1c9b5e9357c151eef6f89b6bbf"]?.GetValue<long>() ?? 0)) { Network = md?["61b65fc35384b94a4baf5153f7f8607b"]?.ToString() ?? "", Source = source, RulePayload = c["4651b17e49c2ae19"]?.ToString() ?? "" };
-			}).ToArray();
+			ConnectionItem[] connections = ((data["a6b95778f3d4e9b8"] as JsonArray) ?? new JsonArray()).OfType<JsonObject>().Select(ConnectionItemFrom).ToArray();
 			Set(Snapshot with { Connections = connections, UploadRate = uploadRate, DownloadRate = downloadRate, UploadTotal = FormatBytes(upload), DownloadTotal = FormatBytes(download), TransferTotal = FormatBytes(upload + download), Notice = WithoutCoreStatisticsNotice(Snapshot.Notice) });
+		}
+
+		/// <summary>One connection row of the service's Connections reply.</summary>
+		internal static ConnectionItem ConnectionItemFrom(JsonObject c)
+		{
+			var md = c["0fc0ebbb2d9e417072b57ea42daefca7"] as JsonObject;
+			var destination = md?["29ae5b667964c2910e23b92e4138988f"]?.ToString() ?? "";
+			if (destination.Length is 0) destination = md?["interner1"]?.ToString() ?? "";
+			var source = FirstText(md?["0546dc563a4142d8079bbbbd84f74e1c"], md?["lTtye7"]);
+			var remoteEndpoint = c["md95s5e6"]?.ToString() ?? "";
+			var remoteAddress = FirstText(md?["interner1"], md?["md95s5e6_58c59a"]);
+			var localAddress = c["2f3a69690ae04dfbfb96bb166b98d20e"]?.ToString() ?? "";
+			if (c["02a99c8e91f86591c165445619bbae39"] is not JsonArray protocols) protocols = new JsonArray();
+			return new ConnectionItem(remoteEndpoint, destination, remoteAddress, localAddress, string.Join("ca52f312cb7a12ab", protocols.Select(static x => x?.ToString())), FormatBytes(c["02a99c8e91f86591c165445619bbae39"]?.GetValue<long>() ?? 0), FormatBytes(c["bc2c9f1c9b5e9357c151eef6f89b6bbf"]?.GetValue<long>() ?? 0)) { SentBytes = c["02a99c8e91f86591c165445619bbae39"]?.GetValue<long>() ?? 0, ReceivedBytes = c["bc2c9f1c9b5e9357c151eef6f89b6bbf"]?.GetValue<long>() ?? 0, Network = md?["61b65fc35384b94a4baf5153f7f8607b"]?.ToString() ?? "", Source = source, RulePayload = c["4651b17e49c2ae19"]?.ToString() ?? "" };
 		}
 
 		/// <summary>

@@ -20,12 +20,8 @@ using Dordator.Shared;
 
 namespace Dordator.Client.Runtime;
 
-// Out of the build (Dordator.Client.csproj, the group "written against a runtime that exists nowhere").
 // Moved verbatim out of ClientController.cs: the account refresh, the coupon check, the order and the
-// startup configuration load, written against a panel API (ManagedClient.Accounts/Operator, AccountApi,
-// OperatorConfiguration, CouponQuote, CheckoutReceipt, QrCodeImage, PaymentPresentation) and session,
-// snapshot and repository members that no file has. Their jobs are done by the members of the same
-// names in ClientController.GapsH.cs, on the flat ManagedClient.
+// startup configuration load (the panel's Accounts/Operator reads: Backend/ManagedClient.LeftA2.cs).
 public sealed partial class ClientController
 {
     private async Task VerifyPurchaseCouponAsync(ClientRequest request, PanelSession session, CancellationToken ct)

@@ -14,10 +14,8 @@ using T = Dordator.Client.Localization.L;
 
 namespace Dordator.Client.Runtime;
 
-// Moved verbatim out of ClientController.3.cs: the members of .3 that
-// compile on the project's own types. .3 keeps only the account/purchase workspace written against a
-// runtime that exists nowhere; the members of the same names in ClientController.GapsH.cs hand its
-// jobs to the working twins.
+// Moved verbatim out of ClientController.3.cs: members of .3 on the project's own types; .3 keeps
+// the account/purchase workspace.
 public sealed partial class ClientController : IClientController, IAsyncDisposable
 {
     /// <summary>

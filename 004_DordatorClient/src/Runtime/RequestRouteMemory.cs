@@ -68,5 +68,18 @@ internal sealed class RequestRouteMemory
         }
     }
 
+    /// <summary>
+    /// The memory once a profile is stored under a new Id (ClientController.CommitProfileEditAsync).
+    /// Routes are remembered by origin and local port, not by profile, so they carry over as they
+    /// are: the same memory.
+    /// </summary>
+    internal RequestRouteMemory Replaced(string profileId) => this;
+
+    /// <summary>
+    /// The memory once a profile is removed: nothing here is keyed by profile, so the routes the
+    /// remaining profiles share stay as they are.
+    /// </summary>
+    internal RequestRouteMemory Removed(string profileId) => this;
+
     private readonly record struct Origin(string Scheme, string Host, int Port, int? LocalPort);
 }

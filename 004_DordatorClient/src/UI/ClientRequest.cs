@@ -73,6 +73,9 @@ public sealed record ClientRequest(
     /// the background.</summary>
     internal long VisibleIntent { get; init; }
 
+    /// <summary>The configuration-edit kind of the request, read from Action (ClientRequestKinds.Of).</summary>
+    internal ClientRequestKind Kind => ClientRequestKinds.Of(this);
+
     /// <summary>The form field of that name, or null when the request does not carry it.</summary>
     internal string? Find(string field) => Fields?.GetValueOrDefault(field);
 

@@ -99,6 +99,11 @@ public sealed record ConnectionItem(
     /// <summary>The process that opened the connection, where the core reports it.</summary>
     public string ProcessName { get; init; } = "";
 
+    /// <summary>Bytes sent and received so far, from which the connection monitor derives rates.</summary>
+    public long SentBytes { get; init; }
+
+    public long ReceivedBytes { get; init; }
+
     public string ProcessPath { get; init; } = "";
 
     /// <summary>The connection search reads the destination and the chain under these names.</summary>

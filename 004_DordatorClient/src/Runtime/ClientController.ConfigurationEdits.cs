@@ -1,6 +1,5 @@
-// A job of the first commit whose body is written against code that no file of the project holds
-// yet (see the csproj comment beside this file); it is built with -p:WithLeftOut=true while that is
-// written, and ClientController.GapsL.cs holds the member that does the job until then.
+// The configuration editor's jobs: ExecuteConfigurationEditAsync and CommitProfileEditAsync
+// (moved out of ClientController.4.cs).
 namespace Dordator.Client.Runtime;
 
 using Dordator.Client.Backend;
@@ -27,7 +26,7 @@ public sealed partial class ClientController
 		// published, so the field audit runner is only reached once a published configuration
 		// exists.
 		ConfigurationHelperKind? helper = KnownConfigurationHelper(request.Kind) ??
-			(!Snapshot.HasPublishedConfigurationConfig &&
+			(Snapshot.Operator is null &&
 			 request.Kind == ClientRequestKind.ConfigurationSemanticDryRun ? ConfigurationHelperKind.SemanticValidation : null);
 		if (helper is not null)
 		{
@@ -37,37 +36,37 @@ public sealed partial class ClientController
 
 		await (Task)(request.Kind switch
 		{
-			ClientRequestKind.LoadProfileEditor => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.RenameProfileFolder => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.DeleteProfileFolder => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.RequestProfileSwitch => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.ConfirmProfileSwitch => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.ExportProfileFolder => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.UndoProfileEdits => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.RedoProfileEdits => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.SwitchProfileEditorDocument => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.CloseProfileEditorDocument => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.PreviewManagedNodeChanges => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.ClearProfileImportResult => ExecuteProfileEditorCommandAsync(request),
-			ClientRequestKind.ReloadProfileEditor => ExecuteProfileEditorCommandAsync(request),
+			ClientRequestKind.LoadProfileEditor => EditConfigurationAsync(request, ct),
+			ClientRequestKind.RenameProfileFolder => EditConfigurationAsync(request, ct),
+			ClientRequestKind.DeleteProfileFolder => EditConfigurationAsync(request, ct),
+			ClientRequestKind.RequestProfileSwitch => EditConfigurationAsync(request, ct),
+			ClientRequestKind.ConfirmProfileSwitch => EditConfigurationAsync(request, ct),
+			ClientRequestKind.ExportProfileFolder => EditConfigurationAsync(request, ct),
+			ClientRequestKind.UndoProfileEdits => EditConfigurationAsync(request, ct),
+			ClientRequestKind.RedoProfileEdits => EditConfigurationAsync(request, ct),
+			ClientRequestKind.SwitchProfileEditorDocument => EditConfigurationAsync(request, ct),
+			ClientRequestKind.CloseProfileEditorDocument => EditConfigurationAsync(request, ct),
+			ClientRequestKind.PreviewManagedNodeChanges => EditConfigurationAsync(request, ct),
+			ClientRequestKind.ClearProfileImportResult => EditConfigurationAsync(request, ct),
+			ClientRequestKind.ReloadProfileEditor => EditConfigurationAsync(request, ct),
 			ClientRequestKind.InspectConfigurationField => ExecuteFieldAuditAsync(request, selected, ct),
 			ClientRequestKind.ConfigurationFieldAudit => ExecuteFieldAuditAsync(request, selected, ct),
 			ClientRequestKind.ConfigurationSemanticValidate => ExecuteFieldAuditAsync(request, selected, ct),
 			ClientRequestKind.ConfigurationSemanticDryRun => ExecuteFieldAuditAsync(request, selected, ct),
 			ClientRequestKind.ValidateConfigurationSemantics => ExecuteFieldAuditAsync(request, selected, ct),
-			ClientRequestKind.AddEditableNode => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.UpdateEditableNode => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.DeleteEditableNode => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.SaveEditableNodes => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.AddProfileChain => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.UpdateProfileChain => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.DeleteProfileChain => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.SaveProfileChains => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.PreviewProfileChain => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.EditConfigurationDocument => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.SaveConfigurationDocument => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.SaveNodeMetadataMigrationDraft => ExecuteConfigurationMutationAsync(request, selected, ct),
-			ClientRequestKind.ClearNodeMetadataMigrationDraft => ExecuteConfigurationMutationAsync(request, selected, ct),
+			ClientRequestKind.AddEditableNode => EditConfigurationAsync(request, ct),
+			ClientRequestKind.UpdateEditableNode => EditConfigurationAsync(request, ct),
+			ClientRequestKind.DeleteEditableNode => EditConfigurationAsync(request, ct),
+			ClientRequestKind.SaveEditableNodes => EditConfigurationAsync(request, ct),
+			ClientRequestKind.AddProfileChain => EditConfigurationAsync(request, ct),
+			ClientRequestKind.UpdateProfileChain => EditConfigurationAsync(request, ct),
+			ClientRequestKind.DeleteProfileChain => EditConfigurationAsync(request, ct),
+			ClientRequestKind.SaveProfileChains => EditConfigurationAsync(request, ct),
+			ClientRequestKind.PreviewProfileChain => EditConfigurationAsync(request, ct),
+			ClientRequestKind.EditConfigurationDocument => EditConfigurationAsync(request, ct),
+			ClientRequestKind.SaveConfigurationDocument => EditConfigurationAsync(request, ct),
+			ClientRequestKind.SaveNodeMetadataMigrationDraft => EditConfigurationAsync(request, ct),
+			ClientRequestKind.ClearNodeMetadataMigrationDraft => EditConfigurationAsync(request, ct),
 			_ => throw new InvalidOperationException("Unknown configuration edit request.")
 		});
 	}
@@ -88,20 +87,20 @@ public sealed partial class ClientController
 		// sequence because the repository keys profiles by Id.
 		if (prepared.Id == previous.Id)
 		{
-			StoredProfile saved = await repository.SaveAsync(prepared, ct);
+			StoredProfile saved = await StoreProfileEntryAsync(prepared, ct);
 			profiles.RemoveAll(p => p.Id == saved.Id);
 			profiles.Add(saved);
 		}
 		else
 		{
-			StoredProfile saved = await repository.CreateAsync(prepared, InheritedGroupMemberships(previous), ct);
+			StoredProfile saved = await CreateProfileEntryAsync(prepared, InheritedGroupMemberships(previous), ct);
 			// Route memory is moved to the new Id before the old profile is deleted, so lookups
 			// for either Id still resolve while the delete is pending.
 			RequestRouteMemory migratedRoutes = requestRoutes.Replaced(prepared.Id);
 			System.Threading.Interlocked.Exchange(ref routeMemory, migratedRoutes);
 			try
 			{
-				await repository.DeleteAsync(previous.Id, ct);
+				await DeleteProfileEntryAsync(previous.Id, saved, ct);
 			}
 			catch (Exception ex) when (ex is not OperationCanceledException)
 			{
@@ -114,18 +113,11 @@ public sealed partial class ClientController
 			System.Threading.Interlocked.Exchange(ref routeMemory, migratedRoutes.Removed(previous.Id));
 			// The selection check and the switch to the new Id happen under profileSelections, so
 			// a concurrent selection change cannot slip in between reading and writing ProfileId.
-			await profileSelections.WaitAsync(ct);
-			try
+			// Every caller already holds it (ExecuteAsync), so it is not taken again here.
+			if (Snapshot.ProfileId == previous.Id)
 			{
-				if (Snapshot.ProfileId == previous.Id)
-				{
-					Snapshot = Snapshot with { ProfileId = saved.Id };
-					await repository.SelectAsync(saved.Id, ct);
-				}
-			}
-			finally
-			{
-				profileSelections.Release();
+				Snapshot = Snapshot with { ProfileId = saved.Id };
+				await SavePreferencesAsync(ct);
 			}
 
 			// The list is updated only after the store has changed, so a failed save or create
@@ -133,6 +125,9 @@ public sealed partial class ClientController
 			profiles.RemoveAll(p => p.Id == previous.Id);
 			profiles.Add(saved);
 		}
+
+		// The window's profile list shows the stored list.
+		UpdateProfiles();
 
 		// Provider changes are committed only after the profile is stored; saving the intervals
 		// runs in the background, and a failure there only reports a message.

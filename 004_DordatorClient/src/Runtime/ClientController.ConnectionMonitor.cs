@@ -1,6 +1,6 @@
-// A job of the first commit whose body is written against code that no file of the project holds
-// yet (see the csproj comment beside this file); it is built with -p:WithLeftOut=true while that is
-// written, and ClientController.GapsL.cs holds the member that does the job until then.
+// One pass of the connection monitor (MonitorConnectionOnceAsync, moved out of
+// ClientController.4.cs) and the announcement feed (FetchAnnouncementsAsync, moved out of
+// ClientController.cs).
 namespace Dordator.Client.Runtime;
 
 using Dordator.Client.Backend;
@@ -30,24 +30,22 @@ public sealed partial class ClientController
 		{
 			generation = Volatile.Read(ref connectionGeneration);
 			if (!ownsConnection || service is not AdaptiveConnectionService adaptive) return;
-			AdaptiveConnectionService.ApiSnapshot confirmed = await adaptive.AvailabilityAsync(ct);
+			ServiceReply? confirmed = await CoreAvailabilityAsync(adaptive, ct);
 			if (confirmed is null) return;
-			bool compatibilityStale = !adaptive.CoreCompatibilityIsCurrent(confirmed);
-			// The listener is rebound only when the environment reports that it should be, and
-			// only after a verified API or when recovery asks for it.
-			if ((confirmed == AdaptiveConnectionService.ApiSnapshot.Verified ||
-					recovery.ShouldRebindListener(compatibilityStale)) &&
-				await (connectionEnvironment?.ShouldRebindCurrentListenerAsync(ct) ??
-					Task.FromResult(false)))
+			bool compatibilityStale = !CoreCompatibilityIsCurrent(confirmed);
+			// The listener is rebound only when the service reports the core listening elsewhere
+			// than the connection's port, and only while the core is the one this connection
+			// started (same version) or recovery is armed.
+			if ((!compatibilityStale ||
+					recovery.Armed) &&
+				ShouldRebindCurrentListener(confirmed))
 			{
-				if (adaptive is NetworkConnectionService network)
-					network.AbandonListenerBinding();
-				adaptive.InvalidateApi();
-				if (await adaptive.PrepareForConfigureAsync(generation, ct) &&
-					await adaptive.AvailabilityAsync(ct) is { } rebound)
+				clashApi?.InvalidateProxyReads();
+				if (!await CoreControllerUnavailableAsync(generation, ct, true) &&
+					await CoreAvailabilityAsync(adaptive, ct) is { } rebound)
 				{
-					mixedPort = connectionMixedPort ?? 0;
-					await ClaimListenerAsync(mixedPort, rebound.ApiKey!, ct);
+					mixedPort = rebound.ActiveMixedPort ?? connectionMixedPort ?? 0;
+					await ClaimListenerAsync(mixedPort, rebound, ct);
 					ownershipLost = false;
 					successfulConnection = generation;
 					statusIsCurrent =
@@ -60,10 +58,10 @@ public sealed partial class ClientController
 			}
 			else
 			{
-				// Port preference is the preview port, then the active port, then the recorded
-				// port, with 0 as the fallback.
-				mixedPort = Snapshot.PreviewMixedPort ?? Snapshot.ActiveMixedPort ?? connectionMixedPort ?? 0;
-				await ClaimListenerAsync(mixedPort, confirmed.ApiKey!, ct);
+				// Port preference is the active port, then the recorded port, with 0 as the
+				// fallback.
+				mixedPort = Snapshot.ActiveMixedPort ?? connectionMixedPort ?? 0;
+				await ClaimListenerAsync(mixedPort, confirmed, ct);
 				ownershipLost = false;
 				successfulConnection = generation;
 				statusIsCurrent = compatibilityStale;
@@ -71,27 +69,27 @@ public sealed partial class ClientController
 
 			await ReportOwnershipLossAsync(generation, mixedPort, ct);
 			if (ownershipLost) return;
-			if (NodeGroupSnapshot.Live(Snapshot.NodeGrouping, Snapshot.Nodes))
-				SetNodeHealth(Snapshot.Nodes, checkingHealth: true);
+			// The nodes' state is read from the running core again, as each refresh does; a read
+			// that fails leaves the list as it was and the statistics are still sampled.
+			try { await RefreshNodesAsync(ct); }
+			catch (Exception error) when (error is not OperationCanceledException) { }
 
 			MemoryStream statisticsBuffer = new();
-			ApiEvidence statisticsStatus = await SnapshotJsonGateway.ReadJsonAsync(
-				adaptive.Transport, statisticsBuffer,
-				new ConnectionStatisticsRequest { Type = MessageTypes.StatsGet, ApiKey = adaptive.ApiKey, Epoch = adaptive.Epoch },
-				ct);
+			ServiceReply statisticsStatus = await adaptive.SendAsync(
+				new ServiceRequest(ServiceAction.Connections, Path: "5d1c0e7a9b3f4a62"), ct);
+			if (statisticsStatus.Data is { } statisticsData) statisticsBuffer.Write(Encoding.UTF8.GetBytes(statisticsData));
 			// An empty buffer means no reply to judge, so the state is left unchanged instead of
 			// being marked unavailable.
 			if (statisticsBuffer.Length == 0) return;
-			if (statisticsStatus == ApiEvidence.Verified)
+			if (statisticsStatus.Success)
 			{
 				JsonObject statistics = BoundedResponseObject(statisticsBuffer.ToArray());
 				// Statistics from another epoch are rejected so that data from a previous core
 				// instance is never shown.
-				if (statistics[JsonNames.Type]?.GetValue<string>() != MessageTypes.StatsData ||
-					statistics[JsonNames.Epoch]?.GetValue<long>() is not { } epoch || epoch != adaptive.Epoch)
+				if (statisticsStatus.RuntimeRevision is { } epoch && epoch != runtimeRevision)
 					throw new InvalidOperationException(Strings.CoreStatisticsVersionMismatch);
 				DateTimeOffset sampleAt = DateTimeOffset.UtcNow;
-				Confirmation authenticity = await VerifyCoreStatisticsAuthenticityAsync(statistics, adaptive.MachineKeyManifest!);
+				Confirmation authenticity = await VerifyCoreStatisticsAuthenticityAsync(statistics, statisticsStatus);
 				// Statistics that fail authentication clear the shown connections and rates;
 				// authentication being unavailable is handled as missing statistics.
 				if (authenticity != Confirmation.Verified && authenticity != Confirmation.Unavailable)
@@ -109,8 +107,8 @@ public sealed partial class ClientController
 				}
 				else
 				{
-					ConnectionCollection collection = statistics[JsonNames.Connections] ??
-						throw new InvalidOperationException(Strings.RealTimeConnectionsGuardUsagePaths);
+					ConnectionCollection collection = new(statistics[ConnectionsField] as JsonArray ??
+						throw new InvalidOperationException(Strings.RealTimeConnectionsGuardUsagePaths));
 					PreviousConnection[] previous = [.. Snapshot.Connections
 						.Select(connection => new PreviousConnection(
 							connection.Id, connection.ReceivedBytes, connection.SentBytes))];
@@ -144,7 +142,7 @@ public sealed partial class ClientController
 			if (!await CoreControllerUnavailableAsync(generation, ct)) return;
 			await RevokeRejectedConfigAsync(confirmApi: false, CancellationToken.None);
 		}
-		catch (ResponseJsonCancelledException) when (!ct.IsCancellationRequested)
+		catch (TimeoutException) when (!ct.IsCancellationRequested)
 		{
 			if (statusIsCurrent && statisticsIsCurrent) return;
 			if (!await CoreControllerUnavailableAsync(generation, ct)) return;
@@ -162,7 +160,7 @@ public sealed partial class ClientController
 			if (!await CoreControllerUnavailableAsync(generation, ct)) return;
 			await RevokeRejectedConfigAsync(confirmApi: false, CancellationToken.None);
 		}
-		catch (Dordator.Shared.ProtocolException ex) when (!ct.IsCancellationRequested && !ProtocolMalformation.IsOversize(ex))
+		catch (InvalidDataException ex) when (!ct.IsCancellationRequested && !ProtocolMalformation.IsOversize(ex))
 		{
 			if (statusIsCurrent && statisticsIsCurrent) return;
 			if (!await CoreControllerUnavailableAsync(generation, ct)) return;
@@ -191,24 +189,11 @@ public sealed partial class ClientController
     public async Task<IReadOnlyList<AnnouncementItem>> FetchAnnouncementsAsync(CancellationToken cancellationToken = default)
     {
         var client = await RequireBackendAsync(cancellationToken).ConfigureAwait(false);
-        var resolution = await client.ResolveAsync(null, cancellationToken).ConfigureAwait(false);
-        var node = new Client.Backend.Access.DefaultAccessNode(
-            resolution.Service,
-            new Client.Backend.Access.GatewayClient(resolution.Service),
-            maximumAttempts: backendDiscovery.MaximumAttempts,
-            memberCooldown: backendDiscovery.CooldownPeriod);
-        var announcements = await node.Announcements(cancellationToken).ConfigureAwait(false);
-        return announcements.Select(static value => new AnnouncementItem(
-                value.Identifier,
-                value.Blocks,
-                value.Title,
-                value.Text,
-                value.Scope == AccessAnnouncementScope.PreLogin,
-                value.BeforeLogin,
-                value.Popup,
-                value.Published,
-                value.Current
-            )).ToArray();
+        // The panel session is resolved for this client, and the notices are the panel's
+        // (ManagedClient.NoticesAsync), read into the window's items (id, title, content, image, link).
+        var resolution = await RequireSessionAsync(cancellationToken).ConfigureAwait(false);
+        var announcements = await client.NoticesAsync(resolution, cancellationToken).ConfigureAwait(false);
+        return AnnouncementFeed.ReadRows([.. announcements.EnumerateArray()]);
     }
 
 }
