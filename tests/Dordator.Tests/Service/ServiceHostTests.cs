@@ -108,6 +108,17 @@ public class ServiceHostTests
     }
 
     [Fact]
+    public async Task AProbesGeoResourcesAreToldOnlyToItsOwner()
+    {
+        var probe = Guid.NewGuid().ToString("N");
+        Assert.True((await Send(Owner, new(ServiceAction.ProbeStart, "{}", ProbeId: probe))).Success);
+        var told = await Send(Owner, new(ServiceAction.ValidateConfiguration, ProbeId: probe));
+        Assert.Equal((true, """{"geo-resources":{}}"""), (told.Success, told.Data));
+        Assert.False((await Send(Other, new(ServiceAction.ValidateConfiguration, ProbeId: probe))).Success);
+        Assert.False((await Send(Owner, new(ServiceAction.ValidateConfiguration, ProbeId: Guid.NewGuid().ToString("N")))).Success);
+    }
+
+    [Fact]
     public async Task AControllerPathOutsideThePolicyIsDenied()
     {
         await Start();
