@@ -135,14 +135,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             await semanticValidationRunner.StopAsync(ct);
         // Managed profiles count only for the current account scope. If no profile matches, an
         // empty preview profile is audited instead.
-        var configuration = ConfigurationFieldAuditPlan.Create(profiles.FirstOrDefault(p => p.Id == Snapshot.ProfileId
+        var configuration = SemanticValidationInput(profiles.FirstOrDefault(p => p.Id == Snapshot.ProfileId
             && (!p.IsManaged || p.AccountScope == CurrentAccountScope))
-            ?? new StoredProfile("preview", "Unsaved profile", "", null!, false, null!, DateTimeOffset.UtcNow), Snapshot.Settings, null).Inputs
-            .Single(i => i.IsEffective).Configuration;
-        // The configuration is cloned so that writing the geo mapping leaves the profile's own
-        // configuration unchanged.
-        configuration = (JsonObject)configuration.DeepClone();
-        configuration[GeoResourceKeys.GeoResources] = GeoResourceSources.Resolve(configuration, Snapshot.Settings.GeoUrls).ConfigurationMapping();
+            ?? new StoredProfile("preview", "Unsaved profile", "", null!, false, null!, DateTimeOffset.UtcNow));
         await semanticValidationRunner.ValidateAsync(configuration, GeoStore, ct, change);
         // Checked again because the account or profile may have changed during validation.
         checkScope();

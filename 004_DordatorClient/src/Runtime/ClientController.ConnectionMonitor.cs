@@ -76,7 +76,7 @@ public sealed partial class ClientController
 
 			MemoryStream statisticsBuffer = new();
 			ServiceReply statisticsStatus = await adaptive.SendAsync(
-				new ServiceRequest(ServiceAction.Connections, Path: "5d1c0e7a9b3f4a62"), ct);
+				new ServiceRequest(ServiceAction.Connections, Path: ConnectionsPath), ct);
 			if (statisticsStatus.Data is { } statisticsData) statisticsBuffer.Write(Encoding.UTF8.GetBytes(statisticsData));
 			// An empty buffer means no reply to judge, so the state is left unchanged instead of
 			// being marked unavailable.

@@ -31,8 +31,8 @@ public sealed partial class ClientController
         kind == ClientRequestKind.ValidateConfigurationSemantics ? ConfigurationHelperKind.SemanticValidation : null;
 
     /// <summary>
-    /// Runs a helper on the selected profile's effective configuration (with the geo resources the
-    /// settings resolve, as ValidateLiveConfigurationAsync does) and shows what it reported.
+    /// Runs a helper on the selected profile's effective configuration (SemanticValidationInput) and
+    /// shows what it reported.
     /// </summary>
     private async Task ExecuteConfigurationHelperAsync(ClientRequest request, StoredProfile selected,
         ConfigurationHelperKind helper, CancellationToken ct)
@@ -43,17 +43,25 @@ public sealed partial class ClientController
         {
             case ConfigurationHelperKind.SemanticValidation:
                 if (semanticValidationRunner.NeedsCleanup) await semanticValidationRunner.StopAsync(ct);
-                var configuration = (JsonObject)ConfigurationFieldAuditPlan.Create(selected, Snapshot.Settings, null).Inputs
-                    .Single(i => i.IsEffective).Configuration.DeepClone();
-                configuration[GeoResourceKeys.GeoResources] =
-                    GeoResourceSources.Resolve(configuration, Snapshot.Settings.GeoUrls).ConfigurationMapping();
-                IReadOnlyList<string> warnings = await semanticValidationRunner.ValidateAsync(configuration, GeoStore, ct);
+                IReadOnlyList<string> warnings = await semanticValidationRunner.ValidateAsync(SemanticValidationInput(selected), GeoStore, ct);
                 checkCommit();
                 Set(Snapshot with { Notice = WithFieldWarnings(L.T("The configuration passed semantic validation"), warnings) });
                 return;
             default:
                 throw new InvalidOperationException("Unknown configuration helper.");
         }
+    }
+
+    /// <summary>
+    /// A profile's effective configuration as the semantic validation takes it: a copy (so the
+    /// profile's own configuration is left unchanged) with the geo resources the settings resolve.
+    /// </summary>
+    private JsonObject SemanticValidationInput(StoredProfile profile)
+    {
+        var configuration = (JsonObject)ConfigurationFieldAuditPlan.Create(profile, Snapshot.Settings, null).Inputs
+            .Single(i => i.IsEffective).Configuration.DeepClone();
+        configuration[GeoResourceKeys.GeoResources] = GeoResourceSources.Resolve(configuration, Snapshot.Settings.GeoUrls).ConfigurationMapping();
+        return configuration;
     }
 
     /// <summary>

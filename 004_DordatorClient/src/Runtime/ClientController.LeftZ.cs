@@ -122,8 +122,9 @@ public sealed partial class ClientController
 				statistics[ConnectionsField] is not JsonArray ? Confirmation.Unavailable :
 			Confirmation.Verified);
 
-	/// <summary>The field of the Connections reply that lists the connections (as RefreshConnectionsAsync reads it).</summary>
-	private const string ConnectionsField = "a6b95778f3d4e9b8";
+	/// <summary>The path of the service's Connections request and the field of its reply that lists
+	/// the connections (as RefreshConnectionsAsync sends and reads them).</summary>
+	internal const string ConnectionsPath = "5d1c0e7a9b3f4a62", ConnectionsField = "a6b95778f3d4e9b8";
 
 	/// <summary>The notice lines the connection carries besides the statistics line.</summary>
 	private void UnconfirmedConnectionMetadata(StringBuilder notice) =>

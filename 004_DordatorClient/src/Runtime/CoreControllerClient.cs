@@ -11,13 +11,13 @@ namespace Dordator.Client.Runtime;
 internal sealed class CoreControllerClient(IConnectionService service,
     Func<string, CancellationToken, Task>? switchMode = null)
 {
-    /// <summary>The core's open connections (the controller's /connections list).</summary>
+    /// <summary>The core's open connections (the service's Connections reply, as RefreshConnectionsAsync reads it).</summary>
     internal JsonArray GetConnections(string routingScope, CancellationToken ct)
     {
-        var reply = service.SendAsync(new ServiceRequest(ServiceAction.Connections, Path: "/connections"), ct)
+        var reply = service.SendAsync(new ServiceRequest(ServiceAction.Connections, Path: ClientController.ConnectionsPath), ct)
             .GetAwaiter().GetResult();
         if (!reply.Success) throw new InvalidOperationException(reply.Error ?? reply.State);
-        return (JsonNode.Parse(reply.Data ?? "{}") as JsonObject)?["connections"] as JsonArray ?? [];
+        return (JsonNode.Parse(reply.Data ?? "{}") as JsonObject)?[ClientController.ConnectionsField] as JsonArray ?? [];
     }
 
     /// <summary>Switches the running core to <paramref name="mode"/>.</summary>

@@ -24,5 +24,5 @@ internal static class RuntimeSettings
     internal static string UnicodeText(string escaped) => Regex.Unescape(escaped);
 
     /// <summary>As <see cref="UnicodeText"/>, with \n escapes for its line breaks.</summary>
-    internal static string UnicodeLines(string escaped) => Regex.Unescape(escaped);
+    internal static string UnicodeLines(string escaped) => UnicodeText(escaped);
 }
