@@ -8,12 +8,36 @@ public sealed partial class ClientController
     /// <summary>
     /// Publishes the latency state into every snapshot Set() builds: a run in progress shows as
     /// testing, and a new test is offered only while none runs and the settings give a policy.
+    /// Each node and inventory target shows the current profile's reading for it (a synthetic
+    /// reading as stale) and whether it is under test.
     /// </summary>
     private ClientSnapshot WithLatency(ClientSnapshot value)
     {
         bool running = testing || latencyRun is { IsCompleted: false };
+        // A node's reading is the one under its group's test URL; a nested group's row keeps the
+        // delay of the member it resolves to.
+        LatencyState? state = latencyStates.GetValueOrDefault(value.ProfileId);
+        (int? Raw, bool Stale) Reading(string id, string? group) =>
+            state is not null && state.Readings.TryGetValue((id, state.TestUrl(group)), out var reading)
+                ? (reading.Value, reading.Synthetic) : (null, false);
+        NodeInventoryTarget Target(NodeInventoryTarget target)
+        {
+            var (raw, stale) = Reading(target.Id, null);
+            return target with { RawDelayMs = raw, DelayMs = LatencyPolicy.Display(raw, target.DelayDivisor),
+                IsLatencyStale = stale, IsTesting = testingNodes.Contains(target.Id) };
+        }
+        NodeItem Node(NodeItem node)
+        {
+            if (node.IsNestedGroup) return node;
+            var id = node.TargetId ?? OfflineNodeInventory.TargetId(null, node.Name);
+            var (raw, stale) = Reading(id, node.Group);
+            return node with { RawDelayMs = raw, DelayMs = LatencyPolicy.Display(raw, node.DelayDivisor),
+                IsLatencyStale = stale, IsTesting = testingNodes.Contains(id) };
+        }
         return value with
         {
+            NodeInventoryTargets = [.. value.NodeInventoryTargets.Select(Target)],
+            Nodes = [.. value.Nodes.Select(Node)],
             IsTestingLatency = running,
             IsOfflineLatency = offlineLatency is not null,
             CanTestLatency = !running && CanStartLatency(value)
@@ -26,19 +50,45 @@ public sealed partial class ClientController
     /// </summary>
     private ClientSnapshot WithNodeInventory(ClientSnapshot value)
     {
-        OfflineNodeInventory.Metadata? metadata = inventoryMetadata;
+        // What a completed load holds counts only for the profile and settings it was loaded for;
+        // otherwise the selected profile's inventory is built offline (reusing what a connection
+        // captured for it), and nothing of another profile is published.
+        StoredProfile? profile = profiles.FirstOrDefault(p => p.Id == value.ProfileId
+            && (!p.IsManaged || p.AccountScope == CurrentAccountScope));
+        OfflineNodeInventory.Metadata? metadata = profile is not null && ReferenceEquals(inventoryProfile, profile)
+            && inventorySettings == value.Settings ? inventoryMetadata : OfflineInventory(profile, value);
         bool loading = !testing && latencyRun is { IsCompleted: false };
         return value with
         {
-            NodeInventoryTargets = metadata?.Targets ?? value.NodeInventoryTargets,
-            NodeInventoryProviders = metadata?.Providers ?? value.NodeInventoryProviders,
-            NodeInventoryRevision = metadata?.EffectiveRevision ?? value.NodeInventoryRevision,
+            NodeInventoryTargets = metadata?.Targets ?? [],
+            NodeInventoryProviders = metadata?.Providers ?? [],
+            NodeInventoryRevision = metadata?.EffectiveRevision ?? "",
             NodeInventoryLoadError = inventoryLoadError,
             IsLoadingNodeInventory = loading,
             CanLoadNodeInventory = loaded && !disposing && !loading && value.ProfileId.Length > 0 &&
                 !value.NeedsStopRetry && !value.RecoveryWaiting && !value.PortableRecoveryRequired &&
                 value.Phase is ConnectionPhase.Disconnected or ConnectionPhase.Connected or ConnectionPhase.Faulted
         };
+    }
+
+    /// <summary>The last inventory built offline, kept while its profile, settings and captured inventory stay.</summary>
+    private (StoredProfile Profile, ClientSettings Settings, OfflineNodeInventory.Metadata? Live, OfflineNodeInventory.Metadata? Built)? offlineInventory;
+
+    /// <summary>
+    /// The profile's inventory as <see cref="OfflineNodeInventory.Build"/> describes it, none for
+    /// no profile or one whose configuration can't be read.
+    /// </summary>
+    private OfflineNodeInventory.Metadata? OfflineInventory(StoredProfile? profile, ClientSnapshot value)
+    {
+        if (profile is null) return null;
+        var live = nodeInventoryCache.GetValueOrDefault(InventoryCacheKey(profile, value.AutomationAccountIdentity));
+        if (offlineInventory is { } kept && ReferenceEquals(kept.Profile, profile) && kept.Settings == value.Settings
+            && ReferenceEquals(kept.Live, live)) return kept.Built;
+        OfflineNodeInventory.Metadata? built;
+        try { built = OfflineNodeInventory.Build(profile, value.Settings, new Dictionary<string, string>(), live).Metadata; }
+        catch (Exception error) when (IsNodeInventoryFailure(error)) { built = null; }
+        offlineInventory = (profile, value.Settings, live, built);
+        return built;
     }
 
     /// <summary>
