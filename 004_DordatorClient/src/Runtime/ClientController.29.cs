@@ -13,7 +13,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 {
     async Task EditConfigurationAsync(ClientRequest request, CancellationToken ct)
     {
-        var nodeAction = request.Action is ClientAction.EditNode or ClientAction.SaveNode or ClientAction.DeleteNode;
+        var nodeAction = request.Action is ClientAction.LoadEditableNodes or ClientAction.EditNode or ClientAction.SaveNode or ClientAction.DeleteNode;
         var saving = request.Action is ClientAction.SaveNode or ClientAction.DeleteNode or ClientAction.SaveProfileChains;
         var profile = EditingProfile(request, nodeAction, saving);
         if (!saving)
