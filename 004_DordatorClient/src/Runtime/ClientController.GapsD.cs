@@ -648,20 +648,22 @@ public sealed partial class ClientController
 
     /// <summary>
     /// Deletes the profile the request names (ProfileForDeletion refuses a managed, changed or
-    /// live one), saves the remaining profiles and moves the selection off a deleted selected
+    /// live one), saves the remaining profiles, drops its node selections (saved again with the
+    /// preferences), cached inventory and latency, and moves the selection off a deleted selected
     /// profile.
     /// </summary>
     private async Task DeleteProfileAsync(ClientRequest request, CancellationToken ct)
     {
         var target = ProfileForDeletion(request);
         var remaining = profiles.Where(p => p.Id != target.Id).ToList();
+        await LoadNodeSelectionsAsync(false, ct);
         await repository.SaveAsync(remaining, ct);
         profiles = remaining;
+        RemoveProfileNodeSelections(target);
+        InvalidateLatency(target.Id);
         if (Snapshot.ProfileId == target.Id)
-        {
             Set(Snapshot with { ProfileId = remaining.FirstOrDefault()?.Id ?? string.Empty }, false);
-            await SavePreferencesAsync(ct);
-        }
+        await SavePreferencesAsync(ct);
         UpdateProfiles();
     }
 
