@@ -28,6 +28,7 @@ public sealed class App : Application
     private TrayWindow? tray;
     private TrayMenuController? trayMenu;
     private bool quitting;
+    private WindowsScriptNotificationPlatform? notifications;
 
     // (key, light, dark) of every brush the views read from the application.
     private static readonly (string Key, Color Light, Color Dark)[] Palette =
@@ -56,6 +57,11 @@ public sealed class App : Application
         ("TintBackground", Color.FromRgb(231, 248, 249), Color.FromRgb(30, 60, 64)),
         ("BorderBrush", Color.FromRgb(227, 235, 237), Color.FromRgb(64, 72, 76)),
         ("Panel.Border", Color.FromRgb(227, 235, 237), Color.FromRgb(64, 72, 76)),
+        // Brushes the quick start tour and the purchase details read under hidden-string keys.
+        (baa.dli.fT(), Colors.White, Color.FromRgb(38, 43, 46)),
+        (baa.dli.EK(), Color.FromRgb(227, 235, 237), Color.FromRgb(64, 72, 76)),
+        (baa.dli.aC(), Color.FromRgb(119, 137, 144), Color.FromRgb(150, 165, 170)),
+        (baa.dli.ab(), Color.FromRgb(0, 128, 96), Color.FromRgb(80, 200, 150)),
     ];
 
     public void InitializeComponent()
@@ -101,7 +107,10 @@ public sealed class App : Application
         Resources["ClientCard"] = card;
         Resources["RuleList"] = new Style(typeof(ItemsControl));
         Resources["RuleListItem"] = new Style(typeof(FrameworkElement));
-        Resources[nameof(ClientProgressStyle.ProxyRecoveryIndicator)] = new Style(typeof(ProgressBar));
+        Resources[nameof(ClientProgressStyle.ProxyRecoveryIndicator)] = new Style(typeof(Control));
+        // The quick start tour's skip and next buttons, under their hidden-string keys.
+        Resources[baa.dli.ae()] = new Style(typeof(Button));
+        Resources[baa.dli.ah()] = new Style(typeof(Button));
         var dialog = new Style(typeof(Window));
         dialog.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("WindowBackground")));
         Resources["DialogWindow"] = dialog;
@@ -121,7 +130,8 @@ public sealed class App : Application
         // The notifications run on the Windows App Runtime installed on the machine (release 2.7,
         // the package the program is built with); where it is missing they stay off.
         Bootstrap.TryInitialize(0x00020007, out _);
-        var activation = ClientActivationParser.ParseArguments(e.Args);
+        var notification = ScriptNotificationActivation.FromStart(e.Args, StartingNotificationArgument);
+        var activation = notification is null ? ReadActivation(e.Args) : null;
         try
         {
             // The pipe is the first instance of its per-user name; a second start cannot create it.
@@ -144,6 +154,14 @@ public sealed class App : Application
                 else pipe ??= new LocalAutomationPipeServer(ReceiveAsync);
             }
         };
+        // Closing hides the window to the tray when the client's settings say so, else it quits.
+        window.Closing += (_, args) =>
+        {
+            if (quitting || controller?.Snapshot.Settings.CloseToTray != true) return;
+            args.Cancel = true;
+            window.Hide();
+        };
+        window.Closed += (_, _) => { if (!quitting) _ = QuitAsync(); };
         MainWindow = window;
         window.Show();
         tray = new TrayWindow(ShowWindow, (_, _) => { });
@@ -152,7 +170,109 @@ public sealed class App : Application
             ShowWindow, window.CheckForUpdatesAsync, QuitAsync, tray.SetTooltip,
             message => AppDialog.Show(window, message, L.T("Dordator"), MessageBoxButton.OK, MessageBoxImage.Warning));
         tray.Start(trayMenu.Menu, false);
+        _ = StartNotificationsAsync(notification);
         if (activation is not null) OpenActivation(activation);
+    }
+
+    /// <summary>The start's arguments; an argument the parsers refuse is no activation.</summary>
+    private static ImportActivation? ReadActivation(string[] arguments)
+    {
+        try { return ClientActivationParser.ParseArguments(arguments); }
+        catch (InvalidDataException) { return null; }
+    }
+
+    /// <summary>The argument of the notification that started the program, as Windows hands it on.</summary>
+    private static string? StartingNotificationArgument()
+    {
+        try
+        {
+            var started = Microsoft.Windows.AppLifecycle.AppInstance.GetCurrent().GetActivatedEventArgs();
+            return started.Kind == Microsoft.Windows.AppLifecycle.ExtendedActivationKind.AppNotification
+                ? ((Microsoft.Windows.AppNotifications.AppNotificationActivatedEventArgs)started.Data).Argument : null;
+        }
+        catch (Exception) { return null; } // without the Windows App Runtime there is none
+    }
+
+    /// <summary>
+    /// The script notifications: the center on the project's history store and the Windows
+    /// platform, attached to the controller with the handlers its actions name; a start by a
+    /// notification then runs its action. Without the Windows App Runtime the system
+    /// notifications stay off and the history still works.
+    /// </summary>
+    private async Task StartNotificationsAsync(ScriptNotificationActivation? started)
+    {
+        if (controller is null) return;
+        notifications = new WindowsScriptNotificationPlatform(Dordator.Shared.InstallationLayout.LegacyUserDataDirectory);
+        try
+        {
+            // A click while the client runs arrives here; it is set before registering, as the SDK asks.
+            Microsoft.Windows.AppNotifications.AppNotificationManager.Default.NotificationInvoked += (_, args) =>
+                Dispatcher.BeginInvoke(async () =>
+                {
+                    ScriptNotificationActivation clicked;
+                    try { clicked = ScriptNotificationActivation.Parse(args.Argument); }
+                    catch (InvalidDataException) { return; }
+                    await RunNotificationAsync(clicked);
+                });
+            await notifications.InitializeAsync(true);
+        }
+        catch (Exception) { }
+        var center = await controller.StartScriptNotificationsAsync(notifications);
+        controller.NotificationSettingsRequested = _ => Open("ms-settings:notifications") ? Task.CompletedTask
+            : Task.FromException(new InvalidOperationException("Notification settings are unavailable."));
+        controller.NotificationActionRequested = (activation, ct) =>
+            Dispatcher.InvokeAsync(() => ActAsync(center, activation, ct)).Task.Unwrap();
+        controller.NotificationMediaCancellationRequested = async (id, ct) =>
+        {
+            foreach (var loading in center.Snapshot.LoadingMediaIds.Where(x => id is null || x == id))
+                await center.SetAttachmentStatusAsync(loading, ScriptNotificationAttachmentStatus.Cancelled, ct);
+        };
+        if (started is not null) await RunNotificationAsync(started);
+    }
+
+    /// <summary>A notification's action goes through the controller, which checks it and its store.</summary>
+    private async Task RunNotificationAsync(ScriptNotificationActivation activation)
+    {
+        if (controller is null || quitting) return;
+        try { await controller.ExecuteAsync(new ClientRequest(ClientAction.PerformScriptNotificationAction) { Notification = activation }, default); }
+        catch (Exception error) when (error is not OperationCanceledException) { window?.ViewModel.ShowError(error.Message); }
+    }
+
+    /// <summary>
+    /// What a notification's action names for its record: the notification itself opens the
+    /// history; copy, open and media take the record's text, link or media address.
+    /// </summary>
+    private async Task ActAsync(ScriptNotificationCenter center, ScriptNotificationActivation activation, CancellationToken ct)
+    {
+        var value = center.Snapshot.Records.FirstOrDefault(x => x.Id == activation.RecordId)?.Event;
+        ScriptNotificationActionResult result;
+        switch (activation.Action)
+        {
+            case ScriptNotificationAction.History:
+                ShowWindow();
+                if (window is not null) ScriptNotificationWindow.Open(window, window.ViewModel);
+                return;
+            case ScriptNotificationAction.Copy when value?.Text is { } text:
+                try { Clipboard.SetText(text); result = ScriptNotificationActionResult.Copied; }
+                catch (System.Runtime.InteropServices.ExternalException) { result = ScriptNotificationActionResult.CopyFailed; }
+                break;
+            case ScriptNotificationAction.OpenLink when value?.Url is { } url:
+                result = Open(url) ? ScriptNotificationActionResult.OpenRequested : ScriptNotificationActionResult.OpenFailed;
+                break;
+            case ScriptNotificationAction.ViewMedia when value?.MediaUrl is { } media:
+                result = Open(media) ? ScriptNotificationActionResult.MediaOpenRequested : ScriptNotificationActionResult.MediaOpenFailed;
+                break;
+            default:
+                result = ScriptNotificationActionResult.Invalid;
+                break;
+        }
+        await center.SetActionResultAsync(activation.RecordId, result, ct);
+    }
+
+    private static bool Open(string address)
+    {
+        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(address) { UseShellExecute = true })?.Dispose(); return true; }
+        catch (Exception error) when (error is System.ComponentModel.Win32Exception or InvalidOperationException) { return false; }
     }
 
     /// <summary>
@@ -240,6 +360,7 @@ public sealed class App : Application
         tray?.Dispose();
         pipe?.DisposeAsync().AsTask().GetAwaiter().GetResult();
         controller?.DisposeAsync().GetAwaiter().GetResult();
+        notifications?.DisposeAsync().AsTask().GetAwaiter().GetResult();
         base.OnExit(e);
     }
 }

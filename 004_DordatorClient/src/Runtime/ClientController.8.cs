@@ -54,6 +54,18 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         Set(Snapshot, false);
     }
 
+    /// <summary>
+    /// The client's notification center: the project's history store in this controller's data
+    /// folder and the given platform, loaded, then attached.
+    /// </summary>
+    internal async Task<ScriptNotificationCenter> StartScriptNotificationsAsync(IScriptNotificationPlatform platform, CancellationToken ct = default)
+    {
+        var center = new ScriptNotificationCenter(new ScriptNotificationHistoryStore(directory), platform);
+        await center.InitializeAsync(ct);
+        AttachScriptNotifications(center);
+        return center;
+    }
+
     private ClientSnapshot WithScriptNotifications(ClientSnapshot value)
         => value with
         {

@@ -61,6 +61,17 @@ public sealed record ScriptNotificationActivation(
         arguments is { Length: 2 } pair && pair[0] == ColdMarker &&
         pair[1] == "activation";
 
+    /// <summary>
+    /// A start by a notification click: the cold-start arguments, with the notification's own
+    /// argument (read only then) as Parse reads it; an argument Parse refuses is no activation.
+    /// </summary>
+    internal static ScriptNotificationActivation? FromStart(string[]? arguments, Func<string?> notificationArgument)
+    {
+        if (!IsColdStart(arguments)) return null;
+        try { return Parse(notificationArgument() ?? ""); }
+        catch (InvalidDataException) { return null; }
+    }
+
     internal string ActionName => Action switch
     {
         ScriptNotificationAction.History => "history",

@@ -4,6 +4,8 @@ public interface IClientController : IAsyncDisposable
 {
     ClientSnapshot Snapshot { get; }
     event EventHandler? Changed;
+    /// <summary>Loads profiles and settings and creates the backend; the client's start runs it once.</summary>
+    Task InitializeAsync(CancellationToken cancellationToken = default);
     Task RefreshAsync(CancellationToken cancellationToken = default);
     Task ExecuteAsync(ClientRequest request, CancellationToken cancellationToken = default);
     Task<NodeGroupState> RefreshNodesAsync(CancellationToken cancellationToken = default);

@@ -402,7 +402,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     {
         try
         {
-            await controller.RefreshAsync(lifetime.Token).ConfigureAwait(true);
+            await StartAsync(controller, lifetime.Token).ConfigureAwait(true);
         }
         catch
         {
@@ -412,6 +412,17 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         {
             if (!disposed) RefreshBindings();
         }
+    }
+
+    /// <summary>
+    /// The client's start: the controller is initialised once, then refreshed. A signed-out or
+    /// unconfigured start has no account to refresh; that refusal is no start error.
+    /// </summary>
+    internal static async Task StartAsync(IClientController controller, CancellationToken ct)
+    {
+        await controller.InitializeAsync(ct).ConfigureAwait(true);
+        try { await controller.RefreshAsync(ct).ConfigureAwait(true); }
+        catch (InvalidOperationException) when (!controller.Snapshot.IsAuthenticated) { }
     }
 
     internal bool CanOpenScriptNotifications => !disposed && !lifetime.IsCancellationRequested;
