@@ -15,6 +15,9 @@ internal sealed record PaymentSettings(string? Csrf)
     public IReadOnlyList<string>? Periods { get; init; }
 }
 
+/// <summary>A request body sent as it is (a multipart form) rather than as JSON; it is signed like any body.</summary>
+internal sealed record PanelUpload(byte[] Content, string ContentType);
+
 internal sealed partial class ManagedClient
 {
     static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(30);
@@ -357,6 +360,56 @@ internal sealed partial class ManagedClient
     internal async Task<JsonElement> OrderDetailAsync(string id, PanelSession current, CancellationToken ct) =>
         Data(await SendAsync(HttpMethod.Get, "/user/order/detail", current, new Dictionary<string, object?> { ["trade_no"] = id }, null, ct).ConfigureAwait(false));
 
+    // ---- account jobs the window offers ----
+
+    internal Task<JsonElement> RegisterAsync(string email, string password, string? code, string? invite, CancellationToken ct) =>
+        SendAsync(HttpMethod.Post, "/passport/auth/register", null, null, new Dictionary<string, object?>
+        {
+            ["email"] = email.Trim(), ["password"] = password, ["email_code"] = code, ["invite_code"] = invite,
+        }, ct);
+
+    internal Task<JsonElement> ResetPasswordAsync(string email, string password, string code, CancellationToken ct) =>
+        SendAsync(HttpMethod.Post, "/passport/auth/forget", null, null, new Dictionary<string, object?>
+        {
+            ["email"] = email.Trim(), ["password"] = password, ["email_code"] = code,
+        }, ct);
+
+    internal Task<JsonElement> ChangePasswordAsync(string currentPassword, string newPassword, PanelSession current, CancellationToken ct) =>
+        SendAsync(HttpMethod.Post, "/user/changePassword", current, null,
+            new Dictionary<string, object?> { ["old_password"] = currentPassword, ["new_password"] = newPassword }, ct);
+
+    internal Task<JsonElement> CreateInviteAsync(PanelSession current, CancellationToken ct) =>
+        SendAsync(HttpMethod.Post, "/user/invite/save", current, null, null, ct);
+
+    internal Task<JsonElement> CheckInAsync(PanelSession current, CancellationToken ct) =>
+        SendAsync(HttpMethod.Post, "/user/checkin", current, null, null, ct);
+
+    /// <summary>Starts a new period of the account's plan (the panel allows it where the account's allow_new_period says so).</summary>
+    internal Task<JsonElement> NewPeriodAsync(PanelSession current, CancellationToken ct) =>
+        SendAsync(HttpMethod.Post, "/user/newPeriod", current, null, null, ct);
+
+    internal Task<JsonElement> CreateTicketAsync(string subject, string message, int level, PanelSession current, CancellationToken ct) =>
+        SendAsync(HttpMethod.Post, "/user/ticket/save", current, null,
+            new Dictionary<string, object?> { ["subject"] = subject, ["level"] = level, ["message"] = message }, ct);
+
+    /// <summary>Uploads a ticket screenshot as a multipart form; the panel answers with the image's address.</summary>
+    internal async Task<string> UploadTicketImageAsync(byte[] image, string mimeType, PanelSession current, CancellationToken ct)
+    {
+        using var form = new MultipartFormDataContent();
+        var file = new ByteArrayContent(image);
+        file.Headers.ContentType = new(mimeType);
+        form.Add(file, "image", mimeType == "image/png" ? "image.png" : "image.jpg");
+        var upload = new PanelUpload(await form.ReadAsByteArrayAsync(ct).ConfigureAwait(false), form.Headers.ContentType!.ToString());
+        var data = Data(await SendAsync(HttpMethod.Post, "/user/ticket/upload", current, null, upload, ct).ConfigureAwait(false));
+        return Protocol.HttpsUri(Protocol.RequiredString(data, "url")).AbsoluteUri;
+    }
+
+    internal Task<JsonElement> RedeemGiftCardAsync(string code, PanelSession current, CancellationToken ct) =>
+        SendAsync(HttpMethod.Post, "/user/redeemgiftcard", current, null, new Dictionary<string, object?> { ["giftcard"] = code }, ct);
+
+    internal Task<JsonElement> CancelOrderAsync(string id, PanelSession current, CancellationToken ct) =>
+        SendAsync(HttpMethod.Post, "/user/order/cancel", current, null, new Dictionary<string, object?> { ["trade_no"] = id }, ct);
+
     // ---- requests ----
 
     async Task<RecordPage> PageAsync(string path, int page, int pageSize, PanelSession current, string? status, CancellationToken ct)
@@ -427,7 +480,7 @@ internal sealed partial class ManagedClient
         lock (sync) ObjectDisposedException.ThrowIf(disposed, this);
         var device = await DeviceAsync(ct).ConfigureAwait(false);
         var uri = Protocol.RequestUri(path, Identity.Product, fields);
-        var payload = body is null ? [] : JsonSerializer.SerializeToUtf8Bytes(body);
+        var payload = body is null ? [] : body is PanelUpload upload ? upload.Content : JsonSerializer.SerializeToUtf8Bytes(body);
         BackendException? failure = null;
         foreach (var gateway in gateways)
         {
@@ -444,7 +497,8 @@ internal sealed partial class ManagedClient
                         request.Headers.TryAddWithoutValidation(header.Key, header.Value);
                     if (current is not null) request.Headers.TryAddWithoutValidation("Authorization", current.Authorization);
                     if (CurrentCsrfToken is { } csrf) request.Headers.TryAddWithoutValidation("X-CSRF-Token", csrf);
-                    if (body is not null) request.Content = new ByteArrayContent(payload) { Headers = { ContentType = new("application/json") } };
+                    if (body is not null) request.Content = new ByteArrayContent(payload)
+                        { Headers = { ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse((body as PanelUpload)?.ContentType ?? "application/json") } };
                     return request;
                 }, false, RequestTimeout, ReplyLimit, ct).ConfigureAwait(false);
             }

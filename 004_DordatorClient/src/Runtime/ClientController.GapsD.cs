@@ -184,6 +184,42 @@ public sealed partial class ClientController
             case ClientAction.CreateDeposit:
                 await PrepareDepositAsync(await RequireSessionAsync(ct), request, ct);
                 return;
+            case ClientAction.Register:
+                await RegisterAccountAsync(await RequireBackendAsync(ct), request, ct);
+                return;
+            case ClientAction.ResetPassword:
+                await ResetPasswordAsync(await RequireBackendAsync(ct), request, ct);
+                return;
+            case ClientAction.ChangePassword:
+                await ChangePasswordAsync(request, await RequireSessionAsync(ct), ct);
+                return;
+            case ClientAction.CreateInvite:
+                await CreateInviteAsync(await RequireSessionAsync(ct), ct);
+                return;
+            case ClientAction.CheckIn:
+                await CheckInAsync(request, await RequireSessionAsync(ct), ct);
+                return;
+            case ClientAction.RenewPeriod:
+                await RenewPeriodAsync(request, ct);
+                return;
+            case ClientAction.CreateTicket:
+                await CreateTicketAsync(request, await RequireSessionAsync(ct), ct);
+                return;
+            case ClientAction.UploadTicketImage:
+                await UploadTicketImageAsync(request, await RequireSessionAsync(ct), ct);
+                return;
+            case ClientAction.RedeemGiftCard:
+                await RedeemGiftCardAsync(request, await RequireSessionAsync(ct), ct);
+                return;
+            case ClientAction.CancelOrder:
+                await CancelOrderAsync(request, await RequireSessionAsync(ct), ct);
+                return;
+            case ClientAction.LoadPaymentMethods:
+                await LoadPaymentMethodsAsync(await RequireSessionAsync(ct), ct);
+                return;
+            case ClientAction.CheckoutOrder:
+                await CheckoutOrderAsync(request, await RequireSessionAsync(ct), ct);
+                return;
             case ClientAction.ExportDiagnostics:
                 await RunDiagnosticsAsync(request.Text ?? string.Empty, ct);
                 return;
