@@ -85,7 +85,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         purchaseAccount = null;
         Set(Snapshot with
         {
-            AutomationAccountIdentity = Guid.NewGuid().ToString("N"),
+            AutomationAccountIdentity = Guid.NewGuid().ToString(Strings.AccountIdentityFormat),
             IsGuest = guest,
             IsAuthenticated = false,
             IsAccountReady = false,

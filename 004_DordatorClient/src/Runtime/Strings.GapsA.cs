@@ -24,6 +24,6 @@ internal static partial class Strings
     internal const string RetryIgnoredStaleGeneration = "The retry belongs to an earlier connection and was ignored.";
     internal const string ConfigurationFolderName = "configuration";
     internal const string PreferencesFolderName = "preferences";
-    internal const string AccountIdentityFormat = "N";
+    internal const string AccountIdentityFormat = "D";
     internal const string GeoResourceRequestName = "geo";
 }
