@@ -138,7 +138,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                     .Select(n => ConfigurationEditing.Text(n, ProfilePreparation.NameField))
                     .ToHashSet(StringComparer.Ordinal);
                 var configAll = JsonNode.Parse(prepared)!.AsObject();
-                var prepUnified = configAll[CoreConfigurationAttributes.UnifiedDelay]?.GetValue<bool>() == true;
+                var prepUnified = configAll[ConfigurationEditing.UnifiedDelayField]?[ConfigurationEditing.UnifiedDelayEnabledField]?.GetValue<bool>() == true;
                 var configGroups = ConfigurationEditing.Objects(configAll[ProfilePreparation.ProxyGroupsField]).ToArray();
                 configurationHelpers = configGroups
                     .Select(n => ConfigurationEditing.Text(n, ProfilePreparation.NameField))
@@ -163,7 +163,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 cleanupPending = true;
                 var reply = await SendGeoAsync(new ServiceRequest(ServiceAction.ConnectConfig, prepared,
                     null, null, rewriteRoute, null, null, null, Snapshot.Settings.ControllerPort, null, false,
-                    Snapshot.AutomationAccountIdentity, true, previousCore, null, prepUnified), geoPlan, ct);
+                    Snapshot.AutomationAccountIdentity, true, previousCore, Guid.NewGuid().ToString("D"), prepUnified), geoPlan, ct);
                 // Set as soon as the service accepts the configuration, so a later failure in this
                 // block still has the catch tear down a running core rather than leave it
                 // orphaned.

@@ -432,6 +432,13 @@ internal static class ConfigurationEditing
         return root["dns"] as JsonObject ?? throw new InvalidDataException(L.T("profiles.dnsInvalid"));
     }
 
+    /// <summary>
+    /// The TUN section and its enable key, as the service reads them: a start is sent with
+    /// TUN deferred when the prepared configuration enables TUN.
+    /// </summary>
+    internal const string UnifiedDelayField = "tun";
+    internal const string UnifiedDelayEnabledField = "enable";
+
     internal static IEnumerable<JsonObject> Objects(JsonNode? node) => node is JsonArray array ? array.OfType<JsonObject>() : [];
     /// <summary>
     /// GetValue&lt;string&gt; throws InvalidOperationException when the value is not a JSON string.
