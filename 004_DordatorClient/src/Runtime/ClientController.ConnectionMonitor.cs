@@ -30,6 +30,8 @@ public sealed partial class ClientController
 		{
 			generation = Volatile.Read(ref connectionGeneration);
 			if (!ownsConnection || service is not AdaptiveConnectionService adaptive) return;
+			// The service drops an owner that sent no heartbeat for 30 s; each pass renews the lease.
+			await RequestHeartbeatAsync();
 			ServiceReply? confirmed = await CoreAvailabilityAsync(adaptive, ct);
 			if (confirmed is null) return;
 			bool compatibilityStale = !CoreCompatibilityIsCurrent(confirmed);
