@@ -94,7 +94,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                                      (automatic || profile.Id != ProfileStorage.StartingProfileId) &&
                                      (automatic || profile.Id != ProfileStorage.CurrentProfileId) &&
                                      (automatic || profile.Id != ProfileStorage.CurrentNodeProfileId) &&
-                                     (automatic || string.IsNullOrEmpty(profile.SourceUrl)) &&
+                                     SubscriptionRefreshPolicy.CanRefresh(profile) &&
                                      (all || !Snapshot.ProfileRefreshResults.Any(result => result.ProfileId == profile.Id)) &&
                                      (all || !Snapshot.RefreshingProfileIds.Contains(profile.Id)) &&
                                      (all || !cancelledQueuedProfiles.Contains(profile.Id)) &&
