@@ -22,10 +22,24 @@ public sealed partial class ClientController
         ?? Guid.NewGuid().ToString("N");
 
     /// <summary>
-    /// One profile's refresh in .48's batch: .21 UpdateProfileAsync with the stored profile as the
-    /// one it replaces and the runtime configuration prepared from it.
+    /// One profile's refresh in .48's batch: its subscription address downloaded again with its own
+    /// download options (as ImportProfileUrl fetches it) and checked as an import checks it; the same
+    /// content is Unchanged, new content is saved (held as pending while the profile is connected)
+    /// and applied through .21 UpdateProfileAsync only when it is pending, as .33 does.
     /// </summary>
-    private Task<ProfileRefreshOutcome> RefreshProfileSnapshotAsync(StoredProfile profile, bool automatic,
-        CancellationToken ct) =>
-        UpdateProfileAsync(profile, profile, ct, false, p => PrepareRuntimeAsync(p, Snapshot.Settings, ct));
+    private async Task<ProfileRefreshOutcome> RefreshProfileSnapshotAsync(StoredProfile profile, bool automatic,
+        CancellationToken ct)
+    {
+        var checkAuditCommit = CaptureFieldAuditCommitGuard(ct);
+        var downloaded = await FetchOrdinarySubscriptionAsync(new Uri(profile.SourceUrl), profile.SubscriptionDownload ?? new(), ct);
+        ProfilePreparation.CheckSubscriptionSource(ImportSource(downloaded, out var content));
+        if (profile.SavedSource().Content == content) return ProfileRefreshOutcome.Unchanged;
+        var saved = await SaveProfileAsync(profile, profile with { Content = content, PendingSubscriptionContent = null, UpdatedAt = DateTimeOffset.UtcNow },
+            checkAuditCommit, ct);
+        // Saved content that nothing runs is the whole refresh; an earlier apply whose outcome is
+        // unknown keeps the pending content saved but not pushed again.
+        if (saved.PendingSubscriptionContent is null) return ProfileRefreshOutcome.Updated;
+        if (configurationApplyUnknown) return ProfileRefreshOutcome.SavedNotApplied;
+        return await ApplySavedSubscriptionAsync(saved, p => PrepareRuntimeAsync(p, Snapshot.Settings, ct), ct, false, null);
+    }
 }
