@@ -651,7 +651,7 @@ public sealed partial class ClientController
                                 serviceOpaque,
                                 DemandServiceMigrationAsync,
                                 initiated: (drainRelease, drainRelease2, cancel) => service.BeginServiceMigrationForScheduledTaskAsync(deviceCredential, expiresText: deviceExpiry, drainRelease: drainRelease, drainRelease2: drainRelease2, cancellationToken: cancel),
-                                cancellationToken: trafficCancellation.Token).ConfigureAwait(false);
+                                fetch: trafficFetch, cancellationToken: trafficCancellation.Token).ConfigureAwait(false);
                         }
                         catch (ServiceAccessRejectedException)
                         {

@@ -61,15 +61,14 @@ internal static class ServiceBroker
         return Task.CompletedTask;
     }
 
-    /// <summary>Downloads the account's configuration for an update (in the client: the service downloads nothing).</summary>
+    /// <summary>
+    /// The account's configuration for an update: the caller's own fetch of the address (with its
+    /// headers, device fields and proxy port), awaited; the service downloads nothing.
+    /// </summary>
     internal static async Task<SubscriptionDownloadResult> DownloadSubscriptionForUpdateAsync(this IConnectionService service, string address,
         string configurationToken, Func<CancellationToken, Task> demandMigration,
-        Func<Action?, Action?, CancellationToken, Task> initiated, CancellationToken cancellationToken = default)
-    {
-        Uri target = Dordator.Client.Backend.Protocol.HttpsUri(address);
-        string source = await ProfileRepository.DownloadAsync(target, cancellationToken).ConfigureAwait(false);
-        return new SubscriptionDownloadResult(source: source);
-    }
+        Func<Action?, Action?, CancellationToken, Task> initiated, Task<string> fetch, CancellationToken cancellationToken = default) =>
+        new SubscriptionDownloadResult(source: await fetch.WaitAsync(cancellationToken).ConfigureAwait(false));
 }
 
 /// <summary>What the service's download gave: the configuration, a profile built from it, the
