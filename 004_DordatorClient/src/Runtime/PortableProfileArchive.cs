@@ -50,8 +50,10 @@ internal static class PortableProfileArchive
     }
 
     /// <summary>
-    /// The import side of <see cref="Encode"/>: an export or backup archive is read back, checked
-    /// (size, duplicate keys, kind, version, categories, chains) and handed to <see cref="Merge"/>.
+    /// The import side of <see cref="Encode"/>: an export or backup archive, or the library envelope
+    /// FolderSyncArchive writes (format, exported_at, settings.categories, its profiles' wire keys), is
+    /// read back, checked (size, duplicate keys, kind, version, categories, chains) and handed to
+    /// <see cref="Merge"/>.
     /// </summary>
     internal static Archive Decode(byte[] data)
     {
@@ -65,27 +67,31 @@ internal static class PortableProfileArchive
         catch (JsonException) { throw new InvalidDataException("Notice.InvalidProfileBackup"); }
         try
         {
-            var kind = String(root, "kind");
+            var library = String(root, "format") == "DordatorWindowsProfileLibrary";
+            string Key(string archive, string envelope) => library ? envelope : archive;
+            var kind = library ? "export" : String(root, "kind");
             if (kind is not ("backup" or "export") || Integer(root, "version", 0) != 1) throw new InvalidDataException("Notice.InvalidProfileBackup");
-            Date(root, "exportedAt");
+            Date(root, Key("exportedAt", "exported_at"));
             var warnings = new List<string>();
-            // An archive without categories carries its settings flat, as older exports did.
+            // An archive without categories carries its settings flat, as older exports did; the
+            // library envelope carries them under settings.categories.
             var categories = root["categories"] is { } value
                 ? value as JsonObject ?? throw new InvalidDataException("Notice.InvalidProfileBackup")
-                : root["settings"] is JsonObject flat ? LegacyCategories(flat) : new JsonObject();
+                : root["settings"] is JsonObject flat ? library ? flat["categories"] as JsonObject ?? throw new InvalidDataException("Notice.InvalidProfileBackup")
+                : LegacyCategories(flat) : new JsonObject();
             ValidateCategories(categories, warnings);
             var profiles = new List<StoredProfile>();
             foreach (var item in root["profiles"] as JsonArray ?? throw new InvalidDataException("Notice.InvalidProfileBackup"))
             {
                 var node = item as JsonObject ?? throw new InvalidDataException("Notice.InvalidProfileBackup");
-                if (!Guid.TryParse(String(node, "id"), out var id)) throw new InvalidDataException("Notice.InvalidProfileId");
+                if (!Guid.TryParse(String(node, Key("id", "dordator_record_uuid")), out var id)) throw new InvalidDataException("Notice.InvalidProfileId");
                 var name = String(node, "name");
                 if (string.IsNullOrWhiteSpace(name)) throw new InvalidDataException("Notice.InvalidProfileBackup");
                 // The content must parse as a profile, as it did when it was exported.
-                var content = String(node, "content");
+                var content = String(node, Key("content", "config_yaml"));
                 ProfilePreparation.Normalize(content);
-                var sourceUrl = node["sourceUrl"]?.GetValue<string>();
-                profiles.Add(new StoredProfile(id.ToString("N"), name, content, sourceUrl!, false, null!, Date(node, "updatedAt"))
+                var sourceUrl = node[Key("sourceUrl", "url")]?.GetValue<string>();
+                profiles.Add(new StoredProfile(id.ToString("N"), name, content, sourceUrl!, false, null!, Date(node, Key("updatedAt", "modified_at_swift")))
                 {
                     ProfileTransform = ProfileOptionsCodec.ReadTransform(node[LifecycleBoundary.L102]),
                     SubscriptionDownload = ProfileOptionsCodec.ReadDownload(node[LifecycleBoundary.L104])
