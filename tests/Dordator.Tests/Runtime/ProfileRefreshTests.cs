@@ -1,0 +1,93 @@
+using System.Reflection;
+using Dordator.Client.Runtime;
+using Dordator.Client.UI;
+using Dordator.Shared;
+
+namespace Dordator.Tests.Runtime;
+
+// The controller is built as ClientControllerTests builds it, with a subscription fetcher. The
+// profile store is encrypted with DPAPI (Windows only), so the stored profiles InitializeAsync would
+// load are put in place, and a save is seen here as the store's refusal.
+public class ProfileRefreshTests
+{
+    static readonly TimeSpan Bound = TimeSpan.FromSeconds(10);
+    const string Yaml = "proxies:\n  - {name: a, type: http, server: 127.0.0.1, port: 1}\n";
+    const string Address = "https://example.com/sub.yaml";
+
+    sealed class NoService : IConnectionService
+    {
+        public Task<ServiceReply> SendAsync(ServiceRequest request, CancellationToken ct) => throw new IOException("no service");
+        public Task<ServiceReply> SendAsync(ServiceRequest request, IReadOnlyList<GeoResourceInput> resources, CancellationToken ct) => throw new IOException("no service");
+        public Task<ServiceReply> ActivateTunAsync(ServiceReply reply, CancellationToken ct) => throw new IOException("no service");
+    }
+
+    static readonly StoredProfile Subscription = new(Guid.NewGuid().ToString("N"), "sub", ProfilePreparation.Normalize(Yaml), Address, false, null!, DateTimeOffset.UtcNow);
+    static readonly StoredProfile Local = new(Guid.NewGuid().ToString("N"), "local", ProfilePreparation.Normalize(Yaml), null!, false, null!, DateTimeOffset.UtcNow);
+
+    static ClientController Loaded(List<(Uri, SubscriptionDownloadOptions)> fetched, string download)
+    {
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        var controller = new ClientController(directory, new NoService(), new SystemProxyManager(directory),
+            subscriptionFetcher: (address, options, _, _) => { fetched.Add((address, options)); return Task.FromResult(download); },
+            deferConnectionInitialization: true);
+        foreach (var (name, value) in new (string, object)[] { ("profiles", new List<StoredProfile> { Subscription, Local }), ("loaded", true) })
+            typeof(ClientController).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(controller, value);
+        return controller;
+    }
+
+    static Task RunAsync(ClientController controller, ClientRequest request) =>
+        controller.ExecuteAsync(request, default).WaitAsync(Bound);
+
+    [Fact]
+    public async Task UpdateAllFetchesTheSubscriptionProfileAndSkipsTheLocalOne()
+    {
+        var fetched = new List<(Uri, SubscriptionDownloadOptions)>();
+        var controller = Loaded(fetched, Yaml);
+        try
+        {
+            await RunAsync(controller, new ClientRequest(ClientAction.UpdateAllProfiles));
+            var (address, options) = Assert.Single(fetched);
+            Assert.Equal(Address, address.AbsoluteUri);
+            Assert.Same(Subscription.SubscriptionDownload, options);
+            Assert.Equal(Subscription.Id, Assert.Single(controller.Snapshot.ProfileRefreshResults).ProfileId);
+        }
+        finally { await Task.Run(controller.DisposeAsync).WaitAsync(Bound); }
+    }
+
+    [Fact]
+    public async Task UpdateWithTheSameDownloadReportsUnchanged()
+    {
+        var controller = Loaded([], Yaml);
+        try
+        {
+            await RunAsync(controller, new ClientRequest(ClientAction.UpdateProfile) { Id = Subscription.Id });
+            Assert.Equal(new ProfileRefreshResult(Subscription.Id, ProfileRefreshOutcome.Unchanged),
+                Assert.Single(controller.Snapshot.ProfileRefreshResults));
+        }
+        finally { await Task.Run(controller.DisposeAsync).WaitAsync(Bound); }
+    }
+
+    // The changed content goes to the profile store, whose DPAPI encryption doesn't run off Windows.
+    [Fact]
+    public async Task UpdateWithAChangedDownloadSavesIt()
+    {
+        var controller = Loaded([], Yaml + "  - {name: b, type: http, server: 127.0.0.1, port: 2}\n");
+        try
+        {
+            var error = await Assert.ThrowsAnyAsync<Exception>(() =>
+                RunAsync(controller, new ClientRequest(ClientAction.UpdateProfile) { Id = Subscription.Id }));
+            Assert.Contains("ProfileRepository.SaveAsync", error.StackTrace);
+            Assert.Empty(controller.Snapshot.ProfileRefreshResults);
+        }
+        finally { await Task.Run(controller.DisposeAsync).WaitAsync(Bound); }
+    }
+
+    [Fact]
+    public void FolderSyncMergeReadsTheLibraryEnvelopeItWrites()
+    {
+        var plan = FolderSyncArchive.Merge([], null, new ClientSettings(), new RewriteSettings(), [],
+            Guid.NewGuid().ToString(), 0, true);
+        Assert.Empty(plan.Local.Profiles);
+        Assert.Empty(plan.Snapshot.Profiles);
+    }
+}
