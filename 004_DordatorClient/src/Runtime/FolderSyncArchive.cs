@@ -156,18 +156,18 @@ internal static partial class FolderSyncArchive
         {
             // Profiles without a remote chain entry keep their local chains.
             Profiles = importedCategories.Profiles.Select(p => !importedChainKeys.Contains(Id(p.Id))
-                ? p with { Chains = merged.Single(m => m.Value.Id == p.Id).Value.Chains } : p).ToArray()
+                ? p with { Chains = merged.Single(m => Id(m.Value.Id) == Id(p.Id)).Value.Chains } : p).ToArray()
         };
         var result = PortableProfileArchive.Merge(importedCategories, reservedProfiles.Where(p => p.IsManaged || p.AccountScope != null).ToArray(), selectedId,
             settings, rewrite, false, detection);
         result = result with
         {
             Profiles = result.Profiles.Select(p => !p.IsManaged && p.AccountScope == null
-                ? p with { PublicSyncMetadataJson = Metadata(merged.Single(m => m.Value.Id == p.Id)) } : p).ToList(),
+                ? p with { PublicSyncMetadataJson = Metadata(merged.Single(m => Id(m.Value.Id) == Id(p.Id))) } : p).ToList(),
             Added = added, Conflicts = conflicts
         };
         // The published snapshot carries the profile values as the local merge produced them.
-        var publishedProfiles = merged.Select(p => p with { Value = result.Profiles.First(q => q.Id == p.Value.Id) }).ToArray();
+        var publishedProfiles = merged.Select(p => p with { Value = result.Profiles.First(q => !q.IsManaged && q.AccountScope == null && Id(q.Id) == Id(p.Value.Id)) }).ToArray();
         var published = new Snapshot(2,
             deviceId, now, publishedProfiles, publishedProfiles.Where(p => p.Lineage != null).Select(p => p.Lineage!).OrderBy(c => c.ProfileId, StringComparer.Ordinal).ToArray(), tombstones.Values.OrderBy(d => d.Key, StringComparer.Ordinal).ToArray(), settingsMerged) { LegacySha256 = previous?.LegacySha256 };
         return new(published, result, removedCount, changedSettings);

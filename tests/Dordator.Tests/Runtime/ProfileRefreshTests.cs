@@ -90,4 +90,18 @@ public class ProfileRefreshTests
         Assert.Empty(plan.Local.Profiles);
         Assert.Empty(plan.Snapshot.Profiles);
     }
+
+    // Another device's profile is matched to the decoded one by its id in any form, and goes on to
+    // the save check, whose configuration policy (a hidden-string stand-in) refuses every key here.
+    [Fact]
+    public void FolderSyncMergeTakesAnotherDevicesProfileOnToTheSaveCheck()
+    {
+        var remote = FolderSyncArchive.Decode(System.Text.Encoding.UTF8.GetBytes($$"""
+            {"version":2,"device_id":"{{Guid.NewGuid()}}","saved_at":0,"profiles":[{"dordator_record_uuid":"{{Guid.NewGuid()}}",
+            "name":"remote","config_yaml":{{System.Text.Json.JsonSerializer.Serialize(Yaml)}},"modified_at_swift":1}]}
+            """));
+        var error = Assert.Throws<InvalidDataException>(() => FolderSyncArchive.Merge([], null, new ClientSettings(),
+            new RewriteSettings(), [remote], Guid.NewGuid().ToString(), 0, false));
+        Assert.Contains(nameof(ProfilePreparation.ValidateForSave), error.StackTrace);
+    }
 }
