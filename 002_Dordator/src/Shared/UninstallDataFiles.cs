@@ -135,7 +135,9 @@ internal static class UninstallDataFiles
         {
             using var pin = PinExistingDirectory(root, true);
             if (pin is null) return true;
-            return DeleteChildren(Path.GetFullPath(root), keep) && (keep.Count > 0 || RemoveEmptyDirectory(root));
+            // The emptied root goes through the handle held: it shares no delete, so opening it
+            // again for delete would be refused.
+            return DeleteChildren(Path.GetFullPath(root), keep) && (keep.Count > 0 || MarkDeleted((SafeFileHandle)pin));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or Win32Exception) { return false; }
     }
