@@ -120,7 +120,7 @@ public sealed class App : Application
         L.Initialize();
         // The notifications run on the Windows App Runtime installed on the machine (release 2.7,
         // the package the program is built with); where it is missing they stay off.
-        Bootstrap.TryInitialize(0x00020007, out _);
+        ManualWindowsAppRuntime.TryInitialize();
         var activation = ClientActivationParser.ParseArguments(e.Args);
         try
         {

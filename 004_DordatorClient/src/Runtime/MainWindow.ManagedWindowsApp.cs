@@ -8,6 +8,8 @@ internal static class ManualWindowsAppRuntime
     private static readonly object Gate = new();
     private static nint module;
     private static bool initialized;
+    /// <summary>Set once the machine's runtime has been started instead.</summary>
+    private static bool bootstrapped;
 
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
     private delegate int EnsureIsLoaded();
@@ -34,5 +36,24 @@ internal static class ManualWindowsAppRuntime
             Marshal.ThrowExceptionForHR(Marshal.GetDelegateForFunctionPointer<EnsureIsLoaded>(ensure)());
             initialized = true;
         }
+    }
+
+    /// <summary>
+    /// The one way App and the upkeep switches load the runtime before they use notifications:
+    /// the runtime beside the program (<see cref="Initialize"/>) when it is there, else the Windows
+    /// App Runtime installed on the machine (release 2.7, the package the program is built with).
+    /// False when neither loads: the notifications stay off.
+    /// </summary>
+    internal static bool TryInitialize()
+    {
+        try
+        {
+            Initialize();
+            return true;
+        }
+        catch (Exception) { }
+        lock (Gate)
+            return bootstrapped = bootstrapped
+                || Microsoft.Windows.ApplicationModel.DynamicDependency.Bootstrap.TryInitialize(0x00020007, out _);
     }
 }

@@ -14,9 +14,10 @@ internal sealed partial class WindowsScriptNotificationPlatform : IAsyncDisposab
 
     internal WindowsScriptNotificationPlatform(string directory) => this.directory = Path.GetFullPath(directory);
 
-    /// <summary>Connects to the notification center; with <paramref name="register"/> it also registers for activations.</summary>
+    /// <summary>Loads the runtime and connects to the notification center; with <paramref name="register"/> it also registers for activations.</summary>
     internal Task InitializeAsync(bool register)
     {
+        ManualWindowsAppRuntime.TryInitialize();
         if (register && !registered)
         {
             AppNotificationManager.Default.Register();
