@@ -78,8 +78,9 @@ internal sealed partial class SystemProxyManager
     internal void RestoreAtLogon() => Restore();
 
     /// <summary>
-    /// Puts back the recorded setting while the proxy still shows what the client applied and
-    /// nothing listens on its port any more; then the journal and the logon entry go.
+    /// Puts back the recorded setting while the proxy still shows what the client applied; then
+    /// the journal and the logon entry go. While something listens on the client's port the proxy
+    /// may still be live: the journal and the logon entry stay for the session that ends it.
     /// </summary>
     internal void Restore()
     {
@@ -88,8 +89,9 @@ internal sealed partial class SystemProxyManager
             SetLogonRegistration(false);
             return;
         }
+        if (Listening(lease.Applied)) return;
         var current = Read();
-        if (SameProxy(current, lease.Applied) && !Listening(lease.Applied)) Write(lease.Before);
+        if (SameProxy(current, lease.Applied)) Write(lease.Before);
         File.Delete(JournalPath);
         SetLogonRegistration(false);
     }
