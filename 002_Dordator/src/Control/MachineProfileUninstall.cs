@@ -379,7 +379,7 @@ internal static class MachineProfileUninstall
         // The registered install directory must equal the path built under the redirected local
         // folder or under the default one. The redirected folder is tried first.
         string? recorded = new[] { local, fallback }
-            .Select(x => Path.Combine(x, WellKnownProfileNames.AppData, WellKnownProfileNames.LocalApplicationData))
+            .Select(PersonalEditionDirectory)
             .FirstOrDefault(Owns);
         bool Owns(string x) => equal.Equals(x, Path.TrimEndingDirectorySeparator(registered));
         string manifestFile = Unquote(manifestUri);
@@ -454,12 +454,21 @@ internal static class MachineProfileUninstall
             }
         }
         ProfileIntegrationCleanup.CleanPersonalShortcuts(user, profile, recorded);
+        // The pin shares no delete: it is let go before the emptied folder is removed.
+        pin?.Dispose();
         if (!cleaned || !UninstallDataFiles.RemoveEmptyDirectory(recorded))
             throw new IOException("The recorded personal edition files could not be proven complete and removed.");
         // The registration key is deleted only after the files and shortcuts are gone, so a failed
         // run can be repeated.
         ProfileHive.DeleteLeaf(key);
     }
+
+    /// <summary>
+    /// The personal edition's folder under a profile's local application data: where
+    /// InstallationLayout puts a per-user client.
+    /// </summary>
+    internal static string PersonalEditionDirectory(string local) =>
+        Path.Combine(local, WellKnownProfileNames.Programs, InstallationLayout.ProductDirectoryName);
 
     private static IDisposable? PinRedirectedLocal(
         ProfileHive? user, SecurityIdentifier sid, string profile, string fallback, out string local)

@@ -2,7 +2,7 @@ using Dordator.Shared;
 
 namespace Dordator.Control;
 
-/// <summary>Value names of the installer's uninstall registration and of a service's key.</summary>
+/// <summary>Value names of an installer's uninstall registration and where those registrations sit.</summary>
 internal static class RegistrationValues
 {
     internal const string InstallDirectory = "InstallLocation";
@@ -13,8 +13,11 @@ internal static class RegistrationValues
     internal const string DefaultInstallDirectoryText = "{app}";
     /// <summary>DWORD set to 1 when a personal edition was installed for the system profile.</summary>
     internal const string SystemProfile = "SystemProfile";
-    /// <summary>The parent of every service registration; a service name is appended.</summary>
-    internal const string Location = @"SYSTEM\CurrentControlSet\Services\";
+    /// <summary>
+    /// The parent of every uninstall registration; an earlier product's name is appended (its
+    /// UninstallString names what removes it).
+    /// </summary>
+    internal const string Location = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
 }
 
 /// <summary>Fixed names inside a Windows user profile.</summary>
@@ -25,6 +28,8 @@ internal static class WellKnownProfileNames
     internal const string NtUserDataFileName = "NTUSER.DAT";
     internal const string UsrClassDataFileName = @"Microsoft\Windows\UsrClass.dat";
     internal const string MachineDataFolder = "runtime";
+    /// <summary>The per-user programs folder under the local application data.</summary>
+    internal const string Programs = "Programs";
 }
 
 internal static class WellKnownIdentifiers
@@ -54,7 +59,7 @@ internal static class SecurityEntityNames
     internal const string RestorePrivilege = "SeRestorePrivilege";
 }
 
-/// <summary>Service names that earlier machine installations registered.</summary>
+/// <summary>The uninstall registrations of earlier machine Service products, by name.</summary>
 internal static class RuntimeProducts
 {
     internal const string ManagementService = Dordator.Shared.Product.ServiceName;
