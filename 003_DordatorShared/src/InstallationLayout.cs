@@ -23,8 +23,11 @@ public static class InstallationLayout
 
     public static string DefaultMachineClientRoot => Path.Combine(FixedServiceRoot, ClientInstallChildDirectoryName);
 
-    /// <summary>The registered machine-wide client folder, or its default.</summary>
-    public static string MachineClientRoot => ReadRegisteredClientRoot() ?? DefaultMachineClientRoot;
+    /// <summary>
+    /// The machine-wide client folder. A registered folder elsewhere is an earlier layout's client,
+    /// which the protected service serves.
+    /// </summary>
+    public static string MachineClientRoot => DefaultMachineClientRoot;
 
     /// <summary>The per-user client folder: %LOCALAPPDATA%\Programs\Dordator.</summary>
     public static string UserClientRoot => Path.Combine(
@@ -53,11 +56,11 @@ public static class InstallationLayout
     public static bool IsMachineClient(string directory) => SameDirectory(directory, MachineClientRoot);
 
     /// <summary>
-    /// A client folder that is neither the machine-wide client nor the registered one is a standalone
-    /// installation, which brings its own TUN service.
+    /// The machine-wide client and any client folder but the registered one are standalone
+    /// installations, which bring their own TUN service.
     /// </summary>
     public static bool UsesStandaloneTun(string directory) =>
-        !IsMachineClient(directory) && !SameDirectory(directory, ReadRegisteredClientRoot());
+        IsMachineClient(directory) || !SameDirectory(directory, ReadRegisteredClientRoot());
 
     /// <summary>The protected service of a client lives in the client's own folder.</summary>
     public static string ServiceDirectoryForClient(string clientDirectory) => Path.GetFullPath(clientDirectory);

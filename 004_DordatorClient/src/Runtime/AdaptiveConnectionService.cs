@@ -12,8 +12,8 @@ namespace Dordator.Client.Runtime;
 
 /// <summary>
 /// Reaches the proxy core through the Windows service's named pipe. A standalone installation
-/// talks to the dedicated TUN service it brings along; any other installation talks to the
-/// machine-wide (ordinary) service. Each request uses a connection of its own.
+/// (the machine-wide one too) talks to the dedicated TUN service it brings along; an earlier
+/// layout's registered client talks to the ordinary service. Each request uses a connection of its own.
 /// </summary>
 internal sealed class AdaptiveConnectionService : IConnectionService, IDisposable
 {
@@ -32,7 +32,7 @@ internal sealed class AdaptiveConnectionService : IConnectionService, IDisposabl
     {
     }
 
-    /// <summary>True when the core runs under the machine-wide service rather than a dedicated TUN service.</summary>
+    /// <summary>True when the core runs under the ordinary service rather than a dedicated TUN service.</summary>
     internal bool UsesOrdinaryCore => !dedicated.Value;
 
     private string ServiceName => dedicated.Value ? Product.TunServiceName : Product.ServiceName;
