@@ -4,7 +4,6 @@ using System.Windows.Threading;
 using Dordator.Client.Localization;
 using Dordator.Client.Runtime;
 using Dordator.Client.UI;
-using Microsoft.Windows.ApplicationModel.DynamicDependency;
 
 namespace Dordator.Client;
 
@@ -127,9 +126,9 @@ public sealed class App : Application
     {
         base.OnStartup(e);
         L.Initialize();
-        // The notifications run on the Windows App Runtime installed on the machine (release 2.7,
-        // the package the program is built with); where it is missing they stay off.
-        Bootstrap.TryInitialize(0x00020007, out _);
+        // The notifications run on the Windows App Runtime (beside the program, else the machine's
+        // release 2.7, the package the program is built with); where it is missing they stay off.
+        ManualWindowsAppRuntime.TryInitialize();
         var notification = ScriptNotificationActivation.FromStart(e.Args, StartingNotificationArgument);
         var activation = notification is null ? ReadActivation(e.Args) : null;
         try
