@@ -131,7 +131,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                         !activeGeoPlan.MatchesDefaultContents(change.After.Selections.Where(static selection => selection.Origin == GeoResourceOrigin.DefaultRemote));
                 // Validation is skipped only for a catalog update that brings nothing new.
                 if (!geoCatalog || changed)
-                    await ValidateLiveConfigurationAsync(ThrowIfCanceled, change, ct);
+                    await ValidateGeoChangeAsync(change, ThrowIfCanceled, ct);
                 GeoResourceSnapshot geo;
                 if (connected && (!geoCatalog || changed))
                     geo = await ApplyConnectedGeoAsync(change, ThrowIfCanceled, ct);

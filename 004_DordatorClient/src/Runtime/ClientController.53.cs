@@ -143,6 +143,15 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         checkScope();
     }
 
+    /// <summary>
+    /// A geo change is checked against the selected profile's configuration; with no profile
+    /// selected there is no configuration to check, so the check is skipped.
+    /// </summary>
+    internal Task ValidateGeoChangeAsync(GeoResourceChange change, Action checkScope, CancellationToken ct) =>
+        profiles.Any(p => p.Id == Snapshot.ProfileId && (!p.IsManaged || p.AccountScope == CurrentAccountScope))
+            ? ValidateLiveConfigurationAsync(checkScope, change, ct)
+            : Task.CompletedTask;
+
     private async Task CheckPlanPurchaseAsync(PanelSession session, long id, string period, CancellationToken ct)
     {
         // The plan is captured before the refresh so that a price or intent change since it was

@@ -58,7 +58,7 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
                 try
                 {
                     commands.Cancel();
-                    result = await Task.Run(new ProxyRecoveryEnd { owner = this, ticket = ticket, ct = token }.EndRecovery, token);
+                    result = await EndProxyRecoveryCoreAsync(ticket, forExit, token);
                 }
                 finally
                 {

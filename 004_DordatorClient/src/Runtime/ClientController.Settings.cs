@@ -62,7 +62,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         var targetProfile = shouldStartLifecycle
             ? CurrentProfile
             : restartCore
-                ? profiles.FirstOrDefault(p => p.Id == request.Id)
+                ? profiles.FirstOrDefault(p => p.Id == (request.Id ?? Snapshot.ProfileId))
                 : null;
         var liveSettings = next;
         if (restartCore && targetProfile is null)
