@@ -28,6 +28,11 @@ public sealed class App : Application
     private TrayWindow? tray;
     private TrayMenuController? trayMenu;
     private bool quitting;
+    // Set while the settings turn local automation off, before the change is saved; null follows the settings.
+    private bool? automationOverride;
+
+    /// <summary>Whether the pipe runs the commands that act: the settings' choice, unless overridden off.</summary>
+    private bool AutomationEnabled => automationOverride ?? controller?.Snapshot.Settings.LocalAutomationEnabled == true;
 
     // (key, light, dark) of every brush the views read from the application.
     private static readonly (string Key, Color Light, Color Dark)[] Palette =
@@ -137,12 +142,8 @@ public sealed class App : Application
         window = new MainWindow(controller)
         {
             QuitApplicationAsync = QuitAsync,
-            AutomationStatus = () => pipe is null ? L.T("Automation stopped") : L.T("Automation running"),
-            OverrideAutomationEnabled = enabled =>
-            {
-                if (enabled == false) pipe?.Stop();
-                else pipe ??= new LocalAutomationPipeServer(ReceiveAsync);
-            }
+            AutomationStatus = () => AutomationEnabled ? L.T("Automation running") : L.T("Automation stopped"),
+            OverrideAutomationEnabled = enabled => automationOverride = enabled
         };
         MainWindow = window;
         window.Show();
@@ -156,8 +157,8 @@ public sealed class App : Application
     }
 
     /// <summary>
-    /// The running client takes an automation link as its command; any other start, with or
-    /// without an import, brings its window forward.
+    /// The running client takes an automation link as its command and an import as its own
+    /// activation; a start with neither brings its window forward.
     /// </summary>
     private static void HandOnToRunningClient(ImportActivation? activation)
     {
@@ -173,6 +174,7 @@ public sealed class App : Application
                 _ => new(command.Kind.ToString().ToLowerInvariant(), [])
             };
         }
+        else if (activation is not null) request = LocalAutomationRequest.Import(activation);
         try { LocalAutomationStartup.RunAsync(request).GetAwaiter().GetResult(); }
         catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or TimeoutException or OperationCanceledException) { }
     }
@@ -189,7 +191,10 @@ public sealed class App : Application
         retry.Start();
     }
 
-    /// <summary>Runs one automation command from the pipe through the controller.</summary>
+    /// <summary>
+    /// Runs one automation command from the pipe through the controller, the commands that act
+    /// only while automation is enabled; an import is re-checked and opened as a start's own.
+    /// </summary>
     private Task<LocalAutomationResponse> ReceiveAsync(LocalAutomationRequest request, CancellationToken ct) =>
         Dispatcher.InvokeAsync(async () =>
         {
@@ -200,8 +205,17 @@ public sealed class App : Application
                 if (request.Command != "ping") ShowWindow();
                 return Response(true, "");
             }
+            if (!request.Permitted(AutomationEnabled)) return Response(false, L.T("Automation stopped"));
             try
             {
+                if (request.Command == LocalAutomationRequest.ImportCommand)
+                {
+                    var activation = request.Activation();
+                    ShowWindow();
+                    // The import dialog is modal, so it opens after the reply has gone.
+                    Dispatcher.BeginInvoke(() => OpenActivation(activation));
+                    return Response(true, "");
+                }
                 var state = controller.Snapshot;
                 await controller.ExecuteAsync(AutomationContext.Capture(state, request.Automation()).CreateRequest(state), ct);
                 return Response(true, "");

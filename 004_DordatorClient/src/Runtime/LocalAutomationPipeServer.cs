@@ -123,7 +123,32 @@ sealed record LocalAutomationRequest(string Command, string[] Args)
     /// </summary>
     internal LocalAutomationRequest Validate() => Args is null ||
         Args.Any(x => x is null || x.Any(char.IsControl)) || Command is null ? throw Invalid() :
-        Command is "ping" or "desktop" ? Args.Length == 0 ? this with { Args = [.. Args] } : throw Invalid() : (Automation(), this).Item2 with { Args = [.. Args] };
+        Command is "ping" or "desktop" ? Args.Length == 0 ? this with { Args = [.. Args] } : throw Invalid() : (Command == ImportCommand ? Activation() : (object)Automation(), this).Item2 with { Args = [.. Args] };
+
+    /// <summary>The command that hands a start's import to the running client.</summary>
+    internal const string ImportCommand = "import";
+
+    /// <summary>
+    /// An import as the pipe carries it: its kind, its value and, if it has one, its suggested
+    /// name, the last two percent-encoded so that no argument holds a control character.
+    /// </summary>
+    internal static LocalAutomationRequest Import(ImportActivation activation) => new(ImportCommand,
+        activation.SuggestedName is { } name
+            ? [activation.Kind.ToString(), Uri.EscapeDataString(activation.Value), Uri.EscapeDataString(name)]
+            : [activation.Kind.ToString(), Uri.EscapeDataString(activation.Value)]);
+
+    /// <summary>The import an import request carries, re-checked as an activation that arrives over the pipe.</summary>
+    internal ImportActivation Activation() =>
+        Command == ImportCommand && Args is [var kind, var value, ..] && Args.Length <= 3 && Enum.TryParse(kind, out ImportActivationKind parsed) && Enum.IsDefined(parsed)
+            ? ImportActivationParser.Validate(new(parsed, ImportActivationParser.Decode(value), Args.Length == 3 ? ImportActivationParser.Decode(Args[2]) : null))
+            : throw Invalid();
+
+    /// <summary>
+    /// Commands that act (connect, disconnect, mode, profile, select) run only while local
+    /// automation is enabled; the probe, the panel and a handed-on import are always answered.
+    /// </summary>
+    internal bool Permitted(bool automationEnabled) =>
+        automationEnabled || Command is "ping" or "desktop" or PanelCommand or ImportCommand;
 
     internal AutomationCommand Automation() => AutomationCommandParser.Parse(((Command, Args.Length) switch
     {

@@ -148,8 +148,7 @@ internal static class ImportWindow
                     {
                         ImportActivation activation = ImportActivationParser.ParseText(value);
                         value = activation.Value;
-                        action = activation.Kind == ImportActivationKind.Url
-                            ? ClientAction.ImportProfileUrl : ClientAction.ImportProfileFile;
+                        action = ImportAction(activation.Kind);
                         // A suggested name from the link fills the name only if the user left it
                         // blank.
                         if (string.IsNullOrWhiteSpace(dialog.Value("profile.import.input.name")) &&
@@ -274,6 +273,14 @@ internal static class ImportWindow
         UpdateCompatibility();
         return form;
     }
+
+    /// <summary>A parsed link imports as its kind says: a Url as a subscription, a File as a path, Text as text.</summary>
+    internal static ClientAction ImportAction(ImportActivationKind kind) => kind switch
+    {
+        ImportActivationKind.Url => ClientAction.ImportProfileUrl,
+        ImportActivationKind.File => ClientAction.ImportProfileFile,
+        _ => ClientAction.ImportProfileText
+    };
 
     internal static bool IsSubscriptionInput(string input)
     {
