@@ -140,7 +140,8 @@ public sealed partial class ClientController
                 await LoadPurchaseContextAsync(request.Id, ct);
                 return;
             case ClientAction.LoadOrders:
-                await RefreshOrdersAsync(ct);
+                // The window's paging and filter (page in Page, size in PageSize, filter in Text).
+                await LoadOrdersAsync(request.Text, request.PageSize, request.Page, ct, false);
                 return;
             case ClientAction.LoadTickets:
                 await RefreshTicketsAsync(request.Page, request.PageSize, false, ct);
