@@ -1,16 +1,28 @@
+using System.Diagnostics;
 using Dordator.Client.UI;
 using Dordator.Client.ViewModels;
 
 namespace Dordator.Client.Runtime;
 
 /// <summary>
-/// Restarts the service with a settings draft: the draft goes to the controller as one settings
-/// change, which restarts the core with it.
+/// Restarts the program with a settings draft: the draft goes to the controller as one settings
+/// change, which restarts the core with it, and the program then starts again with a new window.
 /// </summary>
 public sealed class WindowsMainProcess(ServiceSettings service)
 {
     /// <summary>The service status while it starts.</summary>
     public const ConnectionPhase Starting = ConnectionPhase.Connecting;
 
-    public Task<bool> Restart() => service.ApplyAsync();
+    /// <summary>
+    /// Applies the draft, then shuts the program down (the callers close its window) and starts it
+    /// again once it has exited: by then its automation pipe, the one-instance check, is gone.
+    /// </summary>
+    public async Task<bool> Restart()
+    {
+        bool applied = await service.ApplyAsync();
+        var application = System.Windows.Application.Current;
+        application.Exit += (_, _) => Process.Start(Environment.ProcessPath!)?.Dispose();
+        application.Shutdown();
+        return applied;
+    }
 }
