@@ -52,9 +52,12 @@ public partial class MainWindow : Window
     private bool workspaceWasVisible;
     private string? securityAccount;
 
-    /// <summary>The account page (page 5) is shown and takes input, as CanUsePurchasePage for page 3.</summary>
+    /// <summary>
+    /// A page of the account's handlers is shown and takes input, as CanUsePurchasePage for page 3:
+    /// the invitations (page 4), the account (5) or the connections (6).
+    /// </summary>
     private bool CanUseAccountPage =>
-        initialized && !windowClosed && IsVisible && !HasBlockingModal && model.SelectedPage == 5;
+        initialized && !windowClosed && IsVisible && !HasBlockingModal && model.SelectedPage is 4 or 5 or 6;
 
     /// <summary>An account identity or email still matches the one an operation began with.</summary>
     private static bool SameIdentity(string? expected, string? current) =>
