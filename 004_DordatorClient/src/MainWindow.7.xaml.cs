@@ -120,10 +120,10 @@ public partial class MainWindow : Window
     }
     private async Task EnsureRoutingEditorAsync()
     {
-        // Only acts while the settings page is shown on sections 4 to 6, and never reenters while
-        // an editor load is in progress.
-        if (!initialized || windowClosed || model.SelectedPage != 7 || SettingsSections.SelectedIndex is not (4 or 5 or 6) || loadingRoutingEditor || model.IsBusy) return;
-        if (SettingsSections.SelectedIndex == 6)
+        // Only acts while the settings page is shown on its routing, transforms or rewrite section
+        // (3, 5, 7), and never reenters while an editor load is in progress.
+        if (!initialized || windowClosed || model.SelectedPage != 7 || SettingsSections.SelectedIndex is not (3 or 5 or 7) || loadingRoutingEditor || model.IsBusy) return;
+        if (SettingsSections.SelectedIndex == 7)
         {
             // The rewrite editor is rebuilt only when missing or when the signed-in account
             // changed.
