@@ -182,6 +182,7 @@ public partial class MainWindow : Window
             // automation still runs.
             initializing = false;
             initialized = true;
+            quickStart.Initialize();
             model.CleanupProfile(restart: false);
             await RunStartupMaintenanceAsync().ConfigureAwait(true);
         }
@@ -235,9 +236,9 @@ public partial class MainWindow : Window
             ((CollectionView)InvitationStatisticsList.Items).Refresh();
             AutomationLinks.ItemsSource = new[]
             {
-                new { Label = L.T(S.ConnectCopyable), Uri = new AutomationCommand(AutomationCommandKind.Connect, null, null, null, null).ToUri() },
-                new { Label = L.T(S.DisconnectCopyable), Uri = new AutomationCommand(AutomationCommandKind.Disconnect, null, null, null, null).ToUri() },
-                new { Label = L.T(L.AutomationRuleMode), Uri = new AutomationCommand(AutomationCommandKind.Mode, DordatorNaming.ModeProxy, null, null, null).ToUri() }
+                new { Label = L.T(S.ConnectCopyable), Link = new AutomationCommand(AutomationCommandKind.Connect, null, null, null, null).ToUri() },
+                new { Label = L.T(S.DisconnectCopyable), Link = new AutomationCommand(AutomationCommandKind.Disconnect, null, null, null, null).ToUri() },
+                new { Label = L.T(L.AutomationRuleMode), Link = new AutomationCommand(AutomationCommandKind.Mode, DordatorNaming.ModeProxy, null, null, null).ToUri() }
             };
             return;
         }

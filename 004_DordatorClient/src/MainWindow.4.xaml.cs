@@ -1,6 +1,10 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
+using Dordator.Client.Localization;
+using Dordator.Client.UI;
+using Dordator.Client.ViewModels;
 
 namespace Dordator.Client;
 
@@ -160,8 +164,8 @@ public partial class MainWindow : Window
     internal readonly TextBox ControllerPortSetting = new();
     internal readonly CheckBox Ipv6Setting = new();
     /// <summary>
-    /// Shares ConnectionSwitch_Click with TunSetting, while most other checkboxes use
-    /// Setting_Click.
+    /// Shares ConnectionSwitch_Changed with TunSetting, while the other check boxes save through
+    /// SettingChanged.
     /// </summary>
     internal readonly CheckBox SystemProxySetting = new();
     internal readonly ComboBox ModeSetting = new();
@@ -233,8 +237,59 @@ public partial class MainWindow : Window
 
         static StackPanel Stack(params UIElement[] children) => Fill(new StackPanel(), children);
 
+        // A binding to the view model, the window's DataContext; a two-way one writes its draft as
+        // it is typed or chosen.
+        static void Bind(FrameworkElement target, DependencyProperty property, string path, bool twoWay = false) =>
+            target.SetBinding(property, new Binding(path)
+            {
+                Mode = twoWay ? BindingMode.TwoWay : BindingMode.OneWay,
+                UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
+            });
+
+        // A read-only grid with the given text columns; none given, one column a property.
+        static void Columns(DataGrid grid, params string[] paths)
+        {
+            grid.IsReadOnly = true;
+            grid.AutoGenerateColumns = paths.Length == 0;
+            foreach (var path in paths)
+                grid.Columns.Add(new DataGridTextColumn { Header = path, Binding = new Binding(path) });
+        }
+
+        // A row's or list item's texts, then its buttons; each button has the item as its
+        // DataContext and in its Tag the item, or the item's value at tagPath.
+        static DataTemplate ItemTemplate(string? tagPath, string[] textPaths, params (string Label, RoutedEventHandler Click)[] buttons)
+        {
+            var panel = new FrameworkElementFactory(typeof(StackPanel));
+            panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+            foreach (var path in textPaths)
+            {
+                var text = new FrameworkElementFactory(typeof(TextBlock));
+                text.SetBinding(TextBlock.TextProperty, new Binding(path));
+                panel.AppendChild(text);
+            }
+            foreach (var (label, click) in buttons)
+            {
+                var button = new FrameworkElementFactory(typeof(Button));
+                button.SetValue(ContentControl.ContentProperty, L.T(label));
+                button.SetBinding(TagProperty, tagPath is null ? new Binding() : new Binding(tagPath));
+                button.AddHandler(ButtonBase.ClickEvent, click);
+                panel.AppendChild(button);
+            }
+            return new DataTemplate { VisualTree = panel };
+        }
+
+        string[] modes = [ProxyMode.Rule, ProxyMode.Global, ProxyMode.Direct];
+
         // Sidebar and workspace chrome
-        Navigation.Items.Add(ProfilesNavigation);
+        // One entry a page, in the order the pages are added below (the profiles entry is the quick
+        // start's target); the selection is the view model's page.
+        for (int page = 0; page < S.Pages.Length; page++)
+        {
+            var entry = page == 2 ? ProfilesNavigation : new ListBoxItem();
+            entry.Content = L.T(S.Pages[page]);
+            Navigation.Items.Add(entry);
+        }
+        Bind(Navigation, Selector.SelectedIndexProperty, nameof(MainViewModel.SelectedPage), twoWay: true);
         LanguageButton.Click += Language_Click;
         WorkspaceUpdateButton.Click += CheckUpdates_Click;
         var sidebar = Stack(
@@ -261,12 +316,19 @@ public partial class MainWindow : Window
         // Home
         CheckInButton.Click += CheckIn_Click;
         GiftCardButton.Click += (_, _) => UI.GiftCardWindow.Open(this, model);
+        HomeModeSelector.ItemsSource = modes;
         HomeModeSelector.SelectionChanged += HomeMode_SelectionChanged;
         HomeConnectButton.Content = HomeConnectText;
-        HomeConnectButton.Click += Connect_Click;
+        Bind(HomeConnectText, TextBlock.TextProperty, nameof(MainViewModel.HomeConnectLabel));
+        HomeConnectButton.Click += ConnectionSwitch_Click;
         Fill(HomeTrafficCard, HomeDownloadTotal, HomeUploadTotal, HomeConnectionCount);
+        Bind(HomeConnectionCount, TextBlock.TextProperty, nameof(MainViewModel.HomeConnectionCount));
+        HomeProfileSelector.DisplayMemberPath = nameof(ProfileItem.Name);
+        HomeProfileSelector.SelectedValuePath = nameof(ProfileItem.Id);
+        HomeProfileSelector.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("State.Profiles") { NotifyOnTargetUpdated = true });
+        Bind(HomeProfileSelector, Selector.SelectedValueProperty, "State.ProfileId");
         HomeProfileSelector.TargetUpdated += HomeProfile_ItemsUpdated;
-        HomeProfileSelector.SelectionChanged += HomeProfile_SelectionChanged;
+        HomeProfileSelector.SelectionChanged += HomeProfileSelector_SelectionChanged;
         Fill(HomeContent,
             CreateButton(GoAccount_Click),
             CheckInButton,
@@ -281,6 +343,9 @@ public partial class MainWindow : Window
             CreateButton(GoSettings_Click));
 
         // Nodes
+        Columns(NodesGrid, nameof(NodeItem.DisplayName), nameof(NodeItem.NodeSubtitle), nameof(NodeItem.DelayLabel), nameof(NodeItem.StateLabel));
+        Bind(NodesGrid, ItemsControl.ItemsSourceProperty, nameof(MainViewModel.FilteredNodes));
+        Bind(NodeSearchBox, TextBox.TextProperty, nameof(MainViewModel.NodeSearch), twoWay: true);
         NodesGrid.MouseDoubleClick += NodeCards_DoubleClick;
         NodeGroupsScrollViewport.Children.Add(NodesGrid);
         var nodesToolbar = Stack(
@@ -296,11 +361,23 @@ public partial class MainWindow : Window
         // Profiles
         ProfileImportButton.Click += ProfileImport_Click;
         DockPanel.SetDock(ProfileImportButton, Dock.Top);
-        var profilesPage = Fill(new DockPanel(), ProfileImportButton, ProfilesGrid);
+        var profilesRefresh = CreateButton(OnProfilesRefresh);
+        DockPanel.SetDock(profilesRefresh, Dock.Top);
+        Columns(ProfilesGrid, nameof(ProfileItem.Name), nameof(ProfileItem.Source), nameof(ProfileItem.UpdatedAt), nameof(ProfileItem.StateLabel));
+        ProfilesGrid.Columns.Add(new DataGridTemplateColumn
+        {
+            CellTemplate = ItemTemplate(null, [], (S.UseProfile, ProfileCardUse_Click), (S.ProfileActions, ProfileCardMenu_Click))
+        });
+        Bind(ProfilesGrid, ItemsControl.ItemsSourceProperty, nameof(MainViewModel.OrderedProfiles));
+        var profilesPage = Fill(new DockPanel(), ProfileImportButton, profilesRefresh, ProfilesGrid);
 
         // Plans
         PlanCatalogHeader.Children.Add(PlanPurchaseSteps);
+        PlanCategory.ItemsSource = new[] { LeastTotalCategory.MonthlyHighSpeed, LeastTotalCategory.MonthlyStandard };
         PlanCategory.SelectionChanged += PlanCategory_Changed;
+        // UpdateCommerce fills both lists with the plans of the chosen category and the resets.
+        PlansList.ItemTemplate = ResetPlansList.ItemTemplate = ItemTemplate(null,
+            [nameof(PlanItem.Name), nameof(PlanItem.PriceLabel), nameof(PlanItem.Period)], (S.CreateOrder, CreateOrder_Click));
         ResetPlansSection.Content = ResetPlansList;
         Fill(PlanCatalogContent,
             CreateButton(RefreshPlans_Click),
@@ -314,6 +391,11 @@ public partial class MainWindow : Window
         // Invitations
         GuestInvitationPrompt.Children.Add(CreateButton(GoAccount_Click));
         InvitationRewardBanner.Child = InvitationRateValue;
+        Bind(InvitationRateValue, TextBlock.TextProperty, nameof(MainViewModel.InvitationRate));
+        InvitationStatisticsList.ItemTemplate = AccountOverviewDetails.ItemTemplate =
+            ItemTemplate(null, [nameof(DetailItem.Label), nameof(DetailItem.Value)]);
+        Bind(InvitationStatisticsList, ItemsControl.ItemsSourceProperty, nameof(MainViewModel.InvitationStatistics));
+        Bind(InvitationLinkText, TextBox.TextProperty, "State.InviteUrl");
         CreateInvitationButton.Click += CreateInvite_Click;
         InvitationQrHost.Children.Add(InvitationQrDescription);
         InvitationLinkCard.Child = Stack(InvitationQrHost, InvitationLinkText, CreateButton(CopyInvite_Click));
@@ -343,10 +425,11 @@ public partial class MainWindow : Window
             CreateButton(ResetPassword_Click),
             CreateButton(Register_Click),
             AuthenticationCardHost,
-            CreateButton(Guest_Click));
+            CreateButton(GuestSwitch_Click));
         AccountLoginHost.Content = LoginForm;
         AccountRefreshButton.Click += OnAccountSectionChanged;
         AccountSections.SelectionChanged += AccountSegmentChanged;
+        Bind(AccountOverviewDetails, ItemsControl.ItemsSourceProperty, nameof(MainViewModel.AccountOverviewDetails));
 
         var overviewTab = new TabItem
         {
@@ -358,7 +441,10 @@ public partial class MainWindow : Window
                 CreateButton(Support_Click))
         };
 
+        OrdersFilter.ItemsSource = new[] { DordatorCommerceFilters.All, DordatorCommerceFilters.Open };
         OrdersFilter.SelectionChanged += OrdersFilter_Changed;
+        Columns(OrdersGrid);
+        Bind(OrdersGrid, ItemsControl.ItemsSourceProperty, "State.Orders");
         OrdersGrid.MouseDoubleClick += Orders_DoubleClick;
         PreviousOrders.Click += PreviousOrders_Click;
         NextOrders.Click += NextOrders_Click;
@@ -372,6 +458,8 @@ public partial class MainWindow : Window
         var walletTab = new TabItem { Content = Stack(WalletDepositAmount, CreateButton(AddLocalBalance)) };
         var trafficTab = new TabItem { Content = TrafficRecordsHost };
 
+        Columns(TicketsGrid);
+        Bind(TicketsGrid, ItemsControl.ItemsSourceProperty, "State.Tickets");
         TicketsGrid.MouseDoubleClick += Tickets_DoubleClick;
         PreviousTickets.Click += TicketPageClick;
         NextTickets.Click += TicketNextButton_Click;
@@ -412,29 +500,48 @@ public partial class MainWindow : Window
 
         // Connections
         CloseAllConnectionsButton.Click += CloseAllConnections_Click;
+        Columns(ConnectionsGrid);
+        ConnectionsGrid.Columns.Add(new DataGridTemplateColumn
+        {
+            CellTemplate = ItemTemplate(null, [], (S.CloseConnection, CloseConnectionRow_Click))
+        });
+        Bind(ConnectionsGrid, ItemsControl.ItemsSourceProperty, nameof(MainViewModel.FilteredConnections));
+        Bind(ConnectionSearchBox, TextBox.TextProperty, nameof(MainViewModel.ConnectionSearch), twoWay: true);
+        Bind(ConnectionsCountLabel, TextBlock.TextProperty, nameof(MainViewModel.HomeConnectionCount));
         ConnectionsSurface.Child = ConnectionsGrid;
         ConnectionsContent.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         ConnectionsContent.RowDefinitions.Add(new RowDefinition());
         var connectionsToolbar = Fill(
             new StackPanel { Orientation = Orientation.Horizontal },
             CloseAllConnectionsButton,
+            CreateButton(CloseConnection_Click),
             ConnectionsCountLabel,
             ConnectionSearchBox);
         Grid.SetRow(ConnectionsSurface, 1);
         Fill(ConnectionsContent, connectionsToolbar, ConnectionsSurface);
 
         // Settings
+        ThemeSetting.ItemsSource = new[] { ClientTheme.SystemMode, ClientTheme.LightMode, ClientTheme.DarkMode };
+        ThemeSetting.SelectedValue = ClientTheme.Instance.Mode;
         ThemeSetting.SelectionChanged += ThemeSetting_SelectionChanged;
-        StartupSetting.Click += Setting_Click;
-        TraySetting.Click += Setting_Click;
+        // The six check boxes show the applied settings and save all of them on a click.
+        RoutedEventHandler settingChanged = async (sender, e) => await SettingChanged(sender, e);
+        Bind(StartupSetting, ToggleButton.IsCheckedProperty, "State.Settings.StartAtLogin");
+        Bind(TraySetting, ToggleButton.IsCheckedProperty, "State.Settings.CloseToTray");
+        Bind(LanSetting, ToggleButton.IsCheckedProperty, "State.Settings.AllowLan");
+        Bind(Ipv6Setting, ToggleButton.IsCheckedProperty, "State.Settings.Ipv6");
+        Bind(AutoReconnectSetting, ToggleButton.IsCheckedProperty, "State.Settings.AutoReconnect");
+        Bind(RestoreConnectionSetting, ToggleButton.IsCheckedProperty, "State.Settings.RestoreConnectionOnLaunch");
+        StartupSetting.Click += settingChanged;
+        TraySetting.Click += settingChanged;
         PortSetting.TextChanged += TextSetting_TextChanged;
         PortSetting.LostFocus += PortSetting_LostFocus;
         PortSetting.KeyDown += PortSetting_KeyDown;
-        LanSetting.Click += Setting_Click;
+        LanSetting.Click += settingChanged;
         ControllerPortSetting.TextChanged += TextSetting_TextChanged;
         ControllerPortSetting.LostFocus += ControllerPortSetting_LostFocus;
         ControllerPortDetails.Content = ControllerPortSetting;
-        Ipv6Setting.Click += Setting_Click;
+        Ipv6Setting.Click += settingChanged;
         var generalTab = new TabItem
         {
             Content = Stack(
@@ -448,11 +555,14 @@ public partial class MainWindow : Window
                 Ipv6Setting)
         };
 
-        SystemProxySetting.Click += ConnectionSwitch_Click;
+        Bind(SystemProxySetting, ToggleButton.IsCheckedProperty, nameof(MainViewModel.SystemProxySwitchOn));
+        Bind(TunSetting, ToggleButton.IsCheckedProperty, nameof(MainViewModel.TunSwitchOn));
+        SystemProxySetting.Click += ConnectionSwitch_Changed;
+        ModeSetting.ItemsSource = modes;
         ModeSetting.SelectionChanged += ModeSetting_SelectionChanged;
-        AutoReconnectSetting.Click += Setting_Click;
-        RestoreConnectionSetting.Click += Setting_Click;
-        TunSetting.Click += ConnectionSwitch_Click;
+        AutoReconnectSetting.Click += settingChanged;
+        RestoreConnectionSetting.Click += settingChanged;
+        TunSetting.Click += ConnectionSwitch_Changed;
         InstallTunServiceButton.Tag = UI.ClientAction.InstallTunService;
         PreferOrdinaryProxyButton.Tag = UI.ClientAction.PreferOrdinaryProxy;
         RefreshTunServiceButton.Tag = UI.ClientAction.CheckTunService;
@@ -482,10 +592,19 @@ public partial class MainWindow : Window
         var dnsTab = new TabItem { Content = DnsSettingsHost };
         var routingTab = new TabItem { Content = Stack(CreateButton(GoNodes_Click), RoutingRulesHost) };
 
-        SaveInboundSettingsButton.Click += SaveInboundSettings_Click;
+        Bind(PreserveInboundPortsSetting, ToggleButton.IsCheckedProperty, nameof(MainViewModel.PreserveInboundPortsDraft), twoWay: true);
+        ListenersSetting.AcceptsReturn = true;
+        Bind(ListenersSetting, TextBox.TextProperty, nameof(MainViewModel.ListenersDraft), twoWay: true);
+        SaveInboundSettingsButton.Click += Inbound_Save_Indexed;
         var inboundTab = new TabItem { Content = Stack(PreserveInboundPortsSetting, ListenersSetting, SaveInboundSettingsButton) };
         var transformsTab = new TabItem { Content = ConfigurationTransformsHost };
 
+        // The choice's index is the draft's: 0 the default, 1 on, 2 off.
+        GeoAutoUpdateSetting.ItemsSource = S.GeoAutoUpdateChoices.Select(L.T).ToArray();
+        Bind(GeoAutoUpdateSetting, Selector.SelectedIndexProperty, nameof(MainViewModel.GeoAutoUpdateChoice), twoWay: true);
+        Bind(GeoUpdateIntervalSetting, TextBox.TextProperty, nameof(MainViewModel.GeoUpdateIntervalDraft), twoWay: true);
+        GeoSourcesInput.AcceptsReturn = true;
+        Bind(GeoSourcesInput, TextBox.TextProperty, nameof(MainViewModel.GeoUrlsDraft), twoWay: true);
         GeoSaveSources.Click += SaveGeoSources_Click;
         GeoUpdateSources.Click += UpdateGeoSources_Click;
         var resourcesTab = new TabItem
@@ -502,13 +621,18 @@ public partial class MainWindow : Window
         };
 
         var rewriteTab = new TabItem { Content = RewriteSettingsHost };
+        AutomationLinks.ItemTemplate = ItemTemplate("Link", ["Label"], (S.CopyLink, CopyAutomationLink_Click));
         var automationTab = new TabItem { Content = AutomationLinks };
 
+        // The core's log levels, as the service takes them (CoreLogPrivacy.IsValidLevel).
+        LogLevelSetting.ItemsSource = new[] { "Error", "Warning", "Information", "Debug", "Trace" };
+        Bind(LogLevelSetting, Selector.SelectedValueProperty, "State.Settings.LogLevel");
         LogLevelSetting.SelectionChanged += LogLevelSetting_Changed;
         ProxyRecoverySettingsEntry.Click += ProxyRecovery_Click;
         var aboutTab = new TabItem
         {
-            Content = Stack(CreateButton(CheckUpdates_Click), LogLevelSetting, ProxyRecoverySettingsEntry)
+            Content = Stack(CreateButton(CheckUpdates_Click), LogLevelSetting, ProxyRecoverySettingsEntry,
+                CreateButton(Diagnostics_Click), CreateButton(LocalAutomationSettings_Click))
         };
 
         SettingsSections.Items.Add(generalTab);
@@ -532,6 +656,20 @@ public partial class MainWindow : Window
             AccountPageScroll,
             ConnectionsContent,
             SettingsSections);
+        // Only the selected page shows. The two mode choices are set from the applied mode rather
+        // than bound: their handlers put a refused choice back by assigning it.
+        void SynchronizePages()
+        {
+            for (int page = 0; page < pages.Children.Count; page++)
+                pages.Children[page].Visibility = page == model.SelectedPage ? Visibility.Visible : Visibility.Collapsed;
+            HomeModeSelector.SelectedValue = model.State.Settings.Mode;
+            ModeSetting.SelectedValue = model.State.Settings.Mode;
+        }
+        model.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName is null or nameof(MainViewModel.SelectedPage)) SynchronizePages();
+        };
+        SynchronizePages();
         DockPanel.SetDock(banners, Dock.Top);
         var workspaceArea = Fill(new DockPanel(), banners, pages);
         Grid.SetColumn(workspaceArea, 1);
@@ -555,6 +693,9 @@ public partial class MainWindow : Window
             StartupLoginHost,
             Fill(new StackPanel { Orientation = Orientation.Horizontal }, StartupLanguageButton, StartupUpdateButton, StartupSupportButton));
         StartupRoot.Content = StartupContent;
+        // The startup screen covers the workspace until the workspace can be used.
+        StartupRoot.SetBinding(VisibilityProperty, new Binding(nameof(MainViewModel.ShowStartup)) { Converter = new BooleanToVisibilityConverter() });
+        WorkspaceContent.SetBinding(VisibilityProperty, new Binding(nameof(MainViewModel.ShowWorkspace)) { Converter = new BooleanToVisibilityConverter() });
 
         Fill(WindowRoot, WorkspaceContent, StartupRoot, SuccessBurst);
         Content = WindowRoot;

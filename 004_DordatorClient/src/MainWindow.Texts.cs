@@ -28,6 +28,16 @@ public partial class MainWindow
         internal const string ThemeChangeFailed = "The theme could not be changed.";
         internal const string AutomationLinkCopied = "The automation link was copied.";
         internal const string ClipboardUnavailable = "The clipboard is not available.";
+        // The navigation's entries, one a page in the order of the pages, and the row buttons.
+        internal static readonly string[] Pages =
+            ["Home", "Nodes", "Profiles", "Plans", "Invitations", "Account", "Connections", "Settings"];
+        internal const string UseProfile = "Use";
+        internal const string ProfileActions = "…";
+        internal const string CreateOrder = "Order";
+        internal const string CloseConnection = "Close";
+        internal const string CopyLink = "Copy";
+        // The geo auto-update choices, in the order of the draft's index (0 default, 1 on, 2 off).
+        internal static readonly string[] GeoAutoUpdateChoices = ["Default", "On", "Off"];
     }
 
     /// <summary>Source texts of the profile export, login and account refresh; the section ids are the controller's.</summary>

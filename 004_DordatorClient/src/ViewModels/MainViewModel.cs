@@ -147,6 +147,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
                 Notify(nameof(ProxyRecoveryLifetimeActive));
             }
             if (leavingNodes) CancelMainLatency();
+            Notify(nameof(SelectedPage));
             Notify(nameof(PageTitle));
             Notify(nameof(SelectedNodePage));
         }
