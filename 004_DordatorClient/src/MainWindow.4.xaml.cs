@@ -552,7 +552,8 @@ public partial class MainWindow : Window
                 PortSetting,
                 LanSetting,
                 ControllerPortDetails,
-                Ipv6Setting)
+                Ipv6Setting,
+                CreateButton(Setting_Click))
         };
 
         Bind(SystemProxySetting, ToggleButton.IsCheckedProperty, nameof(MainViewModel.SystemProxySwitchOn));
