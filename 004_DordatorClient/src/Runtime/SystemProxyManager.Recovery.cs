@@ -55,7 +55,7 @@ internal sealed partial class SystemProxyManager
     {
         try
         {
-            Restore();
+            Restore(true);
             return (null, false);
         }
         catch (Exception error) when (IsRecoveryFailure(error))

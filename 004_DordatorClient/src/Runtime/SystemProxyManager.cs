@@ -82,14 +82,20 @@ internal sealed partial class SystemProxyManager
     /// the journal and the logon entry go. While something listens on the client's port the proxy
     /// may still be live: the journal and the logon entry stay for the session that ends it.
     /// </summary>
-    internal void Restore()
+    internal void Restore() => Restore(false);
+
+    /// <summary>
+    /// The restore; <paramref name="stopping"/> is the session's own stop, which puts the setting
+    /// back before its core ends, so the core's listener does not keep it.
+    /// </summary>
+    private void Restore(bool stopping)
     {
         if (ReadLease() is not { } lease)
         {
             SetLogonRegistration(false);
             return;
         }
-        if (Listening(lease.Applied)) return;
+        if (!stopping && Listening(lease.Applied)) return;
         var current = Read();
         if (SameProxy(current, lease.Applied)) Write(lease.Before);
         File.Delete(JournalPath);
