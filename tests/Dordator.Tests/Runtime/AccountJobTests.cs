@@ -126,6 +126,66 @@ public class AccountJobTests
         Assert.Empty(panel.Requests);
     }
 
+    // Through the controller as a sign-in leaves it (its panel client and session in place, as
+    // OrderPagingTests puts them): each job's reply reaches what its sender reads back.
+    [Fact]
+    public async Task TheJobsLeaveWhatTheirSendersReadBack()
+    {
+        var panel = new PathPanel();
+        using var http = new HttpClient(panel);
+        var client = new ManagedClient([new Uri("https://panel.example/")], Identity, new MemoryStore(), "scope", http);
+        var controller = new ClientController(Directory.CreateTempSubdirectory().FullName, new NoService(), deferConnectionInitialization: true);
+        void Put(string field, object value) =>
+            typeof(ClientController).GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.SetValue(controller, value);
+        Put("backend", client);
+        Put("accountSession", new PanelSession("a1", "r1", null, null, client.GatewayBinding));
+        Put("CurrentAccountScope", client.GatewayBinding + "\\" + ManagedClient.SubscriptionId("user@example.com"));
+        try
+        {
+            Task Run(ClientRequest request) => controller.ExecuteAsync(request, default).WaitAsync(TimeSpan.FromSeconds(10));
+            await Run(new ClientRequest(ClientAction.UploadTicketImage) { ImageData = [1, 2, 3], MimeType = "image/jpeg" });
+            Assert.Equal("https://img.wefans.org/a/b.jpg", controller.Snapshot.LastUploadedTicketImage);
+            // The gift card's account reread shows the account, which now allows a new period.
+            await Run(new ClientRequest(ClientAction.RedeemGiftCard) { Secret = "GIFT-1" });
+            Assert.True(controller.Snapshot.AllowNewPeriod);
+            await Run(new ClientRequest(ClientAction.RenewPeriod));
+            Assert.StartsWith("renewed", controller.Snapshot.Notice);
+            string? receipt = null;
+            await Run(new ClientRequest(ClientAction.CheckIn) { BackendMutationAccepted = (message, _) => receipt = message });
+            Assert.Equal("+10 MB", receipt);
+            // The order list reloads under a filter CommerceRules knows (its names are hidden tokens here).
+            await Run(new ClientRequest(ClientAction.LoadOrders) { Page = 1, PageSize = 10, Text = Tokens.T1026 });
+            await Run(new ClientRequest(ClientAction.CancelOrder) { Id = "T100" });
+            Assert.Equal(("T100", (int?)2), (controller.Snapshot.OrderDetail!.Id, controller.Snapshot.OrderDetail.ServerStatus));
+            // The billing stand-in: no method, and a checkout that leaves the order unpaid, without a throw.
+            await Run(new ClientRequest(ClientAction.LoadPaymentMethods) { Id = "T100" });
+            await Run(new ClientRequest(ClientAction.CheckoutOrder) { Id = "T100" });
+            Assert.Equal((0, (CheckoutItem?)null), (controller.Snapshot.PaymentMethods.Count, controller.Snapshot.Checkout));
+            // A refusal reaches the window as the thrown error (model.Error) with the panel's message.
+            var refused = await Assert.ThrowsAsync<BackendException>(() => Run(new ClientRequest(ClientAction.ChangePassword) { Secret = "bad", SecondaryText = "pw2" }));
+            Assert.Equal("The old password is wrong", refused.Message);
+        }
+        finally { await Task.Run(controller.DisposeAsync).WaitAsync(TimeSpan.FromSeconds(10)); }
+    }
+
+    sealed class PathPanel : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(request.RequestUri!.AbsolutePath switch
+            {
+                "/api_gw/passport/auth/refresh" => """{"data":{"access_token":"a2","refresh_token":"r2","expires_in":3600}}""",
+                "/api_gw/user/info" => """{"data":{"email":"user@example.com","transfer_enable":0,"allow_new_period":true}}""",
+                "/api_gw/user/getSubscribe" => """{"data":{"email":"user@example.com"}}""",
+                "/api_gw/user/ticket/upload" => """{"data":{"url":"https://img.wefans.org/a/b.jpg"}}""",
+                "/api_gw/user/checkin" => """{"data":true,"message":"+10 MB"}""",
+                "/api_gw/user/newPeriod" => """{"data":true,"message":"renewed"}""",
+                "/api_gw/user/order/fetch" => """{"data":[],"total":0}""",
+                "/api_gw/user/order/detail" => """{"data":{"trade_no":"T100","status":2}}""",
+                "/api_gw/user/changePassword" => """{"error":{"code":"OLD_PASSWORD","message":"The old password is wrong"}}""",
+                _ => """{"data":true}""",
+            }, Encoding.UTF8, "application/json") });
+    }
+
     sealed class NoService : IConnectionService
     {
         public Task<ServiceReply> SendAsync(ServiceRequest request, CancellationToken ct) => throw new IOException("no service");
