@@ -436,8 +436,8 @@ internal static class ConfigurationEditing
     /// The TUN section and its enable key, as the service reads them: a start is sent with
     /// TUN deferred when the prepared configuration enables TUN.
     /// </summary>
-    internal const string UnifiedDelayField = "tun";
-    internal const string UnifiedDelayEnabledField = "enable";
+    internal const string UnifiedDelayField = CoreConfigurationSchema.TunKey;
+    internal const string UnifiedDelayEnabledField = CoreConfigurationSchema.EnabledKey;
 
     internal static IEnumerable<JsonObject> Objects(JsonNode? node) => node is JsonArray array ? array.OfType<JsonObject>() : [];
     /// <summary>
