@@ -45,7 +45,8 @@ public sealed partial class ClientController
     }
 
     /// <summary>
-    /// Publishes the loaded node inventory and whether a load may start: only for a loaded client
+    /// Publishes the node inventory (the loaded one, else the selected profile's built offline) and
+    /// whether a load may start: only for a loaded client
     /// with a selected profile that is not stopping, recovering or restoring a portable import.
     /// </summary>
     private ClientSnapshot WithNodeInventory(ClientSnapshot value)
@@ -63,7 +64,7 @@ public sealed partial class ClientController
             NodeInventoryTargets = metadata?.Targets ?? [],
             NodeInventoryProviders = metadata?.Providers ?? [],
             NodeInventoryRevision = metadata?.EffectiveRevision ?? "",
-            NodeInventoryLoadError = inventoryLoadError,
+            NodeInventoryLoadError = ReferenceEquals(inventoryFailureScope?.Profile, profile) ? inventoryLoadError : null,
             IsLoadingNodeInventory = loading,
             CanLoadNodeInventory = loaded && !disposing && !loading && value.ProfileId.Length > 0 &&
                 !value.NeedsStopRetry && !value.RecoveryWaiting && !value.PortableRecoveryRequired &&
