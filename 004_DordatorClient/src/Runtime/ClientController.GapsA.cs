@@ -14,8 +14,8 @@ public sealed partial class ClientController
     private ClientSnapshot WithLatency(ClientSnapshot value)
     {
         bool running = testing || latencyRun is { IsCompleted: false };
-        // A node's reading is the one under its group's test URL; a nested group's row keeps the
-        // delay of the member it resolves to.
+        // A node's reading is the one under its group's test URL; a nested group's row takes the
+        // delay of the member it resolves to when the rows are decorated again.
         LatencyState? state = latencyStates.GetValueOrDefault(value.ProfileId);
         (int? Raw, bool Stale) Reading(string id, string? group) =>
             state is not null && state.Readings.TryGetValue((id, state.TestUrl(group)), out var reading)
@@ -37,7 +37,8 @@ public sealed partial class ClientController
         return value with
         {
             NodeInventoryTargets = [.. value.NodeInventoryTargets.Select(Target)],
-            Nodes = [.. value.Nodes.Select(Node)],
+            Nodes = value.NodeGrouping is { } grouping
+                ? NodeGroupSnapshot.DecorateNodes(value.Nodes.Select(Node), grouping, value.Phase) : [.. value.Nodes.Select(Node)],
             IsTestingLatency = running,
             IsOfflineLatency = offlineLatency is not null,
             CanTestLatency = !running && CanStartLatency(value)
