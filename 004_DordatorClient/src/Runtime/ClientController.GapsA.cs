@@ -57,14 +57,16 @@ public sealed partial class ClientController
         // captured for it), and nothing of another profile is published.
         StoredProfile? profile = profiles.FirstOrDefault(p => p.Id == value.ProfileId
             && (!p.IsManaged || p.AccountScope == CurrentAccountScope));
+        OfflineNodeInventory.Metadata? offline = OfflineInventory(profile, value);
         OfflineNodeInventory.Metadata? metadata = profile is not null && ReferenceEquals(inventoryProfile, profile)
-            && inventorySettings == value.Settings ? inventoryMetadata : OfflineInventory(profile, value);
+            && inventorySettings == value.Settings ? inventoryMetadata : offline;
         bool loading = !testing && latencyRun is { IsCompleted: false };
         return value with
         {
             NodeInventoryTargets = metadata?.Targets ?? [],
             NodeInventoryProviders = metadata?.Providers ?? [],
             NodeInventoryRevision = metadata?.EffectiveRevision ?? "",
+            HasHttpNodeSources = profile is not null && inventoryHasHttpSources,
             NodeInventoryLoadError = ReferenceEquals(inventoryFailureScope?.Profile, profile) ? inventoryLoadError : null,
             IsLoadingNodeInventory = loading,
             CanLoadNodeInventory = loaded && !disposing && !loading && value.ProfileId.Length > 0 &&
@@ -73,7 +75,10 @@ public sealed partial class ClientController
         };
     }
 
-    /// <summary>The last inventory built offline, kept while its profile, settings and captured inventory stay.</summary>
+    /// <summary>
+    /// The last inventory built offline (and whether its profile has HTTP node sources), kept while
+    /// its profile, settings and captured inventory stay.
+    /// </summary>
     private (StoredProfile Profile, ClientSettings Settings, OfflineNodeInventory.Metadata? Live, OfflineNodeInventory.Metadata? Built)? offlineInventory;
 
     /// <summary>
@@ -89,6 +94,7 @@ public sealed partial class ClientController
         OfflineNodeInventory.Metadata? built;
         try { built = OfflineNodeInventory.Build(profile, value.Settings, new Dictionary<string, string>(), live).Metadata; }
         catch (Exception error) when (IsNodeInventoryFailure(error)) { built = null; }
+        inventoryHasHttpSources = ProfilePreparation.HasHttpNodeSources(profile, value.Settings);
         offlineInventory = (profile, value.Settings, live, built);
         return built;
     }
