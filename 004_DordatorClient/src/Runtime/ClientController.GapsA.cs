@@ -14,8 +14,8 @@ public sealed partial class ClientController
     private ClientSnapshot WithLatency(ClientSnapshot value)
     {
         bool running = testing || latencyRun is { IsCompleted: false };
-        // A node's reading is the one under its group's test URL; a nested group's row keeps the
-        // delay of the member it resolves to.
+        // A node's reading is the one under its group's test URL; a nested group's row takes the
+        // delay of the member it resolves to when the rows are decorated again.
         LatencyState? state = latencyStates.GetValueOrDefault(value.ProfileId);
         (int? Raw, bool Stale) Reading(string id, string? group) =>
             state is not null && state.Readings.TryGetValue((id, state.TestUrl(group)), out var reading)
@@ -37,7 +37,8 @@ public sealed partial class ClientController
         return value with
         {
             NodeInventoryTargets = [.. value.NodeInventoryTargets.Select(Target)],
-            Nodes = [.. value.Nodes.Select(Node)],
+            Nodes = value.NodeGrouping is { } grouping
+                ? NodeGroupSnapshot.DecorateNodes(value.Nodes.Select(Node), grouping, value.Phase) : [.. value.Nodes.Select(Node)],
             IsTestingLatency = running,
             IsOfflineLatency = offlineLatency is not null,
             CanTestLatency = !running && CanStartLatency(value)
@@ -45,7 +46,8 @@ public sealed partial class ClientController
     }
 
     /// <summary>
-    /// Publishes the loaded node inventory and whether a load may start: only for a loaded client
+    /// Publishes the node inventory (the loaded one, else the selected profile's built offline) and
+    /// whether a load may start: only for a loaded client
     /// with a selected profile that is not stopping, recovering or restoring a portable import.
     /// </summary>
     private ClientSnapshot WithNodeInventory(ClientSnapshot value)
@@ -55,15 +57,17 @@ public sealed partial class ClientController
         // captured for it), and nothing of another profile is published.
         StoredProfile? profile = profiles.FirstOrDefault(p => p.Id == value.ProfileId
             && (!p.IsManaged || p.AccountScope == CurrentAccountScope));
+        OfflineNodeInventory.Metadata? offline = OfflineInventory(profile, value);
         OfflineNodeInventory.Metadata? metadata = profile is not null && ReferenceEquals(inventoryProfile, profile)
-            && inventorySettings == value.Settings ? inventoryMetadata : OfflineInventory(profile, value);
+            && inventorySettings == value.Settings ? inventoryMetadata : offline;
         bool loading = !testing && latencyRun is { IsCompleted: false };
         return value with
         {
             NodeInventoryTargets = metadata?.Targets ?? [],
             NodeInventoryProviders = metadata?.Providers ?? [],
             NodeInventoryRevision = metadata?.EffectiveRevision ?? "",
-            NodeInventoryLoadError = inventoryLoadError,
+            HasHttpNodeSources = profile is not null && inventoryHasHttpSources,
+            NodeInventoryLoadError = ReferenceEquals(inventoryFailureScope?.Profile, profile) ? inventoryLoadError : null,
             IsLoadingNodeInventory = loading,
             CanLoadNodeInventory = loaded && !disposing && !loading && value.ProfileId.Length > 0 &&
                 !value.NeedsStopRetry && !value.RecoveryWaiting && !value.PortableRecoveryRequired &&
@@ -71,7 +75,10 @@ public sealed partial class ClientController
         };
     }
 
-    /// <summary>The last inventory built offline, kept while its profile, settings and captured inventory stay.</summary>
+    /// <summary>
+    /// The last inventory built offline (and whether its profile has HTTP node sources), kept while
+    /// its profile, settings and captured inventory stay.
+    /// </summary>
     private (StoredProfile Profile, ClientSettings Settings, OfflineNodeInventory.Metadata? Live, OfflineNodeInventory.Metadata? Built)? offlineInventory;
 
     /// <summary>
@@ -87,6 +94,7 @@ public sealed partial class ClientController
         OfflineNodeInventory.Metadata? built;
         try { built = OfflineNodeInventory.Build(profile, value.Settings, new Dictionary<string, string>(), live).Metadata; }
         catch (Exception error) when (IsNodeInventoryFailure(error)) { built = null; }
+        inventoryHasHttpSources = ProfilePreparation.HasHttpNodeSources(profile, value.Settings);
         offlineInventory = (profile, value.Settings, live, built);
         return built;
     }
