@@ -134,8 +134,7 @@ public sealed class App : Application
         // The notifications run on the Windows App Runtime (beside the program, else the machine's
         // release 2.7, the package the program is built with); where it is missing they stay off.
         ManualWindowsAppRuntime.TryInitialize();
-        var notification = ScriptNotificationActivation.FromStart(e.Args, StartingNotificationArgument);
-        var activation = notification is null ? ReadActivation(e.Args) : null;
+        var activation = ScriptNotificationActivation.IsColdStart(e.Args) ? null : ReadActivation(e.Args);
         try
         {
             // The pipe is the first instance of its per-user name; a second start cannot create it.
@@ -170,7 +169,7 @@ public sealed class App : Application
             ShowWindow, window.CheckForUpdatesAsync, QuitAsync, tray.SetTooltip,
             message => AppDialog.Show(window, message, L.T("Dordator"), MessageBoxButton.OK, MessageBoxImage.Warning));
         tray.Start(trayMenu.Menu, false);
-        _ = StartNotificationsAsync(notification);
+        _ = StartNotificationsAsync(e.Args);
         if (activation is not null) OpenActivation(activation);
     }
 
@@ -199,7 +198,7 @@ public sealed class App : Application
     /// notification then runs its action. Without the Windows App Runtime the system
     /// notifications stay off and the history still works.
     /// </summary>
-    private async Task StartNotificationsAsync(ScriptNotificationActivation? started)
+    private async Task StartNotificationsAsync(string[] arguments)
     {
         if (controller is null) return;
         notifications = new WindowsScriptNotificationPlatform(Dordator.Shared.InstallationLayout.LegacyUserDataDirectory);
@@ -217,6 +216,8 @@ public sealed class App : Application
             await notifications.InitializeAsync(true);
         }
         catch (Exception) { }
+        // The notification that started the program reaches it once it is registered, as the SDK hands it on.
+        var started = ScriptNotificationActivation.FromStart(arguments, StartingNotificationArgument);
         var center = await controller.StartScriptNotificationsAsync(notifications);
         controller.NotificationSettingsRequested = _ => Open("ms-settings:notifications") ? Task.CompletedTask
             : Task.FromException(new InvalidOperationException("Notification settings are unavailable."));

@@ -936,12 +936,12 @@ public partial class MainWindow : Window
             return;
         }
 
-        // Restart path: the tutorial, the dialog and the owner window are closed before the
-        // background process restarts.
+        // Restart path: the tutorial and the dialog are closed and the owner window hidden (the
+        // restart's shutdown closes it) before the program restarts.
         quickStart.Dispose();
         Window? owner = Window.GetWindow(this);
         auth.Close();
-        owner?.Close();
+        owner?.Hide();
         try
         {
             await new WindowsMainProcess(service).Restart();

@@ -15,7 +15,7 @@ public sealed class WindowsMainProcess(ServiceSettings service)
 
     /// <summary>
     /// Applies the draft, then shuts the program down (the callers close its window) and starts it
-    /// again once it has exited: by then its automation pipe, the one-instance check, is gone.
+    /// again as it exits: App.OnExit has by then closed its automation pipe, the one-instance check.
     /// </summary>
     public async Task<bool> Restart()
     {
