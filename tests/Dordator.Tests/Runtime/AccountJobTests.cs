@@ -17,15 +17,6 @@ public class AccountJobTests
 {
     static readonly ClientIdentity Identity = new("dordator", "desktop-app", "1.0.0", "100");
 
-    sealed class MemoryStore : ICredentialStore
-    {
-        readonly DeviceIdentity device = DeviceIdentity.Create();
-        public Task<DeviceIdentity> LoadDeviceAsync(string scope, CancellationToken ct = default) => Task.FromResult(device);
-        public Task<PanelSession> LoadSessionAsync(string scope, CancellationToken ct = default) => Task.FromResult<PanelSession>(null!);
-        public Task SaveSessionAsync(string scope, PanelSession session, CancellationToken ct = default) => Task.CompletedTask;
-        public Task DeleteSessionAsync(string scope, CancellationToken ct = default) => Task.CompletedTask;
-    }
-
     /// <summary>Answers every request with one reply and records the path, the session header and the body.</summary>
     sealed class Panel(HttpStatusCode status, string reply) : HttpMessageHandler
     {
@@ -184,13 +175,6 @@ public class AccountJobTests
                 "/api_gw/user/changePassword" => """{"error":{"code":"OLD_PASSWORD","message":"The old password is wrong"}}""",
                 _ => """{"data":true}""",
             }, Encoding.UTF8, "application/json") });
-    }
-
-    sealed class NoService : IConnectionService
-    {
-        public Task<ServiceReply> SendAsync(ServiceRequest request, CancellationToken ct) => throw new IOException("no service");
-        public Task<ServiceReply> SendAsync(ServiceRequest request, IReadOnlyList<GeoResourceInput> resources, CancellationToken ct) => throw new IOException("no service");
-        public Task<ServiceReply> ActivateTunAsync(ServiceReply reply, CancellationToken ct) => throw new IOException("no service");
     }
 
     [Fact]

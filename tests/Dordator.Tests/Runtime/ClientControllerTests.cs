@@ -16,13 +16,6 @@ public class ClientControllerTests
     static readonly TimeSpan Bound = TimeSpan.FromSeconds(10);
     const string Yaml = "proxies:\n  - {name: a, type: http, server: 127.0.0.1, port: 1}\n";
 
-    sealed class NoService : IConnectionService
-    {
-        public Task<ServiceReply> SendAsync(ServiceRequest request, CancellationToken ct) => throw new IOException("no service");
-        public Task<ServiceReply> SendAsync(ServiceRequest request, IReadOnlyList<GeoResourceInput> resources, CancellationToken ct) => throw new IOException("no service");
-        public Task<ServiceReply> ActivateTunAsync(ServiceReply reply, CancellationToken ct) => throw new IOException("no service");
-    }
-
     // Off the test's thread, so that even a shutdown that never yields ends in a timeout.
     static Task DisposeAsync(ClientController controller) => Task.Run(controller.DisposeAsync).WaitAsync(Bound);
 

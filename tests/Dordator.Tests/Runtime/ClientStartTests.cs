@@ -27,13 +27,6 @@ public class ClientStartTests
         public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 
-    sealed class NoService : IConnectionService
-    {
-        public Task<ServiceReply> SendAsync(ServiceRequest request, CancellationToken ct) => throw new IOException("no service");
-        public Task<ServiceReply> SendAsync(ServiceRequest request, IReadOnlyList<GeoResourceInput> resources, CancellationToken ct) => throw new IOException("no service");
-        public Task<ServiceReply> ActivateTunAsync(ServiceReply reply, CancellationToken ct) => throw new IOException("no service");
-    }
-
     sealed class ShownPlatform : IScriptNotificationPlatform
     {
         public readonly List<Guid> Shown = [];

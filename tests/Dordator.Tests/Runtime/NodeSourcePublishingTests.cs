@@ -13,13 +13,6 @@ public class NodeSourcePublishingTests
 {
     static readonly TimeSpan Bound = TimeSpan.FromSeconds(10);
 
-    sealed class NoService : IConnectionService
-    {
-        public Task<ServiceReply> SendAsync(ServiceRequest request, CancellationToken ct) => throw new IOException("no service");
-        public Task<ServiceReply> SendAsync(ServiceRequest request, IReadOnlyList<GeoResourceInput> resources, CancellationToken ct) => throw new IOException("no service");
-        public Task<ServiceReply> ActivateTunAsync(ServiceReply reply, CancellationToken ct) => throw new IOException("no service");
-    }
-
     static StoredProfile Saved(string content) => ProfileOptionsCodec.ReadLocal(JsonSerializer.SerializeToNode(
         new StoredProfile(Guid.NewGuid().ToString(), "p", content, "", false, null!, DateTimeOffset.UtcNow))!.AsObject());
 

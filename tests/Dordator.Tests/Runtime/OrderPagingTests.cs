@@ -19,22 +19,6 @@ public class OrderPagingTests
 {
     static readonly TimeSpan Bound = TimeSpan.FromSeconds(10);
 
-    sealed class NoService : IConnectionService
-    {
-        public Task<ServiceReply> SendAsync(ServiceRequest request, CancellationToken ct) => throw new IOException("no service");
-        public Task<ServiceReply> SendAsync(ServiceRequest request, IReadOnlyList<GeoResourceInput> resources, CancellationToken ct) => throw new IOException("no service");
-        public Task<ServiceReply> ActivateTunAsync(ServiceReply reply, CancellationToken ct) => throw new IOException("no service");
-    }
-
-    sealed class MemoryStore : ICredentialStore
-    {
-        readonly DeviceIdentity device = DeviceIdentity.Create();
-        public Task<DeviceIdentity> LoadDeviceAsync(string scope, CancellationToken ct = default) => Task.FromResult(device);
-        public Task<PanelSession> LoadSessionAsync(string scope, CancellationToken ct = default) => Task.FromResult<PanelSession>(null!);
-        public Task SaveSessionAsync(string scope, PanelSession session, CancellationToken ct = default) => Task.CompletedTask;
-        public Task DeleteSessionAsync(string scope, CancellationToken ct = default) => Task.CompletedTask;
-    }
-
     sealed class Panel : HttpMessageHandler
     {
         internal readonly List<Uri> Orders = [];

@@ -18,13 +18,6 @@ public class ProfileNodePublishingTests
     static readonly TimeSpan Bound = TimeSpan.FromSeconds(10);
     const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
-    sealed class NoService : IConnectionService
-    {
-        public Task<ServiceReply> SendAsync(ServiceRequest request, CancellationToken ct) => throw new IOException("no service");
-        public Task<ServiceReply> SendAsync(ServiceRequest request, IReadOnlyList<GeoResourceInput> resources, CancellationToken ct) => throw new IOException("no service");
-        public Task<ServiceReply> ActivateTunAsync(ServiceReply reply, CancellationToken ct) => throw new IOException("no service");
-    }
-
     static StoredProfile Saved(string name, string content) => ProfileOptionsCodec.ReadLocal(JsonSerializer.SerializeToNode(
         new StoredProfile(Guid.NewGuid().ToString(), name, content, "", false, null!, DateTimeOffset.UtcNow))!.AsObject());
 

@@ -7,13 +7,6 @@ namespace Dordator.Tests.Runtime;
 // ClientControllerTests) before the profile it would validate is chosen.
 public class SettingsAndGeoSelectionTests
 {
-    sealed class NoService : IConnectionService
-    {
-        public Task<ServiceReply> SendAsync(ServiceRequest request, CancellationToken ct) => throw new IOException("no service");
-        public Task<ServiceReply> SendAsync(ServiceRequest request, IReadOnlyList<GeoResourceInput> resources, CancellationToken ct) => throw new IOException("no service");
-        public Task<ServiceReply> ActivateTunAsync(ServiceReply reply, CancellationToken ct) => throw new IOException("no service");
-    }
-
     // The controller can't load here (restoring the proxy setting needs the Windows registry), so
     // the reset is prepared on the store as the geo request prepares it and handed to the check
     // that request runs; with no profile selected there is no configuration to validate.
