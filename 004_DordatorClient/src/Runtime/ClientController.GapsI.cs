@@ -25,14 +25,26 @@ public sealed partial class ClientController
     /// One profile's refresh in .48's batch: its subscription address downloaded again with its own
     /// download options (as ImportProfileUrl fetches it) and checked as an import checks it; the same
     /// content is Unchanged, new content is saved (held as pending while the profile is connected)
-    /// and applied through .21 UpdateProfileAsync only when it is pending, as .33 does.
+    /// and applied through .21 UpdateProfileAsync only when it is pending, as .33 does. A failed
+    /// download or check is reported Failed.
     /// </summary>
     private async Task<ProfileRefreshOutcome> RefreshProfileSnapshotAsync(StoredProfile profile, bool automatic,
         CancellationToken ct)
     {
         var checkAuditCommit = CaptureFieldAuditCommitGuard(ct);
-        var downloaded = await FetchOrdinarySubscriptionAsync(new Uri(profile.SourceUrl), profile.SubscriptionDownload ?? new(), ct);
-        ProfilePreparation.CheckSubscriptionSource(ImportSource(downloaded, out var content));
+        string content;
+        try
+        {
+            var downloaded = await FetchOrdinarySubscriptionAsync(new Uri(profile.SourceUrl), profile.SubscriptionDownload ?? new(), ct);
+            ProfilePreparation.CheckSubscriptionSource(ImportSource(downloaded, out content));
+        }
+        catch (Exception error) when (error is not OperationCanceledException)
+        {
+            // A download or check that fails is this profile's result; the batch goes on.
+            RecordOperationFailure(error);
+            Set(Snapshot with { Notice = error.Message }, false);
+            return ProfileRefreshOutcome.Failed;
+        }
         if (profile.SavedSource().Content == content) return ProfileRefreshOutcome.Unchanged;
         var saved = await SaveProfileAsync(profile, profile with { Content = content, PendingSubscriptionContent = null, UpdatedAt = DateTimeOffset.UtcNow },
             checkAuditCommit, ct);

@@ -18,10 +18,13 @@ public class ProfileRefreshTests
     static readonly StoredProfile Local = new(Guid.NewGuid().ToString("N"), "local", ProfilePreparation.Normalize(Yaml), null!, false, null!, DateTimeOffset.UtcNow);
 
     static ClientController Loaded(List<(Uri, SubscriptionDownloadOptions)> fetched, string download)
+        => Loaded((address, options) => { fetched.Add((address, options)); return Task.FromResult(download); });
+
+    static ClientController Loaded(Func<Uri, SubscriptionDownloadOptions, Task<string>> fetch)
     {
         var directory = Directory.CreateTempSubdirectory().FullName;
         var controller = new ClientController(directory, new NoService(), new SystemProxyManager(directory),
-            subscriptionFetcher: (address, options, _, _) => { fetched.Add((address, options)); return Task.FromResult(download); },
+            subscriptionFetcher: (address, options, _, _) => fetch(address, options),
             deferConnectionInitialization: true);
         foreach (var (name, value) in new (string, object)[] { ("profiles", new List<StoredProfile> { Subscription, Local }), ("loaded", true) })
             typeof(ClientController).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(controller, value);
@@ -56,6 +59,20 @@ public class ProfileRefreshTests
             await RunAsync(controller, new ClientRequest(ClientAction.UpdateProfile) { Id = Subscription.Id });
             Assert.Equal(new ProfileRefreshResult(Subscription.Id, ProfileRefreshOutcome.Unchanged),
                 Assert.Single(controller.Snapshot.ProfileRefreshResults));
+        }
+        finally { await Task.Run(controller.DisposeAsync).WaitAsync(Bound); }
+    }
+
+    [Fact]
+    public async Task UpdateWhoseDownloadFailsReportsFailed()
+    {
+        var controller = Loaded((_, _) => Task.FromException<string>(new HttpRequestException("unreachable")));
+        try
+        {
+            await RunAsync(controller, new ClientRequest(ClientAction.UpdateProfile) { Id = Subscription.Id });
+            Assert.Equal(new ProfileRefreshResult(Subscription.Id, ProfileRefreshOutcome.Failed),
+                Assert.Single(controller.Snapshot.ProfileRefreshResults));
+            Assert.Equal("unreachable", controller.Snapshot.Notice);
         }
         finally { await Task.Run(controller.DisposeAsync).WaitAsync(Bound); }
     }
