@@ -295,7 +295,14 @@ public sealed class App : Application
             };
         }
         else if (activation is not null) request = LocalAutomationRequest.Import(activation);
-        try { LocalAutomationStartup.RunAsync(request).GetAwaiter().GetResult(); }
+        // The pipe existing shows that a client runs, so nothing is launched; the pipe's awaits run
+        // off this thread, which waits for them.
+        try
+        {
+            Task.Run(() => LocalAutomationStartup.RunAsync(request,
+                ct => LocalAutomationPipeClient.SendAsync(new(LocalAutomationRequest.PanelCommand, []), ct),
+                LocalAutomationPipeClient.SendAsync, _ => Task.CompletedTask, default)).GetAwaiter().GetResult();
+        }
         catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or TimeoutException or OperationCanceledException) { }
     }
 
@@ -318,8 +325,10 @@ public sealed class App : Application
     private Task<LocalAutomationResponse> ReceiveAsync(LocalAutomationRequest request, CancellationToken ct) =>
         Dispatcher.InvokeAsync(async () =>
         {
+            // The probe is told to ask again while the client starts; any other command is refused.
             if (controller is null || window is null || !window.AutomationReady)
-                return LocalAutomationResponse.Failure("Panel is still starting");
+                return request.Command == LocalAutomationRequest.PanelCommand
+                    ? LocalAutomationResponse.Starting : LocalAutomationResponse.Failure("Panel is still starting");
             if (request.Command is "ping" or "desktop" or LocalAutomationRequest.PanelCommand)
             {
                 if (request.Command != "ping") ShowWindow();
@@ -372,9 +381,21 @@ public sealed class App : Application
     {
         trayMenu?.Dispose();
         tray?.Dispose();
-        pipe?.DisposeAsync().AsTask().GetAwaiter().GetResult();
-        controller?.DisposeAsync().GetAwaiter().GetResult();
-        notifications?.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        quitting = true;
+        // The pipe's, the controller's and the notifications' work resumes on this thread, so it
+        // keeps dispatching until they have ended.
+        var ended = DisposeRuntimeAsync();
+        var frame = new DispatcherFrame();
+        ended.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+        Dispatcher.PushFrame(frame);
+        ended.GetAwaiter().GetResult();
         base.OnExit(e);
+    }
+
+    private async Task DisposeRuntimeAsync()
+    {
+        if (pipe is not null) await pipe.DisposeAsync();
+        if (controller is not null) await controller.DisposeAsync();
+        if (notifications is not null) await notifications.DisposeAsync();
     }
 }

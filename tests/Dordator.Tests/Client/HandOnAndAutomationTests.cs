@@ -30,6 +30,33 @@ public class HandOnAndAutomationTests
         Assert.Throws<InvalidDataException>(() => LocalAutomationRequest.Import(new(ImportActivationKind.File, @"C:\dir\tool.exe")).Activation());
     }
 
+    // A start that hands on while the running client starts polls until it is ready, then delivers.
+    [Fact]
+    public async Task AHandOnWaitsWhileTheRunningClientStarts()
+    {
+        var answers = new Queue<LocalAutomationResponse>([LocalAutomationResponse.Starting, LocalAutomationResponse.Starting with { Ready = true }]);
+        var import = LocalAutomationRequest.Import(new(ImportActivationKind.Url, "https://a.example/s"));
+        LocalAutomationRequest? delivered = null;
+        await LocalAutomationStartup.RunAsync(import, _ => Task.FromResult(answers.Dequeue()),
+            (request, _) => { delivered = request; return Task.FromResult(LocalAutomationResponse.Starting); }, _ => Task.CompletedTask, default);
+        Assert.Equal(import.Args, delivered?.Args);
+    }
+
+    // The pipe stops waiting after its three seconds; the command it handed on runs to its end.
+    [Fact]
+    public async Task ACommandThatActsOutlastsThePipesLimit()
+    {
+        var ended = new TaskCompletionSource();
+        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(3));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => LocalAutomationPipeServer.AnswerAsync(async (_, ct) =>
+        {
+            await Task.Delay(TimeSpan.FromSeconds(3.5), ct);
+            ended.SetResult();
+            return LocalAutomationResponse.Starting;
+        }, new("connect", []), limit.Token, default));
+        await ended.Task.WaitAsync(TimeSpan.FromSeconds(5));
+    }
+
     [Fact]
     public void CommandsThatActWaitOnAutomationBeingEnabled()
     {
