@@ -41,11 +41,7 @@ public partial class MainWindow : Window
         // The order is captured before the await, so a later account switch or a different row
         // selection turns this check false and the details dialog is not shown for stale data.
         bool sameAccount() => model.State.IsAuthenticated && Equals(OrdersGrid.SelectedItem, order);
-        await model.RunAsync(new ClientRequest(ClientAction.LoadOrderDetail) { Id = order.Id, ExpectedAccountIdentity = model.State.AutomationAccountIdentity });
-        if (sameAccount() && model.State.OrderDetail is { } detail && detail.Id == order.Id)
-        {
-            OrderWindow.CreateDetailDialog(this, model, detail).ShowDialog();
-        }
+        await OrderWindow.OpenAsync(this, model, order.Id, sameAccount);
     }
 
     private async void CancelOrder_Click(object sender, RoutedEventArgs e)
@@ -92,7 +88,7 @@ public partial class MainWindow : Window
 
     private async void CheckIn_Click(object sender, RoutedEventArgs e)
     {
-        if (!CanUseAccountPage || !model.State.IsAuthenticated) return;
+        if (!CanUseHomeControl() || !model.State.IsAuthenticated) return;
         string? receipt = null;
         await model.RunAsync(new ClientRequest(ClientAction.CheckIn)
         {

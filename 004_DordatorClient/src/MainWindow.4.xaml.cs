@@ -219,9 +219,9 @@ public partial class MainWindow : Window
         Loaded += Window_Loaded;
         Closed += Window_Closed;
 
-        static Button CreateButton(RoutedEventHandler click)
+        static Button CreateButton(string text, RoutedEventHandler click)
         {
-            var button = new Button();
+            var button = new Button { Content = text };
             button.Click += click;
             return button;
         }
@@ -290,31 +290,37 @@ public partial class MainWindow : Window
             Navigation.Items.Add(entry);
         }
         Bind(Navigation, Selector.SelectedIndexProperty, nameof(MainViewModel.SelectedPage), twoWay: true);
+        LanguageButton.Content = L.T("Language");
         LanguageButton.Click += Language_Click;
+        WorkspaceUpdateButton.Content = L.T(L.Key.CheckUpdates);
         WorkspaceUpdateButton.Click += CheckUpdates_Click;
         var sidebar = Stack(
             Navigation,
-            CreateButton(ToggleSidebar_Click),
+            CreateButton(L.T("Sidebar"), ToggleSidebar_Click),
             LanguageButton,
             WorkspaceUpdateButton,
-            CreateButton(Announcements_Click),
-            CreateButton(Support_Click));
+            CreateButton(L.T("Announcements"), Announcements_Click),
+            CreateButton(L.T("Support"), Support_Click));
 
+        ProxyRecoveryErrorEntry.Content = L.T("Restore the system proxy");
         ProxyRecoveryErrorEntry.Click += ProxyRecovery_Click;
         var proxyErrorBanner = new Border
         {
-            Child = Stack(CreateButton(Dismiss_Click), CreateButton(OrdinaryProxyOnce_Click), ProxyRecoveryErrorEntry)
+            Child = Stack(CreateButton(L.T("Dismiss"), Dismiss_Click), CreateButton(L.T("Use the ordinary proxy once"), OrdinaryProxyOnce_Click), ProxyRecoveryErrorEntry)
         };
         var accountNodesBanner = new Border
         {
-            Child = Stack(CreateButton(Dismiss_Click), CreateButton(RetryAccountNodes_Click))
+            Child = Stack(CreateButton(L.T("Dismiss"), Dismiss_Click), CreateButton(L.T("Retry"), RetryAccountNodes_Click))
         };
+        SystemProxyRetryButton.Content = L.T("Retry");
         SystemProxyRetryButton.Click += RetrySystemProxy_Click;
         SystemProxyIssueBanner.Child = SystemProxyRetryButton;
         var banners = Stack(proxyErrorBanner, accountNodesBanner, DnsListenerIssueBanner, SystemProxyIssueBanner);
 
         // Home
+        CheckInButton.Content = L.T("Check in");
         CheckInButton.Click += CheckIn_Click;
+        GiftCardButton.Content = L.T("Redeem a gift card");
         GiftCardButton.Click += (_, _) => UI.GiftCardWindow.Open(this, model);
         HomeModeSelector.ItemsSource = modes;
         HomeModeSelector.SelectionChanged += HomeMode_SelectionChanged;
@@ -330,28 +336,32 @@ public partial class MainWindow : Window
         HomeProfileSelector.TargetUpdated += HomeProfile_ItemsUpdated;
         HomeProfileSelector.SelectionChanged += HomeProfileSelector_SelectionChanged;
         Fill(HomeContent,
-            CreateButton(GoAccount_Click),
+            CreateButton(L.T("Account"), GoAccount_Click),
             CheckInButton,
             GiftCardButton,
             HomeModeSelector,
             HomeConnectButton,
             HomeTrafficCard,
             HomeProfileSelector,
-            CreateButton(Import_Click),
-            CreateButton(GoNodes_Click),
+            CreateButton(L.T("Import"), Import_Click),
+            CreateButton(L.T(S.Pages[1]), GoNodes_Click),
             HomeControllerAddress,
-            CreateButton(GoSettings_Click));
+            CreateButton(L.T(S.Pages[7]), GoSettings_Click));
 
         // Nodes
         Columns(NodesGrid, nameof(NodeItem.DisplayName), nameof(NodeItem.NodeSubtitle), nameof(NodeItem.DelayLabel), nameof(NodeItem.StateLabel));
+        NodesGrid.Columns.Add(new DataGridTemplateColumn
+        {
+            CellTemplate = ItemTemplate(null, [], (S.EditNode, NodeCardEdit_Click), (S.DeleteNode, NodeCardDelete_Click))
+        });
         Bind(NodesGrid, ItemsControl.ItemsSourceProperty, nameof(MainViewModel.FilteredNodes));
         Bind(NodeSearchBox, TextBox.TextProperty, nameof(MainViewModel.NodeSearch), twoWay: true);
         NodesGrid.MouseDoubleClick += NodeCards_DoubleClick;
         NodeGroupsScrollViewport.Children.Add(NodesGrid);
         var nodesToolbar = Stack(
-            CreateButton(EditChains_Click),
-            CreateButton(TestLatency_Click),
-            CreateButton(RefreshNodeSources_Click),
+            CreateButton(L.T("Edit chains"), EditChains_Click),
+            CreateButton(L.T("Test latency"), TestLatency_Click),
+            CreateButton(L.T("Update node sources"), RefreshNodeSources_Click),
             NodeGroupHeaderHost,
             NodeRangeHost,
             NodeSearchBox);
@@ -359,9 +369,10 @@ public partial class MainWindow : Window
         var nodesPage = Fill(new DockPanel(), nodesToolbar, NodeGroupsScrollViewport);
 
         // Profiles
+        ProfileImportButton.Content = L.T("Import");
         ProfileImportButton.Click += ProfileImport_Click;
         DockPanel.SetDock(ProfileImportButton, Dock.Top);
-        var profilesRefresh = CreateButton(OnProfilesRefresh);
+        var profilesRefresh = CreateButton(L.T(L.UpdateAll), OnProfilesRefresh);
         DockPanel.SetDock(profilesRefresh, Dock.Top);
         Columns(ProfilesGrid, nameof(ProfileItem.Name), nameof(ProfileItem.Source), nameof(ProfileItem.UpdatedAt), nameof(ProfileItem.StateLabel));
         ProfilesGrid.Columns.Add(new DataGridTemplateColumn
@@ -377,10 +388,11 @@ public partial class MainWindow : Window
         PlanCategory.SelectionChanged += PlanCategory_Changed;
         // UpdateCommerce fills both lists with the plans of the chosen category and the resets.
         PlansList.ItemTemplate = ResetPlansList.ItemTemplate = ItemTemplate(null,
-            [nameof(PlanItem.Name), nameof(PlanItem.PriceLabel), nameof(PlanItem.Period)], (S.CreateOrder, CreateOrder_Click));
+            [nameof(PlanItem.Name), nameof(PlanItem.PriceLabel), nameof(PlanItem.Period)], (S.CreateOrder, OpenSelectedNode));
+        ResetPlansSection.Header = L.T("Traffic resets");
         ResetPlansSection.Content = ResetPlansList;
         Fill(PlanCatalogContent,
-            CreateButton(RefreshPlans_Click),
+            CreateButton(L.T("Refresh plans"), RefreshPlans_Click),
             PlanCatalogHeader,
             PlanCategory,
             PlansList,
@@ -389,56 +401,62 @@ public partial class MainWindow : Window
         PlansPageScroll.Content = Stack(PlanCatalogContent, PurchaseDetailsHost);
 
         // Invitations
-        GuestInvitationPrompt.Children.Add(CreateButton(GoAccount_Click));
+        GuestInvitationPrompt.Children.Add(CreateButton(L.T("Sign in"), GoAccount_Click));
         InvitationRewardBanner.Child = InvitationRateValue;
         Bind(InvitationRateValue, TextBlock.TextProperty, nameof(MainViewModel.InvitationRate));
         InvitationStatisticsList.ItemTemplate = AccountOverviewDetails.ItemTemplate =
             ItemTemplate(null, [nameof(DetailItem.Label), nameof(DetailItem.Value)]);
         Bind(InvitationStatisticsList, ItemsControl.ItemsSourceProperty, nameof(MainViewModel.InvitationStatistics));
         Bind(InvitationLinkText, TextBox.TextProperty, "State.InviteUrl");
+        CreateInvitationButton.Content = L.T("Create an invitation");
         CreateInvitationButton.Click += CreateInvite_Click;
         InvitationQrHost.Children.Add(InvitationQrDescription);
-        InvitationLinkCard.Child = Stack(InvitationQrHost, InvitationLinkText, CreateButton(CopyInvite_Click));
+        InvitationLinkCard.Child = Stack(InvitationQrHost, InvitationLinkText, CreateButton(L.T("Copy the link"), CopyInvite_Click));
         InvitationPageScroll.Content = Stack(
             GuestInvitationPrompt,
-            CreateButton(OnInvitationsRefresh),
+            CreateButton(L.T("Refresh"), OnInvitationsRefresh),
             InvitationRewardBanner,
             InvitationStatisticsList,
-            CreateButton(TransferCommission_Click),
-            CreateButton(WithdrawCommission_Click),
-            CreateButton(InvitationRecords_Click),
+            CreateButton(L.T("Transfer the commission"), TransferCommission_Click),
+            CreateButton(L.T("Withdraw the commission"), WithdrawCommission_Click),
+            CreateButton(L.T("Invitation records"), InvitationRecords_Click),
             CreateInvitationButton,
-            CreateButton(GoAccount_Click),
+            CreateButton(L.T("Account"), GoAccount_Click),
             InvitationLinkCard,
             InvitationRecordsHost);
 
         // Account
+        StopLoginWaitingButton.Content = L.T("Stop waiting");
         StopLoginWaitingButton.Click += StopLoginWaiting_Click;
         LoginWaitingPanel.Child = Stack(LoginWaitingStatus, StopLoginWaitingButton);
-        GuestAccountPrompt.Children.Add(CreateButton(GoAccount_Click));
+        GuestAccountPrompt.Children.Add(CreateButton(L.T("Sign in"), GoAccount_Click));
         LoginPassword.KeyDown += Password_KeyDown;
+        RememberLoginSetting.Content = L.T("Remember me");
         Fill(LoginFields, LoginEmail, LoginEmailHint, LoginPassword, RememberLoginSetting);
+        LoginSubmitButton.Content = L.T("Sign in");
         LoginSubmitButton.Click += LoginButton_Click;
         Fill(LoginForm,
             LoginFields,
             LoginSubmitButton,
-            CreateButton(ResetPassword_Click),
-            CreateButton(Register_Click),
+            CreateButton(L.T("Reset the password"), ResetPassword_Click),
+            CreateButton(L.T("Register"), Register_Click),
             AuthenticationCardHost,
-            CreateButton(GuestSwitch_Click));
+            CreateButton(L.T("Continue as a guest"), GuestSwitch_Click));
         AccountLoginHost.Content = LoginForm;
+        AccountRefreshButton.Content = L.T("Refresh");
         AccountRefreshButton.Click += OnAccountSectionChanged;
         AccountSections.SelectionChanged += AccountSegmentChanged;
         Bind(AccountOverviewDetails, ItemsControl.ItemsSourceProperty, nameof(MainViewModel.AccountOverviewDetails));
 
         var overviewTab = new TabItem
         {
+            Header = L.T("Overview"),
             Content = Stack(
                 AccountOverviewDetails,
-                CreateButton(RefreshSubscription_Click),
-                CreateButton(RenewPeriod_Click),
-                CreateButton(AccountShowPlans_Click),
-                CreateButton(Support_Click))
+                CreateButton(L.T("Update the subscription"), RefreshSubscription_Click),
+                CreateButton(L.T(Msg.ConfirmNewPeriodTitle), RenewPeriod_Click),
+                CreateButton(L.T(S.Pages[3]), AccountShowPlans_Click),
+                CreateButton(L.T("Support"), Support_Click))
         };
 
         OrdersFilter.ItemsSource = new[] { DordatorCommerceFilters.All, DordatorCommerceFilters.Open };
@@ -446,41 +464,49 @@ public partial class MainWindow : Window
         Columns(OrdersGrid);
         Bind(OrdersGrid, ItemsControl.ItemsSourceProperty, "State.Orders");
         OrdersGrid.MouseDoubleClick += Orders_DoubleClick;
+        PreviousOrders.Content = L.T("Previous");
         PreviousOrders.Click += PreviousOrders_Click;
+        NextOrders.Content = L.T("Next");
         NextOrders.Click += NextOrders_Click;
         OrdersPageSize.SelectionChanged += OrdersPageSize_Changed;
+        AccountOrdersTab.Header = L.T("Orders");
         AccountOrdersTab.Content = Stack(
             OrdersFilter,
             OrdersCount,
             OrdersGrid,
+            CreateButton(L.T("Cancel the order"), (_, _) => CancelSelectedOrderAsync()),
             Fill(new StackPanel { Orientation = Orientation.Horizontal }, PreviousOrders, OrdersPageLabel, NextOrders, OrdersPageSize));
 
-        var walletTab = new TabItem { Content = Stack(WalletDepositAmount, CreateButton(AddLocalBalance)) };
-        var trafficTab = new TabItem { Content = TrafficRecordsHost };
+        var walletTab = new TabItem { Header = L.T("Wallet"), Content = Stack(WalletDepositAmount, CreateButton(L.T("Deposit"), AddLocalBalance)) };
+        var trafficTab = new TabItem { Header = L.T("Traffic"), Content = TrafficRecordsHost };
 
         Columns(TicketsGrid);
         Bind(TicketsGrid, ItemsControl.ItemsSourceProperty, "State.Tickets");
         TicketsGrid.MouseDoubleClick += Tickets_DoubleClick;
+        PreviousTickets.Content = L.T("Previous");
         PreviousTickets.Click += TicketPageClick;
+        NextTickets.Content = L.T("Next");
         NextTickets.Click += TicketNextButton_Click;
         TicketsPageSize.SelectionChanged += TicketsPageSize_Changed;
         var ticketsTab = new TabItem
         {
+            Header = L.T("Tickets"),
             Content = Stack(
-                CreateButton(CreateTicket_Click),
+                CreateButton(L.T("New ticket"), CreateTicket_Click),
                 TicketsGrid,
                 Fill(new StackPanel { Orientation = Orientation.Horizontal }, PreviousTickets, TicketsPageLabel, NextTickets, TicketsPageSize))
         };
 
         var securityTab = new TabItem
         {
+            Header = L.T("Security"),
             Content = Stack(
                 CurrentPasswordInput,
                 NewPasswordInput,
                 ConfirmPasswordInput,
                 SecurityStatus,
-                CreateButton((_, _) => ChangePasswordAsync()),
-                CreateButton(Logout_Click))
+                CreateButton(L.T("Change the password"), (_, _) => ChangePasswordAsync()),
+                CreateButton(L.T("Sign out"), Logout_Click))
         };
 
         AccountSections.Items.Add(overviewTab);
@@ -499,6 +525,7 @@ public partial class MainWindow : Window
         AccountPageScroll.Content = AccountPageBody;
 
         // Connections
+        CloseAllConnectionsButton.Content = L.T("Close all");
         CloseAllConnectionsButton.Click += CloseAllConnections_Click;
         Columns(ConnectionsGrid);
         ConnectionsGrid.Columns.Add(new DataGridTemplateColumn
@@ -514,7 +541,7 @@ public partial class MainWindow : Window
         var connectionsToolbar = Fill(
             new StackPanel { Orientation = Orientation.Horizontal },
             CloseAllConnectionsButton,
-            CreateButton(CloseConnection_Click),
+            CreateButton(L.T("Close the selected connection"), CloseConnection_Click),
             ConnectionsCountLabel,
             ConnectionSearchBox);
         Grid.SetRow(ConnectionsSurface, 1);
@@ -532,6 +559,12 @@ public partial class MainWindow : Window
         Bind(Ipv6Setting, ToggleButton.IsCheckedProperty, "State.Settings.Ipv6");
         Bind(AutoReconnectSetting, ToggleButton.IsCheckedProperty, "State.Settings.AutoReconnect");
         Bind(RestoreConnectionSetting, ToggleButton.IsCheckedProperty, "State.Settings.RestoreConnectionOnLaunch");
+        StartupSetting.Content = L.T(L.Key.StartAtLogin);
+        TraySetting.Content = L.T("Close to the tray");
+        LanSetting.Content = L.T("Allow LAN connections");
+        Ipv6Setting.Content = L.T("IPv6");
+        QuitApplicationButton.Content = L.T(L.Key.Exit);
+        ControllerPortDetails.Header = L.T("Controller port");
         StartupSetting.Click += settingChanged;
         TraySetting.Click += settingChanged;
         PortSetting.TextChanged += TextSetting_TextChanged;
@@ -544,6 +577,7 @@ public partial class MainWindow : Window
         Ipv6Setting.Click += settingChanged;
         var generalTab = new TabItem
         {
+            Header = L.T("General"),
             Content = Stack(
                 ThemeSetting,
                 StartupSetting,
@@ -553,17 +587,24 @@ public partial class MainWindow : Window
                 LanSetting,
                 ControllerPortDetails,
                 Ipv6Setting,
-                CreateButton(Setting_Click))
+                CreateButton(L.T("Node source credentials"), Setting_Click))
         };
 
         Bind(SystemProxySetting, ToggleButton.IsCheckedProperty, nameof(MainViewModel.SystemProxySwitchOn));
         Bind(TunSetting, ToggleButton.IsCheckedProperty, nameof(MainViewModel.TunSwitchOn));
+        SystemProxySetting.Content = L.T("System proxy");
+        AutoReconnectSetting.Content = L.T("Reconnect automatically");
+        RestoreConnectionSetting.Content = L.T("Restore the connection at launch");
+        TunSetting.Content = L.T("TUN");
         SystemProxySetting.Click += ConnectionSwitch_Changed;
         ModeSetting.ItemsSource = modes;
         ModeSetting.SelectionChanged += ModeSetting_SelectionChanged;
         AutoReconnectSetting.Click += settingChanged;
         RestoreConnectionSetting.Click += settingChanged;
         TunSetting.Click += ConnectionSwitch_Changed;
+        InstallTunServiceButton.Content = L.T(L.InstallTunService);
+        PreferOrdinaryProxyButton.Content = L.T("Prefer the ordinary proxy");
+        RefreshTunServiceButton.Content = L.T("Check the TUN service");
         InstallTunServiceButton.Tag = UI.ClientAction.InstallTunService;
         PreferOrdinaryProxyButton.Tag = UI.ClientAction.PreferOrdinaryProxy;
         RefreshTunServiceButton.Tag = UI.ClientAction.CheckTunService;
@@ -577,11 +618,12 @@ public partial class MainWindow : Window
                 InstallTunServiceButton,
                 PreferOrdinaryProxyButton,
                 RefreshTunServiceButton,
-                CreateButton((_, _) => CheckTunDriverAsync()))
+                CreateButton(L.T("Check the TUN driver"), (_, _) => CheckTunDriverAsync()))
         };
         tunServiceCard.IsVisibleChanged += SettingPropertyChangedAsync;
         var connectionTab = new TabItem
         {
+            Header = L.T("Connection"),
             Content = Stack(
                 SystemProxySetting,
                 ModeSetting,
@@ -590,15 +632,17 @@ public partial class MainWindow : Window
                 tunServiceCard)
         };
 
-        var dnsTab = new TabItem { Content = DnsSettingsHost };
-        var routingTab = new TabItem { Content = Stack(CreateButton(GoNodes_Click), RoutingRulesHost) };
+        var dnsTab = new TabItem { Header = L.T("DNS"), Content = DnsSettingsHost };
+        var routingTab = new TabItem { Header = L.T("Routing"), Content = Stack(CreateButton(L.T(S.Pages[1]), GoNodes_Click), RoutingRulesHost) };
 
         Bind(PreserveInboundPortsSetting, ToggleButton.IsCheckedProperty, nameof(MainViewModel.PreserveInboundPortsDraft), twoWay: true);
         ListenersSetting.AcceptsReturn = true;
         Bind(ListenersSetting, TextBox.TextProperty, nameof(MainViewModel.ListenersDraft), twoWay: true);
+        PreserveInboundPortsSetting.Content = L.T("Keep the inbound ports");
+        SaveInboundSettingsButton.Content = L.T("Save");
         SaveInboundSettingsButton.Click += Inbound_Save_Indexed;
-        var inboundTab = new TabItem { Content = Stack(PreserveInboundPortsSetting, ListenersSetting, SaveInboundSettingsButton) };
-        var transformsTab = new TabItem { Content = ConfigurationTransformsHost };
+        var inboundTab = new TabItem { Header = L.T("Inbound"), Content = Stack(PreserveInboundPortsSetting, ListenersSetting, SaveInboundSettingsButton) };
+        var transformsTab = new TabItem { Header = L.T("Transforms"), Content = ConfigurationTransformsHost };
 
         // The choice's index is the draft's: 0 the default, 1 on, 2 off.
         GeoAutoUpdateSetting.ItemsSource = S.GeoAutoUpdateChoices.Select(L.T).ToArray();
@@ -606,34 +650,39 @@ public partial class MainWindow : Window
         Bind(GeoUpdateIntervalSetting, TextBox.TextProperty, nameof(MainViewModel.GeoUpdateIntervalDraft), twoWay: true);
         GeoSourcesInput.AcceptsReturn = true;
         Bind(GeoSourcesInput, TextBox.TextProperty, nameof(MainViewModel.GeoUrlsDraft), twoWay: true);
+        GeoSaveSources.Content = L.T("Save");
         GeoSaveSources.Click += SaveGeoSources_Click;
+        GeoUpdateSources.Content = L.T("Save and update");
         GeoUpdateSources.Click += UpdateGeoSources_Click;
         var resourcesTab = new TabItem
         {
+            Header = L.T("Resources"),
             Content = Stack(
                 GeoAutoUpdateSetting,
                 GeoUpdateIntervalSetting,
                 GeoSourcesInput,
                 GeoSaveSources,
                 GeoUpdateSources,
-                CreateButton(GeoResources_Click),
-                CreateButton(PortableSettings_Click),
-                CreateButton(FolderSync_Click))
+                CreateButton(L.T("Geo resources"), GeoResources_Click),
+                CreateButton(L.T("Portable settings"), PortableSettings_Click),
+                CreateButton(L.T("Folder sync"), FolderSync_Click))
         };
 
-        var rewriteTab = new TabItem { Content = RewriteSettingsHost };
+        var rewriteTab = new TabItem { Header = L.T("Rewrite"), Content = RewriteSettingsHost };
         AutomationLinks.ItemTemplate = ItemTemplate("Link", ["Label"], (S.CopyLink, CopyAutomationLink_Click));
-        var automationTab = new TabItem { Content = AutomationLinks };
+        var automationTab = new TabItem { Header = L.T("Automation"), Content = AutomationLinks };
 
         // The core's log levels, as the service takes them (CoreLogPrivacy.IsValidLevel).
         LogLevelSetting.ItemsSource = new[] { "Error", "Warning", "Information", "Debug", "Trace" };
         Bind(LogLevelSetting, Selector.SelectedValueProperty, "State.Settings.LogLevel");
         LogLevelSetting.SelectionChanged += LogLevelSetting_Changed;
+        ProxyRecoverySettingsEntry.Content = L.T("Restore the system proxy");
         ProxyRecoverySettingsEntry.Click += ProxyRecovery_Click;
         var aboutTab = new TabItem
         {
-            Content = Stack(CreateButton(CheckUpdates_Click), LogLevelSetting, ProxyRecoverySettingsEntry,
-                CreateButton(Diagnostics_Click), CreateButton(LocalAutomationSettings_Click))
+            Header = L.T("About"),
+            Content = Stack(CreateButton(L.T(L.Key.CheckUpdates), CheckUpdates_Click), LogLevelSetting, ProxyRecoverySettingsEntry,
+                CreateButton(L.T("Diagnostics"), Diagnostics_Click), CreateButton(L.T("Automation settings"), LocalAutomationSettings_Click))
         };
 
         SettingsSections.Items.Add(generalTab);
@@ -680,13 +729,18 @@ public partial class MainWindow : Window
         Fill(WorkspaceContent, sidebar, workspaceArea);
 
         // Startup
-        StartupRefreshButton.Click += Refresh_Click;
+        Bind(StartupStatusText, TextBlock.TextProperty, nameof(MainViewModel.StartupStatus));
+        StartupRefreshButton.Content = L.T("Refresh");
+        StartupRefreshButton.Click += RefreshStartup_Click;
         StartupStatusPanel.Children.Add(StartupStatusText);
         StartupStatusPanel.Children.Add(StartupRefreshButton);
-        StartupStatusPanel.Children.Add(CreateButton(Logout_Click));
-        StartupStatusPanel.Children.Add(CreateButton(ProxyRecovery_Click));
+        StartupStatusPanel.Children.Add(CreateButton(L.T("Sign out"), Logout_Click));
+        StartupStatusPanel.Children.Add(CreateButton(L.T("Restore the system proxy"), ProxyRecovery_Click));
+        StartupLanguageButton.Content = L.T("Language");
         StartupLanguageButton.Click += Language_Click;
+        StartupUpdateButton.Content = L.T(L.Key.CheckUpdates);
         StartupUpdateButton.Click += CheckUpdates_Click;
+        StartupSupportButton.Content = L.T("Support");
         StartupSupportButton.Click += Support_Click;
         Fill(StartupContent,
             StartupWaitingHost,

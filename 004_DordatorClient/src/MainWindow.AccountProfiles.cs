@@ -14,7 +14,6 @@ public partial class MainWindow
     private async Task RefreshStartupAsync()
     {
         SynchronizeStartup();
-        StartupStatusText.Text = model.StartupStatus;
         StartupRefreshButton.ToolTip = model.StartupDetail;
         StartupRefreshButton.IsEnabled = model.CanInteract;
         AccountRefreshButton.IsEnabled = model.CanInteract;

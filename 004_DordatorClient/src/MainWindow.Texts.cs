@@ -12,7 +12,6 @@ public partial class MainWindow
         internal const string InvitationLinkQr = "Invitation link QR code";
         internal const string ConnectCopyable = "Connect";
         internal const string DisconnectCopyable = "Disconnect";
-        internal const string ModesCopyable = "Modes";
         internal const string UpdateProfile = "Update profile";
         internal const string UpdatingProfile = "Updating the profile…";
         internal const string EditProfile = "Edit profile";
@@ -34,6 +33,8 @@ public partial class MainWindow
         internal const string UseProfile = "Use";
         internal const string ProfileActions = "…";
         internal const string CreateOrder = "Order";
+        internal const string EditNode = "Edit";
+        internal const string DeleteNode = "Delete";
         internal const string CloseConnection = "Close";
         internal const string CopyLink = "Copy";
         // The geo auto-update choices, in the order of the draft's index (0 default, 1 on, 2 off).

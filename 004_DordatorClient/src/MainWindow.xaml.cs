@@ -82,8 +82,8 @@ public partial class MainWindow : Window
                 Link = new AutomationCommand(AutomationCommandKind.Connect).ToUri() },
             new { Label = L.T(S.DisconnectCopyable),
                 Link = new AutomationCommand(AutomationCommandKind.Disconnect).ToUri() },
-            new { Label = L.T(S.ModesCopyable),
-                Link = new AutomationCommand(AutomationCommandKind.Mode, "help").ToUri() }
+            new { Label = L.T(L.AutomationRuleMode),
+                Link = new AutomationCommand(AutomationCommandKind.Mode, DordatorNaming.ModeProxy).ToUri() }
         };
         foreach (var grid in new[] { NodesGrid, ProfilesGrid, OrdersGrid, TicketsGrid,
                                      ConnectionsGrid })
@@ -97,6 +97,7 @@ public partial class MainWindow : Window
         model.NodeSearchScopeChanged += NodeSearchBox.Clear;
         InitializeParityControls();
         automaticLatency.Tick += LocalStatusTickAsync;
+        automaticLatency.Tick += TicketRefreshTickAsync;
         IsVisibleChanged += (_, _) =>
         {
             // Hiding the window stops any latency run in progress; showing it again only queues a

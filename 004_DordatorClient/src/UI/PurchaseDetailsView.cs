@@ -192,7 +192,7 @@ internal sealed class PurchaseDetailsView : UserControl, IDisposable
         busy = true; verified = null; Render(); var plan = selected; var revision = inputRevision;
         try
         {
-            var ok = await model.RunAsync(new(ClientAction.VerifyCoupon) { Id = plan.Id, Text = couponText, SecondaryText = plan.Period, ExpectedAccountIdentity = identity });
+            var ok = await model.RunAsync(new(ClientAction.VerifyCoupon) { Id = plan.Id, Text = couponText, SecondaryText = PurchaseWindow.Key(plan), ExpectedAccountIdentity = identity });
             // The await can take a while. The result is dropped if the coupon text, the period or
             // any input changed meanwhile, or the view can no longer act, so a late reply never
             // applies to different input.
@@ -247,7 +247,7 @@ internal sealed class PurchaseDetailsView : UserControl, IDisposable
             // This is set before the request goes out, so UpdateActions locks every input and a
             // re-entrant click is refused while the call runs.
             submitted = true;
-            var request = new ClientRequest(ClientAction.CreateOrder) { Id = selected.Id, Text = selected.Period, SecondaryText = string.IsNullOrEmpty(couponText) ? null : couponText, ExpectedAccountIdentity = identity };
+            var request = PurchaseWindow.Order(selected, couponText, identity);
             var ok = await model.RunAsync(request);
             if (!CanAct) return false;
             // The order flag goes back to false only when the order POST was never attempted. Once

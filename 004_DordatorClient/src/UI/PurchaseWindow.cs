@@ -141,7 +141,7 @@ internal static class PurchaseWindow
 
   internal static bool Matches(CouponResult result, PlanItem plan, string code) =>
     result.PlanId == plan.Id
-    && result.Period == plan.Period
+    && result.Period == Key(plan)
     && result.Code == code;
 
   /// <summary>
@@ -149,6 +149,10 @@ internal static class PurchaseWindow
   /// </summary>
   internal static string Key(PlanItem plan) =>
     string.IsNullOrEmpty(plan.PeriodCode) ? plan.Period : plan.PeriodCode;
+
+  /// <summary>The order of a plan: its id and its period by Key, with the coupon text when one is given.</summary>
+  internal static ClientRequest Order(PlanItem plan, string coupon, string identity) =>
+    new(ClientAction.CreateOrder) { Id = plan.Id, Text = Key(plan), SecondaryText = coupon.Length == 0 ? null : coupon, ExpectedAccountIdentity = identity };
 
   internal static string Intent(PlanItem plan) => plan.PurchaseIntent switch
   {

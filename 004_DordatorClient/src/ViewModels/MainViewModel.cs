@@ -17,7 +17,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
 {
     private readonly CancellationTokenSource lifetime = new();
     private readonly IClientController controller;
-    private readonly Dispatcher dispatcher;
+    // The application's dispatcher, read when a controller change arrives.
+    private static Dispatcher dispatcher => Application.Current.Dispatcher;
     private string nodeSearch = "";
     private string connectionSearch = "";
     private string requestedNodeGroup = "";
@@ -77,7 +78,6 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     public MainViewModel(IClientController controller)
     {
         this.controller = controller;
-        dispatcher = Application.Current.Dispatcher;
         controller.Changed += ControllerChanged;
     }
 
@@ -137,10 +137,12 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             bool leavingNodes = selectedPage == 1 && value != 1;
             selectedPage = value;
             // The login form request belongs to page 5 only, so any other page drops it and
-            // re-raises the proxy entry bindings that depend on it.
+            // re-raises the workspace, startup and proxy entry bindings that depend on it.
             if (value != 5 && loginFormRequested)
             {
                 loginFormRequested = false;
+                Notify(nameof(ShowWorkspace));
+                Notify(nameof(ShowStartup));
                 Notify(nameof(ShowOrdinaryProxyEntry));
                 Notify(nameof(CanOpenProxyRecovery));
                 Notify(nameof(ShowProxyRecoveryErrorEntry));

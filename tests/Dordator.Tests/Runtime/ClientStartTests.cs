@@ -1,4 +1,5 @@
 using System.Text.Json;
+using L = Dordator.Client.Localization.L;
 using Dordator.Client.Runtime;
 using Dordator.Client.UI;
 using Dordator.Client.ViewModels;
@@ -13,10 +14,10 @@ public class ClientStartTests
 {
     static readonly TimeSpan Bound = TimeSpan.FromSeconds(10);
 
-    sealed class SignedOutController : IClientController
+    sealed class SignedOutController(ClientSnapshot? snapshot = null) : IClientController
     {
         public readonly List<string> Calls = [];
-        public ClientSnapshot Snapshot { get; } = new();
+        public ClientSnapshot Snapshot { get; } = snapshot ?? new();
         public event EventHandler? Changed { add { } remove { } }
         public Task InitializeAsync(CancellationToken cancellationToken = default) { Calls.Add("initialize"); return Task.CompletedTask; }
         // What the real controller's Refresh case answers a signed-out start.
@@ -43,6 +44,30 @@ public class ClientStartTests
         var controller = new SignedOutController();
         await MainViewModel.StartAsync(controller, default).WaitAsync(Bound);
         Assert.Equal(["initialize", "refresh"], controller.Calls);
+    }
+
+    [Fact]
+    public async Task TheStartupStatusFollowsTheViewModelsWork()
+    {
+        var model = new MainViewModel(new SignedOutController());
+        var shown = new List<string>();
+        model.PropertyChanged += (_, e) => { if (e.PropertyName is null or nameof(MainViewModel.StartupStatus)) shown.Add(model.StartupStatus); };
+        Assert.False(await model.RunAsync(new ClientRequest(ClientAction.Refresh)));
+        Assert.Equal([L.StartingDordaTor, L.WelcomeToDordaTor], shown.Distinct());
+    }
+
+    [Fact]
+    public void AGuestLeavingTheLoginFormLeavesTheStartupScreen()
+    {
+        var model = new MainViewModel(new SignedOutController(new() { IsInitialized = true, IsGuest = true }));
+        model.ShowAccountLogin();
+        Assert.False(model.ShowWorkspace);
+        var raised = new List<string?>();
+        model.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        // The guest button's last step: the profiles page.
+        model.SelectedPage = 2;
+        Assert.True(model.ShowWorkspace);
+        Assert.Contains(nameof(MainViewModel.ShowWorkspace), raised);
     }
 
     [Fact]
