@@ -49,16 +49,24 @@ internal sealed class AdaptiveConnectionService : IConnectionService, IDisposabl
     /// <summary>True when the service this client talks to is not installed.</summary>
     internal bool TunServiceMissing => ReadTunService().State == TunServiceState.Missing;
 
-    public Task<ServiceReply> SendAsync(ServiceRequest request, CancellationToken ct) =>
-        ExchangeAsync(request, [], ct);
+    public async Task<ServiceReply> SendAsync(ServiceRequest request, CancellationToken ct) =>
+        Accepted(request, await ExchangeAsync(request, [], ct).ConfigureAwait(false));
 
-    public Task<ServiceReply> SendAsync(ServiceRequest request, IReadOnlyList<GeoResourceInput> resources,
+    public async Task<ServiceReply> SendAsync(ServiceRequest request, IReadOnlyList<GeoResourceInput> resources,
         CancellationToken ct)
     {
         // The descriptors travel in the request; the service then reads the files in the same order.
-        return ExchangeAsync(request with { GeoResources = [.. resources.Select(resource => resource.Descriptor)] },
-            resources, ct);
+        return Accepted(request, await ExchangeAsync(request with { GeoResources = [.. resources.Select(resource => resource.Descriptor)] },
+            resources, ct).ConfigureAwait(false));
     }
+
+    /// <summary>
+    /// A refused Start or TUN switch-on is thrown as the connect expects it, with the reply's code
+    /// and error; every other reply, a failed one too, is returned.
+    /// </summary>
+    private static ServiceReply Accepted(ServiceRequest request, ServiceReply reply) =>
+        reply.Success || request.Action is not (ServiceAction.Start or ServiceAction.ActivateTun) ? reply
+            : throw new ConnectionFailureException(reply.FailureCode, reply.Error ?? reply.State, reply.NativeCode);
 
     public Task<ServiceReply> ActivateTunAsync(ServiceReply reply, CancellationToken ct) =>
         SendAsync(new ServiceRequest(ServiceAction.ActivateTun,

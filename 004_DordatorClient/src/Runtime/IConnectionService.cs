@@ -4,7 +4,8 @@ namespace Dordator.Client.Runtime;
 
 /// <summary>
 /// The client's way to the proxy core: one request to the service and its reply. A reply that
-/// reports a failure is returned, not thrown; only transport failures throw.
+/// reports a failure is returned, not thrown, except a refused Start or TUN switch-on, which throws
+/// a ConnectionFailureException with the reply's code and error; transport failures throw.
 /// </summary>
 public interface IConnectionService
 {
