@@ -197,13 +197,13 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 var proxyObservation = SystemProxyObservation.Unknown;
                 var proxyRecoveryFailure = false;
                 // With the system proxy disabled, the port stays pending for recovery; with it
-                // enabled it is cleared only once Apply returns without throwing.
+                // enabled it is cleared only once Enable returns without throwing.
                 pendingProxyRecoveryPort = Snapshot.Settings.SystemProxyEnabled ? null : mixedPort;
                 if (Snapshot.Settings.SystemProxyEnabled)
                 {
                     try
                     {
-                        await Task.Run(() => { SystemProxyManager.Apply(mixedPort); pendingProxyRecoveryPort = null; }, ct);
+                        await Task.Run(() => { proxy.Enable(mixedPort, ct); pendingProxyRecoveryPort = null; }, ct);
                     }
                     catch (Exception exception) when (!ct.IsCancellationRequested &&
                         SystemProxyManager.IsRecoveryFailure(exception))

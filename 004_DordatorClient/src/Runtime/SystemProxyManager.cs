@@ -64,16 +64,6 @@ internal sealed partial class SystemProxyManager
         }
     }
 
-    /// <summary>Points the user's proxy at the local port without recording anything.</summary>
-    internal static void Apply(int port)
-    {
-        try { Write(Target(port, Read())); }
-        catch (Exception error) when (IsRecoveryFailure(error) && error is not SystemProxyApplyException)
-        {
-            throw new SystemProxyApplyException(error);
-        }
-    }
-
     /// <summary>Run from the logon entry: puts back the user's setting if a session ended without doing so.</summary>
     internal void RestoreAtLogon() => Restore();
 
