@@ -51,7 +51,7 @@ public sealed partial class ClientController
                 await DeleteProfileAsync(request, ct);
                 return;
             case ClientAction.Disconnect:
-                await DisconnectAsync(ct);
+                await DisconnectAsync(ct, manual: true);
                 return;
             case ClientAction.LoadDiagnostics:
                 await diagnostics.FlushAsync();

@@ -24,7 +24,7 @@ public sealed partial class ClientController
     {
         var statistics = new ConnectionCount(lastUpload, lastDownload, Snapshot.Connections.Count);
         var rewriteSettings = Snapshot.Rewrite;
-        await DisconnectAsync(ct, false, false, true, true);
+        await DisconnectAsync(ct, preserveNodes: true, keepSavedSubscription: true);
         return new CoreStopSnapshot(statistics, cleanupPending || Snapshot.NeedsStopRetry, rewriteSettings);
     }
 

@@ -58,6 +58,23 @@ public class ClientControllerTests
         Assert.True(JsonSerializer.Deserialize<ClientSettings>("""{"AutoReconnect":false,"CustomRules":"MATCH,DIRECT"}""")!.AutoReconnect);
     }
 
+    // The user's Disconnect ends the intent to be connected: the launch resume record goes (the
+    // proxy restore that follows reads the Windows registry and fails here).
+    [Fact]
+    public async Task UsersDisconnectClearsTheLaunchResumeRecord()
+    {
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        var record = Path.Combine(directory, ".connection-resume");
+        File.WriteAllText(record, "");
+        var controller = new ClientController(directory, new NoService(), deferConnectionInitialization: true);
+        try
+        {
+            await Record.ExceptionAsync(() => RunAsync(controller, new ClientRequest(ClientAction.Disconnect)));
+            Assert.False(File.Exists(record));
+        }
+        finally { await DisposeAsync(controller); }
+    }
+
     // A session change can't be made here (see above); the refusal tried is the one every queued
     // request meets when the controller stops: it never runs.
     [Fact]
