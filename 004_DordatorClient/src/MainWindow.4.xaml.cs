@@ -587,7 +587,8 @@ public partial class MainWindow : Window
                 ModeSetting,
                 AutoReconnectSetting,
                 RestoreConnectionSetting,
-                tunServiceCard)
+                tunServiceCard,
+                new CoreSelectionView())
         };
 
         var dnsTab = new TabItem { Content = DnsSettingsHost };

@@ -78,11 +78,12 @@ static class UserCoreSelection
     /// <summary>
     /// Installs the official core of that version through the service executable's Official Core
     /// verb, which asks for elevation; the connected proxy port, when there is one, carries the
-    /// download.
+    /// download. The two bundled releases ship with the program: there is nothing to install.
     /// </summary>
     internal static async Task InstallOfficialAsync(string version, int? connectedProxyPort, CancellationToken ct = default)
     {
         if (!MihomoDistribution.ValidVersion(version)) throw new ArgumentException("The core version is invalid.", nameof(version));
+        if (version is Update.DefaultLine or Update.NewestLine) return;
         var directory = InstallationLayout.ServiceDirectoryForClient(AppContext.BaseDirectory);
         var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(directory, InstallationLayout.ServiceExecutable))
         {

@@ -23,4 +23,13 @@ public class SettingsAndGeoSelectionTests
         }
         finally { await Task.Run(controller.DisposeAsync).WaitAsync(TimeSpan.FromSeconds(10)); }
     }
+
+    // The core picker installs before it selects; the bundled releases, which the service refuses
+    // to install, need no install and start no process.
+    [Fact]
+    public async Task ChoosingABundledCoreRunsNoInstall()
+    {
+        await UserCoreSelection.InstallOfficialAsync(MihomoDistribution.DefaultVersion, null);
+        await UserCoreSelection.InstallOfficialAsync(MihomoDistribution.PreviousVersion, null);
+    }
 }
