@@ -629,7 +629,8 @@ public partial class MainWindow : Window
                 ModeSetting,
                 AutoReconnectSetting,
                 RestoreConnectionSetting,
-                tunServiceCard)
+                tunServiceCard,
+                new CoreSelectionView())
         };
 
         var dnsTab = new TabItem { Header = L.T("DNS"), Content = DnsSettingsHost };
