@@ -171,7 +171,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         string? period = Protocol.OptionalString(order, "period");
         if (period != null)
         {
-            details.Add(new DetailItem("Period", period == "deposit" ? "Balance deposit" : BillingPeriods.FirstOrDefault(p => p.Code == period).Months ?? period));
+            details.Add(new DetailItem("Period", period == "deposit" ? "Balance deposit" : BillingPeriods.FirstOrDefault(p => p.Code == period).Label ?? period));
         }
         foreach ((string key, string label) in new (string, string)[] { ("created_at", "Created"), ("paid_at", "Paid"), ("updated_at", "Updated") })
         {

@@ -20,7 +20,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // validation loop and defaultGeoWarnings below always have at least one entry.
         if (importedProfiles.Length == 0)
         {
-            importedProfiles = [new StoredProfile(L.T(LanguageKeys.NewProfileName), L.T(LanguageKeys.NewProfileName), "", null!, false, null!, DateTimeOffset.MinValue)];
+            importedProfiles = [new StoredProfile(L.T(LanguageKeys.NewProfileName), L.T(LanguageKeys.NewProfileName), BlankProfile.GuestContent(plan.Settings), null!, false, null!, DateTimeOffset.MinValue)];
         }
         using var validations = new SaveConfigurationValidations();
         Action checkFields = CaptureFieldAuditCommitGuard(ct);

@@ -131,6 +131,13 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         return options;
     }
 
+    /// <summary>
+    /// The account scope a sign-in sets, which the account rereads check: the session's account
+    /// binding and the account's subscription id, joined by a unit separator.
+    /// </summary>
+    internal static string AccountScopeOf(PanelSession session, string email) =>
+        session.AccountBinding + '\u001F' + ManagedClient.SubscriptionId(email);
+
     private async Task<long> SignInAsync(ManagedClient client, ClientRequest request, CancellationToken ct)
     {
         var authentication = CaptureAuthentication(client);
@@ -190,7 +197,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             if (resolution is not null)
                 ApplyManagedConfiguration(resolution, configuration!.Value);
             purchaseAccount = account;
-            CurrentAccountScope = session.AccountBinding + "" + ManagedClient.SubscriptionId(account.Email);
+            CurrentAccountScope = AccountScopeOf(session, account.Email);
             ApplyAccountPresentation(account);
             UpdateProfiles();
             Set(Snapshot with

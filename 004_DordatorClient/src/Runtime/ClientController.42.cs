@@ -115,8 +115,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         var priorScope = CurrentAccountScope;
         // A scope already bound to another account and subscription id rejects this account
         // instead of mixing purchase data between identities.
-        if (priorScope is not null && priorScope != session.AccountBinding + @"\" +
-            ManagedClient.SubscriptionId(account.Email))
+        if (priorScope is not null && priorScope != AccountScopeOf(session, account.Email))
             throw new BackendException(BackendErrorKind.IdentityMismatch,
                 L.T("ApiError.AccountSessionMismatch"));
         purchaseAccount = account;

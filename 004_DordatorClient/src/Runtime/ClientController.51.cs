@@ -183,7 +183,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             }
         }
         if (run is not null)
-            await run;
+            await AwaitLatencyRunAsync(run);
     }
 
     public async Task ExecuteNodeDetectionAsync(ClientRequest request, CancellationToken ct)
@@ -320,7 +320,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         }
         finally { operation.Release(); }
         if (run is not null)
-            await run;
+            await AwaitLatencyRunAsync(run);
     }
 
     public async Task ExecuteNodeSourceRefreshAsync(ClientRequest request, CancellationToken ct)

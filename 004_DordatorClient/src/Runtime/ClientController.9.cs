@@ -183,8 +183,17 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
     {
         try
         {
+            if (!all)
+            {
+                // The profile's earlier result is dropped, as the batch selects no profile that
+                // has one for a single-profile refresh.
+                await operation.WaitAsync(cancellation.Token).ConfigureAwait(false);
+                try { Set(Snapshot with { ProfileRefreshResults = Snapshot.ProfileRefreshResults.Where(r => r.ProfileId != id).ToArray() }, false); }
+                finally { operation.Release(); }
+            }
             await RunProfileRefreshBatchAsync(all ? null : id, all, false, cancellation.Token).ConfigureAwait(false);
         }
+        catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
         finally
         {
             lock (profileRefreshSync)

@@ -21,16 +21,17 @@ namespace Dordator.Client.Runtime;
 // Plan periods, tickets and update hints (moved verbatim out of ClientController.10.cs).
 public sealed partial class ClientController : IClientController, IAsyncDisposable
 {
-    private static readonly (string Code, string Months, string Amount)[] BillingPeriods =
+    // Each period's code, the plan field that prices it (the panel names both alike) and its label.
+    private static readonly (string Code, string PriceKey, string Label)[] BillingPeriods =
     [
-        (CatalogKeys.MonthlyCode, "月付", "MonthPrice"),
-        (CatalogKeys.QuarterlyCode, "季付", "QuarterPrice"),
-        (CatalogKeys.HalfYearCode, "半年付", "HalfYearPrice"),
-        (CatalogKeys.YearlyCode, "年付", "YearPrice"),
-        (CatalogKeys.TwoYearCode, "两年付", "TwoYearPrice"),
-        (CatalogKeys.ThreeYearCode, "三年付", "ThreeYearPrice"),
-        (CatalogKeys.OneTimeCode, "一涔壘", "OnetimePrice"),
-        (CatalogKeys.ResetOnceCode, "A惞欿", "ResetPrice")
+        (CatalogKeys.MonthlyCode, CatalogKeys.MonthlyCode, "月付"),
+        (CatalogKeys.QuarterlyCode, CatalogKeys.QuarterlyCode, "季付"),
+        (CatalogKeys.HalfYearCode, CatalogKeys.HalfYearCode, "半年付"),
+        (CatalogKeys.YearlyCode, CatalogKeys.YearlyCode, "年付"),
+        (CatalogKeys.TwoYearCode, CatalogKeys.TwoYearCode, "两年付"),
+        (CatalogKeys.ThreeYearCode, CatalogKeys.ThreeYearCode, "三年付"),
+        (CatalogKeys.OneTimeCode, CatalogKeys.OneTimeCode, "一次性"),
+        (CatalogKeys.ResetOnceCode, CatalogKeys.ResetOnceCode, "A惞欿")
     ];
 
     private static readonly string[] OrderAmountKeys = [CatalogKeys.DiscountAmount, CatalogKeys.CommissionBalance, CatalogKeys.BalanceAmount, CatalogKeys.SurplusAmount, CatalogKeys.RefundAmount];

@@ -142,6 +142,29 @@ public sealed partial class ClientController
         Set(Snapshot with { Checkout = checkout, Notice = checkout is null ? L.T("No payment method is offered; the order stays unpaid.") : null }, false);
     }
 
+    /// <summary>
+    /// The deposit window's order (the context LoadDepositContext prepared in Id, the amount in
+    /// Text): placed through the billing service, whose answer for it is what the window reads
+    /// back (LastDepositMutation) before it opens the order.
+    /// </summary>
+    private async Task CreateDepositAsync(ClientRequest request, PanelSession session, CancellationToken ct)
+    {
+        var account = RequireDepositAccount(session);
+        if (Snapshot.DepositContext is not { } context || request.Id != context.Id || context.AccountIdentity != account.Identity)
+            throw new InvalidOperationException(L.T("The deposit was prepared for another account."));
+        long cents = DepositWindow.InputCents(request.Text ?? "");
+        PlanOrder order = await backend!.SavePlanOrderAsync(0, "deposit", null, null, null, ct);
+        JsonElement state = await backend.CheckOrderAsync(order.Verification, order.Csrf, null, ct);
+        CheckDepositAccount(account, session, ct);
+        string message = Protocol.OptionalInt64(state, "status") == 0 ? "The deposit order awaits payment." : "The deposit order was placed.";
+        Set(Snapshot with
+        {
+            DepositContext = null,
+            CreatedOrderId = order.Verification,
+            LastDepositMutation = new DepositMutationResult(context.Id, cents, DepositMutationOutcome.Accepted, order.Verification, false, L.T(message))
+        }, false);
+    }
+
     /// <summary>The account read again and shown (balance, expiry, AllowNewPeriod).</summary>
     private async Task RefreshAccountPresentationAsync(PanelSession session, CancellationToken ct)
     {

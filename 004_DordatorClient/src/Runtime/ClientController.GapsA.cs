@@ -46,6 +46,24 @@ public sealed partial class ClientController
     }
 
     /// <summary>
+    /// Awaits a latency test or inventory load, then publishes the state again: the run's own last
+    /// publication is made while its task is unfinished, which WithLatency and WithNodeInventory
+    /// read as still running.
+    /// </summary>
+    private async Task AwaitLatencyRunAsync(Task run)
+    {
+        try { await run; }
+        finally
+        {
+            if (!disposing)
+            {
+                await operation.WaitAsync(CancellationToken.None);
+                try { Set(Snapshot, false); } finally { operation.Release(); }
+            }
+        }
+    }
+
+    /// <summary>
     /// Publishes the node inventory (the loaded one, else the selected profile's built offline) and
     /// whether a load may start: only for a loaded client
     /// with a selected profile that is not stopping, recovering or restoring a portable import.

@@ -182,8 +182,10 @@ public sealed partial class ClientController
                 await WithdrawCommissionAsync(await RequireSessionAsync(ct), request.Text ?? string.Empty, request.SecondaryText ?? string.Empty, ct);
                 return;
             case ClientAction.LoadDepositContext:
-            case ClientAction.CreateDeposit:
                 await PrepareDepositAsync(await RequireSessionAsync(ct), request, ct);
+                return;
+            case ClientAction.CreateDeposit:
+                await CreateDepositAsync(request, await RequireSessionAsync(ct), ct);
                 return;
             case ClientAction.Register:
                 await RegisterAccountAsync(await RequireBackendAsync(ct), request, ct);
@@ -523,6 +525,12 @@ public sealed partial class ClientController
     /// </summary>
     private void RebuildGeoSchedule()
     {
+        // While disconnected (a geo change with no profile selected too) there is nothing to schedule.
+        if (!ownsConnection)
+        {
+            geoSchedule = null;
+            return;
+        }
         var profile = CurrentProfile;
         var settings = Snapshot.Settings;
         (bool Enabled, TimeSpan Interval) policy;
@@ -532,7 +540,7 @@ public sealed partial class ClientController
             geoSchedule = null;
             return;
         }
-        if (!ownsConnection || !policy.Enabled)
+        if (!policy.Enabled)
         {
             geoSchedule = null;
             return;

@@ -10,6 +10,9 @@ public sealed partial class ClientController
     /// </summary>
     private bool manualProfileIdBatchDeferred;
 
+    /// <summary>When each profile's refresh last found its subscription unchanged (ProfileSubscriptionDue).</summary>
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, DateTimeOffset> subscriptionCheckedAt = new(StringComparer.Ordinal);
+
     /// <summary>Cleared by .33 when the panel reports configuration safety; nothing reads it.</summary>
     private bool WorkspaceCredentialRetiredSinceHistory;
 
@@ -45,7 +48,12 @@ public sealed partial class ClientController
             Set(Snapshot with { Notice = error.Message }, false);
             return ProfileRefreshOutcome.Failed;
         }
-        if (profile.SavedSource().Content == content) return ProfileRefreshOutcome.Unchanged;
+        if (profile.SavedSource().Content == content)
+        {
+            // Nothing is saved; the refresh is recorded so the profile is next due an interval on.
+            subscriptionCheckedAt[profile.Id] = DateTimeOffset.UtcNow;
+            return ProfileRefreshOutcome.Unchanged;
+        }
         var saved = await SaveProfileAsync(profile, profile with { Content = content, PendingSubscriptionContent = null, UpdatedAt = DateTimeOffset.UtcNow },
             checkAuditCommit, ct);
         // Saved content that nothing runs is the whole refresh; an earlier apply whose outcome is

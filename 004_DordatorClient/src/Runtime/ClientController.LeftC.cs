@@ -83,7 +83,7 @@ public sealed partial class ClientController
 
     /// <summary>A billing period's label (BillingPeriods); an unlisted period by its code.</summary>
     private static string PeriodTitle(string period) =>
-        BillingPeriods.FirstOrDefault(item => item.Code == period).Months ?? period;
+        BillingPeriods.FirstOrDefault(item => item.Code == period).Label ?? period;
 
     /// <summary>
     /// The billing period a plan is bought for when a replaced plan's traffic converts into it: the

@@ -118,7 +118,9 @@ public class AccountJobTests
     }
 
     // Through the controller as a sign-in leaves it (its panel client and session in place, as
-    // OrderPagingTests puts them): each job's reply reaches what its sender reads back.
+    // OrderPagingTests puts them, and the account scope the sign-in sets; the sign-in itself can't
+    // run here, as its disconnect restores the proxy through the registry): each job's reply
+    // reaches what its sender reads back.
     [Fact]
     public async Task TheJobsLeaveWhatTheirSendersReadBack()
     {
@@ -128,9 +130,10 @@ public class AccountJobTests
         var controller = new ClientController(Directory.CreateTempSubdirectory().FullName, new NoService(), deferConnectionInitialization: true);
         void Put(string field, object value) =>
             typeof(ClientController).GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.SetValue(controller, value);
+        var session = new PanelSession("a1", "r1", null, null, client.GatewayBinding);
         Put("backend", client);
-        Put("accountSession", new PanelSession("a1", "r1", null, null, client.GatewayBinding));
-        Put("CurrentAccountScope", client.GatewayBinding + "\\" + ManagedClient.SubscriptionId("user@example.com"));
+        Put("accountSession", session);
+        Put("CurrentAccountScope", ClientController.AccountScopeOf(session, "user@example.com"));
         try
         {
             Task Run(ClientRequest request) => controller.ExecuteAsync(request, default).WaitAsync(TimeSpan.FromSeconds(10));
@@ -152,9 +155,34 @@ public class AccountJobTests
             await Run(new ClientRequest(ClientAction.LoadPaymentMethods) { Id = "T100" });
             await Run(new ClientRequest(ClientAction.CheckoutOrder) { Id = "T100" });
             Assert.Equal((0, (CheckoutItem?)null), (controller.Snapshot.PaymentMethods.Count, controller.Snapshot.Checkout));
+            // The deposit window: the context prepared for the account shown, then its order,
+            // which the billing stand-in leaves unpaid.
+            await Run(new ClientRequest(ClientAction.LoadDepositContext) { Id = controller.Snapshot.AutomationAccountIdentity });
+            await Run(new ClientRequest(ClientAction.CreateDeposit) { Id = controller.Snapshot.DepositContext!.Id, Text = "12.50" });
+            var deposit = controller.Snapshot.LastDepositMutation;
+            Assert.Equal((1250L, DepositMutationOutcome.Success, "The deposit order awaits payment."), (deposit.AmountCents, deposit.Outcome, deposit.Message));
+            Assert.Equal(controller.Snapshot.CreatedOrderId, deposit.TradeNo);
             // A refusal reaches the window as the thrown error (model.Error) with the panel's message.
             var refused = await Assert.ThrowsAsync<BackendException>(() => Run(new ClientRequest(ClientAction.ChangePassword) { Secret = "bad", SecondaryText = "pw2" }));
             Assert.Equal("The old password is wrong", refused.Message);
+        }
+        finally { await Task.Run(controller.DisposeAsync).WaitAsync(TimeSpan.FromSeconds(10)); }
+    }
+
+    // The window's plans section with no one signed in: the panel's plan, with the fields the
+    // client reads (its id and name under hidden-string keys here), is listed at its period's price.
+    [Fact]
+    public async Task APlanWithAPriceIsListed()
+    {
+        using var http = new HttpClient(new PathPanel());
+        var controller = new ClientController(Directory.CreateTempSubdirectory().FullName, new NoService(), deferConnectionInitialization: true);
+        typeof(ClientController).GetField("backend", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+            .SetValue(controller, new ManagedClient([new Uri("https://panel.example/")], Identity, new MemoryStore(), "scope", http));
+        try
+        {
+            await controller.ExecuteAsync(new ClientRequest(ClientAction.LoadAccountSection) { Id = baa.dli.aSR() }, default).WaitAsync(TimeSpan.FromSeconds(10));
+            var plan = Assert.Single(controller.Snapshot.Plans);
+            Assert.Equal(("7", "Basic", "month_price", 1000L, "月付"), (plan.Id, plan.Name, plan.PeriodCode, plan.PriceCents, plan.Period));
         }
         finally { await Task.Run(controller.DisposeAsync).WaitAsync(TimeSpan.FromSeconds(10)); }
     }
@@ -172,6 +200,7 @@ public class AccountJobTests
                 "/api_gw/user/newPeriod" => """{"data":true,"message":"renewed"}""",
                 "/api_gw/user/order/fetch" => """{"data":[],"total":0}""",
                 "/api_gw/user/order/detail" => """{"data":{"trade_no":"T100","status":2}}""",
+                "/api_gw/guest/plan/fetch" => """{"data":[{"id":7,"Eb":7,"Og":"Basic","month_price":1000}]}""",
                 "/api_gw/user/changePassword" => """{"error":{"code":"OLD_PASSWORD","message":"The old password is wrong"}}""",
                 _ => """{"data":true}""",
             }, Encoding.UTF8, "application/json") });

@@ -72,6 +72,28 @@ public class ProfileNodePublishingTests
         finally { await DisposeAsync(controller); }
     }
 
+    // The load the window's nodes page sends (MainViewModel.NodeInventoryRequest), on a loaded client.
+    [Fact]
+    public async Task AnInventoryLoadEndsWithLoadingOfferedAgain()
+    {
+        var home = Saved("Home", Nodes("a"));
+        var controller = Controller(home);
+        typeof(ClientController).GetField("loaded", Private)!.SetValue(controller, true);
+        try
+        {
+            await SelectAsync(controller, home);
+            var scope = QuickPanelScope.Capture(controller.Snapshot);
+            await controller.ExecuteAsync(new ClientRequest(ClientAction.LoadNodeInventory)
+            {
+                Id = scope.Profile, ExpectedAccountIdentity = scope.Account,
+                ExpectedProfileRevision = scope.ProfileRevision, ExpectedInventoryRevision = scope.InventoryRevision
+            }, default).WaitAsync(Bound);
+            Assert.Equal((false, true, false), (controller.Snapshot.IsLoadingNodeInventory, controller.Snapshot.CanLoadNodeInventory,
+                controller.Snapshot.IsTestingLatency));
+        }
+        finally { await DisposeAsync(controller); }
+    }
+
     [Fact]
     public async Task StoredReadingShowsAsTheNodesDelay()
     {

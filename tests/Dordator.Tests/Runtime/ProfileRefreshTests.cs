@@ -14,7 +14,8 @@ public class ProfileRefreshTests
     const string Yaml = "proxies:\n  - {name: a, type: http, server: 127.0.0.1, port: 1}\n";
     const string Address = "https://example.com/sub.yaml";
 
-    static readonly StoredProfile Subscription = new(Guid.NewGuid().ToString("N"), "sub", ProfilePreparation.Normalize(Yaml), Address, false, null!, DateTimeOffset.UtcNow);
+    // Updated a day ago: due for an automatic refresh under the default interval (480 minutes).
+    static readonly StoredProfile Subscription = new(Guid.NewGuid().ToString("N"), "sub", ProfilePreparation.Normalize(Yaml), Address, false, null!, DateTimeOffset.UtcNow.AddDays(-1));
     static readonly StoredProfile Local = new(Guid.NewGuid().ToString("N"), "local", ProfilePreparation.Normalize(Yaml), null!, false, null!, DateTimeOffset.UtcNow);
 
     static ClientController Loaded(List<(Uri, SubscriptionDownloadOptions)> fetched, string download)
@@ -59,6 +60,37 @@ public class ProfileRefreshTests
             await RunAsync(controller, new ClientRequest(ClientAction.UpdateProfile) { Id = Subscription.Id });
             Assert.Equal(new ProfileRefreshResult(Subscription.Id, ProfileRefreshOutcome.Unchanged),
                 Assert.Single(controller.Snapshot.ProfileRefreshResults));
+        }
+        finally { await Task.Run(controller.DisposeAsync).WaitAsync(Bound); }
+    }
+
+    [Fact]
+    public async Task ASecondUpdateOfTheProfileDownloadsItAgain()
+    {
+        var fetched = new List<(Uri, SubscriptionDownloadOptions)>();
+        var controller = Loaded(fetched, Yaml);
+        try
+        {
+            await RunAsync(controller, new ClientRequest(ClientAction.UpdateProfile) { Id = Subscription.Id });
+            await RunAsync(controller, new ClientRequest(ClientAction.UpdateProfile) { Id = Subscription.Id });
+            Assert.Equal(2, fetched.Count);
+            Assert.Equal(ProfileRefreshOutcome.Unchanged, Assert.Single(controller.Snapshot.ProfileRefreshResults).Outcome);
+        }
+        finally { await Task.Run(controller.DisposeAsync).WaitAsync(Bound); }
+    }
+
+    // The batch's automatic tick (every minute): an unchanged download is next due an interval on.
+    [Fact]
+    public async Task AnUnchangedAutomaticRefreshIsNotDueOnTheNextTick()
+    {
+        var fetched = new List<(Uri, SubscriptionDownloadOptions)>();
+        var controller = Loaded(fetched, Yaml);
+        try
+        {
+            await controller.RefreshDueSubscriptionsAsync().WaitAsync(Bound);
+            await controller.RefreshDueSubscriptionsAsync().WaitAsync(Bound);
+            Assert.Single(fetched);
+            Assert.Equal(ProfileRefreshOutcome.Unchanged, Assert.Single(controller.Snapshot.ProfileRefreshResults).Outcome);
         }
         finally { await Task.Run(controller.DisposeAsync).WaitAsync(Bound); }
     }

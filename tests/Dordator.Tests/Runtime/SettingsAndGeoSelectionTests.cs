@@ -1,4 +1,6 @@
+using System.Reflection;
 using Dordator.Client.Runtime;
+using Dordator.Client.UI;
 using Dordator.Shared;
 
 namespace Dordator.Tests.Runtime;
@@ -20,6 +22,29 @@ public class SettingsAndGeoSelectionTests
             using var store = new GeoResourceStore(directory);
             await using var change = await store.PrepareResetDefaultsAsync((await store.ReadAsync(default)).Revision, default);
             await controller.ValidateGeoChangeAsync(change, () => { }, default).WaitAsync(TimeSpan.FromSeconds(10));
+        }
+        finally { await Task.Run(controller.DisposeAsync).WaitAsync(TimeSpan.FromSeconds(10)); }
+    }
+
+    // The geo page's reset (GeoResourcesViewModel builds its requests from the snapshot) on a
+    // loaded client with no profile selected: the change is committed and reported as made.
+    [Fact]
+    public async Task GeoResetWithNoProfileSelectedReportsSuccess()
+    {
+        var controller = new ClientController(Directory.CreateTempSubdirectory().FullName, new NoService(), deferConnectionInitialization: true);
+        typeof(ClientController).GetField("loaded", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(controller, true);
+        try
+        {
+            Task Run(ClientRequest request) => controller.ExecuteAsync(request with
+            {
+                Id = controller.Snapshot.ProfileId, ExpectedAccountIdentity = controller.Snapshot.AutomationAccountIdentity,
+                ExpectedProfileRevision = "", Settings = controller.Snapshot.Settings
+            }, default).WaitAsync(TimeSpan.FromSeconds(10));
+            await Run(new ClientRequest(ClientAction.LoadGeoResources));
+            var before = controller.Snapshot.GeoResources!.Revision;
+            await Run(new ClientRequest(ClientAction.ResetGeoResources) { ExpectedGeoRevision = before });
+            Assert.Equal("The geo resources were updated.", controller.Snapshot.GeoResourceStatus);
+            Assert.NotEqual(before, controller.Snapshot.GeoResources!.Revision);
         }
         finally { await Task.Run(controller.DisposeAsync).WaitAsync(TimeSpan.FromSeconds(10)); }
     }
