@@ -1,6 +1,6 @@
 namespace Dordator.Shared;
 
-// The documents that SharedJson serializes and that no file of the first commit declares.
+// The documents that SharedJson serializes.
 public sealed record ProfileSet(string? ActiveId, IReadOnlyList<string> Profiles);
 public sealed record Snapshot(DateTimeOffset Utc, string State);
 public sealed record TunnelOptions(bool Enabled, string? Stack, TunnelDnsProfile? Dns);

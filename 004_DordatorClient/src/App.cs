@@ -10,7 +10,7 @@ namespace Dordator.Client;
 using Control = System.Windows.Controls.Control;
 
 /// <summary>
-/// The desktop client's application (issue 7: the first commit lacked it), in its plainest form:
+/// The desktop client's application, in its plainest form:
 /// it defines its styles and brushes in code, holds one instance per user through the automation
 /// pipe, creates the controller and the main window, starts the tray and the automation pipe, and
 /// hands the start's own arguments to the window. Program.Main creates it.

@@ -6,8 +6,7 @@ using Dordator.Client.UI;
 
 namespace Dordator.Client;
 
-// The window's members that its parts call and no part declared (issue 7): the announcements'
-// lifecycle, the login form and ticket paging state, and a profile card item.
+// The announcements' lifecycle, the login form and ticket paging state, and a profile card item.
 public partial class MainWindow
 {
     private AnnouncementPresentation? announcementPresentation;

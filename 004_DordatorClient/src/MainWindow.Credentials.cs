@@ -3,7 +3,7 @@ using Dordator.Client.UI;
 
 namespace Dordator.Client;
 
-// The window's members that its parts call and no part declared (issue 7, helper P).
+// The password dialog's state, the ticket reply's image upload, the browser and the credential handles.
 public partial class MainWindow
 {
     /// <summary>The password dialog's state: the window, the same-account check and the identity it opened for.</summary>

@@ -6,8 +6,7 @@ using Dordator.Client.ViewModels;
 
 namespace Dordator.Client;
 
-// The window's state that its parts read and write and no part declared (issue 7): each field has
-// the type its assignments give it.
+// The window's state that its parts read and write: each field has the type its assignments give it.
 public partial class MainWindow : Window
 {
     private readonly MainViewModel model;

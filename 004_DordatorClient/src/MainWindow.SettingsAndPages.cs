@@ -7,7 +7,7 @@ using Dordator.Client.UI;
 
 namespace Dordator.Client;
 
-// The window's members that its parts call and no part declared (issue 7, helper S).
+// The text settings' save, the update offer, the tickets and plans pages and the authentication cards.
 public partial class MainWindow
 {
     private const string PortInvalid = "Enter a port from 1 to 65535, or leave the field empty.";

@@ -3,8 +3,8 @@ namespace Dordator.Client;
 public partial class MainWindow
 {
     /// <summary>
-    /// The window's source texts and the names of its profile card items (issue 7: the window reads
-    /// them as S and no file held them). None is the empty text.
+    /// The window's source texts and the names of its profile card items, which the window reads as
+    /// S. None is the empty text.
     /// </summary>
     private static class S
     {

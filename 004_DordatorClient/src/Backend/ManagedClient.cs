@@ -41,28 +41,6 @@ internal sealed partial class ManagedClient : IDisposable
     /// A client that takes one route: straight out, through the system proxy, or through the
     /// client's own local proxy port. Connections are recorded so the route journal can match them.
     /// </summary>
-    internal static HttpClient CreateRouteClient(SubscriptionRoute route)
-    {
-        var handler = new SocketsHttpHandler
-        {
-            UseCookies = false,
-            AllowAutoRedirect = false,
-            ConnectTimeout = TimeSpan.FromSeconds(10),
-            ConnectCallback = RequestRouteJournal.ConnectAsync,
-        };
-        switch (route.Kind)
-        {
-            case SubscriptionRouteKind.Direct:
-                handler.UseProxy = false;
-                break;
-            case SubscriptionRouteKind.Local when route.LocalPort is { } port:
-                handler.Proxy = new WebProxy(new Uri("http://127.0.0.1:" + port.ToString(System.Globalization.CultureInfo.InvariantCulture)));
-                handler.UseProxy = true;
-                break;
-            default:
-                handler.UseProxy = true;
-                break;
-        }
-        return new HttpClient(handler, true) { Timeout = Timeout.InfiniteTimeSpan };
-    }
+    internal static HttpClient CreateRouteClient(SubscriptionRoute route) =>
+        new(OrdinarySubscriptionDownload.CreateHandler(route), true) { Timeout = Timeout.InfiniteTimeSpan };
 }

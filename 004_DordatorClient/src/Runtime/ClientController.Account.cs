@@ -18,7 +18,7 @@ using Dordator.Shared;
 
 namespace Dordator.Client.Runtime;
 
-// Plan periods, tickets and update hints (moved verbatim out of ClientController.10.cs).
+// Plan periods, tickets and update hints.
 public sealed partial class ClientController : IClientController, IAsyncDisposable
 {
     // Each period's code, the plan field that prices it (the panel names both alike) and its label.

@@ -20,8 +20,8 @@ using Dordator.Shared;
 
 namespace Dordator.Client.Runtime;
 
-// Moved verbatim out of ClientController.cs: the account refresh, the coupon check, the order and the
-// startup configuration load (the panel's Accounts/Operator reads: Backend/ManagedClient.AccountGroups.cs).
+// The account refresh, the coupon check, the order and the startup configuration load (the
+// panel's Accounts/Operator reads: Backend/ManagedClient.AccountGroups.cs).
 public sealed partial class ClientController
 {
     private async Task VerifyPurchaseCouponAsync(ClientRequest request, PanelSession session, CancellationToken ct)

@@ -14,8 +14,7 @@ using T = Dordator.Client.Localization.L;
 
 namespace Dordator.Client.Runtime;
 
-// Moved verbatim out of ClientController.3.cs: members of .3 on the project's own types; .3 keeps
-// the account/purchase workspace.
+// Members of the account/purchase workspace (ClientController.3.cs) on the project's own types.
 public sealed partial class ClientController : IClientController, IAsyncDisposable
 {
     /// <summary>

@@ -9,7 +9,7 @@ public sealed partial class ClientController
 {
     /// <summary>
     /// The dispatch behind <see cref="ExecuteAsync"/>: every action that ExecuteAsync does not run
-    /// itself goes to the code that does its job. Actions that the first commit sends but no code
+    /// itself goes to the code that does its job. Actions that are sent but that no code
     /// does are refused with <see cref="NotSupportedException"/> (the README lists them).
     /// </summary>
     private async Task ExecuteCoreAsync(ClientRequest request, CancellationToken ct)
@@ -304,7 +304,7 @@ public sealed partial class ClientController
                 await RunProxyRecoveryAsync(request.Secret ?? request.Id, false, ct);
                 return;
             default:
-                // Sent by the first commit, but no code does the job (README: client actions).
+                // Sent, but no code does the job (README: client actions).
                 throw new NotSupportedException(request.Action.ToString());
         }
     }

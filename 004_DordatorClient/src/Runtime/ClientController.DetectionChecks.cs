@@ -17,8 +17,7 @@ using IONetworkInformation = System.Net.NetworkInformation;
 
 namespace Dordator.Client.Runtime;
 
-// Node detection: option limits, scope checks, stage publication and cancellation (moved verbatim
-// out of ClientController.7.cs).
+// Node detection: option limits, scope checks, stage publication and cancellation.
 public sealed partial class ClientController : IClientController, IAsyncDisposable
 {
     internal static NodeDetectionOptions ValidateNodeDetectionOptions(NodeDetectionOptions options)

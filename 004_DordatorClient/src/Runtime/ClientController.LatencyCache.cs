@@ -17,7 +17,7 @@ using Dordator.Client.UI;
 namespace Dordator.Client.Runtime;
 
 // The per-profile latency state, its fingerprint and history import, and the quick panel's
-// targets (moved verbatim out of ClientController.6.cs).
+// targets.
 public sealed partial class ClientController : IClientController, IAsyncDisposable
 {
     /// <summary>

@@ -6,9 +6,8 @@ using Dordator.Shared;
 namespace Dordator.Client.Runtime;
 
 /// <summary>
-/// What the first commit's ApplyProviderConfigurationAsync/ApplyLiveConfigurationAsync
-/// (ClientController.LiveConfiguration.cs) call and no other file holds, on the service the
-/// controller reaches the core through.
+/// The steps of ApplyProviderConfigurationAsync/ApplyLiveConfigurationAsync
+/// (ClientController.LiveConfiguration.cs), on the service the controller reaches the core through.
 /// </summary>
 public sealed partial class ClientController
 {

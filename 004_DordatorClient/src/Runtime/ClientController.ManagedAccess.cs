@@ -16,8 +16,7 @@ using Dordator.Client.UI;
 
 namespace Dordator.Client.Runtime;
 
-// Managed access, the panel client and the managed refresh loop's start and drain
-// (moved verbatim out of ClientController.6.cs).
+// Managed access, the panel client and the managed refresh loop's start and drain.
 public sealed partial class ClientController : IClientController, IAsyncDisposable
 {
     private string? AccessServiceScope => backendScope ?? backend!.GatewayBinding;

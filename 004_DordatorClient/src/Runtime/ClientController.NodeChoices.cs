@@ -18,7 +18,7 @@ using IONetworkInformation = System.Net.NetworkInformation;
 namespace Dordator.Client.Runtime;
 
 // Node selection keys, the saved preferences read, the managed automatic selection, the node
-// inventory capture and the selection checks (moved verbatim out of ClientController.7.cs).
+// inventory capture and the selection checks.
 public sealed partial class ClientController : IClientController, IAsyncDisposable
 {
     /// <summary>

@@ -8,7 +8,7 @@ using Dordator.Shared;
 
 namespace Dordator.Client.Runtime;
 
-// Node source refreshes (moved verbatim out of ClientController.Providers.cs).
+// Node source refreshes.
 public sealed partial class ClientController
 {
     /// <summary>

@@ -3,8 +3,8 @@ using Dordator.Client.UI;
 namespace Dordator.Client.Runtime;
 
 /// <summary>
-/// What the first commit's own bodies in ClientController.4.cs and ClientController.cs call and no other file
-/// holds, joined to the state the controller keeps for the same things.
+/// The system proxy's ownership and the configuration fault stop that ClientController.4.cs and
+/// ClientController.cs call, on the state the controller keeps for the same things.
 /// </summary>
 public sealed partial class ClientController
 {

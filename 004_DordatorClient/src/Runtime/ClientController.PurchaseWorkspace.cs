@@ -375,25 +375,17 @@ public sealed partial class ClientController
     private readonly GenerationStore settingsStore = new();
 
     /// <summary>
-    /// Write generations of settings and profiles: reserved before the workspace gets ready and
-    /// cancelled when it fails, so a write under a cancelled generation is known to be void.
+    /// Write generations of settings and profiles, reserved before the workspace gets ready. No
+    /// write is made under a reserved generation, so cancelling one when the workspace fails leaves
+    /// nothing to void.
     /// </summary>
     private sealed class GenerationStore
     {
         private long next;
-        private readonly HashSet<long> cancelled = [];
 
         internal long Reserve() => Interlocked.Increment(ref next);
 
-        internal void Cancel(IEnumerable<long> generations)
-        {
-            lock (cancelled) cancelled.UnionWith(generations);
-        }
-
-        internal bool IsCancelled(long generation)
-        {
-            lock (cancelled) return cancelled.Contains(generation);
-        }
+        internal void Cancel(IEnumerable<long> generations) { }
     }
 
     private GenerationReservation GenerationReservations() => new(settingsStore.Reserve(), settingsStore.Reserve());

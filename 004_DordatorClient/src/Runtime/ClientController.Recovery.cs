@@ -8,8 +8,7 @@ using Dordator.Shared;
 
 namespace Dordator.Client.Runtime;
 
-// System proxy recovery and connection recovery (moved verbatim out of
-// ClientController.Providers.cs).
+// System proxy recovery and connection recovery.
 public sealed partial class ClientController
 {
     internal Action? ProxyRecoveryRevokeResume

@@ -8,7 +8,7 @@ using Dordator.Shared;
 
 namespace Dordator.Client.Runtime;
 
-// Rewrite cache and route (moved verbatim out of ClientController.Providers.cs).
+// Rewrite cache and route.
 public sealed partial class ClientController
 {
     private ClientSnapshot WithRewriteCache(ClientSnapshot value)

@@ -22,8 +22,7 @@ using Dordator.Shared;
 
 namespace Dordator.Client.Runtime;
 
-// Saving settings and the ordinary-proxy override (moved verbatim out of ClientController.10.cs
-// and ClientController.18.cs).
+// Saving settings and the ordinary-proxy override.
 public sealed partial class ClientController : IClientController, IAsyncDisposable
 {
     /// <summary>

@@ -367,26 +367,12 @@ public sealed partial class ClientController
 internal sealed record OfflineProfileCandidate(StoredProfile Previous, StoredProfile Candidate);
 
 /// <summary>
-/// Records when an account refresh failed or was aborted while its panel client was current, and
-/// holds the periodic refresh while it is.
+/// Told when an account refresh failed or was aborted while its panel client was current; the
+/// project keeps no record of it, so both steps return at once.
 /// </summary>
 internal sealed class AccountRefreshWatchdog
 {
-    private readonly object gate = new();
-    private (ManagedClient Client, string Reason, DateTimeOffset At)? failure;
+    internal Task WriteFailureIfExpiredAsync(ManagedClient client, string reason, CancellationToken ct) => Task.CompletedTask;
 
-    internal Task WriteFailureIfExpiredAsync(ManagedClient client, string reason, CancellationToken ct)
-    {
-        lock (gate) failure = (client, reason, DateTimeOffset.UtcNow);
-        return Task.CompletedTask;
-    }
-
-    internal Task PauseWhileCurrentAsync(ManagedClient client, CancellationToken ct)
-    {
-        lock (gate)
-        {
-            if (failure is { } recorded && !ReferenceEquals(recorded.Client, client)) failure = null;
-        }
-        return Task.CompletedTask;
-    }
+    internal Task PauseWhileCurrentAsync(ManagedClient client, CancellationToken ct) => Task.CompletedTask;
 }

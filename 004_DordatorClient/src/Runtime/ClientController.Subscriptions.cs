@@ -18,7 +18,7 @@ using Dordator.Shared;
 
 namespace Dordator.Client.Runtime;
 
-// Saved subscription content and refresh scopes (moved verbatim out of ClientController.10.cs).
+// Saved subscription content and refresh scopes.
 public sealed partial class ClientController : IClientController, IAsyncDisposable
 {
     private void SupersedeSubscriptionRestore()

@@ -6,8 +6,7 @@ using Dordator.Shared;
 
 namespace Dordator.Client.Runtime;
 
-// Routing settings checks and the profile validation before a save (moved verbatim out of
-// ClientController.Routing.cs).
+// Routing settings checks and the profile validation before a save.
 public sealed partial class ClientController
 {
     /// <summary>

@@ -2,7 +2,7 @@ using Dordator.Client.UI;
 
 namespace Dordator.Client.ViewModels;
 
-// Members the window's settings handlers call and no file declared (issue 7, helper P).
+// The service settings, proxy sources and node list that the window's settings handlers use.
 public sealed partial class MainViewModel
 {
     private ServiceSettings? service;

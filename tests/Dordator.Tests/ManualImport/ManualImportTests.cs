@@ -2,7 +2,7 @@ using Dordator.Client.Runtime;
 
 namespace Dordator.Tests.ManualImport;
 
-// The share-link path itself is not exercised here: the first commit's link parser validates
+// The share-link path itself is not exercised here: the project's link parser validates
 // against hidden-string names (stand-ins), so no link reads on this machine.
 public class ManualImportTests
 {

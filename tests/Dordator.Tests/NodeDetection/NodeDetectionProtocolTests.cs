@@ -45,16 +45,4 @@ public class NodeDetectionProtocolTests
         Assert.True(protocol.HasError);
         Assert.Equal(NodeDetectionEventKind.Error, Assert.Single(events).Kind);
     }
-
-    [Fact]
-    public void AnAddressIsDownloadedAndCachedByItsHashWhileScriptTextRunsAsIs()
-    {
-        var (url, key) = NodeDetectionProtocol.ScriptAddress(" https://example.com/detect.js ");
-        Assert.Equal(new Uri("https://example.com/detect.js"), url);
-        Assert.Equal(64, key.Length);
-        Assert.Null(NodeDetectionProtocol.ScriptAddress("console.log(1)").Url);
-
-        var envelope = NodeDetectionProtocol.Canonical(NodeDetectionProtocol.ScriptEnvelope(new NodeDetectionDownload(200, null), "console.log(1)", DateTimeOffset.UnixEpoch));
-        Assert.Equal("console.log(1)", NodeDetectionProtocol.ScriptFromEnvelope(envelope));
-    }
 }

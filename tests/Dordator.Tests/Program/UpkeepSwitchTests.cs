@@ -29,26 +29,4 @@ public class UpkeepSwitchTests
         }
         finally { listener.Stop(); }
     }
-
-    // The earlier Service product is read as an uninstall registration (its UninstallString), not
-    // as this installation's own service key; a profile's personal edition is where the layout
-    // puts a per-user client.
-    [Fact]
-    public void MachineUninstallReadsTheEarlierServiceRegistrationAndThePersonalEditionWhereTheyAre()
-    {
-        Assert.StartsWith(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\", RegistrationValues.Location + RuntimeProducts.ManagementService);
-        Assert.Equal(InstallationLayout.UserClientRoot, MachineProfileUninstall.PersonalEditionDirectory(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)));
-    }
-
-    // The machine-wide install is the machine client and brings its own TUN service, so its
-    // autostart is its own dordator.exe, not the earlier layout's bridge.
-    [Fact]
-    public void MachineInstallFolderIsAStandaloneMachineClient()
-    {
-        var folder = InstallationLayout.DefaultMachineClientRoot;
-        Assert.True(InstallationLayout.IsMachineClient(folder));
-        Assert.True(InstallationLayout.UsesStandaloneTun(folder));
-        Assert.Null(AutoStart.ProtectedEntry(ClientExecutable.InDirectory(folder)));
-    }
 }

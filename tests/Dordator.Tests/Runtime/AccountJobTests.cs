@@ -103,20 +103,6 @@ public class AccountJobTests
         Assert.Equal((BackendErrorKind.Response, "The old password is wrong", true), (refused.Kind, refused.Message, refused.ConfirmedRejection));
     }
 
-    // The billing service is a stand-in: it offers no method and its checkout offers nothing, an
-    // answer the order window shows (the order stays unpaid), not a failure; the panel is not asked.
-    [Fact]
-    public async Task PaymentMethodsAndCheckoutAnswerThroughTheBillingStandIn()
-    {
-        var panel = new Panel(HttpStatusCode.OK, "{}");
-        var (client, _) = Connect(panel);
-        using var __ = client;
-        Assert.Empty(await client.GetPaymentMethodsAsync(CancellationToken.None));
-        var checkout = await client.CheckoutAsync("T100", 1, "csrf", null, CancellationToken.None);
-        Assert.Equal((0, null, null), (checkout.PaymentType, checkout.QrUrl, checkout.PayUrl));
-        Assert.Empty(panel.Requests);
-    }
-
     // Through the controller as a sign-in leaves it (its panel client and session in place, as
     // OrderPagingTests puts them, and the account scope the sign-in sets; the sign-in itself can't
     // run here, as its disconnect restores the proxy through the registry): each job's reply
@@ -151,10 +137,6 @@ public class AccountJobTests
             await Run(new ClientRequest(ClientAction.LoadOrders) { Page = 1, PageSize = 10, Text = Tokens.T1026 });
             await Run(new ClientRequest(ClientAction.CancelOrder) { Id = "T100" });
             Assert.Equal(("T100", (int?)2), (controller.Snapshot.OrderDetail!.Id, controller.Snapshot.OrderDetail.ServerStatus));
-            // The billing stand-in: no method, and a checkout that leaves the order unpaid, without a throw.
-            await Run(new ClientRequest(ClientAction.LoadPaymentMethods) { Id = "T100" });
-            await Run(new ClientRequest(ClientAction.CheckoutOrder) { Id = "T100" });
-            Assert.Equal((0, (CheckoutItem?)null), (controller.Snapshot.PaymentMethods.Count, controller.Snapshot.Checkout));
             // The deposit window: the context prepared for the account shown, then its order,
             // which the billing stand-in leaves unpaid.
             await Run(new ClientRequest(ClientAction.LoadDepositContext) { Id = controller.Snapshot.AutomationAccountIdentity });

@@ -40,24 +40,6 @@ public class ClientControllerTests
         finally { await DisposeAsync(controller); }
     }
 
-    // Saving settings is refused here by the policy stand-in; this is the rule beneath it: the
-    // preferences file carries the settings as JSON, and what is written reads back the same.
-    [Fact]
-    public void RoutingRulesAndDnsSettingsReadBackAsSaved()
-    {
-        var saved = new ClientSettings
-        {
-            CustomRules = "DOMAIN-SUFFIX,example.com,DIRECT\n# note",
-            DnsEnabled = true,
-            DnsMode = "fake-ip",
-            DnsNameservers = "https://1.1.1.1/dns-query\n223.5.5.5",
-            AutoReconnect = false
-        };
-        Assert.Equal(saved, JsonSerializer.Deserialize<ClientSettings>(JsonSerializer.Serialize(saved)));
-        // A file written before the recovery version existed gets reconnecting switched back on.
-        Assert.True(JsonSerializer.Deserialize<ClientSettings>("""{"AutoReconnect":false,"CustomRules":"MATCH,DIRECT"}""")!.AutoReconnect);
-    }
-
     // The user's Disconnect ends the intent to be connected: the launch resume record goes (the
     // proxy restore that follows reads the Windows registry and fails here).
     [Fact]

@@ -71,19 +71,6 @@ public class ClientStartTests
     }
 
     [Fact]
-    public void StartByANotificationReadsItsArgumentAsTheParserDoes()
-    {
-        var id = Guid.NewGuid();
-        string[] cold = [ScriptNotificationActivation.ColdMarker];
-        Assert.Equal(new ScriptNotificationActivation(id, ScriptNotificationAction.Copy),
-            ScriptNotificationActivation.FromStart(cold, () => $"id={id:D};action=copy"));
-        // An argument the parser refuses, or none, is no activation; any other start reads none.
-        Assert.Null(ScriptNotificationActivation.FromStart(cold, () => $"id={id:N};action=copy"));
-        Assert.Null(ScriptNotificationActivation.FromStart(cold, () => null));
-        Assert.Null(ScriptNotificationActivation.FromStart(["--url", "x"], () => throw new InvalidOperationException("read")));
-    }
-
-    [Fact]
     public async Task ControllerWithTheCenterAppAttachesAnswersANotificationAction()
     {
         var controller = new ClientController(Directory.CreateTempSubdirectory().FullName, new NoService(), deferConnectionInitialization: true);

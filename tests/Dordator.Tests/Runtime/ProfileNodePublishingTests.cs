@@ -57,17 +57,20 @@ public class ProfileNodePublishingTests
     public async Task UnloadedInventoryIsTheSelectedProfiles()
     {
         var first = Saved("First", Nodes("a", "b"));
-        var second = Saved("Second", Nodes("c"));
+        var second = Saved("Second", Nodes("c") + "proxy-providers:\n  remote: {type: http, url: \"https://example.com/p.yaml\", path: ./p.yaml}\n");
         var controller = Controller(first, second);
         try
         {
             await SelectAsync(controller, first);
             Assert.Equal(OfflineNodeInventory.EffectiveRevision(first, controller.Snapshot.Settings), controller.Snapshot.NodeInventoryRevision);
             Assert.Equal(["a", "b"], controller.Snapshot.NodeInventoryTargets.Select(t => t.Name));
-            // Nothing of the profile selected before stays.
+            Assert.False(controller.Snapshot.HasHttpNodeSources);
+            // Nothing of the profile selected before stays; whether it has HTTP node sources, which
+            // the view needs before it offers a provider refresh, is the selected profile's.
             await SelectAsync(controller, second);
             Assert.Equal(OfflineNodeInventory.EffectiveRevision(second, controller.Snapshot.Settings), controller.Snapshot.NodeInventoryRevision);
             Assert.Equal(["c"], controller.Snapshot.NodeInventoryTargets.Select(t => t.Name));
+            Assert.True(controller.Snapshot.HasHttpNodeSources);
         }
         finally { await DisposeAsync(controller); }
     }

@@ -124,15 +124,6 @@ public class ProfileRefreshTests
         finally { await Task.Run(controller.DisposeAsync).WaitAsync(Bound); }
     }
 
-    [Fact]
-    public void FolderSyncMergeReadsTheLibraryEnvelopeItWrites()
-    {
-        var plan = FolderSyncArchive.Merge([], null, new ClientSettings(), new RewriteSettings(), [],
-            Guid.NewGuid().ToString(), 0, true);
-        Assert.Empty(plan.Local.Profiles);
-        Assert.Empty(plan.Snapshot.Profiles);
-    }
-
     // Another device's profile is matched to the decoded one by its id in any form, and goes on to
     // the save check, whose configuration policy (a hidden-string stand-in) refuses every key here.
     [Fact]

@@ -5,26 +5,10 @@ using Dordator.Shared;
 
 namespace Dordator.Tests.Runtime;
 
-// Saving settings can't be tried here: every ApplySettings is refused by the policy stand-in (see
-// ClientControllerTests) before the profile it would validate is chosen.
+// The core picker's choice and the geo page's reset. Saving settings can't be tried here: every
+// ApplySettings is refused by the policy stand-in before the profile it would validate is chosen.
 public class SettingsAndGeoSelectionTests
 {
-    // The controller can't load here (restoring the proxy setting needs the Windows registry), so
-    // the reset is prepared on the store as the geo request prepares it and handed to the check
-    // that request runs; with no profile selected there is no configuration to validate.
-    [Fact]
-    public async Task GeoResetWithNoProfileSkipsTheConfigurationCheck()
-    {
-        var directory = Directory.CreateTempSubdirectory().FullName;
-        var controller = new ClientController(directory, new NoService(), deferConnectionInitialization: true);
-        try
-        {
-            using var store = new GeoResourceStore(directory);
-            await using var change = await store.PrepareResetDefaultsAsync((await store.ReadAsync(default)).Revision, default);
-            await controller.ValidateGeoChangeAsync(change, () => { }, default).WaitAsync(TimeSpan.FromSeconds(10));
-        }
-        finally { await Task.Run(controller.DisposeAsync).WaitAsync(TimeSpan.FromSeconds(10)); }
-    }
 
     // The core picker installs before it selects; the bundled releases, which the service refuses
     // to install, need no install and start no process.

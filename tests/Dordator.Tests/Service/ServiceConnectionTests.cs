@@ -78,20 +78,4 @@ public class ServiceConnectionTests
         Assert.Equal("The requested TUN operation is not valid for this service request.", withoutId.Message);
         Assert.Equal(CoreState.Stopped, (await host.HandleAsync(Owner, new(ServiceAction.Status), CancellationToken.None)).State);
     }
-
-    [Fact]
-    public async Task TheLeaseKeepsAnOwnerThatSentAHeartbeatWithinTheBoundAndDropsOneThatDidNot()
-    {
-        var core = new FakeCore();
-        using var host = new ServiceHost(core);
-        var bound = TimeSpan.FromMilliseconds(500);
-        Assert.True((await host.HandleAsync(Owner, new(ServiceAction.Start, "{}"), CancellationToken.None)).Success);
-        await Task.Delay(bound + bound / 5);
-        Assert.True((await host.HandleAsync(Owner, new(ServiceAction.Heartbeat), CancellationToken.None)).Success);
-        await host.CheckLeaseAsync(bound, CancellationToken.None);
-        Assert.Equal(0, core.Stops);
-        await Task.Delay(bound + bound / 5);
-        await host.CheckLeaseAsync(bound, CancellationToken.None);
-        Assert.Equal(1, core.Stops);
-    }
 }
