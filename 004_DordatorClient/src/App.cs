@@ -346,7 +346,9 @@ public sealed class App : Application
                     return Response(true, "");
                 }
                 var state = controller.Snapshot;
-                await controller.ExecuteAsync(AutomationContext.Capture(state, request.Automation()).CreateRequest(state), ct);
+                // The command runs to its end without the reply's limit; the pipe stops waiting
+                // for it after that limit.
+                await controller.ExecuteAsync(AutomationContext.Capture(state, request.Automation()).CreateRequest(state), CancellationToken.None);
                 return Response(true, "");
             }
             catch (Exception error) when (error is not OperationCanceledException)

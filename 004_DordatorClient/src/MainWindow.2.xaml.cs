@@ -637,7 +637,7 @@ public partial class MainWindow : Window
         await model.RunAsync(new ClientRequest(ClientAction.CreateOrder)
         {
             Id = plan.Id,
-            Text = PurchaseWindow.Key(plan)
+            Text = plan.Period
         }).ConfigureAwait(true);
     }
     private void UpdateCommerce()

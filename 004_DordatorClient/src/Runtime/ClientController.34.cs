@@ -128,7 +128,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         var account = await backend!.AccountAsync(session, ct);
         // The identity is the account binding and subscription id joined by a unit separator,
         // compared against the scope captured before the request.
-        var currentAccount = AccountScopeOf(session, account.Email);
+        var currentAccount = string.Concat(session.AccountBinding, '\u001F', ManagedClient.SubscriptionId(account.Email));
         // Reject the result if the scope changed during the await, belongs to a different account,
         // or the session was replaced.
         if (expectedAccount != CurrentAccountScope || currentAccount != expectedAccount || !ReferenceEquals(session, accountSession)) throw new BackendException(BackendErrorKind.IdentityMismatch, L.T(Bfz()));

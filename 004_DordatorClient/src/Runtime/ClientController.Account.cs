@@ -30,7 +30,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         (CatalogKeys.YearlyCode, CatalogKeys.YearlyCode, "年付"),
         (CatalogKeys.TwoYearCode, CatalogKeys.TwoYearCode, "两年付"),
         (CatalogKeys.ThreeYearCode, CatalogKeys.ThreeYearCode, "三年付"),
-        (CatalogKeys.OneTimeCode, CatalogKeys.OneTimeCode, "一次性"),
+        (CatalogKeys.OneTimeCode, CatalogKeys.OneTimeCode, "一涔壘"),
         (CatalogKeys.ResetOnceCode, CatalogKeys.ResetOnceCode, "A惞欿")
     ];
 

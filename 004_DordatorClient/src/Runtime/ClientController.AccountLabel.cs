@@ -2,7 +2,7 @@ using Dordator.Client.Backend;
 
 namespace Dordator.Client.Runtime;
 
-// Members the account runtime (ClientController.AccountRuntime.cs) calls that no file had.
+// The account name the held session is signed in as.
 public sealed partial class ClientController
 {
     /// <summary>

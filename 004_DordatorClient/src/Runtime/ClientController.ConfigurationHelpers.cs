@@ -1,5 +1,5 @@
-// The pieces ClientController.ConfigurationEdits.cs (ExecuteConfigurationEditAsync, CommitProfileEditAsync)
-// calls and no other file holds: the semantic-validation helper and the field audit of a
+// Configuration edit helpers (ExecuteConfigurationEditAsync, CommitProfileEditAsync): the
+// semantic-validation helper and the field audit of a
 // configuration request, the provider intervals held across a profile edit, and the profile list
 // written entry by entry (ProfileRepository stores the whole list in one write).
 namespace Dordator.Client.Runtime;

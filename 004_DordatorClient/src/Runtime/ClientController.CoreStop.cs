@@ -7,7 +7,7 @@ using Dordator.Shared;
 
 namespace Dordator.Client.Runtime;
 
-// Members that ClientController.18.cs and ClientController.Routing.cs call and no other file holds.
+// The core stop: its attempts, its abort latch and what a stop saw.
 public sealed partial class ClientController
 {
     /// <summary>Stop attempts under way (AbortableStopAttempt.Enter/Exit).</summary>

@@ -17,8 +17,7 @@ using IONetworkInformation = System.Net.NetworkInformation;
 
 namespace Dordator.Client.Runtime;
 
-// Profile preparation and the MRS preparations that stop and cleanup cancel and drain (moved
-// verbatim out of ClientController.7.cs).
+// Profile preparation and the MRS preparations that stop and cleanup cancel and drain.
 public sealed partial class ClientController : IClientController, IAsyncDisposable
 {
     void CancelMrsPreparations()

@@ -6,7 +6,8 @@ using Dordator.Shared;
 
 namespace Dordator.Client.Runtime;
 
-// Members that ClientController.Providers.cs calls and no other file holds.
+// Proxy recovery state: the committed recovered settings, the published rewrite route, the
+// recoveries whose cleanup is pending and the rewrite engine's protected key.
 public sealed partial class ClientController
 {
     /// <summary>Set once a proxy recovery is committed; the recovered settings then stand.</summary>

@@ -3,9 +3,8 @@ using Dordator.Shared;
 
 namespace Dordator.Client.Runtime;
 
-// Members that ClientController.10.cs names and no other file holds: views of this client's
-// connection and of the settings page, built from the controller's fields and snapshot. The core
-// itself runs in the service and is reached through IConnectionService.
+// Views of this client's connection and of the settings page, built from the controller's fields
+// and snapshot. The core itself runs in the service and is reached through IConnectionService.
 public sealed partial class ClientController
 {
     private SettingsWindow? settingsView;

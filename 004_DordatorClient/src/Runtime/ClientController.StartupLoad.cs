@@ -367,8 +367,8 @@ public sealed partial class ClientController
 internal sealed record OfflineProfileCandidate(StoredProfile Previous, StoredProfile Candidate);
 
 /// <summary>
-/// Told when an account refresh failed or was aborted while its panel client was current; the
-/// project keeps no record of it, so both steps return at once.
+/// Told when an account refresh failed or was aborted while its panel client was current; it
+/// records nothing and holds nothing, so both steps return at once.
 /// </summary>
 internal sealed class AccountRefreshWatchdog
 {

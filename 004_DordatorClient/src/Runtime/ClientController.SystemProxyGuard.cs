@@ -2,7 +2,7 @@ using Dordator.Client.UI;
 
 namespace Dordator.Client.Runtime;
 
-// Members that ClientController.10.cs names and no other file holds.
+// The settings change flag and the system proxy guard that follows the settings while connected.
 public sealed partial class ClientController
 {
     /// <summary>True while ApplyClientSettingsAsync applies a settings change.</summary>

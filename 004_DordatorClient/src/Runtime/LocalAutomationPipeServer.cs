@@ -56,7 +56,10 @@ sealed class LocalAutomationPipeServer : IAsyncDisposable
                 // handled.
                 LocalAutomationPeer.VerifyImpersonatedClient(pipe, sid);
                 duration.Token.ThrowIfCancellationRequested();
-                var response = await AnswerAsync(receive, request, duration.Token, stopping.Token);
+                // WaitAsync stops waiting when the limit expires even if the handler ignores its
+                // token; the response is then dropped and no reply is written.
+                var response = await receive(request, duration.Token)
+                    .WaitAsync(duration.Token);
                 await LocalAutomationProtocol.WriteAsync(pipe, response, duration.Token);
                 var ignored = new byte[1];
                 // Waits for the client to close its end or send one byte; the read stays within
@@ -82,16 +85,6 @@ sealed class LocalAutomationPipeServer : IAsyncDisposable
             }
         }
     }
-
-    /// <summary>
-    /// The handler runs under the server's own life, so a command that acts reaches its end;
-    /// WaitAsync stops waiting when the limit expires, and the response is then dropped and no
-    /// reply is written.
-    /// </summary>
-    internal static Task<LocalAutomationResponse> AnswerAsync(
-        Func<LocalAutomationRequest, CancellationToken, Task<LocalAutomationResponse>> receive,
-        LocalAutomationRequest request, CancellationToken limit, CancellationToken life) =>
-        receive(request, life).WaitAsync(limit);
 
     internal void Stop()
     {

@@ -247,7 +247,7 @@ internal sealed class PurchaseDetailsView : UserControl, IDisposable
             // This is set before the request goes out, so UpdateActions locks every input and a
             // re-entrant click is refused while the call runs.
             submitted = true;
-            var request = PurchaseWindow.Order(selected, couponText, identity);
+            var request = new ClientRequest(ClientAction.CreateOrder) { Id = selected.Id, Text = PurchaseWindow.Key(selected), SecondaryText = string.IsNullOrEmpty(couponText) ? null : couponText, ExpectedAccountIdentity = identity };
             var ok = await model.RunAsync(request);
             if (!CanAct) return false;
             // The order flag goes back to false only when the order POST was never attempted. Once

@@ -150,10 +150,6 @@ internal static class PurchaseWindow
   internal static string Key(PlanItem plan) =>
     string.IsNullOrEmpty(plan.PeriodCode) ? plan.Period : plan.PeriodCode;
 
-  /// <summary>The order of a plan: its id and its period by Key, with the coupon text when one is given.</summary>
-  internal static ClientRequest Order(PlanItem plan, string coupon, string identity) =>
-    new(ClientAction.CreateOrder) { Id = plan.Id, Text = Key(plan), SecondaryText = coupon.Length == 0 ? null : coupon, ExpectedAccountIdentity = identity };
-
   internal static string Intent(PlanItem plan) => plan.PurchaseIntent switch
   {
     PurchaseIntent.Renewal => L.T(Bb.Wf()),

@@ -17,8 +17,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
 {
     private readonly CancellationTokenSource lifetime = new();
     private readonly IClientController controller;
-    // The application's dispatcher, read when a controller change arrives.
-    private static Dispatcher dispatcher => Application.Current.Dispatcher;
+    private readonly Dispatcher dispatcher;
     private string nodeSearch = "";
     private string connectionSearch = "";
     private string requestedNodeGroup = "";
@@ -78,6 +77,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     public MainViewModel(IClientController controller)
     {
         this.controller = controller;
+        dispatcher = Application.Current.Dispatcher;
         controller.Changed += ControllerChanged;
     }
 
@@ -137,7 +137,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             bool leavingNodes = selectedPage == 1 && value != 1;
             selectedPage = value;
             // The login form request belongs to page 5 only, so any other page drops it and
-            // re-raises the workspace, startup and proxy entry bindings that depend on it.
+            // re-raises the proxy entry bindings that depend on it.
             if (value != 5 && loginFormRequested)
             {
                 loginFormRequested = false;

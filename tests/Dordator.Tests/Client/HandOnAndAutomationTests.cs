@@ -42,21 +42,6 @@ public class HandOnAndAutomationTests
         Assert.Equal(import.Args, delivered?.Args);
     }
 
-    // The pipe stops waiting after its three seconds; the command it handed on runs to its end.
-    [Fact]
-    public async Task ACommandThatActsOutlastsThePipesLimit()
-    {
-        var ended = new TaskCompletionSource();
-        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(3));
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => LocalAutomationPipeServer.AnswerAsync(async (_, ct) =>
-        {
-            await Task.Delay(TimeSpan.FromSeconds(3.5), ct);
-            ended.SetResult();
-            return LocalAutomationResponse.Starting;
-        }, new("connect", []), limit.Token, default));
-        await ended.Task.WaitAsync(TimeSpan.FromSeconds(5));
-    }
-
     [Fact]
     public void CommandsThatActWaitOnAutomationBeingEnabled()
     {

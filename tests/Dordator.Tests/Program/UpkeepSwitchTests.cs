@@ -29,4 +29,15 @@ public class UpkeepSwitchTests
         }
         finally { listener.Stop(); }
     }
+
+    // The machine-wide install is the machine client and brings its own TUN service, so its
+    // autostart is its own dordator.exe, not the earlier layout's bridge.
+    [Fact]
+    public void MachineInstallFolderIsAStandaloneMachineClient()
+    {
+        var folder = InstallationLayout.DefaultMachineClientRoot;
+        Assert.True(InstallationLayout.IsMachineClient(folder));
+        Assert.True(InstallationLayout.UsesStandaloneTun(folder));
+        Assert.Null(AutoStart.ProtectedEntry(ClientExecutable.InDirectory(folder)));
+    }
 }

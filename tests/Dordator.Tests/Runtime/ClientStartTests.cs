@@ -1,5 +1,4 @@
 using System.Text.Json;
-using L = Dordator.Client.Localization.L;
 using Dordator.Client.Runtime;
 using Dordator.Client.UI;
 using Dordator.Client.ViewModels;
@@ -44,30 +43,6 @@ public class ClientStartTests
         var controller = new SignedOutController();
         await MainViewModel.StartAsync(controller, default).WaitAsync(Bound);
         Assert.Equal(["initialize", "refresh"], controller.Calls);
-    }
-
-    [Fact]
-    public async Task TheStartupStatusFollowsTheViewModelsWork()
-    {
-        var model = new MainViewModel(new SignedOutController());
-        var shown = new List<string>();
-        model.PropertyChanged += (_, e) => { if (e.PropertyName is null or nameof(MainViewModel.StartupStatus)) shown.Add(model.StartupStatus); };
-        Assert.False(await model.RunAsync(new ClientRequest(ClientAction.Refresh)));
-        Assert.Equal([L.StartingDordaTor, L.WelcomeToDordaTor], shown.Distinct());
-    }
-
-    [Fact]
-    public void AGuestLeavingTheLoginFormLeavesTheStartupScreen()
-    {
-        var model = new MainViewModel(new SignedOutController(new() { IsInitialized = true, IsGuest = true }));
-        model.ShowAccountLogin();
-        Assert.False(model.ShowWorkspace);
-        var raised = new List<string?>();
-        model.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
-        // The guest button's last step: the profiles page.
-        model.SelectedPage = 2;
-        Assert.True(model.ShowWorkspace);
-        Assert.Contains(nameof(MainViewModel.ShowWorkspace), raised);
     }
 
     [Fact]

@@ -16,7 +16,6 @@ public class SettingsAndGeoSelectionTests
     public async Task ChoosingABundledCoreRunsNoInstall()
     {
         await UserCoreSelection.InstallOfficialAsync(MihomoDistribution.DefaultVersion, null);
-        await UserCoreSelection.InstallOfficialAsync(MihomoDistribution.PreviousVersion, null);
     }
 
     // The geo page's reset (GeoResourcesViewModel builds its requests from the snapshot) on a

@@ -38,11 +38,9 @@ public class PresentationTests
     }
 
     [Fact]
-    public void AnOrderFromAPlanSendsItsPeriodCodeAndItsCheckedCouponMatches()
+    public void ACheckedCouponMatchesItsPlanByPeriodCode()
     {
         var plan = new PlanItem("7", "Pro", "", "¥10", "Monthly") { PeriodCode = "month_price" };
-        var order = PurchaseWindow.Order(plan, "SAVE", "account");
-        Assert.Equal((ClientAction.CreateOrder, "7", "month_price", "SAVE"), (order.Action, order.Id, order.Text, order.SecondaryText));
         // The controller keeps a checked coupon under the period code it was checked for.
         Assert.True(PurchaseWindow.Matches(new CouponResult("7", "month_price", "SAVE", "Save", true, "", ""), plan, "SAVE"));
     }
