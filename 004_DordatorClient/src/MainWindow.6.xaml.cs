@@ -411,11 +411,11 @@ public partial class MainWindow
         {
             return;
         }
-        // Indexes 1, 3 and 4 get their own refresh label; every other index, including -1 for no
-        // selection, uses the updates label.
+        // The label names what the refresh reloads: index 1 the orders and 4 the tickets; every
+        // other index, including -1 for no selection, uses the plain refresh label.
         AccountRefreshButton.Content = AccountSections.SelectedIndex switch
         {
-            1 => Localization.L.T(Localization.L.Key.AccountRefreshPlan), 3 => Localization.L.T(Localization.L.Key.AccountRefreshTickets), 4 => Localization.L.T(Localization.L.Key.AccountRefreshOrders), _ => Localization.L.T(Localization.L.Key.AccountRefreshUpdates)
+            1 => Localization.L.T(Localization.L.Key.AccountRefreshOrders), 4 => Localization.L.T(Localization.L.Key.AccountRefreshTickets), _ => Localization.L.T(Localization.L.Key.AccountRefreshUpdates)
         };
         await LoadVisibleAccountSectionAsync(true);
     }

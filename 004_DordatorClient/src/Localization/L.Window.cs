@@ -24,9 +24,8 @@ public static partial class L
         internal const string UpdateInstalling = "Installing the update…";
         internal const string UpdateInstallFailed = "The update could not be installed.";
         internal const string LanguageSaveFailed = "The language could not be saved.";
-        internal const string AccountRefreshPlan = "Refreshing the plan…";
-        internal const string AccountRefreshOrders = "Refreshing the orders…";
-        internal const string AccountRefreshTickets = "Refreshing the tickets…";
-        internal const string AccountRefreshUpdates = "Checking for updates…";
+        internal const string AccountRefreshOrders = "Refresh the orders";
+        internal const string AccountRefreshTickets = "Refresh the tickets";
+        internal const string AccountRefreshUpdates = "Refresh";
     }
 }
