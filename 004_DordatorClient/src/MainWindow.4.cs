@@ -76,7 +76,7 @@ public partial class MainWindow : Window
         {
             return;
         }
-        await LoadTicketsAsync(1);
+        await LoadTicketsAsync(model.State.TicketsPage);
     }
 
     private async void TicketDoubleClickAsync(object sender, MouseButtonEventArgs e)
