@@ -246,6 +246,17 @@ public partial class MainWindow : Window
                 UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
             });
 
+        // Shows the element only while the view model's flag at path is true.
+        static void ShowWhile(FrameworkElement target, string path) =>
+            target.SetBinding(VisibilityProperty, new Binding(path) { Converter = new BooleanToVisibilityConverter() });
+
+        static TextBlock BoundText(string path)
+        {
+            var text = new TextBlock();
+            Bind(text, TextBlock.TextProperty, path);
+            return text;
+        }
+
         // A read-only grid with the given text columns; none given, one column a property.
         static void Columns(DataGrid grid, params string[] paths)
         {
@@ -304,17 +315,31 @@ public partial class MainWindow : Window
 
         ProxyRecoveryErrorEntry.Content = L.T("Restore the system proxy");
         ProxyRecoveryErrorEntry.Click += ProxyRecovery_Click;
+        ShowWhile(ProxyRecoveryErrorEntry, nameof(MainViewModel.ShowProxyRecoveryErrorEntry));
+        // A job's error, or its message after its glyph, each only while it has text.
+        var errorText = BoundText(nameof(MainViewModel.Error));
+        ShowWhile(errorText, nameof(MainViewModel.HasError));
+        var messageText = BoundText(nameof(MainViewModel.Message));
+        var messageLine = Fill(new StackPanel { Orientation = Orientation.Horizontal }, BoundText(nameof(MainViewModel.MessageGlyph)), messageText);
+        ShowWhile(messageLine, nameof(MainViewModel.HasMessage));
+        var ordinaryProxyEntry = CreateButton(L.T("Use the ordinary proxy once"), OrdinaryProxyOnce_Click);
+        ShowWhile(ordinaryProxyEntry, nameof(MainViewModel.ShowOrdinaryProxyEntry));
         var proxyErrorBanner = new Border
         {
-            Child = Stack(CreateButton(L.T("Dismiss"), Dismiss_Click), CreateButton(L.T("Use the ordinary proxy once"), OrdinaryProxyOnce_Click), ProxyRecoveryErrorEntry)
+            Child = Stack(errorText, messageLine, CreateButton(L.T("Dismiss"), Dismiss_Click), ordinaryProxyEntry, ProxyRecoveryErrorEntry)
         };
         var accountNodesBanner = new Border
         {
-            Child = Stack(CreateButton(L.T("Dismiss"), Dismiss_Click), CreateButton(L.T("Retry"), RetryAccountNodes_Click))
+            Child = Stack(BoundText(nameof(MainViewModel.AccountNodeSyncStatus)), CreateButton(L.T("Dismiss"), Dismiss_Click), CreateButton(L.T("Retry"), RetryAccountNodes_Click))
         };
-        SystemProxyRetryButton.Content = L.T("Retry");
+        ShowWhile(accountNodesBanner, nameof(MainViewModel.ShowAccountNodeRetry));
+        DnsListenerIssueBanner.Child = BoundText(nameof(MainViewModel.DnsListenerIssueText));
+        ShowWhile(DnsListenerIssueBanner, nameof(MainViewModel.HasDnsListenerIssue));
+        Bind(SystemProxyRetryButton, ContentControl.ContentProperty, nameof(MainViewModel.SystemProxyRetryLabel));
+        ShowWhile(SystemProxyRetryButton, nameof(MainViewModel.ShowSystemProxyRetry));
         SystemProxyRetryButton.Click += RetrySystemProxy_Click;
-        SystemProxyIssueBanner.Child = SystemProxyRetryButton;
+        SystemProxyIssueBanner.Child = Stack(BoundText(nameof(MainViewModel.SystemProxyIssueText)), SystemProxyRetryButton);
+        ShowWhile(SystemProxyIssueBanner, nameof(MainViewModel.HasSystemProxyIssue));
         var banners = Stack(proxyErrorBanner, accountNodesBanner, DnsListenerIssueBanner, SystemProxyIssueBanner);
 
         // Home
@@ -329,6 +354,9 @@ public partial class MainWindow : Window
         HomeConnectButton.Click += ConnectionSwitch_Click;
         Fill(HomeTrafficCard, HomeDownloadTotal, HomeUploadTotal, HomeConnectionCount);
         Bind(HomeConnectionCount, TextBlock.TextProperty, nameof(MainViewModel.HomeConnectionCount));
+        Bind(HomeDownloadTotal, TextBlock.TextProperty, "State.DownloadTotal");
+        Bind(HomeUploadTotal, TextBlock.TextProperty, "State.UploadTotal");
+        Bind(HomeControllerAddress, TextBlock.TextProperty, nameof(MainViewModel.HomeControllerAddress));
         HomeProfileSelector.DisplayMemberPath = nameof(ProfileItem.Name);
         HomeProfileSelector.SelectedValuePath = nameof(ProfileItem.Id);
         HomeProfileSelector.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("State.Profiles") { NotifyOnTargetUpdated = true });
@@ -402,6 +430,9 @@ public partial class MainWindow : Window
 
         // Invitations
         GuestInvitationPrompt.Children.Add(CreateButton(L.T("Sign in"), GoAccount_Click));
+        ShowWhile(GuestInvitationPrompt, nameof(MainViewModel.ShowGuestInvitation));
+        ShowWhile(InvitationRewardBanner, nameof(MainViewModel.ShowInvitationContent));
+        ShowWhile(InvitationLinkCard, nameof(MainViewModel.HasInvite));
         InvitationRewardBanner.Child = InvitationRateValue;
         Bind(InvitationRateValue, TextBlock.TextProperty, nameof(MainViewModel.InvitationRate));
         InvitationStatisticsList.ItemTemplate = AccountOverviewDetails.ItemTemplate =
@@ -430,6 +461,9 @@ public partial class MainWindow : Window
         StopLoginWaitingButton.Click += StopLoginWaiting_Click;
         LoginWaitingPanel.Child = Stack(LoginWaitingStatus, StopLoginWaitingButton);
         GuestAccountPrompt.Children.Add(CreateButton(L.T("Sign in"), GoAccount_Click));
+        ShowWhile(GuestAccountPrompt, nameof(MainViewModel.ShowGuestAccount));
+        ShowWhile(LoginForm, nameof(MainViewModel.ShowLoginForm));
+        ShowWhile(AccountSections, nameof(MainViewModel.IsAuthenticated));
         LoginPassword.KeyDown += Password_KeyDown;
         RememberLoginSetting.Content = L.T("Remember me");
         Fill(LoginFields, LoginEmail, LoginEmailHint, LoginPassword, RememberLoginSetting);
@@ -716,11 +750,20 @@ public partial class MainWindow : Window
             HomeModeSelector.SelectedValue = model.State.Settings.Mode;
             ModeSetting.SelectedValue = model.State.Settings.Mode;
         }
+        // The notice banner shows while there is an error or a message. Message's setter raises
+        // HasMessage rather than Message, so its text is read again then.
+        void SynchronizeNotice()
+        {
+            proxyErrorBanner.Visibility = model.HasError || model.HasMessage ? Visibility.Visible : Visibility.Collapsed;
+            messageText.GetBindingExpression(TextBlock.TextProperty)?.UpdateTarget();
+        }
         model.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName is null or nameof(MainViewModel.SelectedPage)) SynchronizePages();
+            if (e.PropertyName is null or nameof(MainViewModel.HasError) or nameof(MainViewModel.HasMessage)) SynchronizeNotice();
         };
         SynchronizePages();
+        SynchronizeNotice();
         DockPanel.SetDock(banners, Dock.Top);
         var workspaceArea = Fill(new DockPanel(), banners, pages);
         Grid.SetColumn(workspaceArea, 1);
