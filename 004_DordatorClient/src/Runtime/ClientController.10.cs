@@ -219,17 +219,18 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
     private async Task ApplyConnectionSwitchAsync(ClientRequest request, CancellationToken ct)
     {
-        // This captures what the running core uses: the snapshot's settings, which a connection
-        // is made with. It is compared with the settings after the apply below.
-        var live = Snapshot.Settings;
+        // This captures what the running core uses: the active runtime's settings and system
+        // proxy, none while no connection is up. It is compared with the settings after the apply
+        // below.
+        var live = ActiveRuntime is { } active ? active.Core with { SystemProxyEnabled = active.SystemProxyEnabled } : null;
         // The value is copied so the forwarded request does not share state with the caller's
         // request. Its other members are carried along.
         var merged = request with { Action = ClientAction.SetTunEnabled };
         await ApplyClientSettingsAsync(merged, ct);
         // Applying the merged request can leave the settings equal to what was already running,
         // which would make the switch a no-op. The inverse toggle is then sent so that the tunnel
-        // state still actually moves.
-        if (SettingsChangePolicy.SameCoreInputs(live, Snapshot.Settings))
+        // state still actually moves; with no core running there is nothing to move.
+        if (live is not null && SettingsChangePolicy.SameCoreInputs(live, Snapshot.Settings))
             await ApplyClientSettingsAsync(new ClientRequest(ClientAction.SetTunEnabled) { Flag = !merged.Flag }, ct);
     }
 

@@ -57,6 +57,27 @@ public class ClientControllerTests
         finally { await DisposeAsync(controller); }
     }
 
+    // The startup load takes the saved preferences (TUN on) before its proxy restore, which reads
+    // the Windows registry and fails here, as the disposal's restore does. With no connection up,
+    // preferring the ordinary proxy leaves TUN off and the system proxy on.
+    [Fact]
+    public async Task PreferringTheOrdinaryProxyLeavesTunOff()
+    {
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(directory, "preferences.json"),
+            "{\"ProfileId\":\"\",\"IsGuest\":false,\"Settings\":{\"ConnectionRecoveryVersion\":1,\"TunEnabled\":true,\"SystemProxyEnabled\":false},\"UnifiedLatencyDefaults\":true,\"SchemaVersion\":1}");
+        var controller = new ClientController(directory, new NoService(), deferConnectionInitialization: true);
+        try
+        {
+            await Record.ExceptionAsync(() => controller.InitializeAsync().WaitAsync(Bound));
+            Assert.True(controller.Snapshot.Settings.TunEnabled);
+            await RunAsync(controller, new ClientRequest(ClientAction.PreferOrdinaryProxy));
+            Assert.False(controller.Snapshot.Settings.TunEnabled);
+            Assert.True(controller.Snapshot.Settings.SystemProxyEnabled);
+        }
+        finally { await Record.ExceptionAsync(() => DisposeAsync(controller)); }
+    }
+
     // A session change can't be made here (see above); the refusal tried is the one every queued
     // request meets when the controller stops: it never runs.
     [Fact]
