@@ -128,9 +128,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             ? Snapshot.SystemProxyActive == true
             : ownsConnection && current.TunEnabled;
         // Turning TUN on under the adaptive service needs its preparation first; if that
-        // preparation declines, the setting is left unchanged.
+        // preparation declines, the user is told and the setting is left unchanged.
         if (!systemProxy && request.Flag && service is AdaptiveConnectionService adaptive
-            && !await adaptive.EnsureTunServiceAsync(ct, false))
+            && !await EnsureTunServiceWithDispatchAsync(adaptive, ct))
         {
             return;
         }
