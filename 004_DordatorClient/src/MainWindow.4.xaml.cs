@@ -602,7 +602,7 @@ public partial class MainWindow : Window
         AutoReconnectSetting.Click += settingChanged;
         RestoreConnectionSetting.Click += settingChanged;
         TunSetting.Click += ConnectionSwitch_Changed;
-        InstallTunServiceButton.Content = L.T(L.InstallTunService);
+        Bind(InstallTunServiceButton, ContentControl.ContentProperty, nameof(MainViewModel.TunServiceInstallLabel));
         PreferOrdinaryProxyButton.Content = L.T("Prefer the ordinary proxy");
         RefreshTunServiceButton.Content = L.T("Check the TUN service");
         InstallTunServiceButton.Tag = UI.ClientAction.InstallTunService;
