@@ -118,8 +118,8 @@ internal sealed class NodeDetectionRunner : INodeDetectionRunner, IAsyncDisposab
             // child runs.
             image = await verify(ct);
             var runDirectory = Path.Combine(directory, $"{"m"}{request.RunId:N}");
-            // The run directory must already exist and must not be a reparse point; the runner
-            // never creates it.
+            // The run directory is created private to this user and must not be a reparse point.
+            NodeDetectionStore.CreatePrivateDirectory(runDirectory);
             NodeDetectionStore.RejectReparse(runDirectory);
             if (!Directory.Exists(runDirectory))
                 throw new InvalidOperationException("Node detection run directory is missing.");
@@ -369,7 +369,7 @@ internal sealed class NodeDetectionRunner : INodeDetectionRunner, IAsyncDisposab
         if (Path.GetFileName(path) != NodeDetectionFiles.HelperDirectory || parent == null
             || parent.Parent?.FullName != directory
             || !parent.Name.StartsWith("m", StringComparison.Ordinal)
-            || !Guid.TryParseExact(parent.Name[4..], "N", out _)) throw CleanupFailure();
+            || !Guid.TryParseExact(parent.Name[1..], "N", out _)) throw CleanupFailure();
         NodeDetectionStore.RejectReparse(path);
         // Entries are collected once and checked before any delete, so deletion acts only on the
         // already-validated set.
