@@ -15,7 +15,7 @@ internal static class NodeAdvancedWindow {
         // the merged result. The copy is cleared when the selection changes or the dialog closes.
         JsonObject original = (JsonObject)node.DeepClone();
         NodeEditorFields.Fields initial = NodeEditorFields.Read(original);
-        string protocol = NodeEditorFields.Text(original, ProtocolNames.Vmess);
+        string protocol = NodeEditorFields.Text(original, "Protocol");
         FormDialog form = new(owner, nwa.Title, nwa.FormTitle, nwa.Description) { Width = 570 };
         var security = new List<(string Value, string Label)> { (NodeEditorFields.None, L.T(nwa.SecurityNone)), (NodeEditorFields.Auto, NodeEditorFields.Auto) };
         // The ssl/tls security option is offered only for vless and vmess.
