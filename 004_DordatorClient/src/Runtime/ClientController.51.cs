@@ -15,6 +15,13 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 {
     public async Task ExecuteAsync(ClientRequest request, CancellationToken ct)
     {
+        // A cancel reaches a running profile refresh at once: the refresh's own request holds the
+        // profile-selection gate until the refresh ends.
+        if (request.Action == ClientAction.CancelProfileRefresh)
+        {
+            CancelProfileRefresh(request.Id);
+            return;
+        }
         // Latency requests run below, outside the profile-selection gate, so a later manual request
         // can still displace a run in progress; every other action goes through the gate.
         if (request.Action is not (ClientAction.TestLatency

@@ -95,9 +95,6 @@ public sealed partial class ClientController
             case ClientAction.UpdateAllProfiles:
                 await StartProfileRefreshAsync(null, true, ct);
                 return;
-            case ClientAction.CancelProfileRefresh:
-                CancelProfileRefresh(request.Id);
-                return;
             case ClientAction.Connect:
                 // The window's "ordinary proxy once" start (.10).
                 if (request.OrdinaryProxyOnce) { await ConnectOrdinaryOnceAsync(ct); return; }

@@ -10,7 +10,10 @@ public sealed partial class ClientController
     /// </summary>
     private bool manualProfileIdBatchDeferred;
 
-    /// <summary>When each profile's refresh last found its subscription unchanged (ProfileSubscriptionDue).</summary>
+    /// <summary>
+    /// When each profile's refresh last found its subscription unchanged, or an automatic one failed
+    /// (ProfileSubscriptionDue).
+    /// </summary>
     private readonly System.Collections.Concurrent.ConcurrentDictionary<string, DateTimeOffset> subscriptionCheckedAt = new(StringComparer.Ordinal);
 
     /// <summary>Cleared by .33 when the panel reports configuration safety; nothing reads it.</summary>
@@ -43,7 +46,9 @@ public sealed partial class ClientController
         }
         catch (Exception error) when (error is not OperationCanceledException)
         {
-            // A download or check that fails is this profile's result; the batch goes on.
+            // A download or check that fails is this profile's result; the batch goes on. A failed
+            // automatic refresh is next due an interval on, as an unchanged one is.
+            if (automatic) subscriptionCheckedAt[profile.Id] = DateTimeOffset.UtcNow;
             RecordOperationFailure(error);
             Set(Snapshot with { Notice = error.Message }, false);
             return ProfileRefreshOutcome.Failed;

@@ -19,13 +19,13 @@ public class ProfileRefreshTests
     static readonly StoredProfile Local = new(Guid.NewGuid().ToString("N"), "local", ProfilePreparation.Normalize(Yaml), null!, false, null!, DateTimeOffset.UtcNow);
 
     static ClientController Loaded(List<(Uri, SubscriptionDownloadOptions)> fetched, string download)
-        => Loaded((address, options) => { fetched.Add((address, options)); return Task.FromResult(download); });
+        => Loaded((address, options, _) => { fetched.Add((address, options)); return Task.FromResult(download); });
 
-    static ClientController Loaded(Func<Uri, SubscriptionDownloadOptions, Task<string>> fetch)
+    static ClientController Loaded(Func<Uri, SubscriptionDownloadOptions, CancellationToken, Task<string>> fetch)
     {
         var directory = Directory.CreateTempSubdirectory().FullName;
         var controller = new ClientController(directory, new NoService(), new SystemProxyManager(directory),
-            subscriptionFetcher: (address, options, _, _) => fetch(address, options),
+            subscriptionFetcher: (address, options, _, ct) => fetch(address, options, ct),
             deferConnectionInitialization: true);
         foreach (var (name, value) in new (string, object)[] { ("profiles", new List<StoredProfile> { Subscription, Local }), ("loaded", true) })
             typeof(ClientController).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(controller, value);
@@ -95,10 +95,46 @@ public class ProfileRefreshTests
         finally { await Task.Run(controller.DisposeAsync).WaitAsync(Bound); }
     }
 
+    // A subscription that answers 404: the failed refresh is next due an interval on, as an unchanged one.
+    [Fact]
+    public async Task AFailedAutomaticRefreshIsNotFetchedOnTheNextTick()
+    {
+        var fetched = 0;
+        var controller = Loaded((_, _, _) => { fetched++; return Task.FromException<string>(new HttpRequestException("404")); });
+        try
+        {
+            await controller.RefreshDueSubscriptionsAsync().WaitAsync(Bound);
+            await controller.RefreshDueSubscriptionsAsync().WaitAsync(Bound);
+            Assert.Equal(1, fetched);
+            Assert.Equal(ProfileRefreshOutcome.Failed, Assert.Single(controller.Snapshot.ProfileRefreshResults).Outcome);
+        }
+        finally { await Task.Run(controller.DisposeAsync).WaitAsync(Bound); }
+    }
+
+    // The window's Update button sends the cancel while the profile refreshes.
+    [Fact]
+    public async Task CancelReturnsBeforeASlowUpdateEndsAndCancelsIt()
+    {
+        var fetching = new TaskCompletionSource<CancellationToken>();
+        var controller = Loaded(async (_, _, ct) => { fetching.SetResult(ct); await Task.Delay(TimeSpan.FromSeconds(6), ct); return Yaml; });
+        try
+        {
+            var update = RunAsync(controller, new ClientRequest(ClientAction.UpdateProfile) { Id = Subscription.Id });
+            var fetch = await fetching.Task.WaitAsync(Bound);
+            await controller.ExecuteAsync(new ClientRequest(ClientAction.CancelProfileRefresh) { Id = Subscription.Id }, default)
+                .WaitAsync(TimeSpan.FromSeconds(2));
+            await update.WaitAsync(TimeSpan.FromSeconds(2));
+            Assert.True(fetch.IsCancellationRequested);
+            Assert.Empty(controller.Snapshot.ProfileRefreshResults);
+            Assert.Empty(controller.Snapshot.RefreshingProfileIds);
+        }
+        finally { await Task.Run(controller.DisposeAsync).WaitAsync(Bound); }
+    }
+
     [Fact]
     public async Task UpdateWhoseDownloadFailsReportsFailed()
     {
-        var controller = Loaded((_, _) => Task.FromException<string>(new HttpRequestException("unreachable")));
+        var controller = Loaded((_, _, _) => Task.FromException<string>(new HttpRequestException("unreachable")));
         try
         {
             await RunAsync(controller, new ClientRequest(ClientAction.UpdateProfile) { Id = Subscription.Id });
