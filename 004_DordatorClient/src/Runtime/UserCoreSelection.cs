@@ -57,7 +57,8 @@ static class UserCoreSelection
         var versions = new List<string> { Update.DefaultLine, Update.NewestLine };
         foreach (string directory in InstallationLayout.DesktopCoreDirectories())
         {
-            string root = Path.Combine(directory, "core");
+            // Where the service installs a release, and MihomoDistribution.Resolve finds it.
+            string root = Path.Combine(directory, "mihomo-installations");
             try
             {
                 if (Directory.Exists(root))

@@ -19,6 +19,17 @@ public class SettingsAndGeoSelectionTests
         await UserCoreSelection.InstallOfficialAsync(MihomoDistribution.PreviousVersion, null);
     }
 
+    // The core picker's list (CoreSelectionView) after the service's --repair-official-core has
+    // installed a release for the user.
+    [Fact]
+    public void ACoreInstalledWhereTheServiceInstallsItIsListed()
+    {
+        var version = $"v0.{Random.Shared.Next(1000, 9999)}.{Random.Shared.Next(1000, 9999)}";
+        var generation = Directory.CreateDirectory(Path.Combine(InstallationLayout.DesktopManagedNativeDirectory, "mihomo-installations", version));
+        try { Assert.Contains(version, UserCoreSelection.Available()); }
+        finally { generation.Delete(true); }
+    }
+
     // The geo page's reset (GeoResourcesViewModel builds its requests from the snapshot) on a
     // loaded client with no profile selected: the change is committed and reported as made.
     [Fact]
