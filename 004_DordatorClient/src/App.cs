@@ -27,6 +27,8 @@ public sealed class App : Application
     private TrayWindow? tray;
     private TrayMenuController? trayMenu;
     private bool quitting;
+    // The controller's disposal that a quit began, which OnExit awaits rather than disposing it twice.
+    private Task? controllerDisposal;
     private WindowsScriptNotificationPlatform? notifications;
     // Set while the settings turn local automation off, before the change is saved; null follows the settings.
     private bool? automationOverride;
@@ -370,11 +372,21 @@ public sealed class App : Application
         window.Activate();
     }
 
-    private Task QuitAsync()
+    private async Task QuitAsync()
     {
+        if (quitting) return;
         quitting = true;
+        // The controller refuses a quit whose disconnect failed, keeping what a later quit needs
+        // to retry: the refusal is shown and the program keeps running.
+        try { await (controllerDisposal = controller?.DisposeAsync() ?? Task.CompletedTask); }
+        catch (Exception error)
+        {
+            controllerDisposal = null;
+            quitting = false;
+            AppDialog.Show(window, error.Message, L.T("Dordator"), MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
         Shutdown();
-        return Task.CompletedTask;
     }
 
     protected override void OnExit(ExitEventArgs e)
@@ -388,14 +400,17 @@ public sealed class App : Application
         var frame = new DispatcherFrame();
         ended.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
         Dispatcher.PushFrame(frame);
-        ended.GetAwaiter().GetResult();
+        // A shutdown that no quit began (a restart) can't be refused: the controller has recorded
+        // its refusal, and the program still ends through base.OnExit, which raises Exit.
+        try { ended.GetAwaiter().GetResult(); }
+        catch (InvalidOperationException) { }
         base.OnExit(e);
     }
 
     private async Task DisposeRuntimeAsync()
     {
         if (pipe is not null) await pipe.DisposeAsync();
-        if (controller is not null) await controller.DisposeAsync();
+        if (controller is not null) await (controllerDisposal ?? controller.DisposeAsync());
         if (notifications is not null) await notifications.DisposeAsync();
     }
 }
