@@ -263,7 +263,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         {
             purchasePreferentialBalance=purchaseResult=null;
             Set(Snapshot with{
-                PurchasableTypes=types.Select(T=>new PurchasablePlanType(Protocol.RequiredString(T,"id"),Protocol.OptionalString(T,"name")??"",Protocol.OptionalBool(T,"can_renew"),Protocol.OptionalString(T,"general_intro")??"",Protocol.OptionalString(T,"member_intro")??"",null)).ToList(),
+                PurchasableTypes=types.Select(T=>new PurchasablePlanType(Protocol.RequiredInt64String(Protocol.RequiredInt64(T,"id")),Protocol.OptionalString(T,"name")??"",Protocol.OptionalBool(T,"can_renew"),Protocol.OptionalString(T,"general_intro")??"",Protocol.OptionalString(T,"member_intro")??"",null)).ToList(),
                 PurchaseSelectedPlanId=null,PurchasePlans=[],PurchasePeriod="",PurchaseCoupon="",PurchaseEmailCode="",PurchaseCouponVerified=false,
                 PurchasableEditorOpen=true,PendingOrder=blockingOrder==null?null:OrderSummary(blockingOrder.Value),PurchasePreviousPlanId=purchasePreviousPlanId,PaymentMethods=[],PurchaseSelectedPaymentMethodId=null,Notice=""},false);
             return;
@@ -286,7 +286,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         purchasePreferentialBalance=purchaseResult=null;
         Set(Snapshot with
         {
-            PurchasableTypes=types.Select(T=>new PurchasablePlanType(Protocol.RequiredString(T,"id"),Protocol.OptionalString(T,"name")??"",Protocol.OptionalBool(T,"can_renew"),Protocol.OptionalString(T,"general_intro")??"",Protocol.OptionalString(T,"member_intro")??"",null)).ToList(),
+            PurchasableTypes=types.Select(T=>new PurchasablePlanType(Protocol.RequiredInt64String(Protocol.RequiredInt64(T,"id")),Protocol.OptionalString(T,"name")??"",Protocol.OptionalBool(T,"can_renew"),Protocol.OptionalString(T,"general_intro")??"",Protocol.OptionalString(T,"member_intro")??"",null)).ToList(),
             PurchaseSelectedPlanId=selected.Value,PurchasePlans=PresentPlan(plan,purchaseAccount!).ToList(),PurchasePeriod=period,PurchaseCoupon="",PurchaseEmailCode="",PurchaseCouponVerified=false,
             PendingOrder=blockingOrder==null?null:OrderSummary(blockingOrder.Value),PurchasePreviousPlanId=purchasePreviousPlanId,
             PaymentMethods=methods.Where(T=>Protocol.OptionalInt64(T,"id")!=null).Select(T=>new PaymentMethodItem(Protocol.RequiredInt64String(Protocol.OptionalInt64(T,"id")!.Value),Protocol.OptionalString(T,"name")??"",Protocol.OptionalString(T,"payment")??"")).ToList(),

@@ -375,6 +375,14 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
         long authenticationStarted = Volatile.Read(ref authenticationIntent);
         try
         {
+            // The restored session is signed in as a sign-in leaves it: its account shown and the
+            // account scope that the account rereads check.
+            var account = await client.AccountAsync(current, ct).ConfigureAwait(false);
+            CheckAuthentication(scope, ct);
+            purchaseAccount = account;
+            CurrentAccountScope = AccountScopeOf(current, account.Email);
+            ApplyAccountPresentation(account);
+            UpdateProfiles();
             await RefreshAccountCoreAsync(ct, null, backgroundLogin: true).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
