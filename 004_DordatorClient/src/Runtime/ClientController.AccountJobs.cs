@@ -152,6 +152,8 @@ public sealed partial class ClientController
         var account = RequireDepositAccount(session);
         if (Snapshot.DepositContext is not { } context || request.Id != context.Id || context.AccountIdentity != account.Identity)
             throw new InvalidOperationException(L.T("The deposit was prepared for another account."));
+        if (Snapshot.PendingOrder is { CanCancel: true })
+            throw new InvalidOperationException(L.T("An unpaid order must be paid or cancelled before a deposit."));
         long cents = DepositWindow.InputCents(request.Text ?? "");
         PlanOrder order = await backend!.SavePlanOrderAsync(0, "deposit", null, null, null, ct);
         JsonElement state = await backend.CheckOrderAsync(order.Verification, order.Csrf, null, ct);

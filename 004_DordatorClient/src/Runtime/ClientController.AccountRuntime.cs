@@ -38,8 +38,8 @@ public sealed partial class ClientController
             {
                 throw new InvalidOperationException(Dordator.Client.Localization.L.T(baa.dli.axr()));
             }
-            // The verified quote is stored with the period and code it was checked for. Checkout
-            // then reuses exactly that combination instead of values re-read from the request.
+            // The verified quote is stored with the plan, period and code it was checked for. An
+            // order takes it only for exactly that combination.
             Snapshot = Snapshot with
             {
                 Coupon = new CouponResult(plan, period, code, Protocol.OptionalString(terms, "name") ?? code, true,
@@ -86,10 +86,11 @@ public sealed partial class ClientController
 
     private async Task CreatePurchaseOrderAsync(ClientRequest request, PanelSession session, CancellationToken ct)
     {
-        // The checked coupon (VerifyPurchaseCouponAsync) for this plan, if any.
-        CouponResult? intent = Snapshot.Coupon is { } checkedCoupon && checkedCoupon.PlanId == request.Id ? checkedCoupon : null;
-        string period = PurchasePeriod(intent?.Period ?? Required(request.Text ?? "", baa.dli.axo())).Value;
-        string? coupon = intent?.Code ?? (string.IsNullOrWhiteSpace(request.SecondaryText) ? null : request.SecondaryText.Trim());
+        string period = PurchasePeriod(Required(request.Text ?? "", baa.dli.axo())).Value;
+        string? coupon = string.IsNullOrWhiteSpace(request.SecondaryText) ? null : request.SecondaryText.Trim();
+        // The checked coupon (VerifyPurchaseCouponAsync) for this plan, period and code, if any.
+        CouponResult? intent = Snapshot.Coupon is { } checkedCoupon && checkedCoupon.PlanId == request.Id
+            && checkedCoupon.Period == period && checkedCoupon.Code == coupon ? checkedCoupon : null;
         // Checkout requires a previously verified, valid quote. An order is never created for an
         // unchecked coupon.
         if (coupon is not null && intent is not { Applicable: true })

@@ -64,14 +64,12 @@ public sealed partial class ClientController
     }
 
     /// <summary>
-    /// Reads the account's pending order (see UpdatePendingOrderAsync); an unpaid one blocks a new
-    /// deposit until it is paid or cancelled.
+    /// Reads the account's pending order (see UpdatePendingOrderAsync) for the deposit window, which
+    /// offers to pay or cancel an unpaid one; until then it blocks a new deposit (CreateDepositAsync).
     /// </summary>
     private async Task ReadDepositBlockingOrderAsync((string Binding, string Identity) account, PanelSession session, CancellationToken ct)
     {
         await UpdatePendingOrderAsync(session, account, ct);
-        if (Snapshot.PendingOrder is { CanCancel: true })
-            throw new InvalidOperationException(L.T("An unpaid order must be paid or cancelled before a deposit."));
     }
 
     /// <summary>After an order completes: the purchase account (plan, balance) and the order list again.</summary>

@@ -107,12 +107,9 @@ public class AccountJobTests
     // OrderPagingTests puts them, and the account scope the sign-in sets; the sign-in itself can't
     // run here, as its disconnect restores the proxy through the registry): each job's reply
     // reaches what its sender reads back.
-    [Fact]
-    public async Task TheJobsLeaveWhatTheirSendersReadBack()
+    static ClientController SignedIn(PathPanel panel)
     {
-        var panel = new PathPanel();
-        using var http = new HttpClient(panel);
-        var client = new ManagedClient([new Uri("https://panel.example/")], Identity, new MemoryStore(), "scope", http);
+        var client = new ManagedClient([new Uri("https://panel.example/")], Identity, new MemoryStore(), "scope", new HttpClient(panel));
         var controller = new ClientController(Directory.CreateTempSubdirectory().FullName, new NoService(), deferConnectionInitialization: true);
         void Put(string field, object value) =>
             typeof(ClientController).GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.SetValue(controller, value);
@@ -120,9 +117,18 @@ public class AccountJobTests
         Put("backend", client);
         Put("accountSession", session);
         Put("CurrentAccountScope", ClientController.AccountScopeOf(session, "user@example.com"));
+        return controller;
+    }
+
+    static Task Run(ClientController controller, ClientRequest request) => controller.ExecuteAsync(request, default).WaitAsync(TimeSpan.FromSeconds(10));
+
+    [Fact]
+    public async Task TheJobsLeaveWhatTheirSendersReadBack()
+    {
+        var controller = SignedIn(new PathPanel());
         try
         {
-            Task Run(ClientRequest request) => controller.ExecuteAsync(request, default).WaitAsync(TimeSpan.FromSeconds(10));
+            Task Run(ClientRequest request) => AccountJobTests.Run(controller, request);
             await Run(new ClientRequest(ClientAction.UploadTicketImage) { ImageData = [1, 2, 3], MimeType = "image/jpeg" });
             Assert.Equal("https://img.wefans.org/a/b.jpg", controller.Snapshot.LastUploadedTicketImage);
             // The gift card's account reread shows the account, which now allows a new period.
@@ -151,6 +157,47 @@ public class AccountJobTests
         finally { await Task.Run(controller.DisposeAsync).WaitAsync(TimeSpan.FromSeconds(10)); }
     }
 
+    // The purchase window's order after a coupon was checked for another period of the same plan:
+    // the coupon is not taken for it, so the order is refused as holding an unchecked coupon, and
+    // a period the plan list doesn't know is refused too.
+    [Fact]
+    public async Task ACheckedCouponIsTakenOnlyForItsOwnPeriod()
+    {
+        var controller = SignedIn(new PathPanel());
+        try
+        {
+            await Run(controller, new ClientRequest(ClientAction.RedeemGiftCard) { Secret = "GIFT-1" });
+            await Run(controller, new ClientRequest(ClientAction.VerifyCoupon) { Id = "1", Text = "SAVE", SecondaryText = "month_price" });
+            Assert.Equal(("1", "month_price", "SAVE"), (controller.Snapshot.Coupon!.PlanId, controller.Snapshot.Coupon.Period, controller.Snapshot.Coupon.Code));
+            await Assert.ThrowsAsync<PanelRequestException>(() => Run(controller, new ClientRequest(ClientAction.CreateOrder) { Id = "1", Text = "quarter_price", SecondaryText = "SAVE" }));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Run(controller, new ClientRequest(ClientAction.CreateOrder) { Id = "1", Text = "weekly" }));
+            Assert.Null(controller.Snapshot.CreatedOrderId);
+            await Run(controller, new ClientRequest(ClientAction.CreateOrder) { Id = "1", Text = "month_price", SecondaryText = "SAVE" });
+            Assert.NotNull(controller.Snapshot.CreatedOrderId);
+        }
+        finally { await Task.Run(controller.DisposeAsync).WaitAsync(TimeSpan.FromSeconds(10)); }
+    }
+
+    // The deposit window beside an unpaid order: the load publishes the order, which the window
+    // offers to pay or cancel, and the deposit itself is refused while it stays unpaid.
+    [Fact]
+    public async Task ADepositLoadPublishesTheUnpaidOrderAndTheDepositWaitsForIt()
+    {
+        var panel = new PathPanel();
+        panel.Replies["/api_gw/user/order/fetch"] = """{"data":[{"trade_no":"T9","status":0}],"total":1}""";
+        var controller = SignedIn(panel);
+        try
+        {
+            await Run(controller, new ClientRequest(ClientAction.RedeemGiftCard) { Secret = "GIFT-1" });
+            await Run(controller, new ClientRequest(ClientAction.LoadDepositContext) { Id = controller.Snapshot.AutomationAccountIdentity });
+            Assert.Equal(("T9", true), (controller.Snapshot.PendingOrder!.Id, controller.Snapshot.PendingOrder.CanCancel));
+            var refused = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+                Run(controller, new ClientRequest(ClientAction.CreateDeposit) { Id = controller.Snapshot.DepositContext!.Id, Text = "12.50" }));
+            Assert.Contains("unpaid order", refused.Message);
+        }
+        finally { await Task.Run(controller.DisposeAsync).WaitAsync(TimeSpan.FromSeconds(10)); }
+    }
+
     // The window's plans section with no one signed in: the panel's plan, with the fields the
     // client reads (its id and name under hidden-string keys here), is listed at its period's price.
     [Fact]
@@ -171,9 +218,11 @@ public class AccountJobTests
 
     sealed class PathPanel : HttpMessageHandler
     {
+        internal readonly Dictionary<string, string> Replies = [];
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(request.RequestUri!.AbsolutePath switch
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(Replies.GetValueOrDefault(request.RequestUri!.AbsolutePath) ?? request.RequestUri!.AbsolutePath switch
             {
+                "/api_gw/user/coupon/check" => """{"data":{"name":"SAVE","type":1,"value":100}}""",
                 "/api_gw/passport/auth/refresh" => """{"data":{"access_token":"a2","refresh_token":"r2","expires_in":3600}}""",
                 "/api_gw/user/info" => """{"data":{"email":"user@example.com","transfer_enable":0,"allow_new_period":true}}""",
                 "/api_gw/user/getSubscribe" => """{"data":{"email":"user@example.com"}}""",
