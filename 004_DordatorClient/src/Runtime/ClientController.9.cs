@@ -193,7 +193,6 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             }
             await RunProfileRefreshBatchAsync(all ? null : id, all, false, cancellation.Token).ConfigureAwait(false);
         }
-        catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
         finally
         {
             lock (profileRefreshSync)
