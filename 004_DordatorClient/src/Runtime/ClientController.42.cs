@@ -60,14 +60,15 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             // A group without a "now" member gets an empty selection, so no node in it is marked
             // as selected.
             var selected = group["now"]?.GetValue<string>() ?? "";
-            var provider = group["_sindriaProvider"]?.GetValue<string>();
+            var kind = group["type"]?.GetValue<string>() ?? "";
             foreach (var member in members)
             {
                 var name = member?.GetValue<string>() ?? "";
                 // Helper entries of the configuration are kept out of the visible node list.
                 if (configurationHelpers.Contains(name)) continue;
-                list.Add(LatencyNode(name, pair.Key, selected, name == provider, inventory, pingStates)
-                    with { IsChained = chainedEntries.Contains(OfflineNodeInventory.TargetId(null, name)) });
+                list.Add(LatencyNode(name, pair.Key, kind, name == selected, inventory, pingStates)
+                    with { IsChained = chainedEntries.Contains(OfflineNodeInventory.TargetId(null, name)),
+                        CanSelect = NodeGroupPresentation.IsManual(kind) && OfflineNodeInventory.AllowedGroup(pair.Key) });
             }
         }
         var grouping = NodeGroupSnapshot.Create(inventory, activeConfiguration, configurationHelpers);

@@ -30,7 +30,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             : Snapshot.Nodes.Where(node => node.Group == group.Name).Select(node => (node, new GlobalNodePicker.Route(group, node.Name, null))).ToArray();
         // Taking two is enough to tell a unique name from a duplicate; any count other than one
         // rejects the request.
-        var matches = options.Where(option => option.Item1.Name == request.Text).Take(2).ToArray();
+        var matches = options.Where(option => option.Item1.Name == request.Id).Take(2).ToArray();
         if (matches.Length != 1 || !matches[0].Item1.CanSelect || !NodeGroupPresentation.IsManual(matches[0].Item1.Kind) || matches[0].Item2 is not { } route)
             throw new InvalidOperationException(T(NODE_NOT_AVAILABLE));
         var node = matches[0].Item1;

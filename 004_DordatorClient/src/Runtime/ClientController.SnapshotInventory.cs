@@ -79,8 +79,14 @@ public sealed partial class ClientController
         OfflineNodeInventory.Metadata? metadata = profile is not null && ReferenceEquals(inventoryProfile, profile)
             && inventorySettings == value.Settings ? inventoryMetadata : offline;
         bool loading = !testing && latencyRun is { IsCompleted: false };
+        // Without a connection the rows and groups are the inventory's, each manual group on the
+        // profile's saved choice; a connection publishes the core's own (RefreshNodesAsync).
+        OfflineNodeInventory.Result? rows = ownsConnection || profile is null || metadata is null ? null
+            : OfflineNodeInventory.Present(metadata, CurrentNodeSelections(profile, [.. metadata.Groups.Select(g => g.Item)]), false);
         return value with
         {
+            Nodes = rows?.Rows ?? value.Nodes,
+            NodeGrouping = rows?.Grouping ?? value.NodeGrouping,
             NodeInventoryTargets = metadata?.Targets ?? [],
             NodeInventoryProviders = metadata?.Providers ?? [],
             NodeInventoryRevision = metadata?.EffectiveRevision ?? "",

@@ -182,7 +182,7 @@ internal static class SchemaText
     internal const string ProviderProxies = "proxies";
     internal const string Name = "name";
     internal const string Type = "type";
-    internal const string All = "use";
+    internal const string All = "all";
     internal const string IncludeAll = "include-all";
     internal const string IncludeAllProxies = "include-all-proxies";
     internal const string IncludeAllProviders = "include-all-providers";

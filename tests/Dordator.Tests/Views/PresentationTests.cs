@@ -1,3 +1,5 @@
+using System.Text.Json.Nodes;
+using Dordator.Client.Runtime;
 using Dordator.Client.UI;
 
 namespace Dordator.Tests.Views;
@@ -22,6 +24,18 @@ public class PresentationTests
         Assert.Null(NodeGroupPresentation.Create(state with { TerminalTarget = "" }, "rule", "").Primary);
         Assert.Equal("n1", NodeGroupPresentation.CurrentSelection(state, "rule"));
         Assert.Equal(("n1", "Auto", false), NodeGroupPresentation.SelectedLeaf(global, state.Groups));
+    }
+
+    // The core's inventory as the controller's node refresh reads it (members under "all"), with
+    // the configuration that runs: its selector group comes with the members, in declared order.
+    [Fact]
+    public void ALiveInventoryGivesItsManualGroupWithItsMembers()
+    {
+        var inventory = JsonNode.Parse("""{"Proxy":{"type":"Selector","now":"b","all":["b","a"]},"a":{"type":"Http"},"b":{"type":"Http"}}""")!.AsObject();
+        var grouping = NodeGroupSnapshot.Create(inventory, """{"proxy-groups":[{"name":"Proxy","type":"select","proxies":["a","b"]}]}""", new HashSet<string>());
+        var group = Assert.Single(grouping.Groups);
+        Assert.Equal(("Proxy", "b", true), (group.Name, group.Selected, NodeGroupPresentation.IsManual(group.Kind)));
+        Assert.Equal(["a", "b"], group.Members);
     }
 
     [Fact]
