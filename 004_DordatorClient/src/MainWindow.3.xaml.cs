@@ -940,7 +940,8 @@ public partial class MainWindow : Window
         owner?.Hide();
         try
         {
-            await new WindowsMainProcess(service).Restart();
+            // A refused draft brings the window back, with the error shown.
+            if (!await new WindowsMainProcess(service).Restart()) { owner?.Show(); owner?.Activate(); }
         }
         finally
         {
@@ -980,7 +981,7 @@ public partial class MainWindow : Window
         }
 
         if (!model.Service.TryAssignMode(value)) return;
-        await new WindowsMainProcess(model.Service).Restart();
+        if (!await new WindowsMainProcess(model.Service).Restart()) return;
         quickStart.Dispose();
         Close();
     }
@@ -1040,7 +1041,7 @@ public partial class MainWindow : Window
         }
 
         if (!model.Service.TryAssignPorts(port, controllerPort)) return;
-        await new WindowsMainProcess(model.Service).Restart();
+        if (!await new WindowsMainProcess(model.Service).Restart()) return;
         quickStart.Dispose();
         Close();
     }

@@ -77,7 +77,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             if (SettingsChangePolicy.RequiresReconnect(runtimeImpact, next))
             {
                 targetProfile = new StoredProfile(
-                    "dordator-runtime-restart", "restart.yaml", "", null, false, null, DateTimeOffset.MinValue);
+                    "dordator-runtime-restart", "restart.yaml", BlankProfile.GuestContent(next), null, false, null, DateTimeOffset.MinValue);
                 liveSettings = next with { CustomRules = "", CustomProxyGroups = "" };
             }
         }

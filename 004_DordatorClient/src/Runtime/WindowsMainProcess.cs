@@ -16,10 +16,12 @@ public sealed class WindowsMainProcess(ServiceSettings service)
     /// <summary>
     /// Applies the draft, then shuts the program down (the callers close its window) and starts it
     /// again as it exits: App.OnExit has by then closed its automation pipe, the one-instance check.
+    /// A refused draft leaves the program running, its error shown; the result is then false.
     /// </summary>
     public async Task<bool> Restart()
     {
         bool applied = await service.ApplyAsync();
+        if (!applied) return false;
         var application = System.Windows.Application.Current;
         application.Exit += (_, _) => Process.Start(Environment.ProcessPath!)?.Dispose();
         application.Shutdown();

@@ -56,7 +56,7 @@ internal sealed class GeoResourcesViewModel : INotifyPropertyChanged, IDisposabl
 		ClientStateDisplay.Geo(model.State.GeoResourceStatus);
 	public string Warnings => invalid || closed ? "" :
 		string.Join(Environment.NewLine, display?.Warnings ?? []);
-	public IReadOnlyList<GeoResourceRow> Rows => Enum.GetValues<GeoResourceKind>().Select(kind =>
+	public IReadOnlyList<GeoResourceRow> Rows => Enum.GetValues<GeoResourceKind>().Distinct().Select(kind =>
 	{
 		var title = Title(kind);
 		GeoResourceSelection? selection = invalid || closed ? null : display?.Selections

@@ -8,9 +8,9 @@ namespace Dordator.Tests.Runtime;
 // The controller is built as the program builds it, over a directory of its own, except that the
 // service is absent (every call fails as a closed pipe would) and the connection lifecycle is
 // deferred, so disposal runs no disconnect (that restores the Windows per-user proxy setting).
-// What doesn't run here: storing a profile (DPAPI), saving settings (refused by
-// CoreConfigurationPolicy, whose key list is a hidden-string stand-in) and any account change
-// (ClearAccountDisplay closes the WPF support window).
+// What doesn't run here: storing a profile (DPAPI), saving settings that change the ports, listeners
+// or DNS (refused by CoreConfigurationPolicy, whose key list is a hidden-string stand-in) and any
+// account change (ClearAccountDisplay closes the WPF support window).
 public class ClientControllerTests
 {
     static readonly TimeSpan Bound = TimeSpan.FromSeconds(10);

@@ -1,14 +1,52 @@
 using System.Reflection;
 using Dordator.Client.Runtime;
 using Dordator.Client.UI;
+using Dordator.Client.ViewModels;
 using Dordator.Shared;
 
 namespace Dordator.Tests.Runtime;
 
-// The core picker's choice and the geo page's reset. Saving settings can't be tried here: every
-// ApplySettings is refused by the policy stand-in before the profile it would validate is chosen.
+// The core picker's choice, saving a general setting and the geo page. A setting that changes the
+// ports, listeners or DNS can't be saved here: the policy stand-in refuses the probe configuration.
 public class SettingsAndGeoSelectionTests
 {
+    static readonly TimeSpan Bound = TimeSpan.FromSeconds(10);
+
+    // Close to tray as the settings page sends it (MainWindow.SettingChanged); a new controller on
+    // the same folder reads it back at its start, which then restores the Windows proxy setting
+    // (the registry) and fails here, as does its stop.
+    [Fact]
+    public async Task ACloseToTrayChangeIsSavedAndReadBack()
+    {
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        var controller = new ClientController(directory, new NoService(), deferConnectionInitialization: true);
+        try
+        {
+            await controller.ExecuteAsync(new ClientRequest(ClientAction.ApplySettings)
+            {
+                Settings = controller.Snapshot.Settings with { CloseToTray = false },
+                ExpectedAutomationContext = AutomationContext.CaptureLocalSettings(controller.Snapshot)
+            }, default).WaitAsync(Bound);
+        }
+        finally { await Task.Run(controller.DisposeAsync).WaitAsync(Bound); }
+        var again = new ClientController(directory, new NoService(), deferConnectionInitialization: true);
+        await Record.ExceptionAsync(() => again.InitializeAsync().WaitAsync(Bound));
+        Assert.False(again.Snapshot.Settings.CloseToTray);
+        await Record.ExceptionAsync(() => Task.Run(again.DisposeAsync).WaitAsync(Bound));
+    }
+
+    // One row a resource, whatever other names the kinds have.
+    [Fact]
+    public async Task TheGeoWindowListsOneRowAResource()
+    {
+        var controller = new ClientController(Directory.CreateTempSubdirectory().FullName, new NoService(), deferConnectionInitialization: true);
+        try
+        {
+            var rows = new GeoResourcesViewModel(new MainViewModel(controller)).Rows;
+            Assert.Equal([GeoResourceKind.GeoIp, GeoResourceKind.GeoSite, GeoResourceKind.Asn], rows.Select(row => row.Kind));
+        }
+        finally { await Task.Run(controller.DisposeAsync).WaitAsync(Bound); }
+    }
 
     // The core picker installs before it selects; the bundled releases, which the service refuses
     // to install, need no install and start no process.
