@@ -64,6 +64,9 @@ public class ProfileNodePublishingTests
             await SelectAsync(controller, first);
             Assert.Equal(OfflineNodeInventory.EffectiveRevision(first, controller.Snapshot.Settings), controller.Snapshot.NodeInventoryRevision);
             Assert.Equal(["a", "b"], controller.Snapshot.NodeInventoryTargets.Select(t => t.Name));
+            // Without a connection the rows are the inventory's: its synthesized terminal group.
+            Assert.Equal(["DIRECT", "REJECT", "a", "b"], controller.Snapshot.Nodes.Select(n => n.Name));
+            Assert.Equal(Assert.Single(controller.Snapshot.NodeGrouping!.Groups).Name, controller.Snapshot.Nodes[2].Group);
             Assert.False(controller.Snapshot.HasHttpNodeSources);
             // Nothing of the profile selected before stays; whether it has HTTP node sources, which
             // the view needs before it offers a provider refresh, is the selected profile's.
