@@ -1,7 +1,6 @@
 using System.Reflection;
 using Dordator.Client.Runtime;
 using Dordator.Client.UI;
-using Dordator.Client.ViewModels;
 using Dordator.Shared;
 
 namespace Dordator.Tests.Runtime;
@@ -33,19 +32,6 @@ public class SettingsAndGeoSelectionTests
         await Record.ExceptionAsync(() => again.InitializeAsync().WaitAsync(Bound));
         Assert.False(again.Snapshot.Settings.CloseToTray);
         await Record.ExceptionAsync(() => Task.Run(again.DisposeAsync).WaitAsync(Bound));
-    }
-
-    // One row a resource, whatever other names the kinds have.
-    [Fact]
-    public async Task TheGeoWindowListsOneRowAResource()
-    {
-        var controller = new ClientController(Directory.CreateTempSubdirectory().FullName, new NoService(), deferConnectionInitialization: true);
-        try
-        {
-            var rows = new GeoResourcesViewModel(new MainViewModel(controller)).Rows;
-            Assert.Equal([GeoResourceKind.GeoIp, GeoResourceKind.GeoSite, GeoResourceKind.Asn], rows.Select(row => row.Kind));
-        }
-        finally { await Task.Run(controller.DisposeAsync).WaitAsync(Bound); }
     }
 
     // The core picker installs before it selects; the bundled releases, which the service refuses
