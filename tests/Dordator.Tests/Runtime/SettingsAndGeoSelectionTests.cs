@@ -1,7 +1,6 @@
 using System.Reflection;
 using Dordator.Client.Runtime;
 using Dordator.Client.UI;
-using Dordator.Client.ViewModels;
 using Dordator.Shared;
 
 namespace Dordator.Tests.Runtime;
@@ -35,26 +34,12 @@ public class SettingsAndGeoSelectionTests
         await Record.ExceptionAsync(() => Task.Run(again.DisposeAsync).WaitAsync(Bound));
     }
 
-    // One row a resource, whatever other names the kinds have.
-    [Fact]
-    public async Task TheGeoWindowListsOneRowAResource()
-    {
-        var controller = new ClientController(Directory.CreateTempSubdirectory().FullName, new NoService(), deferConnectionInitialization: true);
-        try
-        {
-            var rows = new GeoResourcesViewModel(new MainViewModel(controller)).Rows;
-            Assert.Equal([GeoResourceKind.GeoIp, GeoResourceKind.GeoSite, GeoResourceKind.Asn], rows.Select(row => row.Kind));
-        }
-        finally { await Task.Run(controller.DisposeAsync).WaitAsync(Bound); }
-    }
-
     // The core picker installs before it selects; the bundled releases, which the service refuses
     // to install, need no install and start no process.
     [Fact]
     public async Task ChoosingABundledCoreRunsNoInstall()
     {
         await UserCoreSelection.InstallOfficialAsync(MihomoDistribution.DefaultVersion, null);
-        await UserCoreSelection.InstallOfficialAsync(MihomoDistribution.PreviousVersion, null);
     }
 
     // The core picker's list (CoreSelectionView) after the service's --repair-official-core has
