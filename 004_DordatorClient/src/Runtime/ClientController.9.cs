@@ -193,6 +193,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             }
             await RunProfileRefreshBatchAsync(all ? null : id, all, false, cancellation.Token).ConfigureAwait(false);
         }
+        catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { }
         finally
         {
             lock (profileRefreshSync)
