@@ -383,7 +383,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
             CurrentAccountScope = AccountScopeOf(current, account.Email);
             ApplyAccountPresentation(account);
             UpdateProfiles();
-            await RefreshAccountCoreAsync(ct, null, backgroundLogin: true).ConfigureAwait(false);
+            await RefreshAccountCoreAsync(ct, account, backgroundLogin: true).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
