@@ -27,6 +27,8 @@ public sealed class App : Application
     private TrayWindow? tray;
     private TrayMenuController? trayMenu;
     private bool quitting;
+    // Set when the controller refused a quit, until a quit begins again.
+    private bool exitFailed;
     // The controller's disposal that a quit began, which OnExit awaits rather than disposing it twice.
     private Task? controllerDisposal;
     private WindowsScriptNotificationPlatform? notifications;
@@ -155,19 +157,21 @@ public sealed class App : Application
             AutomationStatus = () => AutomationEnabled ? L.T("Automation running") : L.T("Automation stopped"),
             OverrideAutomationEnabled = enabled => automationOverride = enabled
         };
-        // Closing hides the window to the tray when the client's settings say so, else it quits.
+        // Closing hides the window to the tray; unless the client's settings say so, it quits too,
+        // leaving the window to Shutdown, so that a refused quit still has it to show again.
         window.Closing += (_, args) =>
         {
-            if (quitting || controller?.Snapshot.Settings.CloseToTray != true) return;
+            if (quitting) return;
             args.Cancel = true;
             window.Hide();
+            if (controller?.Snapshot.Settings.CloseToTray != true) _ = QuitAsync();
         };
         window.Closed += (_, _) => { if (!quitting) _ = QuitAsync(); };
         MainWindow = window;
         window.Show();
         tray = new TrayWindow(ShowWindow, (_, _) => { });
         trayMenu = new TrayMenuController(window.ViewModel, Dispatcher,
-            () => new TrayApplicationState(window.AutomationReady, window.HasBlockingModal, quitting, false, false),
+            () => new TrayApplicationState(window.AutomationReady, window.HasBlockingModal, quitting, false, exitFailed),
             ShowWindow, window.CheckForUpdatesAsync, QuitAsync, tray.SetTooltip,
             message => AppDialog.Show(window, message, L.T("Dordator"), MessageBoxButton.OK, MessageBoxImage.Warning));
         tray.Start(trayMenu.Menu, false);
@@ -378,13 +382,16 @@ public sealed class App : Application
     {
         if (quitting) return;
         quitting = true;
+        exitFailed = false;
         // The controller refuses a quit whose disconnect failed, keeping what a later quit needs
-        // to retry: the refusal is shown and the program keeps running.
+        // to retry: the refusal is shown, the tray shows the failed exit and the program keeps running.
         try { await (controllerDisposal = controller?.DisposeAsync() ?? Task.CompletedTask); }
         catch (Exception error)
         {
             controllerDisposal = null;
             quitting = false;
+            exitFailed = true;
+            trayMenu?.RefreshAvailability();
             AppDialog.Show(window, error.Message, L.T("Dordator"), MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
@@ -412,7 +419,7 @@ public sealed class App : Application
     private async Task DisposeRuntimeAsync()
     {
         if (pipe is not null) await pipe.DisposeAsync();
-        if (controller is not null) await (controllerDisposal ?? controller.DisposeAsync());
-        if (notifications is not null) await notifications.DisposeAsync();
+        try { if (controller is not null) await (controllerDisposal ?? controller.DisposeAsync()); }
+        finally { if (notifications is not null) await notifications.DisposeAsync(); }
     }
 }
