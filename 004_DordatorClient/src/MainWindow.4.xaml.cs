@@ -340,7 +340,9 @@ public partial class MainWindow : Window
         SystemProxyRetryButton.Click += RetrySystemProxy_Click;
         SystemProxyIssueBanner.Child = Stack(BoundText(nameof(MainViewModel.SystemProxyIssueText)), SystemProxyRetryButton);
         ShowWhile(SystemProxyIssueBanner, nameof(MainViewModel.HasSystemProxyIssue));
-        var banners = Stack(proxyErrorBanner, accountNodesBanner, DnsListenerIssueBanner, SystemProxyIssueBanner);
+        var banners = Stack(accountNodesBanner, DnsListenerIssueBanner, SystemProxyIssueBanner);
+        // The controller's notice, while it has text.
+        var noticeText = BoundText(nameof(MainViewModel.StartupNoticeText));
 
         // Home
         CheckInButton.Content = L.T("Check in");
@@ -756,11 +758,13 @@ public partial class MainWindow : Window
         {
             proxyErrorBanner.Visibility = model.HasError || model.HasMessage ? Visibility.Visible : Visibility.Collapsed;
             messageText.GetBindingExpression(TextBlock.TextProperty)?.UpdateTarget();
+            noticeText.Visibility = string.IsNullOrWhiteSpace(model.StartupNoticeText) ? Visibility.Collapsed : Visibility.Visible;
         }
         model.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName is null or nameof(MainViewModel.SelectedPage)) SynchronizePages();
-            if (e.PropertyName is null or nameof(MainViewModel.HasError) or nameof(MainViewModel.HasMessage)) SynchronizeNotice();
+            if (e.PropertyName is null or nameof(MainViewModel.HasError) or nameof(MainViewModel.HasMessage)
+                or nameof(MainViewModel.StartupNoticeText)) SynchronizeNotice();
         };
         SynchronizePages();
         SynchronizeNotice();
@@ -797,6 +801,10 @@ public partial class MainWindow : Window
         WorkspaceContent.SetBinding(VisibilityProperty, new Binding(nameof(MainViewModel.ShowWorkspace)) { Converter = new BooleanToVisibilityConverter() });
 
         Fill(WindowRoot, WorkspaceContent, StartupRoot, SuccessBurst);
-        Content = WindowRoot;
+        // The notice banner and the controller's notice sit above the startup screen and the
+        // workspace alike.
+        var notices = Stack(proxyErrorBanner, noticeText);
+        DockPanel.SetDock(notices, Dock.Top);
+        Content = Fill(new DockPanel(), notices, WindowRoot);
     }
 }

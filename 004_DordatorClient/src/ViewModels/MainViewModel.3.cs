@@ -104,7 +104,12 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         }
         catch (Exception ex)
         {
-            if (generation == foregroundGeneration && !disposed) Error = ex.Message;
+            if (generation == foregroundGeneration && !disposed)
+            {
+                Error = ex.Message;
+                // A connect that fails with TUN on offers the ordinary proxy once.
+                offerOrdinaryProxy = request.Action == ClientAction.Connect && State.Settings.TunEnabled;
+            }
             return false;
         }
         finally
@@ -178,6 +183,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         localizedMessage = (source, suffix);
         message = null;
         Error = null;
+        Notify(nameof(HasMessage));
+        Notify(nameof(MessageGlyph));
         Notify(nameof(StartupNoticeText));
         Notify(nameof(SubscriptionUsageText));
     }
