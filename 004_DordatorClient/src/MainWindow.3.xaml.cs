@@ -981,7 +981,13 @@ public partial class MainWindow : Window
         }
 
         if (!model.Service.TryAssignMode(value)) return;
-        if (!await new WindowsMainProcess(model.Service).Restart()) return;
+        if (!await new WindowsMainProcess(model.Service).Restart())
+        {
+            // A refused change is rolled back to the applied mode, as on cancel.
+            model.Service.Mode = model.Service.AppliedMode;
+            ModeSetting.SelectedValue = model.Service.AppliedMode;
+            return;
+        }
         quickStart.Dispose();
         Close();
     }
