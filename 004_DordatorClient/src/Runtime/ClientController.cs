@@ -158,7 +158,7 @@ Windows 账户服务尚未配置，可先使用游客模式导入配置。
     private long nodeDetectionIntent;
     private Dictionary<string, string>? nodeSelections;
     private bool nodeSelectionsLoaded;
-    private Dictionary<string, long>? nodeSelectionTickets;
+    private Dictionary<string, long> nodeSelectionTickets = [];
     private long nodeSelectionSequence;
     private Dictionary<string, OfflineNodeInventory.Metadata> nodeInventoryCache = [];
     private StoredProfile? inventoryProfile;
