@@ -141,8 +141,11 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             foreach (var ticket in selections)
             {
                 var outcome = ProfileRefreshOutcome.Cancelled;
+                // A profile's own cancel ends that profile as Cancelled and the batch goes on; the
+                // batch's cancel leaves the loop.
                 if (!ticket.Cancellation.IsCancellationRequested)
-                    outcome = await RefreshProfileSnapshotAsync(ticket.Profile, automatic, ticket.Cancellation.Token);
+                    try { outcome = await RefreshProfileSnapshotAsync(ticket.Profile, automatic, ticket.Cancellation.Token); }
+                    catch (OperationCanceledException) when (ticket.Cancellation.IsCancellationRequested && !batchCancellation.IsCancellationRequested) { }
                 // The refresh itself runs outside the operation gate; the gate is retaken per
                 // profile only to publish its result, and CancellationToken.None ensures the
                 // result and the RefreshingProfileIds entry are always removed even after

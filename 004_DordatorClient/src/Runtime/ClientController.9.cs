@@ -139,13 +139,15 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             // would arrive after this bounded cancellation pass.
             if (profileId is null) profileRefreshBatchCancellation?.Cancel();
             else if (profileRefreshBatchCancellation is not null) cancelledQueuedProfiles.Add(profileId);
-            foreach (var entry in profileRefreshCancellations)
-                if (profileId is null || entry.Key == profileId) entry.Value.Cancel();
             // These immediate, non-generator HTTP operations hold the
             // authentication mutex. Cancelling an already running exact target
             // releases it and lets a queued replacement proceed without
             // detaching the still-consumed old operation.
             foreach (var entry in manualProfileRefreshCancellations)
+                if (profileId is null || entry.Key == profileId) entry.Value.Cancel();
+            // After the request's own cancel, so a single refresh ends as its cancelled request
+            // rather than as a Cancelled profile.
+            foreach (var entry in profileRefreshCancellations)
                 if (profileId is null || entry.Key == profileId) entry.Value.Cancel();
         }
     }

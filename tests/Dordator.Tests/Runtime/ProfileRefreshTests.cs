@@ -21,13 +21,13 @@ public class ProfileRefreshTests
     static ClientController Loaded(List<(Uri, SubscriptionDownloadOptions)> fetched, string download)
         => Loaded((address, options, _) => { fetched.Add((address, options)); return Task.FromResult(download); });
 
-    static ClientController Loaded(Func<Uri, SubscriptionDownloadOptions, CancellationToken, Task<string>> fetch)
+    static ClientController Loaded(Func<Uri, SubscriptionDownloadOptions, CancellationToken, Task<string>> fetch, params List<StoredProfile> stored)
     {
         var directory = Directory.CreateTempSubdirectory().FullName;
         var controller = new ClientController(directory, new NoService(), new SystemProxyManager(directory),
             subscriptionFetcher: (address, options, _, ct) => fetch(address, options, ct),
             deferConnectionInitialization: true);
-        foreach (var (name, value) in new (string, object)[] { ("profiles", new List<StoredProfile> { Subscription, Local }), ("loaded", true) })
+        foreach (var (name, value) in new (string, object)[] { ("profiles", stored.Count > 0 ? stored : [Subscription, Local]), ("loaded", true) })
             typeof(ClientController).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(controller, value);
         return controller;
     }
@@ -127,6 +127,33 @@ public class ProfileRefreshTests
             Assert.True(fetch.IsCancellationRequested);
             Assert.Empty(controller.Snapshot.ProfileRefreshResults);
             Assert.Empty(controller.Snapshot.RefreshingProfileIds);
+        }
+        finally { await Task.Run(controller.DisposeAsync).WaitAsync(Bound); }
+    }
+
+    // The card's cancel of the profile being fetched in an "Update all" of three.
+    [Fact]
+    public async Task CancellingOneProfileOfUpdateAllLeavesItCancelledAndFetchesTheOthers()
+    {
+        var profiles = Enumerable.Range(0, 3).Select(n => Subscription with { Id = Guid.NewGuid().ToString("N"), SourceUrl = $"{Address}?{n}" }).ToList();
+        var fetching = new TaskCompletionSource();
+        var requests = new int[3];
+        var controller = Loaded(async (address, _, ct) =>
+        {
+            var n = address.Query[^1] - '0';
+            requests[n]++;
+            if (n == 0) { fetching.SetResult(); await Task.Delay(Timeout.Infinite, ct); }
+            return Yaml;
+        }, profiles);
+        try
+        {
+            var update = RunAsync(controller, new ClientRequest(ClientAction.UpdateAllProfiles));
+            await fetching.Task.WaitAsync(Bound);
+            await RunAsync(controller, new ClientRequest(ClientAction.CancelProfileRefresh) { Id = profiles[0].Id });
+            await update;
+            Assert.Equal([1, 1, 1], requests);
+            Assert.Equal([ProfileRefreshOutcome.Cancelled, ProfileRefreshOutcome.Unchanged, ProfileRefreshOutcome.Unchanged],
+                profiles.Select(p => controller.Snapshot.ProfileRefreshResults.Single(r => r.ProfileId == p.Id).Outcome));
         }
         finally { await Task.Run(controller.DisposeAsync).WaitAsync(Bound); }
     }
