@@ -374,11 +374,19 @@ internal sealed class NodeDetectionRunner : INodeDetectionRunner, IAsyncDisposab
         // Entries are collected once and checked before any delete, so deletion acts only on the
         // already-validated set.
         var entries = new DirectoryInfo(path).EnumerateFileSystemInfos().ToArray();
+        // The store's staging directory is checked on its own below, so it is set aside first; a
+        // reparse point of that name stays among the entries and fails the check.
+        var staging = entries.OfType<DirectoryInfo>().FirstOrDefault(e => e.Name == ".node-detection" && (e.Attributes & FileAttributes.ReparsePoint) == 0);
+        entries = entries.Where(e => e != staging).ToArray();
         // At most the input snapshot file and the downloads directory may exist; an unexpected
         // name, the wrong entry type or a reparse point fails cleanup and leaves the tree in
         // place.
         if (entries.Length > 2 || entries.Any(e => (e.Attributes & FileAttributes.ReparsePoint) != 0
             || (e.Name != NodeDetectionFiles.Input || e is not FileInfo) && (e.Name != "info-downloads" || e is not DirectoryInfo))) throw CleanupFailure();
+        // The staging directory holds at most the staged map file.
+        var staged = staging?.EnumerateFileSystemInfos().Take(2).ToArray() ?? [];
+        if (staged.Length > 1 || staged.Any(e => e is not FileInfo || (e.Attributes & FileAttributes.ReparsePoint) != 0
+            || e.Name != "required-js.json")) throw CleanupFailure();
         var downloads = Path.Combine(path, "info-downloads");
         var files = Array.Empty<FileInfo>();
         if (Directory.Exists(downloads))
@@ -394,7 +402,8 @@ internal sealed class NodeDetectionRunner : INodeDetectionRunner, IAsyncDisposab
         }
         // Files are deleted before their directories because Directory.Delete without recursion
         // needs an empty directory, so no unvalidated child can be removed implicitly.
-        foreach (var file in files) file.Delete();
+        foreach (var file in files.Concat(staged.Cast<FileInfo>())) file.Delete();
+        staging?.Delete();
         if (Directory.Exists(downloads))
             // Empty means no child survived above; reserved child types were checked first.
             Directory.Delete(downloads);
