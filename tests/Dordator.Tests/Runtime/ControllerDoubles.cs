@@ -13,7 +13,7 @@ internal sealed class NoService : IConnectionService
     public Task<ServiceReply> ActivateTunAsync(ServiceReply reply, CancellationToken ct) => throw new IOException("no service");
 }
 
-// A credential store that keeps one device and no session, for a panel client put in place by a test.
+// A credential store that keeps one device and no session, for a panel client a test builds.
 internal sealed class MemoryStore : ICredentialStore
 {
     readonly DeviceIdentity device = DeviceIdentity.Create();

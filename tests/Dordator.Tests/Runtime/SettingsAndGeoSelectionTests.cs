@@ -1,12 +1,13 @@
-using System.Reflection;
 using Dordator.Client.Runtime;
 using Dordator.Client.UI;
 using Dordator.Shared;
 
 namespace Dordator.Tests.Runtime;
 
-// The core picker's choice, saving a general setting and the geo page. A setting that changes the
-// ports, listeners or DNS can't be saved here: the policy stand-in refuses the probe configuration.
+// The core picker's choice and saving a general setting. A setting that changes the ports,
+// listeners or DNS can't be saved here: the policy stand-in refuses the probe configuration. The
+// geo page's changes need a loaded client, which the startup load can't make here (see README,
+// Tests on Linux).
 public class SettingsAndGeoSelectionTests
 {
     static readonly TimeSpan Bound = TimeSpan.FromSeconds(10);
@@ -51,28 +52,5 @@ public class SettingsAndGeoSelectionTests
         var generation = Directory.CreateDirectory(Path.Combine(InstallationLayout.DesktopManagedNativeDirectory, "mihomo-installations", version));
         try { Assert.Contains(version, UserCoreSelection.Available()); }
         finally { generation.Delete(true); }
-    }
-
-    // The geo page's reset (GeoResourcesViewModel builds its requests from the snapshot) on a
-    // loaded client with no profile selected: the change is committed and reported as made.
-    [Fact]
-    public async Task GeoResetWithNoProfileSelectedReportsSuccess()
-    {
-        var controller = new ClientController(Directory.CreateTempSubdirectory().FullName, new NoService(), deferConnectionInitialization: true);
-        typeof(ClientController).GetField("loaded", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(controller, true);
-        try
-        {
-            Task Run(ClientRequest request) => controller.ExecuteAsync(request with
-            {
-                Id = controller.Snapshot.ProfileId, ExpectedAccountIdentity = controller.Snapshot.AutomationAccountIdentity,
-                ExpectedProfileRevision = "", Settings = controller.Snapshot.Settings
-            }, default).WaitAsync(TimeSpan.FromSeconds(10));
-            await Run(new ClientRequest(ClientAction.LoadGeoResources));
-            var before = controller.Snapshot.GeoResources!.Revision;
-            await Run(new ClientRequest(ClientAction.ResetGeoResources) { ExpectedGeoRevision = before });
-            Assert.Equal("The geo resources were updated.", controller.Snapshot.GeoResourceStatus);
-            Assert.NotEqual(before, controller.Snapshot.GeoResources!.Revision);
-        }
-        finally { await Task.Run(controller.DisposeAsync).WaitAsync(TimeSpan.FromSeconds(10)); }
     }
 }
