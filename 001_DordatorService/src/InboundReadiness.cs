@@ -88,11 +88,11 @@ internal static class InboundReadiness
             {
                 if (exited()) throw new InvalidOperationException(Messages.ClassExexereadysu());
                 IReadOnlyList<Endpoint> actual = Read(processId);
-                if (!mixedConnectionVerified && required.Any(e => e.Port == mixedPort && actual.Any(a => Matches(e, a))))
+                if (!mixedConnectionVerified && !required.Any(e => e.Port == mixedPort) && expected.Any(e => e.Port == mixedPort && actual.Any(a => Matches(e, a))))
                 {
                     // If the process holds the mixed port over UDP only, that UDP entry is dropped
                     // from the required set, so no handshake is attempted.
-                    if (!actual.Any(e => e.Port == mixedPort && !e.Udp)) required.Remove(required.First(e => e.Port == mixedPort && e.Udp));
+                    if (!actual.Any(e => e.Port == mixedPort && !e.Udp)) required.RemoveWhere(e => e.Port == mixedPort && e.Udp);
                     else if (mixedProbe is null)
                     {
                         // Without permission to probe, an open mixed TCP port is reported as a
