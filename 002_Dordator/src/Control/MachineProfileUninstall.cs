@@ -318,10 +318,7 @@ internal static class MachineProfileUninstall
             using IDisposable? redirect = PinRedirectedLocal(user, sid, directory, defaultLocal, out local);
 
             string classesName = liveName + WellKnownIdentifiers.ProfileHiveClassesSuffix;
-            string classesFile = Path.Combine(
-                WellKnownProfileNames.AppData,
-                WellKnownProfileNames.LocalApplicationData,
-                WellKnownProfileNames.UsrClassDataFileName);
+            string classesFile = WellKnownProfileNames.UsrClassDataFileName;
             ProfileHive? classes = null;
             bool removed = TryClean("Load the profile classes", () =>
                 classes = ProfileHive.ForUser(classesName, Path.Combine(local, classesFile))
