@@ -122,7 +122,7 @@ sealed class ProfileHive : IDisposable
         // before throwing.
         if (rc != 0)
         {
-            using var again = users.OpenSubKey(name);
+            var again = users.OpenSubKey(name);
             if (again != null) return new ProfileHive(again, name, false, StringTable.GetString339());
             throw new Win32Exception(rc, StringTable.GetString343());
         }
