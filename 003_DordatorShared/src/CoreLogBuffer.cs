@@ -31,7 +31,7 @@ public static class CoreLogPrivacy
         "(w/\\s*)?(w/exclude-remarks|w/expire|w/emoji|w/include-remarks|w/include|w/remained-days|w/sign|w/url)(\\s*w/\\s*)?([^\\s]+)",
         "(--(?:hash|k|password|passwd|secret|token|api-key|node-order|nodeorder|subscribe-url|node-infos|global-infos|xplatform-config)\\s+)(?![-])[^\\s]+",
         "(/sub\\?(?!target)[^?]*[&?]url=)[^&\\s]+"
-    }.Select(pattern => new Regex(pattern, RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(50))).ToArray();
+    }.Select(pattern => new Regex(pattern, RegexOptions.CultureInvariant | RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(50))).ToArray();
 
     /// <summary>
     /// Recognizes producer vocabulary outside localized service text.

@@ -24,6 +24,7 @@ public class CoreLogBufferTests
     [Theory]
     [InlineData("authorization: bearer abc.def", "authorization: bearer " + Removed)]
     [InlineData("authorization: basic xyz", "authorization: " + Removed + " xyz")]
+    [InlineData("Authorization: Bearer abc.def", "Authorization: Bearer " + Removed)]
     [InlineData("dial https://user:pw@example.com", "dial https://user:" + Removed + "example.com")]
     [InlineData("GET /api/v1/users?x=1", "GET /api/" + Removed + "?x=1")]
     [InlineData("get ?a=1&x-authorization-id=k&b=2", "get ?a=1&x-authorization-id=" + Removed + "&b=2")]
