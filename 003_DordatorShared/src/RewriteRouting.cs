@@ -29,9 +29,10 @@ public static class RewriteRouting
             new[] { port, controllerPort, endpointPort }.Concat(CoreConfigurationPolicy.AdditionalInboundPorts(config))
                 .Any(p => p == route.Port || p == route.UpstreamPort))
             throw new InvalidDataException("Rewrite port conflicts with an Agent-owned port");
-        // Only a string value other than "udp" is refused here; a boolean allow-lan does not read
-        // as a string.
-        if (config["allow-lan"]?.GetValue<string>() is string bind && bind != "udp")
+        // A boolean allow-lan that is true is refused, as is a string value other than "udp".
+        if (config["allow-lan"] is JsonValue lan &&
+            ((lan.TryGetValue<bool>(out var allowLan) && allowLan) ||
+             (lan.TryGetValue<string>(out var bind) && bind != "udp")))
             throw new InvalidDataException("Rewrite requires loopback-only Mihomo");
         if (route.Hostnames == null || route.Hostnames.Count > 256 ||
             (route.Hostnames.Count == 0 && !route.RoutePlainHttp))
@@ -72,17 +73,17 @@ public static class RewriteRouting
         if (route.Hostnames.Count == 0 && route.RoutePlainHttp) hostRules.Add($"MATCH,{ProxyName}");
 
         var proxies = config["rules"] as JsonArray ?? new JsonArray("MATCH,DIRECT");
-        var duplicatedProxies = config["proxy-providers"] as JsonObject ?? new JsonObject();
-        config["proxy-providers"] = duplicatedProxies;
+        var duplicatedProxies = config["sub-rules"] as JsonObject ?? new JsonObject();
+        config["sub-rules"] = duplicatedProxies;
         duplicatedProxies[RuleName] = proxies.DeepClone();
         // Host rules come first so they win over the profile's own rules, which follow unchanged.
         foreach (var proxy in proxies) hostRules.Add(proxy?.DeepClone());
         config["rules"] = hostRules;
         var listeners = config["listeners"] as JsonArray ?? [];
-        listeners.Add(new JsonObject { ["name"] = ProxyName, ["type"] = "mixed", ["listen"] = "127.0.0.1", ["port"] = route.Port });
+        listeners.Add(new JsonObject { ["name"] = ListenerName, ["type"] = "mixed", ["listen"] = "127.0.0.1", ["port"] = route.UpstreamPort, ["users"] = new JsonArray(), ["rule"] = RuleName });
         config["listeners"] = listeners;
         var proxies2 = config["proxies"] as JsonArray ?? [];
-        proxies2.Add(new JsonObject { ["name"] = ListenerName, ["type"] = "mixed", ["listen"] = "127.0.0.1", ["port"] = route.UpstreamPort, ["users"] = new JsonArray(), ["udp"] = RuleName });
+        proxies2.Add(new JsonObject { ["name"] = ProxyName, ["type"] = "http", ["server"] = "127.0.0.1", ["port"] = route.Port });
         config["proxies"] = proxies2;
         var sniffer = config["sniffer"] as JsonObject ?? [];
         sniffer["enable"] = true; sniffer["override-destination"] = true;

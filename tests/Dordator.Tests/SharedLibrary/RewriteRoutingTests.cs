@@ -15,8 +15,13 @@ public class RewriteRoutingTests
         RewriteRouting.Apply(config, new RewriteRoute(9001, 9002, ["*.Example.com", "a?.x*", "Host.example.org."], false), 9090);
         Assert.Equal(new JsonArray($"DOMAIN-SUFFIX,example.com,{P}", $"DOMAIN-REGEX,^a.\\.x.*$,{P}", $"DOMAIN,host.example.org,{P}", "MATCH,DIRECT"),
             config["rules"], JsonNode.DeepEquals);
-        Assert.Equal(9001, config["listeners"]![0]!["port"]!.GetValue<int>());
-        Assert.Equal(9002, config["proxies"]![0]!["port"]!.GetValue<int>());
+        // The rewrite engine listens on the route's port and sends on to the upstream listener,
+        // whose sub-rules are the profile's own rules.
+        Assert.Equal(9002, config["listeners"]![0]!["port"]!.GetValue<int>());
+        Assert.Equal(RewriteRouting.RuleName, config["listeners"]![0]!["rule"]!.GetValue<string>());
+        Assert.Equal(new JsonArray("MATCH,DIRECT"), config["sub-rules"]![RewriteRouting.RuleName], JsonNode.DeepEquals);
+        Assert.Equal(P, config["proxies"]![0]!["name"]!.GetValue<string>());
+        Assert.Equal(9001, config["proxies"]![0]!["port"]!.GetValue<int>());
         Assert.Equal("{\"HTTP\":{\"ports\":[8080]},\"TLS\":{\"ports\":[8443]}}",
             config["sniffer"]!["sniff"]!.ToJsonString());
         Assert.True(config["sniffer"]!["enable"]!.GetValue<bool>());
@@ -33,6 +38,14 @@ public class RewriteRoutingTests
         Assert.Equal("{\"ports\":[443]}", config["sniffer"]!["sniff"]!["TLS"]!.ToJsonString());
     }
 
+    [Fact]
+    public void ABooleanAllowLanThatIsOffIsAccepted()
+    {
+        var config = J("{\"allow-lan\":false}");
+        RewriteRouting.Apply(config, new RewriteRoute(9001, 9002, ["x"], false), 9090);
+        Assert.Equal(new JsonArray($"DOMAIN,x,{P}", "MATCH,DIRECT"), config["rules"], JsonNode.DeepEquals);
+    }
+
     // The extra inbounds are read by CoreConfigurationPolicy, whose hidden key names stand in as
     // "bd" (listeners) and "bb" (port).
     [Theory]
@@ -43,6 +56,7 @@ public class RewriteRoutingTests
     [InlineData("{\"profile\":{\"listen\":\"127.0.0.1:9001\"}}", 9001, 9002, "x", "Rewrite port conflicts with an Agent-owned port")]
     [InlineData("{\"bd\":[{\"bb\":\"9000-9002\"}]}", 9001, 9003, "x", "Rewrite port conflicts with an Agent-owned port")]
     [InlineData("{\"allow-lan\":\"0.0.0.0\"}", 9001, 9002, "x", "Rewrite requires loopback-only Mihomo")]
+    [InlineData("{\"allow-lan\":true}", 9001, 9002, "x", "Rewrite requires loopback-only Mihomo")]
     [InlineData("{}", 9001, 9002, null, "Rewrite Host route is malformed")]
     [InlineData("{\"rules\":[\"MATCH,__RELAYDESK_REWRITE__\"]}", 9001, 9002, "x", "Profile already contains a management name")]
     [InlineData("{}", 9001, 9002, "a/b", "Rewrite Host contains unsupported characters")]
