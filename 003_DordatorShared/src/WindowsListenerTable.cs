@@ -171,6 +171,7 @@ public static class WindowsListenerTable
 
     private static bool IsLoopback(IPAddress address) =>
         address.Equals(IPAddress.Loopback) ||
+        address.Equals(IPAddress.IPv6Loopback) ||
         (address.IsIPv4MappedToIPv6 && address.MapToIPv4().Equals(IPAddress.Loopback));
 
     private enum MIB_TCP_STATE : uint { LISTEN = 2 }
