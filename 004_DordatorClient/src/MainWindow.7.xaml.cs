@@ -116,7 +116,7 @@ public partial class MainWindow : Window
             if (saveInbound && model.CanSaveInboundSettings) await model.SaveInboundSettingsAsync();
             if (saveGeo && model.CanSaveGeoSources) await model.EditGeoSourcesAsync(false);
         }
-        finally { savingInlineSettings = false; if (textSavePending) { settingsSaveTimer.Interval = TimeSpan.FromMilliseconds(650); settingsSaveTimer.Start(); } }
+        finally { savingInlineSettings = false; if (textSavePending || inboundSavePending || geoSavePending) { settingsSaveTimer.Interval = TimeSpan.FromMilliseconds(650); settingsSaveTimer.Start(); } }
     }
     private async Task EnsureRoutingEditorAsync()
     {
