@@ -122,7 +122,11 @@ public sealed partial class ClientController : Dordator.Client.UI.IClientControl
             await ConnectAsync(ct, managedYaml, selected, selectionSequence,
                 warningDetails);
             if (committed)
-                await repository.SaveAsync(profiles, ct, audit);
+            {
+                var updatedProfiles = new List<StoredProfile>(profiles);
+                updatedProfiles[updatedProfiles.IndexOf(previousManaged!)] = savedProfile;
+                await repository.SaveAsync(updatedProfiles, ct, audit);
+            }
             return Dordator.Client.UI.ProfileRefreshOutcome.Updated;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested
