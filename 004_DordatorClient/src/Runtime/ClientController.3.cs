@@ -431,9 +431,9 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 if(!ownsConnection)PushOrderLoadFailure();
                 return;
             }
-            // The first record index of the page, e.g. page 3 of 20 starts at 41; an empty result
-            // keeps the requested page.
-            var resultCurrent=apiCurrent*size-size+1;if(page.Total==0)resultCurrent=current;
+            // The first record index of the page loaded, which may have been clamped, e.g. page 3
+            // of 20 starts at 41; an empty result keeps the requested page.
+            var resultCurrent=page.Current*size-size+1;if(page.Total==0)resultCurrent=current;
             // Results are dropped when the load is stale, the user signed out, or the subscription
             // is blocked.
             if(!LoadingCurrent(generation,detailToken)||CurrentAccountScope==null||workspaceSubscription?.Id!=null&&ManagedWorkspaceBlockReason()!=null)return;
