@@ -31,13 +31,13 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         {
             try
             {
-                // A false result from RetryRecoveredClose is recorded but the stop is reported as
-                // succeeded, since the earlier recovery port was closed by this path.
+                // A false result from RetryRecoveredClose is recorded and, unless disposing, the
+                // restore error goes back to the caller, since the earlier recovery port is not closed.
                 if (!await Task.Run(
                         () => proxy.RetryRecoveredClose(pending)))
                 {
                     RecordOperationFailure(restore);
-                    return null;
+                    return disposing ? null : restore;
                 }
             }
             catch (Exception exception) when (SystemProxyManager.IsRecoveryFailure(exception))
