@@ -93,11 +93,12 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
 
     private async Task ApplyExplicitNodeSelectionAsync(StoredProfile profile, string? previous, string? current, string[] affectedGroups, CancellationToken ct)
     {
-        if (previous.Length == 0 || previous == current || affectedGroups.Length == 0) return;
+        if (string.IsNullOrEmpty(previous) || previous == current || affectedGroups.Length == 0) return;
         // Edits go to a copy and are published only after every group has been processed.
         var selections = new Dictionary<string, string>(nodeSelections, StringComparer.Ordinal);
         var globalKey = GlobalPinKey(profile);
         var pin = GlobalNodeSelection.Pin.Decode(selections.GetValueOrDefault(globalKey));
+        var pinFollowed = false;
         // The pin is followed only when its last hop and target both still refer to the previous
         // node.
         if (pin?.Path is { Length: > 0 } committedPath && committedPath[^1] == previous
@@ -107,12 +108,13 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             if (current is null) { selections.Remove(key); selections.Remove(globalKey); }
             else { selections[key] = current; selections[globalKey] = JsonSerializer.Serialize(new GlobalNodeSelection.Pin([.. committedPath.SkipLast(1), current], OfflineNodeInventory.TargetId(null, current))); }
             AcceptNodeSelection(key);
+            pinFollowed = true;
         }
         foreach (var group in affectedGroups)
         {
             // This group was already updated through the pin above, so it is not overwritten with
             // the plain value.
-            if (group == L.LiteralTranslatedUtf8Text("RkxB") && pin is not null) continue;
+            if (group == L.LiteralTranslatedUtf8Text("RkxB") && pinFollowed) continue;
             var key = SelectionKey(profile, group);
             // Only groups that pointed at the previous node are moved; other choices are kept.
             if (selections.GetValueOrDefault(key) != previous) continue;
