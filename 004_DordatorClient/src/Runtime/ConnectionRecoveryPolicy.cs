@@ -18,7 +18,7 @@ internal sealed record PhysicalNetworkSnapshot(bool Available, string Identity)
         // lowest metric, with ties broken by identity, so the same set always gives the same
         // identity string.
         PhysicalNetworkCandidate[] selected = candidates
-            .Where(x => !x.Name.Equals(ConnectionRecoveryRules.VirtualAdapterPrefix, StringComparison.OrdinalIgnoreCase) &&
+            .Where(x => !x.Name.StartsWith(ConnectionRecoveryRules.VirtualAdapterPrefix, StringComparison.OrdinalIgnoreCase) &&
                 !x.Type.Equals(System.Net.NetworkInformation.NetworkInterfaceType.Loopback))
             .GroupBy(x => x.Family)
             .OrderBy(x => x.Key)

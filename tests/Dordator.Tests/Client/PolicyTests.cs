@@ -158,6 +158,17 @@ public class PolicyTests
             Assert.Throws<InvalidDataException>(() => ScriptNotificationActivation.Parse(text));
     }
 
+    [Fact]
+    public void PhysicalNetworkLeavesOutTheCoresAdaptersAndLoopback()
+    {
+        static PhysicalNetworkCandidate Adapter(string identity, string name, ulong metric, System.Net.NetworkInformation.NetworkInterfaceType type =
+            System.Net.NetworkInformation.NetworkInterfaceType.Ethernet) => new(2, identity, name, type, metric, "192.168.1.1", "192.168.1.5");
+        var network = PhysicalNetworkSnapshot.Create([Adapter("tun", "Meta 2", 0), Adapter("lo", "Loopback", 0,
+            System.Net.NetworkInformation.NetworkInterfaceType.Loopback), Adapter("eth", "Ethernet", 25)]);
+        Assert.Equal(new PhysicalNetworkSnapshot(true, "2/eth/192.168.1.1/192.168.1.5"), network);
+        Assert.False(PhysicalNetworkSnapshot.Create([Adapter("tun", "Meta", 0)]).Available);
+    }
+
     private sealed class SteppedClock : TimeProvider
     {
         private long ticks;
