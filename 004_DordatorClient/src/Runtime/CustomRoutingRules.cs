@@ -320,7 +320,9 @@ internal static class CustomRoutingRules
             // providers, or when the fallback group has no proxies of its own. Otherwise only the
             // providers that a template group names under "use" are copied.
             var includeSource = fallback && generatedProxies.Length == 0
-                || templatePolicies.Any(group => Flag(group, "include-all-proxies") || Flag(group, "include-all-providers"));
+                || templatePolicies.Any(group => Flag(group, "include-all-proxies") || Flag(group, "include-all") || Flag(group, "include-all-providers")
+                    || (Strings(group["proxies"]).Any(templateProxies.Contains) || Strings(group["proxies"]).Count == 0 && group["use"] is null)
+                        && (Text(group, "include-filter").Length != 0 || Text(group, "exclude-filter").Length != 0));
             var referencedProviders = templatePolicies.SelectMany(group => Strings(group["use"])).ToHashSet(StringComparer.Ordinal);
             var outputProviders = result["proxy-providers"] as System.Text.Json.Nodes.JsonObject ?? new System.Text.Json.Nodes.JsonObject();
             foreach (var provider in sourceProviders)

@@ -89,6 +89,16 @@ public class RoutingRulesTests
         Assert.Equal(Profile.ToJsonString(), CustomRoutingRules.ApplyTemplateAndGroups(Profile, settings, managed: true, ProfileRepository.Parse).ToJsonString());
     }
 
+    // A filtered group takes in everything, so the subscription's providers go with it.
+    [Fact]
+    public void AFilteredTemplateGroupKeepsTheSubscriptionsProviders()
+    {
+        var subscription = Json("""{"proxies":[{"name":"n1"}],"proxy-providers":{"feed":{"type":"http","url":"https://feed.example/"}}}""");
+        var settings = new ClientSettings { TemplateContent = "proxy-groups:\n  - {name: Filtered, type: select, include-filter: n1}\nrules: [\"MATCH,Filtered\"]" };
+        var output = CustomRoutingRules.ApplyTemplateAndGroups(subscription, settings, managed: false, ProfileRepository.Parse);
+        Assert.Equal(["feed"], output["proxy-providers"]!.AsObject().Select(p => p.Key));
+    }
+
     [Fact]
     public void TemplateWithoutGroupsOrRulesGetsOneCatchAllGroup()
     {
