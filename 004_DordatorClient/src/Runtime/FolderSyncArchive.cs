@@ -187,7 +187,7 @@ internal static partial class FolderSyncArchive
                 ?? throw new InvalidDataException("Folder Profile metadata is not an object");
             // Stored metadata must not hold sync-only keys and must name this same profile;
             // otherwise it is refused.
-            if (metadata.ContainsKey("sync_metadata_sha256") || metadata.ContainsKey("sync_origin_id") || metadata.ContainsKey("sync_conflicted_from_name") || Id(Text(metadata, "dordator_record_uuid")) != Id(profile.Id))
+            if (metadata.ContainsKey("sync_origin_id") || metadata.ContainsKey("sync_conflicted_from_name") || Id(Text(metadata, "dordator_record_uuid")) != Id(profile.Id))
                 throw new InvalidDataException("Folder Profile metadata identity is invalid");
             // Stored metadata is read through the snapshot decoder like any published profile.
             var envelope = new System.Text.Json.Nodes.JsonObject

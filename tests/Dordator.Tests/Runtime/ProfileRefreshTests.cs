@@ -23,4 +23,21 @@ public class ProfileRefreshTests
             new RewriteSettings(), [remote], Guid.NewGuid().ToString(), 0, false));
         Assert.Contains(nameof(ProfilePreparation.ValidateForSave), error.StackTrace);
     }
+
+    // A conflict copy, taken from another device's snapshot with no transform or download options,
+    // keeps its lineage in the metadata that the last merge stored; the next merge reads it back
+    // and goes on to the save check.
+    [Fact]
+    public void FolderSyncMergeReadsTheLineageItStoredForAConflictCopy()
+    {
+        var id = Guid.NewGuid().ToString();
+        var metadata = $$"""
+            {"sync_metadata_sha256":{"profile_id":"{{id}}","origin_id":"{{Guid.NewGuid()}}","original_name":"original"},
+            "dordator_record_uuid":"{{id}}","name":"copy","config_yaml":{{System.Text.Json.JsonSerializer.Serialize(Yaml)}},"modified_at_swift":1}
+            """;
+        var local = new StoredProfile(id, "copy", Yaml, null!, false, null!, DateTimeOffset.UnixEpoch) { PublicSyncMetadataJson = metadata, ProfileTransform = null!, SubscriptionDownload = null! };
+        var error = Assert.Throws<InvalidDataException>(() => FolderSyncArchive.Merge([local], null, new ClientSettings(),
+            new RewriteSettings(), [], Guid.NewGuid().ToString(), 0, false));
+        Assert.Contains(nameof(ProfilePreparation.ValidateForSave), error.StackTrace);
+    }
 }
