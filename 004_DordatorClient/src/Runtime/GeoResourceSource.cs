@@ -185,7 +185,7 @@ internal sealed class GeoResourceSources
         GeoResourceKeys.Country => (GeoResourceKind.Geoip, GeoResourceFormatKind.Database),
         GeoResourceKeys.Default => (GeoResourceKind.Geoip, GeoResourceFormatKind.V2Ray),
         GeoResourceKeys.Country2 => (GeoResourceKind.Country, GeoResourceFormatKind.Database),
-        GeoResourceKeys.Asn => (GeoResourceKind.Asn, GeoResourceFormatKind.V2Ray),
+        GeoResourceKeys.Asn => (GeoResourceKind.Asn, GeoResourceFormatKind.Database),
         _ => throw Invalid(),
     };
 

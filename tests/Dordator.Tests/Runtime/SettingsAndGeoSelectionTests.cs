@@ -35,6 +35,17 @@ public class SettingsAndGeoSelectionTests
         await Record.ExceptionAsync(() => Task.Run(again.DisposeAsync).WaitAsync(Bound));
     }
 
+    // The store records a downloaded default ASN file as the MaxMind database it is, and the
+    // default source still matches it, so no stale-source warning follows.
+    [Fact]
+    public void ADownloadedDefaultAsnDatabaseMatchesItsSource()
+    {
+        var sources = GeoResourceSources.Resolve(null, "");
+        var asn = sources.Select(geoDataMode: false, needsAsn: true).Single(s => s.Kind == GeoResourceKind.Asn);
+        Assert.True(sources.Matches(new GeoResourceSelection(Guid.NewGuid(), GeoResourceKind.Asn, GeoResourceFormatKind.Mmdb, asn.Address.Host,
+            DateTimeOffset.UnixEpoch, 1, "", []) { Origin = GeoResourceOrigin.DefaultRemote, SourceKey = asn.Key, SourceUrlSha256 = asn.UrlSha256 }));
+    }
+
     // The core picker installs before it selects; the bundled releases, which the service refuses
     // to install, need no install and start no process.
     [Fact]
