@@ -278,7 +278,8 @@ namespace Dordator.Client.Runtime
             }
 
             // With no "@", the whole body is taken to be Base64 of "userinfo@host:port".
-            if (!body.Contains('@'))
+            bool whole = !body.Contains('@');
+            if (whole)
             {
                 body = TryBase64(body) ?? throw new InvalidDataException(L.T("pJo3KghdfZCr7YXSGrenmRN3oIgu4y4JziSjT98I4caT4oR2m5Snbmcr1n7i4Kxb"));
             }
@@ -291,12 +292,15 @@ namespace Dordator.Client.Runtime
             }
 
             string userInfo = body[..separator];
-            // Base64 user info is decoded to "method:password" and re-escaped part by part, so
-            // later URI parsing sees plain percent-encoding. A method that is empty or missing
-            // fails.
-            if (!userInfo.Contains(':'))
+            // Base64 user info is decoded to "method:password", and it or user info from a Base64
+            // body is re-escaped part by part, so later URI parsing sees plain percent-encoding.
+            // A method that is empty or missing fails.
+            if (whole || !userInfo.Contains(':'))
             {
-                userInfo = TryBase64(Uri.UnescapeDataString(userInfo)) ?? throw new InvalidDataException(L.T("oZ8KyvyCLkF9LvppObrqtZi6I1xW7rRWRGIKpk83LYV03lkp3y7LamPJylpKVGur"));
+                if (!userInfo.Contains(':'))
+                {
+                    userInfo = TryBase64(Uri.UnescapeDataString(userInfo)) ?? throw new InvalidDataException(L.T("oZ8KyvyCLkF9LvppObrqtZi6I1xW7rRWRGIKpk83LYV03lkp3y7LamPJylpKVGur"));
+                }
                 int split = userInfo.IndexOf(':');
                 if (split < 1)
                 {
@@ -313,7 +317,7 @@ namespace Dordator.Client.Runtime
             var json = JsonNode.Parse(text) as JsonObject ?? throw new InvalidDataException(L.T("Uzyb5lyXKM4cRcQ_WNmb18cwNItyrSqGlXVHGN9JnlIM7eLF"));
             var fields = new HashSet<string>
             {
-                "ps", "add", "port", "id", "aid", "scy", "net", "type", "host", "path", "alpn", "sni", "tls", "fp",
+                "v", "ps", "add", "port", "id", "aid", "scy", "net", "type", "host", "path", "alpn", "sni", "tls", "fp",
                 "allowInsecure"
             };
             // Any unknown key rejects the whole object, so fields are never ignored silently.
@@ -323,15 +327,15 @@ namespace Dordator.Client.Runtime
             }
 
             string protocol = Text(json, "net");
-            if (protocol is not ("" or "h2"))
+            if (protocol is not ("" or "tcp" or "h2" or "http" or "ws" or "grpc" or "httpupgrade"))
             {
                 throw new InvalidDataException(L.T("7zz6rNAXUgvLYd3EIOoTNqVdqM7Bq1oWlxEz0SVpgN7svR7J"));
             }
             foreach (var item in json)
             {
-                // Every value must be a JSON scalar. Only net, port, aid and allowInsecure may be
-                // a non-string scalar, such as a number or boolean.
-                if (item.Value is not JsonValue value || !(value.TryGetValue<string>(out _) || item.Key is "net" or "port" or "aid" or "allowInsecure"))
+                // Every value must be a JSON scalar. Only v, net, port, aid and allowInsecure may
+                // be a non-string scalar, such as a number or boolean.
+                if (item.Value is not JsonValue value || !(value.TryGetValue<string>(out _) || item.Key is "v" or "net" or "port" or "aid" or "allowInsecure"))
                 {
                     throw new InvalidDataException(L.T("bpe4nfGyudLe3c6Qe9BmoK6t_EcaJsGchNrxW9IPPIv7VHq5z20TT975d_DkYXGU"));
                 }
@@ -491,8 +495,8 @@ namespace Dordator.Client.Runtime
                 }
             }
             if (network == "tcp") return;
-            // xhttp is accepted only when the node's "type" field reads "tls".
-            if (network is not ("ws" or "http" or "grpc" or "h2" or "xhttp" or "httpupgrade") || network == "xhttp" && Text(node, "type") != "tls")
+            // xhttp is accepted only when the node has tls enabled.
+            if (network is not ("ws" or "http" or "grpc" or "h2" or "xhttp" or "httpupgrade") || network == "xhttp" && Text(node, "tls") != "true")
             {
                 throw new InvalidDataException(L.T("4L0TmaDQXom57N9zVCGEXdvrl9OP7rie0quGF6r_L8yM9o6bMujouP1WPSuNRaAv"));
             }

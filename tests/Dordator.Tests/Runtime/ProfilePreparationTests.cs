@@ -67,4 +67,14 @@ public class ProfilePreparationTests
         await Assert.ThrowsAsync<InvalidDataException>(() => PrepareNodeSourcesAsync(Profile(Provider), Fetch));
         Assert.Equal(1, fetched);
     }
+
+    [Fact]
+    public void AStandardVmessShareWithAWebSocketTransportIsRead()
+    {
+        var share = """{"v":"2","ps":"n","add":"example.com","port":"443","id":"b831381d-6324-4d53-ad4f-8cda48b30811","aid":"0","net":"ws","type":"none","host":"example.com","path":"/ws","tls":"tls"}""";
+        var node = ProfilePreparation.ParseShareLink("vmess://" + Convert.ToBase64String(Encoding.UTF8.GetBytes(share)))!;
+
+        Assert.Equal("ws", node["network"]!.GetValue<string>());
+        Assert.Equal("/ws", node["ws-opts"]!["path"]!.GetValue<string>());
+    }
 }
