@@ -250,7 +250,6 @@ public static partial class ProfilePreparation
             foreach (var name in names)
             {
                 if (!query.Remove(name, out var value) || value.Length > 0 == required) throw new InvalidDataException(L.T(E.queryParameterRejected));
-                return;
             }
         }
         Reject(false, Names.SessionResumeID, Names.SessionResumptionTicket);
