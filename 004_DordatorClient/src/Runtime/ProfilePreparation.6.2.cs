@@ -75,13 +75,12 @@ public static partial class ProfilePreparation
                     throw MissingMrsConverter();
                 var address = ProviderAddress(Text(provider, P.Url, string.Empty), profile.IsManaged);
                 var headers = ProviderHeaders(provider["header"]);
-                // On this path a cached copy, whatever its age, always takes priority over the
-                // network.
-                var cachedBytes = cache?.Read(section, name, provider, out _);
+                // On this path the network takes priority; a cached copy is only used when the
+                // download fails.
                 byte[] bytes;
                 try
                 {
-                    bytes = cachedBytes ?? await AwaitProviderBytesAsync(routedFetch != null
+                    bytes = await AwaitProviderBytesAsync(routedFetch != null
                         ? routedFetch(root.Root.AsObject(), provider["node-source"]?.GetValue<string>(), address, headers, providerCts.Token)
                         : fetch(address, headers, providerCts.Token), providerCts.Token).ConfigureAwait(false);
                 }

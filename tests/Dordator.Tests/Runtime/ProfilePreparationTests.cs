@@ -77,4 +77,25 @@ public class ProfilePreparationTests
         Assert.Equal("ws", node["network"]!.GetValue<string>());
         Assert.Equal("/ws", node["ws-opts"]!["path"]!.GetValue<string>());
     }
+
+    [Fact]
+    public async Task ARefreshDownloadsAgainThoughAnEarlierPassHoldsACopy()
+    {
+        using var batch = new ProviderMaterialCache.Batch(new ProviderMaterialCache(Path.GetTempPath(), null, null), "p", true);
+        var profile = Profile("proxies:\n  - {name: a, type: http, server: example.com, port: 1}\n" + Provider.Replace("proxy-providers", "rule-providers"));
+        var fetched = 0;
+        Task<byte[]> Fetch(Uri uri, IReadOnlyDictionary<string, string[]>? headers, CancellationToken ct)
+        {
+            fetched++;
+            return Task.FromResult(Encoding.UTF8.GetBytes("rules: []\npayload:\n  - DOMAIN-SUFFIX,example.com\n"));
+        }
+        // Each pass keeps the provider's copy in the batch; the rendering after it meets the
+        // configuration policy (a hidden-string stand-in), which refuses every key here.
+        for (var pass = 1; pass <= 2; pass++)
+        {
+            await Assert.ThrowsAsync<InvalidDataException>(() => ProfilePreparation.RefreshNodeSourcesAsync(profile, new ClientSettings(), "", Fetch, default, batch));
+            Assert.Single(batch.Pending());
+            Assert.Equal(pass, fetched);
+        }
+    }
 }
