@@ -45,7 +45,12 @@ internal sealed class UpdateHttpTransport : HttpMessageHandler
         // one throws.
         for (var i = 0; i <= 10; i++)
         {
-            var response = await SendAsync(primary, request.Method, uri, cancellationToken);
+            HttpResponseMessage response;
+            try { response = await SendAsync(primary, request.Method, uri, cancellationToken); }
+            catch (HttpRequestException) when (allowDirectFallback)
+            {
+                response = await SendAsync(direct, request.Method, uri, cancellationToken);
+            }
             if (response.StatusCode is HttpStatusCode.Moved or HttpStatusCode.Found or HttpStatusCode.SeeOther or HttpStatusCode.TemporaryRedirect or HttpStatusCode.PermanentRedirect)
             {
                 var next = response.Headers.Location;
