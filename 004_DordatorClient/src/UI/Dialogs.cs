@@ -255,7 +255,12 @@ internal static class ImportWindow
             form.SetError(L.T("dialog.import.account_changed"));
         };
         // Hiding or disabling the owner cancels any in-flight import without closing the dialog.
-        DependencyPropertyChangedEventHandler ownerChanged = (_, _) => { if (!owner.IsVisible || !owner.IsEnabled) lifetime.Cancel(); };
+        // Once the owner is shown and enabled again, a fresh token source lets later imports run.
+        DependencyPropertyChangedEventHandler ownerChanged = (_, _) =>
+        {
+            if (!owner.IsVisible || !owner.IsEnabled) lifetime.Cancel();
+            else if (!closed && !invalid && lifetime.IsCancellationRequested) lifetime = new CancellationTokenSource();
+        };
         // Closing cancels and disposes the token source and detaches every handler, so the model
         // and owner keep no references to the dialog.
         form.Closed += (_, _) =>

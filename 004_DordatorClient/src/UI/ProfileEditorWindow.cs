@@ -225,7 +225,7 @@ internal static class ProfileEditorWindow
         };
         // Hiding or disabling the owner cancels both the download and any save that uses the
         // lifetime token.
-        DependencyPropertyChangedEventHandler ownerChanged = delegate { if (!owner.IsVisible || !owner.IsEnabled) { download?.Cancel(); lifetime.Cancel(); } };
+        DependencyPropertyChangedEventHandler ownerChanged = delegate { if (!owner.IsVisible || !owner.IsEnabled) { download?.Cancel(); lifetime.Cancel(); } else if (!closed && !invalid && lifetime.IsCancellationRequested) { lifetime = new CancellationTokenSource(); } };
         model.PropertyChanged += changed; owner.IsVisibleChanged += ownerChanged; owner.IsEnabledChanged += ownerChanged;
         // Closing is blocked while saving so the result can still be reported, unless the owner is
         // gone or the dispatcher is shutting down.
