@@ -151,7 +151,7 @@ internal static class DnsAddressValidation
         }
         if (scheme == "dhcp")
         {
-            if (rest != string.Empty && rest != "lo" && rest != "en0" && rest != "eth0" && rest != "wlan0" && rest != "Wi-Fi")
+            if (rest.Contains('/'))
             {
                 return L.T(message);
             }

@@ -20,11 +20,11 @@ public class DnsAndLatencyTests
     [Fact]
     public void BasicListAcceptsKnownFormsAndNamesTheFirstBadLine()
     {
-        Assert.Null(DnsAddressValidation.BasicIssue("# comment\n\nsystem\n8.8.8.8\nhttps://dns.example/dns-query\ntcp://dns.example:53\nh3://dns.example/q\ndhcp://eth0\n2001:db8::1"));
+        Assert.Null(DnsAddressValidation.BasicIssue("# comment\n\nsystem\n8.8.8.8\nhttps://dns.example/dns-query\ntcp://dns.example:53\nh3://dns.example/q\ndhcp://eth0\ndhcp://system\n2001:db8::1"));
         // The reported line counts blank and comment lines.
         Assert.NotEqual(DnsAddressValidation.BasicIssue("8.8.8.8:"), DnsAddressValidation.BasicIssue("1.1.1.1\r\n# x\r\n8.8.8.8:\r\n"));
         foreach (var bad in new[] { "01.2.3.4:53x", "8.8.8.8:", "udp://dns.example:70000", "gopher://dns.example", "udp://dns.example/path",
-                     "https://", "dhcp://eth9", "1.2.3", "udp://-bad.example", "tcp://[::1" })
+                     "https://", "dhcp://eth0/x", "1.2.3", "udp://-bad.example", "tcp://[::1" })
             Assert.NotNull(DnsAddressValidation.BasicIssue(bad));
     }
 
