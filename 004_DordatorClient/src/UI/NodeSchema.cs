@@ -147,7 +147,7 @@ internal static class NodeSchema
             "network == tcp || http2 || ws || grpc" => protocol is "socks" or "freedom" or
                 "wireguard" or "blackhole" or "hysteria" or "vless_e" or "dns" or "trojan" or
                 "shadowsocks" or "shadowsocks2022" || draft.Text("network") != "TCP",
-            "headerType != none" => draft.Text("headerType") != "TCP",
+            "headerType != none" => draft.Text("headerType") != "none",
             _ when condition.StartsWith("protocolName == ", Ordinal) =>
                 protocol == condition[16..],
             _ when condition.StartsWith("transport == ", Ordinal) =>
