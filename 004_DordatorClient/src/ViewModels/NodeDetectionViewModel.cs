@@ -176,13 +176,13 @@ internal sealed class NodeDetectionViewModel : INotifyPropertyChanged, IDisposab
         Notify();
         try
         {
-            await model.ExecuteNodeDetectionAsync(request with { Action = ClientAction.SaveNodeDetectionOptions, NodeDetectionRunId = null }, linked.Token).ConfigureAwait(false);
+            await model.ExecuteNodeDetectionAsync(request with { Action = ClientAction.SaveNodeDetectionOptions, NodeDetectionRunId = null }, linked.Token).ConfigureAwait(true);
             linked.Token.ThrowIfCancellationRequested();
             // The save step can change client state, so scope, inventory revision and target are
             // checked again. A mismatch is reported as a cancellation rather than an error.
             if (!ScopeCurrent() || model.State.NodeInventoryRevision != request.ExpectedInventoryRevision || !model.State.NodeInventoryTargets.Any(t => t.Id == request.ExpectedNodeTargetId))
                 throw new OperationCanceledException(L.T("NodeDetectionInvalidatedRequest"), linked.Token);
-            await model.ExecuteNodeDetectionAsync(request, linked.Token).ConfigureAwait(false);
+            await model.ExecuteNodeDetectionAsync(request, linked.Token).ConfigureAwait(true);
         }
         catch (OperationCanceledException)
         {
@@ -231,7 +231,7 @@ internal sealed class NodeDetectionViewModel : INotifyPropertyChanged, IDisposab
         await Task.Yield();
         try
         {
-            await model.ExecuteNodeDetectionAsync(request with { Action = ClientAction.CancelNodeDetection, NodeDetectionOptions = null }, lifetime.Token).ConfigureAwait(false);
+            await model.ExecuteNodeDetectionAsync(request with { Action = ClientAction.CancelNodeDetection, NodeDetectionOptions = null }, lifetime.Token).ConfigureAwait(true);
             // Succeeds when the model no longer tracks this run, or tracks it with no cleanup
             // pending. Callers then treat the old run as finished.
             return !closed && (model.State.NodeDetection.RunId != request.NodeDetectionRunId || !model.State.NodeDetection.CleanupRequired);
@@ -284,7 +284,7 @@ internal sealed class NodeDetectionViewModel : INotifyPropertyChanged, IDisposab
             if (!await CancelAsync().ConfigureAwait(true)) return false;
             // Options are saved on close only for a current scope and an existing target. After
             // invalidation nothing is written.
-            if (ScopeCurrent() && targets.Any(t => t.Id == selected)) await model.ExecuteNodeDetectionAsync(Request(ClientAction.SaveNodeDetectionOptions), lifetime.Token).ConfigureAwait(false);
+            if (ScopeCurrent() && targets.Any(t => t.Id == selected)) await model.ExecuteNodeDetectionAsync(Request(ClientAction.SaveNodeDetectionOptions), lifetime.Token).ConfigureAwait(true);
             return true;
         }
         catch (OperationCanceledException) { return invalid; }
