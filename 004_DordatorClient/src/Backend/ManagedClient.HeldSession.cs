@@ -1,6 +1,6 @@
 namespace Dordator.Client.Backend;
 
-// The held session as the account workspace (ClientController.3.cs) reads, forgets and keeps it.
+// The held session as the account workspace (ClientController.AccountWorkspaceRequests.cs) reads, forgets and keeps it.
 internal sealed partial class ManagedClient
 {
     /// <summary>The session held in memory now; none before it is loaded or after it is cleared.</summary>

@@ -26,7 +26,7 @@ public static partial class L
     /// </summary>
     internal static string LiteralTranslatedUtf8Text(string encoded) => encoded;
 
-    // Source texts of node selection and the email code (ClientController.50.cs).
+    // Source texts of node selection and the email code (ClientController.NodeAndProfileSwitch.cs).
     internal const string NODE_NOT_AVAILABLE = "That node is not available.";
     internal const string NODE_SELECTED = "The node was selected.";
     internal const string NODE_SELECTION_NOT_SAVED = "The node was switched, but the choice could not be saved.";

@@ -1,6 +1,6 @@
 namespace Dordator.Client.Runtime;
 
-// Stand-in: the launcher of the per-user bridge and tunnel processes that ClientController.10.cs
+// Stand-in: the launcher of the per-user bridge and tunnel processes that ClientController.TunAndProxySettings.cs
 // was written against. In this project the service (001) runs the core and its TUN adapter and
 // the client sets the system proxy itself (SystemProxyManager), so there is no bridge of the
 // client's own to start or reload.

@@ -14,7 +14,7 @@ using T = Dordator.Client.Localization.L;
 
 namespace Dordator.Client.Runtime;
 
-// Members of the account/purchase workspace (ClientController.3.cs) on the project's own types.
+// Members of the account/purchase workspace (ClientController.AccountWorkspaceRequests.cs) on the project's own types.
 public sealed partial class ClientController : IClientController, IAsyncDisposable
 {
     /// <summary>

@@ -412,7 +412,7 @@ public sealed partial class ClientController
         return [.. Snapshot.NodeInventoryTargets.Where(t => members.Contains(t.Id))];
     }
 
-    /// <summary>The account sections that LoadAccountSection names (ClientController.34.cs).</summary>
+    /// <summary>The account sections that LoadAccountSection names (ClientController.SignOutAndAccountContent.cs).</summary>
     private static class Sections
     {
         internal static string Plans => baa.dli.aSR();

@@ -1,5 +1,5 @@
 // The configuration editor's jobs: ExecuteConfigurationEditAsync and CommitProfileEditAsync
-// (moved out of ClientController.4.cs).
+// (moved out of ClientController.StateAndConstruction.cs).
 namespace Dordator.Client.Runtime;
 
 using Dordator.Client.Backend;

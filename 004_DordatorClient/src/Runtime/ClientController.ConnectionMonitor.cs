@@ -1,5 +1,5 @@
 // One pass of the connection monitor (MonitorConnectionOnceAsync, moved out of
-// ClientController.4.cs) and the announcement feed (FetchAnnouncementsAsync, moved out of
+// ClientController.StateAndConstruction.cs) and the announcement feed (FetchAnnouncementsAsync, moved out of
 // ClientController.cs).
 namespace Dordator.Client.Runtime;
 

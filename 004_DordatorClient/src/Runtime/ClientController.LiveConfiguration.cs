@@ -1,5 +1,5 @@
 // A configuration applied to the running core: ApplyProviderConfigurationAsync and
-// ApplyLiveConfigurationAsync (moved out of ClientController.4.cs).
+// ApplyLiveConfigurationAsync (moved out of ClientController.StateAndConstruction.cs).
 namespace Dordator.Client.Runtime;
 
 using Dordator.Client.Backend;

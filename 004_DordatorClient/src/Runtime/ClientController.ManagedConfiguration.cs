@@ -20,7 +20,7 @@ public sealed partial class ClientController
     };
 
     /// <summary>
-    /// Ends a managed-configuration refresh (ClientController.7.cs): loading is cleared and the
+    /// Ends a managed-configuration refresh (ClientController.AccountSection.cs): loading is cleared and the
     /// error, if any, is shown, but only while the same account is still signed in, so a late
     /// refresh never writes over another account's snapshot.
     /// </summary>

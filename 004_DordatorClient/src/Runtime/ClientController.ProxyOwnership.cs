@@ -3,7 +3,7 @@ using Dordator.Client.UI;
 namespace Dordator.Client.Runtime;
 
 /// <summary>
-/// The system proxy's ownership and the configuration fault stop that ClientController.4.cs and
+/// The system proxy's ownership and the configuration fault stop that ClientController.StateAndConstruction.cs and
 /// ClientController.cs call, on the state the controller keeps for the same things.
 /// </summary>
 public sealed partial class ClientController

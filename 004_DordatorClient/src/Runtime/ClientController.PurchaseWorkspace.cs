@@ -8,7 +8,7 @@ using T = Dordator.Client.Localization.L;
 
 namespace Dordator.Client.Runtime;
 
-// The account and purchase workspace's own state and the small steps that ClientController.3.cs
+// The account and purchase workspace's own state and the small steps that ClientController.AccountWorkspaceRequests.cs
 // calls, on the project's panel client (ManagedClient) and session.
 public sealed partial class ClientController
 {

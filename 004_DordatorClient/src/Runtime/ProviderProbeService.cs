@@ -5,7 +5,7 @@ using Dordator.Client.UI;
 namespace Dordator.Client.Runtime;
 
 /// <summary>
-/// Probes a provider of the account section (ClientController.7 LoadAccountSectionAsync,
+/// Probes a provider of the account section (ClientController.AccountSection LoadAccountSectionAsync,
 /// ClientAction.ProbeProvider): its source is read once over the system's route, within the
 /// settings' test timeout. A failed or refused read is unreachable; a reply reports the usage and
 /// expiry the provider announces in its subscription-userinfo header

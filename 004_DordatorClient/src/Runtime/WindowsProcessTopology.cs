@@ -1,7 +1,7 @@
 namespace Dordator.Client.Runtime;
 
 // Stand-in: the per-user process topology (a bridge, a tunnel and a controller process per
-// routing scope, swapped as one) that ClientController.10.cs was written against. In this project
+// routing scope, swapped as one) that ClientController.TunAndProxySettings.cs was written against. In this project
 // the core and its TUN adapter run inside the Windows service (001), so there are no scopes of
 // the client's own to stop, rebuild or swap; a rebuild is the controller's disconnect and connect.
 

@@ -123,7 +123,7 @@ public enum ClientAction
     CheckTunService,
     InstallTunService,
     PreferOrdinaryProxy,
-    // Named by the controller's node editing (ClientController.29.cs); added last so the values
+    // Named by the controller's node editing (ClientController.ConfigurationEditor.cs); added last so the values
     // above keep their numbers.
     EditNode,
     // Actions that the view model sends and that no controller path handles.
@@ -140,7 +140,7 @@ public enum ClientAction
     PreviewDirectHostOperation,
     OpenEditorDocument,
     SaveEditorDocument,
-    // Named by the account section (ClientController.7 LoadAccountSectionAsync): probe one provider.
+    // Named by the account section (ClientController.AccountSection LoadAccountSectionAsync): probe one provider.
     ProbeProvider,
 
     // The view model names these actions by these names.

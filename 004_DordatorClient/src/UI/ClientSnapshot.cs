@@ -275,7 +275,7 @@ public sealed record ClientSnapshot
     internal Dordator.Client.Runtime.CoreRuntimeDifferences RuntimeDifferences { get; init; }
     public ScriptNotificationSnapshot ScriptNotifications { get; init; } = ScriptNotificationSnapshot.Empty;
     public long ScriptNotificationDroppedCount { get; init; }
-    // The account and purchase workspace (ClientController.3.cs): the registration step's busy
+    // The account and purchase workspace (ClientController.AccountWorkspaceRequests.cs): the registration step's busy
     // text and captcha, the plan chosen for purchase with its rows, period, coupon and payment
     // method, the purchase awaiting payment, and the commission page.
     public string Busy { get; init; } = "";

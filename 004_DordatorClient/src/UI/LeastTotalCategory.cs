@@ -1,7 +1,7 @@
 namespace Dordator.Client.UI;
 
 /// <summary>
-/// The plan categories that the controller gives each PlanItem (ClientController.37.cs
+/// The plan categories that the controller gives each PlanItem (ClientController.ProxyStateAndPlans.cs
 /// CreatePlanItems): the periodic plans, the second special period and the traffic resets. The
 /// values are the hidden table's own members, as the controller reads them.
 /// </summary>

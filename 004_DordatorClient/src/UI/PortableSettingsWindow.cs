@@ -10,7 +10,7 @@ namespace Dordator.Client.UI;
 /// <summary>
 /// Exports the profiles and settings to a portable archive (or a full backup), reads one back as a
 /// preview, and applies or discards that preview; after a failed portable start it retries the
-/// recovery. The controller does the work (ClientController.31.cs); this window only asks for it.
+/// recovery. The controller does the work (ClientController.PortableAndRewriteRequests.cs); this window only asks for it.
 /// </summary>
 internal sealed class PortableSettingsWindow : Window
 {

@@ -34,13 +34,13 @@ public class ServiceConnectionTests
             SendAsync(new ServiceRequest(ServiceAction.ActivateTun, ConnectionId: reply.ConnectionId), ct);
     }
 
-    // The start as ClientController.23.cs sends it for a configuration with TUN enabled.
+    // The start as ClientController.ConnectInternal.cs sends it for a configuration with TUN enabled.
     static ServiceRequest ClientStart(string configuration, string logSession, string? connection) =>
         new(ServiceAction.ConnectConfig, configuration, null, null, null, null, null, null, ListenerPortDefaults.Controller, null, false,
             logSession, true, null, connection, true);
 
     // The log session id is the controller's own; its log read and clear are sent as
-    // ClientController.35.cs and ClientController.NodeDetection.cs send them (the clear's journal
+    // ClientController.PageLoads.cs and ClientController.NodeDetection.cs send them (the clear's journal
     // step needs DPAPI, so the action itself doesn't run here).
     [Fact]
     public async Task TheClientsDeferredStartTunActivationAndLogRequestsAreAccepted()
