@@ -1,6 +1,6 @@
 namespace Dordator.Client;
 
-// Stand-in for a hidden string table of the main window (MainWindow.8.xaml.cs reads it): the text
+// Stand-in for a hidden string table of the main window (MainWindow.PurchaseAndGridHandlers.cs reads it): the text
 // behind these names was hidden from a reader and is not in the repository. Each member returns its
 // own name and recovers no text.
 internal static class EncodedStrings

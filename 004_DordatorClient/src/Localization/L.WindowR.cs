@@ -2,7 +2,7 @@ namespace Dordator.Client.Localization;
 
 public static partial class L
 {
-    // Source texts of the main window's home, profile, node and order handlers (MainWindow.2.xaml.cs).
+    // Source texts of the main window's home, profile, node and order handlers (MainWindow.WindowAndPageHandlers.cs).
     internal const string AutomationRuleMode = "Rule mode";
     internal const string ManualProxyCommandCopied = "The proxy command for the terminal was copied.";
     internal const string ManualProxyCommandCopyFailed = "The proxy command could not be copied: ";
