@@ -401,7 +401,7 @@ public static partial class ProfilePreparation
     /// <summary>The request headers of a provider definition, as ProviderEntry compares them.</summary>
     static Dictionary<string, string[]> Values(JsonNode? headers) => ProviderHeaders(headers);
 
-    // The extra-settings reader of share links names the described-field helpers (ProfilePreparation.6.cs) so.
+    // The extra-settings reader of share links names the described-field helpers (ProfilePreparation.EffectiveSource.cs) so.
     static InvalidDataException Rejected() => ProviderParseFailed();
     static Dictionary<string, System.Text.Json.JsonElement> Keys(System.Text.Json.JsonElement value, string? allowed) => DescribedFields(value, allowed);
     static string Text(System.Text.Json.JsonElement value, bool numbers) => DescribedText(value, numbers)!;
