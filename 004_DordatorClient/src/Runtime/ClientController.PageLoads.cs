@@ -112,7 +112,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
             current,
             pageSize,
             page => backend.InvitationsAsync(page, pageSize, session, ct));
-        // Rows are built as the invitation record listing (ClientController.16.cs) builds them.
+        // Rows are built as the invitation record listing (ClientController.Closures.cs) builds them.
         var records = page.Records.Select(row => new InviteRecords { owner = this }.ToRow(row)).ToArray();
         // The authentication check runs after the rows are built but before the snapshot changes,
         // so results from a session that changed mid-request are never applied.
