@@ -1,23 +1,21 @@
+using System;
+using System.Text.Json.Nodes;
+using System.Threading;
+using System.Threading.Tasks;
+
 namespace Dordator.Client.Runtime;
 
-public enum MrsBehavior
+internal interface IMrsRuleConverter : IAsyncDisposable
 {
-    Domain,
-    IpCidr,
-    Classical
-}
+    /// <summary>
+    /// Set when a converter has something left to stop, so StopAsync need not be called otherwise.
+    /// </summary>
+    bool NeedsCleanup { get; }
 
-public enum MrsFormat
-{
-    Text,
-    Yaml
-}
+    /// <summary>
+    /// The behavior string goes through unchanged with the raw bytes; the result is a JSON array.
+    /// </summary>
+    Task<JsonArray> ConvertAsync(ReadOnlyMemory<byte> bytes, string behavior, CancellationToken ct);
 
-/// <summary>
-/// SourceUri identifies where the payload came from, and the conversion itself does not fetch it.
-/// </summary>
-public readonly record struct MrsConversionRequest(
-    string PayloadText,
-    MrsFormat Format,
-    MrsBehavior Behavior,
-    string SourceUri);
+    Task StopAsync(CancellationToken ct);
+}

@@ -1,457 +1,240 @@
 using System.IO;
-using System.Linq;
-using System.Net.Http;
+using System.Net;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Dordator.Client.Localization;
+using System.Net.Http;
+using Dordator.Client.Storage;
 using Dordator.Client.UI;
+using Dordator.Client.Localization;
+using Dordator.Shared;
 
 namespace Dordator.Client.Runtime;
 
-internal readonly record struct ProviderSourceId(string Section, string Name);
-
-/// <summary>
-/// Moves inline provider payloads into local files referenced by the profile.
-/// Staging is transactional: files that were not committed are deleted on dispose.
-/// </summary>
-internal static class ProfileFileResources
+public sealed partial class ProfileRepository(string directory)
 {
-  /// <summary>Rejects file resources on managed or account-scoped profiles,
-  /// unknown sections, malformed ids and duplicates.</summary>
-  internal static void Validate(StoredProfile profile)
-  {
-    var resources = profile.FileResources;
-    if (resources is not { Count: > 0 }) return;
-    // A file resource is only allowed on a plain local profile, and each section and name pair and
-    // each id, ignoring case, may appear once.
-    if (profile.IsManaged || profile.AccountScope is not null ||
-        resources.Any(r => r is null ||
-            r.Section is not (Mihomo.ProviderAssets.Proxy or
-                Mihomo.ProviderAssets.Rule) ||
-            string.IsNullOrEmpty(r.Name) ||
-            !Guid.TryParseExact(r.Id, LifecycleBoundary.L06,
-                                out _)) ||
-        resources.Select(r =>
-            new ProviderSourceId(r.Section, r.Name)).Distinct().Count() !=
-            resources.Count ||
-        resources.Select(r => r.Id).Distinct(
-            StringComparer.OrdinalIgnoreCase).Count() != resources.Count)
-      throw new InvalidDataException(LifecycleBoundary.L07);
-  }
+    private const string StoreName = "profiles";
+    private const string IndexName = "profiles.json";
+    private string Directory { get; } = directory;
+    private string IndexPath => Path.Combine(Dordator.Client.Storage.UserDataRepair.Active(Directory, StoreName), IndexName);
+    private bool repairStartupWriteLock;
+    internal void CheckStartupAccess() =>
+        repairStartupWriteLock = Dordator.Client.Storage.UserDataRepair.IsWriteBlocked(IndexPath);
+    internal string ResourceDirectory => Path.Combine(Directory, "ProfileResources");
 
-  internal static IReadOnlyList<ProfileFileResource> Active(
-      StoredProfile profile, JsonObject source)
-  {
-    Validate(profile);
-    // Inlined content carries no file reference, so nothing matches and Active returns an empty
-    // list.
-    return profile.FileResources?.Where(r =>
-        source[r.Section]?[r.Name] is JsonObject node &&
-        node[LifecycleBoundary.L08]?.ToString() == LifecycleBoundary.L09 &&
-        node[LifecycleBoundary.L10]?.ToString() ==
-            r.Id + LifecycleBoundary.L11).ToArray()
-        ?? [];
-  }
-
-  /// <summary>Returns the profile content with its active file resources
-  /// inlined, within a 16 MiB aggregate limit.</summary>
-  internal static string Content(StoredProfile profile)
-  {
-    var resources = profile.FileResources;
-    // A profile without file resources is returned as it stands, without being parsed.
-    if (resources is not { Count: > 0 }) return profile.Content;
-    var root = ProfilePreparation.ParseImport(profile.Content);
-    Apply(profile, root);
-    return root.ToJsonString();
-  }
-
-  internal static void Apply(StoredProfile profile, JsonObject root)
-  {
-    // Every read, parse or range failure is reported as one InvalidDataException, so callers
-    // handle a single exception type.
-    try { ApplyCore(profile, root); }
-    catch (Exception ex) when (ex is InvalidDataException or IOException or
-        UnauthorizedAccessException or JsonException or
-        YamlDotNet.Core.YamlException or InvalidOperationException or
-        FormatException or OverflowException)
-    { throw new InvalidDataException(LifecycleBoundary.L12); }
-  }
-
-  static void ApplyCore(StoredProfile profile, JsonObject root)
-  {
-    // Only resources whose node still points at its own file id are inlined; entries the content
-    // no longer references are skipped rather than rejected.
-    var resources = Active(profile, root);
-    if (resources.Count == 0) return;
-    var directory = profile.FileResourceDirectory ??
-        throw new InvalidDataException(LifecycleBoundary.L13);
-    using var directoryHandle = ProviderMaterialCache
-        .DirectoryScope.Open(directory, false);
-    long aggregate = 0;
-    foreach (var resource in resources)
+    public async Task<List<StoredProfile>> LoadAsync(CancellationToken ct)
     {
-      var node = root[resource.Section]![resource.Name]!.AsObject();
-      // A node that would still carry inline or remote keys is refused, so a file-backed provider
-      // never has a second source.
-      if (LifecycleBoundary.L14.Any(node.ContainsKey) ||
-          node[LifecycleBoundary.L15]?.ToString() is not
-              (null or LifecycleBoundary.L16))
-        throw new InvalidDataException(LifecycleBoundary.L17);
-      using var fileHandle = ProviderMaterialCache.OpenFile(
-          Path.Combine(directory, resource.Id + LifecycleBoundary.L18),
-          false, false);
-      using var stream = new FileStream(
-          fileHandle, FileAccess.Read, 8 * 1024, true);
-      // Each file may hold at most 16 MiB; a positive per-node maximum can only lower that cap,
-      // and zero means no extra limit.
-      var limit = 16 * 1024 * 1024;
-      if (node[LifecycleBoundary.L19] is { } max)
-      {
-        if (!long.TryParse(max.ToString(), out var parsed) || parsed < 0)
-          throw new InvalidDataException(LifecycleBoundary.L20);
-        if (parsed > 0) limit = (int)Math.Min(limit, parsed);
-      }
-      // The running total adds every file's length, so the resources together may not pass 16 MiB
-      // even when each one is under its own limit.
-      if (stream.Length > limit ||
-          (aggregate += stream.Length) > 16L * 1024 * 1024)
-        throw new InvalidDataException(LifecycleBoundary.L21);
-      // The buffer is zeroed in the finally block, so the decoded text is the only copy left once
-      // the node has been replaced.
-      var raw = new byte[checked((int)stream.Length)];
-      try
-      {
-        stream.ReadExactly(raw);
-        var file = BoundedFileReader.Decode(raw);
-        // A proxy provider file must not declare providers itself.
-        if (resource.Section == Mihomo.ProviderAssets.Proxy)
+        return await Dordator.Client.Storage.UserDataRepair.ReadLatestSavedAsync(Directory, StoreName, async path =>
         {
-          var nested = ProfilePreparation.ParseImport(file);
-          if (nested.ContainsKey(Mihomo.ProviderAssets.Proxy) ||
-              nested.ContainsKey(Mihomo.ProviderAssets.Rule))
-            throw new InvalidDataException(LifecycleBoundary.L22);
-        }
-        root[resource.Section]![resource.Name] =
-            ProfilePreparation.MaterializeProvider(
-                resource.Section, node, file);
-      }
-      finally { CryptographicOperations.ZeroMemory(raw); }
+            try
+            {
+                return Decode(await File.ReadAllBytesAsync(Path.Combine(path, IndexName), ct));
+            }
+            catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException)
+            {
+                // A missing index or directory counts as no saved data, and LoadAsync then returns
+                // an empty list.
+                return null;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                // Other read failures are raised as a localized IOException rather than read as an
+                // empty profile list.
+                throw new IOException(L.T("profiles.loadRead"), ex);
+            }
+        }) ?? [];
     }
-    // Inlining can make the document larger than the files alone, so the serialized result is
-    // checked again against the same 16 MiB bound.
-    if (System.Text.Encoding.UTF8.GetByteCount(root.ToJsonString()) >
-        16 * 1024 * 1024)
-      throw new InvalidDataException(LifecycleBoundary.L23);
-  }
 
-  /// <summary>
-  /// A Stage writes each staged payload to a new file and changes the content to point at it; until
-  /// Commit is called, Dispose deletes every file it created.
-  /// </summary>
-  internal sealed class Stage : IDisposable
-  {
-    readonly string directory;
-    readonly List<string> created = [];
-    bool committed;
-
-    internal Stage(StoredProfile profile, string directory,
-        IReadOnlyList<ProviderSourceId> sources)
+    private List<StoredProfile> Decode(byte[] stored)
     {
-      this.directory = directory;
-      Profile = profile;
-      // With no sources the original profile is kept unchanged and no directory is opened.
-      if (sources.Count == 0) return;
-      using var directoryHandle = ProviderMaterialCache
-          .DirectoryScope.Open(directory, true);
-      try
-      {
-        var root = ProfilePreparation.ParseImport(profile.Content);
-        var resources = new List<ProfileFileResource>();
-        // Duplicate sources are collapsed so that each provider gets a single file and a single
-        // id.
-        foreach (var source in sources.Distinct())
+        // The false flag reverses the encryption that the save path applies with true. The result
+        // is wiped in the finally block.
+        var encrypted = Dpapi.Transform(stored, false);
+        try
         {
-          var node = root[source.Section]?[source.Name] as JsonObject ??
-              throw new InvalidDataException(LifecycleBoundary.L24);
-          if (node[LifecycleBoundary.L25]?.ToString() !=
-                  LifecycleBoundary.L26 ||
-              node[LifecycleBoundary.L27] is not JsonArray origins)
-            throw new InvalidDataException(LifecycleBoundary.L28);
-          var id = Guid.NewGuid().ToString(LifecycleBoundary.L29);
-          var path = Path.Combine(directory, id + LifecycleBoundary.L30);
-          var generated = (source.Section ==
-                Mihomo.ProviderAssets.Proxy
-                ? LifecycleBoundary.L31
-                : LifecycleBoundary.L32);
-          var payload = new JsonObject { [generated] = origins.DeepClone() };
-          var bytes = System.Text.Encoding.UTF8
-              .GetBytes(payload.ToJsonString());
-          try
-          {
-            // The payload size is checked before the file is created, so an oversized provider
-            // leaves no file behind.
-            if (bytes.Length > 16 * 1024 * 1024)
-              throw new InvalidDataException(LifecycleBoundary.L33);
-            using var handle = ProviderMaterialCache
-                .CreateCandidate(path);
-            // The path is recorded as soon as the file exists, so a failed write is still cleaned
-            // up on dispose.
-            created.Add(path);
-            using var stream = new FileStream(handle, FileAccess.Write,
-                8 * 1024, true);
-            stream.Write(bytes);
-            stream.Flush(true);
-          }
-          finally { CryptographicOperations.ZeroMemory(bytes); }
-          node.Remove(LifecycleBoundary.L34);
-          node[LifecycleBoundary.L35] = LifecycleBoundary.L36;
-          node[LifecycleBoundary.L37] = id + LifecycleBoundary.L38;
-          if (source.Section == Mihomo.ProviderAssets.Rule)
-            node[LifecycleBoundary.L39] =
-                LifecycleBoundary.L40;
-          resources.Add(new ProfileFileResource(source.Section, source.Name, id));
+            return ((JsonNode.Parse(encrypted) as JsonArray) ?? throw new InvalidDataException(L.T("profiles.managedData")))
+                .Select(entry => BindResources(ProfileOptionsCodec.ReadLocal(entry as JsonObject ?? throw new InvalidDataException(L.T("common.error")))))
+                .ToList();
         }
-        // The profile is replaced only after every source has been written, so a failure partway
-        // through leaves the original profile in place.
-        Profile = profile with
+        catch (JsonException ex)
         {
-          Content = root.ToJsonString(),
-          FileResources = resources,
-          FileResourceDirectory = directory
+            throw new InvalidDataException(L.T("profiles.loadDecrypt"), ex);
+        }
+        finally { CryptographicOperations.ZeroMemory(encrypted); }
+    }
+
+    public async Task SaveAsync(List<StoredProfile> profiles, CancellationToken ct,
+        Action? beforeCommit = null)
+    {
+        System.IO.Directory.CreateDirectory(Directory);
+        // Every profile is validated before anything is serialized or written, so an invalid
+        // profile leaves the stored index untouched.
+        foreach (var profile in profiles) ProfileFileResources.Validate(profile);
+        // Transform and subscription settings are checked only for profiles that are not managed.
+        foreach (var profile in profiles.Where(p => !p.IsManaged))
+        {
+            ProfileOptionsCodec.Validate(profile.ProfileTransform);
+            profile.SubscriptionDownload?.Validate();
+        }
+        var saved = profiles.Select(p => p.SavedSource());
+        var json = JsonSerializer.SerializeToUtf8Bytes(saved);
+        byte[] encrypted;
+        try { encrypted = Dpapi.Transform(json, true); }
+        finally { CryptographicOperations.ZeroMemory(json); }
+        await Dordator.Client.Storage.UserDataRepair.WriteAsync(Directory, StoreName, async path =>
+        {
+            var target = Path.Combine(path, IndexName);
+            // A unique temporary name keeps overlapping saves from writing into the same file.
+            var temporary = target + ".writing-" + Guid.NewGuid().ToString("N") + ".tmp";
+            try
+            {
+                await File.WriteAllBytesAsync(temporary, encrypted, ct);
+                ct.ThrowIfCancellationRequested();
+                // Runs only after the temporary file is fully written and cancellation is checked,
+                // just before the replace. An exception here leaves the old index in place.
+                beforeCommit?.Invoke();
+                File.Move(temporary, target, true);
+            }
+            finally
+            {
+                // On success the move has already taken the temporary file. On failure this
+                // removes the partial file. Cleanup errors are swallowed so they do not hide the
+                // original exception.
+                try { File.Delete(temporary); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            }
+        }, ct, repairStartupWriteLock, repairStartupWriteLock);
+        // After a successful write the startup write-lock state is cleared, so later saves do not
+        // pass it to the repair write again.
+        repairStartupWriteLock = false;
+    }
+
+    internal StoredProfile BindResources(StoredProfile profile)
+    {
+        ProfileFileResources.Validate(profile);
+        // The resource directory is set only for profiles that have at least one file resource.
+        return profile with { FileResourceDirectory = profile.FileResources is { Count: > 0 } ? ResourceDirectory : null };
+    }
+
+    public static string Render(StoredProfile profile, ClientSettings settings)
+    {
+        var root = Parse(profile.Content);
+        GeoResourceSources.Resolve(root, settings.GeoUrls);
+        GeoResourceSources.Policy(root, settings);
+        // These keys are removed from the profile before runtime settings and policy validation
+        // are applied.
+        foreach (var key in new[] { CoreConfigurationAttributes.BundledGeoDatabaseType, CoreConfigurationAttributes.Ntp, CoreConfigurationAttributes.CustomProfile })
+        {
+            root.Remove(key);
+        }
+        ApplyRuntimeSettings(root, settings, profile.IsManaged);
+        // The tree is serialized and validated again, and the returned string is the validated
+        // form, not the edited tree.
+        var validated = CoreConfigurationPolicy.Validate(root.ToJsonString());
+        CoreConfigurationPolicy.ValidateControllerPort(validated, settings.ControllerPort, null);
+        return validated.ToJsonString();
+    }
+
+    internal static void ApplyRuntimeSettings(JsonObject root, ClientSettings settings, bool managed)
+    {
+        root[CoreConfigurationAttributes.UnifiedDelay] = true;
+        foreach (var key in new[] { CoreConfigurationAttributes.ExternalUi, CoreConfigurationAttributes.ExternalUiName,
+            CoreConfigurationAttributes.ExternalUiUrl, CoreConfigurationAttributes.NameServer,
+            CoreConfigurationAttributes.ExternalControllerUnix, CoreConfigurationAttributes.ExternalControllerPipe,
+            CoreConfigurationAttributes.AllowPrivateNetwork, CoreConfigurationAttributes.DefaultNameServer,
+            CoreConfigurationAttributes.LogLevel })
+        {
+            root.Remove(key);
+        }
+        // Detours are added only when the profile defines at least one proxy provider.
+        if (root[CoreConfigurationAttributes.ProxyProviders] is JsonObject providers && providers.Count > 0)
+        {
+            if (root["proxies"] is JsonArray proxies)
+            {
+                foreach (var proxy in proxies.OfType<JsonObject>())
+                {
+                    if (!proxy.ContainsKey(CoreConfigurationAttributes.Detour))
+                    {
+                        var use = proxy[CoreConfigurationAttributes.Use] as JsonArray;
+                        // A proxy is left alone unless it has a non-empty use list or an explicit
+                        // proxy or dialer flag set to true. A matching proxy gets a direct detour
+                        // only if it has none yet, so a detour set in the profile is kept.
+                        if ((use is null || use.Count == 0)
+                            && ((proxy[CoreConfigurationAttributes.Proxy] is not JsonNode explicitProxy)
+                                || explicitProxy.GetValueKind() != JsonValueKind.True)
+                            && ((proxy[CoreConfigurationAttributes.Dialer] is not JsonNode explicitDialer)
+                                || explicitDialer.GetValueKind() != JsonValueKind.True))
+                            continue;
+                        proxy[CoreConfigurationAttributes.Detour] = CoreConfigurationAttributes.Direct;
+                    }
+                }
+            }
+        }
+        // Client-owned runtime settings override the values in the profile.
+        InboundConfiguration.Apply(root, settings);
+        // The log level is checked before any client value is written into the root.
+        if (!CoreLogPrivacy.IsValidLevel(settings.LogLevel)) throw new InvalidDataException(L.T("profiles.logInvalid"));
+        root[CoreConfigurationAttributes.LogLevel] = settings.LogLevel;
+        root[CoreConfigurationAttributes.MixedPort] = settings.MixedPort;
+        root[CoreConfigurationAttributes.AllowLan] = settings.AllowLan;
+        root[CoreConfigurationAttributes.Mode] = settings.Mode;
+        root[CoreConfigurationAttributes.Ipv6] = settings.Ipv6;
+        // Apply only switch-owned TUN values.
+        var transientTun = new JsonObject
+        {
+            [CoreConfigurationAttributes.Enable] = settings.TunEnabled,
+            [CoreConfigurationAttributes.TunStack] = CoreConfigurationAttributes.System,
+            [CoreConfigurationAttributes.AutoRoute] = true,
+            [CoreConfigurationAttributes.AutoDetectInterface] = true,
+            [CoreConfigurationAttributes.TunDnsHijack] = new JsonArray(CoreConfigurationAttributes.ValueAny),
         };
-        // A staged profile that breaks the resource rules, such as a managed profile, is rejected,
-        // and the catch below deletes the files.
-        Validate(Profile);
-      }
-      catch { Dispose(); throw; }
+        // Profile tun values are copied only while TUN is on. When it is off, the profile's tun
+        // block is replaced by the switch defaults with enable false.
+        if (settings.TunEnabled && root[CoreConfigurationAttributes.Tun] is JsonNode existingTun)
+        {
+            if (existingTun is not JsonObject tunObject)
+                throw new InvalidDataException(L.T("profiles.tunInvalid"));
+            foreach (var key in new[] { CoreConfigurationAttributes.TunStack, CoreConfigurationAttributes.TunDevice, CoreConfigurationAttributes.TunMtu, CoreConfigurationAttributes.RouteExcludeAddress, CoreConfigurationAttributes.TunDnsHijack, CoreConfigurationAttributes.AutoRoute, CoreConfigurationAttributes.AutoDetectInterface })
+            {
+                // Values are deep-cloned because a JsonNode can belong to only one parent.
+                if (tunObject[key] is JsonNode value) transientTun[key] = value.DeepClone();
+            }
+        }
+        // Client TUN options are applied after the profile values, so they win over them.
+        if (settings.TunEnabled) settings.TunOptions?.Apply(transientTun);
+        root[CoreConfigurationAttributes.Tun] = transientTun;
+        ConfigurationEditing.ApplyDns(root, settings, managed);
+        if (settings.TunEnabled)
+        {
+            // With TUN on, a dns object is created if the profile has none. A dns value that is
+            // not an object is left unchanged.
+            root[CoreConfigurationAttributes.Dns] ??= new JsonObject();
+            if (root[CoreConfigurationAttributes.Dns] is JsonObject dns) ApplyTunDns(dns, settings.Ipv6);
+        }
+        UpstreamProfileMigration.Apply(root);
     }
 
-    internal StoredProfile Profile { get; private set; }
-    internal void Commit() => committed = true;
-
-    public void Dispose()
+    internal static void ApplyTunDns(JsonObject dns, bool ipv6)
     {
-      // A committed stage keeps its files; an empty stage has nothing to remove.
-      if (committed || created.Count == 0) return;
-      using var directoryHandle = ProviderMaterialCache
-          .DirectoryScope.Open(directory, false);
-      foreach (var path in created.ToArray())
-      {
-        using var handle = ProviderMaterialCache.OpenFile(
-            path, false, true);
-        ProviderMaterialCache.DeleteCandidate(handle);
-        // Each path is removed from the list after deletion, so a later Dispose call does not try
-        // to delete it again.
-        created.Remove(path);
-      }
+        dns[CoreConfigurationAttributes.Enable] = true;
+        // TryAdd keeps an ipv6 value already present in the profile's dns block.
+        dns.TryAdd(CoreConfigurationAttributes.Ipv6, ipv6);
+        // The IPv6 fake-ip range is added only when both the client and dns ipv6 are true,
+        // enhanced mode is fake-ip, and no range is set yet.
+        if (ipv6 && dns[CoreConfigurationAttributes.Ipv6] is JsonValue enabled
+            && enabled.TryGetValue<bool>(out var ipv6Enabled) && ipv6Enabled
+            && string.Equals(dns[CoreConfigurationAttributes.EnhancedMode]?.ToString(),
+                CoreConfigurationAttributes.FakeIp, StringComparison.OrdinalIgnoreCase)
+            && !dns.ContainsKey(CoreConfigurationAttributes.FakeIpRange6))
+            dns[CoreConfigurationAttributes.FakeIpRange6] = CoreConfigurationAttributes.DefaultFakeIpRange6;
+        // A missing or empty list is filled. A non-empty list from the profile is kept.
+        if (dns[CoreConfigurationAttributes.DefaultNameServer] is null or JsonArray { Count: 0 })
+            dns[CoreConfigurationAttributes.DefaultNameServer] = new JsonArray("119.29.29.29", "223.5.5.5");
+        if (dns[CoreConfigurationAttributes.ProxyServerNameServer] is null or JsonArray { Count: 0 })
+            dns[CoreConfigurationAttributes.ProxyServerNameServer] =
+                new JsonArray("https://dns.alidns.com/dns-query", "https://doh.pub/dns-query");
     }
-  }
-}
 
-/// <summary>Reports which override replaces the subscription's nodes.</summary>
-internal static class ProfileNodeSource
-{
-  internal const string Global = "编辑全局覆写";
-  internal const string Subscription = "编辑订阅覆写";
-
-  /// <summary>The global override wins over the subscription override;
-  /// <c>null</c> when neither replaces the nodes.</summary>
-  internal static string Replacement(StoredProfile profile,
-      Dordator.Client.UI.ClientSettings settings)
-  {
-    // A managed profile never reports a replacement.
-    if (profile.IsManaged) return null;
-    if (ReplacesNodes(settings.ConfigOverride))
-      return LifecycleBoundary.L72;
-    if (!ReplacesNodes(profile.ProfileTransform?.SubscriptionOverride))
-      return null;
-    try
-    {
-      var probe = profile;
-      // The subscription override is checked with the global override cleared, so the result shows
-      // whether it takes effect by itself.
-      var withoutGlobal = settings with { ConfigOverride = LifecycleBoundary.L73 };
-      return ProfilePreparation.PrepareSource(probe, withoutGlobal)
-          .SubscriptionOverrideApplied ? LifecycleBoundary.L74 : null;
-    }
-    catch (Exception ex) when (ex is InvalidDataException or
-        JsonException or InvalidOperationException or
-        YamlDotNet.Core.YamlException) { return null; }
-  }
-
-  static bool ReplacesNodes(string text)
-  {
-    // Empty or unparsable override text is treated as not replacing nodes.
-    if (string.IsNullOrWhiteSpace(text)) return false;
-    try
-    {
-      return ProfileRepository.Parse(text).ContainsKey(LifecycleBoundary.L75);
-    }
-    catch (Exception ex) when (ex is InvalidDataException or
-        JsonException or YamlDotNet.Core.YamlException)
-    { return false; }
-  }
-
-}
-
-/// <summary>Strict JSON codec for the profile transform and subscription
-/// download options. A field of the wrong shape or range becomes an
-/// InvalidDataException.</summary>
-internal static class ProfileOptionsCodec
-{
-  internal static ProfileTransform ReadTransform(JsonNode node,
-      bool local = false)
-  {
-    if (node is null) return null;
-    try
-    {
-      var o = node as JsonObject ?? throw new InvalidDataException(
-          L.T(LifecycleBoundary.L76));
-      var transform = new ProfileTransform
-      {
-        Content = o[local ? LifecycleBoundary.L77 : LifecycleBoundary.L78]?.GetValue<string>() ?? "",
-        TemplateUrl = o[local ? LifecycleBoundary.L79 : LifecycleBoundary.L80]?.GetValue<string>(),
-        IncludeDirect = o[local ? LifecycleBoundary.L81 : LifecycleBoundary.L82]?.GetValue<bool>() ?? true,
-        SubscriptionOverride = o[local ? LifecycleBoundary.L83 : LifecycleBoundary.L84]?.GetValue<string>() ?? ""
-      };
-      Validate(transform);
-      return transform;
-    }
-    catch (Exception ex) when (ex is InvalidOperationException
-                                   or FormatException)
-    { throw new InvalidDataException(L.T(LifecycleBoundary.L85)); }
-  }
-
-  internal static SubscriptionDownloadOptions ReadDownload(
-      JsonNode node, bool local = false)
-  {
-    if (node is null) return null;
-    try
-    {
-      var o = node as JsonObject ?? throw new InvalidDataException(
-          L.T(LifecycleBoundary.L86));
-      var timeout = o[local ? LifecycleBoundary.L87 : LifecycleBoundary.L88];
-      var fallback = o[local ? LifecycleBoundary.L89 : LifecycleBoundary.L90];
-      // Both keys are required rather than treated as .NET defaults.
-      if (timeout is null || fallback is null)
-        throw new InvalidDataException(
-            L.T(LifecycleBoundary.L91));
-      var options = new SubscriptionDownloadOptions
-      {
-        TimeoutSeconds = timeout.GetValue<double>(),
-        UseFallback = fallback.GetValue<bool>(),
-        Path = o[local ? LifecycleBoundary.L92 : LifecycleBoundary.L93]?.GetValue<string>()
-      };
-      options.Validate();
-      return options;
-    }
-    catch (Exception ex) when (ex is InvalidOperationException
-                                   or FormatException or OverflowException)
-    { throw new InvalidDataException(L.T(LifecycleBoundary.L94)); }
-  }
-
-  internal static JsonObject TransformNode(ProfileTransform value)
-  {
-    if (value is null) return null;
-    Validate(value);
-    var o = new JsonObject
-    {
-      [LifecycleBoundary.L95] = value.Content,
-      [LifecycleBoundary.L96] = value.IncludeDirect,
-      [LifecycleBoundary.L97] = value.SubscriptionOverride
-    };
-    if (value.TemplateUrl is not null)
-      o[LifecycleBoundary.L98] = value.TemplateUrl;
-    return o;
-  }
-
-  internal static JsonObject DownloadNode(SubscriptionDownloadOptions value)
-  {
-    if (value is null) return null;
-    value.Validate();
-    var o = new JsonObject
-    {
-      [LifecycleBoundary.L99] = value.TimeoutSeconds,
-      [LifecycleBoundary.L100] = value.UseFallback
-    };
-    if (value.Path is not null) o[LifecycleBoundary.L101] = value.Path;
-    return o;
-  }
-
-  internal static void WriteWire(JsonObject wire, StoredProfile profile)
-  {
-    if (TransformNode(profile.ProfileTransform) is { } t)
-      wire[LifecycleBoundary.L102] = t;
-    else wire.Remove(LifecycleBoundary.L103);
-    if (DownloadNode(profile.SubscriptionDownload) is { } d)
-      wire[LifecycleBoundary.L104] = d;
-    else wire.Remove(LifecycleBoundary.L105);
-  }
-
-  internal static void Validate(ProfileTransform transform)
-  {
-    if (transform is null) return;
-    foreach (var value in new[] { transform.Content,
-        transform.SubscriptionOverride })
-      if (value is null ||
-          System.Text.Encoding.UTF8.GetByteCount(value) > 2088960)
-        throw new InvalidDataException(L.T(LifecycleBoundary.L106));
-    var text = transform.TemplateUrl;
-    // A blank template URL is accepted and does nothing; only non-blank text has to be a valid
-    // absolute URL.
-    if (text is not null && !string.IsNullOrWhiteSpace(text))
-    {
-      // An absolute, bounded URL without control characters, user info or
-      // fragment.
-      if (text.Length > 2048 || text.Any(char.IsControl) ||
-          !Uri.TryCreate(text.Trim(), UriKind.Absolute, out var uri) ||
-          uri.Scheme is not (LifecycleBoundary.L107 or LifecycleBoundary.L108) ||
-          string.IsNullOrEmpty(uri.Host) || uri.UserInfo.Length > 0 ||
-          uri.Fragment.Length > 0)
-        throw new InvalidDataException(L.T(LifecycleBoundary.L109));
-    }
-  }
-
-  /// <summary>Reads a local profile record, taking the download options from
-  /// the record or, failing that, from its sync metadata.</summary>
-  internal static StoredProfile ReadLocal(JsonObject node)
-  {
-    // The clone is deserialized without the option keys, which are read separately below with the
-    // strict codec.
-    var clone = (JsonObject)node.DeepClone();
-    clone.Remove(LifecycleBoundary.L110);
-    clone.Remove(LifecycleBoundary.L111);
-    var profile = JsonSerializer.Deserialize<StoredProfile>(clone) ??
-        throw new InvalidDataException(L.T(LifecycleBoundary.L112));
-    JsonObject sync = null;
-    // Sync metadata is used only for a plain local profile that has no download options of its
-    // own.
-    if (!profile.IsManaged && profile.AccountScope is null &&
-        !node.ContainsKey(LifecycleBoundary.L113) &&
-        profile.PublicSyncMetadataJson is { } metadata)
-    {
-      if (System.Text.Encoding.UTF8.GetByteCount(metadata) >
-          4 * 1024 * 1024)
-        throw new InvalidDataException(L.T(LifecycleBoundary.L114));
-      sync = System.Text.Json.Nodes.JsonNode.Parse(metadata) as JsonObject ??
-          throw new InvalidDataException(L.T(LifecycleBoundary.L115));
-      // The sync metadata must belong to this profile and must not carry
-      // the excluded keys.
-      if (sync.ContainsKey(LifecycleBoundary.L116) ||
-          sync.ContainsKey(LifecycleBoundary.L117) ||
-          sync.ContainsKey(LifecycleBoundary.L118) ||
-          !Guid.TryParse(sync[LifecycleBoundary.L119]?.GetValue<string>(),
-              out var syncId) || !Guid.TryParse(profile.Id, out var ownId) ||
-          syncId != ownId)
-        throw new InvalidDataException(L.T(LifecycleBoundary.L120));
-    }
-    return profile with
-    {
-      ProfileTransform = ReadTransform(node[LifecycleBoundary.L121], true),
-      SubscriptionDownload = node.ContainsKey(LifecycleBoundary.L122)
-          ? ReadDownload(node[LifecycleBoundary.L123], true)
-          : ReadDownload(sync?[LifecycleBoundary.L124], false)
-    };
-  }
+    public static Task<string> DownloadAsync(Uri address, CancellationToken ct) =>
+        OrdinarySubscriptionDownload.FetchAsync(address, ct: ct);
 }
