@@ -9,44 +9,44 @@ namespace Dordator.Client.Runtime
 {
     public sealed partial class ClientController : IClientController, IAsyncDisposable
     {
-        private sealed partial class chp
+        private sealed partial class UnlockedPreparation
         {
-            public chpState kwq;
+            public UnlockedPreparationState state;
             public CancellationTokenSource download;
 
             /// <summary>
             /// Runs runtime preparation with the shared operation lock released, so other
             /// operations are not blocked while it waits on the download token.
             /// </summary>
-            private async Task<string> chq(StoredProfile candidate)
+            private async Task<string> PrepareUnlockedAsync(StoredProfile candidate)
             {
-                kwq.kwo.operation.Release();
+                state.owner.operation.Release();
                 try
                 {
-                    return await kwq.kwo.PrepareRuntimeAsync(candidate, kwq.scope.Settings, download.Token, null);
+                    return await state.owner.PrepareRuntimeAsync(candidate, state.scope.Settings, download.Token, null);
                 }
                 finally
                 {
                     // Reacquires the lock even if preparation throws or is cancelled, and ignores
                     // cancellation here, so the caller always resumes holding it.
-                    await kwq.kwo.operation.WaitAsync(CancellationToken.None);
+                    await state.owner.operation.WaitAsync(CancellationToken.None);
                     // Called only after the lock is held again.
-                    kwq.kwp();
+                    state.recheck();
                 }
             }
         }
 
-        /// <summary>The captured state that chp's preparation runs under; kwp re-checks it once the lock is held again.</summary>
-        private sealed class chpState
+        /// <summary>The captured state that an unlocked preparation runs under; recheck checks it again once the lock is held again.</summary>
+        private sealed class UnlockedPreparationState
         {
-            public ClientController kwo;
+            public ClientController owner;
             public (StoredProfile Profile, ClientSettings Settings) scope;
-            public Action kwp;
+            public Action recheck;
         }
 
-        private sealed class chr
+        private sealed class TicketPageFetch
         {
-            public ClientController kxa;
+            public ClientController owner;
 
             public int pageSize;
 
@@ -54,97 +54,97 @@ namespace Dordator.Client.Runtime
 
             public CancellationToken ct;
 
-            public chr()
+            public TicketPageFetch()
             {
             }
 
-            internal Task<RecordPage> kxb(int page)
+            internal Task<RecordPage> FetchPageAsync(int page)
             {
-                return kxa.backend.TicketsPageAsync(page, pageSize, session, ct);
+                return owner.backend.TicketsPageAsync(page, pageSize, session, ct);
             }
         }
 
-        private sealed class chs
+        private sealed class TicketUpdateMatch
         {
             public TicketItem item;
 
             public TicketMutationResult result;
 
-            public chs()
+            public TicketUpdateMatch()
             {
             }
 
-            internal bool kxc(TicketItem t)
+            internal bool IsUpdated(TicketItem t)
             {
                 return t.Id == item.Id;
             }
 
-            internal TicketItem kxd(TicketItem t)
+            internal TicketItem ReplaceUpdated(TicketItem t)
             {
                 // Swaps in the updated ticket by Id and leaves every other ticket unchanged.
                 return t.Id == item.Id ? item : t;
             }
         }
 
-        private sealed class cht
+        private sealed class ReplyAfterUpdateMatch
         {
             public string reply;
 
-            public chs kxe;
+            public TicketUpdateMatch update;
 
-            public cht()
+            public ReplyAfterUpdateMatch()
             {
             }
 
-            internal bool kxf(TicketMessageItem m)
+            internal bool IsNewReply(TicketMessageItem m)
             {
                 // Matches only the user's own replies with the same text that were not already
                 // present before the mutation. If PreviousMatchingReplies is null the comparison
                 // is not false, so nothing matches.
                 return m.IsMe == true && m.Text == reply
-                       && kxe.result.PreviousMatchingReplies?.Contains(m.Id) == false;
+                       && update.result.PreviousMatchingReplies?.Contains(m.Id) == false;
             }
         }
 
-        private sealed class chu
+        private sealed class TicketReplyMatch
         {
             public string ticketId;
 
             public string text;
 
-            public chu()
+            public TicketReplyMatch()
             {
             }
 
-            internal bool kxg(TicketItem t)
+            internal bool IsTicket(TicketItem t)
             {
                 return t.Id == ticketId;
             }
 
-            internal bool kxh(TicketMessageItem m)
+            internal bool IsOwnReply(TicketMessageItem m)
             {
                 return m.IsMe == true && m.Text == text;
             }
         }
 
-        private sealed class chv
+        private sealed class RequestClosure
         {
-            public ClientController kxi;
+            public ClientController owner;
 
             public ClientRequest request;
 
-            public chv()
+            public RequestClosure()
             {
             }
         }
 
-        private sealed class chy
+        private sealed class ManagedWorkspaceBlock
         {
-            public ClientController kxv;
+            public ClientController owner;
 
             public CancellationToken ct;
 
-            public chy()
+            public ManagedWorkspaceBlock()
             {
             }
 
@@ -152,19 +152,19 @@ namespace Dordator.Client.Runtime
             /// Returns false and changes nothing when there is no block reason; otherwise clears
             /// the blocked workspace and returns true.
             /// </summary>
-            internal bool kxw()
+            internal bool ApplyBlock()
             {
-                string reason = kxv.ManagedWorkspaceBlockReason();
+                string reason = owner.ManagedWorkspaceBlockReason();
                 if (reason is null) return false;
-                kxv.CancelConnectionRecovery(true, true);
+                owner.CancelConnectionRecovery(true, true);
                 // Clears the selection only when the selected profile is managed, so an unmanaged
                 // selection survives.
-                if (kxv.profiles.Any(kxx))
-                    kxv.Set(kxv.Snapshot with { ProfileId = string.Empty }, false);
-                kxv.UpdateProfiles();
+                if (owner.profiles.Any(IsSelectedManaged))
+                    owner.Set(owner.Snapshot with { ProfileId = string.Empty }, false);
+                owner.UpdateProfiles();
                 // Marks the account ready and clears any node sync failure, so the block reason is
                 // the notice that is shown.
-                kxv.Set(kxv.Snapshot with
+                owner.Set(owner.Snapshot with
                 {
                     IsAccountReady = true,
                     AccountNodeSyncFailed = false,
@@ -174,13 +174,13 @@ namespace Dordator.Client.Runtime
                 return true;
             }
 
-            internal bool kxx(StoredProfile x)
+            internal bool IsSelectedManaged(StoredProfile x)
             {
-                return x.Id == kxv.Snapshot.ProfileId && x.IsManaged;
+                return x.Id == owner.Snapshot.ProfileId && x.IsManaged;
             }
         }
 
-        private sealed class chz
+        private sealed class ManagedConfigurationFetch
         {
             public ManagedClient client;
 
@@ -190,18 +190,18 @@ namespace Dordator.Client.Runtime
 
             public string expectedScope;
 
-            public chy kxy;
+            public ManagedWorkspaceBlock block;
 
-            public chz()
+            public ManagedConfigurationFetch()
             {
             }
 
-            internal Task<string> kxz()
+            internal Task<string> DownloadAsync()
             {
-                return client.DownloadConfigurationAsync(subscription.Id, session, kxy.ct);
+                return client.DownloadConfigurationAsync(subscription.Id, session, block.ct);
             }
 
-            internal bool kya(StoredProfile x)
+            internal bool InExpectedScope(StoredProfile x)
             {
                 // Selects managed profiles that belong to the expected account scope only.
                 return x.IsManaged && x.AccountScope == expectedScope;
