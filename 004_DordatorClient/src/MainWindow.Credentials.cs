@@ -7,10 +7,10 @@ namespace Dordator.Client;
 public partial class MainWindow
 {
     /// <summary>The password dialog's state: the window, the same-account check and the identity it opened for.</summary>
-    private sealed partial class bdl
+    private sealed partial class PasswordChangeInteraction
     {
-        public MainWindow edh = null!;
-        public Func<bool> edi = null!;
+        public MainWindow owner = null!;
+        public Func<bool> targetMatches = null!;
         public string identity = null!;
     }
 

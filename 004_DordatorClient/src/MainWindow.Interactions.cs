@@ -6,11 +6,11 @@ namespace Dordator.Client;
 
 public partial class MainWindow
 {
-    private sealed partial class bdl
+    private sealed partial class PasswordChangeInteraction
     {
         public async Task<bool> ChangePasswordAsync(UI.FormDialog form)
         {
-            if (!edi() || !edh.IsVisible || !edh.IsEnabled || !form.IsVisible)
+            if (!targetMatches() || !owner.IsVisible || !owner.IsEnabled || !form.IsVisible)
             {
                 return false;
             }
@@ -23,7 +23,7 @@ public partial class MainWindow
                 form.SetError(Localization.L.T(Localization.L.Key.PasswordInvalid));
                 return false;
             }
-            if (await edh.model.RunAsync(new UI.ClientRequest(UI.ClientAction.ChangePassword)
+            if (await owner.model.RunAsync(new UI.ClientRequest(UI.ClientAction.ChangePassword)
             {
                 Secret = form.Value(Localization.L.Key.CurrentPassword),
                 SecondaryText = form.Value(Localization.L.Key.NewPassword),
@@ -34,11 +34,11 @@ public partial class MainWindow
             }
             // The request awaited, so the account or the form may have changed meanwhile; the
             // error is only shown while the same form is still visible for the same account.
-            if (!edi() || !edh.IsVisible || !edh.IsEnabled || !form.IsVisible)
+            if (!targetMatches() || !owner.IsVisible || !owner.IsEnabled || !form.IsVisible)
             {
                 return false;
             }
-            form.SetError(edh.model.Error ?? Localization.L.T(Localization.L.Key.PasswordChangeFailed));
+            form.SetError(owner.model.Error ?? Localization.L.T(Localization.L.Key.PasswordChangeFailed));
             return false;
         }
     }
