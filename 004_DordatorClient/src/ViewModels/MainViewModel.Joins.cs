@@ -9,11 +9,9 @@ namespace Dordator.Client.ViewModels;
 /// </summary>
 public sealed partial class MainViewModel
 {
-    // Raises PropertyChanged; the backing of IsRefreshingLanguage; the NodeSearchScopeChanged
-    // handlers.
-    private PropertyChangedEventHandler? exg => PropertyChanged;
-    private bool exh;
-    private Action? exi;
+    // The backing of IsRefreshingLanguage; the NodeSearchScopeChanged handlers.
+    private bool isRefreshingLanguage;
+    private Action? nodeSearchScopeChanged;
 
     private const string ConnectionCountKey = "{0} connections";
     private const string UpdateVersionKey = "Version {0} is available";

@@ -249,11 +249,11 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             selectedPage = 5;
         }
         // A null property name asks bindings to refresh every property.
-        exg?.Invoke(this, new PropertyChangedEventArgs(null));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(null));
     }
 
     private void Notify([System.Runtime.CompilerServices.CallerMemberName] string? name = null)
-        => exg?.Invoke(this, new PropertyChangedEventArgs(name));
+        => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     public void Dispose()
     {
         if (disposed)
@@ -378,8 +378,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             : State.SubscriptionUsage;
     internal bool IsRefreshingLanguage
     {
-        get => exh;
-        private set => exh = value;
+        get => isRefreshingLanguage;
+        private set => isRefreshingLanguage = value;
     }
     internal void RefreshLanguage()
     {
@@ -390,8 +390,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
 
     internal event Action? NodeSearchScopeChanged
     {
-        add => exi += value;
-        remove => exi -= value;
+        add => nodeSearchScopeChanged += value;
+        remove => nodeSearchScopeChanged -= value;
     }
     internal NodeGroupPresentation? NodeGroupView
     {
@@ -419,7 +419,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         {
             showAllGroupMembers = false;
             nodeSearch = string.Empty;
-            exi?.Invoke();
+            nodeSearchScopeChanged?.Invoke();
         }
     }
     internal bool ShowAllGroupMembers
