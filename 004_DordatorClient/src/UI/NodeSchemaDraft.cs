@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.Json.Nodes;
-using BoolX = System.Boolean;
 using JsonN = System.Text.Json.Nodes;
 using JsonO = System.Text.Json.Nodes.JsonObject;
 using LocalizationL = Dordator.Client.Localization.L;
-using StringX = System.String;
 using AppX = baa;
 
 namespace Dordator.Client.UI;
@@ -32,10 +30,10 @@ internal sealed class NodeSchemaDraft
         Protocol = StringValue(node[AppX.dli.OR()]);
         if (Boolean(node[AppX.dli.Jr()])) SetText(AppX.dli.oa(), AppX.dli.Jr());
         if (node[AppX.dli.pl()] is JsonO) SetText(AppX.dli.oa(), AppX.dli.Ov());
-        if (node[AppX.dli.SI()] is JsonValue plugin && plugin.TryGetValue(out StringX? p)) SetText(AppX.dli.rM(), Decode(Plugins, p));
-        if (node[AppX.dli.oc()] is JsonValue version && version.TryGetValue(out StringX? v)) SetText(AppX.dli.oc(), v == AppX.dli.oE() ? AppX.dli.Si() : v.Length == 0 ? AppX.dli.OT() : v);
+        if (node[AppX.dli.SI()] is JsonValue plugin && plugin.TryGetValue(out string? p)) SetText(AppX.dli.rM(), Decode(Plugins, p));
+        if (node[AppX.dli.oc()] is JsonValue version && version.TryGetValue(out string? v)) SetText(AppX.dli.oc(), v == AppX.dli.oE() ? AppX.dli.Si() : v.Length == 0 ? AppX.dli.OT() : v);
         string[] passwordless = [AppX.dli.OV(), AppX.dli.Ou(), AppX.dli.pF()];
-        if (passwordless.Contains(Protocol) && node[AppX.dli.pM()] is JsonValue username && username.TryGetValue(out StringX? user)) SetText(AppX.dli.ob(), user);
+        if (passwordless.Contains(Protocol) && node[AppX.dli.pM()] is JsonValue username && username.TryGetValue(out string? user)) SetText(AppX.dli.ob(), user);
         // Flags are read in a first pass so that conditions depending on them hold during the main
         // pass below. A field whose condition names itself is always read, since its own value
         // decides whether it applies.
@@ -82,7 +80,7 @@ internal sealed class NodeSchemaDraft
     /// </summary>
     internal void Clear() { values.Clear(); original?.Clear(); initialGenerated?.Clear(); initialValues?.Clear(); }
     public override string ToString() => AppX.dli.SO();
-    internal string Text(string key) => values[key] is JsonValue value && value.TryGetValue(out StringX? text) ? text : AppX.dli.x();
+    internal string Text(string key) => values[key] is JsonValue value && value.TryGetValue(out string? text) ? text : AppX.dli.x();
     private string Clean(string key) => Text(key).Trim();
     internal bool Flag(string key) => values[key] is JsonValue value && value.TryGetValue(out bool flag) && flag;
     /// <summary>
@@ -308,8 +306,8 @@ internal sealed class NodeSchemaDraft
     }
     internal static string Label(string key) => NodeSchema.Data.Common.Concat(NodeSchema.Data.Protocols.Values.SelectMany(p => p.Fields)).Concat(NodeSchema.Data.Groups.SelectMany(g => g.Fields)).FirstOrDefault(f => f.Id == key)?.Label ?? key;
     private static JsonN::JsonNode? Nonempty(JsonO obj) => obj.Count == 0 ? null : obj;
-    private static string StringValue(JsonN::JsonNode? node) => node is JsonValue value && value.TryGetValue(out StringX? text) ? text : AppX.dli.x();
-    private static BoolX Boolean(JsonN::JsonNode? node) => node is JsonValue value && value.TryGetValue(out bool flag) && flag;
+    private static string StringValue(JsonN::JsonNode? node) => node is JsonValue value && value.TryGetValue(out string? text) ? text : AppX.dli.x();
+    private static bool Boolean(JsonN::JsonNode? node) => node is JsonValue value && value.TryGetValue(out bool flag) && flag;
     /// <summary>
     /// Non-string scalars such as numbers and booleans fall back to their JSON text. Arrays and
     /// objects give an empty result.
@@ -322,16 +320,16 @@ internal sealed class NodeSchemaDraft
     /// Keys are sorted ordinally so the text is stable across loads. The excludeHost form omits the
     /// host key, which is shown in its own field instead.
     /// </summary>
-    private static string HeaderText(JsonO headers, BoolX excludeHost = false) => string.Join(AppX.dli.bB(), headers.Where(x => !excludeHost || x.Key != AppX.dli.Qc()).OrderBy(x => x.Key, StringComparer.Ordinal).Select(x => x.Key + AppX.dli.aUD() + (x.Value is JsonArray arr ? string.Join(AppX.dli.bn(), arr.Select(Scalar)) : Scalar(x.Value))));
+    private static string HeaderText(JsonO headers, bool excludeHost = false) => string.Join(AppX.dli.bB(), headers.Where(x => !excludeHost || x.Key != AppX.dli.Qc()).OrderBy(x => x.Key, StringComparer.Ordinal).Select(x => x.Key + AppX.dli.aUD() + (x.Value is JsonArray arr ? string.Join(AppX.dli.bn(), arr.Select(Scalar)) : Scalar(x.Value))));
     /// <summary>
     /// Input lines are normalized to '\n'. A line without ':' or with an empty name is skipped, and
     /// a later duplicate name overwrites an earlier one. In array mode a value with no non-blank
     /// comma items becomes a one-element array holding the raw trimmed value.
     /// </summary>
-    private static JsonO Headers(string text, BoolX arrays) { JsonO result = []; foreach (string line in text.Replace(AppX.dli.Dv(), AppX.dli.bB(), StringComparison.Ordinal).Split('\n')) { int separator = line.IndexOf(':'); if (separator < 0) continue; string name = line[..separator].Trim(); string value = line[(separator + 1)..].Trim(); if (name.Length == 0) continue; string[] values = Csv(value); result[name] = arrays ? Array(values.Length == 0 ? [value] : values) : JsonValue.Create(value); } return result; }
-    private static IEnumerable<StringX> HeaderErrors(string text)
+    private static JsonO Headers(string text, bool arrays) { JsonO result = []; foreach (string line in text.Replace(AppX.dli.Dv(), AppX.dli.bB(), StringComparison.Ordinal).Split('\n')) { int separator = line.IndexOf(':'); if (separator < 0) continue; string name = line[..separator].Trim(); string value = line[(separator + 1)..].Trim(); if (name.Length == 0) continue; string[] values = Csv(value); result[name] = arrays ? Array(values.Length == 0 ? [value] : values) : JsonValue.Create(value); } return result; }
+    private static IEnumerable<string> HeaderErrors(string text)
     {
-        HashSet<StringX> names = new(StringComparer.OrdinalIgnoreCase);
+        HashSet<string> names = new(StringComparer.OrdinalIgnoreCase);
         // Checks the same syntax Headers accepts, but reports malformed and duplicate names, with
         // the duplicate check ignoring case. Blank lines are ignored.
         foreach (string rawLine in text.Replace(AppX.dli.Dv(), AppX.dli.bB(), StringComparison.Ordinal).Split('\n').Where(x => x.Trim().Length > 0))
@@ -345,22 +343,22 @@ internal sealed class NodeSchemaDraft
             if (rawLine[(separator + 1)..].Any(c => (c < ' ' && c != '\t') || c == 0x7f)) yield return LocalizationL.T(AppX.dli.aUG());
         }
     }
-    private static JsonN::JsonNode? Get(JsonO node, StringX path) { JsonN::JsonNode? current = node; foreach (string part in path.Split('.')) { if (current is not JsonO obj) return null; current = obj[part]; } return current; }
+    private static JsonN::JsonNode? Get(JsonO node, string path) { JsonN::JsonNode? current = node; foreach (string part in path.Split('.')) { if (current is not JsonO obj) return null; current = obj[part]; } return current; }
     /// <summary>
     /// The walk covers every segment except the last. A missing parent counts as editable because
     /// Put creates it; any non-object value on the way blocks the write.
     /// </summary>
-    private static BoolX ParentsEditable(JsonO node, StringX path) { JsonN::JsonNode? current = node; foreach (string part in path.Split('.')[..^1]) { if (current is null) return true; if (current is not JsonO obj) return false; current = obj[part]; } return current is null or JsonO; }
+    private static bool ParentsEditable(JsonO node, string path) { JsonN::JsonNode? current = node; foreach (string part in path.Split('.')[..^1]) { if (current is null) return true; if (current is not JsonO obj) return false; current = obj[part]; } return current is null or JsonO; }
     /// <summary>
     /// Intermediate objects are created, and any non-object value standing in their place is
     /// overwritten.
     /// </summary>
-    private static void Put(JsonO node, StringX path, JsonN::JsonNode value) { string[] parts = path.Split('.'); JsonO parent = node; foreach (string part in parts[..^1]) { if (parent[part] is not JsonO m) parent[part] = new JsonO(); parent = (JsonO)parent[part]!; } parent[parts[^1]] = value; }
+    private static void Put(JsonO node, string path, JsonN::JsonNode value) { string[] parts = path.Split('.'); JsonO parent = node; foreach (string part in parts[..^1]) { if (parent[part] is not JsonO m) parent[part] = new JsonO(); parent = (JsonO)parent[part]!; } parent[parts[^1]] = value; }
     /// <summary>
     /// Parents emptied by the removal are pruned on the way back up, so no empty objects are left
     /// behind.
     /// </summary>
-    private static void Remove(JsonO node, StringX path) { string[] parts = path.Split('.', 2); if (parts.Length == 1) { node.Remove(path); } else if (node[parts[0]] is JsonO child) { Remove(child, parts[1]); if (child.Count == 0) node.Remove(parts[0]); } }
+    private static void Remove(JsonO node, string path) { string[] parts = path.Split('.', 2); if (parts.Length == 1) { node.Remove(path); } else if (node[parts[0]] is JsonO child) { Remove(child, parts[1]); if (child.Count == 0) node.Remove(parts[0]); } }
     /// <summary>
     /// Three-way merge: starts from a copy of the stored entry and replays only keys whose
     /// generated value differs between load time and now, so keys the form never produced survive
@@ -393,21 +391,21 @@ internal sealed class NodeSchemaDraft
         }
         return result;
     }
-    private static StringX Encode(IReadOnlyDictionary<StringX, StringX> map, StringX value) => map.TryGetValue(value, out StringX? encoded) ? encoded : value;
+    private static string Encode(IReadOnlyDictionary<string, string> map, string value) => map.TryGetValue(value, out string? encoded) ? encoded : value;
     /// <summary>
     /// Reverse lookup by value is linear. An unknown value passes through unchanged, just as an
     /// unknown key does in Encode.
     /// </summary>
-    private static StringX Decode(IReadOnlyDictionary<StringX, StringX> map, StringX value) => map.FirstOrDefault(x => x.Value == value).Key ?? value;
+    private static string Decode(IReadOnlyDictionary<string, string> map, string value) => map.FirstOrDefault(x => x.Value == value).Key ?? value;
     /// <summary>
     /// Each entry is split at the first '='; a duplicate key throws when the static maps are
     /// initialised.
     /// </summary>
-    private static Dictionary<StringX, StringX> Map(params StringX[] entries) => entries.Select(x => x.Split('=', 2)).ToDictionary(x => x[0], x => x[1], StringComparer.Ordinal);
-    private static readonly Dictionary<StringX, StringX> AnyTlsAliases = Map(AppX.dli.Tb(), AppX.dli.TC(), AppX.dli.Tc(), AppX.dli.TD());
-    private static readonly Dictionary<StringX, StringX> Plugins = Map(AppX.dli.Td(), AppX.dli.TE(), AppX.dli.Te(), AppX.dli.TF(), AppX.dli.Tf(), AppX.dli.TG(), AppX.dli.Tg());
-    private static readonly Dictionary<StringX, StringX> IpVersions = Map(AppX.dli.TH(), AppX.dli.Th(), AppX.dli.TI(), AppX.dli.Ti(), AppX.dli.TJ(), AppX.dli.Tj());
-    private static readonly Dictionary<StringX, StringX> VmessCiphers = Map(AppX.dli.TK(), AppX.dli.Td(), AppX.dli.Tk(), AppX.dli.TL(), AppX.dli.Tl());
-    private static readonly Dictionary<StringX, StringX> OpenVpnCiphers = Map(AppX.dli.TM(), AppX.dli.Tm(), AppX.dli.TN(), AppX.dli.Tn(), AppX.dli.TO(), AppX.dli.To());
-    private static readonly Dictionary<StringX, StringX> Ciphers = Map(AppX.dli.Td(), AppX.dli.TP(), AppX.dli.Tp(), AppX.dli.TQ(), AppX.dli.Tq(), AppX.dli.TR(), AppX.dli.Tr(), AppX.dli.TL(), AppX.dli.TS(), AppX.dli.Ts(), AppX.dli.TT(), AppX.dli.Tt(), AppX.dli.TU(), AppX.dli.Tu(), AppX.dli.TV(), AppX.dli.Tv(), AppX.dli.TW(), AppX.dli.Tw(), AppX.dli.TX(), AppX.dli.Tx(), AppX.dli.TY(), AppX.dli.Ty(), AppX.dli.TZ(), AppX.dli.Tz(), AppX.dli.tA(), AppX.dli.ta(), AppX.dli.tB(), AppX.dli.tb(), AppX.dli.tC(), AppX.dli.tc(), AppX.dli.tD(), AppX.dli.td(), AppX.dli.tE(), AppX.dli.te());
+    private static Dictionary<string, string> Map(params string[] entries) => entries.Select(x => x.Split('=', 2)).ToDictionary(x => x[0], x => x[1], StringComparer.Ordinal);
+    private static readonly Dictionary<string, string> AnyTlsAliases = Map(AppX.dli.Tb(), AppX.dli.TC(), AppX.dli.Tc(), AppX.dli.TD());
+    private static readonly Dictionary<string, string> Plugins = Map(AppX.dli.Td(), AppX.dli.TE(), AppX.dli.Te(), AppX.dli.TF(), AppX.dli.Tf(), AppX.dli.TG(), AppX.dli.Tg());
+    private static readonly Dictionary<string, string> IpVersions = Map(AppX.dli.TH(), AppX.dli.Th(), AppX.dli.TI(), AppX.dli.Ti(), AppX.dli.TJ(), AppX.dli.Tj());
+    private static readonly Dictionary<string, string> VmessCiphers = Map(AppX.dli.TK(), AppX.dli.Td(), AppX.dli.Tk(), AppX.dli.TL(), AppX.dli.Tl());
+    private static readonly Dictionary<string, string> OpenVpnCiphers = Map(AppX.dli.TM(), AppX.dli.Tm(), AppX.dli.TN(), AppX.dli.Tn(), AppX.dli.TO(), AppX.dli.To());
+    private static readonly Dictionary<string, string> Ciphers = Map(AppX.dli.Td(), AppX.dli.TP(), AppX.dli.Tp(), AppX.dli.TQ(), AppX.dli.Tq(), AppX.dli.TR(), AppX.dli.Tr(), AppX.dli.TL(), AppX.dli.TS(), AppX.dli.Ts(), AppX.dli.TT(), AppX.dli.Tt(), AppX.dli.TU(), AppX.dli.Tu(), AppX.dli.TV(), AppX.dli.Tv(), AppX.dli.TW(), AppX.dli.Tw(), AppX.dli.TX(), AppX.dli.Tx(), AppX.dli.TY(), AppX.dli.Ty(), AppX.dli.TZ(), AppX.dli.Tz(), AppX.dli.tA(), AppX.dli.ta(), AppX.dli.tB(), AppX.dli.tb(), AppX.dli.tC(), AppX.dli.tc(), AppX.dli.tD(), AppX.dli.td(), AppX.dli.tE(), AppX.dli.te());
 }
