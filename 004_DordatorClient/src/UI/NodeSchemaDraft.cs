@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.Json.Nodes;
-using JsonN = System.Text.Json.Nodes;
-using JsonO = System.Text.Json.Nodes.JsonObject;
 using LocalizationL = Dordator.Client.Localization.L;
 using AppX = baa;
 
@@ -12,8 +10,8 @@ namespace Dordator.Client.UI;
 
 internal sealed class NodeSchemaDraft
 {
-    private JsonO values = (JsonO)NodeSchema.Defaults.DeepClone();
-    private JsonO? original; private JsonO? initialGenerated; private JsonO? initialValues;
+    private JsonObject values = (JsonObject)NodeSchema.Defaults.DeepClone();
+    private JsonObject? original; private JsonObject? initialGenerated; private JsonObject? initialValues;
     internal string Protocol { get => Text(AppX.dli.SH()); set => SetText(AppX.dli.SH(), NodeSchema.FormProtocol(value)); }
     /// <summary>
     /// The two flags mirror each other; this initialises the first one as the opposite of the
@@ -24,12 +22,12 @@ internal sealed class NodeSchemaDraft
     /// A draft made this way holds the loaded field values but has no baseline, so Merged returns
     /// the freshly generated object and every field counts as changed.
     /// </summary>
-    internal static NodeSchemaDraft NewFrom(JsonO node) { return new(node) { original = null, initialGenerated = null, initialValues = null }; }
-    internal NodeSchemaDraft(JsonO node) : this()
+    internal static NodeSchemaDraft NewFrom(JsonObject node) { return new(node) { original = null, initialGenerated = null, initialValues = null }; }
+    internal NodeSchemaDraft(JsonObject node) : this()
     {
         Protocol = StringValue(node[AppX.dli.OR()]);
         if (Boolean(node[AppX.dli.Jr()])) SetText(AppX.dli.oa(), AppX.dli.Jr());
-        if (node[AppX.dli.pl()] is JsonO) SetText(AppX.dli.oa(), AppX.dli.Ov());
+        if (node[AppX.dli.pl()] is JsonObject) SetText(AppX.dli.oa(), AppX.dli.Ov());
         if (node[AppX.dli.SI()] is JsonValue plugin && plugin.TryGetValue(out string? p)) SetText(AppX.dli.rM(), Decode(Plugins, p));
         if (node[AppX.dli.oc()] is JsonValue version && version.TryGetValue(out string? v)) SetText(AppX.dli.oc(), v == AppX.dli.oE() ? AppX.dli.Si() : v.Length == 0 ? AppX.dli.OT() : v);
         string[] passwordless = [AppX.dli.OV(), AppX.dli.Ou(), AppX.dli.pF()];
@@ -46,7 +44,7 @@ internal sealed class NodeSchemaDraft
             // become true.
             bool conditional = mapping.Condition.StartsWith(mapping.Field + AppX.dli.SJ(), StringComparison.Ordinal) || mapping.Condition.StartsWith(mapping.Field + AppX.dli.pZ(), StringComparison.Ordinal);
             if (!Condition(mapping.Condition) && !conditional) continue;
-            JsonN::JsonNode? value = Get(node, mapping.Path); if (value is null) continue;
+            JsonNode? value = Get(node, mapping.Path); if (value is null) continue;
             switch (mapping.Kind)
             {
                 case var kind when kind == AppX.dli.Qz() || kind == AppX.dli.oH(): if (value is JsonValue valueNode && valueNode.TryGetValue(out bool b)) SetFlag(mapping.Field, b); break;
@@ -57,14 +55,14 @@ internal sealed class NodeSchemaDraft
                 case var kind when kind == AppX.dli.Sk(): SetText(mapping.Field, StringValue(value).ToLowerInvariant()); break;
                 case var kind when kind == AppX.dli.Sl(): SetText(mapping.Field, Decode(IpVersions, StringValue(value))); break;
                 case var kind when kind == AppX.dli.SM() || kind == AppX.dli.SL(): SetText(mapping.Field, value is JsonArray array ? string.Join(AppX.dli.bn(), array.Select(Scalar)) : StringValue(value)); break;
-                case var kind when kind == AppX.dli.QA() || kind == AppX.dli.rL(): if (value is not JsonO headersValue) break; SetText(mapping.Field, HeaderText(headersValue)); break;
+                case var kind when kind == AppX.dli.QA() || kind == AppX.dli.rL(): if (value is not JsonObject headersValue) break; SetText(mapping.Field, HeaderText(headersValue)); break;
                 default: SetText(mapping.Field, Scalar(value)); break;
             }
         }
         if (passwordless.Contains(Protocol) && Text(AppX.dli.ob()) is var transport && (transport == AppX.dli.Bc() || transport == AppX.dli.Ow() || transport == AppX.dli.Oy()))
         {
             string name = Text(AppX.dli.ob()) == AppX.dli.Bc() ? AppX.dli.pO() : AppX.dli.pm();
-            if (Get(node, name + AppX.dli.SN()) is JsonO transportObject && transportObject[AppX.dli.Qc()] is JsonN::JsonNode headerNode)
+            if (Get(node, name + AppX.dli.SN()) is JsonObject transportObject && transportObject[AppX.dli.Qc()] is JsonNode headerNode)
             {
                 SetText(AppX.dli.QC(), headerNode is JsonArray arr ? string.Join(AppX.dli.bn(), arr.Select(Scalar)) : Scalar(headerNode));
                 SetText(AppX.dli.Sn(), HeaderText(transportObject, true));
@@ -73,7 +71,7 @@ internal sealed class NodeSchemaDraft
         // The snapshots are taken after every field is filled, so the baseline for change
         // detection is the loaded state, not the defaults. Merged and Changed depend on all three
         // being set together.
-        original = (JsonO)node.DeepClone(); initialGenerated = Generate(); initialValues = (JsonO)values.DeepClone();
+        original = (JsonObject)node.DeepClone(); initialGenerated = Generate(); initialValues = (JsonObject)values.DeepClone();
     }
     /// <summary>
     /// Clears the stored entry and both snapshots in place as well as the form values.
@@ -93,7 +91,7 @@ internal sealed class NodeSchemaDraft
     /// never agree.
     /// </summary>
     internal void SetFlag(string key, bool value) { values[key] = value; if (key == AppX.dli.rJ()) values[AppX.dli.Sh()] = !value; if (key == AppX.dli.Sh()) values[AppX.dli.rJ()] = !value; }
-    private bool Changed(string key) => initialValues is null || !JsonN::JsonNode.DeepEquals(initialValues[key], values[key]);
+    private bool Changed(string key) => initialValues is null || !JsonNode.DeepEquals(initialValues[key], values[key]);
     private IEnumerable<NodeSchema.Mapping> Applicable => NodeSchema.Mappings.Where(m => m.Applies(Protocol));
     /// <summary>
     /// When no plugin is chosen but the second field has a value, a fixed plugin value is implied,
@@ -237,32 +235,32 @@ internal sealed class NodeSchemaDraft
     /// Throws with all errors joined by newlines, so callers should check ValidationErrors first if
     /// they want no exception.
     /// </summary>
-    internal JsonO Build() { string[] errors = ValidationErrors(); if (errors.Length > 0) throw new InvalidOperationException(string.Join(AppX.dli.bB(), errors)); return Merged(); }
-    internal JsonO Preview() => Merged();
+    internal JsonObject Build() { string[] errors = ValidationErrors(); if (errors.Length > 0) throw new InvalidOperationException(string.Join(AppX.dli.bB(), errors)); return Merged(); }
+    internal JsonObject Preview() => Merged();
     /// <summary>
     /// Without a baseline this is plain generation. With one, user edits are layered onto the
     /// stored entry. A changed field whose path was absent both before and after is deleted
     /// explicitly, because ApplyChanges only visits keys present in one of the two generated trees.
     /// </summary>
-    private JsonO Merged()
+    private JsonObject Merged()
     {
-        JsonO generated = Generate();
+        JsonObject generated = Generate();
         if (original is null || initialGenerated is null) return generated;
-        JsonO result = ApplyChanges(original, initialGenerated, generated);
+        JsonObject result = ApplyChanges(original, initialGenerated, generated);
         foreach (var mapping in Applicable.Where(m => Condition(m.Condition) && Changed(m.Field)))
             if (Get(initialGenerated, mapping.Path) is null && Get(generated, mapping.Path) is null) Remove(result, mapping.Path);
         return result;
     }
-    private JsonO Generate()
+    private JsonObject Generate()
     {
-        JsonO node = new() { [AppX.dli.OR()] = NodeSchema.WireProtocol(Protocol) };
+        JsonObject node = new() { [AppX.dli.OR()] = NodeSchema.WireProtocol(Protocol) };
         foreach (var mapping in Applicable.Where(m => Condition(m.Condition) && !UnsupportedPaths.Contains(m.Path)))
         {
             string value = Clean(mapping.Field);
             // A null result means the path is left out. The optional flag kind only writes true,
             // and numbers or byte lists that fail to parse are dropped silently instead of being
             // written as text.
-            JsonN::JsonNode? converted = mapping.Kind switch
+            JsonNode? converted = mapping.Kind switch
             {
                 var kind when kind == AppX.dli.Qz() => JsonValue.Create(Flag(mapping.Field)), var kind when kind == AppX.dli.oH() => Flag(mapping.Field) ? JsonValue.Create(true) : null,
                 var kind when kind == AppX.dli.st() => long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out long number) ? JsonValue.Create(number) : null,
@@ -299,34 +297,34 @@ internal sealed class NodeSchemaDraft
             // Host is written only when the transport object generated from the headers field has
             // no host key of any case, so a host given there takes precedence over the dedicated
             // field.
-            if (Get(node, name) is not JsonO transportObject || !transportObject.Any(x => x.Key.Equals(AppX.dli.QC(), StringComparison.OrdinalIgnoreCase)))
-                Put(node, name + AppX.dli.TB(), Text(AppX.dli.ob()) == AppX.dli.Bc() ? Array(Csv(Text(AppX.dli.QC()))) : JsonN::JsonValue.Create(Clean(AppX.dli.QC())));
+            if (Get(node, name) is not JsonObject transportObject || !transportObject.Any(x => x.Key.Equals(AppX.dli.QC(), StringComparison.OrdinalIgnoreCase)))
+                Put(node, name + AppX.dli.TB(), Text(AppX.dli.ob()) == AppX.dli.Bc() ? Array(Csv(Text(AppX.dli.QC()))) : JsonValue.Create(Clean(AppX.dli.QC())));
         }
         return node;
     }
     internal static string Label(string key) => NodeSchema.Data.Common.Concat(NodeSchema.Data.Protocols.Values.SelectMany(p => p.Fields)).Concat(NodeSchema.Data.Groups.SelectMany(g => g.Fields)).FirstOrDefault(f => f.Id == key)?.Label ?? key;
-    private static JsonN::JsonNode? Nonempty(JsonO obj) => obj.Count == 0 ? null : obj;
-    private static string StringValue(JsonN::JsonNode? node) => node is JsonValue value && value.TryGetValue(out string? text) ? text : AppX.dli.x();
-    private static bool Boolean(JsonN::JsonNode? node) => node is JsonValue value && value.TryGetValue(out bool flag) && flag;
+    private static JsonNode? Nonempty(JsonObject obj) => obj.Count == 0 ? null : obj;
+    private static string StringValue(JsonNode? node) => node is JsonValue value && value.TryGetValue(out string? text) ? text : AppX.dli.x();
+    private static bool Boolean(JsonNode? node) => node is JsonValue value && value.TryGetValue(out bool flag) && flag;
     /// <summary>
     /// Non-string scalars such as numbers and booleans fall back to their JSON text. Arrays and
     /// objects give an empty result.
     /// </summary>
-    private static string Scalar(JsonN::JsonNode? node) { if (node is not JsonValue) return AppX.dli.x(); string text = StringValue(node); return text is { Length: > 0 } ? text : node.ToString(); }
+    private static string Scalar(JsonNode? node) { if (node is not JsonValue) return AppX.dli.x(); string text = StringValue(node); return text is { Length: > 0 } ? text : node.ToString(); }
     private static string[] Csv(string text) => [.. text.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0)];
-    private static JsonArray? Array(string[] values) => values.Length == 0 ? null : new JsonArray([.. values.Select(x => (JsonN::JsonNode?)JsonValue.Create(x))]);
-    private static JsonArray? ByteArray(string text) { var values = Csv(text).Select(x => byte.TryParse(x, NumberStyles.None, CultureInfo.InvariantCulture, out byte b) ? (byte?)b : null).Where(x => x.HasValue).ToArray(); return values.Length == 0 ? null : new JsonArray([.. values.Select(x => (JsonN::JsonNode?)JsonValue.Create(x!.Value))]); }
+    private static JsonArray? Array(string[] values) => values.Length == 0 ? null : new JsonArray([.. values.Select(x => (JsonNode?)JsonValue.Create(x))]);
+    private static JsonArray? ByteArray(string text) { var values = Csv(text).Select(x => byte.TryParse(x, NumberStyles.None, CultureInfo.InvariantCulture, out byte b) ? (byte?)b : null).Where(x => x.HasValue).ToArray(); return values.Length == 0 ? null : new JsonArray([.. values.Select(x => (JsonNode?)JsonValue.Create(x!.Value))]); }
     /// <summary>
     /// Keys are sorted ordinally so the text is stable across loads. The excludeHost form omits the
     /// host key, which is shown in its own field instead.
     /// </summary>
-    private static string HeaderText(JsonO headers, bool excludeHost = false) => string.Join(AppX.dli.bB(), headers.Where(x => !excludeHost || x.Key != AppX.dli.Qc()).OrderBy(x => x.Key, StringComparer.Ordinal).Select(x => x.Key + AppX.dli.aUD() + (x.Value is JsonArray arr ? string.Join(AppX.dli.bn(), arr.Select(Scalar)) : Scalar(x.Value))));
+    private static string HeaderText(JsonObject headers, bool excludeHost = false) => string.Join(AppX.dli.bB(), headers.Where(x => !excludeHost || x.Key != AppX.dli.Qc()).OrderBy(x => x.Key, StringComparer.Ordinal).Select(x => x.Key + AppX.dli.aUD() + (x.Value is JsonArray arr ? string.Join(AppX.dli.bn(), arr.Select(Scalar)) : Scalar(x.Value))));
     /// <summary>
     /// Input lines are normalized to '\n'. A line without ':' or with an empty name is skipped, and
     /// a later duplicate name overwrites an earlier one. In array mode a value with no non-blank
     /// comma items becomes a one-element array holding the raw trimmed value.
     /// </summary>
-    private static JsonO Headers(string text, bool arrays) { JsonO result = []; foreach (string line in text.Replace(AppX.dli.Dv(), AppX.dli.bB(), StringComparison.Ordinal).Split('\n')) { int separator = line.IndexOf(':'); if (separator < 0) continue; string name = line[..separator].Trim(); string value = line[(separator + 1)..].Trim(); if (name.Length == 0) continue; string[] values = Csv(value); result[name] = arrays ? Array(values.Length == 0 ? [value] : values) : JsonValue.Create(value); } return result; }
+    private static JsonObject Headers(string text, bool arrays) { JsonObject result = []; foreach (string line in text.Replace(AppX.dli.Dv(), AppX.dli.bB(), StringComparison.Ordinal).Split('\n')) { int separator = line.IndexOf(':'); if (separator < 0) continue; string name = line[..separator].Trim(); string value = line[(separator + 1)..].Trim(); if (name.Length == 0) continue; string[] values = Csv(value); result[name] = arrays ? Array(values.Length == 0 ? [value] : values) : JsonValue.Create(value); } return result; }
     private static IEnumerable<string> HeaderErrors(string text)
     {
         HashSet<string> names = new(StringComparer.OrdinalIgnoreCase);
@@ -343,22 +341,22 @@ internal sealed class NodeSchemaDraft
             if (rawLine[(separator + 1)..].Any(c => (c < ' ' && c != '\t') || c == 0x7f)) yield return LocalizationL.T(AppX.dli.aUG());
         }
     }
-    private static JsonN::JsonNode? Get(JsonO node, string path) { JsonN::JsonNode? current = node; foreach (string part in path.Split('.')) { if (current is not JsonO obj) return null; current = obj[part]; } return current; }
+    private static JsonNode? Get(JsonObject node, string path) { JsonNode? current = node; foreach (string part in path.Split('.')) { if (current is not JsonObject obj) return null; current = obj[part]; } return current; }
     /// <summary>
     /// The walk covers every segment except the last. A missing parent counts as editable because
     /// Put creates it; any non-object value on the way blocks the write.
     /// </summary>
-    private static bool ParentsEditable(JsonO node, string path) { JsonN::JsonNode? current = node; foreach (string part in path.Split('.')[..^1]) { if (current is null) return true; if (current is not JsonO obj) return false; current = obj[part]; } return current is null or JsonO; }
+    private static bool ParentsEditable(JsonObject node, string path) { JsonNode? current = node; foreach (string part in path.Split('.')[..^1]) { if (current is null) return true; if (current is not JsonObject obj) return false; current = obj[part]; } return current is null or JsonObject; }
     /// <summary>
     /// Intermediate objects are created, and any non-object value standing in their place is
     /// overwritten.
     /// </summary>
-    private static void Put(JsonO node, string path, JsonN::JsonNode value) { string[] parts = path.Split('.'); JsonO parent = node; foreach (string part in parts[..^1]) { if (parent[part] is not JsonO m) parent[part] = new JsonO(); parent = (JsonO)parent[part]!; } parent[parts[^1]] = value; }
+    private static void Put(JsonObject node, string path, JsonNode value) { string[] parts = path.Split('.'); JsonObject parent = node; foreach (string part in parts[..^1]) { if (parent[part] is not JsonObject m) parent[part] = new JsonObject(); parent = (JsonObject)parent[part]!; } parent[parts[^1]] = value; }
     /// <summary>
     /// Parents emptied by the removal are pruned on the way back up, so no empty objects are left
     /// behind.
     /// </summary>
-    private static void Remove(JsonO node, string path) { string[] parts = path.Split('.', 2); if (parts.Length == 1) { node.Remove(path); } else if (node[parts[0]] is JsonO child) { Remove(child, parts[1]); if (child.Count == 0) node.Remove(parts[0]); } }
+    private static void Remove(JsonObject node, string path) { string[] parts = path.Split('.', 2); if (parts.Length == 1) { node.Remove(path); } else if (node[parts[0]] is JsonObject child) { Remove(child, parts[1]); if (child.Count == 0) node.Remove(parts[0]); } }
     /// <summary>
     /// Three-way merge: starts from a copy of the stored entry and replays only keys whose
     /// generated value differs between load time and now, so keys the form never produced survive
@@ -366,24 +364,24 @@ internal sealed class NodeSchemaDraft
     /// unmanaged children the stored object still has, and an object that ends up empty is removed
     /// rather than written as {}.
     /// </summary>
-    private static JsonO ApplyChanges(JsonO original, JsonO before, JsonO after)
+    private static JsonObject ApplyChanges(JsonObject original, JsonObject before, JsonObject after)
     {
-        JsonO result = (JsonO)original.DeepClone();
+        JsonObject result = (JsonObject)original.DeepClone();
         foreach (string key in before.Select(x => x.Key).Union(after.Select(x => x.Key), StringComparer.Ordinal))
         {
             // Unchanged generated values are skipped even when the stored value differs, so an
             // entry the form cannot represent exactly is not rewritten just by being opened and
             // saved.
-            if (JsonN::JsonNode.DeepEquals(before[key], after[key])) continue;
-            if (after[key] is JsonO afterChild)
+            if (JsonNode.DeepEquals(before[key], after[key])) continue;
+            if (after[key] is JsonObject afterChild)
             {
-                JsonO existingChild = original[key] as JsonO ?? [];
-                JsonO beforeChild = before[key] as JsonO ?? [];
-                JsonO merged = ApplyChanges(existingChild, beforeChild, afterChild);
+                JsonObject existingChild = original[key] as JsonObject ?? [];
+                JsonObject beforeChild = before[key] as JsonObject ?? [];
+                JsonObject merged = ApplyChanges(existingChild, beforeChild, afterChild);
                 if (merged.Count == 0) result.Remove(key);
                 else result[key] = merged;
             }
-            else if (!after.ContainsKey(key) && before[key] is JsonO deletedChild && original[key] is JsonO currentChild &&
+            else if (!after.ContainsKey(key) && before[key] is JsonObject deletedChild && original[key] is JsonObject currentChild &&
                 ApplyChanges(currentChild, deletedChild, []) is { Count: > 0 } retainedChild)
                 result[key] = retainedChild;
             else if (!after.ContainsKey(key)) result.Remove(key);
