@@ -56,17 +56,17 @@ public static class BoundedFileReader
             }
             else
             {
-                int num = (bytes.AsSpan().StartsWith(new byte[3] { 239, 187, 191 }) ? 3 : 0);
+                int bomLength = (bytes.AsSpan().StartsWith(new byte[3] { 239, 187, 191 }) ? 3 : 0);
                 // With no byte-order mark, even-length input where exactly one of the first two
                 // bytes is zero is treated as UTF-16. A leading zero means big-endian, so "{"
                 // stored as 00 7B decodes big-endian.
-                if (num == 0 && bytes.Length >= 2 && bytes.Length % 2 == 0 && ((bytes[0] == 0) ^ (bytes[1] == 0)))
+                if (bomLength == 0 && bytes.Length >= 2 && bytes.Length % 2 == 0 && ((bytes[0] == 0) ^ (bytes[1] == 0)))
                 {
                     result = new System.Text.UnicodeEncoding(bytes[0] == 0, byteOrderMark: false, throwOnInvalidBytes: true).GetString(bytes);
                 }
                 else
                 {
-                    result = new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true).GetString(bytes, num, bytes.Length - num);
+                    result = new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true).GetString(bytes, bomLength, bytes.Length - bomLength);
                 }
             }
             // Reject blank text and any control character other than tab, LF and CR. This also
