@@ -225,14 +225,14 @@ namespace Dordator.Client.ViewModels
                 if (ShowAllGroupMembers || NodeGroupView?.Primary == null)
                     return L.T(StringTable.ProfileNodeInventoryShowingAllHint);
                 if (State.Settings.Mode != ClientSettings.ProxyMode)
-                    return StringTable.CommonPhraseFloat13;
+                    return StringTable.ProfileNodeInventoryNoHint;
                 PrepareNodeRows();
                 // The hidden-services hint is shown only when some non-system member can't be
                 // selected and the primary group has no non-system manual member.
                 if (!memberRows.Any(n => !n.CanSelect && !NodeGroupPresentation.IsSystemMember(n.Name)) ||
                     NodeGroupPresentation.GlobalManualMembers(NodeGroupView.Primary, State.NodeGrouping.Groups)
                         .Any(n => !NodeGroupPresentation.IsSystemMember(n)))
-                    return StringTable.CommonPhraseFloat13;
+                    return StringTable.ProfileNodeInventoryNoHint;
                 return L.T(StringTable.SettingsProfilePickerServicesHiddenHint);
             }
         }

@@ -5,7 +5,7 @@ internal static class StringTable
 {
     internal const string MainStatusJoiner = "; ";
     internal const string SettingsProfilePickerSeparator = ": ";
-    internal const string CommonPhraseFloat13 = "";
+    internal const string ProfileNodeInventoryNoHint = "";
     internal const string ProfileNodeInventoryShowingAllHint = "Showing every node of the profile.";
     internal const string ProfileNodeInventoryEmpty = "No nodes to show: ";
     internal const string ProfileNodeInventoryNoMatching = "No nodes match the search.";
