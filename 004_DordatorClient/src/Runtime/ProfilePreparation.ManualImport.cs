@@ -34,7 +34,7 @@ public static partial class ProfilePreparation
         if (first is null || !Regex.IsMatch(first, @"^(?:[a-z][a-z0-9+.-]*:)?//", RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1)))
         {
             var body = ParseImport(text);
-            var count = (body[mark.Proxies] as JsonArray)?.Count ?? 0;
+            var count = (body[CoreKeys.Proxies] as JsonArray)?.Count ?? 0;
             return new ManualImportDraft(body, new ManualShareSummary(count, 0, [], decodedBase64));
         }
         var imported = new JsonArray();

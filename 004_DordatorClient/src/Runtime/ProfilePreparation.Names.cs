@@ -17,7 +17,7 @@ public static partial class ProfilePreparation
     const string Payload = "payload";
 
     /// <summary>Keys and fixed values of a core configuration.</summary>
-    static class mark
+    static class CoreKeys
     {
         internal const string Proxies = "proxies";
         internal const string ProxyProviders = "proxy-providers";
@@ -40,8 +40,8 @@ public static partial class ProfilePreparation
     /// <summary>The configuration sections whose entries are providers: node sources first, then rule sets.</summary>
     static class ConfigurationSections
     {
-        internal const string Proxies = mark.ProxyProviders;
-        internal const string ProxyProviders = mark.RuleProviders;
+        internal const string Proxies = CoreKeys.ProxyProviders;
+        internal const string ProxyProviders = CoreKeys.RuleProviders;
 
         /// <summary>
         /// An inline payload as a list; each entry is copied, and a payload that is not a list, or
@@ -69,7 +69,7 @@ public static partial class ProfilePreparation
 
     static class Registry
     {
-        internal const string Type = mark.Type;
+        internal const string Type = CoreKeys.Type;
         internal const string Address = P.Url;
         internal const string Delivery = "delivery";
         internal const string SourceFormat = "source";
@@ -84,7 +84,7 @@ public static partial class ProfilePreparation
         internal static class Q
         {
             internal const string Address = P.Url;
-            internal const string Location = mark.Path;
+            internal const string Location = CoreKeys.Path;
 
             internal static class Origin
             {
@@ -115,7 +115,7 @@ public static partial class ProfilePreparation
 
     static class Rules
     {
-        internal const string Rule = mark.Rules;
+        internal const string Rule = CoreKeys.Rules;
     }
 
     static class ProvFormat
@@ -129,9 +129,9 @@ public static partial class ProfilePreparation
     static class ResourceProtocol
     {
         internal const string Proxies = ConfigurationSections.Proxies;
-        internal const string ProxyProviders = mark.ProxyProviders;
-        internal const string Name = mark.Name;
-        internal const string NameKey = mark.Name;
+        internal const string ProxyProviders = CoreKeys.ProxyProviders;
+        internal const string Name = CoreKeys.Name;
+        internal const string NameKey = CoreKeys.Name;
         internal const string ProviderOperation = "operation";
         internal const string Fetch = "fetch";
         internal const string ProviderNotFound = "The provider is not declared.";
@@ -142,7 +142,7 @@ public static partial class ProfilePreparation
 
     static class AppStrings
     {
-        internal const string TypeKey = mark.Type;
+        internal const string TypeKey = CoreKeys.Type;
         internal const string NodeImportNoSources = "There is no node source to refresh.";
         internal const string NodeImportRuntimeMissing = "The running configuration does not hold this node source.";
     }
@@ -366,13 +366,13 @@ public static partial class ProfilePreparation
     {
         internal static IEnumerable<ProviderSourceId> RuleNodes(ProfileChainItem rule) =>
             new[] { rule.EntryProvider, rule.ExitProvider }.OfType<string>()
-                .Select(provider => new ProviderSourceId(mark.ProxyProviders, provider));
+                .Select(provider => new ProviderSourceId(CoreKeys.ProxyProviders, provider));
     }
 
     /// <summary>The node that a chain rule's entry became in a prepared configuration, or null.</summary>
     static JsonNode? ChainRuleNode(JsonObject configuration, ProfileChainItem rule) =>
-        (configuration[mark.Proxies] as JsonArray)?.OfType<JsonObject>()
-            .FirstOrDefault(node => Text(node, mark.Name) == rule.EntryName);
+        (configuration[CoreKeys.Proxies] as JsonArray)?.OfType<JsonObject>()
+            .FirstOrDefault(node => Text(node, CoreKeys.Name) == rule.EntryName);
 
     /// <summary>
     /// Whether a node list or a provider path names something that can be read without a
@@ -382,7 +382,7 @@ public static partial class ProfilePreparation
     {
         JsonArray nodes => nodes.Count > 0,
         JsonValue path when path.TryGetValue(out string? text) => !string.IsNullOrWhiteSpace(text),
-        JsonObject provider => Text(provider, mark.Type) == mark.File && HasLocalResource(provider[mark.Path]),
+        JsonObject provider => Text(provider, CoreKeys.Type) == CoreKeys.File && HasLocalResource(provider[CoreKeys.Path]),
         _ => false,
     };
 
@@ -393,7 +393,7 @@ public static partial class ProfilePreparation
     static Task MaterializeNodeEndpointAsync(JsonObject provider, JsonArray payload, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
-        if (payload.Any(node => node is not JsonObject item || Text(item, mark.Name).Length == 0 || Text(item, mark.Type).Length == 0))
+        if (payload.Any(node => node is not JsonObject item || Text(item, CoreKeys.Name).Length == 0 || Text(item, CoreKeys.Type).Length == 0))
             throw new InvalidDataException(L.T("profile_error.provider_payload_invalid"));
         return Task.CompletedTask;
     }

@@ -32,9 +32,9 @@ public static partial class ProfilePreparation
 
     internal static void CheckSubscriptionSource(JsonObject source)
     {
-        if ((source[mark.Proxies] is not JsonArray && source[mark.ProxyProviders] is not JsonObject) ||
-            (source.ContainsKey(mark.Proxies) && source[mark.Proxies] is not JsonArray) ||
-            (source.ContainsKey(mark.ProxyProviders) && source[mark.ProxyProviders] is not JsonObject))
+        if ((source[CoreKeys.Proxies] is not JsonArray && source[CoreKeys.ProxyProviders] is not JsonObject) ||
+            (source.ContainsKey(CoreKeys.Proxies) && source[CoreKeys.Proxies] is not JsonArray) ||
+            (source.ContainsKey(CoreKeys.ProxyProviders) && source[CoreKeys.ProxyProviders] is not JsonObject))
             throw new InvalidDataException(L.T("Subscriptions must contain an array of provider entries, an object of inline nodes, or both."));
     }
 
@@ -42,15 +42,15 @@ public static partial class ProfilePreparation
     {
         CheckSubscriptionSource(source);
         if (HasInlineManagedNodes(source)) return;
-        if (source[mark.ProxyProviders] is JsonObject providers && providers.Any(static p => !string.IsNullOrWhiteSpace(p.Key)
+        if (source[CoreKeys.ProxyProviders] is JsonObject providers && providers.Any(static p => !string.IsNullOrWhiteSpace(p.Key)
             && p.Value is JsonObject provider && HasLocalResource(provider))) return;
         throw new InvalidDataException(L.T("Managed subscription does not contain any importable nodes."));
     }
 
     internal static bool HasInlineManagedNodes(JsonObject source)
     {
-        if (!HasLocalResource(source[mark.Proxies])) return source[mark.ProxyProviders] is JsonObject providers && providers.Any(static p => p.Value is JsonObject provider
-            && Text(provider, mark.Type, string.Empty) == mark.File && HasLocalResource(provider[mark.Path]));
+        if (!HasLocalResource(source[CoreKeys.Proxies])) return source[CoreKeys.ProxyProviders] is JsonObject providers && providers.Any(static p => p.Value is JsonObject provider
+            && Text(provider, CoreKeys.Type, string.Empty) == CoreKeys.File && HasLocalResource(provider[CoreKeys.Path]));
         return true;
     }
     /// <summary>Normalizes a profile body, preserving supplied rules and groups.</summary>
@@ -119,23 +119,23 @@ public static partial class ProfilePreparation
         if (text.StartsWith("ssd://", StringComparison.Ordinal))
         {
             var document = ProfileRepository.Parse("servers:\n" + string.Join('\n', text.Split('\n').Select(line => "- " + line)));
-            return NodeConfiguration(document[mark.Proxies] as JsonArray ?? throw new InvalidDataException(L.T("Profile must be a YAML object, node array, base64 node links or share links")), false);
+            return NodeConfiguration(document[CoreKeys.Proxies] as JsonArray ?? throw new InvalidDataException(L.T("Profile must be a YAML object, node array, base64 node links or share links")), false);
         }
         var source = ProfileRepository.Parse(text);
         // A lone object that has a name and a type and none of the top-level sections is treated
         // as a single node, not as a profile.
-        if (source[mark.Name] is JsonValue && source[mark.Type] is JsonValue && new[] { mark.Proxies, mark.ProxyProviders, mark.ProxyGroups, mark.Rules }.All(name => !source.ContainsKey(name)))
+        if (source[CoreKeys.Name] is JsonValue && source[CoreKeys.Type] is JsonValue && new[] { CoreKeys.Proxies, CoreKeys.ProxyProviders, CoreKeys.ProxyGroups, CoreKeys.Rules }.All(name => !source.ContainsKey(name)))
         {
             var servers = source.DeepClone();
             return NodeConfiguration(new JsonArray(servers), false);
         }
         // This runs after the single-node check, so an object that has none of these sections and
         // is not one node is rejected here.
-        if (new[] { mark.Proxies, mark.ProxyProviders, mark.ProxyGroups, mark.Rules }.All(name => !source.ContainsKey(name)))
+        if (new[] { CoreKeys.Proxies, CoreKeys.ProxyProviders, CoreKeys.ProxyGroups, CoreKeys.Rules }.All(name => !source.ContainsKey(name)))
             throw new InvalidDataException(L.T("Profile must define at least one of proxies, proxy-providers, tunnels or listeners"));
         // Only the proxies array is validated here, with duplicates rejected. Providers, groups
         // and rules are passed through as supplied.
-        if (source[mark.Proxies] is { } proxies) if (proxies is not JsonArray nodeArray) throw new InvalidDataException(L.T("Profile proxies field must be a node array")); else ValidateNodes(nodeArray, false);
+        if (source[CoreKeys.Proxies] is { } proxies) if (proxies is not JsonArray nodeArray) throw new InvalidDataException(L.T("Profile proxies field must be a node array")); else ValidateNodes(nodeArray, false);
         return source;
     }
 
@@ -154,15 +154,15 @@ public static partial class ProfilePreparation
         ValidateNodes(proxies, renameDuplicates);
         // Names are read after validation so the group lists the final names, including any
         // renamed duplicates.
-        var names = new JsonArray([.. proxies.Select(x => JsonValue.Create(x[mark.Name]!.GetValue<string>()))])
+        var names = new JsonArray([.. proxies.Select(x => JsonValue.Create(x[CoreKeys.Name]!.GetValue<string>()))])
         {
-            mark.Direct
+            CoreKeys.Direct
         };
         return new()
         {
-            [mark.Proxies] = proxies,
-            [mark.ProxyGroups] = new JsonArray(new JsonObject { [mark.Name] = mark.Proxy, [mark.Type] = mark.Select, [mark.Proxies] = names }),
-            [mark.Rules] = new JsonArray(mark.Match)
+            [CoreKeys.Proxies] = proxies,
+            [CoreKeys.ProxyGroups] = new JsonArray(new JsonObject { [CoreKeys.Name] = CoreKeys.Proxy, [CoreKeys.Type] = CoreKeys.Select, [CoreKeys.Proxies] = names }),
+            [CoreKeys.Rules] = new JsonArray(CoreKeys.Match)
         };
     }
 
@@ -170,14 +170,14 @@ public static partial class ProfilePreparation
     {
         // The built-in direct and reject names are reserved from the start, so a node with either
         // name counts as a duplicate.
-        var names = new HashSet<string>(StringComparer.Ordinal) { mark.Direct, mark.Reject };
+        var names = new HashSet<string>(StringComparer.Ordinal) { CoreKeys.Direct, CoreKeys.Reject };
         var renamedNames = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var node in nodes)
         {
             // A non-object entry, or one whose type is missing or not a scalar, stops the whole
             // import.
-            if (node is not JsonObject item || item[mark.Type] is not JsonValue) throw new InvalidDataException(L.T("Profile duplicate or unsupported node entry"));
-            var nodeName = Text(item, mark.Name, string.Empty);
+            if (node is not JsonObject item || item[CoreKeys.Type] is not JsonValue) throw new InvalidDataException(L.T("Profile duplicate or unsupported node entry"));
+            var nodeName = Text(item, CoreKeys.Name, string.Empty);
             // Names are trimmed only in rename mode. In strict mode a name with surrounding spaces
             // is kept exactly as given.
             if (renameDuplicates) nodeName = nodeName.Trim();
@@ -198,10 +198,10 @@ public static partial class ProfilePreparation
                 renamedNames[baseName] = nextOrdinal;
             }
             // The name is always written back, so trimming and renaming end up in the node itself.
-            item[mark.Name] = nodeName;
+            item[CoreKeys.Name] = nodeName;
             // The local port is parsed again as an integer from 1 to 65535, so a quoted port
             // string is stored as a number.
-            if (item[mark.SsLocalPort] is { } portValue) item[mark.SsLocalPort] = Integer(portValue.ToString(), mark.SsLocalPort, 1, 65535);
+            if (item[CoreKeys.SsLocalPort] is { } portValue) item[CoreKeys.SsLocalPort] = Integer(portValue.ToString(), CoreKeys.SsLocalPort, 1, 65535);
         }
     }
 
@@ -242,7 +242,7 @@ public static partial class ProfilePreparation
         // provider.
         if (!providerChains.Any(rule => rule.ExitProvider!.StartsWith("subscription:"))) return null;
         var resources = PrepareSource(profile, settings).Configuration;
-        foreach (var name in new[] { mark.ProxyProviders, mark.RuleProviders })
+        foreach (var name in new[] { CoreKeys.ProxyProviders, CoreKeys.RuleProviders })
         {
             var provider = candidate[name];
             if (provider != null) resources[name] = provider.DeepClone();
@@ -250,7 +250,7 @@ public static partial class ProfilePreparation
         var result = RenderMaterialized(profile, settings, resources);
         // Returns null when the rebuilt proxies equal the running ones, so the caller can skip a
         // reload.
-        return JsonNode.DeepEquals(running[mark.Proxies], JsonNode.Parse(result)![mark.Proxies]) ? null : result;
+        return JsonNode.DeepEquals(running[CoreKeys.Proxies], JsonNode.Parse(result)![CoreKeys.Proxies]) ? null : result;
     }
 
     internal static bool HasHttpNodeSources(string content)
@@ -258,8 +258,8 @@ public static partial class ProfilePreparation
         try
         {
             var root = ParseImport(content);
-            return root[mark.ProxyProviders] is JsonObject providers && providers.Any(p =>
-                p.Value is JsonObject provider && Text(provider, mark.Type, string.Empty) == mark.Http);
+            return root[CoreKeys.ProxyProviders] is JsonObject providers && providers.Any(p =>
+                p.Value is JsonObject provider && Text(provider, CoreKeys.Type, string.Empty) == CoreKeys.Http);
         }
         catch (Exception ex) when (ex is InvalidDataException or JsonException or YamlException or InvalidOperationException) { return false; }
     }
@@ -270,15 +270,15 @@ public static partial class ProfilePreparation
         {
             var owned = OwnedFileSourceIds(profile);
             var root = PrepareSource(profile, settings).Configuration;
-            return root[mark.ProxyProviders] is JsonObject providers && providers.Any(p =>
-                p.Value is JsonObject provider && Text(provider, mark.Type, string.Empty) == mark.Http
-                && !owned.Contains(new(mark.ProxyProviders, p.Key)));
+            return root[CoreKeys.ProxyProviders] is JsonObject providers && providers.Any(p =>
+                p.Value is JsonObject provider && Text(provider, CoreKeys.Type, string.Empty) == CoreKeys.Http
+                && !owned.Contains(new(CoreKeys.ProxyProviders, p.Key)));
         }
         catch (Exception ex) when (ex is InvalidDataException or IOException or UnauthorizedAccessException or JsonException or YamlException or InvalidOperationException)
         {
             // If preparation fails, the profile still counts as having HTTP sources when it owns
             // file-backed proxy providers.
-            try { return OwnedFileSourceIds(profile).Any(id => id.Section == mark.ProxyProviders); }
+            try { return OwnedFileSourceIds(profile).Any(id => id.Section == CoreKeys.ProxyProviders); }
             catch (Exception fallback) when (fallback is InvalidDataException or JsonException or YamlException or InvalidOperationException) { return false; }
         }
     }
@@ -290,13 +290,13 @@ public static partial class ProfilePreparation
 
     internal static HashSet<ProviderSourceId> NodeRefreshTargets(StoredProfile profile, ClientSettings settings)
     {
-        var providers = PrepareSource(profile, settings).Configuration[mark.ProxyProviders] as JsonObject;
+        var providers = PrepareSource(profile, settings).Configuration[CoreKeys.ProxyProviders] as JsonObject;
         var owned = OwnedFileSourceIds(profile);
         return [.. providers != null
             ? providers.Where(pair => pair.Value is JsonObject provider
-                && Text(provider, mark.Type, string.Empty) == mark.Http
-                && !owned.Contains(new(mark.ProxyProviders, pair.Key)))
-                .Select(pair => new ProviderSourceId(mark.ProxyProviders, pair.Key))
+                && Text(provider, CoreKeys.Type, string.Empty) == CoreKeys.Http
+                && !owned.Contains(new(CoreKeys.ProxyProviders, pair.Key)))
+                .Select(pair => new ProviderSourceId(CoreKeys.ProxyProviders, pair.Key))
             : []];
     }
 
@@ -316,8 +316,8 @@ public static partial class ProfilePreparation
         catch (InvalidDataException) { return true; }
         return profile.Chains
             .Where(rule => rule.IsEnabled && rule.EntryProvider != null)
-            .Any(rule => !JsonNode.DeepEquals(JsonNode.Parse(runningConfiguration)![mark.ProxyProviders]![rule.EntryProvider!.Split(':')[1]],
-                ProfileFileResources.Content(profile) is var source && source.Length > 0 ? ParseImport(source)[mark.ProxyProviders]![rule.EntryProvider.Split(':')[1]] : null));
+            .Any(rule => !JsonNode.DeepEquals(JsonNode.Parse(runningConfiguration)![CoreKeys.ProxyProviders]![rule.EntryProvider!.Split(':')[1]],
+                ProfileFileResources.Content(profile) is var source && source.Length > 0 ? ParseImport(source)[CoreKeys.ProxyProviders]![rule.EntryProvider.Split(':')[1]] : null));
     }
 
 }
