@@ -230,10 +230,10 @@ public partial class MainWindow : Window
             UpdateCommerce();
             foreach (DataGrid grid in new[] { NodesGrid, ProfilesGrid, OrdersGrid, TicketsGrid, ConnectionsGrid })
             {
-                ((CollectionView)grid.Items).Refresh();
+                grid.Items.Refresh();
             }
-            ((CollectionView)AccountOverviewDetails.Items).Refresh();
-            ((CollectionView)InvitationStatisticsList.Items).Refresh();
+            AccountOverviewDetails.Items.Refresh();
+            InvitationStatisticsList.Items.Refresh();
             AutomationLinks.ItemsSource = new[]
             {
                 new { Label = L.T(S.ConnectCopyable), Link = new AutomationCommand(AutomationCommandKind.Connect, null, null, null, null).ToUri() },

@@ -115,7 +115,7 @@ internal sealed class TrayWindow : NativeWindow, IDisposable
             return;
         }
 
-        if (message.Msg == TrayCallbackMessage && message.WParam == (nint)1)
+        if (message.Msg == TrayCallbackMessage && message.WParam == 1)
         {
             if (message.LParam == LeftButtonDown)
             {

@@ -34,7 +34,7 @@ public sealed partial class ClientController
 			return;
 		}
 
-		await (Task)(request.Kind switch
+		await (request.Kind switch
 		{
 			ClientRequestKind.LoadProfileEditor => EditConfigurationAsync(request, ct),
 			ClientRequestKind.RenameProfileFolder => EditConfigurationAsync(request, ct),

@@ -400,7 +400,7 @@ public sealed partial class ClientController
                 try { return ProfilePreparation.PrepareSource(profile, variant).Configuration; }
                 catch (Exception error) when (error is InvalidDataException or InvalidOperationException or System.Text.Json.JsonException)
                 {
-                    return (JsonObject?)null;
+                    return null;
                 }
             })];
             return Task.FromResult(configurations);

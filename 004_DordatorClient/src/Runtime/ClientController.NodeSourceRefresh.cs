@@ -168,7 +168,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                         PublishNodeSourceResult(scope,
                             NodeSourceRefreshOutcome.Failed,
                             updated: Snapshot.Phase == ConnectionPhase.Connected ? null
-                                : (string[])[NativeText.ConnectionStateUnknownAction]);
+                                : [NativeText.ConnectionStateUnknownAction]);
                     else if (NodeSourceScopeMatches(scope, true) && !cancellationToken.IsCancellationRequested)
                         PublishNodeSourceResult(scope, NodeSourceRefreshOutcome.Failed);
                     return;

@@ -18,7 +18,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
         // JSON body instead and needs no escaping.
         string path = "/api/channels/members/remove?name=" + Uri.EscapeDataString(group);
         return service.SendAsync(new ServiceRequest(
-            ServiceAction.Patch, (string?)null, path, JsonSerializer.Serialize(new { member })), token);
+            ServiceAction.Patch, null, path, JsonSerializer.Serialize(new { member })), token);
     }
 
     /// Prevents queued work from acting after disposal or intentional backend shutdown.

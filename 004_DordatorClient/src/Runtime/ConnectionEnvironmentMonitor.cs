@@ -254,7 +254,7 @@ internal sealed class ConnectionEnvironmentMonitor : IConnectionEnvironment
                     // Routes carry interface indexes, so each one is matched to the managed
                     // adapter with the same per-family index.
                     if (index2 != row.InterfaceIndex) continue;
-                    var rows = new IpInterfaceRow { Family = (ushort)row.Family, Luid = row.Luid };
+                    var rows = new IpInterfaceRow { Family = row.Family, Luid = row.Luid };
                     result = GetIpInterfaceEntry(ref rows);
                     if (result != success) throw new Win32Exception((int)result);
                     // An adapter that is up but has no connected state on this family is skipped.

@@ -46,7 +46,7 @@ static class NodeDetectionCoreConfiguration
             throw new InvalidDataException(ClientText.NodeDetectionExecutionSourceProviderMissing);
         }
         // Existing service-direct groups are dropped so the one appended below is the only one.
-        JsonArray groups = new([.. sourceGroups.OfType<JsonObject>().Where(p => Name(p) != CoreConfigurationSchema.ServiceDirectName).Select(p => (JsonNode)p.DeepClone())]);
+        JsonArray groups = new([.. sourceGroups.OfType<JsonObject>().Where(p => Name(p) != CoreConfigurationSchema.ServiceDirectName).Select(p => p.DeepClone())]);
         var selectorGroup = new JsonObject
         {
             [CoreConfigurationSchema.NameKey] = selector,

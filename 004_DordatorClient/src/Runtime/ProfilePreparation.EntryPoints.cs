@@ -75,7 +75,7 @@ public static partial class ProfilePreparation
     public static Task<string> RefreshNodeSourcesAsync(StoredProfile profile, ClientSettings settings,
         string runningConfiguration, Func<Uri, IReadOnlyDictionary<string, string[]>?, CancellationToken, Task<byte[]>> fetch,
         CancellationToken ct = default) => RefreshNodeSourcesAsync(profile, settings, runningConfiguration, fetch, ct,
-            (ProviderMaterialCache.Batch?)null);
+            null);
 
     /// <summary>
     /// Passes a null converter, so a node refresh that meets an MRS provider fails rather than

@@ -30,7 +30,7 @@ public sealed partial class WindowsUpdateManager : IDisposable
     public WindowsUpdateManager(ClientIdentity identity,
         Func<CancellationToken, Task<JsonElement>> fetchRelease,
         string stateDirectory, Func<int?>? activePort = null)
-        : this(identity, fetchRelease, stateDirectory, activePort, (Func<RequestRouteMemory>?)null)
+        : this(identity, fetchRelease, stateDirectory, activePort, null)
     {
     }
 

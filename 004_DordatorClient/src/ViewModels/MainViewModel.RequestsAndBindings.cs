@@ -214,7 +214,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
         }
         else if (!dispatcher.HasShutdownStarted)
         {
-            dispatcher.BeginInvoke((Action)Changed);
+            dispatcher.BeginInvoke(Changed);
         }
     }
 
