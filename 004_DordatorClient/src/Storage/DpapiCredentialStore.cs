@@ -75,8 +75,7 @@ public sealed class DpapiCredentialStore(string directory) : ICredentialStore
         {
             // A JSON null body throws rather than returning null, so a null result always means
             // the file does not exist.
-            var value = JsonSerializer.Deserialize<T>(plain) ?? throw new InvalidDataException("凭据文件为空");
-            return value;
+            return JsonSerializer.Deserialize<T>(plain) ?? throw new InvalidDataException("凭据文件为空");
         }
         finally { CryptographicOperations.ZeroMemory(plain); }
     }
