@@ -74,10 +74,10 @@ public sealed class CoreJsonResponse
 	{
 		// The 4096 bytes below the 2097152 frame limit leave room for the rest of the ServiceReply
 		// envelope around this JSON.
-		if (System.Text.Encoding.UTF8.GetByteCount(json) > 2097152 - 4096)
+		if (System.Text.Encoding.UTF8.GetByteCount(json) > Product.MaximumCoreResponseBytes)
 		{
 			throw new InvalidDataException(
-				$"Core response exceeds the {2097152} byte pipe protocol limit.");
+				$"Core response exceeds the {Product.MaximumMessageBytes} byte pipe protocol limit.");
 		}
 
 		using JsonDocument document = JsonDocument.Parse(json);
@@ -128,7 +128,7 @@ public static class ServiceProtocol
 		try
 		{
 			byte[] payload = JsonSerializer.SerializeToUtf8Bytes(value);
-			if (payload.Length > 2097152)
+			if (payload.Length > Product.MaximumMessageBytes)
 			{
 				throw new InvalidDataException(
 					$"Outbound pipe message is {payload.Length} bytes, above the 2093088 byte protocol limit.");
@@ -181,7 +181,7 @@ public static class ServiceProtocol
 		int length = BinaryPrimitives.ReadInt32LittleEndian(header);
 		// Rejects zero, negative and oversized prefixes before the allocation, so a corrupt header
 		// cannot request a huge buffer.
-		if (length is < 1 or > 2097152)
+		if (length is < 1 or > Product.MaximumMessageBytes)
 		{
 			throw new InvalidDataException($"Invalid pipe message length: {length}.");
 		}
