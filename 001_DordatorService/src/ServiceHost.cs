@@ -79,7 +79,7 @@ internal sealed class ServiceHost : IDisposable
                 // The number of concurrent clients is capped at 24, which matches the pipe
                 // instance limit in CreatePipe. When the cap is reached, the loop waits for a
                 // client to finish before accepting another.
-                if (clients.Count >= 24)
+                if (clients.Count >= Product.ConcurrentServiceRequests)
                 { await Task.WhenAny(clients); continue; }
                 NamedPipeServerStream pipe = CreatePipe();
                 try { await pipe.WaitForConnectionAsync(stopping.Token);}
@@ -242,7 +242,7 @@ internal sealed class ServiceHost : IDisposable
         security.AddAccessRule(new(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
         security.AddAccessRule(new(new SecurityIdentifier(WellKnownSidType.InteractiveSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
         return NamedPipeServerStreamAcl.Create(InstallationLayout.IsTunService ? NamedPipeServiceProtocol.TunPipePath : NamedPipeServiceProtocol.FChannelPipePath,
-            PipeDirection.InOut, 24, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, security);
+            PipeDirection.InOut, Product.ConcurrentServiceRequests, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, security);
     }
     internal async Task<ServiceReply> HandleAsync(string sid, ServiceRequest request, CancellationToken ct,
         ServiceGeoInput? geo = null)
