@@ -258,7 +258,7 @@ public sealed record ClientSnapshot
     /// </summary>
     public ClientSettings Settings { get; init; } = new()
     {
-        MixedPort = 17890,
+        MixedPort = ClientSettings.DefaultMixedPort,
         AutomaticMixedPort = true,
         Ipv6 = true,
     };

@@ -326,7 +326,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     /// <summary>
     /// When no automatic mixed port is in use, the hint shows 17890 as the example port.
     /// </summary>
-    public string AutomaticMixedPortHint => L.F(L.AutomaticMixedPortHint, State.Settings.UsesAutomaticMixedPort ? State.Settings.MixedPort : 17890);
+    public string AutomaticMixedPortHint => L.F(L.AutomaticMixedPortHint, State.Settings.UsesAutomaticMixedPort ? State.Settings.MixedPort : ClientSettings.DefaultMixedPort);
     public string HomeProxyAddress => $"{L.AddressPrefix}{State.EffectiveMixedPort}";
     public string HomeControllerAddress
     {
@@ -341,7 +341,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
             // 19090.
             return port is >= 1 and <= 65535
                 ? $"{L.AddressPrefix}{port.Value}"
-                : L.F(L.AutomaticControllerAddress, 19090);
+                : L.F(L.AutomaticControllerAddress, ListenerPortDefaults.Controller);
         }
     }
     public string HomeDnsLabel
