@@ -17,7 +17,7 @@ internal sealed record LatencyPolicy(string TestUrl, int DelayTimeoutMs)
     internal static ClientSettings MigrateLegacyDefaults(ClientSettings settings) => settings with
     {
         TestUrl = settings.TestUrl == LatencySettingsValidation.LegacyTestUrl ? LatencySettingsValidation.ProxyGroupDefaultUrl : settings.TestUrl,
-        TestTimeoutMs = settings.TestTimeoutMs == 5_000 ? 10_000 : settings.TestTimeoutMs
+        TestTimeoutMs = settings.TestTimeoutMs == 5_000 ? ClientSettings.DefaultTestTimeoutMs : settings.TestTimeoutMs
     };
     /// <summary>
     /// Zero or a negative raw value becomes -1, null stays null, and the rest is divided with a
