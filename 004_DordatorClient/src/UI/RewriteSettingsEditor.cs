@@ -109,7 +109,7 @@ internal sealed class RewriteSettingsEditor : UserControl, IDisposable
                 var info = new FileInfo(dialog.FileName);
                 // Limit is 2 * 1024 * 1024 = 2,097,152 bytes, checked before reading. The
                 // exception is shown by the AddButton handler.
-                if (info.Length > 2 * 1024 * 1024)
+                if (info.Length > RewriteSettings.MaximumRulesBytes)
                 {
                     throw new InvalidDataException(L.T("rewriteRulesImportTooLarge"));
                 }
