@@ -183,7 +183,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 ?? Array.Empty<CoreLogEntry>();
             // Rejects the whole log reply if it has more than 2000 entries, more than 131072 bytes
             // counted as UTF-8 level plus message plus 8 per entry, or any incomplete entry.
-            if (entries.Length > 2000 || entries.Sum(static item =>
+            if (entries.Length > CoreLogBuffer.MaximumEntries || entries.Sum(static item =>
                 8L + Encoding.UTF8.GetByteCount(item.Level ?? "") +
                 Encoding.UTF8.GetByteCount(item.Message ?? "")) > 131072 ||
                 entries.Any(item => item is null || item.Level is null || item.Message is null))
