@@ -69,7 +69,7 @@ internal sealed class ResourceReadHandler(Func<int?> activePort,
         Uri uri = request.RequestUri ?? throw new InvalidOperationException();
         var routes = SubscriptionRoute.Plan(options, port);
         // Only this transport path with fallback enabled may reorder routes by the last success.
-        var compatible = options.EffectivePath == DordatorClient.SystemKestrelLocalPath && options.UseFallback ? preferences : null;
+        var compatible = options.EffectivePath == SubscriptionNetworking.Fallback && options.UseFallback ? preferences : null;
         routes = compatible?.Prefer(uri, port, routes) ?? routes;
         using var budget = CancellationTokenSource.CreateLinkedTokenSource(ct);
         budget.CancelAfter(TimeSpan.FromSeconds(options.TimeoutSeconds));

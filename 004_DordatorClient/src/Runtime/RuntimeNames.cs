@@ -196,9 +196,3 @@ internal static class SchemaText
     internal const string FinalName = "Final";
     internal const string Now = "now";
 }
-
-internal static class DordatorClient
-{
-    /// <summary>The download strategy under which a request may try the route that worked last time first.</summary>
-    internal const string SystemKestrelLocalPath = UI.SubscriptionNetworking.Fallback;
-}
