@@ -163,10 +163,11 @@ async Task SaveCoreAsync(
         // The commit guard runs again because the awaits above may have taken long enough for the
         // state it checks to change.
         validateCommit?.Invoke();	// re-check after the (possibly long) awaits above
+        checkAuditCommit();
         if (existing is null)
         {
             var updated = profiles.Append(stored).ToList();
-            await repository.SaveAsync(updated, ct, validateCommit);
+            await repository.SaveAsync(updated, ct, validateCommit + checkAuditCommit);
             // Staged files are committed only after the profile list is saved, and the in-memory
             // list is replaced last, so a failed save leaves both unchanged.
             resourceStage?.Commit();
