@@ -181,7 +181,7 @@ public sealed partial class ClientController : IClientController, IAsyncDisposab
                 guardConnectionState();
                 activeConfiguration = prepared;
 
-                if (Snapshot.Settings.Mode != ProxyGroupKinds.RuleMode)
+                if (Snapshot.Settings.Mode != ProxyGroupKinds.Direct)
                 {
                     var nodes = await RefreshNodesAsync(ct) ??
                         throw new InvalidOperationException("服务响应缺少节点列表。");
