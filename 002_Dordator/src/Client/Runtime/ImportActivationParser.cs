@@ -70,7 +70,7 @@ public static class ImportActivationParser
         {
             if (value.Any(char.IsWhiteSpace)) throw Invalid("Wrapper URI may not contain whitespace.");
             // Only the app's own scheme counts as raw; a raw wrapper must use host "import" and
-            // may carry only url/resource keys, while the other wrappers may also carry text/body.
+            // may carry only name/url/resource keys, while the other wrappers may also carry text/body.
             bool wrapperRaw = wrapper.Scheme is Scheme or ("dordator" + Scheme);
             if (!string.IsNullOrEmpty(wrapper.UserInfo) || !wrapper.IsDefaultPort ||
                 (wrapperRaw && !wrapper.Host.Equals("import", StringComparison.OrdinalIgnoreCase)) ||
@@ -100,7 +100,7 @@ public static class ImportActivationParser
                 string key = Decode(pair[..equals]);
                 string parameter = Decode(pair[(equals + 1)..]);
                 if (string.IsNullOrWhiteSpace(parameter) ||
-                    (!key.Equals("url", StringComparison.OrdinalIgnoreCase) && !key.Equals("resource", StringComparison.OrdinalIgnoreCase) &&
+                    (!key.Equals("name", StringComparison.OrdinalIgnoreCase) && !key.Equals("url", StringComparison.OrdinalIgnoreCase) && !key.Equals("resource", StringComparison.OrdinalIgnoreCase) &&
                      (wrapperRaw || !key.Equals("text", StringComparison.OrdinalIgnoreCase) && !key.Equals("body", StringComparison.OrdinalIgnoreCase))))
                 {
                     throw Invalid("Unsupported wrapper parameter.");
@@ -113,9 +113,9 @@ public static class ImportActivationParser
                     continue;
                 }
                 seen.Add(key, parameter);
-                // Despite its key, "url" supplies the suggested name; the payload comes from
-                // resource, text or body, and these keys must agree with each other.
-                if (key.Equals("url", StringComparison.OrdinalIgnoreCase))
+                // "name" supplies the suggested name; the payload comes from url, resource, text or
+                // body, and these keys must agree with each other.
+                if (key.Equals("name", StringComparison.OrdinalIgnoreCase))
                 {
                     if (parameter.Length > 160 || parameter.Any(char.IsControl))
                     {
