@@ -500,6 +500,9 @@ public partial class MainWindow
         while ((inboundSavePending && model.InboundSettingsHaveChanges) ||
             (geoSavePending && model.GeoUrlsHaveChanges))
         {
+            // A save already running makes the flush below return true at once without saving,
+            // so quitting is refused rather than spinning on the thread that save must resume on.
+            if (savingInlineSettings) return false;
             if (!await FlushPendingSettingsAsync())
             {
                 // When discard is allowed and the user confirms, unsaved edits are dropped and
