@@ -23,8 +23,8 @@ public static partial class ProfilePreparation
         var visiting = new HashSet<ProviderSourceId>();
         try
         {
-            // Proxies are processed before proxy-providers; with nodeSourcesOnly, only proxies are
-            // processed.
+            // Node-source providers are processed before rule providers; with nodeSourcesOnly, only
+            // node-source providers are processed.
             foreach (var section in new[] { ConfigurationSections.Proxies, ConfigurationSections.ProxyProviders })
             {
                 if (nodeSourcesOnly && section != ConfigurationSections.Proxies) continue;
