@@ -166,9 +166,10 @@ public sealed partial class ClientController
     }
 
     /// <summary>
-    /// Interrupt mode waits two 20 s delays bounded by separate timers and caps the whole attempt
-    /// at 30 s; the maintenance release token then gets a 10 s budget. A cancel during the first
-    /// delay clears connection state only if this is still the current work.
+    /// Interrupt mode waits two 20 s delays, each bounded by its own timer started with it, and
+    /// after them caps the attempt at 30 s; the maintenance release token then gets a 10 s budget.
+    /// A cancel during the first delay clears connection state only if this is still the current
+    /// work.
     /// </summary>
     private async Task RecoverConnectionAsync(
         long version,
@@ -177,10 +178,10 @@ public sealed partial class ClientController
         CancellationTokenSource cancellation)
     {
         using var interruption = interrupt
-            ? new CancellationTokenSource(TimeSpan.FromSeconds(10))
+            ? new CancellationTokenSource()
             : null;
         using var released = interrupt
-            ? new CancellationTokenSource(TimeSpan.FromSeconds(20))
+            ? new CancellationTokenSource()
             : null;
         using var deliberate = interrupt
             ? new CancellationTokenSource(TimeSpan.FromSeconds(20))
@@ -189,11 +190,11 @@ public sealed partial class ClientController
         CancellationToken token;
         if (interrupt)
         {
-            cancellation.CancelAfter(TimeSpan.FromSeconds(30));
             try
             {
                 var delay = recoveryDelay ?? environment!.DelayAsync;
                 await delay(TimeSpan.FromSeconds(20), deliberate!.Token);
+                released!.CancelAfter(TimeSpan.FromSeconds(20));
                 await delay(
                     TimeSpan.FromSeconds(20),
                     released!.Token);
@@ -216,6 +217,8 @@ public sealed partial class ClientController
             {
                 throw new TimeoutException();
             }
+            cancellation.CancelAfter(TimeSpan.FromSeconds(30));
+            interruption!.CancelAfter(TimeSpan.FromSeconds(10));
             StartRecoveredOrdinaryTraffic();
             if (checkOrdinaryListener)
             {
