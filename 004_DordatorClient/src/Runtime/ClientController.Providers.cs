@@ -358,9 +358,10 @@ public sealed partial class ClientController
         CheckRewriteCacheRequest(request, Interlocked.Read(ref authenticationIntent));
         StoredProfile profile;
         await syncGate.WaitAsync(ct);
-        await using var stateSnapshot = await BeginOptionalRuntimeStateSnapshotAsync(
-            requireUnowned: true,
-            cancellationToken: ct);
+        RuntimeMutationHold held;
+        try { held = await BeginOptionalRuntimeStateSnapshotAsync(requireUnowned: true, cancellationToken: ct); }
+        catch { syncGate.Release(); throw; }
+        await using var stateSnapshot = held;
         try
         {
             // Clearing caches needs no owned connection or pending cleanup; this is checked after
