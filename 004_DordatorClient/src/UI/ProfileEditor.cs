@@ -30,7 +30,7 @@ public sealed class ProfileRefreshPresentation:IMultiValueConverter
             if (parameter as string=="cancel")
                 return active
                     ? L.T("action.cancel")
-                    : L.T("action.replace");
+                    : L.T(LanguageKeys.Refresh);
             if (queued) return L.T("refresh.queued");
             if (active) return L.T("refresh.running");
             // Only the most recent result for this profile is shown; with no result, or an

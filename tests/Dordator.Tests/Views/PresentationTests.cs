@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Dordator.Client.Localization;
 using Dordator.Client.Runtime;
 using Dordator.Client.UI;
 
@@ -57,6 +58,17 @@ public class PresentationTests
         var plan = new PlanItem("7", "Pro", "", "¥10", "Monthly") { PeriodCode = "month_price" };
         // The controller keeps a checked coupon under the period code it was checked for.
         Assert.True(PurchaseWindow.Matches(new CouponResult("7", "month_price", "SAVE", "Save", true, "", ""), plan, "SAVE"));
+    }
+
+    // With the "cancel" parameter the refresh presentation labels the button that toggles a
+    // profile's refresh: cancel while it runs, refresh while the profile is idle.
+    [Fact]
+    public void AnIdleProfilesRefreshButtonOffersTheRefresh()
+    {
+        object Label(ClientSnapshot state) => new ProfileRefreshPresentation().Convert(["p", state], typeof(string), "cancel",
+            System.Globalization.CultureInfo.InvariantCulture);
+        Assert.Equal(L.T(Dordator.Client.Localization.LanguageKeys.Refresh), Label(new ClientSnapshot()));
+        Assert.Equal(L.T("action.cancel"), Label(new ClientSnapshot { RefreshingProfileIds = ["p"] }));
     }
 
     private static ClientSnapshot Signed(string account) => new()
