@@ -85,7 +85,7 @@ namespace Dordator.Client.ViewModels
                 if (state.Phase != ConnectionPhase.Connected && row.DelayMs is null &&
                     oldMembers.TryGetValue(RowIdentity(row), out var previousRow))
                     row = row with { DelayMs = previousRow.DelayMs, RawDelayMs = previousRow.RawDelayMs };
-                if (target is not null) nodeRowTargets[row] = target;
+                nodeRowTargets[row] = target;
                 return row;
             }).ToArray();
             // Only members of the primary group that match the search decide which inventory

@@ -25,7 +25,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged, IDisposable
     private NodeItem[] memberRows = [];
     private NodeItem[] inventoryRows = [];
     private readonly ObservableCollection<NodeItem> visibleNodeRows = [];
-    private readonly Dictionary<NodeItem, NodeInventoryTarget> nodeRowTargets = new(ReferenceEqualityComparer.Instance);
+    private readonly Dictionary<NodeItem, NodeInventoryTarget?> nodeRowTargets = new(ReferenceEqualityComparer.Instance);
     private int selectedPage;
     private int selectedAccountSection;
     private bool busy;
